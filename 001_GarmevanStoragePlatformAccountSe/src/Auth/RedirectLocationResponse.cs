@@ -1,0 +1,14 @@
+using Garmevan.StoragePlatform.AccountServerProtocol.Models;
+using Newtonsoft.Json;
+
+namespace Garmevan.StoragePlatform.AccountServerProtocol.Auth
+{
+   public class RedirectLocationResponse
+   {
+      [JsonProperty(PropertyName = "redirect_location")]
+      public string RedirectLocation { get; set; }
+
+      [JsonProperty(PropertyName = "prompt_email")]
+      public string PromptEmail { get; set; }
+   }
+}

@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Garmevan.StoragePlatform.Common.DataTransferObjects;
+
+namespace Garmevan.StoragePlatform.Common.api.Task
+{
+  /// <inheritdoc />
+  public class SSQueueService : QueueService, ISSQueueService
+  {
+    /// <inheritdoc />
+    public SSQueueService(string hostName, int? port, string username, string password, bool secure) : base(hostName, port, username, password, secure)
+    {
+    }
+
+    /// <inheritdoc />
+    public System.Threading.Tasks.Task<IEnumerable<dtoTaskGet<Enums.StorageServerTasks>>> TaskQueue(bool includeCompleted = true)
+    {
+      // The list comes from the same Api route that QueueTask posts to; filtering travels as a
+      // query parameter.
+      var queryParams = new Dictionary<string, string>
+      {
+        { "includeCompleted", "false" }
+      };
+
+      // Get the current tasks, won't include completed tasks
+      return HttpGetRequest<IEnumerable<dtoTaskGet<Enums.StorageServerTasks>>>(Api, queryParams);
+    }
+  }
+}

@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+using Garmevan.StoragePlatform.Common.DataContracts;
+using Garmevan.StoragePlatform.Common.Interface;
+using Garmevan.StoragePlatform.Common.Structs;
+using Garmevan.StoragePlatform.Common.Web;
+
+namespace Garmevan.StoragePlatform.Common.api.activity
+{
+    /// <summary>
+    /// Proxy for the activity endpoints, whose requests are all relative to "/api/activity/".
+    /// </summary>
+    public class SSActivityServiceProxy : BaseProxy, IActivityApiService
+    {
+
+        public SSActivityServiceProxy(string hostName, int port, string userName, string password, bool useSsl = true) : 
+            base("/api/activity/", hostName, port, userName, password, useSsl)
+        {
+        }
+
+        public bool CommsTestFlag { get; set; }
+
+ 
+        /// <summary>
+        /// Sends a GET to the base route and deserializes the body as a list; the pending request
+        /// is disposed once the result has been read.
+        /// </summary>
+        public IEnumerable<AccountActivitySummary> GetTaskActivity()
+        {
+            using (SPHttpPendingRequest pendingRequest = InitiateRequest("GET", ""))
+            {
+                SPHttpResult response = pendingRequest.GetResponse();
+                return response.Deserialize<List<AccountActivitySummary>>();
+            }
+        }
+    }
+}

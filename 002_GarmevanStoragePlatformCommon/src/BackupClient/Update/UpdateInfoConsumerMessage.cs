@@ -1,0 +1,14 @@
+namespace Garmevan.StoragePlatform.Common.BackupClient.Update
+{
+    /// <summary>
+    /// Reasons an update could not be offered.
+    /// </summary>
+    public enum UpdateInfoConsumerMessage
+    {
+        BrandNotAvailableForClientUpdate,
+        JreNotAvailableForClientUpdate,
+        UpdaterNotAvailableForClientUpdate,
+        UpdatesAvailableForRequestButUpdaterUnavailable,
+        AllowOnlyJreBrandUpdatesDisabled
+    }
+}

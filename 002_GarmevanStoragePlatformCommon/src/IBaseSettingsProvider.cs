@@ -1,0 +1,10 @@
+namespace Garmevan.StoragePlatform.Common
+{
+    /// <summary>
+    /// Supplies the common settings object.
+    /// </summary>
+    public interface IBaseSettingsProvider
+    {
+        CommonSettings GetBaseSettings();
+    }
+}

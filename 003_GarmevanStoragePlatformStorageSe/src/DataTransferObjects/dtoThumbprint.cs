@@ -1,0 +1,7 @@
+namespace Garmevan.StoragePlatform.StorageServer.DataTransferObjects
+{
+    public class dtoThumbprint
+    {
+        public string Thumbprint { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Garmevan.StoragePlatform.StorageServer.Enums
+{
+    public enum AccessPattern
+    {
+        Sequential,
+        Random
+    }
+}

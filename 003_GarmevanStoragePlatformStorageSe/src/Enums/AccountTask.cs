@@ -1,0 +1,14 @@
+namespace Garmevan.StoragePlatform.StorageServer.Enums
+{
+    public enum AccountTask
+    {
+        LinkToSis,
+        LinkDataFilesToGlobal,
+        CalcOnDiskFootprint,
+        DeleteFiles,
+        DeleteEmptyDirectories,
+        DeleteDirectory,
+        BackupAnalysisEventArgs,
+        Unknown
+    }
+}

@@ -1,0 +1,8 @@
+namespace Garmevan.StoragePlatform.StorageServer.Enums
+{
+	public enum MirrorRestoreType
+	{
+		Full,
+		Sync
+	}
+}

@@ -1,0 +1,8 @@
+namespace Garmevan.StoragePlatform.StorageServer.Interface
+{
+    public class HashCheckRequest
+    {
+        public byte[] Hash;
+        public long size;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Garmevan.StoragePlatform.StorageServer.Interface
+{
+    public interface IRollupHelper
+    {
+        void CheckToRollup();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Garmevan.StoragePlatform.StorageServer
+{
+	public enum ResumePosType
+	{
+		None,
+		CompressedData,
+		UncompressedData,
+	}
+}

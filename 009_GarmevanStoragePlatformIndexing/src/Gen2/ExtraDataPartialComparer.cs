@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using Renvinex.Utilities.Collections;
+
+namespace Garmevan.StoragePlatform.Indexing.Gen2
+{
+	public class ExtraDataPartialComparer : Comparer<ExtraData>, IEqualityComparer<ExtraData>
+	{
+		private static ExtraDataPartialComparer instance;
+
+		public static ExtraDataPartialComparer Instance
+		{
+			get { return instance ?? (instance = new ExtraDataPartialComparer()); }
+		}
+
+		public bool Equals(ExtraData x, ExtraData y)
+		{
+			return Compare(x, y) == 0;
+		}
+
+		public int GetHashCode(ExtraData obj)
+		{
+			unchecked
+			{
+				const int basis = (int)2166136261;
+				const int prime = 16777619;
+
+				int num = basis;
+				for (int i = 0; i < obj.DataLength; i++)
+					num = (num ^ obj.Data[i])*prime;
+
+				num += num << 13;
+				num ^= num >> 7;
+				num += num << 3;
+				num ^= num >> 17;
+				num += num << 5;
+
+				return num;
+			}
+		}
+
+		public override int Compare(ExtraData x, ExtraData y)
+		{
+			if (x == null)
+			{
+				if (y == null)
+					return 0;
+				return -1;
+			}
+			if (y == null)
+				return 1;
+
+			int result = x.DataLength.CompareTo(y.DataLength);
+			if (result != 0)
+				return result;
+
+			result = x.Data.CompareTo(0, y.Data, 0, x.DataLength);
+
+			return result;
+		}
+	}
+}
