@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
 using Renvinex.Utilities.FileSystem;
-using Garmevan.StoragePlatform.Indexing.Exceptions;
 using Garmevan.StoragePlatform.Indexing.Gen3;
 using Renvinex.Utilities.Strings;
 

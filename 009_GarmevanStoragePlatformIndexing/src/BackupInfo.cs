@@ -3,11 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
-using Garmevan.StoragePlatform.Indexing.Exceptions;
 using Garmevan.StoragePlatform.Indexing.Gen3;
 using Renvinex.Utilities;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.Indexing

@@ -124,7 +124,7 @@ namespace Garmevan.StoragePlatform.Indexing
                 string metaPath = MetaPath;
 
                 if (File.Exists (metaPath))
-                    return GetMeta (metaPath).GetValueOrDefault (key, defaultValue);
+                    return ((IDictionary<string, string>)GetMeta (metaPath)).GetValueOrDefault (key, defaultValue);
             }
 
             return defaultValue;

@@ -16,7 +16,7 @@ using Renvinex.Utilities.Streams;
 using Garmevan.StoragePlatform.Indexing.Gen2;
 using Garmevan.StoragePlatform.Indexing.Gen3;
 using Garmevan.StoragePlatform.Indexing.Properties;
-using BackupInfo = Garmevan.StoragePlatform.Indexing.Gen3.BackupInfo;
+using BackupInfo = Garmevan.StoragePlatform.Indexing.BackupInfo;
 using FileInformation = Renvinex.Utilities.FileSystem.FileInformation;
 using ReturnDirectories = Renvinex.Utilities.FileSystem.ReturnDirectories;
 using CollectionExtensions = Renvinex.Utilities.Collections.Extensions;
@@ -505,7 +505,7 @@ namespace Garmevan.StoragePlatform.Indexing
                             {
                                 var indexBackupSet = inputStream.ReadUInt8();
                                 inputStream.ReadBuffer(buffer);
-                                string str = inputStream.ReadString();
+                                string str = inputStream.ReadString(inputStream.ReadUInt8());
                                 allBackupSets[index] = new BackupSetInfo(new Guid(buffer), indexBackupSet, str);
                             }
                             break;
@@ -667,7 +667,7 @@ namespace Garmevan.StoragePlatform.Indexing
                         {
                             var indexBackupSet = stream.ReadUInt8();
                             stream.ReadBuffer(buffer);
-                            string str = stream.ReadString();
+                            string str = stream.ReadString(stream.ReadUInt8());
                             allBackupSets[index] = new BackupSetInfo(new Guid(buffer), indexBackupSet, str);
                         }
                         break;
@@ -1664,19 +1664,19 @@ namespace Garmevan.StoragePlatform.Indexing
                 // The position is rewound so the async reader covers the full file, then the
                 // signature is skipped again before decompressing.
                 inputStream.Position = 0;
-                inputStream = inputStream.AsyncRead(length: length, isClosable: true);
+                inputStream = inputStream.AsyncRead(estimatedSize: length);
                 inputStream.ReadInt64();
                 // The read-ahead for decompressed data is sized at ten times the file length as an
                 // expected expansion; for a 1 MB file that is 10 MB.
                 return inputStream.Decompress(encryptionKey: encryptionKey)
-                                  .AsyncRead(length: length * 10, isClosable: true);
+                                  .AsyncRead(estimatedSize: length * 10);
             }
 
             inputStream.Position = 0;
             return inputStream.DecryptWithAesCBC(encryptionKey)
-                              .AsyncRead(length: length, isClosable: true)
+                              .AsyncRead(estimatedSize: length)
                               .Decompress()
-                              .AsyncRead(length: length * 10, isClosable: true);
+                              .AsyncRead(estimatedSize: length * 10);
         }
 
         public static void CopyIndexStream(Stream sourceStream, byte[] sourceKey, Stream targetStream)

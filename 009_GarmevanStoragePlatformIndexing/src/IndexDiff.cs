@@ -175,7 +175,7 @@ namespace Garmevan.StoragePlatform.Indexing
             byte newGen;
             IEnumerable<IndexMetaEntry> newEntriesOriginal = Index.GetEntriesFromClientStream(
                 newIndexStream, newlayout, newIndexId, out newGen,
-                traverseReferencedIndexes: true, profile: false);
+                needPathData: true, includeNodeEnds: true);
             // A generation byte of 8 or more is treated as the newer format; both streams are
             // classified this way and must agree before any comparison runs.
             bool newGen3 = (newGen >= 8);
@@ -183,7 +183,7 @@ namespace Garmevan.StoragePlatform.Indexing
             byte oldGen;
             IEnumerable<IndexMetaEntry> oldEntriesOriginal = Index.GetEntriesFromClientStream(
                 previousIndexStream, previousLayout, previousIndexId, out oldGen,
-                traverseReferencedIndexes: true, profile: false);
+                needPathData: true, includeNodeEnds: true);
             bool oldGen3 = (oldGen >= 8);
 
             // With no explicit case sensitivity, CurrentCulture is passed down as a marker;

@@ -203,7 +203,7 @@ namespace Garmevan.StoragePlatform.Indexing
             FileId = stream.ReadInt64(scratchBuffer, 0); // In Unix this will contain the Inode Number. In Windows its the file ID.
             byte hashType = stream.ReadUInt8(scratchBuffer);
 
-            // The hash cases fall through to None to read the shared tail. Only the hash length
+            // The hash cases fall through to Empty to read the shared tail. Only the hash length
             // differs: 16 bytes for MD5, 32 for SHA-256.
             switch ((ThumbprintHash)hashType)
             {
@@ -218,7 +218,7 @@ namespace Garmevan.StoragePlatform.Indexing
 
                     // C# does not allow implicit fall-through, so an explicit goto is needed to
                     // reach the shared tail.
-                    goto case ThumbprintHash.None;
+                    goto case ThumbprintHash.Empty;
                     
                 case ThumbprintHash.Sha256:
 
@@ -229,9 +229,9 @@ namespace Garmevan.StoragePlatform.Indexing
                     else
                         stream.ReadBuffer(scratchBuffer, 0, 32);
 
-                    goto case ThumbprintHash.None;
+                    goto case ThumbprintHash.Empty;
 
-                case ThumbprintHash.None:
+                case ThumbprintHash.Empty:
                     ushort nLen = stream.ReadUInt16(scratchBuffer, 0);
 
                     EnsureCapacity(ref scratchBuffer, nLen);

@@ -9,7 +9,6 @@ using Garmevan.StoragePlatform.Indexing.Gen3;
 using Renvinex.StoragePlatform.Indexing;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
-using Renvinex.Utilities.IO;
 using Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.Indexing

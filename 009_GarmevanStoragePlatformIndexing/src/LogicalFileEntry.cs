@@ -127,7 +127,7 @@ namespace Garmevan.StoragePlatform.Indexing
         protected internal override void LoadFromStreamV2(Stream stream, IndexMetaEntry metaEntry, byte[] scratchBuffer)
         {
             LocalCrc = stream.ReadUInt32(scratchBuffer);
-            Thumbprint = Thumbprint.LoadFromStream(stream, ThumbprintHash.ChunkSha256);
+            Thumbprint = Thumbprint.LoadFromStream(stream, ThumbprintHash.Md5);
             // LocalSize is read from the stream into the thumbprint's size bytes, then copied out
             // before the next read overwrites them.
             LocalSize = Thumbprint.Size;
@@ -150,7 +150,7 @@ namespace Garmevan.StoragePlatform.Indexing
             }
             else
             {
-                Thumbprint.SaveToStream(stream);
+                Thumbprint.SaveToStream(stream, true);
             }
             stream.WriteInt64(LocalSize, scratchBuffer);
             stream.WriteUInt32(LocalCrc, scratchBuffer);

@@ -47,7 +47,7 @@ namespace Garmevan.StoragePlatform.Indexing
             base.LoadFromStreamV2(stream, metaEntry, scratchBuffer);
             PatchSize = Size;
             // V2 has no size field for the pre-patch hash, so -1 is passed.
-            PrePatchThumbprint = Thumbprint.LoadFromStream(stream, ThumbprintHash.ChunkSha256, -1L);
+            PrePatchThumbprint = Thumbprint.LoadFromStream(stream, ThumbprintHash.Md5, -1L);
             stream.ReadBuffer(Thumbprint.Value, Thumbprint.Value.Length - 8, 8);
         }
 

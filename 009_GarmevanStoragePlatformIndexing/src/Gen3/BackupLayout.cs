@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
-using Garmevan.StoragePlatform.Archives.Gen3.Catalogs;
 using Garmevan.StoragePlatform.Indexing.Properties;
 using NLog;
 using Renvinex;
@@ -317,7 +316,7 @@ namespace Garmevan.StoragePlatform.Indexing.Gen3
                 {
                     using (var s = new MemoryStream())
                     {
-                        this.MountTable.SaveToStream(s, key: KeyTable.Key, scratchBuffer: buffer, mountTableVersion: overrideMountTableVersion);
+                        this.MountTable.SaveToStream(s, key: KeyTable.Key, scratchBuffer: buffer, updatedVersion: overrideMountTableVersion);
                         outputStream.WriteInt32((int)s.Length, buffer);
                         outputStream.Write(s.GetBuffer(), 0, (int)s.Length);
                     }

@@ -1,4 +1,3 @@
-using Garmevan.StoragePlatform.Archives.Gen3.Catalogs;
 using System.IO;
 using System.Xml.Serialization;
 using Renvinex.Utilities.Streams.Advanced;

@@ -7,7 +7,6 @@ namespace Garmevan.StoragePlatform.Indexing.Payload
 	using Renvinex.StoragePlatform.Indexing;
 	using Renvinex.Utilities;
 	using Renvinex.Utilities.Compression;
-	using Renvinex.Utilities.Compression.Indexing;
 	using Renvinex.Utilities.Cryptography;
 	using Renvinex.Utilities.Cryptography.OpenSSL;
 	using Renvinex.Utilities.FileSystem;

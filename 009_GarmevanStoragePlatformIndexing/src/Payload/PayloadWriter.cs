@@ -4,7 +4,6 @@ namespace Garmevan.StoragePlatform.Indexing.Payload
 	using System.IO;
 	using Renvinex.StoragePlatform.Indexing;
 	using Renvinex.Utilities;
-	using Renvinex.Utilities.Compression.Indexing;
 	using Renvinex.Utilities.Cryptography;
 	using Renvinex.Utilities.Cryptography.OpenSSL;
 	using Renvinex.Utilities.Streams;

@@ -9,7 +9,7 @@ namespace Renvinex.Utilities.Compression
 {
     public static class Extensions
     {
-        public static CompressionFormat SignatureToFormat(int signature)
+        public static CompressionFormat SignatureToFormat(this int signature)
         {
             switch (signature)
             {
@@ -77,6 +77,8 @@ namespace Renvinex.Utilities.Compression
                     return 1095651378;
                 case CompressionFormat.Parent | CompressionFormat.Encrypted | CompressionFormat.High:
                     return 1095061554;
+                case CompressionFormat.Error:
+                    return 1095648561;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(format), $"Invalid compression format: {format}");
             }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security;
 using System.Security.Cryptography;
+using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Cryptography.OpenSSL;
 using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;

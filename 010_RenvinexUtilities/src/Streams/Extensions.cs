@@ -830,14 +830,14 @@ namespace Renvinex.Utilities.Streams
         public static T WriteBool<T>(this T stream, bool value)
             where T : Stream
         {
-            _ = stream.Write(BitConverter.GetBytes(value));
+            _ = Write(stream, BitConverter.GetBytes(value));
             return stream;
         }
 
         public static T WriteChar<T>(this T stream, char value)
             where T : Stream
         {
-            _ = stream.Write(BitConverter.GetBytes(value));
+            _ = Write(stream, BitConverter.GetBytes(value));
             return stream;
         }
 

@@ -122,6 +122,8 @@ namespace Garmevan.StoragePlatform.Indexing.Gen2.Conversion
             return node;
         }
 
+        public void Merge(IndexTreeDirectory mergeDirectory) => MergeContents(mergeDirectory);
+
         /// <summary>
         /// Merges another directory's children into this one: same-named files are skipped when the
         /// thumbprints match and replaced when they differ, and same-named folders are merged

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Garmevan.StoragePlatform.Indexing.Extensions;
 using Renvinex.StoragePlatform.Indexing;
 using Renvinex.Utilities.Strings;
 using NLog;

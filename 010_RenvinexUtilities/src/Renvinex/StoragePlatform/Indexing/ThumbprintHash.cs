@@ -1,0 +1,16 @@
+namespace Renvinex.StoragePlatform.Indexing
+{
+    /// <summary>
+    /// The hash of a <see cref="Thumbprint"/>; as a byte it is the type that precedes a typed thumbprint.
+    /// </summary>
+    public enum ThumbprintHash : byte
+    {
+        Empty = 0,
+        Md5 = 1,
+        Sha256 = 2,
+        /// <summary>SHA-256 with delta-block information (the compound hash).</summary>
+        CompoundSha256Md5 = 3,
+        /// <summary>A pair record of the indexing part (a legacy hash beside the thumbprint).</summary>
+        ChunkSha512Pair = 4
+    }
+}
