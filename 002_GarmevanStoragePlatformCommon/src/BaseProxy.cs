@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -187,8 +188,23 @@ namespace Garmevan.StoragePlatform.Common
          this.contentType = contentType;
       }
 
-      public SPHttpPendingRequest InitiateRequest(string method, string relativePath, string extraParams = null, IEnumerable<KeyValuePair<string, string>> headers = null, Stream body = null, bool hideTelemetry = false, SPHttpRequestMode requestMode = SPHttpRequestMode.Bounded)
+      public SPHttpPendingRequest InitiateRequest(HttpMethod httpMethod, string relativePath, IEnumerable<KeyValuePair<string, string>> headers = null, bool filtering = false, SPHttpRequestMode processing = SPHttpRequestMode.Bounded, Stream data = null)
       {
+         return InitiateRequest(httpMethod.ToString(), relativePath, null, headers, data, filtering, processing);
+      }
+
+      public SPHttpPendingRequest InitiateRequest(string httpMethod, string relativePath, string extraParams = null, IEnumerable<KeyValuePair<string, string>> headers = null, Stream body = null, bool hideTelemetry = false, SPHttpRequestMode requestMode = SPHttpRequestMode.Bounded,
+         IDictionary<string, string> queryArgs = null, bool verboseDependencies = false, Stream outStream = null, SPHttpRequestMode? mode = null)
+      {
+         string method = httpMethod;
+         if (queryArgs != null && queryArgs.Count > 0)
+         {
+            string query = string.Join("&", queryArgs.Select(arg => WebUtility.UrlEncode(arg.Key) + "=" + WebUtility.UrlEncode(arg.Value)));
+            extraParams += ((extraParams ?? relativePath).Contains("?") ? "&" : "?") + query;
+         }
+         hideTelemetry |= verboseDependencies;
+         body = body ?? outStream;
+         requestMode = mode ?? requestMode;
          Stopwatch stopwatch = Stopwatch.StartNew();
          string ipPort = HostName.ToIpPort(Port);
          string protocol = useSsl ? "https" : "http";
@@ -342,7 +358,7 @@ namespace Garmevan.StoragePlatform.Common
 
             // With telemetry hidden, the id of the current Activity is used, so calls can still be
             // correlated.
-            string requestId = dependency?.Id ?? Activity.Current?.Id;
+            string requestId = dependency?.Id ?? System.Diagnostics.Activity.Current?.Id;
             if (!string.IsNullOrEmpty(requestId))
             {
                builder.Append("Request-Id: ");

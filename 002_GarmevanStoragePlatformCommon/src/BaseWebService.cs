@@ -8,6 +8,7 @@ using Garmevan.StoragePlatform.Common.Cloud.Storage;
 using Microsoft.ApplicationInsights;
 using Newtonsoft.Json;
 using Renvinex.Utilities.Strings;
+using Formatting = Renvinex.Utilities.Strings.Formatting;
 
 namespace Garmevan.StoragePlatform.Common
 {

@@ -4,7 +4,6 @@ using System.IO;
 using NLog;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Compression.Zip;
-using Renvinex.Utilities.Connections;
 using Renvinex.Utilities.Settings;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Collections;

@@ -12,6 +12,7 @@ using System.Threading;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Properties;
+using Resources = Garmevan.StoragePlatform.Common.Properties.Resources;
 using Garmevan.StoragePlatform.Common.Structs;
 using Microsoft.ApplicationInsights;
 using Microsoft.Extensions.DependencyInjection;

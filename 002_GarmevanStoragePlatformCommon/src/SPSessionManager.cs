@@ -14,10 +14,8 @@ namespace Garmevan.StoragePlatform.Common
     using Renvinex.Utilities;
     using Renvinex.Utilities.Collections;
     using Renvinex.Utilities.Exceptions;
-    using Renvinex.Utilities.Os;
-    using Renvinex.Utilities.Reflection;
-    using Renvinex.Utilities.Security.Authentication;
     using Renvinex.Utilities.Strings;
+    using Formatting = Renvinex.Utilities.Strings.Formatting;
     using Renvinex.Utilities.Cryptography;
     using Interface;
     using Web;
@@ -517,7 +515,7 @@ namespace Garmevan.StoragePlatform.Common
             }
 
             // Delete saved sessions which have expired entirely.
-            Storage.FileSystem.GetEntries(BaseSettings.SessionsPath, FileSystem.ReturnDirectories.NoDirectories,
+            Storage.FileSystem.GetEntries(BaseSettings.SessionsPath, Renvinex.Utilities.FileSystem.ReturnDirectories.NoDirectories,
                 SearchOption.TopDirectoryOnly).Where(entry => entry.LastWriteTimeUtc < now).ForEach((entry) =>
             {
                 Storage.DeleteFile(entry.FullPath);

@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using NLog;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Exceptions;
-using Renvinex.Utilities.Networking;
 
 namespace Garmevan.StoragePlatform.Common
 {

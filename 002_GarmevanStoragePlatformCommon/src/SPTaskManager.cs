@@ -8,7 +8,7 @@ using Garmevan.StoragePlatform.Common.Structs;
 using NLog;
 using Renvinex.Utilities;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
 using System;

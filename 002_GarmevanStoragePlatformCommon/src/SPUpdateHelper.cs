@@ -8,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 using NLog;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Exceptions;
-using Renvinex.Utilities.Sockets;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
 

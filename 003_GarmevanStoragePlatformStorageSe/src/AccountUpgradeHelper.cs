@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Garmevan.Product.Products;
-using Garmevan.StoragePlatform.Backup;
-using Garmevan.StoragePlatform.Backup.Results;
-using Garmevan.StoragePlatform.Comm.StorageServer;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Comm;
 using Garmevan.StoragePlatform.Common.Diagnostics;
@@ -13,18 +9,13 @@ using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Exceptions;
 using Garmevan.StoragePlatform.Common.Structs;
 using Garmevan.StoragePlatform.Indexing;
-using Garmevan.StoragePlatform.Restore;
-using Garmevan.StoragePlatform.Sync;
 using NLog;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Diagnostics;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Security;
-using Renvinex.Utilities.Storage;
-using Renvinex.Utilities.Storage.TimePointFileSystem.Interfaces;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Strings;
-using Renvinex.Utilities.Win32;
 
 namespace Garmevan.StoragePlatform.StorageServer
 {

@@ -1,10 +1,9 @@
 using Garmevan.StoragePlatform.Common.Delegates;
 using Garmevan.StoragePlatform.Common.Enums;
-using Garmevan.StoragePlatform.Common.Globals;
+using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Semantics;
 using Garmevan.StoragePlatform.Common.Structs;
-using Garmevan.StoragePlatform.StorageServer.Indexing;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.StorageServer.Properties;
 using Garmevan.StoragePlatform.StorageServer.Tasks;
@@ -14,6 +13,7 @@ using Renvinex.Utilities.Strings;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using Activity = Garmevan.StoragePlatform.Common.Structs.Activity;
 using System.Linq;
 using System.Threading;
 

@@ -8,7 +8,7 @@ using Garmevan.StoragePlatform.StorageServer.Interface;
 using NLog;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Settings;
 using System;

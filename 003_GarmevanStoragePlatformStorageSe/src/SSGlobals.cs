@@ -19,13 +19,11 @@ using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Compression;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Processes;
 using Renvinex.Utilities.Settings;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;
 using static Garmevan.StoragePlatform.StorageServer.Properties.Resources;
-using JV = JarVerify.JarVerify;
 #pragma warning disable CA1810 // Initialize reference type static fields inline, disabled for static constructors
 
 namespace Garmevan.StoragePlatform.StorageServer

@@ -6,12 +6,9 @@ using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Messaging;
 using Garmevan.StoragePlatform.Common.Messaging.Task;
-using Garmevan.StoragePlatform.StorageServer.Data;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.StorageServer.Properties;
-using Garmevan.StoragePlatform.StorageServer.Services;
 using Garmevan.StoragePlatform.StorageServer.Tasks;
-using Garmevan.StoragePlatform.StorageServer.Tasks.AccountAttributes;
 using Garmevan.StoragePlatform.StorageServer.Tasks.Cloud;
 using Garmevan.StoragePlatform.StorageServer.Tasks.Gen1;
 using Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Backup;
@@ -26,7 +23,6 @@ using Garmevan.StoragePlatform.StorageServer.Tasks.Mirror;
 using Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1;
 using Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen3;
 using Garmevan.StoragePlatform.StorageServer.Tasks.Move;
-using JarVerify;
 using Microsoft.ApplicationInsights;
 using Newtonsoft.Json;
 using Renvinex.Utilities;
@@ -338,7 +334,7 @@ namespace Garmevan.StoragePlatform.StorageServer
 			}
 		}
 
-		public Guid QueueTask(StorageServerTasks task, string account, Dictionary<string, string> args, DateTime? scheduledTime = null, bool? addToBatch = null)
+		public Guid QueueTask(StorageServerTasks task, string account = null, Dictionary<string, string> args = null, DateTime? scheduledTime = null, bool? addToBatch = null)
 		{
 			Directory.CreateDirectory(SSGlobals.Settings.TaskQueuePath);
 
@@ -443,6 +439,20 @@ namespace Garmevan.StoragePlatform.StorageServer
 			return newTaskId;
 		}
 
+
+		/// <summary>
+		/// Queues a task of an account in the account's own TaskQueue folder, as
+		/// &lt;time&gt;.&lt;task id&gt;.&lt;task&gt; holding the arguments as name=value lines.
+		/// </summary>
+		public Guid QueueTask(Enums.AccountTask task, string accountGuid, Dictionary<string, string> args)
+		{
+			Guid taskId = Guid.NewGuid();
+			string queue = Renvinex.Utilities.Strings.Formatting.CombinePaths(AccountManager.GetAccountDirectory(accountGuid), "TaskQueue");
+			Directory.CreateDirectory(queue);
+			string taskFile = Renvinex.Utilities.Strings.Formatting.CombinePath(queue, $"{Renvinex.Utilities.Strings.Conversion.ToFileName(DateTime.UtcNow)}.{taskId}.{task}");
+			File.WriteAllBytes(taskFile, (args ?? new Dictionary<string, string>()).ToNameValueLines().ToSingleLine().ToUtf8());
+			return taskId;
+		}
 
 		public void StopAllTasks(string accountGuid, StorageServerTasks? taskType)
 		{

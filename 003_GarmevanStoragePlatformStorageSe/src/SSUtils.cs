@@ -18,7 +18,7 @@ namespace Garmevan.StoragePlatform.StorageServer
             // When no directory is passed, it is resolved from the account GUID.
             if (accountDir == null)
             {
-                accountDir = AccountManager.GetAccountDir(accountGuid);
+                accountDir = SSFactory.Instance.CreateAccountManager().GetAccountDirectory(accountGuid);
             }
 
             if (!Directory.Exists(accountDir))

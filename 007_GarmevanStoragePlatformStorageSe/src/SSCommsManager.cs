@@ -46,7 +46,6 @@ using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;
 using Swashbuckle.AspNetCore.SwaggerGen;

@@ -22,7 +22,7 @@ namespace Renvinex.Utilities
             return unchecked((ushort)ToInt16(buffer, offset, byteOrder));
         }
 
-        public static int ToInt32(byte[] buffer, int offset, ByteOrder byteOrder = DefaultByteOrder)
+        public static int ToInt32(byte[] buffer, int offset = 0, ByteOrder byteOrder = DefaultByteOrder)
         {
             var span = new ReadOnlySpan<byte>(buffer, offset, 4);
             return byteOrder == ByteOrder.BigEndian ? BinaryPrimitives.ReadInt32BigEndian(span) : BinaryPrimitives.ReadInt32LittleEndian(span);

@@ -1,4 +1,3 @@
-using Garmevan.StoragePlatform.Common.Extension;
 using Garmevan.StoragePlatform.Indexing;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;

@@ -9,5 +9,10 @@ namespace Garmevan.StoragePlatform.Common.BackupClient
         GetFileList = 5,
         GetFiles = 6,
         DeleteFiles = 8,
+        // Members used by the servers' code.
+        Delete,
+        DownloadFiles,
+        DownloadIndex,
+        Upload
     }
 }

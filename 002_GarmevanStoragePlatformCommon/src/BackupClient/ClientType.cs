@@ -12,5 +12,16 @@ namespace Garmevan.StoragePlatform.Common.BackupClient
         CB,
         VR = 69, // 'E'
         LR = 70, // 'F'
+        // Members used by the servers' code.
+        BACKUP_DESKTOP,
+        DorlelioDirect,
+        DorlelioHala,
+        Enterprise,
+        Java,
+        Lite,
+        RESTORE_DESKTOP,
+        V6,
+        WINTEL_WINSERVER,
+        dotCloudDirect
     }
 }

@@ -191,5 +191,23 @@ namespace Garmevan.StoragePlatform.Common.BackupClient
         [EnumMember,
          Description("Could not create SE/DL account. Only ESE accounts are allowed in Groups that have retention enabled.")]
         OnlyESEAccountsAllowedInGroupWithRetentionEnabled,
+        // Members used by the servers' code.
+        AccountNotFound,
+        AuthError,
+        Authenticated,
+        BAD_GENERATION,
+        BAD_GROUPKEY,
+        CCodeOk,
+        CCodeSSNotAvailable,
+        INVALID_GROUP_KEY,
+        InvalidEncryptionKey,
+        NO_ESE_LICENCE,
+        NO_LOGINS,
+        PasswordIncorrect,
+        SUCCESS,
+        SUCCESSFUL,
+        Success,
+        TokenMismatch,
+        UNKNOWN_GROUP
     }
 }

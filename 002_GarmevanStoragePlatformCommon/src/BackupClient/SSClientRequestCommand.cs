@@ -28,6 +28,12 @@ namespace Garmevan.StoragePlatform.Common.BackupClient
         /// 12 is declared after 13; the order of declaration does not matter because every value is
         /// explicit.
         /// </summary>
-        GetNonsecureAddress = 12
+        GetNonsecureAddress = 12,
+        // Members used by the servers' code.
+        AsyncSpeedTest,
+        IdleCheck,
+        Login,
+        RestorePush,
+        TunnelBusy
     }
 }

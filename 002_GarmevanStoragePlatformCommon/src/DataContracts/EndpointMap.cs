@@ -1,10 +1,7 @@
 using System.Resources;
 using Garmevan.StoragePlatform.Common.Extensions;
-using Garmevan.StoragePlatform.Common.HttpServices;
-using Garmevan.StoragePlatform.Common.Logging;
 using CookComputing.XmlRpc;
 using Newtonsoft.Json;
-using Renvinex.Utilities.OperatingSystem;
 
 namespace Garmevan.StoragePlatform.Common.DataContracts
 {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Garmevan.StoragePlatform.Common.Extensions;
 using Newtonsoft.Json;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.Common.DataContracts

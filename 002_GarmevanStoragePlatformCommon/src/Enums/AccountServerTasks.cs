@@ -19,7 +19,11 @@ namespace Garmevan.StoragePlatform.Common.Enums
     AddGroup = 30
 
     // Large account maintenance
-    ,ProcessAgentUpdate = 40
+    ,ProcessAgentUpdate = 40,
+    // Members used by the servers' code.
+    DeployClientMaxVersion = 50,
+    RemoveGroup = 60,
+    UpdateBackupClient = 70
 
   }
 }

@@ -7,6 +7,9 @@ namespace Garmevan.StoragePlatform.Common.Enums
     /// </summary>
     Default = 0,
     Yes = 1,
-    No = 2
+    No = 2,
+    // Members used by the servers' code.
+    DEFAULT,
+    MUSTNOT
   }
 }

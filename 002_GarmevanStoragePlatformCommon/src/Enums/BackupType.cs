@@ -10,5 +10,9 @@ namespace Garmevan.StoragePlatform.Common.Enums
     StagedBackup = 0,
     StreamingBackup = 1,
     SnapshotBackup = 2,
+    // Members used by the servers' code.
+    FULL,
+    INCREMENTAL,
+    Snapshot
   }
 }

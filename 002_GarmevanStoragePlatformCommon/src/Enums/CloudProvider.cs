@@ -11,5 +11,7 @@ namespace Garmevan.StoragePlatform.Common.Enums
     AzureFiles,
     AzureBlob,
     S3,
+    // Members used by the servers' code.
+    Azure
   }
 }

@@ -14,6 +14,21 @@ namespace Garmevan.StoragePlatform.Common.Enums
     ConvertIndexes,
     VerifyIndexes,
     CleanUp,
-    Complete
+    Complete,
+    // Members used by the servers' code.
+    Completed,
+    ConversionQuickIntegrity,
+    ConversionQuickIntegrityDone,
+    ConversionSetup,
+    ConvertingFiles,
+    ConvertingIndexes,
+    ConvertingIndexesCleanup,
+    ConvertingIndexesVerify,
+    ExtendingPreAlloc,
+    HandlingOldSnapshots,
+    NotConverting,
+    NotInProgress,
+    NotSet,
+    UpdatingLocalIndex
   }
 }

@@ -13,5 +13,10 @@ namespace Garmevan.StoragePlatform.Common.Enums
     GroupMirroringDisabled = 3,
     AccountMoveCanceled = 4, // Account move canceled by user from GUI
     OrphanAccount = 5, // /AccountServerAdmin/CheckOrphanAccounts
+    // Members used by the servers' code.
+    FromBrowser,
+    Move,
+    Policy,
+    Retention
   }
 }

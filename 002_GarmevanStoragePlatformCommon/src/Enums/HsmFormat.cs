@@ -7,6 +7,8 @@ namespace Garmevan.StoragePlatform.Common.Enums
     /// </summary>
     Directory = 0,
     TarFile = 1,
-    CloudStorage = 2
+    CloudStorage = 2,
+    // Members used by the servers' code.
+    Tar
   }
 }

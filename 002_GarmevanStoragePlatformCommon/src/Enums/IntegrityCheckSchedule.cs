@@ -9,6 +9,8 @@ namespace Garmevan.StoragePlatform.Common.Enums
   {
     None = 0,
     OnceOff = 2,
-    AfterEachBackup = 3
+    AfterEachBackup = 3,
+    // Members used by the servers' code.
+    Disabled
   }
 }

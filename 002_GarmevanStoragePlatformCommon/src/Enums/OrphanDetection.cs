@@ -10,5 +10,8 @@ namespace Garmevan.StoragePlatform.Common.Enums
     Disabled = 0,
     CheckOnly = 1, // determine the orphans, but don't touch them
     Repair = 2, // determine & delete the orphans
+    // Members used by the servers' code.
+    AutomaticFix,
+    Detection
   }
 }

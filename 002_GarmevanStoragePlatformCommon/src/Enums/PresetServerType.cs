@@ -12,6 +12,9 @@ namespace Garmevan.StoragePlatform.Common.Enums
     StorageServer = 2,
     SlaveAccountServer = 3,
     StandbyAccountServer = 4,
-    MirrorServer = 5
+    MirrorServer = 5,
+    // Members used by the servers' code.
+    HomeServer,
+    VirtualBackup
   }
 }

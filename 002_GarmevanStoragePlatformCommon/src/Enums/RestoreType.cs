@@ -23,5 +23,12 @@ namespace Garmevan.StoragePlatform.Common.Enums
     [Description("Local Copy Restore")]
     LocalCopyRestore = 8,
     InstantDataService = 9,
+    // Members used by the servers' code.
+    Alternate,
+    Folder,
+    Gen2FullSystemRecovery,
+    Gen2PermanentRecovery,
+    Normal,
+    TemporaryRestore
   }
 }

@@ -14,5 +14,8 @@ namespace Garmevan.StoragePlatform.Common.Enums
 
     [System.ComponentModel.Description("Maximum_Speed")]
     MaxSpeed = 2,
+    // Members used by the servers' code.
+    DataNotShared,
+    SisOnAllBackups
   }
 }

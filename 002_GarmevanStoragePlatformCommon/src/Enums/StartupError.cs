@@ -79,6 +79,8 @@ namespace Garmevan.StoragePlatform.Common.Enums
       /// </summary>
       [System.ComponentModel.Description("Unknown_error_has_occurred_please_see_log_file_for_more_information")]
       Unknown = 1066,
+    // Members used by the servers' code.
+    KeyNotSet
 
   }
 }

@@ -11,6 +11,15 @@ namespace Garmevan.StoragePlatform.Common.Enums
     Completed,
     Terminated,
     Failed,
-    Invalid
+    Invalid,
+    // Members used by the servers' code.
+    CANCELED,
+    COMPLETED,
+    Complete,
+    InProgress,
+    STARTED,
+    STARTING,
+    TimedOut,
+    Waiting
   }
 }

@@ -9,6 +9,9 @@ namespace Garmevan.StoragePlatform.Common.Enums
     /// </summary>
     AllUsers,
     ClassicUsers,
-    TenantUsers
+    TenantUsers,
+    // Members used by the servers' code.
+    Classic,
+    Tenant
   }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Garmevan.StoragePlatform.Common.Enums;
-using Garmevan.StoragePlatform.Indexing.BackupLayoutDetail;
+using static Garmevan.StoragePlatform.Indexing.BackupLayoutDetail;
 
 namespace Garmevan.StoragePlatform.Common.Events
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using Garmevan.StoragePlatform.Common.Interfaces;
 using Garmevan.StoragePlatform.Common.Enums;
 
 namespace Garmevan.StoragePlatform.Common.Events

@@ -3,7 +3,7 @@ using System.Linq;
 using CookComputing.XmlRpc;
 using System.Runtime.Serialization;
 using Renvinex.Utilities.AppInsights;
-using Renvinex.Utilities.Platform.OSInfo;
+using static Renvinex.Utilities.Platform.OSInfo;
 
 namespace Garmevan.StoragePlatform.Common.Structs
 {

@@ -8,6 +8,10 @@ namespace Garmevan.StoragePlatform.Common.Web
         /// different handling.
         /// </summary>
         Bounded,
-        Unbounded
+        Unbounded,
+        // Members used by the servers' code.
+        Streaming,
+        Synchronous,
+        Write
     }
 }

@@ -86,7 +86,7 @@ namespace Garmevan.StoragePlatform.Common.Web
                         ResponseStream = responseStream.Decompress( true );
                         break;
                     case "deflate":
-                        ResponseStream = new DeflateStream(responseStream, CompressionMode.Decompress, true);
+                        ResponseStream = new System.IO.Compression.DeflateStream(responseStream, CompressionMode.Decompress, true);
                         break;
                     case "gzip":
                         ResponseStream = new GZipStream(responseStream, CompressionMode.Decompress, true);

@@ -6,16 +6,15 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Threading;
 using Garmevan.StoragePlatform.Common.BackupClient;
-using Garmevan.StoragePlatform.Common.CommonApi.DTO;
 using Garmevan.StoragePlatform.Common.Enums;
-using Garmevan.StoragePlatform.Common.Indexing;
 using Garmevan.StoragePlatform.Common.Properties;
 using Garmevan.StoragePlatform.Common.Security;
 using Newtonsoft.Json;
 using NLog;
 using Renvinex.Utilities.Cryptography;
-using Renvinex.Utilities.Storage;
+using Renvinex.Utilities;
 using Renvinex.Utilities.Strings;
+using Formatting = Renvinex.Utilities.Strings.Formatting;
 
 namespace Garmevan.StoragePlatform.Common.Web
 {
@@ -341,7 +340,7 @@ namespace Garmevan.StoragePlatform.Common.Web
             return sessionId.ToUtf8().ToSHA256Hash().ToHex();
         }
 
-        public virtual HttpSession GetDto ( bool clearSensitiveFields )
+        public virtual HttpSession GetDto ( bool clearSensitiveFields = false )
         {
             var dto = new HttpSession();
             SetCommonDtoProperties( dto, clearSensitiveFields );
@@ -367,6 +366,7 @@ namespace Garmevan.StoragePlatform.Common.Web
         protected void SetCommonDtoProperties ( HttpSession httpSession, bool clearSensitiveFields )
         {
             httpSession.Location = Location;
+            httpSession.SpeedLimit = SpeedLimit;
             httpSession.QueryString = QueryString;
             httpSession.SessionKey = SessionKey.ToHex();
             httpSession.TTL = SessionTtl;

@@ -1,12 +1,10 @@
 using System;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
-using Garmevan.StoragePlatform.Common.CommonApi.DTO;
 using Garmevan.StoragePlatform.Common.Enums;
-using Garmevan.StoragePlatform.Common.Indexing;
 using Garmevan.StoragePlatform.Common.Properties;
 using NLog;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.Common.Web

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
-using Garmevan.StoragePlatform.Common.CommonApi.DTO;
 
 namespace Garmevan.StoragePlatform.Common.Web
 {

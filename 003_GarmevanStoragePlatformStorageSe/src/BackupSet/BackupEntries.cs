@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 using Garmevan.StoragePlatform.Indexing.Gen3;
 using Renvinex.StoragePlatform.Indexing;
 using Renvinex.Utilities;

@@ -9,6 +9,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Enums
         DeleteEmptyDirectories,
         DeleteDirectory,
         BackupAnalysisEventArgs,
+        CleanupBackupSessions,
         Unknown
     }
 }

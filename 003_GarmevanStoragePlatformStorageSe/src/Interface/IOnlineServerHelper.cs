@@ -6,6 +6,6 @@ namespace Garmevan.StoragePlatform.StorageServer.Interface
 
         void OverrideMirrorIp(string newIp, ushort newPort);
 
-        void RemoveMirrorServer(bool removeAccounts);
+        void RemoveMirrorServer(bool persist);
     }
 }

@@ -24,7 +24,7 @@ using Renvinex.Utilities.Compression;
 using Renvinex.Utilities.Exceptions;
 using Renvinex.Utilities.Patching;
 using Renvinex.Utilities.Settings;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Streams.Advanced;
 using Newtonsoft.Json.Linq;

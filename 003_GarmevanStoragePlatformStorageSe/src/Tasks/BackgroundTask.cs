@@ -21,7 +21,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
     /// <summary>
     /// Special task that is called from the main program and not scheduled. This task is used to deal with "non-AccessPoint" specific tasks.
     /// </summary>
-    public class BackgroundTask : StorageServer.Base
+    public class BackgroundTask : Tasks.Base
     {
         private static readonly object activityLock = new object();
         /// <summary>

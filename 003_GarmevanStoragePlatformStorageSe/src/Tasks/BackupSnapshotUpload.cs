@@ -11,7 +11,7 @@ using Org.BouncyCastle.Security;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Exceptions;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;
 

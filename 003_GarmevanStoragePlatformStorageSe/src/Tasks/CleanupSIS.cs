@@ -15,7 +15,7 @@ using Renvinex.Utilities.Strings;
 using Garmevan.StoragePlatform.Common.Cloud.Storage;
 using Garmevan.StoragePlatform.Common.Contracts;
 using Garmevan.StoragePlatform.Common.Events;
-using Garmevan.StoragePlatform.Common.Globals;
+using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
 
@@ -23,13 +23,14 @@ using Azure;
 
 using NLog;
 
-using RSF = Renvinex.Utilities.Storage.FileSystem;
 using RSPath = Renvinex.Utilities.Strings.Formatting;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks
 {
 	public class CleanupSIS : BackgroundTask
 	{
+		private static CommonFileSystem RSF => Renvinex.Utilities.Storage.FileSystem;
+
 		/// <summary>
 		/// Progress runs over 65536 slots, one for each possible two-level bucket directory named
 		/// by two hex pairs (00\00 to ff\ff). The same value is also passed as a buffer size when

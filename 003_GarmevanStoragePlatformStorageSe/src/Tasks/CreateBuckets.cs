@@ -3,8 +3,6 @@ using System.IO;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.StorageServer.Properties;
 using Renvinex.Utilities.Collections;
-using Renvinex.Utilities.Globalisation;
-using Renvinex.Utilities.SQLite.Common;
 using Renvinex.Utilities.Strings;
 using NLog;
 

@@ -17,7 +17,6 @@ using Renvinex.StoragePlatform.Indexing;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Compression;
-using Renvinex.Utilities.Encryption.Ciphers;
 using Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks

@@ -10,7 +10,7 @@ using Garmevan.StoragePlatform.StorageServer.Tasks.Gen3;
 using Renvinex.Utilities.FileSystem;
 using Renvinex.Utilities.Strings;
 using NLog;
-using FileSystem = Renvinex.Utilities.Storage.FileSystem;
+using static Renvinex.Utilities.Storage;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks
 {

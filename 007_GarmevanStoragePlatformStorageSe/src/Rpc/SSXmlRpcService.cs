@@ -9,6 +9,7 @@ using NLog;
 
 using Garmevan.StoragePlatform.StorageServer;
 using Garmevan.StoragePlatform.StorageServer.Interface;
+using Garmevan.StoragePlatform.StorageServer.Structs;
 
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Interface;
@@ -30,6 +31,7 @@ using Renvinex.Utilities.Platform;
 using Renvinex.Utilities.Serialization;
 using Renvinex.Utilities.Strings;
 using Renvinex.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 
 #pragma warning disable 0168
 

@@ -11,7 +11,7 @@ namespace Renvinex.Utilities.Collections
     public static class Extensions
     {
         /// <summary>A copy of the bytes from offset to the end.</summary>
-        public static byte[] Range(this byte[] bytes, int offset)
+        public static byte[] Range(this byte[] bytes, int offset = 0)
         {
             return Range(bytes, offset, bytes.Length - offset);
         }
@@ -36,6 +36,20 @@ namespace Renvinex.Utilities.Collections
         public static T LastItem<T>(this T[] items)
         {
             return items[items.Length - 1];
+        }
+
+        public static T LastItem<T>(this IList<T> items)
+        {
+            return items[items.Count - 1];
+        }
+
+        /// <summary>A new array of the items with one more item at the end.</summary>
+        public static T[] Append<T>(this T[] items, T item)
+        {
+            var result = new T[(items?.Length ?? 0) + 1];
+            items?.CopyTo(result, 0);
+            result[result.Length - 1] = item;
+            return result;
         }
 
         public static int SafeLength<T>(this T[] items)
@@ -145,8 +159,12 @@ namespace Renvinex.Utilities.Collections
             return dictionary.TryGetValue(key, out string actual) && string.Equals(actual, value, StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>The value of a key converted to the type of the default, or the default.</summary>
-        public static T GetValueOrDefault<T>(this IDictionary<string, string> dictionary, string key, T defaultValue)
+        /// <summary>
+        /// The value of a key converted to the type of the default, or the default. The dictionary's own
+        /// type is the receiver, so that this is chosen before the framework's method of the same name.
+        /// </summary>
+        public static T GetValueOrDefault<TDictionary, T>(this TDictionary dictionary, string key, T defaultValue)
+            where TDictionary : IDictionary<string, string>
         {
             if (dictionary == null || !dictionary.TryGetValue(key, out string text) || text == null)
             {
@@ -162,8 +180,16 @@ namespace Renvinex.Utilities.Collections
             }
         }
 
+        /// <summary>The value of a key, or null.</summary>
+        public static string GetValueOrDefault<TDictionary>(this TDictionary dictionary, string key)
+            where TDictionary : IDictionary<string, string>
+        {
+            return GetValueOrDefault(dictionary, key, (string)null);
+        }
+
         /// <summary>"name=value" lines of a dictionary.</summary>
-        public static IEnumerable<string> ToNameValueLines(this IEnumerable<KeyValuePair<string, string>> dictionary)
+        public static IEnumerable<string> ToNameValueLines<TDictionary>(this TDictionary dictionary)
+            where TDictionary : IEnumerable<KeyValuePair<string, string>>
         {
             return dictionary.Select(pair => pair.Key + "=" + pair.Value);
         }

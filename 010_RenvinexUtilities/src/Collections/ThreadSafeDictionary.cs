@@ -42,6 +42,24 @@ namespace Renvinex.Utilities.Collections
             lock (dictionary) return dictionary.Remove(key);
         }
 
+        /// <summary>Removes the key where it is present; a null or absent key is no error.</summary>
+        public bool RemoveSafe(TKey key)
+        {
+            return key != null && Remove(key);
+        }
+
+        /// <summary>The value of the key (through the indexer's get), or the type's default where it is absent.</summary>
+        public TValue GetValueOrDefault(TKey key)
+        {
+            return key != null && TryGetValue(key, out TValue value) ? value : default(TValue);
+        }
+
+        /// <summary>A copy of the keys.</summary>
+        public List<TKey> Keys
+        {
+            get { lock (dictionary) return new List<TKey>(dictionary.Keys); }
+        }
+
         public virtual void Clear()
         {
             lock (dictionary) dictionary.Clear();

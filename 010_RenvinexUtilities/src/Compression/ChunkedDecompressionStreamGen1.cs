@@ -58,6 +58,9 @@ namespace Renvinex.Utilities.Compression
         /// <summary>The stream that parent chunks take their data from, at their own offset.</summary>
         public Stream ParentStream { get; set; }
 
+        /// <summary>Whether <see cref="ParentStream"/> is moved along with the data also where a chunk holds its own data.</summary>
+        public bool KeepOldStreamPositionInSync { get; set; }
+
         public bool DisableSeeking { get; set; }
 
         /// <summary>The chunks read so far.</summary>
@@ -143,6 +146,11 @@ namespace Renvinex.Utilities.Compression
                 else
                 {
                     Buffer.BlockCopy(chunkData, chunkHead, buffer, offset, amount);
+                    if (KeepOldStreamPositionInSync && ParentStream != null)
+                    {
+                        // The parent moves along with the data even where a chunk does not read it.
+                        ParentStream.Skip(amount);
+                    }
                 }
                 chunkHead += amount;
                 offset += amount;

@@ -399,7 +399,7 @@ namespace Renvinex.Utilities.Compression
 			}
 		}
 
-		public static void VerifyAndCopyChunks(List<byte[]> keyList, Stream source, Stream target, Stream targetChunkIndex, Action<ChunkInfo> onChunkCopied, long uncompressedOffset, long compressedOffset)
+		public static void VerifyAndCopyChunks(List<byte[]> keyList, Stream source, Stream target, Stream targetChunkIndex, Action<ChunkInfo> onChunkCopied, long uncompressedOffset, long compressedOffset = 0)
 		{
 			byte[] tempBuffer = GCUtils.BufferManager.TakeBuffer(tempBufferSize);
 			try

@@ -32,6 +32,12 @@ namespace Renvinex.Utilities.Exceptions
         /// Arguments go in the order actual size, expected size, path, matching the resource's
         /// placeholder order.
         /// </summary>
+        /// <summary>The file at path ended before its expected size, which is not known.</summary>
+        public IncompleteFileException(string path)
+            : this(path, -1, -1)
+        {
+        }
+
         public IncompleteFileException(string path, long sizeExpected, long sizeActual)
            : base(string.Format(Resources.File_is_incomplete_only_x_of_the_expected_y_bytes_are_available_Path_z, sizeActual, sizeExpected, path))
         {

@@ -418,7 +418,7 @@ namespace Renvinex.Utilities.FileSystem
 
         public abstract FileStream OpenFileWithId(string path, long uniqueId, FileAccess access, FileShare share, bool disableCache, int bufferSize);
 
-        public abstract FileStream OpenFile(string path, FileMode mode, FileAccess access, FileShare share, FileOptions options, bool disableCache, int bufferSize);
+        public abstract FileStream OpenFile(string path, FileMode mode, FileAccess access, FileShare share, FileOptions options = FileOptions.None, bool disableCache = false, int bufferSize = 4096);
 
         public abstract string GetLongPath(string path);
 

@@ -14,9 +14,9 @@ namespace Renvinex.Utilities.FileSystem
         /// <summary>Directories only.</summary>
         Only,
 
-        // The names the indexing part uses.
-        Exclude = Never,
-        DoNotSearch = Never,
-        Include = BeforeChildren
+        // The same values under the names the other parts use.
+        Exclude = Never, DoNotSearch = Never, None = Never, NONE = Never, No = Never, NoDirectories = Never, Neither = Never, Files = Never, FilesOnly = Never,
+        Include = BeforeChildren, Yes = BeforeChildren, IncludeDirectories = BeforeChildren, Directories = BeforeChildren, FilesAndDirectories = BeforeChildren, Folders = BeforeChildren, Subdirectories = BeforeChildren, SubDirectories = BeforeChildren,
+        DirectoriesOnly = Only, DirsOnly = Only, OnlyDirectories = Only, ExcludeFiles = Only
     }
 }

@@ -9,7 +9,22 @@ namespace Renvinex.Utilities.GCUtils
     /// </summary>
     public static class BufferManager
     {
-        private static readonly ArrayPool<byte> Pool = ArrayPool<byte>.Create(64 * 1024 * 1024, 64);
+        private static volatile ArrayPool<byte> Pool = CreatePool();
+
+        private static ArrayPool<byte> CreatePool() => ArrayPool<byte>.Create(64 * 1024 * 1024, 64);
+
+        /// <summary>Drops the pooled buffers, so the garbage collector can take them; buffers taken before may still be returned.</summary>
+        public static void Clear()
+        {
+            Pool = CreatePool();
+        }
+
+        /// <summary>A full garbage collection that also compacts the large object heap, where the pooled buffers live.</summary>
+        public static void CollectAndCompactLoh()
+        {
+            System.Runtime.GCSettings.LargeObjectHeapCompactionMode = System.Runtime.GCLargeObjectHeapCompactionMode.CompactOnce;
+            GC.Collect();
+        }
 
         public static byte[] TakeBuffer(int size)
         {

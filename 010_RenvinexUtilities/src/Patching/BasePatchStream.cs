@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using Renvinex.Utilities.Exceptions;
+using Renvinex.Utilities.Properties;
 using Renvinex.Utilities.Streams;
 
 namespace Renvinex.Utilities.Patching
@@ -56,6 +58,60 @@ namespace Renvinex.Utilities.Patching
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
 
         public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+        /// <summary>
+        /// The result of applying a patch to old data, read through the patch stream of the patch's
+        /// format. The two formats are told apart by their header: a binary patch starts with the
+        /// result length (a 64-bit value, so a first byte of 0 for any real length), a delta-blocking
+        /// patch with its format byte (not 0) and its block size. Both streams are closed with the
+        /// result.
+        /// </summary>
+        /// <exception cref="InvalidPatchFileException">The patch stream starts with neither header.</exception>
+        public static BasePatchStream GetResultingStream(Stream oldStream, Stream patchStream)
+        {
+            var peek = new PeekStream(patchStream, HeaderSize);
+            var header = new byte[HeaderSize];
+            int read = peek.ReadGreedy(header, 0, HeaderSize);
+            peek.StopPeeking();
+            if (!IsPatchHeader(header, read))
+            {
+                peek.Close();
+                oldStream.Close();
+                throw new InvalidPatchFileException(Resources.Invalid_patch_file_signature);
+            }
+            return header[0] == 0
+                ? new BinaryPatchStream(oldStream, false, peek, false)
+                : (BasePatchStream)new DeltaBlockingPatchStream(oldStream, false, peek, false);
+        }
+
+        /// <summary>
+        /// True when the stream starts with the header of a patch of either format (see
+        /// <see cref="GetResultingStream"/>). Reads the header and closes the stream.
+        /// </summary>
+        public static bool VerifyPatchFileSignature(Stream stream)
+        {
+            using (stream)
+            {
+                var header = new byte[HeaderSize];
+                return IsPatchHeader(header, stream.ReadGreedy(header, 0, HeaderSize));
+            }
+        }
+
+        private const int HeaderSize = 8;
+
+        /// <summary>A binary patch's result length that is not negative, or a format byte followed by a block size above 0.</summary>
+        private static bool IsPatchHeader(byte[] header, int count)
+        {
+            if (count < 5)
+            {
+                return false;
+            }
+            if (header[0] == 0)
+            {
+                return count == HeaderSize && ByteOrderConverter.ToInt64(header, 0, ByteOrder.BigEndian) >= 0;
+            }
+            return ByteOrderConverter.ToInt32(header, 1, ByteOrder.BigEndian) > 0;
+        }
 
         public override void Close()
         {

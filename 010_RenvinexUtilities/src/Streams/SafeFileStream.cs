@@ -13,7 +13,7 @@ namespace Renvinex.Utilities.Streams
         {
         }
 
-        public SafeFileStream(string path, FileMode mode, FileAccess access, FileShare share, int bufferSize, FileOptions options)
+        public SafeFileStream(string path, FileMode mode, FileAccess access, FileShare share, int bufferSize = 4096, FileOptions options = FileOptions.None)
             : base(path, mode, access, share, bufferSize, options)
         {
         }

@@ -10,7 +10,7 @@ namespace Renvinex.Utilities.Strings
     /// <summary>
     /// Conversions between text and other values.
     /// </summary>
-    public static class Conversion
+    public static partial class Conversion
     {
         public const string DefaultDateFormat = "yyyyMMddHHmmss";
 
@@ -68,9 +68,20 @@ namespace Renvinex.Utilities.Strings
             return converter.ConvertToInvariantString(value);
         }
 
-        public static string ContentsAsString(this MemoryStream stream, Encoding encoding)
+        /// <summary>
+        /// The contents of a stream as text, UTF-8 unless an encoding is given: all of a memory stream,
+        /// the rest of any other stream (a segment, a file opened at its start).
+        /// </summary>
+        public static string ContentsAsString(this Stream stream, Encoding encoding = null)
         {
-            return encoding.GetString(stream.GetBuffer(), 0, (int)stream.Length);
+            if (stream is MemoryStream memory)
+            {
+                return (encoding ?? Encoding.UTF8).GetString(memory.GetBuffer(), 0, (int)memory.Length);
+            }
+            using (var reader = new StreamReader(stream, encoding ?? Encoding.UTF8, encoding == null, 4096, true))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
         /// <summary>The lines of a text, without their line ends.</summary>
@@ -84,7 +95,7 @@ namespace Renvinex.Utilities.Strings
         }
 
         /// <summary>Joins lines into one text, one line each.</summary>
-        public static string ToSingleLine(this IEnumerable<string> lines)
+        public static string ToSingleLine<T>(this IEnumerable<T> lines)
         {
             return string.Join(Environment.NewLine, lines);
         }
@@ -113,7 +124,7 @@ namespace Renvinex.Utilities.Strings
         }
 
         /// <summary>A date as the name of its backup folder or file ("yyyyMMddHHmmss").</summary>
-        public static string ToFileName(DateTime date)
+        public static string ToFileName(this DateTime date)
         {
             return date.ToString(DefaultDateFormat, CultureInfo.InvariantCulture);
         }
@@ -145,16 +156,16 @@ namespace Renvinex.Utilities.Strings
     }
 
     /// <summary>Text comparisons.</summary>
-    public static class Comparison
+    public static partial class Comparison
     {
         /// <summary>Equal text, ignoring case.</summary>
-        public static bool SameText(string a, string b)
+        public static bool SameText(this string a, string b)
         {
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>True when the text is a GUID.</summary>
-        public static bool IsGuid(string text)
+        public static bool IsGuid(this string text)
         {
             return Guid.TryParse(text, out _);
         }
@@ -174,7 +185,23 @@ namespace Renvinex.Utilities.Strings
             return text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
         }
 
+        /// <summary>The comma-separated values of a text as strings.</summary>
+        public static List<string> CSVtoList(this string text)
+        {
+            return CSVtoList<string>(text);
+        }
+
+        public static T[] CSVtoArray<T>(this string text)
+        {
+            return CSVtoList<T>(text).ToArray();
+        }
+
         public static List<T> CSVtoList<T>(this string text)
+        {
+            return CSVtoList<T>(text, ',');
+        }
+
+        public static List<T> CSVtoList<T>(this string text, char separator)
         {
             var result = new List<T>();
             if (string.IsNullOrEmpty(text))
@@ -186,7 +213,7 @@ namespace Renvinex.Utilities.Strings
             bool quoted = false;
             for (int i = 0; i <= text.Length; i++)
             {
-                char c = i < text.Length ? text[i] : ',';
+                char c = i < text.Length ? text[i] : separator;
                 if (quoted)
                 {
                     if (c == '"' && i + 1 < text.Length && text[i + 1] == '"')
@@ -207,7 +234,7 @@ namespace Renvinex.Utilities.Strings
                 {
                     quoted = true;
                 }
-                else if (c == ',')
+                else if (c == separator)
                 {
                     result.Add((T)converter.ConvertFromInvariantString(field.ToString()));
                     field.Clear();

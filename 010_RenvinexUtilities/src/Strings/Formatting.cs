@@ -11,7 +11,7 @@ namespace Renvinex.Utilities.Strings
     /// Text formatting and path helpers. Paths may come from either platform, so both '/' and '\'
     /// are taken as separators where a name says "AnyPlatform".
     /// </summary>
-    public static class Formatting
+    public static partial class Formatting
     {
         private static readonly char[] AnySeparators = { '/', '\\' };
         private static readonly string[] SizeUnits = { "bytes", "KB", "MB", "GB", "TB", "PB", "EB" };
@@ -174,17 +174,11 @@ namespace Renvinex.Utilities.Strings
             return FormatSize(size, withSign, "0.00");
         }
 
-        /// <summary>As <see cref="ToSizeString"/>, without trailing zeroes ("1.5 KB").</summary>
-        public static string ToSizeStringTrimmed(long size, bool withSign = false)
-        {
-            return FormatSize(size, withSign, "0.##");
-        }
-
-        private static string FormatSize(long size, bool withSign, string format)
+        private static string FormatSize(long size, bool withSign, string format, bool atLeastKiloBytes = false)
         {
             double value = Math.Abs((double)size);
             int unit = 0;
-            while (value >= 1024 && unit < SizeUnits.Length - 1)
+            while ((value >= 1024 || (atLeastKiloBytes && unit == 0)) && unit < SizeUnits.Length - 1)
             {
                 value /= 1024;
                 unit++;

@@ -1,9 +1,10 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Threading.Tasks;
 
 namespace Garmevan.StoragePlatform.Common.api.Agent
 {
+    using System.Threading.Tasks;
+
     /// <summary>
     /// Client for the agent artifact endpoints; every route is built from Api, so changing Api
     /// moves all five calls together.
@@ -36,6 +37,8 @@ namespace Garmevan.StoragePlatform.Common.api.Agent
         /// task completes.
         /// </summary>
         public Task CreateNewArtifactAsync(string artifactName, FileStream artifactFileContent) => base.HttpPutRequest($"{this.Api}/{artifactName}", artifactFileContent);
+
+        public Task UploadZipWithArtifactsAsync(Stream artifactZipFileContent) => base.HttpPostRequest(this.Api, artifactZipFileContent, "application/zip");
 
         public Task DeleteAllArtifactsAsync() => base.HttpDeleteRequest(this.Api);
 

@@ -48,16 +48,16 @@ namespace Garmevan.StoragePlatform.Common.Api.Agent
             var stream = Storage.ReadFile(fileName, FileShare.ReadWrite);
             result.Content = new StreamContent(stream);
             result.Content.Headers.ContentLength = stream.Length;
-            result.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
+            result.Content.Headers.ContentType = new global::System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
             // Tells the client no HTTP content encoding was applied. The stored bytes are sent as
             // they are and are still compressed.
             result.Content.Headers.ContentEncoding.Add("identity");
-            return new System.Web.Http.ResponseMessageResult(result);
+            return new global::System.Web.Http.ResponseMessageResult(result);
         }
 
         [Authorize(Roles = "admin")]
         [HttpPut("{id}")]
-        public async System.Threading.Tasks.Task<IActionResult> Put(string id)
+        public async global::System.Threading.Tasks.Task<IActionResult> Put(string id)
         {
             if (!Formatting.IsValidArtifactFileName(id))
             {
@@ -182,7 +182,7 @@ namespace Garmevan.StoragePlatform.Common.Api.Agent
 
         [Authorize(Roles = "admin")]
         [HttpPost]
-        public async System.Threading.Tasks.Task<IActionResult> Post()
+        public async global::System.Threading.Tasks.Task<IActionResult> Post()
         {
             if (Request.Content == null || !Request.Content.Headers.ContentLength.HasValue || Request.Content.Headers.ContentLength.Value == 0)
             {
@@ -194,7 +194,7 @@ namespace Garmevan.StoragePlatform.Common.Api.Agent
             }
             if (Request.Content.Headers.ContentType == null || !Request.Content.Headers.ContentType.MediaType.Equals("application/zip", StringComparison.OrdinalIgnoreCase))
             {
-                return new System.Web.Http.ResponseMessageResult(Request.CreateErrorResponse(HttpStatusCode.UnsupportedMediaType, "Media-Type must be application/zip"));
+                return new global::System.Web.Http.ResponseMessageResult(Request.CreateErrorResponse(HttpStatusCode.UnsupportedMediaType, "Media-Type must be application/zip"));
             }
             var path = Formatting.CombinePath(Globals.BaseSettings.AgentTempPath, Guid.NewGuid().ToString());
             Logger.Debug("Saving Artifact files to {0}", path);

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.Common.Api.Agents

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using NLog;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 
 namespace Garmevan.StoragePlatform.Common.Api.Agents
 {

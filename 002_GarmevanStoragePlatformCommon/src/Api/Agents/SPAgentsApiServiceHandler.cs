@@ -9,7 +9,7 @@ using NLog;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Exceptions;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.Common.Api.Agents

@@ -5,7 +5,6 @@ using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Structs;
 using Garmevan.StoragePlatform.Common.Web;
 using Renvinex.Utilities.Strings;
-using Garmevan.StoragePlatform.Common.Serialization;
 
 namespace Garmevan.StoragePlatform.Common.Api.Logs
 {

@@ -8,7 +8,7 @@ using Renvinex.Utilities.Compression.Zip;
 using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;
 using Garmevan.StoragePlatform.Common.Properties;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 
 namespace Garmevan.StoragePlatform.Common.Api.Logs
 {

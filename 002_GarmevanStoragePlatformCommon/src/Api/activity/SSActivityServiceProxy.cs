@@ -32,5 +32,32 @@ namespace Garmevan.StoragePlatform.Common.api.activity
                 return response.Deserialize<List<AccountActivitySummary>>();
             }
         }
+
+        /// <summary>The activity as text, one line each.</summary>
+        public string GetTaskActivityBare()
+        {
+            using (SPHttpPendingRequest pendingRequest = InitiateRequest("GET", "", null, new[] { new KeyValuePair<string, string>("Accept", "text/plain") }))
+            {
+                return pendingRequest.GetResponse().Deserialize<string>();
+            }
+        }
+
+        /// <summary>The activity with the details of each task (format=detailed).</summary>
+        public IEnumerable<dtoActivityItem> GetTaskActivityDetail(CallContext callContext)
+        {
+            using (SPHttpPendingRequest pendingRequest = InitiateRequest("GET", "", "?format=detailed"))
+            {
+                return pendingRequest.GetResponse().Deserialize<List<dtoActivityItem>>();
+            }
+        }
+
+        /// <summary>The activity in its older form (format=legacy).</summary>
+        public IEnumerable<Activity> GetLegacyTaskActivityDetail(CallContext callContext)
+        {
+            using (SPHttpPendingRequest pendingRequest = InitiateRequest("GET", "", "?format=legacy"))
+            {
+                return pendingRequest.GetResponse().Deserialize<List<Activity>>();
+            }
+        }
     }
 }

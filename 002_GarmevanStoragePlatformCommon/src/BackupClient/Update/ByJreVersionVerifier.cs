@@ -1,7 +1,4 @@
 using System;
-using Garmevan.StoragePlatform.Common.BackupClient.Update.Install;
-using Garmevan.StoragePlatform.Common.BackupClient.Update.Request;
-using Garmevan.StoragePlatform.Common.BackupClient.Update.Response;
 using Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.Common.BackupClient.Update

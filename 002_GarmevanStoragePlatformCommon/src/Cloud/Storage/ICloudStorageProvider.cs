@@ -2,7 +2,6 @@ using Renvinex.Utilities.AppInsights;
 using System;
 using System.IO;
 using System.Collections.Generic;
-using Garmevan.StoragePlatform.Common.Helpers;
 using Garmevan.StoragePlatform.Common.Cloud.Storage;
 
 namespace Garmevan.StoragePlatform.Common.Cloud.Storage

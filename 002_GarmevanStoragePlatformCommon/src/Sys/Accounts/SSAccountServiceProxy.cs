@@ -5,7 +5,6 @@ using System.Net;
 using Garmevan.StoragePlatform.Common.BackupClient;
 using Garmevan.StoragePlatform.Common.DataContracts;
 using Garmevan.StoragePlatform.Common.Interface;
-using Garmevan.StoragePlatform.Common.Transactions;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.Comm.Sys.Accounts;
 using Garmevan.StoragePlatform.StorageServer.Structs;

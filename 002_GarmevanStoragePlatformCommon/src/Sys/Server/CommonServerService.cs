@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Properties;
+using Resources = Garmevan.StoragePlatform.Common.Properties.Resources;
 using Garmevan.StoragePlatform.Common.Structs;
 using Garmevan.StoragePlatform.Common.Web;
 using Renvinex.Utilities.Collections;
@@ -36,6 +37,14 @@ namespace Garmevan.StoragePlatform.Common.Sys.Server
 		public void SaveSession(SPHttpSession session)
 		{
 			SessionManager.SaveSession(session);
+		}
+
+		/// <summary>
+		/// The keys that this server hands to a new server; the servers that hold keys override it.
+		/// </summary>
+		public virtual Dictionary<string, byte[]> GetKeys(CallContext callContext)
+		{
+			return new Dictionary<string, byte[]>();
 		}
 
 

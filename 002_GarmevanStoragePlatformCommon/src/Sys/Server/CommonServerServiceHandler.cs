@@ -7,6 +7,7 @@ using System.Text;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Properties;
+using Resources = Garmevan.StoragePlatform.Common.Properties.Resources;
 using Garmevan.StoragePlatform.StorageServer.Structs;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Strings;

@@ -9,7 +9,6 @@ using System.Text;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Structs;
-using Garmevan.StoragePlatform.Common.Transactions;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.StorageServer.Structs;
 using Renvinex.Utilities.Exceptions;
@@ -288,6 +287,14 @@ namespace Garmevan.StoragePlatform.Common.Sys.Server
             {
                 req.GetResponse();
             }
+        }
+
+        /// <summary>
+        /// Sessions are saved by the server that holds them; no request saves one remotely.
+        /// </summary>
+        public void SaveSession(SPHttpSession session)
+        {
+            throw new NotSupportedException("A session is saved by the server that holds it");
         }
 
         //

@@ -3,7 +3,6 @@ using System.IO;
 using CookComputing.XmlRpc;
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
-using Garmevan.StoragePlatform.Common.Crypto;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
 using Garmevan.StoragePlatform.Common.Structs;

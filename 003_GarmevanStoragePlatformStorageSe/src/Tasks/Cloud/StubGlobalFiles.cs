@@ -7,7 +7,7 @@ using System.Net.Http;
 using System.Threading;
 using Garmevan.StoragePlatform.Common.Cloud.Storage;
 using Garmevan.StoragePlatform.Common.Enums;
-using Garmevan.StoragePlatform.Common.Globals;
+using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
 using Microsoft.Extensions.DependencyInjection;
 using Renvinex.StoragePlatform.Indexing;

@@ -6,7 +6,6 @@ using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.BackupClient;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Indexing;
-using Garmevan.StoragePlatform.Indexing.DataKeys;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;

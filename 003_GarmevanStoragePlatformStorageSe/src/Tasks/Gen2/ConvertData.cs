@@ -26,8 +26,8 @@ using Renvinex.Utilities.Diagnostics;
 using Renvinex.Utilities.FileSystem;
 using Renvinex.Utilities.GCUtils;
 using Renvinex.Utilities.Strings;
-using Renvinex.Utilities.Streams.ByteCounterStream;
-using FileSystem = Renvinex.Utilities.Storage.FileSystem;
+using static Renvinex.Utilities.Streams.ByteCounterStream;
+using static Renvinex.Utilities.Storage;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen2
 {

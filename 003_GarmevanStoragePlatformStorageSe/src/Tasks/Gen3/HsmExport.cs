@@ -1,5 +1,5 @@
 using Garmevan.StoragePlatform.Common.Enums;
-using Garmevan.StoragePlatform.Common.Globals;
+using static Garmevan.StoragePlatform.Common.Globals;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,10 +13,7 @@ using Garmevan.StoragePlatform.Indexing.Gen3;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Strings;
-using Garmevan.Extensions;
 using Garmevan.StoragePlatform.StorageServer.Properties;
-using Renvinex.Utilities.Stopwatch;
-using Garmevan.StoragePlatform.StorageServer.Tasks.ActivityManager;
 using NLog;
 using Renvinex.Utilities.Collections;
 using Garmevan.StoragePlatform.Common.Abstractions.Indexing;

@@ -26,7 +26,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
 	using Renvinex.Utilities.Cryptography;
 	using Renvinex.Utilities.FileSystem;
 	using Renvinex.Utilities.Settings;
-	using Renvinex.Utilities.Storage;
+	using static Renvinex.Utilities.Storage;
 	using Renvinex.Utilities.Streams;
 	using Renvinex.Utilities.Strings;
 

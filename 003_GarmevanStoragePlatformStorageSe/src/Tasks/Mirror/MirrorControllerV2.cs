@@ -28,7 +28,7 @@ using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.FileSystem;
 using Renvinex.Utilities.Settings;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
 using Base = Garmevan.StoragePlatform.StorageServer.Tasks.Base;

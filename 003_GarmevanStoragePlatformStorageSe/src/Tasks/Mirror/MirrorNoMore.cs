@@ -5,7 +5,7 @@ using NLog;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Strings;
 using Garmevan.StoragePlatform.Common.Enums;
-using Garmevan.StoragePlatform.Common.Globals;
+using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.Common.Exceptions;
 using Garmevan.StoragePlatform.StorageServer.Properties;
 

@@ -5,7 +5,7 @@ using Renvinex.Utilities;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
 using Garmevan.StoragePlatform.Common.Enums;
-using Garmevan.StoragePlatform.Common.Globals;
+using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.Common.Exceptions;
 using Garmevan.StoragePlatform.StorageServer.Properties;
 

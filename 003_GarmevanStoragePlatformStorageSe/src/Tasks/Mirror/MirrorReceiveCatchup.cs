@@ -8,7 +8,7 @@ using Renvinex.Utilities.FileSystem;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
 using Garmevan.StoragePlatform.Common.Enums;
-using Garmevan.StoragePlatform.Common.Globals;
+using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.Common.Exceptions;
 using Garmevan.StoragePlatform.StorageServer.Properties;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;

@@ -181,7 +181,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Move
                     if (accountSettings.Generation > 2)
                     {
                         // Run the legacy check on Backups to be finalized after GS move
-                        BackupsHelper backupsHelper = ssFactory.CreateBackupsHelper();
+                        Interface.IBackupsHelper backupsHelper = ssFactory.CreateBackupsHelper();
                         backupsHelper.CheckForBackupsToFinalize(accountGuid);
                     }
                 }

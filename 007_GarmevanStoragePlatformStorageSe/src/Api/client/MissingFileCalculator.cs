@@ -10,6 +10,7 @@ using Garmevan.StoragePlatform.StorageServer;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
 using NLog;
 using Renvinex.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.FileSystem;

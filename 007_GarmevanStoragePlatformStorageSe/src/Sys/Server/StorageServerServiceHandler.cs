@@ -9,7 +9,6 @@ using Garmevan.StoragePlatform.StorageServer.Sys.Server;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Exceptions;
-using Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Strings;
 using System;
 using System.Collections.Generic;
@@ -193,7 +192,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Server
                                                 throw new HttpException((int)HttpStatusCode.BadRequest, Properties.Resources.Provide_Account);
 
                                             // check for the existence of an account settings path for the account with the supplied guid
-                                            string accountDir = AccountManager.GetAccountDir(accountGuid);
+                                            string accountDir = AccountManager.GetAccountDirectory(accountGuid);
                                             string settingsPath = accountDir.CombinePath("Settings.txt");
                                             // The tunnel branch requires an existing settings file
                                             // for the account; an unknown account is refused

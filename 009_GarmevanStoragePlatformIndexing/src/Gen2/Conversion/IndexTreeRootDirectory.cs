@@ -51,7 +51,7 @@ namespace Garmevan.StoragePlatform.Indexing.Gen2.Conversion
             using (var file = Storage.CreateFile(Formatting.CombinePath(outputFolderPath, indexId + ".index")))
             {
                 file.WriteInt64(Index.CLIENT_FILE_SIGNATURE, scratchBuffer);
-                using (var stream = file.ChunkCompress(true, layout.KeyTable.Key))
+                using (var stream = new ChunkedCompressionStreamGen3(file, layout.KeyTable.Key, null, true))
                 {
                     stream.WriteInt32(Index.INDEX_VERSION_ESE, scratchBuffer);
                     header.SaveToStream(stream, scratchBuffer);

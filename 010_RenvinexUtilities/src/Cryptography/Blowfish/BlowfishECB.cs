@@ -180,6 +180,15 @@ namespace Renvinex.Utilities.Cryptography.Blowfish
         }
 
         /// <summary>Wipes the key schedule; the instance cannot be used afterwards.</summary>
+        /// <summary>
+        /// Decrypts bytes encrypted in ECB mode with the UTF-8 bytes of a text key, and returns the
+        /// UTF-8 text they hold (padding and trailing zero bytes removed).
+        /// </summary>
+        public static string DecryptToString(byte[] encrypted, string key)
+        {
+            return System.Text.Encoding.UTF8.GetString(Extensions.DecryptWithBlowfish(encrypted, System.Text.Encoding.UTF8.GetBytes(key), System.Security.Cryptography.CipherMode.ECB)).TrimEnd('\0');
+        }
+
         public virtual void Invalidate()
         {
             foreach (uint[] array in new[] { p, s0, s1, s2, s3 })

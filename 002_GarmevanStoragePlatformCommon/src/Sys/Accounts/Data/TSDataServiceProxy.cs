@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Comm.Sys.Accounts.Data;
-using Garmevan.StoragePlatform.Common.Transactions;
 using Garmevan.StoragePlatform.Common.Web;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
@@ -21,6 +20,17 @@ namespace Garmevan.StoragePlatform.Common.Sys.Accounts.Data
         }
 
         public bool CommsTestFlag { get; set; }
+
+        /// <summary>
+        /// Starts sending account files: the caller writes the segments to the stream it gets back,
+        /// and disposing the returned transaction completes the request.
+        /// </summary>
+        public ITransaction SaveAccountFiles(ref Stream segmentedDataStream)
+        {
+            SPHttpPendingRequest request = InitiateRequest("PUT", "files", requestMode: SPHttpRequestMode.Unbounded);
+            segmentedDataStream = new SPHttpResultStream(request);
+            return request;
+        }
 
         public bool SaveTarFile(string fileName, Stream dataStream)
         {

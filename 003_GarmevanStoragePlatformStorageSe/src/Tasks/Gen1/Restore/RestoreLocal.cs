@@ -14,9 +14,7 @@ using System.Text;
 using System.IO;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
 using Renvinex.StoragePlatform.Indexing;
-using Garmevan.StoragePlatform.Common.Globals;
-using Garmevan.StoragePlatform.StorageServer.Objects.Misc;
-using Garmevan.StoragePlatform.StorageServer.Objects.Misc.RestoreEngine;
+using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.StorageServer.Properties;
 using Garmevan.StoragePlatform.Common.Enums;
 

@@ -7,11 +7,8 @@ using Garmevan.StoragePlatform.Common.BackupClient;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
 using Garmevan.StoragePlatform.Indexing;
-using Garmevan.StoragePlatform.StorageServer.Filesystem;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
-using Garmevan.StoragePlatform.StorageServer.Tasks.Gen2.Backup;
-using Garmevan.StoragePlatform.StorageServer.Utility;
 using NLog;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
@@ -19,7 +16,7 @@ using Renvinex.Utilities.Compression;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
 using Extensions = Renvinex.Utilities.Collections.Extensions;
-using SSGlobals = Garmevan.StoragePlatform.StorageServer.Globals;
+using SSGlobals = Garmevan.StoragePlatform.StorageServer.SSGlobals;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
 {

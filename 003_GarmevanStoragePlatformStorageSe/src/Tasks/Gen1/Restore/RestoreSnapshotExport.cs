@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
-using Garmevan.StoragePlatform.Common.Globals;
+using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.Indexing;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.StorageServer.Properties;

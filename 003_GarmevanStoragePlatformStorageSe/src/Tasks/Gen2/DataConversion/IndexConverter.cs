@@ -11,7 +11,7 @@ using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Strings;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 
 using Gen3HierarchySummaryNode = Garmevan.StoragePlatform.Indexing.Gen3.Hierarchy;
 

@@ -6,7 +6,7 @@ using Garmevan.StoragePlatform.StorageServer.Properties;
 using NLog;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Strings;
 using System;
 using System.Collections.Generic;

@@ -19,7 +19,7 @@ using Renvinex.StoragePlatform.Indexing;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
 

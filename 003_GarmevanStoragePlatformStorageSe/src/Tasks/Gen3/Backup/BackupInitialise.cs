@@ -19,7 +19,6 @@ using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Exceptions;
 using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;
-using Renvinex.Utilities.Strings.Encoding;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
 {

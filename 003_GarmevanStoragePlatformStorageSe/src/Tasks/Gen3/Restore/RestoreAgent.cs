@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Garmevan.StoragePlatform.Common.Enums;
-using Garmevan.StoragePlatform.Common.Globals;
+using static Garmevan.StoragePlatform.Common.Globals;
 using Renvinex.StoragePlatform.Indexing;
 using System.Threading;
 using Garmevan.StoragePlatform.Common;

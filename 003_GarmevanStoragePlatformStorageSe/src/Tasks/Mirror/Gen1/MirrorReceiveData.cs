@@ -14,7 +14,7 @@ using Renvinex.Utilities.Streams;
 
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Exceptions;
-using Garmevan.StoragePlatform.Common.Globals;
+using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;

@@ -11,8 +11,6 @@ using System.Threading.Tasks;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
 using Garmevan.StoragePlatform.Common.ServiceProxy.Versioning;
-using Garmevan.StoragePlatform.StorageServer.Authentication;
-using Garmevan.StoragePlatform.StorageServer.Events;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
 using Renvinex.StoragePlatform.Indexing;
 using Renvinex.Utilities;
@@ -21,7 +19,6 @@ using Renvinex.Utilities.Concurrency;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.FileSystem;
 using Renvinex.Utilities.Strings;
-using Renvinex.Utilities.Strings.RecordStrings;
 using Renvinex.Utilities.Streams;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen3

@@ -14,7 +14,7 @@ using NLog;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;
 using StreamExtensions = Renvinex.Utilities.Streams.Extensions;

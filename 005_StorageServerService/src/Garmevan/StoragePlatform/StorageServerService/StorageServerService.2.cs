@@ -13,6 +13,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 
 namespace Garmevan.StoragePlatform.StorageServerService
 {

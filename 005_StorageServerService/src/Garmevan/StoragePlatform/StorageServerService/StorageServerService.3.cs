@@ -17,6 +17,7 @@ using Renvinex.Utilities.Patching;
 using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;
 using static Renvinex.Utilities.Storage;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 
 namespace Garmevan.StoragePlatform.StorageServerService;
 

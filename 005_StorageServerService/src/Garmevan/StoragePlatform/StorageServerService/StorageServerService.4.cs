@@ -131,7 +131,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                         filterKey = split[1];
                     }
                 }
-                else
+                else if (!currKey.Equals("UpdateSettings", StringComparison.OrdinalIgnoreCase))
                 {
                     key = currKey;
                     value = context.Parameters[key];
@@ -150,8 +150,8 @@ namespace Garmevan.StoragePlatform.StorageServerService
                 string[] accountDirs = Directory.GetDirectories(baseDir);
                 foreach (string accountDir in accountDirs)
                 {
-                    string accountSettingsFile = accountDir + @"\Settings.txt";
-                    string localSettingsFile = accountDir + @"\LocalSettings.txt";
+                    string accountSettingsFile = Formatting.CombinePath(accountDir, "Settings.txt");
+                    string localSettingsFile = Formatting.CombinePath(accountDir, "LocalSettings.txt");
                     // Only folders named as a GUID that hold both settings files count as
                     // accounts, so other folders under DataDir are skipped.
                     if (Comparison.IsGuid(Path.GetFileName(accountDir)) &&
@@ -202,7 +202,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                                 localSettings[key] = value;
                                 Serialization.SaveToFile(Conversion.ToNameValueLines(localSettings), localSettingsFile);
                             }
-                            Console.WriteLine("{0} {1}.{2}={3}", accountDir, section, userKey, value);
+                            Console.WriteLine("{0} {1}.{2}={3}", accountDir, section, key, value);
                         }
                         catch (Exception e)
                         {

@@ -18,6 +18,8 @@ using Renvinex.Utilities.FileSystem;
 using Renvinex.Utilities.Patching;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
+using BackupSet = Garmevan.StoragePlatform.StorageServer.BackupSet;
 
 namespace Garmevan.StoragePlatform.StorageServerService
 {
@@ -412,7 +414,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                     // The +1 drops the path separator after the data folder, which requires each
                     // FullPath to start with dataFolder.
                     var relativePath = fullPath.Substring(dataFolder.Length + 1);
-                    FixLegacyPadding(dataKey, accountDir, relativePath);
+                    FixLegacyPadding(dataKey, fullPath, relativePath);
                 }
             }
         }

@@ -19,6 +19,7 @@ using Renvinex.Utilities.Cryptography.Blowfish;
 using Renvinex.Utilities.FileSystem;
 using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;
+using Strings = Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.StorageServerService
 {
@@ -427,7 +428,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
               // longer, content remain.
               taskFile.SetLength(taskFile.Position);
               Storage.FileSystem.CreateDirectory(Globals.BaseSettings.CompletedTaskPath);
-              string destinationPath = Strings.Formatting.CombinePath(Globals.BaseSettings.CompletedTaskPath, taskId + ".ConvertData");
+              string destinationPath = Strings.Formatting.CombinePath(Globals.BaseSettings.CompletedTaskPath, taskId + ".BackupSnapshotSend");
               Storage.FileSystem.RenameOpenFile(taskFile.GetHandleSafely<FileStream>(), path, destinationPath, false);
               taskFile.Close();
             }

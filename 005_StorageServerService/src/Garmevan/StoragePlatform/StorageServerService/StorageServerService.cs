@@ -16,6 +16,7 @@ using Renvinex.Utilities.FileSystem;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
 using SingleInstanceStorage = Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 
 namespace Garmevan.StoragePlatform.StorageServerService
 {

@@ -1,14 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using Garmevan.StoragePlatform.Common;
-using Garmevan.StoragePlatform.Common.Globals;
+using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Types;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.Comm.Sys.Accounts.Data;
 using Garmevan.StoragePlatform.StorageServer;
-using Garmevan.StoragePlatform.StorageServer.Globals;
 using Garmevan.StoragePlatform.StorageServer.Structs;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Strings;
@@ -196,6 +196,29 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Accounts.Data
             return request.NetworkStream;
         }
 
+        public long GetSnapshotFileLength()
+        {
+            using (SPHttpPendingRequest request = InitiateRequest("HEAD", "snapshots"))
+            {
+                return request.GetResponse().ContentLength;
+            }
+        }
+
+        public HttpStatusCode UploadSnapshot()
+        {
+            using (SPHttpPendingRequest request = InitiateRequest("PUT", "snapshots"))
+            {
+                return request.GetResponse().StatusCode;
+            }
+        }
+
+        public void ImportSnapshotUpload()
+        {
+            using (SPHttpPendingRequest request = InitiateRequest("POST", "snapshots"))
+            {
+                request.GetResponse();
+            }
+        }
 
         #endregion
     }

@@ -1,6 +1,5 @@
 using Garmevan.StoragePlatform.Common;
 using System.Collections.Generic;
-using Garmevan.StoragePlatform.Common.Crypto;
 using Garmevan.StoragePlatform.Common.Events;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.Common.Enums;

@@ -1,0 +1,9 @@
+namespace Garmevan.StoragePlatform.AccountServer.DataAccess.Enums
+{
+    /// <summary>How a notification is sent.</summary>
+    public enum NotificationType
+    {
+        /// <summary>By e-mail.</summary>
+        Email = 0
+    }
+}

@@ -1,0 +1,58 @@
+using System;
+
+namespace Garmevan.StoragePlatform.AccountServer.Models
+{
+    /// <summary>
+    /// View of a backup account with its group, storage server and mirror count
+    /// </summary>
+    public class BackupAccountViewM
+    {
+        /// <summary>Gets/sets Primary key of the account</summary>
+        public int Id { get; set; }
+
+        /// <summary>Gets/sets GUID of the account, used by backup clients to authenticate</summary>
+        public string Guid { get; set; }
+
+        /// <summary>Gets/sets Name of the account</summary>
+        public string AccountName { get; set; }
+
+        /// <summary>Gets/sets Key of the group the account belongs to</summary>
+        public int BackupGroupId { get; set; }
+
+        /// <summary>Gets/sets Name of the group the account belongs to</summary>
+        public string BackupGroup { get; set; }
+
+        /// <summary>Gets/sets Key of the storage server that holds the account</summary>
+        public Nullable<int> BackupServerId { get; set; }
+
+        /// <summary>Gets/sets GUID of the storage server that holds the account</summary>
+        public string StorageServerGuid { get; set; }
+
+        /// <summary>Gets/sets Address of the storage server that holds the account</summary>
+        public string StorageServer { get; set; }
+
+        /// <summary>Gets/sets Port of the storage server that holds the account</summary>
+        public Nullable<int> StorageServerPort { get; set; }
+
+        /// <summary>Gets/sets Client auto update mode (AutoUpdateMode)</summary>
+        public int AutoUpdate { get; set; }
+
+        /// <summary>Gets/sets Client generation of the account</summary>
+        public int Generation { get; set; }
+
+        /// <summary>Gets/sets Address the backup client last connected from</summary>
+        public string ClientLastIP { get; set; }
+
+        /// <summary>Gets/sets Account is disabled</summary>
+        public bool Disabled { get; set; }
+
+        /// <summary>Gets/sets Account is deleted</summary>
+        public bool Deleted { get; set; }
+
+        /// <summary>Gets/sets The date that the record was created</summary>
+        public System.DateTime CreatedOn { get; set; }
+
+        /// <summary>Gets/sets Number of mirrors of the account</summary>
+        public int MirrorCount { get; set; }
+    }
+}

@@ -1,0 +1,672 @@
+-- The account server's database on MariaDB/MySQL (DBManager.IsMySql): the tables and views that the EF6 model
+-- (Model.csdl/.ssdl/.msl) maps, written from the entity classes of 004 and their callers. DBManager.EnsureDatabasesExist
+-- runs it when the database is missing. Table and view names are the entity set names of StoragePlatformEntities.
+
+CREATE TABLE IF NOT EXISTS `BackupAccount` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `Guid` LONGTEXT,
+  `AccountName` LONGTEXT,
+  `BackupGroupId` INT NOT NULL,
+  `BackupServerId` INT,
+  `AutoUpdate` INT NOT NULL,
+  `Generation` INT NOT NULL,
+  `ClientLastIP` LONGTEXT,
+  `Disabled` TINYINT(1) NOT NULL,
+  `Deleted` TINYINT(1) NOT NULL,
+  `CreatedOn` DATETIME NOT NULL,
+  `ModifiedOn` DATETIME,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `BackupGroup` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `Name` LONGTEXT,
+  `GroupType` INT NOT NULL,
+  `ParentId` INT,
+  `BackupServerId` INT,
+  `NewBackupServerId` INT,
+  `GroupKey` LONGTEXT,
+  `AdminKey` LONGTEXT,
+  `MaxUsers` INT NOT NULL,
+  `MaxSize` INT NOT NULL,
+  `OverSpill` INT NOT NULL,
+  `Demo` TINYINT(1) NOT NULL,
+  `Disabled` TINYINT(1) NOT NULL,
+  `DisableDate` DATETIME,
+  `LasteStorageServerId` INT,
+  `DefaultLimit` INT NOT NULL,
+  `ForceAdvert` TINYINT(1) NOT NULL,
+  `NotifyType` INT,
+  `RollupWindowMin` INT,
+  `RollupWindowMax` INT,
+  `RollupMonthly` TINYINT(1) NOT NULL,
+  `RollupCount` INT NOT NULL,
+  `RollupCountOnMirror` INT,
+  `AccountManager` LONGTEXT,
+  `DisableAccountAfter` INT,
+  `DeleteAccountAfter` INT,
+  `MirroringEnabled` TINYINT(1) NOT NULL,
+  `MirrorPriority` INT,
+  `RestoreFromMirrorEnabled` TINYINT(1) NOT NULL,
+  `AutoUpdate` INT,
+  `HSMEnabled` TINYINT(1) NOT NULL,
+  `BakReferEnabled` TINYINT(1) NOT NULL,
+  `CreatedOn` DATETIME NOT NULL,
+  `ModifiedOn` DATETIME,
+  `ModifiedBy` LONGTEXT,
+  `Deleted` TINYINT(1) NOT NULL,
+  `Cert` LONGTEXT,
+  `SearchCert` LONGTEXT,
+  `NotificationEmails` LONGTEXT,
+  `NotificationEmailsSender` LONGTEXT,
+  `AdvertURL` LONGTEXT,
+  `GroupMessage` LONGTEXT,
+  `NotifyMessage1` LONGTEXT,
+  `NotifyMessage2` LONGTEXT,
+  `NotifyMessage3` LONGTEXT,
+  `ProfiledSettings` LONGTEXT,
+  `ClientMaxVersion` LONGTEXT,
+  `SisBehaviour` INT,
+  `SmallFileThreshold` INT,
+  `StoragePoolId` INT,
+  `ExternalRef` LONGTEXT,
+  `GroupGuid` CHAR(36) NOT NULL,
+  `RetentionEnabled` TINYINT(1) NOT NULL,
+  `RetentionPolicyId` INT,
+  `LevelId` INT,
+  `ProductId` INT,
+  `CompanyGroupId` INT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `BackupServer` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `ServerName` LONGTEXT,
+  `ServerTypeId` INT NOT NULL,
+  `ServerGuid` LONGTEXT,
+  `IP` LONGTEXT,
+  `Port` INT NOT NULL,
+  `OnLine` TINYINT(1),
+  `DiskSize` BIGINT,
+  `FreeSpace` BIGINT,
+  `OnDiskCount` BIGINT,
+  `OnDiskCountDup` BIGINT,
+  `OnDiskSize` BIGINT,
+  `OnDiskSizeDup` BIGINT,
+  `OnCloudSize` BIGINT,
+  `OnCloudCount` BIGINT,
+  `ProtectedSize` BIGINT,
+  `ProtectedSizeDup` BIGINT,
+  `CertId` LONGTEXT,
+  `NoNewAccounts` TINYINT(1) NOT NULL,
+  `AcceptDB` TINYINT(1) NOT NULL,
+  `OldPassword` LONGTEXT,
+  `MirrorServer` LONGTEXT,
+  `MirrorCompleted` DATETIME,
+  `MirrorDataSent` BIGINT,
+  `MirrorDuration` BIGINT,
+  `MirrorAccounts` BIGINT,
+  `CreatedOn` DATETIME NOT NULL,
+  `ModifiedOn` DATETIME,
+  `Deleted` TINYINT(1) NOT NULL,
+  `RegionId` INT,
+  `UpdateVersion` LONGTEXT,
+  `StoragePoolId` INT,
+  `ServeArtifacts` TINYINT(1),
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `StoragePool` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `Name` LONGTEXT,
+  `SpaceManagementType` INT NOT NULL,
+  `Threshold` INT,
+  `RegionId` INT,
+  `Password` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `Region` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `Name` LONGTEXT,
+  `DNS` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `AccessUser` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `Name` LONGTEXT,
+  `FullName` LONGTEXT,
+  `Description` LONGTEXT,
+  `PasswordHash` LONGTEXT,
+  `Admin` TINYINT(1) NOT NULL,
+  `ReadOnly` TINYINT(1) NOT NULL,
+  `StorageAdmin` TINYINT(1) NOT NULL,
+  `AdminBackupGroupId` INT,
+  `AccessRoleId` INT,
+  `TenantId` INT,
+  `TenantOwner` TINYINT(1) NOT NULL,
+  `EmailAddress` LONGTEXT,
+  `PhoneNumber` LONGTEXT,
+  `ExternalRef` LONGTEXT,
+  `ClassicUsername` LONGTEXT,
+  `ProviderId` LONGTEXT,
+  `ResellerId` INT,
+  `MarketingOptIn` TINYINT(1) NOT NULL,
+  `UserGuid` CHAR(36) NOT NULL,
+  `AdditionalUserInfoUrl` LONGTEXT,
+  `LastLoginTime` DATETIME,
+  `Disabled` TINYINT(1) NOT NULL,
+  `CreatedOn` DATETIME NOT NULL,
+  `ModifiedOn` DATETIME,
+  `CreatedBy` LONGTEXT,
+  `ModifiedBy` LONGTEXT,
+  `Deleted` TINYINT(1) NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `AccessUserStore` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `AccessUserId` INT NOT NULL,
+  `Name` LONGTEXT,
+  `Value` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `AccessUserBrand` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `AccessUserId` INT NOT NULL,
+  `BrandId` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `AccessUserBackupGroups` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `AccessUserId` INT NOT NULL,
+  `BackupGroupId` INT NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `AccessUserRoles` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `AccessUserId` INT NOT NULL,
+  `AccessRoleId` INT NOT NULL,
+  `BackupGroupId` INT NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `AccessRoles` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `Name` LONGTEXT,
+  `Description` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `Report` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `Name` LONGTEXT,
+  `Description` LONGTEXT,
+  `TypeId` INT NOT NULL,
+  `Category` LONGTEXT,
+  `Admin` TINYINT(1) NOT NULL,
+  `LastSent` DATETIME,
+  `MailTo` LONGTEXT,
+  `MailFrom` LONGTEXT,
+  `Subject` LONGTEXT,
+  `Configuration` LONGTEXT,
+  `Generator` INT NOT NULL,
+  `Template` LONGTEXT,
+  `UpdatedOn` DATETIME,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ReportSchedule` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `Guid` LONGTEXT,
+  `Name` LONGTEXT,
+  `Description` LONGTEXT,
+  `NextRunDate` DATETIME,
+  `LastRunDate` DATETIME,
+  `LastResult` LONGTEXT,
+  `Params` LONGTEXT,
+  `Schedule` LONGTEXT,
+  `Delivery` LONGTEXT,
+  `CreatedBy` LONGTEXT,
+  `CreatedOn` LONGTEXT,
+  `ModifiedOn` DATETIME,
+  `ModifiedBy` LONGTEXT,
+  `ReportId` INT NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ReportTemplate` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `Name` LONGTEXT,
+  `Query` LONGTEXT,
+  `Template` LONGTEXT,
+  `UpdatedOn` DATETIME,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `BackupTrace` (
+  `BackupTraceId` BIGINT NOT NULL AUTO_INCREMENT,
+  `ServerId` INT NOT NULL,
+  `LogDateTime` DATETIME NOT NULL,
+  `GroupId` INT NOT NULL,
+  `AccountId` INT NOT NULL,
+  `ClientAddress` LONGTEXT,
+  `ClientVersion` LONGTEXT,
+  `ClientProductType` LONGTEXT,
+  `ClientVmInfoOS` LONGTEXT,
+  `BackupPrepareTime` BIGINT,
+  `SelectedSize` BIGINT,
+  `SelectedCount` BIGINT,
+  `NewFileCountLB` BIGINT,
+  `TotReceivedSizeCompLB` BIGINT,
+  `BackupAttemptsLB` BIGINT,
+  `BackupCount` BIGINT,
+  `AccountLimit` BIGINT,
+  `BytesRecvPerSec` BIGINT,
+  `ProtectedCountLB` BIGINT,
+  `BackupTime` DATETIME NOT NULL,
+  `IndexFileComp` BIGINT,
+  `HardLimit` BIGINT,
+  `ProtectedSizeLB` BIGINT,
+  `BackupType` INT,
+  `ProtectedSizeAll` BIGINT,
+  `OnDiskCountAll` BIGINT,
+  `OnDiskSize` BIGINT,
+  `IndexSize` BIGINT,
+  PRIMARY KEY (`BackupTraceId`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `RestoreTrace` (
+  `RestoreTraceId` INT NOT NULL AUTO_INCREMENT,
+  `ServerId` INT NOT NULL,
+  `LogDateTime` DATETIME NOT NULL,
+  `GroupId` INT NOT NULL,
+  `AccountId` INT NOT NULL,
+  `ClientAddress` LONGTEXT,
+  `FilesSending` BIGINT,
+  `SizeSending` BIGINT,
+  `RestoreCompleted` TINYINT(1),
+  `BytesSentPerSec` BIGINT,
+  `RestoreType` INT,
+  `Duration` BIGINT,
+  `RestoreTypeDetail` LONGTEXT,
+  PRIMARY KEY (`RestoreTraceId`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `BackupAccountField` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `BackupAccountId` INT NOT NULL,
+  `FieldName` LONGTEXT,
+  `FieldValue` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `BackupGroupField` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `BackupGroupId` INT NOT NULL,
+  `FieldName` LONGTEXT,
+  `FieldValue` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `BackupGroupCompany` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `CompanyGroupId` INT NOT NULL,
+  `CompanyParentGroupId` INT,
+  `Hierarchical` TINYINT(1) NOT NULL,
+  `Reseller` TINYINT(1) NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `BackupAccountsMalware` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `BackupAccountId` INT NOT NULL,
+  `ScanDateTime` DATETIME NOT NULL,
+  `FileCount` INT NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `BackupAccountsMalwareFiles` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `BackupAccountsMalwareId` INT NOT NULL,
+  `FileName` LONGTEXT,
+  `Threat` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `BackupAccountPlugin` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `BackupAccountId` INT NOT NULL,
+  `PluginId` INT NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `BackupAnalysis` (
+  `Id` BIGINT NOT NULL AUTO_INCREMENT,
+  `BackupAccountId` INT NOT NULL,
+  `BackupTraceId` BIGINT,
+  `RestoreTraceId` INT,
+  `LogDateTime` DATETIME NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `BackupAnalysisInfo` (
+  `Id` BIGINT NOT NULL AUTO_INCREMENT,
+  `AnalysisId` BIGINT NOT NULL,
+  `Name` LONGTEXT,
+  `Value` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `BackupAnalysisPlugin` (
+  `Id` BIGINT NOT NULL AUTO_INCREMENT,
+  `AnalysisId` BIGINT NOT NULL,
+  `PluginId` INT NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `AuditBackupAccount` (
+  `Id` BIGINT NOT NULL AUTO_INCREMENT,
+  `BackupAccountId` INT NOT NULL,
+  `LogDateTime` DATETIME NOT NULL,
+  `Action` LONGTEXT,
+  `OldValue` LONGTEXT,
+  `NewValue` LONGTEXT,
+  `RPCUser` LONGTEXT,
+  `RPCIP` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `AuditAccessUser` (
+  `Id` BIGINT NOT NULL AUTO_INCREMENT,
+  `AccessUserId` INT NOT NULL,
+  `LogDateTime` DATETIME NOT NULL,
+  `Action` LONGTEXT,
+  `OldValue` LONGTEXT,
+  `NewValue` LONGTEXT,
+  `RPCUser` LONGTEXT,
+  `RPCIP` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `AuditBackupGroup` (
+  `Id` BIGINT NOT NULL AUTO_INCREMENT,
+  `BackupGroupId` INT NOT NULL,
+  `LogDateTime` DATETIME NOT NULL,
+  `Action` LONGTEXT,
+  `OldValue` LONGTEXT,
+  `NewValue` LONGTEXT,
+  `RPCUser` LONGTEXT,
+  `RPCIP` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `AuditTenants` (
+  `Id` BIGINT NOT NULL AUTO_INCREMENT,
+  `TenantId` INT NOT NULL,
+  `LogDateTime` DATETIME NOT NULL,
+  `Action` LONGTEXT,
+  `OldValue` LONGTEXT,
+  `NewValue` LONGTEXT,
+  `RPCUser` LONGTEXT,
+  `RPCIP` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `Plugin` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `Description` LONGTEXT,
+  `ShortName` LONGTEXT,
+  `LicenceNr` INT NOT NULL,
+  `IsPlugin` TINYINT(1) NOT NULL,
+  `IsFeature` TINYINT(1) NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ServerType` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `Name` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `TracePerformance` (
+  `Id` BIGINT NOT NULL AUTO_INCREMENT,
+  `ServerId` INT NOT NULL,
+  `LogDateTime` DATETIME NOT NULL,
+  `CpuUsage` INT,
+  `FreeSpace` BIGINT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `Rollups` (
+  `Id` BIGINT NOT NULL AUTO_INCREMENT,
+  `AccountId` INT NOT NULL,
+  `RollupDateTime` DATETIME NOT NULL,
+  `Size` BIGINT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `AccountMirrors` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `BackupAccountId` INT NOT NULL,
+  `ServerId` INT NOT NULL,
+  `MirrorCompleted` DATETIME,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ServerMirrors` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `ServerId` INT NOT NULL,
+  `MirrorServerId` INT NOT NULL,
+  `MirrorCompleted` DATETIME,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ServerTrace` (
+  `Id` BIGINT NOT NULL AUTO_INCREMENT,
+  `ServerId` INT NOT NULL,
+  `LogDateTime` DATETIME NOT NULL,
+  `Message` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `BackupGroupPlugin` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `BackupGroupId` INT NOT NULL,
+  `PluginId` INT NOT NULL,
+  `Allocated` INT NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `BackupGroupStoragePools` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `BackupGroupId` INT NOT NULL,
+  `StoragePoolId` INT NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `Tenants` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `ParentId` INT,
+  `Name` LONGTEXT,
+  `BaseUrl` LONGTEXT,
+  `ExternalRef` LONGTEXT,
+  `ImsEnabled` TINYINT(1) NOT NULL,
+  `OidDiscoveryUrl` LONGTEXT,
+  `ClientId` LONGTEXT,
+  `ClientSecret` LONGTEXT,
+  `ExtraOptions` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `RetentionPolicies` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `AllBackupsDayCount` INT,
+  `DailyBackupCount` INT,
+  `MonthlyBackupCount` INT,
+  `MonthlyBackupRank` INT,
+  `MonthlyBackupRankDayOfWeek` INT,
+  `MonthlyBackupDayOfMonth` INT,
+  `MonthlyBackupMode` INT,
+  `YearlyBackupCount` INT,
+  `YearlyBackupMonth` INT,
+  `TimeZone` LONGTEXT,
+  `AllBackupsDayEnabled` TINYINT(1) NOT NULL,
+  `DailyBackupEnabled` TINYINT(1) NOT NULL,
+  `MonthlyBackupEnabled` TINYINT(1) NOT NULL,
+  `YearlyBackupEnabled` TINYINT(1) NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+-- Views. BackupGroupTree pairs every group (RootId) with itself and each group beneath it; GetChildGroupsFunc and
+-- BackupGroupByAdminUser read it.
+CREATE OR REPLACE VIEW `BackupGroupTree` AS
+WITH RECURSIVE t (RootId, Id, GroupType) AS (
+  SELECT g.Id, g.Id, g.GroupType FROM BackupGroup g
+  UNION ALL
+  SELECT t.RootId, c.Id, c.GroupType FROM BackupGroup c JOIN t ON c.ParentId = t.Id)
+SELECT RootId, Id, GroupType FROM t;
+
+-- The table-valued functions of the model run here as views with their parameters as columns (groupId); the
+-- entities' command tree interceptor (TableFunctionInterceptor) reads them filtered on the arguments.
+CREATE OR REPLACE VIEW `GetChildGroupsFunc_Rows` AS
+SELECT t.RootId AS groupId, t.Id, t.GroupType FROM BackupGroupTree t;
+
+CREATE OR REPLACE VIEW `GetStoragePoolsForGroupFunc_Rows` AS
+SELECT l.BackupGroupId AS groupId, p.* FROM BackupGroupStoragePools l JOIN StoragePool p ON p.Id = l.StoragePoolId;
+
+CREATE OR REPLACE VIEW `BackupGroupPath` AS
+WITH RECURSIVE p (Id, ParentId, Name, GroupType, GroupPath, IdPath, ClientMaxVersion) AS (
+  SELECT g.Id, g.ParentId, g.Name, g.GroupType, CAST(g.Name AS CHAR(4000)), CAST(g.Id AS CHAR(1000)), g.ClientMaxVersion
+  FROM BackupGroup g WHERE g.ParentId IS NULL
+  UNION ALL
+  SELECT c.Id, c.ParentId, c.Name, c.GroupType, CONCAT(p.GroupPath, '/', c.Name), CONCAT(p.IdPath, '/', c.Id), c.ClientMaxVersion
+  FROM BackupGroup c JOIN p ON c.ParentId = p.Id)
+SELECT Id, ParentId, Name, GroupType, GroupPath, IdPath, ClientMaxVersion FROM p;
+
+CREATE OR REPLACE VIEW `BackupGroupInfo` AS
+SELECT g.`Id`,
+       g.`Name`,
+       g.`GroupType`,
+       g.`ParentId`,
+       g.`BackupServerId`,
+       g.`NewBackupServerId`,
+       g.`GroupKey`,
+       g.`AdminKey`,
+       g.`MaxUsers`,
+       g.`MaxSize`,
+       g.`OverSpill`,
+       g.`Demo`,
+       g.`Disabled`,
+       g.`DisableDate`,
+       g.`LasteStorageServerId`,
+       g.`DefaultLimit`,
+       g.`ForceAdvert`,
+       g.`NotifyType`,
+       g.`RollupWindowMin`,
+       g.`RollupWindowMax`,
+       g.`RollupMonthly`,
+       g.`RollupCount`,
+       g.`RollupCountOnMirror`,
+       g.`AccountManager`,
+       g.`DisableAccountAfter`,
+       g.`DeleteAccountAfter`,
+       g.`MirroringEnabled`,
+       g.`MirrorPriority`,
+       g.`RestoreFromMirrorEnabled`,
+       g.`AutoUpdate`,
+       g.`HSMEnabled`,
+       g.`BakReferEnabled`,
+       g.`CreatedOn`,
+       g.`ModifiedOn`,
+       g.`ModifiedBy`,
+       g.`Deleted`,
+       g.`Cert`,
+       g.`SearchCert`,
+       g.`NotificationEmails`,
+       g.`NotificationEmailsSender`,
+       g.`AdvertURL`,
+       g.`GroupMessage`,
+       g.`NotifyMessage1`,
+       g.`NotifyMessage2`,
+       g.`NotifyMessage3`,
+       g.`ProfiledSettings`,
+       g.`SisBehaviour`,
+       g.`SmallFileThreshold`,
+       g.`StoragePoolId`,
+       bp.GroupPath AS `GroupPath`,
+       CONCAT(s.IP, ':', s.Port) AS `StorageServerIp`,
+       s.Port AS `StorageServerPort`,
+       sp.Name AS `StoragePool`,
+       (SELECT GROUP_CONCAT(f.ShortName ORDER BY f.ShortName SEPARATOR ',') FROM BackupGroupPlugin gp JOIN Plugin f ON f.Id = gp.PluginId WHERE gp.BackupGroupId = g.Id AND gp.Allocated <> 0) AS `Features`,
+       g.`ExternalRef`,
+       g.`GroupGuid`,
+       g.`ClientMaxVersion`,
+       g.`RetentionEnabled`,
+       g.`RetentionPolicyId`,
+       CAST(g.LevelId AS CHAR) AS `GroupLevel`,
+       g.`CompanyGroupId`
+FROM BackupGroup g
+LEFT JOIN BackupGroupPath bp ON bp.Id = g.Id
+LEFT JOIN BackupServer s ON s.Id = g.BackupServerId
+LEFT JOIN StoragePool sp ON sp.Id = g.StoragePoolId;
+
+CREATE OR REPLACE VIEW `BackupAccountInfo` AS
+SELECT a.Id, a.Guid, a.AccountName, a.BackupGroupId, g.Name AS BackupGroup, a.BackupServerId,
+       s.ServerGuid AS StorageServerGuid, s.IP AS StorageServer, s.Port AS StorageServerPort,
+       a.AutoUpdate, a.Generation, a.ClientLastIP, a.Disabled, a.Deleted, a.CreatedOn
+FROM BackupAccount a
+JOIN BackupGroup g ON g.Id = a.BackupGroupId
+LEFT JOIN BackupServer s ON s.Id = a.BackupServerId;
+
+CREATE OR REPLACE VIEW `BackupAccountInfoM` AS
+SELECT i.*, (SELECT COUNT(*) FROM AccountMirrors m WHERE m.BackupAccountId = i.Id) AS MirrorCount
+FROM BackupAccountInfo i;
+
+CREATE OR REPLACE VIEW `BackupServerInfo` AS
+SELECT s.Id, s.ServerName, s.ServerTypeId, s.ServerGuid, s.IP, s.Port, s.OnLine, s.DiskSize, s.FreeSpace,
+       s.StoragePoolId, p.Name AS StoragePool, s.RegionId,
+       (SELECT COUNT(*) FROM BackupAccount a WHERE a.BackupServerId = s.Id AND a.Deleted = 0) AS AccountCount, s.Deleted
+FROM BackupServer s
+LEFT JOIN StoragePool p ON p.Id = s.StoragePoolId;
+
+CREATE OR REPLACE VIEW `BackupGroupByAdminUser` AS
+SELECT t.Id, u.Name AS AccessUser
+FROM AccessUser u
+JOIN BackupGroupTree t ON t.RootId = u.AdminBackupGroupId
+WHERE u.Deleted = 0;
+
+CREATE OR REPLACE VIEW `AccessUserBackupGroupIds` AS
+SELECT ug.BackupGroupId AS Id, u.Name AS AccessUser
+FROM AccessUserBackupGroups ug
+JOIN AccessUser u ON u.Id = ug.AccessUserId;
+
+CREATE OR REPLACE VIEW `BackupGroupLimits` AS
+SELECT g.Id, g.MaxUsers, g.MaxSize FROM BackupGroup g;
+
+-- Size: the on-disk size (MB) of the latest backup of each account of the group.
+CREATE OR REPLACE VIEW `BackupGroupSize2` AS
+SELECT g.Id, g.ParentId, g.GroupType,
+       CAST(COALESCE((SELECT SUM(b.OnDiskSize) FROM BackupTrace b
+                      WHERE b.GroupId = g.Id
+                        AND b.BackupTraceId = (SELECT MAX(l.BackupTraceId) FROM BackupTrace l WHERE l.AccountId = b.AccountId)), 0) AS DOUBLE) AS Size,
+       CAST(g.MaxSize AS DOUBLE) AS MaxSize, (g.MaxSize = -1) AS AutoLimit
+FROM BackupGroup g;
+
+CREATE OR REPLACE VIEW `PluginGroupAllocation` AS
+SELECT gp.BackupGroupId AS GroupId, f.Id AS PluginId, f.IsFeature, g.Name AS GroupName, g.GroupType, f.LicenceNr,
+       f.ShortName, f.Description, gp.Allocated,
+       (SELECT COUNT(*) FROM BackupAccountPlugin ap JOIN BackupAccount a ON a.Id = ap.BackupAccountId
+        WHERE a.BackupGroupId = gp.BackupGroupId AND ap.PluginId = f.Id AND a.Deleted = 0) AS Used,
+       CAST(NULL AS INT) AS Reg, CAST(NULL AS INT) AS Eval, CAST(NULL AS INT) AS EvalOld
+FROM BackupGroupPlugin gp
+JOIN BackupGroup g ON g.Id = gp.BackupGroupId
+JOIN Plugin f ON f.Id = gp.PluginId;
+
+-- The server types, by the ids of PresetServerType (BackupServer.ServerTypeId).
+INSERT IGNORE INTO `ServerType` (`Id`, `Name`) VALUES
+  (1, 'MasterAccountServer'), (2, 'StorageServer'), (3, 'SlaveAccountServer'), (4, 'StandbyAccountServer'), (5, 'MirrorServer');

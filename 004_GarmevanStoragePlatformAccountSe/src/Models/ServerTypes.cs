@@ -1,0 +1,16 @@
+using System;
+
+namespace Garmevan.StoragePlatform.AccountServer.Models
+{
+    /// <summary>
+    /// A type of server (storage server, mirror, account server)
+    /// </summary>
+    public class ServerTypes
+    {
+        /// <summary>Gets/sets Primary key</summary>
+        public int Id { get; set; }
+
+        /// <summary>Gets/sets Name of the type</summary>
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Garmevan.StoragePlatform.Indexing;
+using Renvinex.StoragePlatform.Indexing;
+using Xunit;
+
+namespace Garmevan.StoragePlatform.Indexing.Tests
+{
+    public class ClientIndexTests
+    {
+        [Fact]
+        public void WrittenClientIndex_ReadsBackEntriesInOrderWithPathsAndThumbprints()
+        {
+            var written = new List<IndexMetaEntry>
+            {
+                TestData.Directory(@"C:\docs"),
+                TestData.File(@"C:\docs\a.txt", TestData.Thumbprint("a")),
+                TestData.Link(@"C:\docs\b.txt", TestData.Thumbprint("b")),
+            };
+
+            var read = Index.GetEntriesFromClientStream(TestData.ClientIndex(written), null, Guid.Empty, needPathData: true)
+                .Select(e => (e.PathData, e.Entry.EntryType, (e.Entry as LogicalFileEntry)?.Thumbprint ?? Thumbprint.Empty))
+                .ToList();
+
+            Assert.Equal(new[]
+            {
+                (@"C:\docs", IndexEntryType.Directory, Thumbprint.Empty),
+                (@"C:\docs\a.txt", IndexEntryType.FullFile, TestData.Thumbprint("a")),
+                (@"C:\docs\b.txt", IndexEntryType.Unchanged, TestData.Thumbprint("b")),
+            }, read);
+        }
+
+        [Fact]
+        public void ClientIndexWithUnknownSignature_IsRejected()
+        {
+            var stream = new System.IO.MemoryStream(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+
+            var error = Assert.Throws<System.IO.InvalidDataException>(() => Index.GetEntriesFromClientStream(stream, null, Guid.Empty).ToList());
+            Assert.Equal("Invalid index file signature", error.Message);
+        }
+
+        [Fact]
+        public void IndexDiff_ListsNewAndChangedFiles()
+        {
+            var previous = TestData.ClientIndex(new[]
+            {
+                TestData.File(@"C:\same.txt", TestData.Thumbprint("same")),
+                TestData.File(@"C:\changed.txt", TestData.Thumbprint("old")),
+            });
+            var current = TestData.ClientIndex(new[]
+            {
+                TestData.File(@"C:\same.txt", TestData.Thumbprint("same")),
+                TestData.File(@"C:\changed.txt", TestData.Thumbprint("new")),
+                TestData.File(@"C:\added.txt", TestData.Thumbprint("added")),
+            });
+
+            var pairs = IndexDiff.GetDifference(current, null, Guid.Empty, previous, null, Guid.Empty).ToList();
+
+            Assert.Equal(2, pairs.Count);
+            Assert.Contains(pairs, p => p.NewFile == TestData.Thumbprint("new") && p.OldFile == TestData.Thumbprint("old"));
+            Assert.Contains(pairs, p => p.NewFile == TestData.Thumbprint("added") && p.OldFile.IsEmpty);
+        }
+    }
+}
