@@ -12,5 +12,8 @@ if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}"
 fi
 
+# The account server's database (MariaDB on 127.0.0.1).
+bash scripts/mariadb.sh
+
 dotnet build StoragePlatform.sln -nologo -v:q -clp:NoSummary
 dotnet test StoragePlatform.sln --no-build -nologo -v:q

@@ -7,21 +7,14 @@ using Garmevan.StoragePlatform.AccountServerProtocol.Api.Account;
 using Garmevan.StoragePlatform.AccountServerProtocol.Api.Client;
 using Garmevan.StoragePlatform.AccountServerProtocol.Api.Data;
 using Garmevan.StoragePlatform.AccountServerProtocol.Api.Deploy;
-using Garmevan.StoragePlatform.AccountServerProtocol.Api.Files;
 using Garmevan.StoragePlatform.AccountServerProtocol.Api.Group;
-using Garmevan.StoragePlatform.AccountServerProtocol.Api.Info;
 using Garmevan.StoragePlatform.AccountServerProtocol.Api.Logs;
-using Garmevan.StoragePlatform.AccountServerProtocol.Api.Setup;
 using Garmevan.StoragePlatform.AccountServerProtocol.Api.WebApps;
 using Garmevan.StoragePlatform.AccountServerProtocol.AccessControl;
 using Garmevan.StoragePlatform.AccountServerProtocol.Interfaces;
-using Garmevan.StoragePlatform.AccountServerProtocol.Migration;
 using Garmevan.StoragePlatform.AccountServerProtocol.Rpc;
 using Garmevan.StoragePlatform.AccountServerProtocol.Sys.Accounts;
-using Garmevan.StoragePlatform.AccountServerProtocol.Sys.ProviderManagement;
-using Garmevan.StoragePlatform.AccountServerProtocol.Sys.Servers;
 using Garmevan.StoragePlatform.AccountServerProtocol.Sys.Server;
-using Garmevan.StoragePlatform.AccountServerProtocol.Task;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Api.Agents;
 using Garmevan.StoragePlatform.Common.Api.Files;
@@ -43,8 +36,6 @@ using Garmevan.StoragePlatform.AccountServer.ReportServer;
 using Garmevan.StoragePlatform.AccountServer.StoragePools;
 using Garmevan.StoragePlatform.AccountServer.Tasks.Factories;
 using Garmevan.StoragePlatform.AccountServer.Updates;
-using Garmevan.StoragePlatform.AccountServerProtocol.Interfaces.Files;
-using Garmevan.StoragePlatform.AccountServerProtocol.Migration.Interfaces;
 using Garmevan.StoragePlatform.AccountServerProtocol.Signup;
 using Garmevan.StoragePlatform.Common.Api;
 using Microsoft.ApplicationInsights;
@@ -464,9 +455,10 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol
 
             #region TaskManager
 
-            // ISPTaskManager is not registered in this method. The Lazy<ISPTaskManager> below will
-            // throw when .Value is read unless it is registered elsewhere.
+            // ISPTaskManager forwards to the scoped IASTaskManager, so both interfaces (and the
+            // Lazy<ISPTaskManager> below) resolve to one ASTaskManager per scope.
             services.AddScoped<IASTaskManager, ASTaskManager>();
+            services.AddScoped<ISPTaskManager>(s => s.GetRequiredService<IASTaskManager>());
             services.AddScoped(d => new Lazy<ISPTaskManager>(() => d.GetRequiredService<ISPTaskManager>()));
             services.AddScoped(d => new Lazy<IASTaskManager>(() => d.GetRequiredService<IASTaskManager>()));
 

@@ -107,7 +107,7 @@ namespace Garmevan.StoragePlatform.Setup
                     }
                 }
                 else
-                    StartupUri = new Uri("InstallationWizard/WindowMain.xaml", UriKind.Relative);
+                    StartupUri = new Uri("src/InstallationWizard/WindowMain.xaml", UriKind.Relative);
             }
             catch (Exception ex)
             {

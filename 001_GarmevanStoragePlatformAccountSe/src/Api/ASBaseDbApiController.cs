@@ -6,7 +6,6 @@ using Garmevan.StoragePlatform.AccountServer.DataTransferObjects;
 using Garmevan.StoragePlatform.AccountServer.DataTransferObjects.Permissions;
 using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.AccountServer.Models.DbAccess;
-using Garmevan.StoragePlatform.AccountServerProtocol.Authorisation;
 using Garmevan.StoragePlatform.Common;
 using Renvinex.Utilities.Strings;
 using BackupGroups = Garmevan.StoragePlatform.AccountServer.Models.BackupGroups;

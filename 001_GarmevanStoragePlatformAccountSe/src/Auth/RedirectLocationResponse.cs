@@ -1,4 +1,3 @@
-using Garmevan.StoragePlatform.AccountServerProtocol.Models;
 using Newtonsoft.Json;
 
 namespace Garmevan.StoragePlatform.AccountServerProtocol.Auth

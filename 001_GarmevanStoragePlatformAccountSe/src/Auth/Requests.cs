@@ -4,8 +4,6 @@ using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
 using System.ComponentModel.DataAnnotations;
 using System.Net.Http;
 using Garmevan.StoragePlatform.AccountServer.Enums;
-using Garmevan.StoragePlatform.AccountServer.Utils.Transformation;
-using Garmevan.StoragePlatform.AccountServerProtocol.Models;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Renvinex.Utilities.Strings;

@@ -14,11 +14,11 @@ using CookComputing.XmlRpc;
 using Garmevan.StoragePlatform.Setup.SharedCode;
 using Garmevan.StoragePlatform.Setup.InstallationWizard;
 using Garmevan.StoragePlatform.Setup.ConfigurationWizard.Properties;
-using TaskDialogInterop;
 using ServiceLocator = Garmevan.StoragePlatform.Common.ServiceLocator;
+using Formatting = Renvinex.Utilities.Strings.Formatting;
 
 namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard {
-    public static class Global {
+    public static partial class Global {
         public const string BrandName = "Garmevan Pro";
 
         public static readonly string SettingsRoot = Formatting.CombinePath(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), BrandName);

@@ -171,29 +171,6 @@ namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard
         }
 
         /// <summary>
-        /// Both GUID methods point the settings manager at CommonApplicationData\Garmevan Pro\&lt;SS
-        /// service name&gt;. They change that global folder as a side effect.
-        /// </summary>
-        public static string GetStorageServerGuid()
-        {
-            string programDataLocation = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            string ssServiceName = Global.GetInstallOption("SS_SERVICE_NAME");
-            SettingsManager.SettingsFolder = Strings.Formatting.CombinePaths(programDataLocation, "Garmevan Pro", ssServiceName);
-            SSSettings settings = SettingsManager.Load<SSSettings>();
-            return settings.ServerGuid;
-        }
-
-        public static void SetStorageServerGuid(string guid)
-        {
-            string programDataLocation = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            string ssServiceName = Global.GetInstallOption("SS_SERVICE_NAME");
-            SettingsManager.SettingsFolder = Strings.Formatting.CombinePaths(programDataLocation, "Garmevan Pro", ssServiceName);
-            SSSettings settings = SettingsManager.Load<SSSettings>();
-            settings.ServerGuid = guid;
-            SettingsManager.Save(settings);
-        }
-
-        /// <summary>
         /// Configuration runs every time the page is entered, in either direction, before the log
         /// file is rendered.
         /// </summary>
@@ -236,7 +213,7 @@ namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard
                 File.AppendAllText(LogPath, "Configure AccountServer process");
                 // The account server path joins INSTALLFOLDER directly, unlike InstallServices,
                 // which can fall back to the previous install location.
-                asProcess.StartInfo = new ProcessStartInfo(Global.GetInstallOption("INSTALLFOLDER") + Path.DirectorySeparatorChar + Global.AsExecutableName, GetASArguments());
+                asProcess.StartInfo = new ProcessStartInfo(Global.GetInstallOption("INSTALLFOLDER") + Path.DirectorySeparatorChar + Global.AsExecutableName, ConfigureArguments.GetASArguments());
                 asProcess.StartInfo.UseShellExecute = false;
                 asProcess.StartInfo.CreateNoWindow = true;
                 asProcess.StartInfo.RedirectStandardOutput = true;
@@ -249,7 +226,7 @@ namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard
             if (Global.GetInstallOption("INSTALLSTORAGESERVER") == "1")
             {
                 File.AppendAllText(LogPath, "Configure StorageServer process");
-                ssProcess.StartInfo = new ProcessStartInfo(Strings.Formatting.CombinePath(Global.GetPaths().StorageServerInstallFolder, Global.SsExecutableName), GetSSArguments());
+                ssProcess.StartInfo = new ProcessStartInfo(Strings.Formatting.CombinePath(Global.GetPaths().StorageServerInstallFolder, Global.SsExecutableName), ConfigureArguments.GetSSArguments());
                 ssProcess.StartInfo.UseShellExecute = false;
                 ssProcess.StartInfo.CreateNoWindow = true;
                 ssProcess.StartInfo.RedirectStandardOutput = true;
@@ -286,12 +263,55 @@ namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard
         }
 
         /// <summary>
+        /// Unlike OnInit, this does not render the log. A false result from DoFinalSteps becomes an
+        /// exception for the silent caller.
+        /// </summary>
+        internal void DoSilentActions()
+        {
+            DoConfiguration(); //set connection strings, configure SS and AS
+
+            //DoFinalSteps() starts the services
+            if (DoFinalSteps() == false)
+                throw new ApplicationException("Final steps failed.");
+        }
+    }
+
+    /// <summary>
+    /// The argument lines of the AccountServer and StorageServer -Configure runs that the last page
+    /// starts. They need no window, so they stand beside the page rather than in it.
+    /// </summary>
+    internal static class ConfigureArguments
+    {
+        /// <summary>
+        /// Both GUID methods point the settings manager at CommonApplicationData\Garmevan Pro\&lt;SS
+        /// service name&gt;. They change that global folder as a side effect.
+        /// </summary>
+        public static string GetStorageServerGuid()
+        {
+            string programDataLocation = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            string ssServiceName = Global.GetInstallOption("SS_SERVICE_NAME");
+            SettingsManager.SettingsFolder = Strings.Formatting.CombinePaths(programDataLocation, "Garmevan Pro", ssServiceName);
+            SSSettings settings = SettingsManager.Load<SSSettings>();
+            return settings.ServerGuid;
+        }
+
+        public static void SetStorageServerGuid(string guid)
+        {
+            string programDataLocation = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            string ssServiceName = Global.GetInstallOption("SS_SERVICE_NAME");
+            SettingsManager.SettingsFolder = Strings.Formatting.CombinePaths(programDataLocation, "Garmevan Pro", ssServiceName);
+            SSSettings settings = SettingsManager.Load<SSSettings>();
+            settings.ServerGuid = guid;
+            SettingsManager.Save(settings);
+        }
+
+        /// <summary>
         /// Escapes a value for use inside double quotes under Windows command-line parsing.
         /// Backslashes before a quote are doubled plus one, and trailing backslashes are doubled
         /// because the caller adds a closing quote. For example, a\"b becomes a\\\"b and c:\
         /// becomes c:\\.
         /// </summary>
-        private static string EscapeArgument(string value)
+        internal static string EscapeArgument(string value)
         {
             if (string.IsNullOrEmpty(value))
                 return value;
@@ -314,7 +334,7 @@ namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard
             return sb.ToString();
         }
 
-        private string GetSSArguments()
+        internal static string GetSSArguments()
         {
             StringBuilder sb = new StringBuilder();
             sb.Append(" -ServiceName=" + Global.GetInstallOption("SS_SERVICE_NAME"));
@@ -331,7 +351,7 @@ namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard
             return sb.ToString();
         }
 
-        private string GetASArguments()
+        internal static string GetASArguments()
         {
             StringBuilder sb = new StringBuilder();
             sb.Append(" CONNECTIONSTRING=\"" + EscapeArgument(Global.GetInstallOption("CONNECTIONSTRING")) + "\" ");
@@ -418,19 +438,6 @@ namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard
                 }
             }            
             return sb.ToString();
-        }
-
-        /// <summary>
-        /// Unlike OnInit, this does not render the log. A false result from DoFinalSteps becomes an
-        /// exception for the silent caller.
-        /// </summary>
-        internal void DoSilentActions()
-        {
-            DoConfiguration(); //set connection strings, configure SS and AS
-
-            //DoFinalSteps() starts the services
-            if (DoFinalSteps() == false)
-                throw new ApplicationException("Final steps failed.");
         }
     }
 }

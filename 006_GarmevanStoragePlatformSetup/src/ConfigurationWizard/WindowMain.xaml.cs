@@ -9,7 +9,6 @@ using Garmevan.StoragePlatform.Setup.InstallationWizard;
 using Garmevan.StoragePlatform.Setup.SharedCode;
 using Renvinex.Utilities.Strings;
 using Garmevan.StoragePlatform.Setup.ConfigurationWizard.Properties;
-using Renvinex.Utilities.IO;
 
 namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard
 {

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Reflection;
-using Renvinex.Utilities.Storage;
-using Renvinex.Utilities.Strings.Formatting;
+using static Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Strings.Formatting;
 
 namespace Garmevan.StoragePlatform.Setup.InstallationWizard
 {

@@ -3,8 +3,8 @@ using System.IO;
 using System.Linq;
 using NLog;
 using Renvinex.Utilities.FileSystem;
-using Renvinex.Utilities.Storage;
-using Renvinex.Utilities.Strings.Formatting;
+using static Renvinex.Utilities.Storage;
+using static Renvinex.Utilities.Strings.Formatting;
 
 namespace Garmevan.StoragePlatform.Setup.InstallationWizard
 {

@@ -43,12 +43,12 @@ namespace Renvinex.Utilities.Collections
             return items[items.Count - 1];
         }
 
-        /// <summary>A new array of the items with one more item at the end.</summary>
-        public static T[] Append<T>(this T[] items, T item)
+        /// <summary>A new array of the items of the first followed by those of the second.</summary>
+        public static T[] Append<T>(this T[] first, T[] second)
         {
-            var result = new T[(items?.Length ?? 0) + 1];
-            items?.CopyTo(result, 0);
-            result[result.Length - 1] = item;
+            var result = new T[first.Length + second.Length];
+            first.CopyTo(result, 0);
+            second.CopyTo(result, first.Length);
             return result;
         }
 

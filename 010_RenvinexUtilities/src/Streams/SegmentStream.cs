@@ -26,8 +26,8 @@ namespace Renvinex.Utilities.Streams
         private Timer writeTimer;
         private readonly Stopwatch sinceLastWrite = Stopwatch.StartNew();
 
-        public SegmentStream(Stream innerStream, long length, bool leaveInnerStreamOpen = false)
-            : base(innerStream, leaveInnerStreamOpen)
+        public SegmentStream(Stream innerStream, long length, bool leaveOpen = false)
+            : base(innerStream, leaveOpen)
         {
             this.length = length;
             started = true;

@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
 using Garmevan.StoragePlatform.AccountServer.Models.DbAccess;
 using Garmevan.StoragePlatform.AccountServer.OtpServer;
-using Garmevan.StoragePlatform.AccountServerProtocol.Auth.Requests;
+using static Garmevan.StoragePlatform.AccountServerProtocol.Auth.Requests;
 using Garmevan.StoragePlatform.AccountServerProtocol.Interfaces;
 using Garmevan.StoragePlatform.AccountServerProtocol.Properties;
 using Garmevan.StoragePlatform.AccountServerProtocol.Signup;

@@ -5,7 +5,7 @@ using Garmevan.StoragePlatform.AccountServer.Helpers;
 using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.AccountServer.Models.DbAccess;
 using Garmevan.StoragePlatform.AccountServer.OtpServer;
-using Garmevan.StoragePlatform.AccountServerProtocol.Auth.Requests;
+using static Garmevan.StoragePlatform.AccountServerProtocol.Auth.Requests;
 using Garmevan.StoragePlatform.AccountServerProtocol.Interfaces;
 using Garmevan.StoragePlatform.AccountServerProtocol.Properties;
 using Garmevan.StoragePlatform.AccountServerProtocol.Signup;

@@ -23,7 +23,6 @@ using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Settings;
 using Renvinex.Utilities.Strings;
-using Garmevan.StoragePlatform.AccountServerProtocol.Filters;
 using Microsoft.AspNetCore.Http;
 using System.Linq.Expressions;
 

@@ -19,7 +19,6 @@ using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Indexing.DTO.DataTransferObjects;
 using Garmevan.StoragePlatform.Indexing.Entities;
 using Garmevan.StoragePlatform.Indexing.Helpers;
-using Garmevan.StoragePlatform.AccountServerProtocol.Dto;
 using Garmevan.StoragePlatform.AccountServerProtocol.Interfaces;
 using Garmevan.StoragePlatform.AccountServerProtocol.Properties;
 using JarVerify.Core.Controllers;
@@ -37,11 +36,8 @@ using Garmevan.StoragePlatform.Common.Utility;
 
 namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
 {
-	public class GroupsController : ASBaseDbApiController
+	public partial class GroupsController : ASBaseDbApiController
 	{
-		private readonly StoragePlatformEntities _context;
-		private ILegacyMapper LegacyMapper { get; }
-		private ISignupTelemetry Telemetry { get; }
 
 		[ProducesResponseType(typeof(string), 200)]
 		[Authorize(Roles = "admin,groupadmin,storageadmin")]

@@ -32,7 +32,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
     /// Web API controller for backup groups. Database access goes through the shared context of
     /// ASBaseDbApiController.
     /// </summary>
-    public class GroupsController : ASBaseDbApiController
+    public partial class GroupsController : ASBaseDbApiController
     {
         /* POST /api/v1/backup/groups/{groupId} */
         /// <summary>

@@ -7,8 +7,8 @@ using Garmevan.StoragePlatform.AccountServer.Models.DbAccess;
 using Garmevan.StoragePlatform.ReportServer.DataAccess;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.OData.Query;
-using Microsoft.AspNetCore.OData.Routing.Controllers;
+using Microsoft.AspNet.OData.Query;
+using Microsoft.AspNet.OData;
 using Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Kubernetes

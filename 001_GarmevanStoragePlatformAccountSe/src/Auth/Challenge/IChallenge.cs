@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using Garmevan.StoragePlatform.AccountServerProtocol.Auth.Challenge.Requests;
+using static Garmevan.StoragePlatform.AccountServerProtocol.Auth.Requests;
 using Garmevan.StoragePlatform.Common.Interface;
 
 namespace Garmevan.StoragePlatform.AccountServerProtocol.Auth.Challenge

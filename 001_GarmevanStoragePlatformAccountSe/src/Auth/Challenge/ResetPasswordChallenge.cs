@@ -14,7 +14,7 @@ using Garmevan.StoragePlatform.AccountServer.Globals;
 using Garmevan.StoragePlatform.AccountServer.Models.DbAccess;
 using Garmevan.StoragePlatform.AccountServer.OtpServer;
 using Garmevan.StoragePlatform.AccountServer.Providers;
-using Garmevan.StoragePlatform.AccountServerProtocol.Requests;
+using static Garmevan.StoragePlatform.AccountServerProtocol.Auth.Requests;
 using Garmevan.StoragePlatform.AccountServer.Security.Interfaces;
 using Garmevan.StoragePlatform.AccountServer.Services;
 using Garmevan.StoragePlatform.AccountServer.Services.Interfaces;

@@ -24,7 +24,7 @@ namespace Garmevan.StoragePlatform.Common.BackupClient.Update
         /// </summary>
         public IEnumerable<string> GetDirectories()
         {
-            if (IsNullOrEmpty(groupName))
+            if (Formatting.IsNullOrEmpty(groupName))
                 return new List<string> { Globals.BaseSettings.UpdateSearchPath };
 
             // "*" returns the root plus every nested entry below it except those named brand, java
@@ -45,7 +45,7 @@ namespace Garmevan.StoragePlatform.Common.BackupClient.Update
                 return allPath;
             }
 
-            var path = CombinePath(Globals.BaseSettings.UpdateSearchPath, groupName);
+            var path = Formatting.CombinePath(Globals.BaseSettings.UpdateSearchPath, groupName);
 
             // A group folder that does not exist is replaced by the root instead of returning
             // nothing.

@@ -55,7 +55,7 @@ namespace Renvinex.Utilities.Compression.LZMA
             int properties = header[0];
             if (properties >= 9 * 5 * 5)
             {
-                throw new InvalidDataException("Invalid LZMA properties");
+                throw new DataErrorException("Invalid LZMA properties");
             }
             literalContextBits = properties % 9;
             properties /= 9;
@@ -280,7 +280,7 @@ namespace Renvinex.Utilities.Compression.LZMA
 
             if (rep0 >= outputPosition || rep0 >= window.Length)
             {
-                throw new InvalidDataException("LZMA data is corrupt: match distance out of range");
+                throw new DataErrorException("LZMA data is corrupt: match distance out of range");
             }
             pendingLength = length;
             return true;

@@ -86,6 +86,13 @@ namespace Renvinex.Utilities.Compression.Zip
             this.entry = entry;
         }
 
+        /// <summary>The entry's name, with its folders ('/' between them).</summary>
+        public string FileName => entry.FileName;
+
+        public bool IsDirectory => entry.IsDirectory;
+
+        public long UncompressedSize => entry.UncompressedSize;
+
         /// <summary>The entry's times (local or UTC; stored as UTC).</summary>
         public void SetEntryTimes(DateTime created, DateTime accessed, DateTime modified)
         {
@@ -162,6 +169,93 @@ namespace Renvinex.Utilities.Compression.Zip
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
 
         public override void SetLength(long value) => throw new NotSupportedException();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                zip.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+    }
+
+    /// <summary>Data that is not a zip archive, or a damaged one.</summary>
+    public class BadReadException : Exception
+    {
+        public BadReadException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Reads a zip archive entry by entry: <see cref="GetNextEntry"/> moves to the next entry, and
+    /// what is read then is its contents. Damaged data throws <see cref="BadReadException"/>.
+    /// </summary>
+    public class ZipInputStream : Stream
+    {
+        private readonly Ionic.Zip.ZipInputStream zip;
+
+        static ZipInputStream()
+        {
+            ZipEncoding.Register();
+        }
+
+        public ZipInputStream(string path)
+        {
+            zip = new Ionic.Zip.ZipInputStream(path);
+        }
+
+        /// <summary>The next entry; null after the last.</summary>
+        public ZipEntry GetNextEntry()
+        {
+            try
+            {
+                Ionic.Zip.ZipEntry entry = zip.GetNextEntry();
+                return entry == null ? null : new ZipEntry(entry);
+            }
+            catch (Ionic.Zip.BadReadException ex)
+            {
+                throw new BadReadException(ex.Message, ex);
+            }
+        }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            try
+            {
+                return zip.Read(buffer, offset, count);
+            }
+            catch (Ionic.Zip.BadReadException ex)
+            {
+                throw new BadReadException(ex.Message, ex);
+            }
+        }
+
+        public override bool CanRead => true;
+
+        public override bool CanSeek => false;
+
+        public override bool CanWrite => false;
+
+        public override long Length => throw new NotSupportedException();
+
+        public override long Position
+        {
+            get => throw new NotSupportedException();
+            set => throw new NotSupportedException();
+        }
+
+        public override void Flush()
+        {
+        }
+
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+
+        public override void SetLength(long value) => throw new NotSupportedException();
+
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
 
         protected override void Dispose(bool disposing)
         {

@@ -1,0 +1,44 @@
+using System.Threading;
+
+namespace Renvinex.Utilities.Concurrency
+{
+    /// <summary>The reader/writer locks that <see cref="ReadOnlyLock"/> and <see cref="WriteLock"/> hold.</summary>
+    public static class Locks
+    {
+        /// <summary>A new reader/writer lock that a thread may enter again while it holds it.</summary>
+        public static ReaderWriterLockSlim GetLockInstance()
+        {
+            return new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
+        }
+    }
+
+    /// <summary>Holds the read lock of a reader/writer lock until it is disposed.</summary>
+    public class ReadOnlyLock : BaseLock
+    {
+        public ReadOnlyLock(ReaderWriterLockSlim rwLock)
+            : base(rwLock)
+        {
+            rwLock.EnterReadLock();
+        }
+
+        public override void Dispose()
+        {
+            rwLock.ExitReadLock();
+        }
+    }
+
+    /// <summary>Holds the write lock of a reader/writer lock until it is disposed.</summary>
+    public class WriteLock : BaseLock
+    {
+        public WriteLock(ReaderWriterLockSlim rwLock)
+            : base(rwLock)
+        {
+            rwLock.EnterWriteLock();
+        }
+
+        public override void Dispose()
+        {
+            rwLock.ExitWriteLock();
+        }
+    }
+}

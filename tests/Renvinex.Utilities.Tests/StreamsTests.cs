@@ -1,0 +1,90 @@
+using System.IO;
+using System.Text;
+using Renvinex.Utilities.Exceptions;
+using Renvinex.Utilities.Patching;
+using Renvinex.Utilities.Streams;
+using Renvinex.Utilities.Strings;
+using Xunit;
+
+namespace Renvinex.Utilities.Tests
+{
+    public class StreamsTests
+    {
+        [Fact]
+        public void SegmentsWrittenWithLengthsAreReadOneByOne()
+        {
+            // The move and mirror senders write each segment as a 64-bit length and its bytes.
+            var data = new MemoryStream();
+            foreach (string text in new[] { "FileName=a.dat", "", "0123456789" })
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(text);
+                data.WriteInt64(bytes.Length);
+                data.Write(bytes, 0, bytes.Length);
+            }
+            data.Position = 0;
+
+            using (var segments = new SegmentStream(data, SegmentHeaderFormat.PositionAndLength))
+            {
+                Assert.True(segments.MoveToNextSegment());
+                Assert.Equal("FileName=a.dat", segments.ContentsAsString());
+                Assert.True(segments.MoveToNextSegment());
+                Assert.Equal(0, segments.Length);
+                Assert.True(segments.MoveToNextSegment());
+                // A segment left half read is skipped by the next move.
+                Assert.Equal((byte)'0', (byte)segments.ReadByte());
+                Assert.False(segments.MoveToNextSegment());
+            }
+        }
+
+        [Fact]
+        public void WrittenSegmentsReadBackAsOneStreamUpToTheEmptySegment()
+        {
+            var wire = new MemoryStream();
+            using (var writer = new SegmentStream(wire, SegmentHeaderFormat.ZeroInt32, true))
+            {
+                writer.Write(Encoding.UTF8.GetBytes("first "), 0, 6);
+                writer.Write(Encoding.UTF8.GetBytes("second"), 0, 6);
+            }
+            wire.WriteByte(0xFF); // whatever follows the series is not read
+            wire.Position = 0;
+
+            var reader = new SegmentStream(wire, SegmentHeaderFormat.ZeroInt32, true) { PassthroughSegments = true, EndPassthroughOnEmptySegment = true };
+            Assert.Equal("first second", new StreamReader(reader).ReadToEnd());
+            Assert.Equal(wire.Length - 1, wire.Position);
+        }
+
+        [Fact]
+        public void ResultingStreamAppliesADeltaBlockingPatchToTheOldData()
+        {
+            byte[] old = Encoding.ASCII.GetBytes("AAAABBBB");
+            var patch = new MemoryStream();
+            patch.WriteByte(1);           // format
+            patch.WriteInt32(4);          // block size
+            patch.WriteByte((byte)DeltaBlockingPatchState.Copying);
+            patch.WriteInt32(0);
+            patch.WriteInt32(1);
+            patch.WriteByte((byte)DeltaBlockingPatchState.Inserting);
+            patch.WriteInt32(3);
+            patch.Write(Encoding.ASCII.GetBytes("xyz"), 0, 3);
+            patch.WriteByte((byte)DeltaBlockingPatchState.Copying);
+            patch.WriteInt32(1);
+            patch.WriteInt32(1);
+            patch.WriteByte((byte)DeltaBlockingPatchState.AtEndOfStream);
+            patch.Position = 0;
+
+            using (BasePatchStream result = BasePatchStream.GetResultingStream(new MemoryStream(old), patch))
+            {
+                Assert.IsType<DeltaBlockingPatchStream>(result);
+                Assert.Equal("AAAAxyzBBBB", new StreamReader(result).ReadToEnd());
+            }
+        }
+
+        [Fact]
+        public void DataThatIsNoPatchIsRejected()
+        {
+            var notAPatch = new MemoryStream(new byte[] { 7, 0, 0, 0, 0, 1, 2, 3 });
+            Assert.False(BasePatchStream.VerifyPatchFileSignature(new MemoryStream(notAPatch.ToArray())));
+            Assert.Throws<InvalidPatchFileException>(() => BasePatchStream.GetResultingStream(new MemoryStream(), notAPatch));
+        }
+    }
+}
