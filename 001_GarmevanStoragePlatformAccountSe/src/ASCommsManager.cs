@@ -35,7 +35,6 @@ using Garmevan.StoragePlatform.AccountServerProtocol.Api.Group;
 using Garmevan.StoragePlatform.AccountServerProtocol.Api.Logs;
 using Garmevan.StoragePlatform.AccountServerProtocol.Rpc;
 using Garmevan.StoragePlatform.AccountServerProtocol.Swashbuckle;
-using AccountServer.Abstractions;
 using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.Extensibility.Implementation;
 using Microsoft.AspNet.OData;

@@ -46,7 +46,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol
                         // messages it leaves out.
                         message += validationErrorMessages;
                     }
-                    Logger.Debug(innerException, context.Request.Method+ " "+ context?.Request?.PathBase + "/" + context?.Request?.Path + ": " + innerExceptionMessage);
+                    Logger.Debug(innerException, context.Request.Method+ " "+ context?.Request?.PathBase.Value + "/" + context?.Request?.Path.Value + ": " + innerExceptionMessage);
                 }
                 // Any AggregateException is passed on with the rebuilt message, even when no
                 // validation errors were found.
@@ -60,7 +60,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol
                     message += validationErrorMessages;
                     isValidationError = true;
                 }
-                Logger.Debug(exception, context.Request.Method + " " + context?.Request?.PathBase + "/" + context?.Request?.Path + ": " + message);
+                Logger.Debug(exception, context.Request.Method + " " + context?.Request?.PathBase.Value + "/" + context?.Request?.Path.Value + ": " + message);
             }
             // When this is false, the base handler gets null instead of the original exception.
             Handle(context, isValidationError ? new Exception(message, exception) : null);

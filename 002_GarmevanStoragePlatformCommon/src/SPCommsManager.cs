@@ -55,6 +55,9 @@ namespace Garmevan.StoragePlatform.Common
         /// <summary>The tunnel connections that backup clients hold open, by account.</summary>
         protected static readonly ConcurrentDictionary<string, CallContext> ClientTunnelConnections = new ConcurrentDictionary<string, CallContext>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>The first byte of a TLS connection (a handshake record).</summary>
+        private const int TlsHandshakeRecord = 0x16;
+
         private static readonly ConcurrentDictionary<string, TrafficCounter> Traffic = new ConcurrentDictionary<string, TrafficCounter>();
 
         private readonly CancellationTokenSource stopping = new CancellationTokenSource();
@@ -271,23 +274,35 @@ namespace Garmevan.StoragePlatform.Common
                 client.ReceiveTimeout = Globals.BaseSettings.ReceiveTimeout;
                 Stream stream = GetTrafficCountingStream(client.GetStream(), ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString(), "External");
 
-                if (secure)
-                {
-                    if (Globals.ServerCertificate == null)
-                    {
-                        Logger.Warn("TLS connection from {0} refused: no server certificate", remote);
-                        return;
-                    }
-
-                    var ssl = new SslStream(stream, false);
-                    ssl.AuthenticateAsServer(Globals.ServerCertificate, false, SslProtocols.None, false);
-                    stream = ssl;
-                }
-
                 int first = stream.ReadByte();
                 if (first < 0)
                 {
                     return;
+                }
+
+                if (secure && first != TlsHandshakeRecord && Globals.BaseSettings.NonSecurePublicPort == Globals.BaseSettings.PublicPort)
+                {
+                    // With the plain port set to the public port, the public port serves plain
+                    // requests too.
+                    secure = false;
+                }
+
+                if (secure)
+                {
+                    if (first != TlsHandshakeRecord || Globals.ServerCertificate == null)
+                    {
+                        Logger.Warn("TLS connection from {0} refused: {1}", remote, Globals.ServerCertificate == null ? "no server certificate" : "not a TLS handshake");
+                        return;
+                    }
+
+                    var ssl = new SslStream(new FirstByteStream((byte)first, stream), false);
+                    ssl.AuthenticateAsServer(Globals.ServerCertificate, false, SslProtocols.None, false);
+                    stream = ssl;
+                    first = stream.ReadByte();
+                    if (first < 0)
+                    {
+                        return;
+                    }
                 }
 
                 if (first < 'A' || first > 'Z')
@@ -367,63 +382,62 @@ namespace Garmevan.StoragePlatform.Common
             httpRequest.Telemetry = requestTelemetry;
             try
             {
-                using (IServiceScope scope = ServiceProvider.CreateScope())
+                if (!CheckOrigin(httpRequest, httpResponse))
                 {
-                    if (!CheckOrigin(httpRequest, httpResponse))
-                    {
-                        return;
-                    }
+                    return;
+                }
 
-                    if (httpRequest.QueryParams.ContainsKey("SetSessionCookie") && ApplySessionCookie(callContext, httpRequest, httpResponse))
-                    {
-                        return;
-                    }
+                if (httpRequest.QueryParams.ContainsKey("SetSessionCookie") && ApplySessionCookie(callContext, httpRequest, httpResponse))
+                {
+                    return;
+                }
 
-                    bool authenticated = Authenticate(callContext, httpRequest);
-                    if (!authenticated && (httpRequest.UserName != null || httpRequest.SessionId != null))
+                bool authenticated = Authenticate(callContext, httpRequest);
+                // Credentials that fail are refused at once; an unknown or expired session leaves the
+                // request anonymous.
+                if (!authenticated && httpRequest.UserName != null)
+                {
+                    RefuseCredentials(httpResponse);
+                    return;
+                }
+
+                if (httpRequest.PathLowerCase == "/rpc2")
+                {
+                    if (!authenticated)
                     {
                         RefuseCredentials(httpResponse);
                         return;
                     }
 
-                    if (httpRequest.PathLowerCase == "/rpc2")
-                    {
-                        if (!authenticated)
-                        {
-                            RefuseCredentials(httpResponse);
-                            return;
-                        }
-
-                        HandleXmlRpcRequest(httpRequest, httpResponse);
-                        return;
-                    }
-
-                    if (IsAuthenticatedProxyRequest(callContext))
-                    {
-                        ProxyRequest(callContext, httpRequest);
-                        httpResponse.ContentAlreadyWritten = true;
-                        httpResponse.KeepAlive = false;
-                        return;
-                    }
-
-                    httpRequest.BasePath = string.Empty;
-                    if (HandleRestRequest(callContext, httpRequest, httpResponse))
-                    {
-                        return;
-                    }
-
-                    if (httpRequest.RequestLevels.Length > 0 && HandleCustomCmdRequest(httpRequest.Path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries), httpRequest, httpResponse))
-                    {
-                        return;
-                    }
-
-                    if (authenticated && webServer != null && HandleMvcRequest(callContext, httpRequest, httpResponse))
-                    {
-                        return;
-                    }
-
-                    HandleHttpRequest(callContext, httpRequest, httpResponse);
+                    HandleXmlRpcRequest(httpRequest, httpResponse);
+                    return;
                 }
+
+                if (IsAuthenticatedProxyRequest(callContext))
+                {
+                    ProxyRequest(callContext, httpRequest);
+                    httpResponse.ContentAlreadyWritten = true;
+                    httpResponse.KeepAlive = false;
+                    return;
+                }
+
+                httpRequest.BasePath = string.Empty;
+                if (HandleRestRequest(callContext, httpRequest, httpResponse))
+                {
+                    return;
+                }
+
+                if (httpRequest.RequestLevels.Length > 0 && HandleCustomCmdRequest(httpRequest.Path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries), httpRequest, httpResponse))
+                {
+                    return;
+                }
+
+                if (authenticated && webServer != null && HandleMvcRequest(callContext, httpRequest, httpResponse))
+                {
+                    return;
+                }
+
+                HandleHttpRequest(callContext, httpRequest, httpResponse);
             }
             catch (UnauthorizedAccessException e)
             {
@@ -1237,6 +1251,77 @@ namespace Garmevan.StoragePlatform.Common
             }
         }
 
+        /// <summary>A stream whose first byte was already read from the connection.</summary>
+        private sealed class FirstByteStream : Stream
+        {
+            private readonly Stream inner;
+            private int first;
+
+            public FirstByteStream(byte first, Stream inner)
+            {
+                this.first = first;
+                this.inner = inner;
+            }
+
+            public override bool CanRead => true;
+            public override bool CanSeek => false;
+            public override bool CanWrite => inner.CanWrite;
+            public override long Length => throw new NotSupportedException();
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (first >= 0 && count > 0)
+                {
+                    buffer[offset] = (byte)first;
+                    first = -1;
+                    return 1;
+                }
+
+                return inner.Read(buffer, offset, count);
+            }
+
+            public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+            {
+                if (first >= 0 && count > 0)
+                {
+                    return Task.FromResult(Read(buffer, offset, count));
+                }
+
+                return inner.ReadAsync(buffer, offset, count, cancellationToken);
+            }
+
+            public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+            {
+                if (first >= 0 && buffer.Length > 0)
+                {
+                    buffer.Span[0] = (byte)first;
+                    first = -1;
+                    return new ValueTask<int>(1);
+                }
+
+                return inner.ReadAsync(buffer, cancellationToken);
+            }
+
+            public override void Write(byte[] buffer, int offset, int count) => inner.Write(buffer, offset, count);
+            public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => inner.WriteAsync(buffer, offset, count, cancellationToken);
+            public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default) => inner.WriteAsync(buffer, cancellationToken);
+            public override void Flush() => inner.Flush();
+            public override Task FlushAsync(CancellationToken cancellationToken) => inner.FlushAsync(cancellationToken);
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing)
+                {
+                    inner.Dispose();
+                }
+
+                base.Dispose(disposing);
+            }
+        }
+
         #endregion
 
         #region Telemetry
@@ -1303,7 +1388,7 @@ namespace Garmevan.StoragePlatform.Common
                             options.DefaultScheme = nameof(NoAuthenticationScheme);
                         });
 
-                        IMvcBuilder mvc = services.AddMvc(options => options.EnableEndpointRouting = false).AddWebApiConventions();
+                        IMvcBuilder mvc = services.AddMvc(options => options.EnableEndpointRouting = false);
                         // The controllers of this assembly (ArtifactsController) serve on both servers.
                         mvc.ConfigureApplicationPartManager(manager =>
                         {

@@ -289,7 +289,9 @@ namespace Garmevan.StoragePlatform.Common
                 LogDotNetVersion();
             }
 
-            EventLog.WriteEntry("Application", Resources.Starting_x_version_y.FormatWith(serverName, Globals.Version), EventLogEntryType.Information);
+            // The Windows event log exists on Windows only.
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+                EventLog.WriteEntry("Application", Resources.Starting_x_version_y.FormatWith(serverName, Globals.Version), EventLogEntryType.Information);
 
             object[] configAttr = Assembly.GetEntryAssembly()?.GetCustomAttributes(typeof(AssemblyConfigurationAttribute), false);
             if (configAttr != null && configAttr.Length > 0)
@@ -498,7 +500,7 @@ namespace Garmevan.StoragePlatform.Common
                 Logger.Warn(Resources.Restarting_service);
             }
 
-            string until_DotNet = Assembly.GetEntryAssembly().Location;
+            string until_DotNet = Environment.ProcessPath;
             Process.Start(until_DotNet, params_StopScript);
         }
 

@@ -37,8 +37,11 @@ namespace Garmevan.StoragePlatform.Common
         private SPCommsManager commsManager;
         private readonly ManualResetEvent stopped = new ManualResetEvent(false);
 
-        /// <summary>The telemetry configuration that every telemetry client of the server uses.</summary>
-        public static TelemetryConfiguration TelemetryConfiguration { get; } = new TelemetryConfiguration();
+        /// <summary>
+        /// The telemetry configuration that every telemetry client of the server uses; nothing is sent
+        /// until the settings give a key (<see cref="UpdateTelemetryConfiguration"/>).
+        /// </summary>
+        public static TelemetryConfiguration TelemetryConfiguration { get; } = new TelemetryConfiguration { DisableTelemetry = true };
 
         /// <summary>How long to wait for a service to stop or start.</summary>
         public static TimeSpan TimespanToWaitForServices { get; set; } = TimeSpan.FromMinutes(2);
@@ -247,6 +250,14 @@ namespace Garmevan.StoragePlatform.Common
         {
             try
             {
+                // The host adds its role to each telemetry item, sent with the keys of its settings.
+                if (!TelemetryConfiguration.TelemetryInitializers.Contains(this))
+                {
+                    TelemetryConfiguration.TelemetryInitializers.Add(this);
+                }
+
+                UpdateTelemetryConfiguration(Settings, TelemetryConfiguration);
+
                 InitOutgoingComms();
 
                 serverManager = InitServerManager();

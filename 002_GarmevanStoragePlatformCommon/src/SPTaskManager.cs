@@ -266,7 +266,7 @@ namespace Garmevan.StoragePlatform.Common
                 writeOutput = true;
             }
 
-            Globals.BaseSettings.CompletedTaskPath.CreateDirectory();
+            Directory.CreateDirectory(Globals.BaseSettings.CompletedTaskPath);
                 var filePath = Path.Combine(Globals.BaseSettings.CompletedTaskPath, taskId + Path.GetExtension(taskFile.Name));
             lock (TaskFileLock)
             {
@@ -478,7 +478,7 @@ namespace Garmevan.StoragePlatform.Common
                 // loop orders and delays tasks.
                 args.ToNameValueLines()
                     .ToSingleLine()
-                    .SaveToFile(filePath, Encoding.UTF8, scheduledTime);
+                    .SaveToFile(filePath, Encoding.UTF8, scheduledTime ?? DateTime.UtcNow);
                 Logger.Debug("Taskfile {0} has been queued", filePath);
             }
             catch (Exception ex)

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Garmevan.StoragePlatform.Common;
-using Garmevan.StoragePlatform.Common.Comm;
-using Garmevan.StoragePlatform.Common.Diagnostics;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Exceptions;
 using Garmevan.StoragePlatform.Common.Structs;

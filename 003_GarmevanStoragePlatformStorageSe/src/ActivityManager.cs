@@ -1,11 +1,10 @@
-using Garmevan.StoragePlatform.Common.Delegates;
 using Garmevan.StoragePlatform.Common.Enums;
 using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.Common.Interface;
-using Garmevan.StoragePlatform.Common.Semantics;
 using Garmevan.StoragePlatform.Common.Structs;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.StorageServer.Properties;
+using Resources = Garmevan.StoragePlatform.StorageServer.Properties.Resources;
 using Garmevan.StoragePlatform.StorageServer.Tasks;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Concurrency;

@@ -1,7 +1,6 @@
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
-using Garmevan.StoragePlatform.Common.Helpers;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Structs;
 using Garmevan.StoragePlatform.StorageServer.Interface;
@@ -21,7 +20,6 @@ using Garmevan.StoragePlatform.StorageServer.Sys.Server;
 using Garmevan.StoragePlatform.Common.Sys.Server;
 using static Garmevan.StoragePlatform.StorageServer.Properties.Resources;
 using Renvinex.Utilities;
-using Garmevan.StoragePlatform.Common.Structs.EasyCache;
 using Renvinex.Utilities.Streams;
 
 namespace Garmevan.StoragePlatform.StorageServer

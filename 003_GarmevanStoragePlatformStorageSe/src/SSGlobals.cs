@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Garmevan.StoragePlatform.Common;
-using Garmevan.StoragePlatform.Common.Helpers;
 using Garmevan.StoragePlatform.Common.Structs;
-using Garmevan.StoragePlatform.Common.Utilities;
 using Garmevan.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 using Garmevan.StoragePlatform.Indexing.Gen2;
 using Garmevan.StoragePlatform.Indexing.Gen3;
 using Garmevan.StoragePlatform.StorageServer.Interface;

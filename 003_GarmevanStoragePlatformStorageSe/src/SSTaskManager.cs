@@ -1,11 +1,8 @@
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.api;
 using Garmevan.StoragePlatform.Common.api.Task;
-using Garmevan.StoragePlatform.Common.api.Task.Requests;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Interface;
-using Garmevan.StoragePlatform.Common.Messaging;
-using Garmevan.StoragePlatform.Common.Messaging.Task;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.StorageServer.Properties;
 using Garmevan.StoragePlatform.StorageServer.Tasks;

@@ -74,6 +74,12 @@ namespace Garmevan.StoragePlatform.AccountServer
         /// <summary>Default source of agent artifacts.</summary>
         public static string ArtifactSourceUrl { get; set; }
 
+        /// <summary>Kind of the activation, as the licence server gave it (for example "Full").</summary>
+        public static string ActivationType { get; set; }
+
+        /// <summary>The licence server signs a new certificate request of this activation.</summary>
+        public static bool LsWillAcceptNewCsr { get; set; }
+
         /// <summary>The brands of the licence, by id.</summary>
         public static Dictionary<string, string> Brands { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 

@@ -50,6 +50,22 @@ namespace Garmevan.StoragePlatform.AccountServer
             DoHousekeeping();
         }
 
+        /// <summary>File of the certificate revocation list, in the settings folder.</summary>
+        public const string CrlFile = "LicenceServer.crl";
+
+        /// <inheritdoc />
+        public void DownloadCrlFromLS()
+        {
+            byte[] crl;
+            using (var client = LicenceManager.CreateClient())
+            {
+                crl = client.GetCrl(ASGlobals.Settings.ActivationKey);
+            }
+
+            File.WriteAllBytes(Path.Combine(Globals.SettingsFolder, CrlFile), crl);
+            Logger.Info("Certificate revocation list downloaded from the LicenceServer ({0} bytes)", crl.Length);
+        }
+
         /// <inheritdoc />
         public override void DoHousekeeping()
         {

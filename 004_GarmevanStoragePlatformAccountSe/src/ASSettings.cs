@@ -59,6 +59,9 @@ namespace Garmevan.StoragePlatform.AccountServer
         /// <summary>Certificates are checked against the revocation list.</summary>
         public bool UseCRL { get; set; }
 
+        /// <summary>URL of the licence server's activation service (check-in, recovery location, revocation list).</summary>
+        public string LicenceServerUrl { get; set; } = "https://licensing.example/ActivationService.ashx";
+
         #endregion
 
         #region Listeners and API

@@ -9,7 +9,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Models
     /// <summary>
     /// Represents a Backup Server
     /// </summary>
-    public class BackupServers
+    public class BackupServers : Interfaces.IBackupServer
     {
         /// <summary>Instantiates a new <see cref="BackupServers"/>object.</summary>
         public BackupServers()

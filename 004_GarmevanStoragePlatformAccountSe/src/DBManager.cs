@@ -71,15 +71,19 @@ namespace Garmevan.StoragePlatform.AccountServer
             };
 
             var connectionStrings = ConfigurationManager.ConnectionStrings;
-            SetReadOnly(connectionStrings, false);
-            try
+            // The configuration is shared by the process: one change at a time.
+            lock (connectionStrings)
             {
-                connectionStrings.Remove(EntitiesConnectionStringName);
-                connectionStrings.Add(new ConnectionStringSettings(EntitiesConnectionStringName, builder.ConnectionString, "System.Data.EntityClient"));
-            }
-            finally
-            {
-                SetReadOnly(connectionStrings, true);
+                SetReadOnly(connectionStrings, false);
+                try
+                {
+                    connectionStrings.Remove(EntitiesConnectionStringName);
+                    connectionStrings.Add(new ConnectionStringSettings(EntitiesConnectionStringName, builder.ConnectionString, "System.Data.EntityClient"));
+                }
+                finally
+                {
+                    SetReadOnly(connectionStrings, true);
+                }
             }
             logger.Debug("Entities connection string set for database '{0}'", GetDatabaseName(builder.ProviderConnectionString));
         }

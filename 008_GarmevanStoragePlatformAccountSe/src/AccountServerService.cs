@@ -5,7 +5,6 @@ using System.Linq;
 using System.ServiceProcess;
 
 using Microsoft.ApplicationInsights.Channel;
-using Microsoft.ApplicationInsights.WindowsServer;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -48,7 +48,7 @@ namespace Renvinex.Utilities
         public static int ToBytes(ushort value, byte[] buffer, int offset) => ToBytes(value, DefaultByteOrder, buffer, offset);
         public static int ToBytes(int value, byte[] buffer, int offset) => ToBytes(value, DefaultByteOrder, buffer, offset);
         public static int ToBytes(uint value, byte[] buffer, int offset) => ToBytes(value, DefaultByteOrder, buffer, offset);
-        public static int ToBytes(long value, byte[] buffer, int offset) => ToBytes(value, DefaultByteOrder, buffer, offset);
+        public static int ToBytes(this long value, byte[] buffer, int offset) => ToBytes(value, DefaultByteOrder, buffer, offset);
         public static int ToBytes(ulong value, byte[] buffer, int offset) => ToBytes(value, DefaultByteOrder, buffer, offset);
 
         public static int ToBytes(short value, ByteOrder byteOrder, byte[] buffer, int offset)

@@ -94,7 +94,7 @@ namespace Renvinex.Utilities
         /// A duration as text in its two largest units, e.g. "2 hours 5 minutes", "12 seconds"; below a
         /// second in milliseconds.
         /// </summary>
-        public static string TimePeriod(this TimeSpan period)
+        public static string TimePeriod(TimeSpan period)
         {
             string sign = period < TimeSpan.Zero ? "-" : string.Empty;
             period = period.Duration();
@@ -136,5 +136,14 @@ namespace Renvinex.Utilities
                 parts.Add(value.QuantStr(unit));
             }
         }
+    }
+
+    /// <summary>
+    /// <see cref="Dates.TimePeriod"/> as an extension; apart, as callers also call it by its simple
+    /// name under "using static Dates", which does not reach extension methods.
+    /// </summary>
+    public static class DateExtensions
+    {
+        public static string TimePeriod(this TimeSpan period) => Dates.TimePeriod(period);
     }
 }

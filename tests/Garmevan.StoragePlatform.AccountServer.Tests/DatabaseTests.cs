@@ -18,40 +18,8 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
     /// The account server's database on MariaDB (App.config; scripts/mariadb.sh starts the server): DBManager creates
     /// it with its schema on first start, and the entities write and read it.
     /// </summary>
-    public class DatabaseTests
+    public class DatabaseTests : DatabaseTestBase
     {
-        private static readonly object Gate = new object();
-        private static bool created;
-
-        /// <summary>Drops the test database once, then lets DBManager create it as on a first start.</summary>
-        private static DBManager FirstStart()
-        {
-            var manager = new DBManager();
-            lock (Gate)
-            {
-                if (!created)
-                {
-                    var server = new MySqlConnectionStringBuilder(DBManager.ConnectionString);
-                    var database = server.Database;
-                    server.Database = string.Empty;
-                    using (var connection = new MySqlConnection(server.ConnectionString))
-                    {
-                        connection.Open();
-                        var exists = new MySqlCommand("SELECT COUNT(*) FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = @name", connection);
-                        exists.Parameters.AddWithValue("@name", database);
-                        if (Convert.ToInt32(exists.ExecuteScalar()) > 0)
-                        {
-                            new MySqlCommand("DROP DATABASE `" + database + "`", connection).ExecuteNonQuery();
-                        }
-                    }
-                    manager.EnsureDatabasesExist();
-                    created = true;
-                }
-            }
-            manager.SetEntitiesConnectionString();
-            return manager;
-        }
-
         [Fact]
         public void FirstStartCreatesTheDatabaseWithItsSchema()
         {

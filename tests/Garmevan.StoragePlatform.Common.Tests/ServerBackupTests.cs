@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using Garmevan.StoragePlatform.Common;
-using Renvinex.Utilities.Compression.Zip;
 using Renvinex.Utilities.Settings;
 using Xunit;
 
@@ -13,17 +12,20 @@ namespace Garmevan.StoragePlatform.Common.Tests
     /// </summary>
     public class ServerBackupTests : CommonTestContext
     {
+        /// <summary>Reads the files out of the zip with the password, as a restore does.</summary>
         private static Dictionary<string, string> Restore(string zipPath, string password)
         {
             var files = new Dictionary<string, string>();
-            using (var zip = new ZipInputStream(File.OpenRead(zipPath)) { Password = password })
+            using (var zip = Ionic.Zip.ZipFile.Read(zipPath))
             {
-                ZipEntry entry;
-                while ((entry = zip.GetNextEntry()) != null)
+                foreach (Ionic.Zip.ZipEntry entry in zip)
                 {
                     if (!entry.IsDirectory)
                     {
-                        files[entry.FileName] = new StreamReader(zip).ReadToEnd();
+                        var contents = new MemoryStream();
+                        entry.ExtractWithPassword(contents, password);
+                        contents.Position = 0;
+                        files[entry.FileName] = new StreamReader(contents).ReadToEnd();
                     }
                 }
             }

@@ -26,7 +26,7 @@ namespace Garmevan.StoragePlatform.Common.Tests
         {
             public readonly List<string> Ran = new List<string>();
 
-            public ArchiveTaskManager() : base(SPServiceApiFactory.Instance)
+            public ArchiveTaskManager() : base(Common.SPServiceApiFactory.Instance)
             {
             }
 

@@ -9,7 +9,7 @@ using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Api;
 using Garmevan.StoragePlatform.Common.DataContracts;
 using Garmevan.StoragePlatform.Common.Enums;
-using Garmevan.StoragePlatform.Common.Globals;
+using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.Common.Structs;

@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Garmevan.StoragePlatform.Common;
-using Garmevan.StoragePlatform.Common.Globals;
+using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.Common.Structs;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Security.Authentication;
 using System.Threading.Tasks;
 using Garmevan.StoragePlatform.AccountServer.DataTransferObjects;
-using Garmevan.StoragePlatform.AccountServer.DataTransferObjects.Permissions;
 using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.AccountServer.Models.DbAccess;
 using Garmevan.StoragePlatform.Common;
@@ -86,7 +85,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
             string rpcIp = null;
             if (Request != null && Request.Properties.ContainsKey("MS_HttpContext"))
             {
-                rpcIp = ((System.Web.HttpContextWrapper)Request.Properties["MS_HttpContext"]).Request.UserHostAddress;
+                rpcIp = ((Microsoft.AspNetCore.Http.HttpContext)Request.Properties["MS_HttpContext"]).Connection.RemoteIpAddress?.ToString();
             }
 
             if (oldVal?.Length > 2000)

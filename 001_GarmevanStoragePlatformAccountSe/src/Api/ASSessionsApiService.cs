@@ -11,6 +11,7 @@ using NLog;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Strings;
+using Strings = Renvinex.Utilities.Strings;
 using SubSonic;
 
 namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
@@ -96,7 +97,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
                     string storageServerGuid = reader.GetString(2);
 
                     var accountDataKey = Strings.Conversion.ToUtf8(keys[guid]);
-                    if (!SPUtils.TryGetDataKey(fixedKey, guid, accountDataKey, ref dataKey, ref keyFlag))
+                    if (!SPUtils.TryGetDataKey(fixedKey, guid, accountDataKey, out dataKey, out keyFlag))
                     {
                         _logger.Warn("Backup Account key for '" + reader.GetString(3) + @"\" + reader.GetString(4) + "' did not verify");
                         continue;

@@ -6,6 +6,7 @@ using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Web;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Strings;
+using Strings = Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
 {

@@ -22,7 +22,7 @@ using Renvinex.Authorization.AccessControl.Interfaces;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Exceptions;
-using Renvinex.Utilities.Reflection;
+using static Renvinex.Utilities.Reflection;
 using Renvinex.Utilities.Serialization;
 using Renvinex.Utilities.Settings;
 using Renvinex.Utilities.Strings;
@@ -377,6 +377,14 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
             if (!setting.Xml.IsNullOrEmpty())
                 setting.Xml = dto.XML;
             setting.Save();
+        }
+
+        /// <summary>
+        /// Sends the stored server settings to the storage servers they apply to.
+        /// </summary>
+        public void SyncSettingsToServers()
+        {
+            ServerSyncHelper.SyncSettingsToServers();
         }
 
         public void DeleteServerSettings(dtoServerSetting dto)

@@ -56,9 +56,9 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
                     // GET downloads the stored CSR, or returns 404 when there is none. PUT stores
                     // it. Other methods answer with no body.
                     if (httpRequest.HttpMethod == "GET")
-                        if (Storage.FileSystem.FileExists(filePath))
+                        if (Renvinex.Utilities.Storage.FileSystem.FileExists(filePath))
                         {
-                            httpResponse.OutputStream = Storage.ReadFile(filePath, FileShare.ReadWrite);
+                            httpResponse.OutputStream = Renvinex.Utilities.Storage.ReadFile(filePath, FileShare.ReadWrite);
                             httpResponse.DownloadFileName = "search.csr";
                             httpResponse.ContentType = "application/octet-stream";
                         }

@@ -7,6 +7,7 @@ using Garmevan.StoragePlatform.AccountServer.Enums;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Renvinex.Utilities.Strings;
+using Formatting = Renvinex.Utilities.Strings.Formatting;
 
 namespace Garmevan.StoragePlatform.AccountServerProtocol.Auth
 {

@@ -1470,5 +1470,41 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Properties {
                 return ResourceManager.GetString("Your_Console_is_outdated__Please_upgrade_your_Console_to_the_latest_version_", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Tenant value is required.
+        /// </summary>
+        public static string Tenant_value_is_required {
+            get {
+                return ResourceManager.GetString("Tenant_value_is_required", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to {0} is not a valid URL for this tenant.
+        /// </summary>
+        public static string x_is_not_a_valid_URL_for_this_tenant {
+            get {
+                return ResourceManager.GetString("x_is_not_a_valid_URL_for_this_tenant", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The tenant {0} could not be found.
+        /// </summary>
+        public static string The_tenant_x_could_not_be_found {
+            get {
+                return ResourceManager.GetString("The_tenant_x_could_not_be_found", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A reset password request was made for an account with a tenant that is connected to an identity management system.
+        /// </summary>
+        public static string A_reset_password_request_was_made_for_an_account_with_a_tenant_that_is_connected_to_an_identity_management_system {
+            get {
+                return ResourceManager.GetString("A_reset_password_request_was_made_for_an_account_with_a_tenant_that_is_connected_to_an_identity_management_system", resourceCulture);
+            }
+        }
     }
 }

@@ -14,6 +14,7 @@ using Garmevan.StoragePlatform.Common.BackupClient;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Structs;
+using Resources = Garmevan.StoragePlatform.AccountServerProtocol.Properties.Resources;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.AccountServerProtocol.Interfaces;
 using CookComputing.XmlRpc;

@@ -12,16 +12,16 @@ namespace Garmevan.StoragePlatform.Common.BackupClient
         CB,
         VR = 69, // 'E'
         LR = 70, // 'F'
-        // Members used by the servers' code.
-        BACKUP_DESKTOP,
+        // Members used by the servers' code; the descriptive names stand for the editions above.
         DorlelioDirect,
         DorlelioHala,
-        Enterprise,
-        Java,
         Lite,
-        RESTORE_DESKTOP,
         V6,
-        WINTEL_WINSERVER,
-        dotCloudDirect
+        dotCloudDirect,
+        BACKUP_DESKTOP = DL,
+        Enterprise = ESE,
+        Java = ESE,
+        RESTORE_DESKTOP = ESE,
+        WINTEL_WINSERVER = SE
     }
 }

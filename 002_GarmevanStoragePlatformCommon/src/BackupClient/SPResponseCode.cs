@@ -191,23 +191,28 @@ namespace Garmevan.StoragePlatform.Common.BackupClient
         [EnumMember,
          Description("Could not create SE/DL account. Only ESE accounts are allowed in Groups that have retention enabled.")]
         OnlyESEAccountsAllowedInGroupWithRetentionEnabled,
-        // Members used by the servers' code.
-        AccountNotFound,
+        // Members used by the servers' code; those given a value stand for the codes above.
+        [EnumMember]
         AuthError,
+        [EnumMember]
         Authenticated,
+        [EnumMember]
         BAD_GENERATION,
-        BAD_GROUPKEY,
-        CCodeOk,
-        CCodeSSNotAvailable,
-        INVALID_GROUP_KEY,
-        InvalidEncryptionKey,
+        [EnumMember]
         NO_ESE_LICENCE,
+        [EnumMember]
         NO_LOGINS,
-        PasswordIncorrect,
-        SUCCESS,
-        SUCCESSFUL,
-        Success,
-        TokenMismatch,
-        UNKNOWN_GROUP
+        AccountNotFound = UserNotFound,
+        BAD_GROUPKEY = IncorrectGroupKeySupplied,
+        CCodeOk = OK,
+        CCodeSSNotAvailable = ServerCommsError,
+        INVALID_GROUP_KEY = IncorrectGroupKeySupplied,
+        InvalidEncryptionKey = IncorrectUserKeySupplied,
+        PasswordIncorrect = WrongPassword,
+        SUCCESS = OK,
+        SUCCESSFUL = OK,
+        Success = OK,
+        TokenMismatch = InvalidSyncToken,
+        UNKNOWN_GROUP = GroupNotFound
     }
 }

@@ -26,7 +26,7 @@ namespace Garmevan.StoragePlatform.Common.Enums
     RemoteTunnel = 13,
     Logs = 14,
     MetaData = 15,
-    // Members used by the servers' code.
+    // Members used by the servers' code; those given a value stand for the types above.
     AccountPortal,
     AccountServerPrimary,
     AdminPortal,
@@ -39,20 +39,20 @@ namespace Garmevan.StoragePlatform.Common.Enums
     BackupV1,
     BackupV2,
     Console,
-    DeleteOnFirstUse,
     Http,
-    PutSnapshotSession,
     SPSession,
     Session,
-    SnapshotSession,
-    StorageServerHttpTunnel,
+    Write,
     Tunnel,
-    TunnelSession,
-    Type1,
-    Type12,
-    Type13,
-    Type14,
-    Type9,
-    Write
+    DeleteOnFirstUse = OnceOff,
+    PutSnapshotSession = UploadSnapshot,
+    SnapshotSession = UploadSnapshot,
+    StorageServerHttpTunnel = RemoteTunnel,
+    TunnelSession = RemoteTunnel,
+    Type1 = Fixed,
+    Type12 = UploadSnapshot,
+    Type13 = RemoteTunnel,
+    Type14 = Logs,
+    Type9 = Report
   }
 }

@@ -80,7 +80,7 @@ namespace Garmevan.StoragePlatform.Common.Web
 
         /// <summary>
         /// Writes the value as the body in the accepted form: JSON, plain text, or data contract XML
-        /// (the default).
+        /// (the default, which the servers' own proxies read).
         /// </summary>
         public void Serialize(object value, string accept = null)
         {
@@ -94,7 +94,7 @@ namespace Garmevan.StoragePlatform.Common.Web
             {
                 SetContent(JsonConvert.SerializeObject(value, JsonSerializerSettings), "application/json; charset=utf-8");
             }
-            else if (IsText(accept) || value is string)
+            else if (IsText(accept))
             {
                 SetContent(Convert.ToString(value, CultureInfo.InvariantCulture), "text/plain; charset=utf-8");
             }

@@ -5,7 +5,6 @@ using System.Linq;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Extensions;
 using Garmevan.StoragePlatform.Common.Interface;
-using Garmevan.StoragePlatform.Common.Logging;
 using Garmevan.StoragePlatform.Common.Web;
 using Org.BouncyCastle.Security;
 using Renvinex.Utilities.Collections;

@@ -14,6 +14,7 @@ using Garmevan.StoragePlatform.Common.Events;
 using Garmevan.StoragePlatform.Common.Exceptions;
 using Garmevan.StoragePlatform.Common.Structs;
 using Garmevan.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 using Garmevan.StoragePlatform.Indexing.Gen3;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;

@@ -13,7 +13,6 @@ using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;
 
 using Garmevan.StoragePlatform.Common.Cloud.Storage;
-using Garmevan.StoragePlatform.Common.Contracts;
 using Garmevan.StoragePlatform.Common.Events;
 using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.StorageServer.Interface;

@@ -15,6 +15,7 @@ CREATE TABLE IF NOT EXISTS `BackupAccount` (
   `Deleted` TINYINT(1) NOT NULL,
   `CreatedOn` DATETIME NOT NULL,
   `ModifiedOn` DATETIME,
+  `FixedKey` LONGTEXT,
   PRIMARY KEY (`Id`)
 ) DEFAULT CHARSET=utf8mb4;
 
@@ -520,6 +521,40 @@ CREATE TABLE IF NOT EXISTS `RetentionPolicies` (
   `MonthlyBackupEnabled` TINYINT(1) NOT NULL,
   `YearlyBackupEnabled` TINYINT(1) NOT NULL,
   PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+-- One-time passcodes (OneTimePasswordDataAccess): the passcode is kept as its SHA-256 hash.
+CREATE TABLE IF NOT EXISTS `OneTimePassword` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `TransactionId` VARCHAR(64) NOT NULL,
+  `Purpose` INT NOT NULL,
+  `DeliveryType` INT NOT NULL,
+  `DeliveryContact` LONGTEXT,
+  `DeliveryContactType` INT NOT NULL,
+  `CodeHash` VARCHAR(64) NOT NULL,
+  `CreatedOn` DATETIME NOT NULL,
+  `ExpiresOn` DATETIME NOT NULL,
+  `Attempts` INT NOT NULL DEFAULT 0,
+  `Verified` TINYINT(1) NOT NULL DEFAULT 0,
+  `Used` TINYINT(1) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`Id`),
+  KEY `IX_OneTimePassword_TransactionId` (`TransactionId`)
+) DEFAULT CHARSET=utf8mb4;
+
+-- Sessions of the account servers that share this database (DBSessionManager, app setting ScaleOutAS): the session as
+-- its DataContract XML, until it expires.
+CREATE TABLE IF NOT EXISTS `HttpSession` (
+  `SessionName` VARCHAR(128) NOT NULL,
+  `Data` LONGTEXT NOT NULL,
+  `Expire` DATETIME NOT NULL,
+  PRIMARY KEY (`SessionName`)
+) DEFAULT CHARSET=utf8mb4;
+
+-- The rights (XML-RPC method names, lower case) of each access role (AccessManager).
+CREATE TABLE IF NOT EXISTS `AccessRoleRight` (
+  `AccessRoleId` INT NOT NULL,
+  `Right` VARCHAR(128) NOT NULL,
+  PRIMARY KEY (`AccessRoleId`, `Right`)
 ) DEFAULT CHARSET=utf8mb4;
 
 -- Views. BackupGroupTree pairs every group (RootId) with itself and each group beneath it; GetChildGroupsFunc and

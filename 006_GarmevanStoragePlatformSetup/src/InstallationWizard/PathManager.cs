@@ -1,7 +1,7 @@
 using System.IO;
 using System.Reflection;
 using static Renvinex.Utilities.Storage;
-using static Renvinex.Utilities.Strings.Formatting;
+using Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.Setup.InstallationWizard
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using NLog;
 using Renvinex.Utilities.FileSystem;
 using static Renvinex.Utilities.Storage;
-using static Renvinex.Utilities.Strings.Formatting;
+using Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.Setup.InstallationWizard
 {

@@ -13,7 +13,6 @@ using Garmevan.StoragePlatform.StorageServer.Structs;
 
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Interface;
-using Garmevan.StoragePlatform.Common.CommonRepository;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
 using Garmevan.StoragePlatform.Common.DataContracts;
@@ -28,7 +27,6 @@ using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.FileSystem;
 using Renvinex.Utilities.Platform;
-using Renvinex.Utilities.Serialization;
 using Renvinex.Utilities.Strings;
 using Renvinex.StoragePlatform.Indexing;
 using Index = Garmevan.StoragePlatform.Indexing.Index;

@@ -52,6 +52,101 @@ namespace Renvinex.Utilities.Collections
             return result;
         }
 
+        /// <summary>The item with the greatest key; the type's default for no items.</summary>
+        public static T MaxItem<T, TKey>(this IEnumerable<T> items, Func<T, TKey> keySelector)
+        {
+            return items.OrderByDescending(keySelector).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Sorts the list and removes the items equal to the one before; returns how many are left.
+        /// </summary>
+        public static int SortAndRemoveDuplicates<T>(this List<T> list, IComparer<T> comparer)
+        {
+            list.Sort(comparer);
+            int kept = 0;
+            for (int i = 0; i < list.Count; i++)
+            {
+                if (kept == 0 || comparer.Compare(list[kept - 1], list[i]) != 0)
+                {
+                    list[kept++] = list[i];
+                }
+            }
+            list.RemoveRange(kept, list.Count - kept);
+            return kept;
+        }
+
+        /// <summary>
+        /// Calls the action with the first and last value of each run of consecutive values (the
+        /// values in ascending order), e.g. (3,3), (5,8), (12,12) for 3, 5, 6, 7, 8, 12.
+        /// </summary>
+        public static void ToRange(this IEnumerable<int> values, Action<int, int> onRange)
+        {
+            bool any = false;
+            int begin = 0, end = 0;
+            foreach (int value in values.OrderBy(v => v))
+            {
+                if (any && value <= end + 1)
+                {
+                    end = Math.Max(end, value);
+                    continue;
+                }
+                if (any)
+                {
+                    onRange(begin, end);
+                }
+                begin = end = value;
+                any = true;
+            }
+            if (any)
+            {
+                onRange(begin, end);
+            }
+        }
+
+        /// <summary>Sets each key of the source in the target (replacing values already there).</summary>
+        public static void Merge<TKey, TValue>(this IDictionary<TKey, TValue> target, IDictionary<TKey, TValue> source)
+        {
+            foreach (var pair in source)
+            {
+                target[pair.Key] = pair.Value;
+            }
+        }
+
+        /// <summary>Adds the "name=value" lines to the dictionary (the last value of a name wins); lines without '=' are left out.</summary>
+        public static void AddNameValueList<TDictionary>(this TDictionary dictionary, IEnumerable<string> lines)
+            where TDictionary : IDictionary<string, string>
+        {
+            foreach (string line in lines)
+            {
+                int eq = line.IndexOf('=');
+                if (eq > 0)
+                {
+                    dictionary[line.Substring(0, eq).Trim()] = line.Substring(eq + 1);
+                }
+            }
+        }
+
+        /// <summary>Adds the "name=value" lines of a text (see the overload for lines).</summary>
+        public static void AddNameValueList<TDictionary>(this TDictionary dictionary, string text)
+            where TDictionary : IDictionary<string, string>
+        {
+            AddNameValueList(dictionary, Strings.Conversion.GetLines(text));
+        }
+
+        /// <summary>As the overload for a dictionary of strings, for a dictionary of any type.</summary>
+        public static void AddNameValueList(this System.Collections.IDictionary dictionary, string text)
+        {
+            foreach (string line in Strings.Conversion.GetLines(text))
+            {
+                int eq = line.IndexOf('=');
+                if (eq > 0)
+                {
+                    dictionary[line.Substring(0, eq).Trim()] = line.Substring(eq + 1);
+                }
+            }
+        }
+
         public static int SafeLength<T>(this T[] items)
         {
             return items == null ? 0 : items.Length;
@@ -165,6 +260,51 @@ namespace Renvinex.Utilities.Collections
         /// </summary>
         public static T GetValueOrDefault<TDictionary, T>(this TDictionary dictionary, string key, T defaultValue)
             where TDictionary : IDictionary<string, string>
+        {
+            return Converted(dictionary, key, defaultValue);
+        }
+
+        public static int GetValueOrDefault<TKey>(this IDictionary<TKey, string> dictionary, TKey key, int defaultValue)
+        {
+            return Converted(dictionary, key, defaultValue);
+        }
+
+        public static long GetValueOrDefault<TKey>(this IDictionary<TKey, string> dictionary, TKey key, long defaultValue)
+        {
+            return Converted(dictionary, key, defaultValue);
+        }
+
+        public static bool GetValueOrDefault<TKey>(this IDictionary<TKey, string> dictionary, TKey key, bool defaultValue)
+        {
+            return Converted(dictionary, key, defaultValue);
+        }
+
+        // For a receiver typed as IDictionary<string, string>, where the generic forms above tie.
+        public static int GetValueOrDefault(this IDictionary<string, string> dictionary, string key, int defaultValue)
+        {
+            return Converted(dictionary, key, defaultValue);
+        }
+
+        public static long GetValueOrDefault(this IDictionary<string, string> dictionary, string key, long defaultValue)
+        {
+            return Converted(dictionary, key, defaultValue);
+        }
+
+        public static bool GetValueOrDefault(this IDictionary<string, string> dictionary, string key, bool defaultValue)
+        {
+            return Converted(dictionary, key, defaultValue);
+        }
+
+        /// <summary>The value of a key as a number; null where the key is absent or its value is no number.</summary>
+        public static int? GetNullableIntOrDefault<TKey>(this IDictionary<TKey, string> dictionary, TKey key)
+        {
+            return dictionary != null && dictionary.TryGetValue(key, out string text) &&
+                   int.TryParse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int value)
+                ? value
+                : (int?)null;
+        }
+
+        private static T Converted<TKey, T>(IDictionary<TKey, string> dictionary, TKey key, T defaultValue)
         {
             if (dictionary == null || !dictionary.TryGetValue(key, out string text) || text == null)
             {

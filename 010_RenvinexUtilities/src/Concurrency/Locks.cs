@@ -10,6 +10,18 @@ namespace Renvinex.Utilities.Concurrency
         {
             return new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
         }
+
+        /// <summary>The machine-wide mutex of the name (created where it does not exist yet), not yet owned.</summary>
+        public static Mutex GetMutex(string name)
+        {
+            return new Mutex(false, name);
+        }
+
+        /// <summary>Releases a mutex that the calling thread owns.</summary>
+        public static void ReleaseMutex(Mutex mutex)
+        {
+            mutex.ReleaseMutex();
+        }
     }
 
     /// <summary>Holds the read lock of a reader/writer lock until it is disposed.</summary>

@@ -224,7 +224,7 @@ namespace Renvinex.Utilities.Cryptography
     /// A null data key throws when the buffer size is computed. Equal inputs always give the same
     /// 32-byte key.
     /// </summary>
-    public static byte[] CalcTransportKey(Guid accountGuid, DateTime backupDate, byte[] dataKey)
+    public static byte[] CalcTransportKey(this Guid accountGuid, DateTime backupDate, byte[] dataKey)
     {
       long timestampUnix = Dates.ToUnix(backupDate);
 

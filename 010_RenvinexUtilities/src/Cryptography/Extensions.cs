@@ -689,9 +689,9 @@ namespace Renvinex.Utilities.Cryptography
             return DecryptWithBlowfish(input, key, CipherMode.CBC, false);
         }
 
-        public static BlowfishStream DecryptWithBlowfishCBC(this Stream input, byte[] key, bool leaveStreamOpen)
+        public static BlowfishStream DecryptWithBlowfishCBC(this Stream input, byte[] key, bool leaveOpen)
         {
-            return DecryptWithBlowfish(input, key, CipherMode.CBC, leaveStreamOpen);
+            return DecryptWithBlowfish(input, key, CipherMode.CBC, leaveOpen);
         }
 
         public static BlowfishStream DecryptWithBlowfish(this Stream input, byte[] key, CipherMode cipherMode,
@@ -739,16 +739,16 @@ namespace Renvinex.Utilities.Cryptography
         }
 
         public static WrapperStream DecryptWithAes(this Stream input, byte[] key, CipherMode cipherMode,
-            bool leaveStreamOpen = false)
+            bool leaveOpen = false)
         {
             var algorithm = CryptoUtils.CreateAes(cipherMode);
             if (algorithm is EvpCipher evp)
             {
-                return new EvpCipherStream(evp, key, CryptoStreamMode.Read, input, leaveStreamOpen);
+                return new EvpCipherStream(evp, key, CryptoStreamMode.Read, input, leaveOpen);
             }
 
             algorithm.Dispose();
-            return new AesStream(key, CryptoStreamMode.Read, cipherMode, input, leaveStreamOpen);
+            return new AesStream(key, CryptoStreamMode.Read, cipherMode, input, leaveOpen);
         }
 
         #endregion

@@ -32,10 +32,16 @@ namespace Renvinex.Utilities.FileSystem
         public abstract IEnumerable<FileInformation> GetEntries(
             string directory,
             ReturnDirectories returnDirectories = ReturnDirectories.Never,
-            SearchOption option = SearchOption.TopDirectoryOnly,
-            Func<FileInformation, bool> predicate = null);
+            SearchOption searchOption = SearchOption.TopDirectoryOnly,
+            Func<FileInformation, bool> filter = null);
 
         public abstract FileInformation GetEntry(string path);
+
+        /// <summary>Opens a file for reading, sharing it as asked.</summary>
+        public FileStream ReadFile(string path, FileShare share = FileShare.Read)
+        {
+            return OpenFile(path, FileMode.Open, FileAccess.Read, share, FileOptions.SequentialScan, false, 65536);
+        }
 
         public abstract bool Exists(string path);
 
@@ -435,7 +441,7 @@ namespace Renvinex.Utilities.FileSystem
         //
         public abstract void SetLastWriteTimeUtc(Microsoft.Win32.SafeHandles.SafeFileHandle fileHandle, DateTime lastWriteTimeUtc);
 
-        public abstract void RenameOpenFile(Microsoft.Win32.SafeHandles.SafeFileHandle fileHandle, string oldPath, string newPath, bool replaceIfExists = false);
+        public abstract void RenameOpenFile(Microsoft.Win32.SafeHandles.SafeFileHandle fileHandle, string oldPath, string newPath, bool overwrite = false);
 
         /// <summary>
         ///     Marks the file in the open file handle to be deleted when the last handle to the file is closed, given all

@@ -24,8 +24,6 @@ namespace Renvinex.Utilities.Platform
 
             /// <summary>The version as major * 100 + minor, e.g. 601 for Windows 6.1.</summary>
             public int Version;
-
-            public string Architecture;
         }
 
         public static SPOperatingSystem GetOsInfo()
@@ -34,8 +32,7 @@ namespace Renvinex.Utilities.Platform
             return new SPOperatingSystem
             {
                 Name = RuntimeInformation.OSDescription,
-                Version = version.Major * 100 + version.Minor,
-                Architecture = RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant()
+                Version = version.Major * 100 + version.Minor
             };
         }
 

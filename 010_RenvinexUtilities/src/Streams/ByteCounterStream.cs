@@ -23,9 +23,6 @@ namespace Renvinex.Utilities.Streams
         /// <summary>The bytes of the read that was reported last.</summary>
         public long BytesReadDelta { get; private set; }
 
-        /// <summary>The bytes of the write that was reported last.</summary>
-        public long BytesWrittenDelta { get; private set; }
-
         /// <summary>When above 0, no read asks the inner stream for more bytes than this.</summary>
         public int MaxBytesPerRead { get; set; }
 
@@ -65,7 +62,6 @@ namespace Renvinex.Utilities.Streams
             if (count > 0)
             {
                 BytesWritten += count;
-                BytesWrittenDelta = count;
                 OnProgress?.Invoke(this);
             }
         }
@@ -74,7 +70,6 @@ namespace Renvinex.Utilities.Streams
         {
             VerifyStreamIsOpen().WriteByte(value);
             BytesWritten++;
-            BytesWrittenDelta = 1;
             OnProgress?.Invoke(this);
         }
     }

@@ -702,7 +702,7 @@ namespace Renvinex.Utilities.Streams
         /// <param name="headerFormat">The format of the segment header.</param>
         /// <returns>A byte array.</returns>
         /// <exception cref="ArgumentOutOfRangeException"><paramref name="headerFormat"/> was not a valid enum value.</exception>
-        public static byte[] ReadBytes(this Stream stream, SegmentHeaderFormat headerFormat)
+        public static byte[] ReadBytes(this Stream stream, SegmentHeaderFormat headerFormat = SegmentHeaderFormat.UInt8)
         {
             return stream.ReadBytes((int)stream.ReadSegmentLengthHeader(headerFormat));
         }
@@ -955,7 +955,7 @@ namespace Renvinex.Utilities.Streams
         /// <param name="stream">The input stream.</param>
         /// <param name="headerFormat">The format of the segment header.</param>
         /// <returns>The string.</returns>
-        public static string ReadString(this Stream stream, SegmentHeaderFormat headerFormat)
+        public static string ReadString(this Stream stream, SegmentHeaderFormat headerFormat = SegmentHeaderFormat.UInt8)
         {
             return stream.ReadString(headerFormat, Encoding.UTF8);
         }

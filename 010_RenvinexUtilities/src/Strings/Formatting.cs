@@ -38,12 +38,12 @@ namespace Renvinex.Utilities.Strings
         }
 
         /// <summary>Joins a path and a name with one separator; a rooted name replaces the path.</summary>
-        public static string CombinePath(this string path, string name)
+        public static string CombinePath(string path, string name)
         {
             return Path.Combine(path ?? string.Empty, name ?? string.Empty);
         }
 
-        public static string CombinePaths(string path, params string[] names)
+        public static string CombinePaths(this string path, params string[] names)
         {
             foreach (var name in names)
             {
@@ -218,5 +218,14 @@ namespace Renvinex.Utilities.Strings
             int dot = name.IndexOf('.');
             return Guid.TryParse(dot < 0 ? name : name.Substring(0, dot), out indexGuid);
         }
+    }
+
+    /// <summary>
+    /// <see cref="Formatting.CombinePath"/> as an extension of a path; apart, as callers also call it
+    /// by its simple name under "using static Formatting", which does not reach extension methods.
+    /// </summary>
+    public static class PathExtensions
+    {
+        public static string CombinePath(this string path, string name) => Formatting.CombinePath(path, name);
     }
 }

@@ -14,6 +14,7 @@ using Garmevan.StoragePlatform.Common.Interface;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.IdentityModel.Tokens;
+using CallContext = Garmevan.StoragePlatform.Common.CallContext;
 using Renvinex.Utilities.Strings;
 using System;
 using System.Collections.Generic;
@@ -116,7 +117,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
             // to prevent users from disclosing which email addresses have already been verified for signing up. Access this via
             // the OtpServer because in a cluster, the values of the setting may differ from server to server, but we want the
             // value that is configured in the request side of the cluster.
-            Task randomDelayTask = OtpManager.WaitForRandomDurationAsync();
+            System.Threading.Tasks.Task randomDelayTask = OtpManager.WaitForRandomDurationAsync();
 
             string emailAddress = null;
 

@@ -185,7 +185,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
 			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.ClientId), userName, remoteAddr, null, tenant.ClientId, t));
 			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.ExtraOptions), userName, remoteAddr, null, tenant.ExtraOptions, t));
 			
-			return CreatedAtAction(nameof(GetTenants), "Tenants", new { id = tenant.Id }, dto);
+			return new CreatedAtActionResult(nameof(GetTenants), "Tenants", new { id = tenant.Id }, dto);
 		}
 
 		[HttpPut]
@@ -350,7 +350,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
 			{
 				// This changes the user from IMS to a normal SP console user.
 				callContext.Session.Expire = DateTime.UtcNow.AddMinutes(5); // Extend expiry
-				callContext.Session.SessionType = Enums.HttpSessionType.SPSession;
+				callContext.Session.SessionType = Common.Enums.HttpSessionType.SPSession;
 				callContext.Session.SaveSession();
 			}
 
@@ -423,7 +423,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
 			return Ok();
 		}
 
-		private async Task UpdateTenant(int tenantId, bool enabled, ImsInfo imsInfo, IDbAccess dbAccess,
+		private async System.Threading.Tasks.Task UpdateTenant(int tenantId, bool enabled, ImsInfo imsInfo, IDbAccess dbAccess,
 			string userName, string remoteAddress)
 		{
 			var tenant = await dbAccess.Tenants.SingleOrDefaultAsync(tenantId);

@@ -22,6 +22,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
   using AccountServer.Models.DbAccess;
   using Garmevan.StoragePlatform.Common;
   using Renvinex.Utilities.Strings;
+  using Formatting = Renvinex.Utilities.Strings.Formatting;
   using Renvinex.Utilities.Validation;
 
   [Authorize(Roles = "admin,groupadmin,storageadmin")]
@@ -891,7 +892,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
       var ipv4Address = default(string);
       if (this.Request != null && this.Request.Properties.ContainsKey("MS_HttpContext"))
       {
-        ipv4Address = ((System.Web.HttpContextWrapper)this.Request.Properties["MS_HttpContext"]).Request.UserHostAddress;
+        ipv4Address = ((Microsoft.AspNetCore.Http.HttpContext)this.Request.Properties["MS_HttpContext"]).Connection.RemoteIpAddress?.ToString();
       }
 
       var callContext = this.GetCallContext();

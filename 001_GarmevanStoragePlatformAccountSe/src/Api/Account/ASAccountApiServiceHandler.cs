@@ -44,7 +44,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Account
       // Account creation and lookup carry passwords and keys, so plain connections are refused
       // before anything else runs.
       if (!callContext.SecureConnection) {
-        throw new SecurityTokenException("Require Secure Channel");
+        throw new Microsoft.IdentityModel.Tokens.SecurityTokenException("Require Secure Channel");
       }
 
       // A missing UserAgent info string is only logged; the request still goes on, and the

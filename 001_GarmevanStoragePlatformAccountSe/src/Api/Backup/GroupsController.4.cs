@@ -16,12 +16,8 @@ using Garmevan.StoragePlatform.AccountServer.Web.OData;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Interface;
-using Garmevan.StoragePlatform.Indexing.DTO.DataTransferObjects;
-using Garmevan.StoragePlatform.Indexing.Entities;
-using Garmevan.StoragePlatform.Indexing.Helpers;
 using Garmevan.StoragePlatform.AccountServerProtocol.Interfaces;
 using Garmevan.StoragePlatform.AccountServerProtocol.Properties;
-using JarVerify.Core.Controllers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.OData;
@@ -32,7 +28,6 @@ using Renvinex.Authorization.AccessControl;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Strings;
 using System.IdentityModel.Tokens.Jwt;
-using Garmevan.StoragePlatform.Common.Utility;
 
 namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
 {

@@ -1,5 +1,3 @@
-using AccountServer.Authentication;
-using AccountServer.EntityFramework;
 using Garmevan.StoragePlatform.AccountServer;
 using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
 using Garmevan.StoragePlatform.AccountServer.DataTransferObjects;
@@ -34,6 +32,17 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
     /// </summary>
     public partial class GroupsController : ASBaseDbApiController
     {
+        /* PATCH /api/Groups/{groupId} */
+        /// <summary>
+        /// Updates the BackupGroup record with the changed properties of the patch (the v2 of
+        /// UpdateBackupGroup, which it runs).
+        /// </summary>
+        [HttpPatch]
+        public Task<IActionResult> PatchGroup(int groupId, [FromBody] Delta<dtoBackupGroupUpdate> patch)
+        {
+            return UpdateBackupGroup(groupId, patch);
+        }
+
         /* POST /api/v1/backup/groups/{groupId} */
         /// <summary>
         /// Updates the BackupGroup record
@@ -49,7 +58,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
         {
             // The group is loaded before the patch is checked, so a missing group with a null
             // patch still returns BadRequest rather than NotFound.
-            var bGroup = await GetBackupGroupOrDefault(groupId);
+            var bGroup = await GetBackupGroupOrDefault(groupId.ToInvariantString());
 
             if (patch == null)
                 return BadRequest("Invalid input");
@@ -218,8 +227,8 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
                                 : "Group"));
                     }
 
-                    if (!ValidateName_InvalidCharacters(backupGroup.Name, out error) ||
-                        !ValidateName_ExistingName(backupGroup.Name, backupGroup.ParentId, out error))
+                    if (!ValidateName_InvalidCharacters(backupGroup.Name, ref error) ||
+                        !ValidateName_ExistingName(backupGroup.Name, backupGroup.ParentId, ref error))
                     {
                         return error;
                     }
@@ -561,7 +570,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
 
                 //auditing automagically supports changes to more than 1 column. we just need to do this
                 //before we dup the group information down to AccountV2
-                var dbGroup = await _context.BackupGroups.SingleOrDefaultAsync(g => g.Id == bGroup.Id);
+                var dbGroup = await _context.BackupGroup.SingleOrDefaultAsync(g => g.Id == bGroup.Id);
                 if (dbGroup == null)
                 {
                     return NotFound();

@@ -346,7 +346,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
             {
                 return StatusCode(System.Net.HttpStatusCode.Unauthorized);
             }
-            this.UpdateOrCreateBackupGroupField(update.BackupGroupId, update.FieldName, update.FieldValue, false); 
+            UpdateOrCreateBackupGroupField(update.BackupGroupId, update.FieldName, update.FieldValue, false); 
             return StatusCode(System.Net.HttpStatusCode.OK);
         }
 

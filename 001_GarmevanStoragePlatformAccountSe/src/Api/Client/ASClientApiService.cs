@@ -13,6 +13,7 @@ using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Exceptions;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
+using SubSonic;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.BackupClient;
 using Garmevan.StoragePlatform.Common.Enums;
@@ -513,7 +514,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Client
 			{
 				eventArgs.FileName =
 					$"{eventArgs.CreateTime:yyMMddHHmmssffffff}{Guid.NewGuid()}.{eventArgs.GetType().FullName}";
-				using (var fileStream = Storage.CreateFile(ASGlobals.Settings.EventQueuePath.CombinePath(eventArgs.FileName)))
+				using (var fileStream = Renvinex.Utilities.Storage.CreateFile(ASGlobals.Settings.EventQueuePath.CombinePath(eventArgs.FileName)))
 					fileStream.Serialize(eventArgs);
 
 				_logger.Trace("Event {0} was queued in the event queue", eventArgs.FileName);

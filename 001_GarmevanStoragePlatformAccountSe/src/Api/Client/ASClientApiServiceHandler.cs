@@ -27,7 +27,7 @@ using Garmevan.StoragePlatform.Common.Events;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Exceptions;
-using Renvinex.Utilities.Reflection;
+using static Renvinex.Utilities.Reflection;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
 
@@ -79,7 +79,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Client
             httpResponse.OutputStream = null;
             if (!callContext.SecureConnection)
             {
-                throw new SecurityTokenException("This service require a secure channel");
+                throw new Microsoft.IdentityModel.Tokens.SecurityTokenException("This service require a secure channel");
             }
 
             if (httpRequest.UserAgentInfo == null || httpRequest.UserAgentInfo.InfoString.IsNullOrEmpty())

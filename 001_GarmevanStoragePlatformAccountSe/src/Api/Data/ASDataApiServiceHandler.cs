@@ -45,7 +45,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Data
             string jsonBody;
             if (!callContext.SecureConnection)
             {
-                throw new SecurityTokenException("This service require a secure channel");
+                throw new Microsoft.IdentityModel.Tokens.SecurityTokenException("This service require a secure channel");
             }
 
             if (httpRequest.UserAgentInfo == null || httpRequest.UserAgentInfo.InfoString.IsNullOrEmpty())

@@ -139,7 +139,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Deploy
                 deploymentSettings.AllowAccountCreation = !deploymentSettings.AccountCreateKey.IsNullOrEmpty();
             Build(deploymentSettings, tempFolder, binFolder, updates, Formatting.CombinePath(resultFolder, resultFileName) + ".tmp");
 
-            Storage.MoveFile(Formatting.CombinePath(resultFolder, resultFileName) + ".tmp", Formatting.CombinePath(resultFolder, resultFileName));
+            Renvinex.Utilities.Storage.MoveFile(Formatting.CombinePath(resultFolder, resultFileName) + ".tmp", Formatting.CombinePath(resultFolder, resultFileName));
             return resultFileName;
         }
 
@@ -216,7 +216,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Deploy
             var filenameTemplate = template.template;
             if (!filenameTemplate.Contains("{version}"))
             {
-                if (Storage.FileSystem.FileExists(Formatting.CombinePath(folder, filenameTemplate)))
+                if (Renvinex.Utilities.Storage.FileSystem.FileExists(Formatting.CombinePath(folder, filenameTemplate)))
                     return filenameTemplate;
             }
             var postfix = filenameTemplate.Replace("{version}", template.version ?? "*");
@@ -266,7 +266,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Deploy
                             };
                             var tempFolder = Formatting.CombinePath(Path.GetTempPath(), Guid.NewGuid().ToString());
                             Build(settings, tempFolder, binFolder, updates, Formatting.CombinePath(folder, newFileName) + ".tmp");
-                            Storage.MoveFile(Formatting.CombinePath(folder, newFileName) + ".tmp", Formatting.CombinePath(folder, newFileName));
+                            Renvinex.Utilities.Storage.MoveFile(Formatting.CombinePath(folder, newFileName) + ".tmp", Formatting.CombinePath(folder, newFileName));
                             return newFileName;
                         }
                 }

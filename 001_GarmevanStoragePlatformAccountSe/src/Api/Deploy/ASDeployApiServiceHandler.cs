@@ -91,8 +91,8 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Deploy
                             if (SPCommsManager.RequestedFileIsOlder(httpRequest, httpResponse, fileUpdateTime))
                                 break;
 
-                            httpResponse.OutputStream = Storage.ReadUncachedFile(file.FullName);
-                            httpResponse.ContentType = Storage.GetMimeType("msi");
+                            httpResponse.OutputStream = Renvinex.Utilities.Storage.ReadUncachedFile(file.FullName);
+                            httpResponse.ContentType = Renvinex.Utilities.Storage.GetMimeType("msi");
                             httpResponse.LastModified = fileUpdateTime;
                             httpResponse.KeepAlive = false;
                             break;

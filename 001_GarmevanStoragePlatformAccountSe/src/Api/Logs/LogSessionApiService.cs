@@ -9,7 +9,7 @@ using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Sys.Server;
 using Garmevan.StoragePlatform.Common.Web;
-using JarVerify.Util;
+using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Exceptions;
 
 #endregion

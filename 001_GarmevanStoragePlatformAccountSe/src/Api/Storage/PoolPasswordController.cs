@@ -56,7 +56,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Storage
             {
                 // The one-second wait is applied only to a wrong current password, slowing
                 // repeated guesses.
-                await Task.Delay(1000);
+                await System.Threading.Tasks.Task.Delay(1000);
                 return BadRequest("Current password does not match the existing password.");
             }
 
@@ -125,7 +125,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Storage
             if (storagePool.Password == null && dtoPassword.CurrentPassword != ASGlobals.Settings.AdminPass
                 || storagePool.Password != null && dtoPassword.CurrentPassword != storagePool.Password.DecryptWithAesCBC(activationKey))
             {
-                await Task.Delay(1000);
+                await System.Threading.Tasks.Task.Delay(1000);
                 return BadRequest("Current password does not match the existing password.");
             }
 

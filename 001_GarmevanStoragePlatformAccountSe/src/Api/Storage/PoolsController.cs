@@ -121,7 +121,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Storage
             Logger.Info("Storage pool '{0}' has been added".FormatWith(dbPool.Name));
 
             // Points the Location header at GetPool for the new id.
-            return CreatedAtAction(nameof(GetPool), "Pools", new { id = dbPool.Id }, dtoPool);
+            return new CreatedAtActionResult(nameof(GetPool), "Pools", new { id = dbPool.Id }, dtoPool);
         }
 
         /// <summary>

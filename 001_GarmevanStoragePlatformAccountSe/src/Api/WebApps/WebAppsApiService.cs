@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Web;
+using Renvinex.Utilities.Exceptions;
 
 namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.WebApps
 {

@@ -5,7 +5,7 @@ using NLog;
 using Renvinex.Utilities.Strings;
 using System;
 using System.Net;
-using System.Web;
+using Renvinex.Utilities.Exceptions;
 using Garmevan.StoragePlatform.AccountServer;
 
 namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.WebApps

@@ -5,19 +5,10 @@ using Garmevan.StoragePlatform.AccountServer;
 using NLog;
 using Renvinex.Utilities.Strings;
 using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
-using Garmevan.StoragePlatform.AccountServer.Email;
-using Garmevan.StoragePlatform.AccountServer.Email.Interfaces;
-using Garmevan.StoragePlatform.AccountServer.Email.Replacements;
 using Garmevan.StoragePlatform.AccountServer.Enums;
-using Garmevan.StoragePlatform.AccountServer.Exceptions;
-using Garmevan.StoragePlatform.AccountServer.Globals;
 using Garmevan.StoragePlatform.AccountServer.Models.DbAccess;
 using Garmevan.StoragePlatform.AccountServer.OtpServer;
-using Garmevan.StoragePlatform.AccountServer.Providers;
 using static Garmevan.StoragePlatform.AccountServerProtocol.Auth.Requests;
-using Garmevan.StoragePlatform.AccountServer.Security.Interfaces;
-using Garmevan.StoragePlatform.AccountServer.Services;
-using Garmevan.StoragePlatform.AccountServer.Services.Interfaces;
 using System.IdentityModel;
 
 namespace Garmevan.StoragePlatform.AccountServerProtocol.Auth.Challenge

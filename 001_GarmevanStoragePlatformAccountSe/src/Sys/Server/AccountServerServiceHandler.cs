@@ -245,7 +245,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Sys.Server
                             {
                                 // Keys are only returned over a secure connection.
                                 if (!callContext.SecureConnection)
-                                    throw new System.IdentityModel.Tokens.SecurityTokenException("Require Secure Channel");
+                                    throw new Microsoft.IdentityModel.Tokens.SecurityTokenException("Require Secure Channel");
 
                                 httpResponse.Serialize(_accountServerService.GetKeys(callContext),
                                                        httpRequest.Accept);

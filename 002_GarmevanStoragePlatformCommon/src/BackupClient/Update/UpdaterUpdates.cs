@@ -118,7 +118,7 @@ public partial class UpdaterUpdates {
                               protocolVersion.ToString(),
                               strVersion,
                               UPDATE_FILE_PREFIX_ID + "_v" + strVersion};
-        return CombinePaths(Globals.BaseSettings.UpdateSearchPath, pathParts);
+        return Globals.BaseSettings.UpdateSearchPath.CombinePaths(pathParts);
     }
 
 }

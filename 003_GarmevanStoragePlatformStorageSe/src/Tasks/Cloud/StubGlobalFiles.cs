@@ -17,7 +17,6 @@ using Renvinex.Utilities.FileSystem;
 using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;
 using Garmevan.StoragePlatform.Common.Structs;
-using Garmevan.StoragePlatform.Common.Conduit.Exceptions;
 using static Renvinex.Utilities.Dates;
 using static Renvinex.Utilities.Storage;
 

@@ -5,7 +5,6 @@ using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.BackupClient;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Exceptions;
-using Garmevan.StoragePlatform.Common.Protocol;
 using Garmevan.StoragePlatform.StorageServer.Properties;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Strings;

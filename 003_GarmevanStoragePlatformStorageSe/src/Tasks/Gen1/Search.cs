@@ -6,6 +6,7 @@ using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.BackupClient;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;

@@ -26,6 +26,7 @@ using Renvinex.Utilities.Diagnostics;
 using Renvinex.Utilities.FileSystem;
 using Renvinex.Utilities.GCUtils;
 using Renvinex.Utilities.Strings;
+using Formatting = Renvinex.Utilities.Strings.Formatting;
 using static Renvinex.Utilities.Streams.ByteCounterStream;
 using static Renvinex.Utilities.Storage;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Garmevan.StoragePlatform.Common.Enums;
-using Garmevan.StoragePlatform.Common.Guid;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Events;
 using Garmevan.StoragePlatform.Indexing;
@@ -14,7 +13,6 @@ using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.FileSystem;
 using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Strings;
-using Garmevan.StoragePlatform.Common.Abstractions.Indexing;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3

@@ -8,7 +8,6 @@ using Renvinex.Utilities.FileSystem;
 using Garmevan.StoragePlatform.Indexing;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.Common.Events;
-using Garmevan.StoragePlatform.Common.Guid;
 using Garmevan.StoragePlatform.Indexing.Gen3;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Cryptography;
@@ -16,7 +15,6 @@ using Renvinex.Utilities.Strings;
 using Garmevan.StoragePlatform.StorageServer.Properties;
 using NLog;
 using Renvinex.Utilities.Collections;
-using Garmevan.StoragePlatform.Common.Abstractions.Indexing;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3
 {

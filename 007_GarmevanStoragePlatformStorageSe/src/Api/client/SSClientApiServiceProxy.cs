@@ -14,11 +14,8 @@ using Garmevan.StoragePlatform.Common.BackupClient;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.Indexing;
-using Garmevan.StoragePlatform.Indexing.Api;
 using Garmevan.StoragePlatform.Indexing.Gen3;
 using Garmevan.StoragePlatform.StorageServer;
-using Garmevan.StoragePlatform.StorageServer.Auth;
-using Garmevan.StoragePlatform.StorageServer.Gen3.Restore;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.StorageServer.Structs;
 using Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup;
@@ -26,17 +23,11 @@ using Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Restore;
 
 using NLog;
 
-using Renvinex.Collections;
-using Renvinex.Collections.LoadBalancing;
-using Renvinex.Encryption;
 using Renvinex.StoragePlatform.Indexing;
 using Renvinex.Utilities;
 using Renvinex.Utilities.GCUtils;
-using Renvinex.Utilities.Net;
-using Renvinex.Utilities.Security;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
-using Renvinex.Utilities.Streams.Ranges;
 
 namespace Garmevan.StoragePlatform.StorageServerProtocol.Api.client
 {

@@ -10,7 +10,6 @@ using Renvinex.Utilities.Strings;
 using NLog;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common;
-using Garmevan.StoragePlatform.StorageServer.Web.HttpServer;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.StorageServerProtocol.Properties;
 #if NETCORE2_1

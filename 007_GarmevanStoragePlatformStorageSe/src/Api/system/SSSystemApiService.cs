@@ -8,7 +8,6 @@ using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.StorageServer;
 using Garmevan.StoragePlatform.StorageServer.Structs;
-using Garmevan.StoragePlatform.StorageServer.Web.HttpServer;
 using Renvinex.Utilities.Strings;
 #if NETCORE2_1
 using Garmevan.StoragePlatform.Common.Native;

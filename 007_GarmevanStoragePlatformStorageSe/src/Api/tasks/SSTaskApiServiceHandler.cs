@@ -33,7 +33,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api.tasks
                 .FormatWith(newApiLocation, swaggerDocs);
             
             // The body is serialized in the format the caller's Accept header asks for.
-            httpResponse.Serialize<string>(message, httpRequest.Accept);
+            httpResponse.Serialize(message, httpRequest.Accept);
 
             return true;
         }

@@ -5,7 +5,6 @@ using Garmevan.StoragePlatform.StorageServer.Structs;
 using Garmevan.StoragePlatform.StorageServerProtocol.Properties;
 using NLog;
 using Renvinex.Utilities.Strings;
-using Renvinex.Utilities.IO;
 using System;
 using System.Collections.Generic;
 using System.IO;

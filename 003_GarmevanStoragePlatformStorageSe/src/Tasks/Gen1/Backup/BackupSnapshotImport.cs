@@ -9,6 +9,7 @@ using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
 using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 using Garmevan.StoragePlatform.Indexing.Gen3;
 using Garmevan.StoragePlatform.StorageServer.BackupSet;
 using Garmevan.StoragePlatform.StorageServer.Properties;

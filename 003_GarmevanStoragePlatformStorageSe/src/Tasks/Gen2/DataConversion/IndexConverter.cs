@@ -5,6 +5,7 @@ using System.IO;
 using System.Collections.Concurrent;
 using System.Threading;
 using Garmevan.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 using Garmevan.StoragePlatform.Indexing.Gen2.Conversion;
 using Garmevan.StoragePlatform.Indexing.Gen3;
 using Renvinex.Utilities;

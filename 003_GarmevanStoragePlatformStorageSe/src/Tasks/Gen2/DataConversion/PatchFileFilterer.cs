@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Garmevan.StoragePlatform.Common.Protocol;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Strings;

@@ -7,7 +7,6 @@ using Garmevan.StoragePlatform.Common.BackupClient;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
 using Garmevan.StoragePlatform.Common.Exceptions;
-using Garmevan.StoragePlatform.Common.Exceptions.Filesystem;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Indexing;
 using Garmevan.StoragePlatform.Indexing.Gen3;

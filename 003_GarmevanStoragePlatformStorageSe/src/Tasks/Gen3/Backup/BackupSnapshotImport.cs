@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text;
 
 using Garmevan.StoragePlatform.Common.BackupClient;
-using Garmevan.StoragePlatform.Common.CompatibilityStubs;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
 using Garmevan.StoragePlatform.Indexing;

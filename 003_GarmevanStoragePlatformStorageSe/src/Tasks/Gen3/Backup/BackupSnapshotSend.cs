@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Garmevan.StoragePlatform.Common;
-using Garmevan.StoragePlatform.Common.Entity.Tasks;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Indexing;
 using Garmevan.StoragePlatform.Indexing.Gen3;

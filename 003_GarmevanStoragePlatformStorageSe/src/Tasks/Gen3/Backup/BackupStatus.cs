@@ -1,4 +1,3 @@
-using Garmevan.StoragePlatform.Common.Entity.Tasks;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
 {

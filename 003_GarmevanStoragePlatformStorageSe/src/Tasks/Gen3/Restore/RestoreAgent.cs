@@ -5,7 +5,6 @@ using static Garmevan.StoragePlatform.Common.Globals;
 using Renvinex.StoragePlatform.Indexing;
 using System.Threading;
 using Garmevan.StoragePlatform.Common;
-using Garmevan.StoragePlatform.Common.Helpers;
 using Renvinex.Utilities.Strings;
 using NLog;
 using Garmevan.StoragePlatform.Common.Web;

@@ -18,7 +18,6 @@ using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.FileSystem;
 using static Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Collections;
-using Garmevan.StoragePlatform.Common.Abstractions.Indexing;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
 {

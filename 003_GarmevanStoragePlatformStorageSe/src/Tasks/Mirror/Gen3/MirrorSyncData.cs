@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
-using Garmevan.StoragePlatform.Common.ServiceProxy.Versioning;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
 using Renvinex.StoragePlatform.Indexing;
 using Renvinex.Utilities;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Microsoft.Extensions.DependencyInjection;
 using Garmevan.StoragePlatform.Common;
+using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.StorageServer;
 using Garmevan.StoragePlatform.StorageServerProtocol;
 using Renvinex.Utilities.Settings;

@@ -3,7 +3,6 @@ using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.StorageServer;
-using Garmevan.StoragePlatform.StorageServer.Protocol;
 using Garmevan.StoragePlatform.StorageServer.Tasks.Mirror;
 using NLog;
 using Renvinex.Utilities;

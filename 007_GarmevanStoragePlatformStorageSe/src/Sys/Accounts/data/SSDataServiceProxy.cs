@@ -5,7 +5,6 @@ using System.Net;
 using Garmevan.StoragePlatform.Common;
 using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.Common.Interface;
-using Garmevan.StoragePlatform.Common.Types;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.Comm.Sys.Accounts.Data;
 using Garmevan.StoragePlatform.StorageServer;

@@ -1,0 +1,93 @@
+using System;
+using System.Data;
+using SubSonic;
+
+namespace Garmevan.StoragePlatform.ReportServer.DataAccess
+{
+    /// <summary>
+    /// One recorded restore of a Salesforce environment; the table's unique key refuses a second record of the same restore. A row of table SalesforceEnvironmentRestoreTraces.
+    /// </summary>
+    public class SalesforceEnvironmentRestoreTrace : ActiveRecord<SalesforceEnvironmentRestoreTrace>
+    {
+        public static readonly TableSchema.Table Schema = CreateSchema();
+
+        private static TableSchema.Table CreateSchema()
+        {
+            var table = new TableSchema.Table("SalesforceEnvironmentRestoreTraces");
+            table.AddColumn(Columns.LogDateTime, DbType.DateTime);
+            table.AddColumn(Columns.EnvironmentId, DbType.Int32);
+            table.AddColumn(Columns.BackupAccountId, DbType.Int32);
+            table.AddColumn(Columns.RestoreDate, DbType.DateTime);
+            table.AddColumn(Columns.BackupDate, DbType.DateTime);
+            table.AddColumn(Columns.Status, DbType.Int32);
+            table.AddColumn(Columns.StatusMessage, DbType.String);
+            table.AddColumn(Columns.Duration, DbType.Int32);
+            return table;
+        }
+
+        public override TableSchema.Table GetSchema()
+        {
+            return Schema;
+        }
+
+        public static class Columns
+        {
+            public const string LogDateTime = "LogDateTime";
+            public const string EnvironmentId = "EnvironmentId";
+            public const string BackupAccountId = "BackupAccountId";
+            public const string RestoreDate = "RestoreDate";
+            public const string BackupDate = "BackupDate";
+            public const string Status = "Status";
+            public const string StatusMessage = "StatusMessage";
+            public const string Duration = "Duration";
+        }
+
+        public DateTime LogDateTime
+        {
+            get { return GetColumnValue<DateTime>(Columns.LogDateTime); }
+            set { SetColumnValue(Columns.LogDateTime, value); }
+        }
+
+        public int EnvironmentId
+        {
+            get { return GetColumnValue<int>(Columns.EnvironmentId); }
+            set { SetColumnValue(Columns.EnvironmentId, value); }
+        }
+
+        public int BackupAccountId
+        {
+            get { return GetColumnValue<int>(Columns.BackupAccountId); }
+            set { SetColumnValue(Columns.BackupAccountId, value); }
+        }
+
+        public DateTime RestoreDate
+        {
+            get { return GetColumnValue<DateTime>(Columns.RestoreDate); }
+            set { SetColumnValue(Columns.RestoreDate, value); }
+        }
+
+        public DateTime BackupDate
+        {
+            get { return GetColumnValue<DateTime>(Columns.BackupDate); }
+            set { SetColumnValue(Columns.BackupDate, value); }
+        }
+
+        public int Status
+        {
+            get { return GetColumnValue<int>(Columns.Status); }
+            set { SetColumnValue(Columns.Status, value); }
+        }
+
+        public string StatusMessage
+        {
+            get { return GetColumnValue<string>(Columns.StatusMessage); }
+            set { SetColumnValue(Columns.StatusMessage, value); }
+        }
+
+        public int Duration
+        {
+            get { return GetColumnValue<int>(Columns.Duration); }
+            set { SetColumnValue(Columns.Duration, value); }
+        }
+    }
+}

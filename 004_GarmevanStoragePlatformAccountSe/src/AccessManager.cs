@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+using Garmevan.StoragePlatform.AccountServer.Interfaces;
+using Garmevan.StoragePlatform.AccountServer.Models;
+using Garmevan.StoragePlatform.Common;
+
+using NLog;
+
+namespace Garmevan.StoragePlatform.AccountServer
+{
+    /// <summary>
+    /// Console users and their rights over the account server's database: a user holds access roles on groups
+    /// (AccessUserRoles), a role gives rights (AccessRoleRight: the lower-case names of the methods it allows), and a
+    /// role held on a group counts on every group below it.
+    /// </summary>
+    public class AccessManager : IAccessManager
+    {
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+
+        private readonly StoragePlatformEntities db;
+
+        /// <summary>Creates the manager over the database.</summary>
+        public AccessManager(StoragePlatformEntities db)
+        {
+            this.db = db;
+        }
+
+        /// <inheritdoc />
+        public int GetUserId(string userName)
+        {
+            return db.AccessUser.Where(u => u.Name == userName && !u.Deleted).Select(u => (int?)u.Id).FirstOrDefault()
+                ?? throw new ArgumentException("The user " + userName + " does not exist");
+        }
+
+        /// <inheritdoc />
+        public List<string> GetAccessRoleRights(int roleId)
+        {
+            return db.Database.SqlQuery<string>("SELECT `Right` FROM AccessRoleRight WHERE AccessRoleId = @p0", roleId)
+                .Select(r => r.ToLowerInvariant()).ToList();
+        }
+
+        /// <inheritdoc />
+        public Dictionary<int, List<string>> GetAccessUserRights(int userId)
+        {
+            var result = new Dictionary<int, List<string>>();
+            var holdings = db.AccessUserRoles.Where(r => r.AccessUserId == userId).Select(r => new { r.AccessRoleId, r.BackupGroupId }).ToList();
+            foreach (var holding in holdings)
+            {
+                var rights = GetAccessRoleRights(holding.AccessRoleId);
+                foreach (var groupId in db.GetChildGroupsFunc(holding.BackupGroupId).Select(g => g.Id).ToList())
+                {
+                    if (!result.TryGetValue(groupId, out var groupRights))
+                    {
+                        result[groupId] = groupRights = new List<string>();
+                    }
+
+                    groupRights.AddRange(rights.Except(groupRights).ToList());
+                }
+            }
+
+            return result;
+        }
+
+        /// <inheritdoc />
+        public Dictionary<int, List<string>> GetAccessUserRights(string userName)
+        {
+            return GetAccessUserRights(GetUserId(userName));
+        }
+
+        /// <inheritdoc />
+        public bool HasAccessUserRightsInBackupGroup(int groupId, string userName)
+        {
+            var user = db.AccessUser.FirstOrDefault(u => u.Name == userName && !u.Deleted);
+            if (user == null)
+            {
+                return false;
+            }
+
+            if (user.Admin && !user.AdminBackupGroupId.HasValue)
+            {
+                return true;
+            }
+
+            if (user.AdminBackupGroupId.HasValue && db.GetChildGroupsFunc(user.AdminBackupGroupId.Value).Any(g => g.Id == groupId))
+            {
+                return true;
+            }
+
+            return GetAccessUserRights(user.Id).ContainsKey(groupId);
+        }
+
+        /// <inheritdoc />
+        public string[] GetAccessUserBackupGroupNames(CallContext callContext)
+        {
+            var userId = callContext.UserId ?? GetUserId(callContext.UserName);
+            return (from r in db.AccessUserRoles
+                    join g in db.BackupGroup on r.BackupGroupId equals g.Id
+                    where r.AccessUserId == userId && !g.Deleted
+                    select g.Name).Distinct().OrderBy(n => n).ToArray();
+        }
+
+        /// <inheritdoc />
+        public void RemoveUserAccess(CallContext callContext, string userName)
+        {
+            var user = db.AccessUser.FirstOrDefault(u => u.Name == userName && !u.Deleted) ?? throw new ArgumentException("The user " + userName + " does not exist");
+            if (string.Equals(user.Name, callContext?.UserName, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidOperationException("A user cannot remove itself");
+            }
+
+            db.AccessUserRoles.RemoveRange(db.AccessUserRoles.Where(r => r.AccessUserId == user.Id));
+            db.AccessUserBackupGroups.RemoveRange(db.AccessUserBackupGroups.Where(g => g.AccessUserId == user.Id));
+            db.AccessUserBrand.RemoveRange(db.AccessUserBrand.Where(b => b.AccessUserId == user.Id));
+            user.Deleted = true;
+            user.ModifiedBy = callContext?.UserName;
+            db.AuditAccessUser.Add(new AuditAccessUsers(user.Id, "Deleted", callContext?.UserName, callContext?.RemoteAddress, user.Name, string.Empty, DateTime.UtcNow));
+            db.SaveChanges();
+            logger.Info("{0} removed the console user {1}", callContext?.UserName, userName);
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+
+using Garmevan.StoragePlatform.Common;
+
+namespace Garmevan.StoragePlatform.AccountServer.Interfaces
+{
+    /// <summary>Console users, the roles they hold on groups and the rights those roles give.</summary>
+    public interface IAccessManager
+    {
+        /// <summary>The id of the console user; throws when there is none.</summary>
+        int GetUserId(string userName);
+
+        /// <summary>The rights (lower-case method names) of the role.</summary>
+        List<string> GetAccessRoleRights(int roleId);
+
+        /// <summary>The rights of the user by group: those of the roles the user holds on a group, on it and every group below it.</summary>
+        Dictionary<int, List<string>> GetAccessUserRights(int userId);
+
+        /// <summary>The rights of the user by group (see <see cref="GetAccessUserRights(int)"/>).</summary>
+        Dictionary<int, List<string>> GetAccessUserRights(string userName);
+
+        /// <summary>Whether the user may work on the group: an administrator of all groups, the administrator of a collection above it, or one who holds a role on it.</summary>
+        bool HasAccessUserRightsInBackupGroup(int groupId, string userName);
+
+        /// <summary>The names of the groups on which the caller holds roles.</summary>
+        string[] GetAccessUserBackupGroupNames(CallContext callContext);
+
+        /// <summary>Removes the console user (marked deleted) with its roles and groups.</summary>
+        void RemoveUserAccess(CallContext callContext, string userName);
+    }
+}

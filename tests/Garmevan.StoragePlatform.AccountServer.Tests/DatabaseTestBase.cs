@@ -1,0 +1,42 @@
+using System;
+
+using MySql.Data.MySqlClient;
+
+namespace Garmevan.StoragePlatform.AccountServer.Tests
+{
+    /// <summary>The test database on MariaDB (App.config), created once per run as on a first start.</summary>
+    public abstract class DatabaseTestBase
+    {
+        private static readonly object Gate = new object();
+        private static bool created;
+
+        /// <summary>Drops the test database once, then lets DBManager create it as on a first start.</summary>
+        protected static DBManager FirstStart()
+        {
+            var manager = new DBManager();
+            lock (Gate)
+            {
+                if (!created)
+                {
+                    var server = new MySqlConnectionStringBuilder(DBManager.ConnectionString);
+                    var database = server.Database;
+                    server.Database = string.Empty;
+                    using (var connection = new MySqlConnection(server.ConnectionString))
+                    {
+                        connection.Open();
+                        var exists = new MySqlCommand("SELECT COUNT(*) FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = @name", connection);
+                        exists.Parameters.AddWithValue("@name", database);
+                        if (Convert.ToInt32(exists.ExecuteScalar()) > 0)
+                        {
+                            new MySqlCommand("DROP DATABASE `" + database + "`", connection).ExecuteNonQuery();
+                        }
+                    }
+                    manager.EnsureDatabasesExist();
+                    created = true;
+                }
+            }
+            manager.SetEntitiesConnectionString();
+            return manager;
+        }
+    }
+}
