@@ -44,7 +44,6 @@ using Garmevan.StoragePlatform.AccountServer.Interfaces;
 using Garmevan.StoragePlatform.AccountServer.QueryDataStore;
 using Garmevan.StoragePlatform.AccountServerProtocol.Api.Logs;
 using Renvinex.Extensions.DependencyInjection;
-using LogLevel = Garmevan.StoragePlatform.Common.LogLevel;
 
 namespace Garmevan.StoragePlatform.AccountServerProtocol
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Entity;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -398,8 +399,10 @@ namespace Garmevan.StoragePlatform.AccountServer
         /// <summary>The sizes and limits of the groups that are not deleted.</summary>
         private List<BackupGroupSizes2> LoadSizes()
         {
+            // Untracked: the view's entity key (GroupType, Size, MaxSize) is not unique, and tracking would fold rows
+            // with equal keys into one.
             var live = db.BackupGroup.Where(g => !g.Deleted).Select(g => (int?)g.Id);
-            return db.BackupGroupSize2.Where(s => live.Contains(s.Id)).ToList();
+            return db.BackupGroupSize2.AsNoTracking().Where(s => live.Contains(s.Id)).ToList();
         }
 
         private static double UsedGB(int groupId, List<BackupGroupSizes2> groups)

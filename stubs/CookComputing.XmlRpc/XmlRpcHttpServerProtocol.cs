@@ -37,6 +37,15 @@ namespace CookComputing.XmlRpc
         public event XmlRpcBeforeMethodInvokeHandler BeforeMethodInvoke;
 
         /// <summary>
+        /// The introspection method every XML-RPC server answers: the names of the methods it dispatches to.
+        /// </summary>
+        [XmlRpcMethod("system.listMethods")]
+        public string[] SystemListMethods()
+        {
+            return Array.ConvertAll(XmlRpcServiceInfo.CreateServiceInfo(GetType()).Methods, m => m.XmlRpcName);
+        }
+
+        /// <summary>
         /// Handles one XML-RPC request: reads the methodCall from <paramref name="requestStream"/> and
         /// returns the methodResponse (a result or a fault), positioned at its start.
         /// </summary>

@@ -25,9 +25,10 @@ namespace Garmevan.StoragePlatform.Common.DataTransferObjects
         public DateTime? TimeScheduled { get; set; }
     }
 
-    /// <summary>A task to queue through the task API, by its type.</summary>
+    /// <summary>A task to queue through the task API, by its type (its name or number).</summary>
     public class dtoTaskPost<T> where T : struct
     {
+        [System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter))]
         public T TaskType { get; set; }
         public Dictionary<string, string> Parameters { get; set; }
         public DateTime? TimeScheduled { get; set; }

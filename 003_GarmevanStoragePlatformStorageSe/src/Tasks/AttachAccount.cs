@@ -9,6 +9,8 @@ using Garmevan.StoragePlatform.StorageServer;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Strings;
+using Strings = Renvinex.Utilities.Strings;
+using FileSystem = Renvinex.Utilities.FileSystem;
 using SSResources = Garmevan.StoragePlatform.StorageServer.Properties.Resources;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks

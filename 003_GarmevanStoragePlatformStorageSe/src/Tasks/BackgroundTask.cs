@@ -13,6 +13,9 @@ using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;
+using Strings = Renvinex.Utilities.Strings;
+using Settings = Renvinex.Utilities.Settings;
+using FileSystem = Renvinex.Utilities.FileSystem;
 using Garmevan.StoragePlatform.Common.Structs;
 using SSResources = Garmevan.StoragePlatform.StorageServer.Properties.Resources;
 

@@ -11,6 +11,7 @@ using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Exceptions;
 using Renvinex.Utilities.FileSystem;
 using static Renvinex.Utilities.Storage;
+using Storage = Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;
 

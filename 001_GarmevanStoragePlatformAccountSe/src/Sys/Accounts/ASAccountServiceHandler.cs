@@ -49,7 +49,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Sys.Accounts
             using (var caProxy =
                 SPProxyFactory.Instance.GetProxy<ICommonServerService>("localhost",
                     (int)Globals.BaseSettings.PublicPort,
-                    "admin", Globals.BaseSettings.AdminPass, useSecureConnection: true))
+                    "admin", Globals.BaseSettings.AdminPass, secure: true))
             {
             }
             _accountService.CommsTestFlag = false;

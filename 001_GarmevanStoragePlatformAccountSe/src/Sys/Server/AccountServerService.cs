@@ -154,7 +154,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Sys.Server
                     // connection; the proxy is disposed before returning.
                     using (var sssProxy = SPProxyFactory.GetProxy<IStorageServerService>(storageServerURL,
                                storageServerPort, "admin",
-                               ASGlobals.GetAdminPassword(storageServerURL, storageServerPort), useSecureConnection: true))
+                               ASGlobals.GetAdminPassword(storageServerURL, storageServerPort), secure: true))
                     {
                         // The original encoded query string is forwarded with the calling user
                         // appended, so the storage server sees who asked.

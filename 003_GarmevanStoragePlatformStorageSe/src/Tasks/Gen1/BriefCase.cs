@@ -12,7 +12,7 @@ using Garmevan.StoragePlatform.Indexing.Gen3;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Strings;
 using static Renvinex.Utilities.Storage;
-using static Renvinex.Utilities.Storage;
+using Storage = Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Streams;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using static Garmevan.StoragePlatform.Common.Globals;

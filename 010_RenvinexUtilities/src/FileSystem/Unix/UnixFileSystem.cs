@@ -158,8 +158,9 @@ namespace Renvinex.Utilities.FileSystem.Unix
             }
 
             // Unix stat gives no creation time, so the modification time is used for both creation
-            // and last write.
-            DateTime lastWriteTimeUtc = Mono.Unix.Native.NativeConvert.ToDateTime(stat.st_mtime, stat.st_mtime_nsec).ToUniversalTime();
+            // and last write. The nanoseconds are added as ticks: the two-argument NativeConvert.ToDateTime
+            // adds them as milliseconds/1000, which puts the time minutes into the future.
+            DateTime lastWriteTimeUtc = Mono.Unix.Native.NativeConvert.ToDateTime(stat.st_mtime).AddTicks(stat.st_mtime_nsec / 100).ToUniversalTime();
 
             bool isDirectory = IsFileType(stat.st_mode, Mono.Unix.Native.FilePermissions.S_IFDIR);
 

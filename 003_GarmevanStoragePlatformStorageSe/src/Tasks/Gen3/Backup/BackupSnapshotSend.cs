@@ -12,6 +12,7 @@ using Garmevan.StoragePlatform.Indexing.Gen3;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Strings;
+using FileSystem = Renvinex.Utilities.FileSystem;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
 {

@@ -17,6 +17,8 @@ using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Exceptions;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
+using GCUtils = Renvinex.Utilities.GCUtils;
+using NLog;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,0 +1,68 @@
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+using Garmevan.StoragePlatform.AccountServer.Interfaces;
+using Garmevan.StoragePlatform.AccountServer.Models;
+using Garmevan.StoragePlatform.Common;
+using Garmevan.StoragePlatform.Common.Enums;
+using Garmevan.StoragePlatform.Common.Structs;
+
+namespace Garmevan.StoragePlatform.AccountServer
+{
+    /// <summary>The servers of the platform as the account server's database lists them (deleted ones left out).</summary>
+    public class ASServersHelper : SPServersHelper, IASServersHelper
+    {
+        private readonly StoragePlatformEntities db;
+
+        /// <summary>Creates the helper over the database.</summary>
+        public ASServersHelper(StoragePlatformEntities db)
+        {
+            this.db = db;
+        }
+
+        /// <summary>The servers below the account server: every server it lists.</summary>
+        public override List<BaseServerProperties> ChildServers()
+        {
+            return db.BackupServer.Where(s => !s.Deleted).OrderBy(s => s.Id).ToList()
+                .Select(s => new BaseServerProperties
+                {
+                    ServerType = s.ServerTypeId,
+                    Host = s.IP,
+                    Port = s.Port,
+                    ServerGuid = s.ServerGuid,
+                    StoragePoolId = s.StoragePoolId,
+                    RegionId = s.RegionId,
+                })
+                .ToList();
+        }
+
+        /// <inheritdoc />
+        public List<string> GetStorageServers()
+        {
+            var storageServer = (int)PresetServerType.StorageServer;
+            return IpPorts(db.BackupServer.Where(s => !s.Deleted && s.ServerTypeId == storageServer));
+        }
+
+        /// <inheritdoc />
+        public List<string> GetStorageServers(int groupId)
+        {
+            var storageServer = (int)PresetServerType.StorageServer;
+            var pools = db.GetStoragePoolsForGroupFunc(groupId).Select(p => (int?)p.Id);
+            return IpPorts(db.BackupServer.Where(s => !s.Deleted && s.ServerTypeId == storageServer && pools.Contains(s.StoragePoolId)));
+        }
+
+        /// <inheritdoc />
+        public List<string> GetServers()
+        {
+            return db.BackupServer.Where(s => !s.Deleted).OrderBy(s => s.ServerName).Select(s => new { s.ServerName, s.Port }).ToList()
+                .Select(s => s.ServerName + ":" + s.Port.ToString(CultureInfo.InvariantCulture)).ToList();
+        }
+
+        private static List<string> IpPorts(IQueryable<BackupServers> servers)
+        {
+            return servers.OrderBy(s => s.IP).ThenBy(s => s.Port).Select(s => new { s.IP, s.Port }).ToList()
+                .Select(s => s.IP + ":" + s.Port.ToString(CultureInfo.InvariantCulture)).ToList();
+        }
+    }
+}

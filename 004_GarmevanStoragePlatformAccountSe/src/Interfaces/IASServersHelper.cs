@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+
+using Garmevan.StoragePlatform.Common.Interface;
+
+namespace Garmevan.StoragePlatform.AccountServer.Interfaces
+{
+    /// <summary>The servers the account server knows (BackupServer).</summary>
+    public interface IASServersHelper : ISPServersHelper
+    {
+        /// <summary>"ip:port" of each storage server.</summary>
+        List<string> GetStorageServers();
+
+        /// <summary>"ip:port" of each storage server in the storage pools of the group.</summary>
+        List<string> GetStorageServers(int groupId);
+
+        /// <summary>"name:port" of each server.</summary>
+        List<string> GetServers();
+    }
+}

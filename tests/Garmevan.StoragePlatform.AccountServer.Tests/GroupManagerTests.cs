@@ -1,0 +1,44 @@
+using System;
+
+using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
+using Garmevan.StoragePlatform.AccountServer.Models;
+
+using Xunit;
+
+namespace Garmevan.StoragePlatform.AccountServer.Tests
+{
+    /// <summary>
+    /// The storage limits of groups, which the group updates check: a limited child takes its whole limit from its
+    /// collection, and no limit may exceed what the collection has free or go below what the group uses.
+    /// </summary>
+    public class GroupManagerTests : DatabaseTestBase
+    {
+        [Fact]
+        public void ALimitTakesItsSpaceFromTheCollectionAndMayNotExceedIt()
+        {
+            FirstStart();
+            using (var db = new StoragePlatformEntities())
+            {
+                var collection = db.BackupGroup.Add(new BackupGroups { Name = "limits", GroupType = (int)GroupType.Collection, MaxSize = 100, GroupGuid = Guid.NewGuid(), CreatedOn = DateTime.UtcNow });
+                db.SaveChanges();
+                var limited = db.BackupGroup.Add(new BackupGroups { Name = "limited", GroupType = (int)GroupType.Group, ParentId = collection.Id, MaxSize = 30, GroupGuid = Guid.NewGuid(), CreatedOn = DateTime.UtcNow });
+                var open = db.BackupGroup.Add(new BackupGroups { Name = "open", GroupType = (int)GroupType.Group, ParentId = collection.Id, GroupGuid = Guid.NewGuid(), CreatedOn = DateTime.UtcNow });
+                db.SaveChanges();
+
+                var manager = new GroupManager(db, new LegacyMapper());
+                Assert.Equal(30, manager.GetUsedSpaceGB(collection.Id));
+                Assert.Equal(70, manager.GetFreeSpaceGB(collection.Id));
+                // A group without a limit has what its collection has free.
+                Assert.Equal(70, manager.GetFreeSpaceGB(open.Id));
+
+                // Its own 30 GB and the 70 GB free: up to 100 GB.
+                Assert.Throws<ArgumentException>(() => manager.SetMaximumSpace(limited.Id, 101));
+                manager.SetMaximumSpace(limited.Id, 100);
+                Assert.Equal(0, manager.GetFreeSpaceGB(collection.Id));
+
+                // The collection may not shrink below what its groups take.
+                Assert.Throws<ArgumentException>(() => manager.SetMaximumSpace(collection.Id, 99));
+            }
+        }
+    }
+}
