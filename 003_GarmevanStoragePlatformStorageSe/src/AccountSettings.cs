@@ -29,7 +29,7 @@ namespace Garmevan.StoragePlatform.StorageServer
   {
     private static List<string> encryptedProperties;
     private static HashSet<string> privateProperties;
-    private static TimeSpan directLoginGracePeriod = Extensions.LimitDirectLoginGracePeriod(AppDotConfig.GetAppSetting<TimeSpan>("DirectLoginGracePeriod", new TimeSpan?(TimeSpan.FromDays(14.0))));
+    private static TimeSpan directLoginGracePeriod = Extensions.LimitDirectLoginGracePeriod(AppDotConfig.GetAppSetting<TimeSpan>("DirectLoginGracePeriod", TimeSpan.FromDays(14.0)));
 
     private static readonly NLog.Logger logger = LogManager.GetCurrentClassLogger();
     private ISSFactory ssFactory;

@@ -109,7 +109,7 @@ namespace Garmevan.StoragePlatform.StorageServer
                         _serverStatus.CancellationToken.WaitHandle.WaitOne(900);
 
                         // If there were no pending events found initially, we need to check if there are any events now
-                        nextEventArgs = CheckEventQueue();
+                        nextEventArgs = CheckEventQueue(lastEvent);
                     }
 
                     // Send pending activity in on of the following situations...

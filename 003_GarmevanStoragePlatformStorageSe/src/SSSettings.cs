@@ -131,6 +131,15 @@ namespace Garmevan.StoragePlatform.Common
 
         public bool PatchBetweenRollUps { get; set; }
 
+        /// <summary>Most links a patch chain may have (further limited by the memory).</summary>
+        [DefaultValue(1000)]
+        public int MaxPatchChainLength { get; set; } = 1000;
+
+        [DefaultValue(true)]
+        public bool RollUpAsyncStreamsEnabled { get; set; } = true;
+
+        public bool RollUpFileSystemCachingEnabledForPatches { get; set; }
+
         public bool ProhibitConcurrentBackupsAndRollups { get; set; }
 
         public bool ProhibitConcurrentRestoreAndRollups { get; set; }
@@ -146,6 +155,8 @@ namespace Garmevan.StoragePlatform.Common
         public bool ConvertPatchesAsBaseFiles { get; set; }
 
         public bool ConvertPatchesBetweenRollUps { get; set; }
+
+        public bool ConvertDataWithHighCompression { get; set; }
 
         [DefaultValue(true)]
         public bool MakeBackupCopyBeforeConvert { get; set; } = true;

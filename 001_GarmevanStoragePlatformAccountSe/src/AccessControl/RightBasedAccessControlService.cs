@@ -9,7 +9,6 @@ using Garmevan.StoragePlatform.AccountServerProtocol.Rpc;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Extensions;
-using Garmevan.StoragePlatform.Common.StorageSearch;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Renvinex.Authorization.AccessControl;

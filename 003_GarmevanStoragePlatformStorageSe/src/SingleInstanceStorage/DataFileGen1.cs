@@ -607,6 +607,62 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
             return ImportChain(sourceDir, targetDir, fileName, null, true, true, true);
         }
 
+        /// <summary>
+        /// Links (or copies) the files of a patch chain, from the named file down to its base, from a
+        /// source folder into a target folder; with checkIfTargetLinkExists a link already in the
+        /// target is not linked again, and with stopIfTargetLinkExists the walk ends there. A link
+        /// missing from the source makes the chain an orphan: nothing is imported, and with
+        /// deleteCorruptChains the chain's files are deleted from the source.
+        /// </summary>
+        /// <returns>True if the chain was an orphan.</returns>
+        private static bool ImportChain(string sourceDir, string targetDir, string fileName, List<byte[]> importedFileNameHashes,
+                        bool deleteCorruptChains, bool stopIfTargetLinkExists, bool checkIfTargetLinkExists)
+        {
+            var chain = new List<string>();
+            var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            for (string link = fileName; link != null && visited.Add(link); )
+            {
+                string source = Formatting.CombinePath(sourceDir, link);
+                if (!Storage.FileSystem.Exists(source))
+                {
+                    if (deleteCorruptChains)
+                    {
+                        DeleteFiles(sourceDir, visited.Where(name => name != link).Select(name => Storage.GetHashFromBucketFileName(name, true)));
+                    }
+
+                    return true;
+                }
+
+                if (checkIfTargetLinkExists && Storage.FileSystem.Exists(Formatting.CombinePath(targetDir, link)))
+                {
+                    if (stopIfTargetLinkExists)
+                    {
+                        break;
+                    }
+                }
+                else
+                {
+                    chain.Add(link);
+                }
+
+                link = GetPrePatchNameForFile(source);
+            }
+
+            foreach (string link in chain)
+            {
+                string target = Formatting.CombinePath(targetDir, link);
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target));
+                if (!Storage.FileSystem.CreateHardLink(Formatting.CombinePath(sourceDir, link), target))
+                {
+                    Storage.CopyFile(Formatting.CombinePath(sourceDir, link), target);
+                }
+
+                importedFileNameHashes?.Add(Storage.GetHashFromBucketFileName(link, true));
+            }
+
+            return false;
+        }
+
         private static void DeleteFiles(string directory, IEnumerable<byte[]> fileNameHashes)
         {
             foreach (var fileNameHash in fileNameHashes)

@@ -403,6 +403,14 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 			get { return string.Empty; }
 		}
 
+		/// <summary>Lets no other task run on the account beside this one, except the given kinds.</summary>
+		protected void ProhibitAllTasksExcept(params ActivityType[] allowed)
+		{
+			ProhibitedConcurrentTasks.Clear();
+			ProhibitedConcurrentTasks.AddRange(Enum.GetValues(typeof(ActivityType)).Cast<ActivityType>()
+				.Where(type => type != ActivityType.NotLoggedIn && type != ActivityType.Unknown && type != ActivityType.LoggedIn && !allowed.Contains(type)));
+		}
+
 		public List<ActivityType> ProhibitedConcurrentTasks
 		{
 			get
@@ -2160,7 +2168,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 			LogInfo(Properties.Resources.Completed_account_upgrade_continuing_with_x, GetTaskDescription());
 		}
 
-		protected void FillEventStats(SingleInstanceStorage.DataIndex dataIndex, BaseStatsEventArgs eventArgs)
+		protected void FillEventStats(SingleInstanceStorage.DataIndex dataIndex, BaseStatsEventArgs eventArgs = null)
 		{
 			int onDiskCount;
 			int onDiskCountAll;

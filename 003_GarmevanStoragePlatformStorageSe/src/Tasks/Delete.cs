@@ -22,6 +22,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
         public Delete(FileStream taskFile) : base(taskFile)
         {
             Init();
+            queued = true;
             DeleteReason = Conversion.ToEnum<DeleteReason>(taskParams.GetValueOrDefault(TaskParameterNames.DELETE_REASON, DeleteReason.FromBrowser.ToString()));
             hoursToKeep = taskParams.GetValueOrDefault(TaskParameterNames.HOURSTOKEEPDELETEDACCOUNTS, -1);
             DeleteImmediately = hoursToKeep == 0;
@@ -38,6 +39,9 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
         }
 
         private int hoursToKeep = -1;
+
+        /// <summary>True for a task from the queue, which also deletes the mirror's copy and cleans up shared data.</summary>
+        private readonly bool queued;
 
         private void Init()
         {
@@ -83,7 +87,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
                 MoveToDeleteFolder(accountDir, accountGuid);
             }
 
-            if (taskFile != null)
+            if (queued)
             {
                 QueueFollowUpTasks(accountGuid);
             }

@@ -20,6 +20,22 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
     {
         protected RollUpBase(FileStream taskFile) : base(taskFile)
         {
+            Init();
+        }
+
+        /// <summary>A roll-up of the account outside the task queue (as the roll-up of all accounts runs it).</summary>
+        protected RollUpBase(string accountGuid)
+        {
+            taskParams = new Dictionary<string, string> { { "AccountGuid", accountGuid } };
+            Init();
+            Initialise(accountGuid);
+        }
+
+        /// <summary>Gets whether the last run removed any backup.</summary>
+        public bool PerformedWork { get; private set; }
+
+        private void Init()
+        {
             activityType = ActivityType.RollUp;
             LogContext["color"] = Common.Globals.BaseSettings.RollupColor;
             if (SSGlobals.Settings.ProhibitConcurrentBackupsAndRollups)
@@ -46,6 +62,18 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
         }
 
         public override string GetTaskDescription() => Resources.RollingUp_x.FormatWith(GroupAccountName);
+
+        /// <summary>True when the policy no longer keeps some of the account's backups.</summary>
+        protected bool IsRollUpRequired(bool logDetails)
+        {
+            List<BackupInfo> toRemove = SelectBackupsToRemove(BackupInfo.GetBackups(BackupDir).OrderBy(backup => backup.Date).ToList());
+            if (logDetails)
+            {
+                LogTrace("{0} of the account's backups are past its policy", toRemove.Count);
+            }
+
+            return toRemove.Count > 0;
+        }
 
         /// <summary>The backups (oldest first) that the policy does not keep.</summary>
         protected abstract List<BackupInfo> SelectBackupsToRemove(List<BackupInfo> backups);
@@ -77,6 +105,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
             }
 
             int deleted;
+            PerformedWork = true;
             using (DataIndex dataIndex = GetValidDataIndex(GetType().Name))
             {
                 foreach (BackupInfo backup in toRemove)

@@ -557,6 +557,112 @@ CREATE TABLE IF NOT EXISTS `AccessRoleRight` (
   PRIMARY KEY (`AccessRoleId`, `Right`)
 ) DEFAULT CHARSET=utf8mb4;
 
+-- Kubernetes clusters and Salesforce environments whose backups the agents report (api/kubernetes, api/salesforce;
+-- SubSonic record classes in DataAccess/Records). A backup or restore is recorded once.
+CREATE TABLE IF NOT EXISTS `KubernetesCluster` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `InstallationId` VARCHAR(36) NOT NULL,
+  `Name` LONGTEXT,
+  `Deleted` TINYINT(1) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`Id`),
+  UNIQUE KEY `UX_KubernetesCluster_InstallationId` (`InstallationId`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `KubernetesClusterBackupSet` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `ClusterId` INT NOT NULL,
+  `BackupGroupId` INT NOT NULL,
+  `Deleted` TINYINT(1) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `KubernetesClusterBackupTrace` (
+  `Id` BIGINT NOT NULL AUTO_INCREMENT,
+  `LogDateTime` DATETIME NOT NULL,
+  `ClusterId` INT NOT NULL,
+  `BackupAccountId` INT NOT NULL,
+  `BackupDate` DATETIME NOT NULL,
+  `KubernetesVersion` LONGTEXT,
+  `NodeCount` INT NOT NULL,
+  `Status` INT NOT NULL,
+  `StatusMessage` LONGTEXT,
+  `Duration` BIGINT NOT NULL,
+  `BackupSize` BIGINT NOT NULL,
+  `BackupHasErrors` TINYINT(1) NOT NULL,
+  `BackupHasWarnings` TINYINT(1) NOT NULL,
+  PRIMARY KEY (`Id`),
+  UNIQUE KEY `UX_KubernetesClusterBackupTrace` (`ClusterId`, `BackupAccountId`, `BackupDate`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `KubernetesClusterRestoreTrace` (
+  `Id` BIGINT NOT NULL AUTO_INCREMENT,
+  `LogDateTime` DATETIME NOT NULL,
+  `ClusterId` INT NOT NULL,
+  `BackupAccountId` INT NOT NULL,
+  `RestoreDate` DATETIME NOT NULL,
+  `BackupDate` DATETIME NOT NULL,
+  `Status` INT NOT NULL,
+  `StatusMessage` LONGTEXT,
+  `Duration` BIGINT NOT NULL,
+  `RestoreSize` BIGINT NOT NULL,
+  `RestoreHasErrors` TINYINT(1) NOT NULL,
+  `RestoreHasWarnings` TINYINT(1) NOT NULL,
+  PRIMARY KEY (`Id`),
+  UNIQUE KEY `UX_KubernetesClusterRestoreTrace` (`ClusterId`, `BackupAccountId`, `RestoreDate`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `SalesforceEnvironment` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `BackupGroupId` INT NOT NULL,
+  `OrganizationId` LONGTEXT,
+  `EnvironmentType` INT NOT NULL,
+  `Deleted` TINYINT(1) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `SalesforceEnvironmentBackupTrace` (
+  `Id` BIGINT NOT NULL AUTO_INCREMENT,
+  `LogDateTime` DATETIME NOT NULL,
+  `EnvironmentId` INT NOT NULL,
+  `BackupAccountId` INT NOT NULL,
+  `BackupDate` DATETIME NOT NULL,
+  `SelectedObjectCount` INT NOT NULL,
+  `ProtectedObjectCount` INT NOT NULL,
+  `UserCount` INT NOT NULL,
+  `Status` INT NOT NULL,
+  `StatusMessage` LONGTEXT,
+  `Duration` BIGINT NOT NULL,
+  PRIMARY KEY (`Id`),
+  UNIQUE KEY `UX_SalesforceEnvironmentBackupTrace` (`EnvironmentId`, `BackupAccountId`, `BackupDate`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `SalesforceEnvironmentRestoreTrace` (
+  `Id` BIGINT NOT NULL AUTO_INCREMENT,
+  `LogDateTime` DATETIME NOT NULL,
+  `EnvironmentId` INT NOT NULL,
+  `BackupAccountId` INT NOT NULL,
+  `RestoreDate` DATETIME NOT NULL,
+  `BackupDate` DATETIME NOT NULL,
+  `Status` INT NOT NULL,
+  `StatusMessage` LONGTEXT,
+  `Duration` BIGINT NOT NULL,
+  PRIMARY KEY (`Id`),
+  UNIQUE KEY `UX_SalesforceEnvironmentRestoreTrace` (`EnvironmentId`, `BackupAccountId`, `RestoreDate`)
+) DEFAULT CHARSET=utf8mb4;
+
+-- Settings (XML) that the account server hands to the servers of a type, region, pool or one server
+-- (api/system/serversettings; SubSonic record class BackupServerSetting).
+CREATE TABLE IF NOT EXISTS `BackupServerSetting` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `Name` LONGTEXT,
+  `ServerTypeId` INT NOT NULL,
+  `RegionId` INT,
+  `StoragePoolId` INT,
+  `ServerId` INT,
+  `Xml` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
 -- Views. BackupGroupTree pairs every group (RootId) with itself and each group beneath it; GetChildGroupsFunc and
 -- BackupGroupByAdminUser read it.
 CREATE OR REPLACE VIEW `BackupGroupTree` AS

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Garmevan.StoragePlatform.Indexing;
+using Garmevan.StoragePlatform.Indexing.Gen3;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3

@@ -11,6 +11,12 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3
         {
         }
 
+        public RollUp(string accountGuid) : base(accountGuid)
+        {
+        }
+
+        public bool CheckIfRollUpIsRequired(bool logDetails) => IsRollUpRequired(logDetails);
+
         protected override List<BackupInfo> SelectBackupsToRemove(List<BackupInfo> backups) => SelectByRollupWindow(backups);
 
         protected override IEnumerable<LogicalFileEntry> GetFileEntries(BackupInfo backup) => IntegrityCheck.ReadFileEntries(backup, dataKey);

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Garmevan.StoragePlatform.Indexing;
 using Garmevan.StoragePlatform.StorageServer.Retention;
 using Garmevan.StoragePlatform.StorageServer.Retention.Digesters;
@@ -17,6 +18,12 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3
         public RollUp2(FileStream taskFile) : base(taskFile)
         {
         }
+
+        public RollUp2(string accountGuid) : base(accountGuid)
+        {
+        }
+
+        public Task<bool> CheckIfRollUpIsRequired(bool logDetails) => Task.Run(() => IsRollUpRequired(logDetails));
 
         protected override List<BackupInfo> SelectBackupsToRemove(List<BackupInfo> backups)
         {

@@ -5,6 +5,7 @@ using System.Linq;
 
 using Garmevan.StoragePlatform.Common.Exceptions;
 using Garmevan.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 using Garmevan.StoragePlatform.Indexing.Gen3;
 using Garmevan.StoragePlatform.StorageServer.Exceptions;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;

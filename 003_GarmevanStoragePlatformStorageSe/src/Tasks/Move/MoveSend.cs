@@ -45,6 +45,9 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Move
 
         public long TotalSize { get; set; }
 
+        /// <summary>Gets or sets the callback that gives the throttle of the transfer its limit in bytes per second (set for mirror copies).</summary>
+        public Func<ThrottleStream, int> OnGetNewMaxBytesPerSecond { get; set; }
+
         protected virtual void InitParams()
         {
             LogContext["color"] = Globals.BaseSettings.MoveColor;
@@ -132,6 +135,11 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Move
             Stream stream = null;
             using (ITransaction transaction = dataService.SaveAccountFiles(ref stream))
             {
+                if (OnGetNewMaxBytesPerSecond != null)
+                {
+                    stream = new ThrottleStream(OnGetNewMaxBytesPerSecond, stream, true);
+                }
+
                 var header = new Dictionary<string, string>
                 {
                     { "AccountGuid", AccountGuid },

@@ -292,7 +292,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
                 BytesSentPerSec = (BytesPerSec == 0 ? (long)(dataPosition / seconds) : BytesPerSec),
                 ClientAddress = "TaskFile restore to " + target,
                 FilesSending = filessent,
-                RestoreType = RestoreType.Alternate,
+                RestoreType = (int)RestoreType.Alternate,
                 RestoreCompleted = isTaskDone,
                 SizeSending = dataPosition,
                 Duration = (TaskStartTime is DateTime startTime1) ? (DateTime.UtcNow - startTime1) : (TimeSpan?)null

@@ -11,6 +11,7 @@ using Garmevan.StoragePlatform.Common.BackupClient;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
 using Garmevan.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 using Garmevan.StoragePlatform.Indexing.Gen3;
 using Garmevan.StoragePlatform.Indexing.Payload;
 using Garmevan.StoragePlatform.StorageServer.Properties;

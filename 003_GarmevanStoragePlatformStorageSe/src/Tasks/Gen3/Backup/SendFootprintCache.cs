@@ -6,6 +6,7 @@ using System.Linq;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 using Garmevan.StoragePlatform.Indexing.Gen3;
 using Garmevan.StoragePlatform.StorageServer.Properties;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;

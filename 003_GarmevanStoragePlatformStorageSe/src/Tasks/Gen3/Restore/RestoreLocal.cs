@@ -152,7 +152,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Restore
                 GroupId = accountSettings?.GroupId,
                 ClientAddress = "TaskFile restore to " + target,
                 FilesSending = filesRestored,
-                RestoreType = RestoreType.Alternate,
+                RestoreType = (int)RestoreType.Alternate,
                 RestoreCompleted = true,
                 SizeSending = dataPosition,
                 Duration = TaskStartTime is DateTime start ? DateTime.UtcNow - start : (TimeSpan?)null

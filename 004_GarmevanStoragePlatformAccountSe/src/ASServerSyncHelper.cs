@@ -1,0 +1,73 @@
+using System;
+using System.Globalization;
+using System.Linq;
+
+using Garmevan.StoragePlatform.AccountServer.Interfaces;
+using Garmevan.StoragePlatform.AccountServer.Models;
+using Garmevan.StoragePlatform.Common;
+using Garmevan.StoragePlatform.Common.Enums;
+using Garmevan.StoragePlatform.Common.Sys.Server;
+
+using NLog;
+
+using Renvinex.Utilities.Cryptography;
+
+namespace Garmevan.StoragePlatform.AccountServer
+{
+    /// <summary>
+    /// Brings the storage servers in line with the database. A password change leaves the password that a server still
+    /// has in BackupServer.OldPassword (encrypted with the activation key); the server is then logged on to with it and
+    /// told the new one, and OldPassword is cleared. A server that cannot be reached keeps OldPassword for the next sync.
+    /// </summary>
+    public class ASServerSyncHelper : IASServerSyncHelper
+    {
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+
+        private readonly StoragePlatformEntities db;
+        private readonly ISPProxyFactory proxyFactory;
+
+        /// <summary>Creates the helper over the database and the proxies to the servers.</summary>
+        public ASServerSyncHelper(StoragePlatformEntities db, ISPProxyFactory proxyFactory)
+        {
+            this.db = db;
+            this.proxyFactory = proxyFactory;
+        }
+
+        /// <inheritdoc />
+        public void SyncAdminPasswords()
+        {
+            var activationKey = ASGlobals.Settings.ActivationKey;
+            var storageServer = (int)PresetServerType.StorageServer;
+            var servers = (from s in db.BackupServer
+                           join p in db.StoragePool on s.StoragePoolId equals p.Id into pools
+                           from p in pools.DefaultIfEmpty()
+                           where !s.Deleted && s.ServerTypeId == storageServer && s.OldPassword != null
+                           select new { Server = s, PoolPassword = p.Password }).ToList();
+            foreach (var entry in servers)
+            {
+                var server = entry.Server;
+                var ipPort = server.IP + ":" + server.Port.ToString(CultureInfo.InvariantCulture);
+                try
+                {
+                    var newPassword = entry.PoolPassword == null ? ASGlobals.Settings.AdminPass : entry.PoolPassword.DecryptWithAesCBC(activationKey);
+                    using (var proxy = proxyFactory.GetProxy<ICommonServerService>(ipPort, "admin", server.OldPassword.DecryptWithAesCBC(activationKey), true))
+                    {
+                        if (!proxy.ChangeAdminPassword(newPassword))
+                        {
+                            logger.Warn("The StorageServer at {0} refused the new admin password", ipPort);
+                            continue;
+                        }
+                    }
+
+                    server.OldPassword = null;
+                    db.SaveChanges();
+                    logger.Info("Admin password of the StorageServer at {0} changed", ipPort);
+                }
+                catch (Exception e)
+                {
+                    logger.Warn(e, "The admin password of the StorageServer at {0} could not be changed: {1}", ipPort, e.Message);
+                }
+            }
+        }
+    }
+}

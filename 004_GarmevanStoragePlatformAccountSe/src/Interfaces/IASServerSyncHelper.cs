@@ -1,0 +1,12 @@
+namespace Garmevan.StoragePlatform.AccountServer.Interfaces
+{
+    /// <summary>Brings the storage servers in line with what the account server's database holds for them.</summary>
+    public interface IASServerSyncHelper
+    {
+        /// <summary>
+        /// Sets the admin password of each storage server whose password changed (BackupServer.OldPassword set) to the
+        /// password of its storage pool, or the account server's admin password when the pool has none.
+        /// </summary>
+        void SyncAdminPasswords();
+    }
+}
