@@ -944,7 +944,7 @@ namespace Garmevan.StoragePlatform.StorageServer
 						break;
 
 					case StorageServerTasks.AnalyseData:
-						RunTaskAsync(new AnalyseData(taskFile));
+						RunTaskAsync(new AnalyseIndexes(taskFile));
 						break;
 
 					case StorageServerTasks.Mirror:
@@ -1301,7 +1301,7 @@ namespace Garmevan.StoragePlatform.StorageServer
 							if (ex is OutOfMemoryException)
 							{
 								Renvinex.Utilities.GCUtils.BufferManager.Clear();
-								Renvinex.Utilities.GCUtils.CollectAndCompactLoh();
+								Renvinex.Utilities.GCUtils.BufferManager.CollectAndCompactLoh();
 							}
 							booTask.AmbientException = ex;
 						}

@@ -14,7 +14,7 @@ namespace Garmevan.StoragePlatform.Indexing
     /// <summary>
     /// High-level information about a backup.
     /// </summary>
-    public class BackupInfo : EntityInfoBase<BackupInfo>, IBackupInfo
+    public class BackupInfo : EntityInfoBase<BackupInfo>, IBackupInfo, IRestorePoint
     {
         /// <summary>
         /// This is the fixed-width date stem of Gen2 file names and is also used by FileName, so
@@ -403,6 +403,12 @@ namespace Garmevan.StoragePlatform.Indexing
         public bool ToHsm { get; set; }
 
         /// <summary>
+        /// Time zone (IANA id) in which the retention engine counts this backup's days and months.
+        /// </summary>
+        [XmlIgnore]
+        public string IanaTimeZoneId { get; set; } = "UTC";
+
+        /// <summary>
         /// Provides the backup folder's mount point indexes.
         /// </summary>
         /// <param name="includeToAddIndexes">Include all .ToAdd mount point indexes.</param>
@@ -470,9 +476,18 @@ namespace Garmevan.StoragePlatform.Indexing
         /// <param name="includePendingIndexes"></param>
         /// <param name="includeAddedIndexes"></param>
         /// <param name="includeLegacyIndexes"></param>
+        /// <param name="includeRollups">False leaves rollups out.</param>
+        /// <param name="showOldFormatBackups">Also lists legacy (.dat) indexes, as includeLegacyIndexes does.</param>
+        /// <param name="showFailedBackups">Also lists backup folders that hold no layout file.</param>
+        /// <param name="showTransferPending">False leaves out backups whose data transfer is pending.</param>
+        /// <param name="showFinalizePending">False leaves out backups whose finalisation is pending.</param>
         /// <returns></returns>
-        public static List<BackupInfo> GetBackups(string backupsDir, Guid? backupSet = null, bool includePendingIndexes = false, bool includeAddedIndexes = false, bool includeLegacyIndexes = false, bool mustContainLayoutFile = true, bool includeArchives = false)
+        public static List<BackupInfo> GetBackups(string backupsDir, Guid? backupSet = null, bool includePendingIndexes = false, bool includeAddedIndexes = false, bool includeLegacyIndexes = false, bool mustContainLayoutFile = true, bool includeArchives = false,
+            bool includeRollups = true, bool showOldFormatBackups = false, bool showFailedBackups = false, bool showTransferPending = true, bool showFinalizePending = true)
         {
+            includeLegacyIndexes |= showOldFormatBackups;
+            mustContainLayoutFile &= !showFailedBackups;
+
             var list = new List<BackupInfo>();
 
             if (!Directory.Exists(backupsDir))
@@ -532,6 +547,12 @@ namespace Garmevan.StoragePlatform.Indexing
                         // included.
                         if (!Comparison.SameText(altExtension, ".index")) { if (!includeLegacyIndexes || !Comparison.SameText(altExtension, ".dat")) { continue; } }
                     }
+
+                    if (!includeRollups && info.IsRollup)
+                        continue;
+
+                    if (info.IsGen3 && ((!showTransferPending && info.IsTransferPending) || (!showFinalizePending && info.IsFinalizePending)))
+                        continue;
 
                     if (backupSet != null)
                     {

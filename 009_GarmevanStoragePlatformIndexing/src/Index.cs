@@ -537,6 +537,15 @@ namespace Garmevan.StoragePlatform.Indexing
             }
         }
 
+        /// <summary>
+        /// The entries of a client index stream that has no backup layout (a single-mount or older
+        /// index), as an index file under a Backups folder is read.
+        /// </summary>
+        public static IEnumerable<IndexMetaEntry> GetEntriesFromClientStream(Stream stream)
+        {
+            return GetEntriesFromClientStream(stream, (BackupLayout)null, Guid.Empty);
+        }
+
         public static IEnumerable<IndexMetaEntry> GetEntriesFromClientStream(Stream stream, BackupLayout layout, string indexId, List<byte[]> errorList = null, bool needPathHash = true, bool needPathData = false, bool needExtraData = false, Func<IndexMetaEntry, bool> selector = null, bool includeNodeEnds = false)
         {
             Guid indexGuid;

@@ -48,7 +48,7 @@ namespace Garmevan.StoragePlatform.Indexing
                         int refId = stream.ReadInt32(scratchBuffer);
                         if (!cachedMapEntries.TryGetValue(refId, out var shared))
                             throw new InvalidDataException("Unknown index map reference: " + refId);
-                        Add(new IndexMapEntry(mapKeys, keyIndex) { Data = shared.Data });
+                        Add(new IndexMapEntry(mapKeys, keyIndex) { Data = shared.Data, readReferenceIndex = refId });
                         break;
                     }
                     default:
@@ -192,6 +192,19 @@ namespace Garmevan.StoragePlatform.Indexing
         public int DataLength { get; set; }
 
         /// <summary>
+        /// True when the value is a reference to a value shared by another entry (read as one, or
+        /// to be written as one).
+        /// </summary>
+        public bool IsReferenceEntry => readReferenceIndex != 0 || (Shared != null && Shared != this);
+
+        /// <summary>
+        /// The reference id of the shared value this entry refers to; 0 for a value of its own.
+        /// </summary>
+        public int ReferenceIndex => readReferenceIndex != 0 ? readReferenceIndex : (IsReferenceEntry ? Shared.RefId : 0);
+
+        internal int readReferenceIndex;
+
+        /// <summary>
         /// The entry that holds the reference id of a shared value, or null for a value of its own.
         /// </summary>
         internal IndexMapEntry Shared { get; private set; }
@@ -210,6 +223,12 @@ namespace Garmevan.StoragePlatform.Indexing
         }
 
         public string Name { get; }
+
+        /// <summary>
+        /// True for a key whose equal values are stored once and referenced afterwards (the
+        /// security descriptor).
+        /// </summary>
+        public bool Deduplicate => Name == "WIN32_SECURITY_DESCRIPTOR";
 
         public override string ToString() => Name;
     }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 
 using Garmevan.StoragePlatform.AccountServer.Interfaces;
+using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Interface;
@@ -21,7 +22,8 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
     /// the task queue, and the manager then runs the queue (ASTaskManager). The container holds the registrations of
     /// AddAccountServerServices (001) that these classes use.
     /// </summary>
-    public class ASManagerTests
+    [Collection("Task queue")]
+    public class ASManagerTests : DatabaseTestBase
     {
         private static ServiceProvider BuildContainer()
         {
@@ -40,6 +42,8 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
             services.AddScoped<ISPSettingsHelper, ASSettingsHelper>();
             services.AddScoped<IDBManager, DBManager>();
             services.AddSingleton<ISPServiceApiFactory>(s => SPServiceApiFactory.Instance);
+            services.AddScoped<StoragePlatformEntities>();
+            services.AddSingleton<ILegacyMapper>(s => LegacyMapper.Instance);
             services.AddScoped<IASTaskManager, ASTaskManager>();
             return services.BuildServiceProvider();
         }
@@ -47,6 +51,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
         [Fact]
         public void StartsAndItsTimerRunsTheHousekeepingTick()
         {
+            FirstStart();
             SettingsManager.SettingsFolder = Path.Combine(Path.GetTempPath(), "sp-as-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(SettingsManager.SettingsFolder);
             ASGlobals.Settings.AllowProtectedSet = true;

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using Garmevan.StoragePlatform.Common.Enums;
-using Garmevan.StoragePlatform.StorageServer.Enums;
-using Garmevan.StoragePlatform.StorageServer.Tasks;
 using Xunit;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tests
@@ -11,23 +8,19 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
     public class DiskFootprintTests
     {
         [Fact]
-        public void EveryAccountGetsItsFootprintCalculationQueued()
+        public void FootprintIsQueuedInEachAccountAndTheAccountTaskControllerWritesIt()
         {
-            var (first, _) = AccountTests.CreateAccount("footprint key 1");
-            var (second, _) = AccountTests.CreateAccount("footprint key 2");
+            var (accountGuid, _) = AccountTests.CreateAccount("footprint key 1");
+            string accountDir = SSFactory.Instance.CreateAccountManager().GetAccountDirectory(accountGuid);
+            File.WriteAllBytes(Path.Combine(accountDir, "payload.bin"), new byte[12345]);
 
-            using (FileStream taskFile = MoveTests.QueueTaskFile(StorageServerTasks.CalcDiskFootprint, new Dictionary<string, string>()))
-            using (var task = new CalcDiskFootprint(taskFile))
-            {
-                task.Execute();
-                Assert.True(task.IsTaskDone);
-            }
+            Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.CalcDiskFootprint, null, new Dictionary<string, string>()));
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(accountDir, "TaskQueue")));
 
-            foreach (string accountGuid in new[] { first, second })
-            {
-                string queue = Path.Combine(SSFactory.Instance.CreateAccountManager().GetAccountDirectory(accountGuid), "TaskQueue");
-                Assert.Contains(Directory.GetFiles(queue), file => file.EndsWith("." + AccountTask.CalcOnDiskFootprint));
-            }
+            Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.AccountTaskController, null, new Dictionary<string, string>()));
+            Assert.Empty(Directory.GetFiles(Path.Combine(accountDir, "TaskQueue")));
+            var settings = LocalSettings.GetOrCreate(Path.Combine(accountDir, "LocalSettings.txt"), accountGuid);
+            Assert.True(settings.OnDiskFootprint >= 12345);
         }
     }
 }

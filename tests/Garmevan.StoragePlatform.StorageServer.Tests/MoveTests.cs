@@ -5,22 +5,12 @@ using System.Linq;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.StorageServer.Interface;
-using Garmevan.StoragePlatform.StorageServer.Tasks.Move;
 using Xunit;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tests
 {
     public class MoveTests
     {
-        /// <summary>Queues a task file as the server does and opens it as the task manager hands it to the task.</summary>
-        internal static FileStream QueueTaskFile(StorageServerTasks task, Dictionary<string, string> args)
-        {
-            Guid taskId = new SPTaskManager(null).QueueTask(task, args);
-            string taskPath = Directory.GetFiles(SSGlobals.Settings.TaskQueuePath)
-                .Single(file => File.ReadAllText(file).Contains(taskId.ToString()));
-            return new FileStream(taskPath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
-        }
-
         [Fact]
         public void AccountMovesToTheOtherVolumeWithItsData()
         {
@@ -34,13 +24,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
             File.WriteAllBytes(Path.Combine(source, relativeDataFile), content);
             string targetVolume = source.StartsWith(ServerFixture.Volume1) ? ServerFixture.Volume2 : ServerFixture.Volume1;
 
-            using (FileStream taskFile = QueueTaskFile(StorageServerTasks.AccountMove,
-                       new Dictionary<string, string> { { "AccountGuid", accountGuid }, { "StorageVolume", targetVolume } }))
-            using (var task = new MoveToVolume(taskFile))
-            {
-                task.Execute();
-                Assert.True(task.IsTaskDone);
-            }
+            Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.AccountMove, accountGuid,
+                new Dictionary<string, string> { { "StorageVolume", targetVolume } }));
 
             string target = Path.Combine(targetVolume, accountGuid);
             Assert.Equal(content, File.ReadAllBytes(Path.Combine(target, relativeDataFile)));
@@ -55,13 +40,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
             var (accountGuid, _) = AccountTests.CreateAccount("move key 2");
             string source = SSFactory.Instance.CreateAccountManager().GetAccountDirectory(accountGuid);
 
-            using (FileStream taskFile = QueueTaskFile(StorageServerTasks.AccountMove,
-                       new Dictionary<string, string> { { "AccountGuid", accountGuid }, { "StorageVolume", Path.Combine(ServerFixture.Root, "NotAVolume") } }))
-            using (var task = new MoveToVolume(taskFile))
-            {
-                task.Execute();
-                Assert.True(task.IsTaskDone);
-            }
+            ServerFixture.RunQueuedTask(StorageServerTasks.AccountMove, accountGuid,
+                new Dictionary<string, string> { { "StorageVolume", Path.Combine(ServerFixture.Root, "NotAVolume") } });
 
             Assert.True(File.Exists(Path.Combine(source, "Settings.txt")));
         }

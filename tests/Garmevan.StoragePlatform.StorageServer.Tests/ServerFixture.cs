@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Garmevan.StoragePlatform.Common;
+using Garmevan.StoragePlatform.Common.Enums;
+using Garmevan.StoragePlatform.StorageServer.Interface;
 using Renvinex.Utilities.Settings;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tests
@@ -44,6 +48,29 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
                     return root;
                 }
             }
+        }
+
+        /// <summary>
+        /// Queues a task as the server's jobs do and runs the task queue as the service does, until
+        /// the task has finished; returns its final status.
+        /// </summary>
+        public static Common.Enums.TaskStatus RunQueuedTask(StorageServerTasks task, string accountGuid, Dictionary<string, string> args)
+        {
+            _ = Root;
+            var taskManager = SSFactory.Instance.CreateTaskManager<ISSTaskManager>();
+            Guid taskId = taskManager.QueueTask(task, accountGuid, args);
+            DateTime deadline = DateTime.UtcNow.AddMinutes(1);
+            while (DateTime.UtcNow < deadline)
+            {
+                taskManager.CheckTaskQueue<StorageServerTasks>(CancellationToken.None);
+                var info = taskManager.GetTask<StorageServerTasks>(taskId);
+                if (info != null && (info.Status == Common.Enums.TaskStatus.Completed || info.Status == Common.Enums.TaskStatus.Failed))
+                {
+                    return info.Status;
+                }
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("Task " + task + " did not finish");
         }
 
         public static string Volume1 => Path.Combine(Root, "Volume1");

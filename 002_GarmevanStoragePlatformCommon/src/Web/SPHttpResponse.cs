@@ -72,6 +72,47 @@ namespace Garmevan.StoragePlatform.Common.Web
 
         public bool HeadersWritten => headersWritten;
 
+        /// <summary>The connection's own stream, under any content encoding.</summary>
+        public Stream DirectStream => networkStream;
+
+        /// <summary>
+        /// True when the response switches the connection to another protocol: the headers say
+        /// "Connection: Upgrade" and the connection stays open past them.
+        /// </summary>
+        public bool Upgrade { get; set; }
+
+        /// <summary>
+        /// Writes the interim "100 Continue" response where the request expects one, so the client
+        /// goes on to send its body.
+        /// </summary>
+        public void Write100ContinueIfExpected()
+        {
+            if (continueWritten || headersWritten || Request == null ||
+                !Request.RequestHeaders.TryGetValue("Expect", out var expect) ||
+                !expect.Trim().Equals("100-continue", StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+
+            continueWritten = true;
+            byte[] bytes = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
+            networkStream.Write(bytes, 0, bytes.Length);
+            networkStream.Flush();
+        }
+
+        /// <summary>
+        /// Writes the status line and headers to the stream now, with <see cref="ContentLength"/> as
+        /// the length; the response is then sent.
+        /// </summary>
+        public void WriteHeaders(Stream stream)
+        {
+            ContentAlreadyWritten = true;
+            WriteHeaders(stream, ContentLength);
+            stream.Flush();
+        }
+
+        private bool continueWritten;
+
         /// <summary>True when the accepted type asks for neither JSON nor text.</summary>
         public bool WillSerializeAsXml(string accept)
         {
@@ -187,6 +228,11 @@ namespace Garmevan.StoragePlatform.Common.Web
 
         private void WriteHeaders(long length)
         {
+            WriteHeaders(networkStream, length);
+        }
+
+        private void WriteHeaders(Stream target, long length)
+        {
             if (headersWritten)
             {
                 return;
@@ -200,7 +246,7 @@ namespace Garmevan.StoragePlatform.Common.Web
                 StatusCode = status;
             }
 
-            if (length == long.MaxValue || length < 0)
+            if (!Upgrade && (length == long.MaxValue || length < 0))
             {
                 // With no length the body ends when the connection closes.
                 KeepAlive = false;
@@ -250,9 +296,9 @@ namespace Garmevan.StoragePlatform.Common.Web
                 header.Append(pair.Key).Append(": ").Append(pair.Value).Append("\r\n");
             }
 
-            header.Append("Connection: ").Append(KeepAlive ? "Keep-Alive" : "close").Append("\r\n\r\n");
+            header.Append("Connection: ").Append(Upgrade ? "Upgrade" : KeepAlive ? "Keep-Alive" : "close").Append("\r\n\r\n");
             byte[] bytes = Encoding.UTF8.GetBytes(header.ToString());
-            networkStream.Write(bytes, 0, bytes.Length);
+            target.Write(bytes, 0, bytes.Length);
         }
 
         /// <summary>A status text fits on the status line: line ends become spaces.</summary>

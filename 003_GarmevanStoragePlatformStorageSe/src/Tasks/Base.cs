@@ -1930,6 +1930,41 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 			FilterFilesFromClientIndexes(filesToFilter, BackupInfo.GetBackups(BackupDir, showOldFormatBackups: true));
 		}
 
+		/// <summary>
+		/// Hides the files with the given thumbprints from the clients' view of the backups: the
+		/// path hashes of their entries go into the ".filter" list beside each backup index,
+		/// which the index readers skip.
+		/// </summary>
+		protected void FilterFilesFromClientIndexes(List<Thumbprint> filesToFilter, List<BackupInfo> backups)
+		{
+			var thumbprints = new HashSet<Thumbprint>(filesToFilter);
+			foreach (BackupInfo backup in backups)
+			{
+				string indexPath = Formatting.CombinePath(BackupDir, backup.FileName);
+				var filtered = new HashList();
+				string filterPath = Path.ChangeExtension(indexPath, ".filter");
+				if (File.Exists(filterPath))
+				{
+					filtered.LoadFromFile(filterPath);
+				}
+
+				int count = filtered.Count;
+				foreach (IndexMetaEntry metaEntry in Index.GetEntriesFromClientIndex(indexPath, dataKey))
+				{
+					if (metaEntry.Entry is LogicalFileEntry fileEntry && thumbprints.Contains(fileEntry.Thumbprint))
+					{
+						filtered.Add(fileEntry.PathHash);
+					}
+				}
+
+				if (filtered.Count > count)
+				{
+					filtered.SaveToFile(filterPath);
+					LogInfo(Properties.Resources.Filtered_x_from_backup_index, (filtered.Count - count).QuantStr(Properties.Resources.file));
+				}
+			}
+		}
+
 		protected bool QueueIntegrityCheck(bool checkCrcs, bool checkPatches, bool fixErrors, string singleBackup,
 			NLog.LogLevel logLevelForException, string initiatedBy)
 		{

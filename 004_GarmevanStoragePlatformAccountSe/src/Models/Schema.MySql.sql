@@ -16,6 +16,7 @@ CREATE TABLE IF NOT EXISTS `BackupAccount` (
   `CreatedOn` DATETIME NOT NULL,
   `ModifiedOn` DATETIME,
   `FixedKey` LONGTEXT,
+  `PasswordHash` LONGTEXT,
   PRIMARY KEY (`Id`)
 ) DEFAULT CHARSET=utf8mb4;
 
@@ -759,7 +760,8 @@ LEFT JOIN StoragePool sp ON sp.Id = g.StoragePoolId;
 CREATE OR REPLACE VIEW `BackupAccountInfo` AS
 SELECT a.Id, a.Guid, a.AccountName, a.BackupGroupId, g.Name AS BackupGroup, a.BackupServerId,
        s.ServerGuid AS StorageServerGuid, s.IP AS StorageServer, s.Port AS StorageServerPort,
-       a.AutoUpdate, a.Generation, a.ClientLastIP, a.Disabled, a.Deleted, a.CreatedOn
+       a.AutoUpdate, a.Generation, a.ClientLastIP, a.Disabled, a.Deleted, a.CreatedOn,
+       a.FixedKey, a.PasswordHash, g.AdvertURL
 FROM BackupAccount a
 JOIN BackupGroup g ON g.Id = a.BackupGroupId
 LEFT JOIN BackupServer s ON s.Id = a.BackupServerId;

@@ -23,6 +23,12 @@ namespace Garmevan.StoragePlatform.AccountServer.Properties
         /// <summary>Looks up a localized string similar to OTP is not valid.</summary>
         public static string OTP_is_not_valid => ResourceManager.GetString("OTP_is_not_valid", Culture);
 
+        /// <summary>Looks up a localized string similar to POST BODY is required.</summary>
+        public static string POST_body_is_required => ResourceManager.GetString("POST_body_is_required", Culture);
+
+        /// <summary>Looks up a localized string similar to One-time password transaction ID is required.</summary>
+        public static string Transaction_ID_is_required => ResourceManager.GetString("Transaction_ID_is_required", Culture);
+
         /// <summary>Looks up a localized string similar to Only Backup Groups can be obtained through this API.</summary>
         public static string Only_Backup_Groups_can_be_obtained_through_this_API => ResourceManager.GetString("Only_Backup_Groups_can_be_obtained_through_this_API", Culture);
 

@@ -46,6 +46,14 @@ namespace Garmevan.StoragePlatform.Indexing.Payload
 		}
 
 		/// <summary>
+		/// Constructor of a full (not patched) data payload entry of a file that is not a small file.
+		/// </summary>
+		public DataPayloadEntry(byte[] key, Stream stream, int itemId, PayloadEntryType type)
+			: this(key, stream, itemId, type, false, Thumbprint.Empty)
+		{
+		}
+
+		/// <summary>
 		/// Gets a boolean indicating whether or not this object is a small file.
 		/// </summary>
 		public bool IsSmallFile { get; }

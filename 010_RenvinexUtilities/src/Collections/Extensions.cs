@@ -78,9 +78,10 @@ namespace Renvinex.Utilities.Collections
 
         /// <summary>
         /// Calls the action with the first and last value of each run of consecutive values (the
-        /// values in ascending order), e.g. (3,3), (5,8), (12,12) for 3, 5, 6, 7, 8, 12.
+        /// values in ascending order), e.g. (3,3), (5,8), (12,12) for 3, 5, 6, 7, 8, 12. The runs
+        /// stop once onRange answers false.
         /// </summary>
-        public static void ToRange(this IEnumerable<int> values, Action<int, int> onRange)
+        public static void ToRange(this IEnumerable<int> values, Func<int, int, bool> onRange)
         {
             bool any = false;
             int begin = 0, end = 0;
@@ -91,9 +92,9 @@ namespace Renvinex.Utilities.Collections
                     end = Math.Max(end, value);
                     continue;
                 }
-                if (any)
+                if (any && !onRange(begin, end))
                 {
-                    onRange(begin, end);
+                    return;
                 }
                 begin = end = value;
                 any = true;
@@ -101,6 +102,18 @@ namespace Renvinex.Utilities.Collections
             if (any)
             {
                 onRange(begin, end);
+            }
+        }
+
+        /// <summary>
+        /// The same sequence, calling the action on each item as it is enumerated.
+        /// </summary>
+        public static IEnumerable<T> ForEachInline<T>(this IEnumerable<T> source, Action<T> action)
+        {
+            foreach (T item in source)
+            {
+                action(item);
+                yield return item;
             }
         }
 

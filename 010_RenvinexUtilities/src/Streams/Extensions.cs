@@ -64,6 +64,29 @@ namespace Renvinex.Utilities.Streams
         }
 
         /// <summary>
+        /// Copies at most length bytes of this stream into another stream; the copy ends earlier at
+        /// the end of the input, so long.MaxValue copies the rest of the input.
+        /// </summary>
+        /// <returns>The output stream.</returns>
+        public static T CopyTo<T>(this Stream input, T output, long length)
+            where T : Stream
+        {
+            byte[] buffer = GCUtils.BufferManager.TakeBuffer(64 * 1024);
+            try
+            {
+                for (long lengthToRead = length; lengthToRead > 0 && input.Read(buffer, 0, (int)Math.Min(buffer.Length, lengthToRead)) is int bytesRead && bytesRead > 0; lengthToRead -= bytesRead)
+                {
+                    output.Write(buffer, 0, bytesRead);
+                }
+            }
+            finally
+            {
+                GCUtils.BufferManager.ReturnBuffer(buffer);
+            }
+            return output;
+        }
+
+        /// <summary>
         /// Copies the contents of this stream into another stream, using a provided buffer.
         /// Progress will be reported via a callback at regular intervals.
         /// </summary>

@@ -4,7 +4,6 @@ using System.Linq;
 using Garmevan.StoragePlatform.AccountServer.DataAccess;
 using Garmevan.StoragePlatform.AccountServer.DataTransferObjects;
 using Garmevan.StoragePlatform.AccountServer.Models.DbAccess;
-using Garmevan.StoragePlatform.ReportServer.DataAccess;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNet.OData.Query;

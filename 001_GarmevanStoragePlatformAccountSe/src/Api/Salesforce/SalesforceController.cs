@@ -6,7 +6,6 @@ using Garmevan.StoragePlatform.AccountServer.DataAccess;
 using Garmevan.StoragePlatform.AccountServer.DataTransferObjects;
 using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.AccountServer.Models.DbAccess;
-using Garmevan.StoragePlatform.ReportServer.DataAccess;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Data.SqlClient;

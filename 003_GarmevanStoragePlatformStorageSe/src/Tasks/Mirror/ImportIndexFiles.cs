@@ -113,7 +113,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
 								if (generation < 3)
 								{
 									backupInfo = new BackupInfo(toAddIndexPath);
-									getIndexContents = () => Index.GetEntriesFromClientIndex(toAddIndexPath, dataKey, true, false, false, false, progress: ClientIndexProgress);
+									getIndexContents = () => Index.GetEntriesFromClientIndex(toAddIndexPath, dataKey, true, false, false, false, onProgress: ClientIndexProgress);
 								}
 								else
 								{
@@ -131,7 +131,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
 									}
 
 									var layout = new BackupLayout(backupInfo.LayoutPath, new[] { dataKey });
-									getIndexContents = () => Index.GetEntriesFromClientIndex(toAddIndexPath, layout, true, false, false, false, progress: ClientIndexProgress);
+									getIndexContents = () => Index.GetEntriesFromClientIndex(toAddIndexPath, layout, true, false, false, false, onProgress: ClientIndexProgress);
 								}
 
 								LogDebug(Properties.Resources.Importing_client_index_x, backupInfo);

@@ -124,7 +124,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Move
                 }
 
                 // Set this so that we can monitor the progress from the management server.
-                StartProgress(Conversion.ToLong(received["Total"]), false, null, fastUpdatesBased: true);
+                StartProgress(Conversion.ToLong(received["Total"]), false, null);
                 // The index is discarded before files arrive so no stale index is read while the
                 // data directory is being replaced.
                 DataIndex.DiscardIndex(AccountDir);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
@@ -38,6 +39,10 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api.client
             httpResponse.OutputStream = null;
 
             string[] levels = httpRequest.RequestLevels;
+            // The comms manager hands data chunk and file requests straight to this handler, with
+            // levels that still start at /api/client.
+            if (levels.Length >= 2 && levels[0].Equals("api", StringComparison.OrdinalIgnoreCase) && levels[1].Equals("client", StringComparison.OrdinalIgnoreCase))
+                levels = levels.Skip(2).DefaultIfEmpty(string.Empty).ToArray();
             string accountGuid = callContext.UserName;
             SSGlobals.DataKeyCache.TryGetValue(accountGuid ?? string.Empty, out byte[] dataKey);
 

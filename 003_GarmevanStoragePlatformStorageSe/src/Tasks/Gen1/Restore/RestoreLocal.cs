@@ -10,6 +10,7 @@ using Renvinex.Utilities.FileSystem;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
 using Garmevan.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 using System.Text;
 using System.IO;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
@@ -174,7 +175,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
             string currentPath = string.Empty;
             using (var dataIndex = GetValidDataIndex(nameof(RestoreLocal)))
             {
-                restoreEntries.BuildChains(dataIndex, this, CancellationTokenSource.Token, skipAlreadyDownloaded: false, checkCipherCode: false, isAsyncStreamsEnabled: SSGlobals.Settings.RestoreAsyncStreamsEnabled);
+                restoreEntries.BuildChains(dataIndex, this, CancellationTokenSource.Token, verifyChunks: false, throwOnCorruption: false, asyncStreams: SSGlobals.Settings.RestoreAsyncStreamsEnabled);
                 long totalSize = restoreEntries.TotalSize;
 
                 if (taskParams.GetValueOrDefault("CheckDiskSpace", true))

@@ -7,6 +7,7 @@ using Garmevan.StoragePlatform.Common.BackupClient;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
 using Garmevan.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
 using NLog;
@@ -123,7 +124,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
 			{
 				restoreEntries = new RestoreEntries(AccountDir, null, dataKey);
 
-				foreach (var metaEntry in Index.GetEntriesFromClientIndex(backupFile, dataKey, true, true, throwOnCorruption: false, filter: ShouldRestore))
+				foreach (var metaEntry in Index.GetEntriesFromClientIndex(backupFile, dataKey, true, true, throwOnCorruption: false, selector: ShouldRestore))
 				{
 					if (!(metaEntry.Entry is LogicalFileEntry lfe))
 					{
@@ -207,7 +208,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
 				RestoreEntry currentEntry = null;
 
 				Index.SaveToClientStream(
-					Index.GetEntriesFromClientIndex(backupFile, dataKey, true, true, true, filter: ShouldRestore),
+					Index.GetEntriesFromClientIndex(backupFile, dataKey, true, true, true, selector: ShouldRestore),
 					v,
 					Client.IOStream,
 					lockIfTrue: false,
@@ -409,7 +410,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
 											LogDebug("Error in keep-alive timer: " + e.Message);
 											// A failed keep-alive means the connection is
 											// unusable, so the whole task is terminated.
-											Terminate();
+											Terminate(false);
 										}
 									},
 									WriteInterval = keepaliveInterval

@@ -6,6 +6,7 @@ using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
 using static Garmevan.StoragePlatform.Common.Globals;
 using Garmevan.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.StorageServer.Properties;
 using Renvinex.Utilities;
@@ -191,7 +192,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
                 showProgressSpeed = true;
                 bool isDone = false;
                 int sentCount = 0;
-                StartProgress(totalSize, false, null, truncateTooltip: true);
+                StartProgress(totalSize, false, null);
 
                 try
                 {
@@ -301,7 +302,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
 
         private RestoreEntries ExportIndexFileGen2(BackupInfo info, byte[] userKey, string indexPathIn, string indexPathOut)
         {
-            IEnumerable<IndexMetaEntry> entries = Index.GetEntriesFromClientIndex(indexPathIn, dataKey, true, true, true, false, progressCallback: ClientIndexProgress);
+            IEnumerable<IndexMetaEntry> entries = Index.GetEntriesFromClientIndex(indexPathIn, dataKey, true, true, true, false, onProgress: ClientIndexProgress);
             StartClientIndexProgress(new[]
             {
                 info

@@ -249,7 +249,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
                                             // entry, so an incremental backup never adds a
                                             // reference here. A null result means the data is
                                             // absent from the data index.
-                                            var validRoot = backupType == BackupType.FULL ? dataIndex.AddReference(physicalFileEntry.Thumbprint) : dataIndex.GetEntry(physicalFileEntry.Thumbprint);
+                                            var validRoot = backupType == BackupType.FULL ? dataIndex.AddReference(physicalFileEntry.Thumbprint, 1, -1, 0, Thumbprint.Empty, mustExist: false, allowCreate: false, pendingReference: false) : dataIndex.GetEntry(physicalFileEntry.Thumbprint);
                                             if (validRoot != null)
                                             {
                                                 newCount++;

@@ -322,7 +322,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
                // committed together with this import.
                dataIndex.ClearPendingReferences();
 
-               StartProgress(payloadFileComp + indexFileComp, false, suppressInterval: true);
+               StartProgress(payloadFileComp + indexFileComp, false);
 
                var logMsg = $@"Importing {(payloadFileComp + indexFileComp).ToSizeString(true, default)}" + postMsg;
                LogInfo(logMsg);
@@ -453,7 +453,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
 
                // A second progress pass covers only the index copy, measured by the bytes read
                // from each source index.
-               StartProgress(indexFileComp, false, suppressInterval: true);
+               StartProgress(indexFileComp, false);
                for(var j = 0; j < indexFilePaths.Count; j++)
                {
                   var importFileItem = indexFilePaths[j];

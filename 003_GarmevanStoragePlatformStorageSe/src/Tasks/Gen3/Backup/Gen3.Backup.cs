@@ -4,6 +4,7 @@ using Garmevan.StoragePlatform.Common.Exceptions;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.Indexing;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 using Garmevan.StoragePlatform.Indexing.Gen3;
 using Garmevan.StoragePlatform.Indexing.Payload;
 using Garmevan.StoragePlatform.StorageServer.Enums;
@@ -337,7 +338,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
 
                 clientResponder = responderFactory(ioStream);
 
-                StartProgress(savedTotal, false, logFirst: true);
+                StartProgress(savedTotal, false);
                 try
                 {
                     LogDebug(@"Reading backup payload for mount point {0}", backupIndexId);
@@ -1034,20 +1035,14 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
             if (thumbprintValue.Equals(prePatchThumbprint))
             {
                 LogDebug(@"Discarding small patch file that refers to itself: {0}", thumbprintValue);
-                dataIndex.AddUnchangedReference(thumbprintValue, resumed: true);
+                dataIndex.AddUnchangedReference(thumbprintValue, pendingReference: true);
                 return;
             }
 
             // AddReference returns non-null when the thumbprint is already indexed; in that case
             // only the reference is kept and the data is dropped.
-            bool duplicateFileReference = dataIndex.AddReference(thumbprintValue,
-                    reportedLocalSize: 1,
-                    reportedUploadedSize: 0,
-                    utcModifiedTicks: 0,
-                    prePatchThumbprint: Thumbprint.Empty,
-                    incrementDownloadCounter: false,
-                    incrementUploadCounter: false,
-                    isSmallFile: true) != null;
+            bool duplicateFileReference = dataIndex.AddReference(thumbprintValue, 1, -1, 0, Thumbprint.Empty,
+                    mustExist: false, allowCreate: false, pendingReference: true) != null;
 
             if (duplicateFileReference)
             {
@@ -1285,7 +1280,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
                 if (thumbprint.Equals(dataFile.PrePatchThumbprint))
                 {
                     LogDebug(@"Discarding patch file that refers to itself: {0}", dataFile);
-                    dataIndex.AddUnchangedReference(thumbprint, resumed: true);
+                    dataIndex.AddUnchangedReference(thumbprint, pendingReference: true);
                     Storage.DeleteFile(dataFile.Path);
                     return;
                 }

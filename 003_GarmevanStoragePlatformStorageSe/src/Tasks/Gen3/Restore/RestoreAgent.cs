@@ -19,6 +19,7 @@ using Renvinex.Utilities.Compression;
 using Renvinex.Utilities.Streams;
 using Renvinex.Utilities;
 using System.IO;
+using GCUtils = Renvinex.Utilities.GCUtils;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Restore
 {
@@ -216,7 +217,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Restore
 
                 // Data requests are accepted only after validation and progress start.
                 // GetDataChunk relies on dataIndex already being set.
-                StartProgress(wipTotal, false, toUseSnapshotOnly: true);
+                StartProgress(wipTotal, false);
                 ReadyForDataRequests = true;
 
                 var cancelWaitHandle = CancellationTokenSource.Token.WaitHandle;
@@ -942,7 +943,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Restore
         private void RestoreStarted(long tot)
         {
             message = restoreType.GetDescription();
-            StartProgress(tot, false, toUseSnapshotOnly: true);
+            StartProgress(tot, false);
             FilesSent = 0;
         }
 

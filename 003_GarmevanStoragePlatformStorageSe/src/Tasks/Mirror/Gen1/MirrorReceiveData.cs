@@ -71,6 +71,10 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
             this.ProhibitedConcurrentTasks.Add(ActivityType.Mirror);
         }
 
+        /// <summary>Brings a received entry in line with its file on disk, by the account generation's data file format.</summary>
+        protected virtual void SyncWithFileOnDisk(DataIndex dataIndex, InstanceEntry entry, string globalLocation) =>
+            dataIndex.SyncEntryAndFileGen1(entry, CancellationTokenSource.Token, globalLocation);
+
         protected override void UpdateProgress(ByteCounterStream sender)
         {
             dataPosition = sender.BytesRead;
@@ -537,7 +541,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
                                 {
                                     // Non-legacy mismatches are resolved against the file itself;
                                     // failures are only logged so the rest of the mirror goes on.
-                                    dataIndex.SyncEntryAndFileGen1(entry, CancellationTokenSource.Token, globalLocation);
+                                    SyncWithFileOnDisk(dataIndex, entry, globalLocation);
                                 }
                                 catch (Exception ex)
                                 {

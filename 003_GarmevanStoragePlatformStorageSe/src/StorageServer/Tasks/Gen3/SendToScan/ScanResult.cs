@@ -1,3 +1,4 @@
+using Garmevan.StoragePlatform.Common.Structs;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.MalwareScan
@@ -10,7 +11,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.MalwareScan
     {
         public bool ContainsMalware { get; set; } = false;
         public InstanceEntry Entry { get; set; } = null;
-        public FileMetaData Meta { get; set; } = null;
+        public FileMetaData? Meta { get; set; } = null;
 
         /// <summary>
         /// One shared instance with defaults (no malware, no entry), so every caller receives the
