@@ -22,7 +22,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
             var answer = new SegmentStream(new MirrorRestore(accountGuid).GetAccountDirContents(new List<string> { "Data\\ab\\held" }), SegmentHeaderFormat.Double);
             Assert.True(answer.MoveToNextSegment());
             var files = new Dictionary<string, byte[]>();
-            while (answer.MoveToNextSegment())
+            while (answer.MoveToNextSegment() && answer.Length > 0)
             {
                 string name = answer.ContentsAsString().ToNameValueList()["FileName"];
                 Assert.True(answer.MoveToNextSegment());

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 using Renvinex.Utilities.Exceptions;
@@ -10,6 +11,37 @@ namespace Renvinex.Utilities.Tests
 {
     public class StreamsTests
     {
+        [Fact]
+        public void CopyToLengthCopiesNoMoreThanTheLength()
+        {
+            var input = new MemoryStream(Encoding.ASCII.GetBytes("0123456789"));
+            var output = new MemoryStream();
+
+            input.CopyTo(output, 4L);
+            Assert.Equal("0123", Encoding.ASCII.GetString(output.ToArray()));
+            input.CopyTo(output, long.MaxValue);
+            Assert.Equal("0123456789", Encoding.ASCII.GetString(output.ToArray()));
+        }
+
+        [Fact]
+        public void FileCopyStoppedByItsProgressLeavesNoTarget()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "h-copy-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string source = Path.Combine(folder, "source.dat");
+            File.WriteAllBytes(source, new byte[200000]);
+
+            long reported = 0;
+            Storage.CopyFile(source, Path.Combine(folder, "copy.dat"), (copied, total) => (reported = copied) >= 0);
+            Assert.Equal(200000, reported);
+            Assert.Equal(200000, new FileInfo(Path.Combine(folder, "copy.dat")).Length);
+
+            Assert.Throws<OperationCanceledException>(() =>
+                Storage.CopyFile(source, Path.Combine(folder, "stopped.dat"), (copied, total) => copied == 0));
+            Assert.False(File.Exists(Path.Combine(folder, "stopped.dat")));
+            Directory.Delete(folder, true);
+        }
+
         [Fact]
         public void SegmentsWrittenWithLengthsAreReadOneByOne()
         {

@@ -26,7 +26,7 @@ namespace Garmevan.StoragePlatform.Common.Web
 		/// <summary>
 		/// Copies tunnel-specific fields, then the shared ones, into the tunnel DTO.
 		/// </summary>
-		public override HttpSession GetDto( bool clearSensitiveFields )
+		public override HttpSession GetDto( bool clearSensitiveFields = false )
 		{
 			var dto = new HttpTunnelSession
 			{

@@ -17,6 +17,11 @@ CREATE TABLE IF NOT EXISTS `BackupAccount` (
   `ModifiedOn` DATETIME,
   `FixedKey` LONGTEXT,
   `PasswordHash` LONGTEXT,
+  `BackupEnabled` TINYINT(1) NOT NULL DEFAULT 1,
+  `ClientProtocolVersion` INT,
+  `Notes` LONGTEXT,
+  `TypeId` INT NOT NULL DEFAULT 0,
+  `Limit` INT NOT NULL DEFAULT 0,
   PRIMARY KEY (`Id`)
 ) DEFAULT CHARSET=utf8mb4;
 
@@ -666,6 +671,44 @@ CREATE TABLE IF NOT EXISTS `BackupServerSetting` (
 
 -- Views. BackupGroupTree pairs every group (RootId) with itself and each group beneath it; GetChildGroupsFunc and
 -- BackupGroupByAdminUser read it.
+CREATE TABLE IF NOT EXISTS `DataErasure` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `ErasureGuid` CHAR(36) NOT NULL,
+  `CreatedBy` LONGTEXT,
+  `CreatedOn` DATETIME NOT NULL,
+  `ModifiedBy` LONGTEXT,
+  `ModifiedOn` DATETIME,
+  `Reason` LONGTEXT,
+  `Notes` LONGTEXT,
+  `Status` INT NOT NULL,
+  `ServiceLogs` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `DataErasureFile` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `ErasureGuid` CHAR(36) NOT NULL,
+  `AccountGuid` CHAR(36) NOT NULL,
+  `BackupDate` DATETIME NOT NULL,
+  `MountPointGuid` CHAR(36) NOT NULL,
+  `FileId` INT,
+  `FileCount` INT NOT NULL,
+  `EraseOption` INT NOT NULL,
+  `CreatedBy` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `DataErasureAudit` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `ErasureGuid` CHAR(36) NOT NULL,
+  `Timestamp` DATETIME NOT NULL,
+  `AuditUser` LONGTEXT,
+  `AuditIP` LONGTEXT,
+  `Action` LONGTEXT,
+  `ValueX` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
 CREATE OR REPLACE VIEW `BackupGroupTree` AS
 WITH RECURSIVE t (RootId, Id, GroupType) AS (
   SELECT g.Id, g.Id, g.GroupType FROM BackupGroup g
@@ -761,7 +804,7 @@ CREATE OR REPLACE VIEW `BackupAccountInfo` AS
 SELECT a.Id, a.Guid, a.AccountName, a.BackupGroupId, g.Name AS BackupGroup, a.BackupServerId,
        s.ServerGuid AS StorageServerGuid, s.IP AS StorageServer, s.Port AS StorageServerPort,
        a.AutoUpdate, a.Generation, a.ClientLastIP, a.Disabled, a.Deleted, a.CreatedOn,
-       a.FixedKey, a.PasswordHash, g.AdvertURL
+       a.FixedKey, a.PasswordHash, g.AdvertURL, a.TypeId, a.`Limit`
 FROM BackupAccount a
 JOIN BackupGroup g ON g.Id = a.BackupGroupId
 LEFT JOIN BackupServer s ON s.Id = a.BackupServerId;

@@ -1,7 +1,6 @@
 using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
 using Garmevan.StoragePlatform.AccountServer.DataTransferObjects;
 using Garmevan.StoragePlatform.AccountServer.Enums;
-using Garmevan.StoragePlatform.AccountServer.Helpers;
 using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.AccountServer.Models.DbAccess;
 using Garmevan.StoragePlatform.AccountServer.OtpServer;

@@ -13,7 +13,6 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
 	using Garmevan.StoragePlatform.AccountServer.DataAccess;
 	using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
 	using Garmevan.StoragePlatform.AccountServer.DataTransferObjects;
-	using Garmevan.StoragePlatform.AccountServer.Extensibility.v51;
 	using Garmevan.StoragePlatform.AccountServer.Models;
 	using Garmevan.StoragePlatform.AccountServer.Properties;
 	using Garmevan.StoragePlatform.AccountServer.Web.OData;

@@ -8,6 +8,7 @@ using Garmevan.StoragePlatform.Common.Exceptions;
 using Garmevan.StoragePlatform.StorageServer.Properties;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Strings;
+using Renvinex.Utilities.Streams;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1

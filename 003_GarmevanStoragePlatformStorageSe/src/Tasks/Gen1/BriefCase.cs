@@ -14,6 +14,7 @@ using Renvinex.Utilities.Strings;
 using static Renvinex.Utilities.Storage;
 using Storage = Renvinex.Utilities.Storage;
 using Renvinex.Utilities.Streams;
+using Renvinex.Utilities.Compression;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using static Garmevan.StoragePlatform.Common.Globals;
 using Renvinex.Utilities.Collections;

@@ -27,6 +27,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
 	using Renvinex.Utilities.FileSystem;
 	using Renvinex.Utilities.Settings;
 	using static Renvinex.Utilities.Storage;
+using Renvinex.Utilities;
 	using Renvinex.Utilities.Streams;
 	using Renvinex.Utilities.Strings;
 

@@ -29,6 +29,7 @@ using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.FileSystem;
 using Renvinex.Utilities.Settings;
 using static Renvinex.Utilities.Storage;
+using Renvinex.Utilities;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
 using Base = Garmevan.StoragePlatform.StorageServer.Tasks.Base;

@@ -67,7 +67,13 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
                 foreach (var file in files)
                 {
                     output.Write("FileName={0}\r\nLastWriteTime={1}".FormatWith(RelativePath(file.FullPath), file.LastWriteTimeUtc.ToBinary().ToInvariantString()).ToUtf8());
-                    output.Write(File.ReadAllBytes(file.FullPath));
+                    // A content segment is its Int64 length and the file's bytes, copied without
+                    // holding the file in memory.
+                    using (var content = Storage.ReadUncachedFile(file.FullPath))
+                    {
+                        spool.WriteInt64(content.Length);
+                        content.CopyTo(spool);
+                    }
                 }
             }
             spool.Position = 0;
@@ -128,7 +134,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
                     }
                     StartProgress(Conversion.ToLong(answer.ContentsAsString().ToNameValueList()["Total"], 0L));
 
-                    while (!Terminated && answer.MoveToNextSegment())
+                    // An empty segment ends the answer.
+                    while (!Terminated && answer.MoveToNextSegment() && answer.Length > 0)
                     {
                         var meta = answer.ContentsAsString().ToNameValueList();
                         if (!answer.MoveToNextSegment())

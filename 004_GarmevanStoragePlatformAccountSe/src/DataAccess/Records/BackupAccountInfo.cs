@@ -1,11 +1,13 @@
 using System.Data;
 
+using Garmevan.StoragePlatform.AccountServer.Interfaces;
+
 using SubSonic;
 
 namespace Garmevan.StoragePlatform.AccountServer.DataAccess
 {
     /// <summary>A backup account with its group and storage server, as the legacy services read it (view BackupAccountInfo).</summary>
-    public class BackupAccountInfo : ActiveRecord<BackupAccountInfo>
+    public class BackupAccountInfo : ActiveRecord<BackupAccountInfo>, IBackupAccountInfo
     {
         private static readonly TableSchema.Table schema = CreateSchema();
 
@@ -35,6 +37,8 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
             public const string FixedKey = "FixedKey";
             public const string PasswordHash = "PasswordHash";
             public const string AdvertURL = "AdvertURL";
+            public const string TypeId = "TypeId";
+            public const string Limit = "Limit";
         }
 
         /// <summary>The view.</summary>
@@ -67,6 +71,12 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
 
         public string AdvertURL => GetColumnValue<string>(Columns.AdvertURL);
 
+        /// <summary>The account type: the client type (edition) it was created for.</summary>
+        public int TypeId => GetColumnValue<int>(Columns.TypeId);
+
+        /// <summary>The storage limit in MB.</summary>
+        public int Limit => GetColumnValue<int>(Columns.Limit);
+
         private static TableSchema.Table CreateSchema()
         {
             var table = new TableSchema.Table("BackupAccountInfo");
@@ -82,6 +92,8 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
             table.AddColumn(Columns.FixedKey, DbType.String);
             table.AddColumn(Columns.PasswordHash, DbType.String);
             table.AddColumn(Columns.AdvertURL, DbType.String);
+            table.AddColumn(Columns.TypeId, DbType.Int32);
+            table.AddColumn(Columns.Limit, DbType.Int32);
             return table;
         }
     }

@@ -126,7 +126,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api.client
                     {
                         Stream file = clientService.GetFileByThumbprint(levels[1].HexToBytes(), dataKey);
                         httpResponse.ContentType = "application/octet-stream";
-                        httpResponse.ContentLength = file.Length;
+                        httpResponse.ContentLength = file.CanSeek ? file.Length : -1;
                         httpResponse.OutputStream = file;
                     }
                     return true;
@@ -151,7 +151,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api.client
                         if (compression != CompressionFormat.None)
                             httpResponse.ResponseHeaders["Content-Encoding"] = compression.ToString();
                         httpResponse.ContentType = "application/octet-stream";
-                        httpResponse.ContentLength = chunk.Length;
+                        httpResponse.ContentLength = chunk.CanSeek ? chunk.Length : -1;
                         httpResponse.OutputStream = chunk;
                         agent.TouchAsNeeded();
                         return true;

@@ -21,6 +21,7 @@ using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.FileSystem;
 using static Renvinex.Utilities.Storage;
+using Renvinex.Utilities;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
 

@@ -640,7 +640,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
                         entry.Stream,
                         Stream.Null,
                         null,
-                        OnProgressChunkCopied: chunk =>
+                        onChunkCopied: chunk =>
                         {
                             ProcessProgressChunk(chunk);
                             MarkPayloadPosition();
@@ -654,7 +654,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
                         entry.Stream,
                         Stream.Null,
                         null,
-                        OnProgressChunkCopied: chunk =>
+                        onChunkCopied: chunk =>
                         {
                             ProcessProgressChunk(chunk);
                             MarkPayloadPosition();

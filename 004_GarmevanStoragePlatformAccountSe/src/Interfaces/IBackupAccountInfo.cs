@@ -1,0 +1,34 @@
+namespace Garmevan.StoragePlatform.AccountServer.Interfaces
+{
+    /// <summary>A backup account with its group and storage server (view BackupAccountInfo).</summary>
+    public interface IBackupAccountInfo
+    {
+        int Id { get; }
+
+        string Guid { get; }
+
+        string AccountName { get; }
+
+        int BackupGroupId { get; }
+
+        /// <summary>Name of the group of the account.</summary>
+        string BackupGroup { get; }
+
+        string StorageServerGuid { get; }
+
+        /// <summary>Address of the storage server of the account; null when it has none.</summary>
+        string StorageServer { get; }
+
+        int? StorageServerPort { get; }
+
+        string FixedKey { get; }
+
+        string PasswordHash { get; }
+
+        /// <summary>The account type: the client type (edition) it was created for.</summary>
+        int TypeId { get; }
+
+        /// <summary>The storage limit in MB.</summary>
+        int Limit { get; }
+    }
+}

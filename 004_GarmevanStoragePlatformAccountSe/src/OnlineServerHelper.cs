@@ -1,0 +1,73 @@
+using System;
+using System.Linq;
+
+using Garmevan.StoragePlatform.AccountServer.Interfaces;
+using Garmevan.StoragePlatform.AccountServer.Models;
+using Garmevan.StoragePlatform.Common;
+using Garmevan.StoragePlatform.Common.Enums;
+
+using NLog;
+
+namespace Garmevan.StoragePlatform.AccountServer
+{
+    /// <summary>Keeps the rows of the servers in the table BackupServer, and the server cache of the LegacyMapper in step.</summary>
+    public class OnlineServerHelper : IOnlineServerHelper
+    {
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+
+        private readonly StoragePlatformEntities db;
+        private readonly ILegacyMapper legacyMapper;
+
+        public OnlineServerHelper(StoragePlatformEntities db, ILegacyMapper legacyMapper)
+        {
+            this.db = db;
+            this.legacyMapper = legacyMapper;
+        }
+
+        /// <inheritdoc />
+        public void AddServer(PresetServerType type, string serverName, int serverPort, string createKey, int? storagePoolId, CallContext callContext)
+        {
+            if (!string.IsNullOrEmpty(createKey))
+            {
+                throw new InvalidOperationException("Joining a server with a one-time password is not available on this AccountServer");
+            }
+
+            db.BackupServer.Add(new BackupServers
+            {
+                ServerName = serverName,
+                IP = serverName,
+                Port = serverPort,
+                ServerTypeId = (int)type,
+                StoragePoolId = storagePoolId,
+                CreatedOn = DateTime.UtcNow
+            });
+            db.SaveChanges();
+            legacyMapper.ClearServerCache();
+            logger.Info("{0} {1}:{2} added by {3}", type, serverName, serverPort, callContext?.UserName);
+        }
+
+        /// <inheritdoc />
+        public void RemoveServer(PresetServerType type, string serverName, int serverPort)
+        {
+            int serverId = legacyMapper.GetServerId(serverName, serverPort, type);
+            var server = db.BackupServer.First(s => s.Id == serverId);
+            server.Deleted = true;
+            server.ModifiedOn = DateTime.UtcNow;
+            db.SaveChanges();
+            legacyMapper.ClearServerCache();
+            logger.Info("{0} {1}:{2} removed", type, serverName, serverPort);
+        }
+
+        /// <inheritdoc />
+        public void OverrideServerIp(int serverId, string newIp, int newPort)
+        {
+            var server = db.BackupServer.FirstOrDefault(s => s.Id == serverId) ?? throw new ApplicationException("There is no server " + serverId);
+            server.IP = newIp;
+            server.Port = newPort;
+            server.ModifiedOn = DateTime.UtcNow;
+            db.SaveChanges();
+            legacyMapper.ClearServerCache();
+            logger.Info("Server {0} moved to {1}:{2}", server.ServerName, newIp, newPort);
+        }
+    }
+}
