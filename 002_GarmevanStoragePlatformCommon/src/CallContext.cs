@@ -222,6 +222,17 @@ namespace Garmevan.StoragePlatform.Common
             }
         }
 
+        /// <summary>
+        /// The kind of user, for messages: "group admin", "storage admin", "admin" or "user".
+        /// </summary>
+        public string TypeOfUser()
+        {
+            if (GroupAdmin) return "group admin";
+            if (StorageAdmin) return "storage admin";
+            if (Admin) return "admin";
+            return "user";
+        }
+
         public TcpClient Client { get; set; }
 
         /// <summary>

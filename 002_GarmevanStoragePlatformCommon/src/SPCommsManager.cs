@@ -554,7 +554,7 @@ namespace Garmevan.StoragePlatform.Common
                 }
             }
 
-            if (httpRequest.UserName == null && !HasBearerToken(httpRequest))
+            if (httpRequest.UserName == null && !RequestHasBearerToken(httpRequest))
             {
                 return false;
             }
@@ -583,7 +583,7 @@ namespace Garmevan.StoragePlatform.Common
 
         private IEnumerable<ISPUserAuthentication> AuthenticatorsFor(CallContext callContext, SPHttpRequest httpRequest)
         {
-            if (callContext.Session?.HasBearerToken == true || HasBearerToken(httpRequest))
+            if (callContext.Session?.HasBearerToken == true || RequestHasBearerToken(httpRequest))
             {
                 yield return ASTokenAuthenticator;
             }
@@ -602,7 +602,7 @@ namespace Garmevan.StoragePlatform.Common
                 yield return SPAdminAuthenticator;
                 yield return MirrorAuthenticator;
             }
-            else if (path.StartsWith("/report", StringComparison.Ordinal))
+            else if (IsReportRequest(path))
             {
                 yield return RSAuthenticator;
             }
@@ -610,7 +610,35 @@ namespace Garmevan.StoragePlatform.Common
             yield return SPAuthenticator;
         }
 
-        private static bool HasBearerToken(SPHttpRequest httpRequest)
+        /// <summary>A path of the report server: /report/name.</summary>
+        protected static bool IsReportRequest(string pathLowerCase)
+        {
+            return pathLowerCase != null && pathLowerCase.StartsWith("/report/", StringComparison.Ordinal);
+        }
+
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, int> failedAttempts =
+            new System.Collections.Concurrent.ConcurrentDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Counts the failed attempts of a caller (e.g. user@address): each failure after the first waits one
+        /// second more than the one before, at most ten; a success clears the count.
+        /// </summary>
+        protected void ProgressiveBackoff(string key, bool success)
+        {
+            if (success)
+            {
+                failedAttempts.TryRemove(key, out _);
+                return;
+            }
+
+            int failures = failedAttempts.AddOrUpdate(key, 1, (_, count) => count + 1);
+            if (failures > 1)
+            {
+                System.Threading.Thread.Sleep(TimeSpan.FromSeconds(Math.Min(failures - 1, 10)));
+            }
+        }
+
+        protected static bool RequestHasBearerToken(SPHttpRequest httpRequest)
         {
             return httpRequest.RequestHeaders.TryGetValue("Authorization", out string authorization) &&
                    authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase);

@@ -53,10 +53,11 @@ namespace Garmevan.StoragePlatform.AccountServer
         }
 
         /// <inheritdoc />
-        public List<string> GetServers()
+        public List<BaseServerProperties> GetServers()
         {
-            return db.BackupServer.Where(s => !s.Deleted).OrderBy(s => s.ServerName).Select(s => new { s.ServerName, s.Port }).ToList()
-                .Select(s => s.ServerName + ":" + s.Port.ToString(CultureInfo.InvariantCulture)).ToList();
+            return db.BackupServer.Where(s => !s.Deleted).OrderBy(s => s.ServerName).ToList()
+                .Select(s => new BaseServerProperties { ServerType = s.ServerTypeId, Host = s.IP, Port = s.Port, ServerGuid = s.ServerGuid })
+                .ToList();
         }
 
         private static List<string> IpPorts(IQueryable<BackupServers> servers)

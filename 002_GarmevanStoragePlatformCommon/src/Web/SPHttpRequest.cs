@@ -80,7 +80,7 @@ namespace Garmevan.StoragePlatform.Common.Web
             }
         }
 
-        public string PathLowerCase { get; private set; }
+        public string PathLowerCase { get; set; }
 
         /// <summary>The route that the request was handed on under, e.g. /api/logs.</summary>
         public string BasePath { get; set; } = string.Empty;

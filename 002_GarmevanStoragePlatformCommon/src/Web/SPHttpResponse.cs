@@ -160,11 +160,39 @@ namespace Garmevan.StoragePlatform.Common.Web
         /// <summary>Compresses the body with gzip when the client accepts it.</summary>
         public void CompressOutputIfSupported()
         {
+            CompressOutputIfSupported(false);
+        }
+
+        /// <summary>
+        /// Compresses the body with gzip when the client accepts it: the body set so far at once when
+        /// <paramref name="compressNow"/> is set, else the body that is sent.
+        /// </summary>
+        public void CompressOutputIfSupported(bool compressNow)
+        {
             if (Request != null && Request.RequestHeaders.TryGetValue("Accept-Encoding", out var encodings) &&
                 encodings.IndexOf("gzip", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 compress = true;
+                if (compressNow && OutputStream != null)
+                {
+                    OutputStream = Compress(OutputStream);
+                    compress = false;
+                }
             }
+        }
+
+        private Stream Compress(Stream body)
+        {
+            var compressed = new MemoryStream();
+            using (var gzip = new GZipStream(compressed, CompressionLevel.Fastest, true))
+            {
+                body.CopyTo(gzip);
+            }
+
+            body.Dispose();
+            compressed.Position = 0;
+            ResponseHeaders["Content-Encoding"] = "gzip";
+            return compressed;
         }
 
         /// <summary>
@@ -193,16 +221,7 @@ namespace Garmevan.StoragePlatform.Common.Web
             {
                 if (body != null && compress)
                 {
-                    var compressed = new MemoryStream();
-                    using (var gzip = new GZipStream(compressed, CompressionLevel.Fastest, true))
-                    {
-                        body.CopyTo(gzip);
-                    }
-
-                    body.Dispose();
-                    compressed.Position = 0;
-                    body = compressed;
-                    ResponseHeaders["Content-Encoding"] = "gzip";
+                    body = Compress(body);
                 }
 
                 long length = 0;

@@ -4,6 +4,6 @@ namespace Garmevan.StoragePlatform.AccountServer.DataTransferObjects
     public class dtoBackupGroupLicenceUpdate
     {
         public int Allocated { get; set; }
-        public string LicenceNr { get; set; }
+        public int LicenceNr { get; set; }
     }
 }

@@ -40,7 +40,7 @@ namespace Garmevan.StoragePlatform.AccountServer.DataTransferObjects
         public int? RollupWindowMax { get; set; }
         public int? RollupWindowMin { get; set; }
         public SisBehaviour? SisBehaviour { get; set; }
-        public int SmallFileThreshold { get; set; }
+        public int? SmallFileThreshold { get; set; }
         public int? StoragePoolId { get; set; }
     }
 }

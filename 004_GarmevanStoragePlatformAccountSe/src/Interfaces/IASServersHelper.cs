@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 
 using Garmevan.StoragePlatform.Common.Interface;
+using Garmevan.StoragePlatform.Common.Structs;
 
 namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 {
@@ -13,7 +14,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
         /// <summary>"ip:port" of each storage server in the storage pools of the group.</summary>
         List<string> GetStorageServers(int groupId);
 
-        /// <summary>"name:port" of each server.</summary>
-        List<string> GetServers();
+        /// <summary>Each server: its type, address (Host is its IP) and port.</summary>
+        List<BaseServerProperties> GetServers();
     }
 }

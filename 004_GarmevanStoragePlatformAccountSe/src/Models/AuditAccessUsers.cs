@@ -13,7 +13,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Models
         }
 
         /// <summary>Creates an audit row; the values are stored as text.</summary>
-        public AuditAccessUsers(int accessUserId, string action, string rpcUser, string rpcIp, object oldValue, object newValue, System.DateTime logDateTime)
+        public AuditAccessUsers(int accessUserId, string action, string rpcUser, string rpcIp, object oldValue, object newValue, System.DateTime? logDateTime)
         {
             AccessUserId = accessUserId;
             Action = action;
@@ -21,7 +21,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Models
             RPCIP = rpcIp;
             OldValue = oldValue?.ToString();
             NewValue = newValue?.ToString();
-            LogDateTime = logDateTime;
+            LogDateTime = logDateTime ?? System.DateTime.UtcNow;
         }
 
         /// <summary>Gets/sets Primary key of the audit row</summary>

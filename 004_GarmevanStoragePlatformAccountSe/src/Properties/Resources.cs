@@ -17,6 +17,15 @@ namespace Garmevan.StoragePlatform.AccountServer.Properties
         /// <summary>Looks up a localized string similar to An email address must be provided when creating a tenant user.</summary>
         public static string An_email_address_must_be_provided_when_creating_a_tenant_user => ResourceManager.GetString("An_email_address_must_be_provided_when_creating_a_tenant_user", Culture);
 
+        /// <summary>Looks up a localized string similar to Malformed JSON body.</summary>
+        public static string Malformed_Json_body => ResourceManager.GetString("Malformed_Json_body", Culture);
+
+        /// <summary>Looks up a localized string similar to ErasureId invalid or missing.</summary>
+        public static string ErasureId_invalid_or_missing => ResourceManager.GetString("ErasureId_invalid_or_missing", Culture);
+
+        /// <summary>Looks up a localized string similar to Data erasures not supported.</summary>
+        public static string DataErasures_not_supported => ResourceManager.GetString("DataErasures_not_supported", Culture);
+
         /// <summary>Looks up a localized string similar to ErasureId not on server.</summary>
         public static string ErasureId_not_on_server => ResourceManager.GetString("ErasureId_not_on_server", Culture);
 

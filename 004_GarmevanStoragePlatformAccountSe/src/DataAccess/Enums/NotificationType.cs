@@ -4,6 +4,6 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess.Enums
     public enum NotificationType
     {
         /// <summary>By e-mail.</summary>
-        Email = 0
+        Email = 1
     }
 }

@@ -4,15 +4,15 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess.Enums
     public enum OtpPurpose
     {
         /// <summary>Signing up a tenant.</summary>
-        Signup = 0,
+        Signup = 1,
 
         /// <summary>Resetting a password.</summary>
-        ResetPassword = 1,
+        ResetPassword = 2,
 
         /// <summary>Finding the tenants of an e-mail address.</summary>
-        FindTenants = 2,
+        FindTenants = 3,
 
         /// <summary>Sending a reset password token.</summary>
-        SendResetPasswordToken = 3
+        SendResetPasswordToken = 4
     }
 }

@@ -49,6 +49,18 @@ namespace Garmevan.StoragePlatform.AccountServer.Web.OData
             return false;
         }
 
+        /// <summary>Sets the property and counts it as changed; false when <typeparamref name="T"/> has no such property or the value does not fit it.</summary>
+        public bool TrySetPropertyValue(string name, object value)
+        {
+            if (!properties.TryGetValue(name, out var property) || (value == null ? property.PropertyType.IsValueType && Nullable.GetUnderlyingType(property.PropertyType) == null : !property.PropertyType.IsInstanceOfType(value) && Nullable.GetUnderlyingType(property.PropertyType) != value.GetType()))
+            {
+                return false;
+            }
+
+            ((IDelta)this).Set(name, value);
+            return true;
+        }
+
         /// <summary>Copies the changed properties onto <paramref name="original"/>.</summary>
         public void Patch(T original)
         {

@@ -22,6 +22,12 @@ namespace Renvinex.Authorization.AccessControl
     public class RightBasedAccessControlAttribute : Attribute
     {
         public string Right { get; set; }
+
+        /// <summary>
+        /// Pairs of name and value added to the action's arguments for this right's check; a value in braces,
+        /// e.g. "{company.NewCompanyGroupId}", is read from the named action argument and its properties.
+        /// </summary>
+        public string[] ExtraActionArguments { get; set; }
     }
 
     /// <summary>How the role check and the right check combine.</summary>
@@ -69,7 +75,7 @@ namespace Renvinex.Authorization.AccessControl
 
         public Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
         {
-            var rights = context.ActionDescriptor.EndpointMetadata.OfType<RightBasedAccessControlAttribute>().Select(a => a.Right).ToList();
+            var rights = context.ActionDescriptor.EndpointMetadata.OfType<RightBasedAccessControlAttribute>().ToList();
             if (rights.Count == 0 || RoleAllows(context) || RightAllows(context, rights))
             {
                 return next();
@@ -91,15 +97,40 @@ namespace Renvinex.Authorization.AccessControl
             return roles.Any(role => context.HttpContext.User.IsInRole(role));
         }
 
-        private bool RightAllows(ActionExecutingContext context, System.Collections.Generic.List<string> rights)
+        private bool RightAllows(ActionExecutingContext context, System.Collections.Generic.List<RightBasedAccessControlAttribute> rights)
         {
             if (options.RightServiceType == null)
             {
                 return false;
             }
             var service = (IRightBasedAccessControlService)context.HttpContext.RequestServices.GetRequiredService(options.RightServiceType);
-            var arguments = new ReadOnlyDictionary<string, object>(context.ActionArguments);
-            return rights.All(right => service.HasRequiredRight(right, arguments));
+            return rights.All(right => service.HasRequiredRight(right.Right, ArgumentsFor(right, context.ActionArguments)));
+        }
+
+        private static ReadOnlyDictionary<string, object> ArgumentsFor(RightBasedAccessControlAttribute right, System.Collections.Generic.IDictionary<string, object> actionArguments)
+        {
+            var arguments = new System.Collections.Generic.Dictionary<string, object>(actionArguments);
+            var extra = right.ExtraActionArguments ?? new string[0];
+            for (int i = 0; i + 1 < extra.Length; i += 2)
+            {
+                arguments[extra[i]] = ResolveValue(extra[i + 1], actionArguments);
+            }
+            return new ReadOnlyDictionary<string, object>(arguments);
+        }
+
+        private static object ResolveValue(string value, System.Collections.Generic.IDictionary<string, object> actionArguments)
+        {
+            if (value == null || !value.StartsWith("{") || !value.EndsWith("}"))
+            {
+                return value;
+            }
+            var path = value.Substring(1, value.Length - 2).Split('.');
+            actionArguments.TryGetValue(path[0], out object current);
+            foreach (var name in path.Skip(1))
+            {
+                current = current?.GetType().GetProperty(name)?.GetValue(current);
+            }
+            return current;
         }
     }
 }

@@ -1,0 +1,14 @@
+using System.IO;
+
+namespace Garmevan.StoragePlatform.AccountServer.Interfaces
+{
+    /// <summary>Restores the account server's database and settings.</summary>
+    public interface IASRestoreHelper
+    {
+        /// <summary>Restores from the zip stream that another account server sends.</summary>
+        void RestoreDbFromAccountServer(Stream zipStreamWithDb);
+
+        /// <summary>Restores from the backup kept on a storage server.</summary>
+        void RestoreDbFromStorageServer();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Garmevan.StoragePlatform.AccountServer.Interfaces
+{
+    /// <summary>The access service (/sys).</summary>
+    public interface IAccessService
+    {
+        string Test();
+    }
+}
