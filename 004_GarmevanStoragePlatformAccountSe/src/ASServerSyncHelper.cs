@@ -2,11 +2,13 @@ using System;
 using System.Globalization;
 using System.Linq;
 
+using Garmevan.StoragePlatform.AccountServer.DataAccess;
 using Garmevan.StoragePlatform.AccountServer.Interfaces;
 using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Sys.Server;
+using Garmevan.StoragePlatform.Common.api.system;
 
 using NLog;
 
@@ -66,6 +68,36 @@ namespace Garmevan.StoragePlatform.AccountServer
                 catch (Exception e)
                 {
                     logger.Warn(e, "The admin password of the StorageServer at {0} could not be changed: {1}", ipPort, e.Message);
+                }
+            }
+        }
+
+        /// <inheritdoc />
+        public void SyncSettingsToServers()
+        {
+            var servers = db.BackupServer.Where(s => !s.Deleted).ToList();
+            foreach (var setting in new BackupServerSettingCollection().Load())
+            {
+                var targets = servers.Where(s => setting.ServerId.HasValue
+                    ? s.Id == setting.ServerId.Value
+                    : s.ServerTypeId == setting.ServerTypeId &&
+                      (!setting.RegionId.HasValue || s.RegionId == setting.RegionId) &&
+                      (!setting.StoragePoolId.HasValue || s.StoragePoolId == setting.StoragePoolId));
+                foreach (var server in targets)
+                {
+                    try
+                    {
+                        using (var proxy = new SPSystemApiServiceProxy(server.IP, server.Port, "admin", ASGlobals.GetAdminPassword(server.IP, server.Port), true))
+                        {
+                            proxy.SetSettings(setting.Xml);
+                        }
+
+                        logger.Info("Setting {0} sent to the server at {1}:{2}", setting.Name, server.IP, server.Port);
+                    }
+                    catch (Exception e)
+                    {
+                        logger.Warn(e, "Setting {0} could not be sent to the server at {1}:{2}: {3}", setting.Name, server.IP, server.Port, e.Message);
+                    }
                 }
             }
         }

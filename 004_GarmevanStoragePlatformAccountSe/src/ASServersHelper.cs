@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
+using Garmevan.StoragePlatform.AccountServer.DataContract;
 using Garmevan.StoragePlatform.AccountServer.Interfaces;
 using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.Common;
@@ -57,6 +59,40 @@ namespace Garmevan.StoragePlatform.AccountServer
         {
             return db.BackupServer.Where(s => !s.Deleted).OrderBy(s => s.ServerName).ToList()
                 .Select(s => new BaseServerProperties { ServerType = s.ServerTypeId, Host = s.IP, Port = s.Port, ServerGuid = s.ServerGuid })
+                .ToList();
+        }
+
+        /// <inheritdoc />
+        public List<ServerInfo> GetServerInfo()
+        {
+            var servers = ToServerInfo(db.BackupServer.Where(s => !s.Deleted));
+            var settings = ASGlobals.Settings;
+            if (!servers.Any(s => s.Guid == settings.ServerGuid))
+            {
+                servers.Insert(0, new ServerInfo
+                {
+                    Name = Environment.MachineName,
+                    ServerType = (int)(settings.IsSlave ? PresetServerType.SlaveAccountServer : PresetServerType.MasterAccountServer),
+                    Guid = settings.ServerGuid,
+                    Ip = settings.PublicIp?.FirstOrDefault(),
+                    Port = settings.PublicPort,
+                });
+            }
+
+            return servers;
+        }
+
+        /// <inheritdoc />
+        public List<ServerInfo> GetServerInfo(PresetServerType type)
+        {
+            var typeId = (int)type;
+            return ToServerInfo(db.BackupServer.Where(s => !s.Deleted && s.ServerTypeId == typeId));
+        }
+
+        private static List<ServerInfo> ToServerInfo(IQueryable<BackupServers> servers)
+        {
+            return servers.OrderBy(s => s.ServerName).ToList()
+                .Select(s => new ServerInfo { Id = s.Id, Name = s.ServerName, ServerType = s.ServerTypeId, Guid = s.ServerGuid, Ip = s.IP, Port = s.Port })
                 .ToList();
         }
 

@@ -13,6 +13,7 @@ using Garmevan.StoragePlatform.AccountServer.DataContract;
 using Garmevan.StoragePlatform.AccountServer.Interfaces;
 using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.Common;
+using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Structs;
 
 using NLog;
@@ -119,7 +120,7 @@ namespace Garmevan.StoragePlatform.AccountServer
 
             return new ASConfig
             {
-                ServerType = (int)(ASGlobals.Settings.IsSlave ? Common.Enums.PresetServerType.SlaveAccountServer : Common.Enums.PresetServerType.MasterAccountServer),
+                ServerType = (int)(ASGlobals.Settings.IsSlave ? PresetServerType.SlaveAccountServer : PresetServerType.MasterAccountServer),
                 LicenceAllocation = licences,
                 ClientVersion = new ClientVersion[0],
                 ClientPlatform = new ClientPlatform[0],

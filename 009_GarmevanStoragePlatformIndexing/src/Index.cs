@@ -1316,7 +1316,8 @@ namespace Garmevan.StoragePlatform.Indexing
             bool needExtraData = false, 
             bool includeFilteredEntries = false, 
             Func<IndexMetaEntry, bool> selector = null, 
-            Action<long, long> onProgress = null)
+            Action<long, long> onProgress = null,
+            bool throwOnCorruption = true)
         {
             FileInformation pathEntry = Storage.FileSystem.GetEntry(path);
             if (pathEntry == null) throw new ArgumentException("Backup index is missing: " + path, "path");
@@ -1332,7 +1333,7 @@ namespace Garmevan.StoragePlatform.Indexing
                 }
                 BackupLayout layout = new BackupLayout(layoutPath, new[] {encryptionKey});
 
-                return GetEntriesFromClientIndex(path, layout, pathEntry, needPathHash, needPathData, needExtraData, includeFilteredEntries, selector, onProgress);
+                return GetEntriesFromClientIndex(path, layout, pathEntry, needPathHash, needPathData, needExtraData, includeFilteredEntries, selector, onProgress, throwOnCorruption: throwOnCorruption);
             }
             else
             {
@@ -1347,7 +1348,7 @@ namespace Garmevan.StoragePlatform.Indexing
                 if (fileName.Equals("Backups"))
                 {
                     //The old version and gen3 with just 1 art
-                    return GetEntriesFromClientIndex(new[] {path}, null, encryptionKey, needPathHash, needPathData, needExtraData, includeFilteredEntries, selector, onProgress);
+                    return GetEntriesFromClientIndex(new[] {path}, null, encryptionKey, needPathHash, needPathData, needExtraData, includeFilteredEntries, selector, onProgress, throwOnCorruption: throwOnCorruption);
                 }
                 pathEntry = Storage.FileSystem.GetEntry(parentFolder);
                 if (pathEntry == null) throw new Exception("Invalid ParentFolder for path: " + path);
@@ -1362,7 +1363,7 @@ namespace Garmevan.StoragePlatform.Indexing
 
                 BackupLayout layout = new BackupLayout(layoutPath, new[] {encryptionKey});
 
-                return GetEntriesFromClientIndex(path, layout, pathEntry, needPathHash, needPathData, needExtraData, includeFilteredEntries, selector, onProgress);
+                return GetEntriesFromClientIndex(path, layout, pathEntry, needPathHash, needPathData, needExtraData, includeFilteredEntries, selector, onProgress, throwOnCorruption: throwOnCorruption);
             }
         }
 
@@ -1396,7 +1397,8 @@ namespace Garmevan.StoragePlatform.Indexing
             Func<IndexMetaEntry, bool> selector = null,
             Action<long, long> onProgress = null,
             bool includeErasedItems = false,
-            Guid? erasureGuid = null)
+            Guid? erasureGuid = null,
+            bool throwOnCorruption = true)
         {
             string[] paths;
 
@@ -1446,7 +1448,7 @@ namespace Garmevan.StoragePlatform.Indexing
             }
 
             return GetEntriesFromClientIndex(paths, layout, encryptionKey, needPathHash, needPathData, needExtraData,
-                includeFilteredEntries, selector, onProgress, includeErasedItems, erasureGuid);
+                includeFilteredEntries, selector, onProgress, includeErasedItems, erasureGuid, throwOnCorruption);
         }
 
         private static IEnumerable<IndexMetaEntry> GetEntriesFromClientIndex(
@@ -1460,7 +1462,8 @@ namespace Garmevan.StoragePlatform.Indexing
             Func<IndexMetaEntry, bool> selector = null,
             Action<long, long> onProgress = null,
             bool includeErasedItems = false,
-            Guid? erasureGuid = null)
+            Guid? erasureGuid = null,
+            bool throwOnCorruption = true)
         {
             foreach (var indexFilePath in paths)
             {
@@ -1490,8 +1493,23 @@ namespace Garmevan.StoragePlatform.Indexing
                         includeErasedItems: includeErasedItems,
                         erasureGuid: erasureGuid);
 
-                    foreach (var metaEntry in entries)
-                        yield return metaEntry;
+                    // Without throwOnCorruption, an index that cannot be read further ends its
+                    // entries there instead of failing the caller.
+                    using (var enumerator = entries.GetEnumerator())
+                    {
+                        for (;;)
+                        {
+                            try
+                            {
+                                if (!enumerator.MoveNext()) break;
+                            }
+                            catch (Exception) when (!throwOnCorruption)
+                            {
+                                break;
+                            }
+                            yield return enumerator.Current;
+                        }
+                    }
                 }
             }
         }

@@ -45,7 +45,27 @@ namespace Renvinex.Utilities.Tests
             Assert.False(await Runs(filter, provider, "user", groupId: 1));    // neither
         }
 
-        private static async Task<bool> Runs(AccessControlFilter filter, ServiceProvider provider, string role, int groupId)
+        private sealed class Company
+        {
+            public int NewCompanyGroupId { get; set; }
+        }
+
+        [Fact]
+        public async Task ExtraActionArgumentsCheckTheRightForAValueOfTheBody()
+        {
+            var services = new ServiceCollection();
+            services.AddScoped<GroupRights>();
+            services.AddAccessControl(options => options.UseRightBasedAccessControl<GroupRights>());
+            var provider = services.BuildServiceProvider();
+            var filter = provider.GetRequiredService<AccessControlFilter>();
+            var right = new RightBasedAccessControlAttribute { Right = "group.GetUsers", ExtraActionArguments = new[] { "groupId", "{company.NewCompanyGroupId}" } };
+
+            Assert.True(await Runs(filter, provider, "user", 0, right, new Company { NewCompanyGroupId = 7 }));
+            Assert.False(await Runs(filter, provider, "user", 0, right, new Company { NewCompanyGroupId = 1 }));
+        }
+
+        private static async Task<bool> Runs(AccessControlFilter filter, ServiceProvider provider, string role, int groupId,
+            RightBasedAccessControlAttribute right = null, Company company = null)
         {
             var http = new DefaultHttpContext
             {
@@ -57,11 +77,12 @@ namespace Renvinex.Utilities.Tests
                 EndpointMetadata = new List<object>
                 {
                     new AuthorizeAttribute { Roles = "admin,groupadmin" },
-                    new RightBasedAccessControlAttribute { Right = "group.GetUsers" }
+                    right ?? new RightBasedAccessControlAttribute { Right = "group.GetUsers" }
                 }
             };
             var context = new ActionExecutingContext(new ActionContext(http, new RouteData(), descriptor), new List<IFilterMetadata>(),
-                new Dictionary<string, object> { { "groupId", groupId } }, controller: null);
+                company == null ? new Dictionary<string, object> { { "groupId", groupId } } : new Dictionary<string, object> { { "company", company } },
+                controller: null);
             bool ran = false;
             await filter.OnActionExecutionAsync(context, () =>
             {

@@ -31,15 +31,31 @@ namespace Renvinex.Utilities.Tests
             string source = Path.Combine(folder, "source.dat");
             File.WriteAllBytes(source, new byte[200000]);
 
+            // The account move copies into a folder that does not exist yet.
+            string target = Path.Combine(folder, "Temp", "Move", "copy.dat");
             long reported = 0;
-            Storage.CopyFile(source, Path.Combine(folder, "copy.dat"), (copied, total) => (reported = copied) >= 0);
+            Storage.CopyFile(source, target, (copied, total) => (reported = copied) >= 0);
             Assert.Equal(200000, reported);
-            Assert.Equal(200000, new FileInfo(Path.Combine(folder, "copy.dat")).Length);
+            Assert.Equal(200000, new FileInfo(target).Length);
 
             Assert.Throws<OperationCanceledException>(() =>
                 Storage.CopyFile(source, Path.Combine(folder, "stopped.dat"), (copied, total) => copied == 0));
             Assert.False(File.Exists(Path.Combine(folder, "stopped.dat")));
             Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void TaskFileReadTwiceGivesItsWholeContentEachTime()
+        {
+            // The task manager reads a task file, then the task's constructor reads it again.
+            string path = Path.Combine(Path.GetTempPath(), "h-task-" + Guid.NewGuid().ToString("N") + ".Integrity");
+            File.WriteAllText(path, "AccountGuid=a\r\nTaskID=b\r\n");
+            using (var taskFile = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
+            {
+                Assert.Equal("AccountGuid=a\r\nTaskID=b\r\n", taskFile.ContentsAsString());
+                Assert.Equal("b", taskFile.ContentsAsString().ToNameValueList()["TaskID"]);
+            }
+            File.Delete(path);
         }
 
         [Fact]

@@ -15,19 +15,21 @@ namespace Garmevan.StoragePlatform.Common.Enums
     VerifyIndexes,
     CleanUp,
     Complete,
-    // Members used by the servers' code.
-    Completed,
-    ConversionQuickIntegrity,
-    ConversionQuickIntegrityDone,
+    // Members used by the servers' code. An account that is not converting holds 0, the stage at
+    // which BaseClientRequest lets legacy clients in; ConvertData starts from it and compares the
+    // stages after it by value, in the order a conversion runs through them.
+    NotInProgress = Pending,
+    NotConverting = Pending,
+    Completed = Complete,
     ConversionSetup,
+    ConversionQuickIntegrity,
     ConvertingFiles,
     ConvertingIndexes,
-    ConvertingIndexesCleanup,
     ConvertingIndexesVerify,
+    ConvertingIndexesCleanup,
+    ConversionQuickIntegrityDone,
     ExtendingPreAlloc,
     HandlingOldSnapshots,
-    NotConverting,
-    NotInProgress,
     NotSet,
     UpdatingLocalIndex
   }

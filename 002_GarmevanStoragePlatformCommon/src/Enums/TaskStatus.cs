@@ -12,14 +12,15 @@ namespace Garmevan.StoragePlatform.Common.Enums
     Terminated,
     Failed,
     Invalid,
-    // Members used by the servers' code.
+    // Members used by the servers' code. A background task writes COMPLETED where the readers
+    // (TaskInfo, the task queues) look for Completed: both names stand for one value.
     CANCELED,
-    COMPLETED,
     Complete,
     InProgress,
     STARTED,
     STARTING,
     TimedOut,
-    Waiting
+    Waiting,
+    COMPLETED = Completed
   }
 }

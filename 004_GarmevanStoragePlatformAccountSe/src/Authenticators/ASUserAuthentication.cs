@@ -60,6 +60,14 @@ namespace Garmevan.StoragePlatform.AccountServer.Authenticators
                 return false;
             }
 
+            SetUser(callContext, user);
+            logger.Debug("Console user {0} authenticated from {1}", userName, callContext.RemoteAddress);
+            return true;
+        }
+
+        /// <summary>Sets the call context's user and roles from the console user's flags.</summary>
+        internal static void SetUser(CallContext callContext, AccessUsers user)
+        {
             callContext.UserId = user.Id;
             callContext.Admin = user.Admin;
             callContext.ReadOnly = user.ReadOnly;
@@ -70,8 +78,6 @@ namespace Garmevan.StoragePlatform.AccountServer.Authenticators
             callContext.TenantId = user.TenantId;
             callContext.TenantOwner = user.TenantOwner;
             callContext.ResellerId = user.ResellerId;
-            logger.Debug("Console user {0} authenticated from {1}", userName, callContext.RemoteAddress);
-            return true;
         }
     }
 }

@@ -8,5 +8,11 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
         /// password of its storage pool, or the account server's admin password when the pool has none.
         /// </summary>
         void SyncAdminPasswords();
+
+        /// <summary>
+        /// Sends each stored server setting (BackupServerSetting) to the servers it applies to: the one server it
+        /// names, else every server of its type in its region and storage pool (where it names them).
+        /// </summary>
+        void SyncSettingsToServers();
     }
 }

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 
+using Garmevan.StoragePlatform.AccountServer.DataContract;
+using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Structs;
 
@@ -16,5 +18,11 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 
         /// <summary>Each server: its type, address (Host is its IP) and port.</summary>
         List<BaseServerProperties> GetServers();
+
+        /// <summary>Every server, this account server among them.</summary>
+        List<ServerInfo> GetServerInfo();
+
+        /// <summary>The servers of the type.</summary>
+        List<ServerInfo> GetServerInfo(PresetServerType type);
     }
 }

@@ -8,7 +8,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Models
     public class ServerTypes
     {
         /// <summary>The type id of an account server that accounts are placed on (a slave account server).</summary>
-        public const int AccountServer = (int)Common.Enums.PresetServerType.SlaveAccountServer;
+        public const int AccountServer = (int)Garmevan.StoragePlatform.Common.Enums.PresetServerType.SlaveAccountServer;
 
         /// <summary>Gets/sets Primary key</summary>
         public int Id { get; set; }

@@ -38,6 +38,12 @@ namespace Renvinex.Utilities.Exceptions
             this.httpCode = httpCode;
         }
 
+        public HttpException(int httpCode)
+            : base()
+        {
+            this.httpCode = httpCode;
+        }
+
         public HttpException(int httpCode, string message)
             : base(message)
         {

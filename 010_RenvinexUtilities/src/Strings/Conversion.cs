@@ -69,14 +69,18 @@ namespace Renvinex.Utilities.Strings
         }
 
         /// <summary>
-        /// The contents of a stream as text, UTF-8 unless an encoding is given: all of a memory stream,
-        /// the rest of any other stream (a segment, a file opened at its start).
+        /// The contents of a stream as text, UTF-8 unless an encoding is given: all of a stream that can
+        /// seek (read from its start), the rest of any other stream (a segment, a network stream).
         /// </summary>
         public static string ContentsAsString(this Stream stream, Encoding encoding = null)
         {
             if (stream is MemoryStream memory)
             {
                 return (encoding ?? Encoding.UTF8).GetString(memory.GetBuffer(), 0, (int)memory.Length);
+            }
+            if (stream.CanSeek)
+            {
+                stream.Position = 0;
             }
             using (var reader = new StreamReader(stream, encoding ?? Encoding.UTF8, encoding == null, 4096, true))
             {
