@@ -36,6 +36,15 @@ namespace Garmevan.StoragePlatform.AccountServer
         private const string EntitiesMetadata = "res://*/Model.csdl|res://*/Model.ssdl|res://*/Model.msl";
         private const string MySqlSchemaResource = "Schema.MySql.sql";
 
+        /// <summary>
+        /// Table of the migrations a database has been brought to (Models/Schema.MySql.sql writes it). Migration ids
+        /// begin with their time stamp, so they sort in the order they were made.
+        /// </summary>
+        public const string MigrationHistoryTable = "__MigrationHistory";
+
+        /// <summary>The last migration of the schema that this Storage Platform ships.</summary>
+        public const string LatestMigrationId = "000000000000001_InitialCreate";
+
         static DBManager()
         {
             // The MySQL driver reads code pages that .NET only has through this provider.
@@ -127,6 +136,41 @@ namespace Garmevan.StoragePlatform.AccountServer
             var watch = Stopwatch.StartNew();
             HealthCheck();
             return (int)watch.ElapsedMilliseconds;
+        }
+
+        /// <summary>
+        /// True when the database that the connection string names has been brought to a migration later than
+        /// <see cref="LatestMigrationId"/>, that is by a newer Storage Platform. A database without the migration
+        /// table is not newer. The connection string is a SQL Server one unless the configuration runs the databases
+        /// on MariaDB/MySQL (<see cref="IsMySql"/>).
+        /// </summary>
+        public static bool IsDatabaseNewerThanSP(string connectionString)
+        {
+            using (DbConnection connection = IsMySql ? (DbConnection)new MySqlConnection(connectionString) : new SqlConnection(connectionString))
+            {
+                connection.Open();
+                using (var exists = connection.CreateCommand())
+                {
+                    exists.CommandText = "SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @table"
+                        + (IsMySql ? " AND TABLE_SCHEMA = DATABASE()" : string.Empty);
+                    var table = exists.CreateParameter();
+                    table.ParameterName = "@table";
+                    table.Value = MigrationHistoryTable;
+                    exists.Parameters.Add(table);
+                    if (Convert.ToInt32(exists.ExecuteScalar()) == 0)
+                    {
+                        return false;
+                    }
+                }
+
+                using (var latest = connection.CreateCommand())
+                {
+                    latest.CommandText = IsMySql ? "SELECT MAX(MigrationId) FROM `" + MigrationHistoryTable + "`" : "SELECT MAX(MigrationId) FROM [" + MigrationHistoryTable + "]";
+                    var migrationId = latest.ExecuteScalar() as string;
+                    logger.Info("Database migration '{0}', Storage Platform migration '{1}'", migrationId, LatestMigrationId);
+                    return migrationId != null && string.CompareOrdinal(migrationId, LatestMigrationId) > 0;
+                }
+            }
         }
 
         /// <summary>

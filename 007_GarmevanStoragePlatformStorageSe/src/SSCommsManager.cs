@@ -29,6 +29,7 @@ using Garmevan.StoragePlatform.StorageServerProtocol.Api.storage;
 using Garmevan.StoragePlatform.StorageServerProtocol.Api.system;
 using Garmevan.StoragePlatform.StorageServerProtocol.Api.tasks;
 using Garmevan.StoragePlatform.StorageServerProtocol.Properties;
+using Resources = Garmevan.StoragePlatform.StorageServerProtocol.Properties.Resources;
 using Garmevan.StoragePlatform.StorageServerProtocol.Rpc;
 using Garmevan.StoragePlatform.StorageServerProtocol.Sys.Server;
 using Garmevan.StoragePlatform.StorageServerProtocol.Sys.accounts.data;
@@ -650,7 +651,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
         internal bool IsMoveCopyInProgress(string accountDir)
         {
             string lsPath = accountDir.CombinePath("LocalSettings.txt");
-            if (FileSystem.FileExists(lsPath))
+            if (Storage.FileSystem.FileExists(lsPath))
             {
                 using (StreamReader sr = new StreamReader(lsPath.ReadFile(FileShare.ReadWrite)))
                 {
@@ -786,7 +787,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
                     const int size = 64 * 1024; //64k
                     string testFile = Path.Combine(sv, Guid.NewGuid().ToString());
                     byte[] data = new byte[size];
-                    using (FileStream fs = FileSystem.OpenFile(testFile, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, FileOptions.DeleteOnClose, false, size))
+                    using (FileStream fs = Storage.FileSystem.OpenFile(testFile, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, FileOptions.DeleteOnClose, false, size))
                     {
                         fs.Write(data.FillWithRandomData(), 0, data.Length);
                     }

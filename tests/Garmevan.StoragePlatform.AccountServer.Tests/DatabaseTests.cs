@@ -149,5 +149,32 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
                 Assert.Equal("root/child/grandchild", db.BackupGroupPath.Single(p => p.Id == grandChild.Id).GroupPath);
             }
         }
+
+        [Fact]
+        public void OnlyADatabaseOfALaterMigrationIsNewerThanTheStoragePlatform()
+        {
+            FirstStart();
+            Assert.False(DBManager.IsDatabaseNewerThanSP(DBManager.ConnectionString));
+
+            // A newer Storage Platform has brought the database to a later migration.
+            const string later = "999999999999999_Later";
+            using (var connection = new MySqlConnection(DBManager.ConnectionString))
+            {
+                connection.Open();
+                var insert = new MySqlCommand("INSERT INTO `__MigrationHistory` (MigrationId, ContextKey, ProductVersion) VALUES (@id, 'test', '6.4.4')", connection);
+                insert.Parameters.AddWithValue("@id", later);
+                insert.ExecuteNonQuery();
+                try
+                {
+                    Assert.True(DBManager.IsDatabaseNewerThanSP(DBManager.ConnectionString));
+                }
+                finally
+                {
+                    var delete = new MySqlCommand("DELETE FROM `__MigrationHistory` WHERE MigrationId = @id", connection);
+                    delete.Parameters.AddWithValue("@id", later);
+                    delete.ExecuteNonQuery();
+                }
+            }
+        }
     }
 }

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Garmevan.StoragePlatform.Indexing;
 using Renvinex.StoragePlatform.Indexing;
+using Renvinex.Utilities.Compression;
+using Renvinex.Utilities.Cryptography;
+using Renvinex.Utilities.Streams;
 using Xunit;
 
 namespace Garmevan.StoragePlatform.Indexing.Tests
@@ -38,6 +41,29 @@ namespace Garmevan.StoragePlatform.Indexing.Tests
 
             var error = Assert.Throws<System.IO.InvalidDataException>(() => Index.GetEntriesFromClientStream(stream, null, Guid.Empty).ToList());
             Assert.Equal("Invalid index file signature", error.Message);
+        }
+
+        [Fact]
+        public void CorruptClientIndexFile_EndsTheEntriesWhenNotThrowingOnCorruption()
+        {
+            var written = new List<IndexMetaEntry>
+            {
+                TestData.Directory(@"C:\docs"),
+                TestData.File(@"C:\docs\a.txt", TestData.Thumbprint("a")),
+            };
+            // The end-of-index byte is replaced by an entry type no index has.
+            byte[] content = TestData.ClientIndex(written).ToArray();
+            content[content.Length - 1] = 0xEE;
+
+            var key = TestData.NewKey();
+            var path = System.IO.Path.Combine(TestData.NewFolder(), "Backups", "20240301101146");
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+            using (var output = Renvinex.Utilities.Storage.CreateFile(path).EncryptWithAesCBC(key).Buffer().Compress().Buffer())
+                output.Write(content, 0, content.Length);
+
+            Assert.ThrowsAny<Exception>(() => Index.GetEntriesFromClientIndex(path, key).ToList());
+            var read = Index.GetEntriesFromClientIndex(path, key, true, true, throwOnCorruption: false).Select(e => e.PathData).ToList();
+            Assert.Equal(new[] { @"C:\docs", @"C:\docs\a.txt" }, read);
         }
 
         [Fact]

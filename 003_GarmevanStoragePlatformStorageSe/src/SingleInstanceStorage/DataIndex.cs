@@ -765,8 +765,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 			{
 				logger.Debug("Loading legacy hash map from backup {0}", rollup);
 				var rollupEntries = Index.GetEntriesFromClientIndex(rollupsFolder.CombinePath(rollup.FileName),
-					this.dataKey, includeDataHashes: true, includeStoreHashes: false, includeChecksums: false,
-					includeDir: false);
+					this.dataKey, true, false, false, false);
 				foreach (var rollupEntry in rollupEntries)
 				{
 					var fileEntry = rollupEntry.Entry as LogicalFileEntry;
@@ -1425,7 +1424,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 						stream.Write(bytes, 0, ENTRY_IO_FIXED_SIZE_GEN1);
 					}
 
-					entry.Thumbprint.SaveToStream(stream, includeSize: false);
+					entry.Thumbprint.SaveToStream(stream, false);
 					if (entry.IsPatch)
 					{
 						if (entry.PrePatchThumbprint.SizeIsUnknown)

@@ -169,8 +169,8 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
             var fileStream = Storage.FileSystem.OpenFile(filePath, FileMode.OpenOrCreate,
                 access, fileShare,
                 FileOptions.SequentialScan,
-                noDefer: false,
-                readBufferSize: readBufferSize);
+                false,
+                readBufferSize);
             if (access != FileAccess.Read)
             {
                 // Writers start positioned at the end so a plain write appends rather than

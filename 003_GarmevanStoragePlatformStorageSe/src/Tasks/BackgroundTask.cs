@@ -559,9 +559,9 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
         /// </summary>
         public void TaskCompleted()
         {
-            if (this.Status == TaskStatus.STARTED || this.Status == TaskStatus.STARTING)
+            if (this.Status == TaskStatus.STARTED || this.Status == TaskStatus.STARTING || this.Status == TaskStatus.InProgress || this.Status == TaskStatus.Queued)
             {
-                this.Status = this.Terminated ? TaskStatus.CANCELED : TaskStatus.COMPLETED;
+                this.Status = this.Terminated ? TaskStatus.CANCELED : TaskStatus.Completed;
             }
 
             this.taskParams["Status"] = this.Status.ToString();

@@ -1220,6 +1220,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 				switch (conversionStage)
 				{
 					case ConversionStage.NotSet:
+					case ConversionStage.NotInProgress:
 					case ConversionStage.Completed:
 						return true;
 					default:

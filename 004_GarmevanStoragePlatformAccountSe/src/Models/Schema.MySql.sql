@@ -856,3 +856,15 @@ JOIN Plugin f ON f.Id = gp.PluginId;
 -- The server types, by the ids of PresetServerType (BackupServer.ServerTypeId).
 INSERT IGNORE INTO `ServerType` (`Id`, `Name`) VALUES
   (1, 'MasterAccountServer'), (2, 'StorageServer'), (3, 'SlaveAccountServer'), (4, 'StandbyAccountServer'), (5, 'MirrorServer');
+
+-- The migrations the database has been brought to (DBManager.IsDatabaseNewerThanSP compares the last with
+-- DBManager.LatestMigrationId, which this schema is).
+CREATE TABLE IF NOT EXISTS `__MigrationHistory` (
+  `MigrationId` VARCHAR(150) NOT NULL,
+  `ContextKey` VARCHAR(300) NOT NULL,
+  `ProductVersion` VARCHAR(32) NOT NULL,
+  PRIMARY KEY (`MigrationId`)
+) DEFAULT CHARSET=utf8mb4;
+
+INSERT IGNORE INTO `__MigrationHistory` (`MigrationId`, `ContextKey`, `ProductVersion`) VALUES
+  ('000000000000001_InitialCreate', 'Garmevan.StoragePlatform.AccountServer.StoragePlatformEntities', '6.4.4');

@@ -82,7 +82,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api
                     #region settings
                     //settings
                     List<string> lines = Renvinex.Utilities.Storage.ReadFileContentsWithRetry(settingsPath, 5000)
-                        .FromUtf8(true).GetLines();
+                        .FromUtf8(true).GetLines().ToList();
 
                     // With no filter every account passes; otherwise at least one filter key has
                     // to be met by a line in one of the two files.
@@ -150,7 +150,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api
                     #region LocalSettings
                     //LocalSettings
                     lines = Renvinex.Utilities.Storage.ReadFileContentsWithRetry(localSettingsPath, 5000)
-                        .FromUtf8(true).GetLines();
+                        .FromUtf8(true).GetLines().ToList();
                     foreach (string line in lines)
                     {
                         string name;

@@ -22,6 +22,7 @@ using Garmevan.StoragePlatform.Indexing;
 
 using Garmevan.StoragePlatform.StorageServerProtocol;
 using Garmevan.StoragePlatform.StorageServerProtocol.Properties;
+using Resources = Garmevan.StoragePlatform.StorageServerProtocol.Properties.Resources;
 
 using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
@@ -685,7 +686,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Rpc
 
                 if (!started)
                 {
-                    if (Globals.CallContext.IsRequestFromSPConsole(requireCommentTag: new Version(16, 12, 1, 0)))
+                    if (Globals.CallContext.IsRequestFromSPConsole(maxVersion: new Version(16, 12, 1, 0)))
                         throw new ApplicationException("Unable to convert data to ESE because this console version is outdated.\r\n\r\nPlease upgrade your console to the latest version to convert data to ESE.");
 
                     throw new ApplicationException("The convert data task needs to be queued on the Account Server.");
@@ -711,7 +712,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Rpc
             if (String.IsNullOrEmpty(taskParams))
                 taskParams = convertDataTask.Parameters.ToNameValueLines().ToSingleLine();
 
-            var newTaskId = taskManager.QueueTask(taskFile, taskParams, priority: true);
+            var newTaskId = taskManager.QueueTask(taskFile, taskParams, updateIfExists: true);
 
             return true;
         }

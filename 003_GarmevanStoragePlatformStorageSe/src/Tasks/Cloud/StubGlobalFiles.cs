@@ -289,7 +289,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Cloud
                                 // The header read moved the stream, so it must be rewound or the
                                 // upload would miss the start of the file.
                                 fs.SeekExactly(0);
-                                cloudLocation.Upload(fs, new string[] { prefix, suffix }, fi.Name, ref cloudFileProps, ref uploaded);
+                                cloudLocation.Upload(fs, new string[] { prefix, suffix }, fi.Name, out cloudFileProps, out uploaded);
 
                                 stopwatch.Stop();
                             }

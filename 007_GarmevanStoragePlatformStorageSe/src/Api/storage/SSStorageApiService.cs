@@ -19,6 +19,7 @@ using Microsoft.Extensions.Logging;
 using Renvinex.Utilities;
 #else
 using Newtonsoft.Json;
+using Formatting = Renvinex.Utilities.Strings.Formatting;
 using NLog;
 #endif
 

@@ -17,6 +17,7 @@ using Microsoft.Win32;
 using Renvinex.Utilities;
 #else
 using Newtonsoft.Json;
+using Formatting = Renvinex.Utilities.Strings.Formatting;
 #endif
 
 namespace Garmevan.StoragePlatform.StorageServerProtocol.Api.system

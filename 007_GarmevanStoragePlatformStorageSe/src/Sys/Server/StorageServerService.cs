@@ -22,6 +22,7 @@ using Garmevan.StoragePlatform.StorageServer.Structs;
 using Garmevan.StoragePlatform.Common.Events;
 using Garmevan.StoragePlatform.Common.Sys.Server;
 using Garmevan.StoragePlatform.StorageServerProtocol.Properties;
+using Resources = Garmevan.StoragePlatform.StorageServerProtocol.Properties.Resources;
 
 namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Server
 {

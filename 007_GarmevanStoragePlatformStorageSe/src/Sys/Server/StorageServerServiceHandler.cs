@@ -6,6 +6,7 @@ using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.StorageServer;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.StorageServer.Sys.Server;
+using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Exceptions;
@@ -624,7 +625,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Server
                     ClientAddress = "test",
                     FilesSending = 0,
                     RestoreCompleted = true,
-                    RestoreType = RestoreType.Folder,
+                    RestoreType = (int)RestoreType.Folder,
                     SizeSending = 0,
                 });
                 sb.AppendLine("Queued RestoreEventArgs");

@@ -319,7 +319,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
                         continue;
                     }
                     //Create placeholder file to ensure the file will exist on disk.
-                    Storage.CreateFile(absolutePath + ".inline").Write(item.Item3).Close();
+                    using (var inlineStream = Storage.CreateFile(absolutePath + ".inline")) inlineStream.Write(item.Item3);
                     inlineFilesListBuilder.AppendLine(relativePath);
                 }
                 File.WriteAllText(inlineFilesListPath, inlineFilesListBuilder.ToString());

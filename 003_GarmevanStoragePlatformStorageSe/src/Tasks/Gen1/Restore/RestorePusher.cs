@@ -211,8 +211,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
 					Index.GetEntriesFromClientIndex(backupFile, dataKey, true, true, true, selector: ShouldRestore),
 					v,
 					Client.IOStream,
-					lockIfTrue: false,
-					doProgress: true,
+					true,
+					true,
 					(metaEntry, stream) =>
 					{  // ... before index entry
 						if (!(metaEntry.Entry is LogicalFileEntry fileEntry))

@@ -209,8 +209,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
                         {
                             protectedDupSize += logicalFileInfo.Size;
                             var indexEntries = Index.GetEntriesFromClientIndex(toAddFile, backupLayout,
-                                includeFileEntries: true, includeHashlessFiles: true, makeHashlessFileEntries: false, includePysicalEntries: false, 
-                                progressHandler: ClientIndexProgress);
+                                true, true, false, false, 
+                                onProgress: ClientIndexProgress);
 
                             // Write Node file based on the entries above
                             using (var nodeFileStream = Index.CreateNodeIndexFile(recvDir, mountPointId))

@@ -774,7 +774,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
 
             var eventArgs = new BackupEventArgs
                             {
-                               BackupType              = BackupType.Snapshot,
+                               BackupType              = (int) BackupType.Snapshot,
                                BackupPrepareTime       = TimeSpan.FromSeconds(0),
                                BackupTime              = backupInfo.Date,
                                BackupAttemptsLB        = LocalSettings.BackupAttempts,

@@ -645,7 +645,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
                             ProcessProgressChunk(chunk);
                             MarkPayloadPosition();
                         },
-                        currentItemPosition);
+                        currentItemPosition, 0);
                 }
                 else
                 {

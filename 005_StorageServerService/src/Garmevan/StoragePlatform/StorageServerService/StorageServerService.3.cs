@@ -180,7 +180,7 @@ public partial class StorageServerService : SPService
 
     private static Guid GetIndexGuid(string path)
     {
-        if (!Formatting.TryGetIndexGuidFromFilePath(path, out var indexGuid, false))
+        if (!Formatting.TryGetIndexGuidFromFilePath(path, out var indexGuid))
         {
             throw new ArgumentException("File name is not a valid Gen-3 backup index name: " + path);
         }
