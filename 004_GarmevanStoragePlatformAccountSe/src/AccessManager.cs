@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 using Garmevan.StoragePlatform.AccountServer.Interfaces;
 using Garmevan.StoragePlatform.AccountServer.Models;
@@ -118,6 +119,16 @@ namespace Garmevan.StoragePlatform.AccountServer
             db.AuditAccessUser.Add(new AuditAccessUsers(user.Id, "Deleted", callContext?.UserName, callContext?.RemoteAddress, user.Name, string.Empty, DateTime.UtcNow));
             db.SaveChanges();
             logger.Info("{0} removed the console user {1}", callContext?.UserName, userName);
+        }
+
+        /// <inheritdoc />
+        /// <remarks>
+        /// The rules of the setup's strong password (its ControlPassword): an upper-case and a lower-case letter, a
+        /// digit and a character that is none of these.
+        /// </remarks>
+        public bool CheckPasswordComplexity(string password)
+        {
+            return password != null && Regex.IsMatch(password, @"^(?=.*[A-Z])(?=.*[a-z])(?=.*[0-9])(?=.*\W).*$", RegexOptions.Singleline);
         }
     }
 }

@@ -48,10 +48,10 @@ namespace Garmevan.StoragePlatform.AccountServer
             }
 
             var info = backupAccountHelper.GetAccountInfo(accountGuid);
-            if (!string.IsNullOrEmpty(info?.StorageServer) && info.StorageServerPort.HasValue)
+            if (!string.IsNullOrEmpty(info?.StorageServer) && info.StorageServerPort != 0)
             {
                 string host = info.StorageServer;
-                int port = info.StorageServerPort.Value;
+                int port = info.StorageServerPort;
                 using (var proxy = SPProxyFactory.Instance.GetProxy<ISSAccountService>(host, port, "admin", ASGlobals.GetAdminPassword(host, port)))
                 {
                     proxy.DeleteAccount(accountGuid);

@@ -43,7 +43,7 @@ namespace Garmevan.StoragePlatform.AccountServer
                 return false;
             }
 
-            if (string.IsNullOrEmpty(accountInfo.StorageServer) || accountInfo.StorageServerPort == null)
+            if (string.IsNullOrEmpty(accountInfo.StorageServer) || accountInfo.StorageServerPort == 0)
             {
                 ret = SPResponseCode.NoOnlineStorageServers;
                 return false;
@@ -62,7 +62,7 @@ namespace Garmevan.StoragePlatform.AccountServer
             };
 
             string host = accountInfo.StorageServer;
-            int port = accountInfo.StorageServerPort.Value;
+            int port = accountInfo.StorageServerPort;
             try
             {
                 using (var proxy = SPProxyFactory.Instance.GetProxy<ISSAccountService>(host, port, "admin", ASGlobals.GetAdminPassword(host, port)))

@@ -32,6 +32,8 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
         [Fact]
         public void ABearerTokenNamesTheTenantUserOfItsSession()
         {
+            // The program loads its settings (ASGlobals, which sets Globals.BaseSettings) before any session is used.
+            Assert.NotNull(ASGlobals.Settings);
             FirstStart();
             using (var db = new StoragePlatformEntities())
             {

@@ -52,7 +52,7 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
             foreach (var accountGuid in accountGuids)
             {
                 var account = new BackupAccountInfo(BackupAccountInfo.Columns.Guid, accountGuid);
-                if (account.IsNew || string.IsNullOrEmpty(account.StorageServer) || account.StorageServerPort == null)
+                if (account.IsNew || string.IsNullOrEmpty(account.StorageServer) || account.StorageServerPort == 0)
                 {
                     throw new InvalidOperationException("Account " + accountGuid + " has no StorageServer");
                 }
@@ -75,7 +75,7 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
                 };
 
                 string host = task.account.StorageServer;
-                int port = task.account.StorageServerPort.Value;
+                int port = task.account.StorageServerPort;
                 var queue = new QueueService(host, port, "admin", ASGlobals.GetAdminPassword(host, port), true);
                 var taskId = queue.QueueTask(StorageServerTasks.AccountDataErasure.ToString(), parameters, null, task.dataKey).GetAwaiter().GetResult();
                 logger.Info("Deletion Request {0}: task {1} queued for account {2} on {3}:{4}", erasureGuid, taskId, task.accountGuid, host, port);

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 namespace Garmevan.StoragePlatform.AccountServer.Interfaces
@@ -10,5 +11,11 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 
         /// <summary>Restores from the backup kept on a storage server.</summary>
         void RestoreDbFromStorageServer();
+
+        /// <summary>
+        /// Recovers a lost account server from the backup kept on the first of the storage servers at
+        /// <paramref name="locations"/> that answers (the -RecoverFromStorageServer switch).
+        /// </summary>
+        void RecoverFromStorageServer(Uri[] locations);
     }
 }

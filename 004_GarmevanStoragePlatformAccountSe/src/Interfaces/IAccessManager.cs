@@ -27,5 +27,8 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 
         /// <summary>Removes the console user (marked deleted) with its roles and groups.</summary>
         void RemoveUserAccess(CallContext callContext, string userName);
+
+        /// <summary>Whether a new console password meets the complexity rules (its length is checked by the caller).</summary>
+        bool CheckPasswordComplexity(string password);
     }
 }

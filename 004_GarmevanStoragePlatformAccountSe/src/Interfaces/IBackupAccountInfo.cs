@@ -19,7 +19,8 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
         /// <summary>Address of the storage server of the account; null when it has none.</summary>
         string StorageServer { get; }
 
-        int? StorageServerPort { get; }
+        /// <summary>Port of the storage server of the account; 0 when it has none.</summary>
+        int StorageServerPort { get; }
 
         string FixedKey { get; }
 
@@ -30,5 +31,8 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 
         /// <summary>The storage limit in MB.</summary>
         int Limit { get; }
+
+        /// <summary>False when the account is disabled.</summary>
+        bool Active { get; }
     }
 }

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 
+using Garmevan.ClientDeployment;
 using Garmevan.StoragePlatform.AccountServer.DataTransferObjects;
+using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.BackupClient;
 
 namespace Garmevan.StoragePlatform.AccountServer.Interfaces
@@ -16,5 +18,11 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 
         /// <summary>Creates the account of the settings for the edition.</summary>
         void CreateAccount(ClientType edition, Dictionary<string, string> settings);
+
+        /// <summary>
+        /// Builds a custom installer of the edition and platform with the settings (query parameters and the
+        /// optional deployment settings); returns the name of the file below /deploy/.
+        /// </summary>
+        string BuildMsi(CallContext callContext, string edition, string platform, Dictionary<string, string> settings, Deployment deploymentSettings = null);
     }
 }

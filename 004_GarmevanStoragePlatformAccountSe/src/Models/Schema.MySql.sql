@@ -804,7 +804,7 @@ CREATE OR REPLACE VIEW `BackupAccountInfo` AS
 SELECT a.Id, a.Guid, a.AccountName, a.BackupGroupId, g.Name AS BackupGroup, a.BackupServerId,
        s.ServerGuid AS StorageServerGuid, s.IP AS StorageServer, s.Port AS StorageServerPort,
        a.AutoUpdate, a.Generation, a.ClientLastIP, a.Disabled, a.Deleted, a.CreatedOn,
-       a.FixedKey, a.PasswordHash, g.AdvertURL, a.TypeId, a.`Limit`
+       a.FixedKey, a.PasswordHash, g.AdvertURL, a.TypeId, a.`Limit`, g.Disabled AS GroupDisabled
 FROM BackupAccount a
 JOIN BackupGroup g ON g.Id = a.BackupGroupId
 LEFT JOIN BackupServer s ON s.Id = a.BackupServerId;

@@ -47,6 +47,18 @@ namespace Garmevan.StoragePlatform.AccountServer.OpenIdConnect
             return true;
         }
 
+        /// <summary>A value the session keeps hidden (encrypted); false when the session holds it not.</summary>
+        public bool TryGetHiddenProperty(string key, ref string value)
+        {
+            if (session == null || !session.HiddenProperties.TryGetValue(key, out var hidden))
+            {
+                return false;
+            }
+
+            value = hidden;
+            return true;
+        }
+
         /// <summary>
         /// The tenant (required), the once-off nonce, the provider settings, the state of the authorization request
         /// and the console user; false when the tenant is missing or a value does not read.

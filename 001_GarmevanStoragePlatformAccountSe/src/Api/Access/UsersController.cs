@@ -15,7 +15,6 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
   using System.Threading;
 
   using AccountServer;
-  using AccountServer.Analytics;
   using AccountServer.DataTransferObjects;
   using AccountServer.Interfaces;
   using AccountServer.Models;

@@ -12,7 +12,6 @@ using Garmevan.StoragePlatform.Common.Web;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Exceptions;
 using Renvinex.Utilities.Strings;
-using Garmevan.StoragePlatform.Common.protocol;
 
 namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Account
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.IdentityModel.Tokens;
 using NLog;
 using Garmevan.StoragePlatform.AccountServer.Interfaces;
-using Garmevan.StoragePlatform.AccountServer.Security;
 using Garmevan.StoragePlatform.AccountServerProtocol.Properties;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Exceptions;

@@ -39,6 +39,8 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
             public const string AdvertURL = "AdvertURL";
             public const string TypeId = "TypeId";
             public const string Limit = "Limit";
+            public const string Disabled = "Disabled";
+            public const string GroupDisabled = "GroupDisabled";
         }
 
         /// <summary>The view.</summary>
@@ -61,7 +63,8 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
 
         public string StorageServer => GetColumnValue<string>(Columns.StorageServer);
 
-        public int? StorageServerPort => GetColumnValue<int?>(Columns.StorageServerPort);
+        /// <summary>Port of the storage server of the account; 0 when it has none.</summary>
+        public int StorageServerPort => GetColumnValue<int?>(Columns.StorageServerPort) ?? 0;
 
         public int AutoUpdate => GetColumnValue<int>(Columns.AutoUpdate);
 
@@ -76,6 +79,12 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
 
         /// <summary>The storage limit in MB.</summary>
         public int Limit => GetColumnValue<int>(Columns.Limit);
+
+        /// <summary>False when the account is disabled.</summary>
+        public bool Active => !GetColumnValue<bool>(Columns.Disabled);
+
+        /// <summary>True when the group of the account is disabled.</summary>
+        public bool GroupDisabled => GetColumnValue<bool>(Columns.GroupDisabled);
 
         private static TableSchema.Table CreateSchema()
         {
@@ -94,6 +103,8 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
             table.AddColumn(Columns.AdvertURL, DbType.String);
             table.AddColumn(Columns.TypeId, DbType.Int32);
             table.AddColumn(Columns.Limit, DbType.Int32);
+            table.AddColumn(Columns.Disabled, DbType.Boolean);
+            table.AddColumn(Columns.GroupDisabled, DbType.Boolean);
             return table;
         }
     }

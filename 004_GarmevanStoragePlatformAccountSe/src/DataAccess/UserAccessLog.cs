@@ -2,7 +2,7 @@ using Garmevan.StoragePlatform.AccountServer.Interfaces;
 
 using NLog;
 
-namespace Garmevan.StoragePlatform.AccountServer
+namespace Garmevan.StoragePlatform.AccountServer.DataAccess
 {
     /// <summary>Records the logins of console users in the log "UserAccessLog" (NLog routes it, as any other log).</summary>
     public class UserAccessLog : IUserAccessLog
