@@ -261,6 +261,31 @@ namespace Garmevan.StoragePlatform.AccountServer
         }
 
         /// <inheritdoc />
+        public void MoveGroup(int groupId, int newAdminGroupId)
+        {
+            var group = GetGroup(groupId);
+            if (newAdminGroupId != legacyMapper.RootGroupId && !IsAdminGroup(newAdminGroupId))
+            {
+                throw new ArgumentException("The group " + newAdminGroupId + " is not a collection");
+            }
+
+            if (db.GetChildGroupsFunc(groupId).Any(g => g.Id == newAdminGroupId))
+            {
+                throw new ArgumentException("A group cannot be moved into itself or a group below it");
+            }
+
+            if (db.BackupGroup.Any(g => g.Id != groupId && g.ParentId == newAdminGroupId && g.Name == group.Name && !g.Deleted))
+            {
+                throw new ArgumentException("A group with the name " + group.Name + " already exists");
+            }
+
+            var oldParentId = group.ParentId;
+            Set(group, "ParentId", oldParentId, newAdminGroupId, () => group.ParentId = newAdminGroupId);
+            legacyMapper.ClearGroupCache();
+            logger.Info("Group {0} moved from {1} to {2}", group.Name, oldParentId, newAdminGroupId);
+        }
+
+        /// <inheritdoc />
         public void DeleteGroup(int groupId)
         {
             var group = GetGroup(groupId);

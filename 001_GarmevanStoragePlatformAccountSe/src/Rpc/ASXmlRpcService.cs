@@ -1,6 +1,4 @@
 using Garmevan.StoragePlatform.AccountServer;
-using Garmevan.StoragePlatform.AccountServer.Backup;
-using Garmevan.StoragePlatform.AccountServer.Backup.Search.Deprecated;
 using Garmevan.StoragePlatform.AccountServer.DataAccess;
 using Garmevan.StoragePlatform.AccountServer.DataContract;
 using Garmevan.StoragePlatform.AccountServer.Interfaces;
@@ -22,7 +20,6 @@ using Microsoft.Extensions.DependencyInjection;
 using NLog;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
-using Renvinex.Utilities.ExtensionMethods;
 using Renvinex.Utilities.Platform;
 using Renvinex.Utilities.Settings;
 using Renvinex.Utilities.Strings;

@@ -30,5 +30,26 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 
         /// <summary>Whether a new console password meets the complexity rules (its length is checked by the caller).</summary>
         bool CheckPasswordComplexity(string password);
+
+        /// <summary>Adds an access role with no rights (service.AddRoleAccess).</summary>
+        void AddRoleAccess(CallContext callContext, string roleName, string description);
+
+        /// <summary>Removes an access role with its rights and the users' holdings of it (service.RemoveRoleAccess).</summary>
+        void RemoveRoleAccess(CallContext callContext, string roleName);
+
+        /// <summary>Gives rights (method names) to an access role (service.AddRightsToRoleAccess).</summary>
+        void AddRightsToRoleAccess(CallContext callContext, string roleName, string[] rights);
+
+        /// <summary>Takes rights (method names) from an access role (service.RemoveRightsFromRoleAccess).</summary>
+        void RemoveRightsFromRoleAccess(CallContext callContext, string roleName, string[] rights);
+
+        /// <summary>The names of the backup groups the calling user administers: its collection and the groups below it.</summary>
+        string[] GetAdminBackupGroups(CallContext callContext);
+
+        /// <summary>Sets a new password of the calling console user (service.ChangePassword).</summary>
+        void ChangePassword(CallContext callContext, string newPassword);
+
+        /// <summary>Sets the brands a console user may see to the given ones (service.UpdateUserAccessBrands).</summary>
+        void UpdateAccessUserBrands(string userName, string[] brandIds);
     }
 }

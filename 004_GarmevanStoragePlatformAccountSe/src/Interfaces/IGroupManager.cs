@@ -84,5 +84,8 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 
         /// <summary>The names of the groups at the top of what the caller may see.</summary>
         string[] GetRootGroupsForUser(CallContext callContext);
+
+        /// <summary>Moves a backup group into another collection or the root (group.MoveGroup).</summary>
+        void MoveGroup(int groupId, int newAdminGroupId);
     }
 }

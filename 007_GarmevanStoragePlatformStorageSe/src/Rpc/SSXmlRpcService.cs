@@ -427,7 +427,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Rpc
         [XmlRpcMethod("service.AbortMirror", Description = "Aborts the mirroring process (if active)")]
         public string AbortMirror()
         {
-            ActivityManager.StopTasks(ActivityType.Mirror, removeFromQueue: true);
+            ActivityManager.StopTasks(ActivityType.Mirror, null, removeFromQueue: true);
 
             return "OK";
         }

@@ -228,7 +228,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api.client
                     return false;
 
                 using (var dataFile = new Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage.DataFileGen3(
-                    dataDir, this.dataKey, thumbprint, false, System.Security.Cryptography.CryptoStreamMode.Read))
+                    dataDir, this.dataKey, thumbprint, false, System.Security.Cryptography.CryptoStreamMode.Read, System.Threading.CancellationToken.None))
                 {
                     dataFile.Open();
                     var instanceEntry = AddFileToDataIndex(dataFile, dataIndex);

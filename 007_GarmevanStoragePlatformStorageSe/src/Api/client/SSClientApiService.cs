@@ -114,7 +114,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api.client
                 if (entry == null)
                     throw new HttpException(404, "File not found: " + thumbprint.ToHex());
 
-                var dataFile = new DataFileGen3(dataIndex, entry);
+                var dataFile = new DataFileGen3(dataIndex, entry, System.Threading.CancellationToken.None);
                 return new IndexOwnedStream(dataFile.GetResultingDataStream(), dataIndex);
             }
             catch

@@ -193,7 +193,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Server
                                                 throw new HttpException((int)HttpStatusCode.BadRequest, Properties.Resources.Provide_Account);
 
                                             // check for the existence of an account settings path for the account with the supplied guid
-                                            string accountDir = AccountManager.GetAccountDirectory(accountGuid);
+                                            string accountDir = SSFactory.Instance.CreateAccountManager().GetAccountDirectory(accountGuid);
                                             string settingsPath = accountDir.CombinePath("Settings.txt");
                                             // The tunnel branch requires an existing settings file
                                             // for the account; an unknown account is refused
