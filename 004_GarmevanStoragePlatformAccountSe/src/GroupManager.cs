@@ -261,6 +261,40 @@ namespace Garmevan.StoragePlatform.AccountServer
         }
 
         /// <inheritdoc />
+        public void AddBackupGroup(string groupName, string createKey, string password, bool adminGroup = false)
+        {
+            if (!IsGroupNameValid(groupName, out var message, "group"))
+            {
+                throw new ArgumentException(message);
+            }
+
+            var callContext = Globals.ExistingCallContext;
+            var parentId = callContext?.AdminBackupGroup ?? legacyMapper.RootGroupId;
+            if (db.BackupGroup.Any(g => g.ParentId == parentId && g.Name == groupName && !g.Deleted))
+            {
+                throw new ArgumentException("A group with the name " + groupName + " already exists");
+            }
+
+            var now = DateTime.UtcNow;
+            var group = db.BackupGroup.Add(new BackupGroups
+            {
+                Name = groupName,
+                GroupType = (int)(adminGroup ? GroupType.Collection : GroupType.Group),
+                ParentId = parentId,
+                GroupKey = createKey,
+                GroupGuid = Guid.NewGuid(),
+                CreatedOn = now,
+                ModifiedOn = now,
+                ModifiedBy = callContext?.UserName,
+            });
+            db.SaveChanges();
+            Audit(group.Id, "Created", null, null);
+            db.SaveChanges();
+            legacyMapper.ClearGroupCache();
+            logger.Info("Backup Group '{0}' has been added", groupName);
+        }
+
+        /// <inheritdoc />
         public void MoveGroup(int groupId, int newAdminGroupId)
         {
             var group = GetGroup(groupId);

@@ -34,8 +34,10 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
                     manager.EnsureDatabasesExist();
                     created = true;
                 }
+
+                // It writes the process's connection strings, which tests running side by side read.
+                manager.SetEntitiesConnectionString();
             }
-            manager.SetEntitiesConnectionString();
             return manager;
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
 using Garmevan.StoragePlatform.AccountServer.Models;
@@ -38,6 +39,48 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
 
                 // The collection may not shrink below what its groups take.
                 Assert.Throws<ArgumentException>(() => manager.SetMaximumSpace(collection.Id, 99));
+            }
+        }
+
+        [Fact]
+        public void AGroupMovesOnlyIntoAnotherCollection()
+        {
+            FirstStart();
+            using (var db = new StoragePlatformEntities())
+            {
+                var from = db.BackupGroup.Add(new BackupGroups { Name = "from", GroupType = (int)GroupType.Collection, GroupGuid = Guid.NewGuid(), CreatedOn = DateTime.UtcNow });
+                var to = db.BackupGroup.Add(new BackupGroups { Name = "to", GroupType = (int)GroupType.Collection, GroupGuid = Guid.NewGuid(), CreatedOn = DateTime.UtcNow });
+                db.SaveChanges();
+                var moving = db.BackupGroup.Add(new BackupGroups { Name = "moving", GroupType = (int)GroupType.Group, ParentId = from.Id, GroupGuid = Guid.NewGuid(), CreatedOn = DateTime.UtcNow });
+                var plain = db.BackupGroup.Add(new BackupGroups { Name = "plain", GroupType = (int)GroupType.Group, ParentId = from.Id, GroupGuid = Guid.NewGuid(), CreatedOn = DateTime.UtcNow });
+                db.SaveChanges();
+
+                var manager = new GroupManager(db, new LegacyMapper());
+                Assert.Throws<ArgumentException>(() => manager.MoveGroup(moving.Id, plain.Id));
+                Assert.Throws<ArgumentException>(() => manager.MoveGroup(from.Id, from.Id));
+
+                manager.MoveGroup(moving.Id, to.Id);
+                Assert.Equal(to.Id, db.BackupGroup.Single(g => g.Id == moving.Id).ParentId);
+            }
+        }
+
+        [Fact]
+        public void TheConsoleAddsGroupsAndCollectionsBelowTheRootWithUniqueNames()
+        {
+            FirstStart();
+            using (var db = new StoragePlatformEntities())
+            {
+                var mapper = new LegacyMapper();
+                var manager = new GroupManager(db, mapper);
+                var name = "added " + Guid.NewGuid().ToString("N").Substring(0, 8);
+                manager.AddBackupGroup(name, "create key", "unused", true);
+                Assert.Throws<ArgumentException>(() => manager.AddBackupGroup(name, "other key", "unused"));
+                Assert.Throws<ArgumentException>(() => manager.AddBackupGroup("a/b", "key", "unused"));
+
+                var added = db.BackupGroup.Single(g => g.Name == name);
+                Assert.Equal(mapper.RootGroupId, added.ParentId);
+                Assert.Equal("create key", added.GroupKey);
+                Assert.True(manager.IsAdminGroup(added.Id));
             }
         }
     }

@@ -87,5 +87,10 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 
         /// <summary>Moves a backup group into another collection or the root (group.MoveGroup).</summary>
         void MoveGroup(int groupId, int newAdminGroupId);
+
+        /// <summary>Adds a backup group, or a collection, below the caller's collection or the root (service.AddGroup,
+        /// service.AddAdminGroup); the create key is the key agents use to create accounts in it. The group password of
+        /// the old console is not kept.</summary>
+        void AddBackupGroup(string groupName, string createKey, string password, bool adminGroup = false);
     }
 }
