@@ -77,9 +77,8 @@ namespace Garmevan.StoragePlatform.Indexing
         DirectoryDeletedCache = 17,
         ClosedState = 18,
         IsPointReparse = 19,
-
-        Active = Unchanged,
-        New = Added
+        Active = 20,
+        New = 21
     }
 
     /// <summary>

@@ -158,7 +158,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
         /// it is to be encrypted with a custom encryption key</param>
         /// <param name="mode">The mode in which to open the file</param>
         public DataFileGen1(string dataFolder, byte[] dataKey, Thumbprint thumbprint, bool isSmallFile,
-                            CryptoStreamMode mode)
+                            CryptoStreamMode mode = CryptoStreamMode.Read)
             : this(dataFolder, dataKey, thumbprint, isSmallFile, mode, CancellationToken.None) {}
 
         /// <summary>Initialises a <see cref="DataFileGen1"/> object for reading or writing a data file</summary>
