@@ -314,9 +314,9 @@ namespace Garmevan.StoragePlatform.StorageServerService
                 if (context.Parameters.ContainsKey("ADMINPASSWORD"))
                 {
                     Console.Write("Setting admin password");
-                    Globals.BaseSettings.AllowProtectedSet = true;
+                    SSGlobals.Settings.AllowProtectedSet = true;
                     SSGlobals.Settings.AdminPass = context.Parameters["ADMINPASSWORD"];
-                    Globals.BaseSettings.AllowProtectedSet = false;
+                    SSGlobals.Settings.AllowProtectedSet = false;
                     Console.WriteLine("...<<OK>>");
                 }
             }
