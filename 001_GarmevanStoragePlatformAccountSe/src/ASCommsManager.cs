@@ -12,7 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.api.system;
-using Garmevan.StoragePlatform.Common.api.system.request;
 using Garmevan.StoragePlatform.Common.BackupClient;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Extensions;

@@ -215,6 +215,7 @@ namespace Garmevan.StoragePlatform.Common
          {
             contentStream = body;
          }
+         bool withoutBody = contentStream == null;
 
          var builder = new StringBuilder(512);
          string statusLine = method + " " + baseUrl + relativePath + extraParams + " HTTP/1.1";
@@ -512,7 +513,29 @@ namespace Garmevan.StoragePlatform.Common
             throw;
          }
 
-         return new SPHttpPendingRequest(operationHolder, NetworkStream, HostName, Port, baseUrl + relativePath);
+         var pendingRequest = new SPHttpPendingRequest(operationHolder, NetworkStream, HostName, Port, baseUrl + relativePath);
+         if (withoutBody)
+         {
+            pendingRequest.Redirect = location => RedirectRequest(url, location, method, headers, hideTelemetry, requestMode);
+         }
+
+         return pendingRequest;
+      }
+
+      /// <summary>
+      /// Sends the request again to a redirect's location when it lies on the same server under this proxy's
+      /// base URL; null otherwise.
+      /// </summary>
+      private SPHttpPendingRequest RedirectRequest(string url, string location, string method, IEnumerable<KeyValuePair<string, string>> headers, bool hideTelemetry, SPHttpRequestMode requestMode)
+      {
+         if (!Uri.TryCreate(url, UriKind.Absolute, out Uri requestUri) || !Uri.TryCreate(requestUri, location, out Uri target)
+             || target.Authority != requestUri.Authority || !target.PathAndQuery.StartsWith(baseUrl, StringComparison.OrdinalIgnoreCase))
+         {
+            return null;
+         }
+
+         BaseProxy.logger.Trace("Following redirect of {0} {1} to {2}", method, url, target);
+         return InitiateRequest(method, target.PathAndQuery.Substring(baseUrl.Length), null, headers, null, hideTelemetry, requestMode);
       }
 
       private bool ConnectionIsAlive()

@@ -606,6 +606,11 @@ namespace Garmevan.StoragePlatform.Common
             {
                 yield return RSAuthenticator;
             }
+            else if (path == "/rpc2" && httpRequest.UserName != null && IsGuid(httpRequest.UserName))
+            {
+                // The backup client calls its XML-RPC methods as its account (GUID and user key).
+                yield return ClientAuthenticator;
+            }
 
             yield return SPAuthenticator;
         }
@@ -719,6 +724,8 @@ namespace Garmevan.StoragePlatform.Common
             }
 
             SPXmlRpcService service = CreateXmlRpcService();
+            // A caller that is not an admin (an account) may call only the backup client's methods.
+            service.BeforeMethodInvoke += (method, args) => Globals.CallContext.Admin || method.StartsWith("backupclient.", StringComparison.OrdinalIgnoreCase);
             httpResponse.OutputStream = service.Invoke(httpRequest.InputStream);
             httpResponse.ContentType = "text/xml; charset=utf-8";
         }

@@ -259,11 +259,17 @@ namespace Garmevan.StoragePlatform.Common
         /// <param name="callContext">the call context from which the session will retrieve details</param>
         /// <param name="properties">an optional dictionary of key-value pairs on call context related data.</param>
         /// <param name="saveSession">Should the session be saved or (true) default or retained in memory only (false)</param>
+        /// <param name="checkForPassword">When true, a caller that came in on a session without a password (and without a bearer token) gets no new session.</param>
         /// <returns></returns>
         public virtual SPHttpSession CreateSession(HttpSessionType sessionType, TimeSpan timeToLive, CallContext callContext,
-            Dictionary<string, string> properties = null, bool saveSession = true)
+            Dictionary<string, string> properties = null, bool saveSession = true, bool checkForPassword = true)
         {
             SPHttpSession session;
+
+            if (checkForPassword && callContext.Session != null && callContext.Password.IsNullOrEmpty() && !callContext.IsTenantOrBearerUser)
+            {
+                throw new HttpException(401, "A session without a password cannot create another session");
+            }
 
             switch (sessionType)
             {

@@ -16,6 +16,13 @@ namespace Garmevan.StoragePlatform.Common
         public SSSettings()
         {
             PublicPort = 8443;
+            // Like the folders of CommonSettings, the import and export folders default to sub
+            // folders of the settings folder; the snapshot tasks compare paths with them.
+            string root = Renvinex.Utilities.Settings.SettingsManager.SettingsFolder;
+            RestoreExportFolder = System.IO.Path.Combine(root, "RestoreExport");
+            SnapshotImportFolder = System.IO.Path.Combine(root, "SnapshotImport");
+            HsmImportFolder = System.IO.Path.Combine(root, "HsmImport");
+            HsmExportFolder = System.IO.Path.Combine(root, "HsmExport");
         }
 
         #region Storage

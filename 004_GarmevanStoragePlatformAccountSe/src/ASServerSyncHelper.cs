@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Globalization;
 using System.Linq;
 
@@ -7,12 +8,15 @@ using Garmevan.StoragePlatform.AccountServer.Interfaces;
 using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
+using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Sys.Server;
 using Garmevan.StoragePlatform.Common.api.system;
 
 using NLog;
 
 using Renvinex.Utilities.Cryptography;
+using Renvinex.Utilities.Streams;
+using Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.AccountServer
 {
@@ -27,12 +31,81 @@ namespace Garmevan.StoragePlatform.AccountServer
 
         private readonly StoragePlatformEntities db;
         private readonly ISPProxyFactory proxyFactory;
+        private readonly ISPServerBackupHelper serverBackupHelper;
 
         /// <summary>Creates the helper over the database and the proxies to the servers.</summary>
-        public ASServerSyncHelper(StoragePlatformEntities db, ISPProxyFactory proxyFactory)
+        public ASServerSyncHelper(StoragePlatformEntities db, ISPProxyFactory proxyFactory, ISPServerBackupHelper serverBackupHelper)
         {
             this.db = db;
             this.proxyFactory = proxyFactory;
+            this.serverBackupHelper = serverBackupHelper;
+        }
+
+        /// <summary>
+        /// The name under which the account server's database backup is kept on the storage servers: it carries the first
+        /// group of the activation key, which a recovering account server still has (its new server GUID is unrelated).
+        /// </summary>
+        public static string DatabaseBackupFileName => "AccountServer_" + ASGlobals.Settings.ActivationKey.GetGuidRecoveryPart() + ".ServerBackup.bak";
+
+        /// <inheritdoc />
+        public void BackupServerFiles(bool includeInstallationFolder, bool throwErrors)
+        {
+            try
+            {
+                serverBackupHelper.BackupServerFiles(includeInstallationFolder, throwErrors);
+                var backupFolder = Globals.BaseSettings.ServerBackupPath;
+                Directory.CreateDirectory(backupFolder);
+                var databaseBackup = Path.Combine(backupFolder, DatabaseBackupFileName);
+                using (var file = File.Create(databaseBackup))
+                {
+                    DatabaseBackup.Write(DBManager.ConnectionString, file);
+                }
+
+                var files = new[] { databaseBackup, Path.Combine(backupFolder, "Backup.zip") }.Where(File.Exists).ToList();
+                var storageServer = (int)PresetServerType.StorageServer;
+                foreach (var server in db.BackupServer.Where(s => !s.Deleted && s.AcceptDB && s.ServerTypeId == storageServer).ToList())
+                {
+                    try
+                    {
+                        using (var proxy = proxyFactory.GetProxy<ICommonServerService>(server.IP, server.Port, "admin", ASGlobals.GetAdminPassword(server.IP, server.Port)))
+                        {
+                            Stream segments = null;
+                            using (var transaction = proxy.StoreFilesFromSegments(ref segments))
+                            {
+                                foreach (var path in files)
+                                {
+                                    var name = Path.GetFileName(path);
+                                    var header = ("FileName=" + (name == DatabaseBackupFileName ? name : name.GetRecoveryFileName())).ToUtf8();
+                                    segments.WriteInt64(header.Length);
+                                    segments.Write(header);
+                                    using (var file = File.OpenRead(path))
+                                    {
+                                        segments.WriteInt64(file.Length);
+                                        file.CopyTo(segments);
+                                    }
+                                }
+
+                                segments.WriteInt64(0);
+                                transaction.Completed = true;
+                            }
+                        }
+
+                        logger.Info("Server backup sent to the StorageServer at {0}:{1}", server.IP, server.Port);
+                    }
+                    catch (Exception e)
+                    {
+                        logger.Warn("Could not send the server backup to the StorageServer at {0}:{1}: {2}", server.IP, server.Port, e.Message);
+                        if (throwErrors)
+                        {
+                            throw;
+                        }
+                    }
+                }
+            }
+            catch (Exception e) when (!throwErrors)
+            {
+                logger.Error(e, "Could not back up the AccountServer: " + e.Message);
+            }
         }
 
         /// <inheritdoc />

@@ -89,6 +89,31 @@ namespace Garmevan.StoragePlatform.AccountServer
             return ToServerInfo(db.BackupServer.Where(s => !s.Deleted && s.ServerTypeId == typeId));
         }
 
+        /// <inheritdoc />
+        public List<StorageServerInfo> GetStorageServerInfo()
+        {
+            var storageServer = (int)PresetServerType.StorageServer;
+            return ToStorageServerInfo(db.BackupServer.Where(s => !s.Deleted && s.ServerTypeId == storageServer));
+        }
+
+        /// <inheritdoc />
+        public List<StorageServerInfo> GetStorageServerInfo(int storagePoolId)
+        {
+            var storageServer = (int)PresetServerType.StorageServer;
+            return ToStorageServerInfo(db.BackupServer.Where(s => !s.Deleted && s.ServerTypeId == storageServer && s.StoragePoolId == storagePoolId));
+        }
+
+        private static List<StorageServerInfo> ToStorageServerInfo(IQueryable<BackupServers> servers)
+        {
+            return servers.OrderBy(s => s.ServerName).ToList()
+                .Select(s => new StorageServerInfo
+                {
+                    id = s.Id, name = s.ServerName, guid = s.ServerGuid, ip = s.IP, port = s.Port, online = s.OnLine ?? false,
+                    diskSize = s.DiskSize ?? 0, freeSpace = s.FreeSpace ?? 0, noNewAccounts = s.NoNewAccounts, storagePoolId = s.StoragePoolId ?? 0
+                })
+                .ToList();
+        }
+
         private static List<ServerInfo> ToServerInfo(IQueryable<BackupServers> servers)
         {
             return servers.OrderBy(s => s.ServerName).ToList()

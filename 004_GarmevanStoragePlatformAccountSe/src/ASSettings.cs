@@ -108,6 +108,19 @@ namespace Garmevan.StoragePlatform.AccountServer
         /// <summary>Search sessions are opened on the mirror server.</summary>
         public bool SearchFromMirror { get; set; }
 
+        /// <summary>Base URL of the identity server that issues the search portal's tokens; unset, search portal sessions are refused.</summary>
+        public string IdentityServerUrl { get; set; }
+
+        /// <summary>Client id of the account server at the identity server.</summary>
+        public string IdentityServerClientId { get; set; }
+
+        /// <summary>Client secret of the account server at the identity server.</summary>
+        [Encrypted]
+        public string IdentityServerClientSecret { get; set; }
+
+        /// <summary>URL the analytics data of the agents is posted to; unset, the data is refused (503).</summary>
+        public string DataAnalyticsUrl { get; set; }
+
         #endregion
 
         #region One-time passcodes and signup

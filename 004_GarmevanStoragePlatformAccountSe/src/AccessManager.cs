@@ -18,7 +18,7 @@ namespace Garmevan.StoragePlatform.AccountServer
     /// (AccessUserRoles), a role gives rights (AccessRoleRight: the lower-case names of the methods it allows), and a
     /// role held on a group counts on every group below it.
     /// </summary>
-    public class AccessManager : IAccessManager
+    public partial class AccessManager : IAccessManager
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 

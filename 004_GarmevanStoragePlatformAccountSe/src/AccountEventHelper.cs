@@ -7,7 +7,7 @@ using Garmevan.StoragePlatform.Common;
 namespace Garmevan.StoragePlatform.AccountServer
 {
     /// <summary>Changes of an account that its client asks for, audited with the caller (AuditBackupAccount).</summary>
-    public class AccountEventHelper : IAccountEventHelper
+    public partial class AccountEventHelper : IAccountEventHelper
     {
         /// <inheritdoc />
         public void SetAccountEnabled(string accountGuid, bool enabled)

@@ -19,7 +19,7 @@ namespace Garmevan.StoragePlatform.AccountServer
     /// The backup accounts (table BackupAccount). Passwords are kept as the Base64 SHA-1 hash of their legacy bytes, as
     /// the client login checks them; changes are audited with the caller (AuditBackupAccount).
     /// </summary>
-    public class AccountManager : IAccountManager
+    public partial class AccountManager : IAccountManager
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 using Garmevan.StoragePlatform.AccountServer.DataAccess;
 using Garmevan.StoragePlatform.AccountServer.Interfaces;
@@ -103,6 +104,26 @@ namespace Garmevan.StoragePlatform.AccountServer
             SPResponseCode ret = SPResponseCode.OK;
             UpdateAccountSettingsOnSS(GetAccountInfo(account.Guid), ref changed, ref ret, newKey);
             return ret;
+        }
+            /// <inheritdoc />
+        public System.Text.StringBuilder BuildClientMessage(BackupAccountInfoX accountInfo)
+        {
+            var message = new System.Text.StringBuilder();
+            if (accountInfo == null || accountInfo.IsNew)
+            {
+                return message;
+            }
+
+            using (var db = new Models.StoragePlatformEntities())
+            {
+                var groupMessage = db.BackupGroup.Where(g => g.Id == accountInfo.BackupGroupId).Select(g => g.GroupMessage).FirstOrDefault();
+                if (!string.IsNullOrEmpty(groupMessage))
+                {
+                    message.Append(groupMessage);
+                }
+            }
+
+            return message;
         }
     }
 }

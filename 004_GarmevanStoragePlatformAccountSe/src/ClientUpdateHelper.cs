@@ -30,6 +30,12 @@ namespace Garmevan.StoragePlatform.AccountServer
         }
 
         /// <inheritdoc />
+        public bool SetClientMaxVersion(Version version, int? backupGroupId)
+        {
+            return SetClientMaxVersion(version?.ToString(), backupGroupId);
+        }
+
+        /// <inheritdoc />
         public bool SetClientMaxVersion(string version, int? backupGroupId)
         {
             int groupId = backupGroupId ?? legacyMapper.RootGroupId;

@@ -80,9 +80,15 @@ namespace Garmevan.StoragePlatform.AccountServer
             };
 
             var connectionStrings = ConfigurationManager.ConnectionStrings;
-            // The configuration is shared by the process: one change at a time.
+            // The configuration is shared by the process: one change at a time, and none when it holds the string
+            // already (a change removes it for a moment, and readers do not lock).
             lock (connectionStrings)
             {
+                if (connectionStrings[EntitiesConnectionStringName]?.ConnectionString == builder.ConnectionString)
+                {
+                    return;
+                }
+
                 SetReadOnly(connectionStrings, false);
                 try
                 {

@@ -22,7 +22,7 @@ namespace Garmevan.StoragePlatform.AccountServer
     /// allocations, certificates, and the groups a console user sees. Changes are audited (AuditBackupGroup) with the
     /// caller of the request.
     /// </summary>
-    public class GroupManager : IGroupManager
+    public partial class GroupManager : IGroupManager
     {
         /// <summary>Characters a group name may not hold: they separate paths, groups and accounts.</summary>
         public static readonly char[] InvalidNameCharacters = { '\\', '/', ':', '*', '?', '"', '<', '>', '|' };

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 using System.Linq;
 
@@ -5,6 +6,8 @@ using Garmevan.StoragePlatform.AccountServer.Interfaces;
 using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
+using Garmevan.StoragePlatform.Common.Structs;
+using Garmevan.StoragePlatform.Common.Sys.Server;
 
 using NLog;
 
@@ -68,6 +71,69 @@ namespace Garmevan.StoragePlatform.AccountServer
             db.SaveChanges();
             legacyMapper.ClearServerCache();
             logger.Info("Server {0} moved to {1}:{2}", server.ServerName, newIp, newPort);
+        }
+            /// <inheritdoc />
+        public void UpdateStorageServer(DataContract.ServerInfo serverInfo)
+        {
+            var server = db.BackupServer.FirstOrDefault(s => s.Id == serverInfo.Id && !s.Deleted) ?? throw new ApplicationException("There is no server " + serverInfo.Id);
+            server.ServerName = serverInfo.Name ?? server.ServerName;
+            server.IP = serverInfo.Ip ?? server.IP;
+            server.Port = serverInfo.Port != 0 ? serverInfo.Port : server.Port;
+            server.ModifiedOn = DateTime.UtcNow;
+            db.SaveChanges();
+            legacyMapper.ClearServerCache();
+            logger.Info("Server {0} updated to {1}:{2}", server.ServerName, server.IP, server.Port);
+        }
+
+        /// <inheritdoc />
+        public void CheckForNewServers()
+        {
+            var storageServer = (int)PresetServerType.StorageServer;
+            foreach (var server in db.BackupServer.Where(s => !s.Deleted && s.ServerTypeId == storageServer).ToList())
+            {
+                List<BaseServerProperties> children;
+                try
+                {
+                    using (var proxy = SPProxyFactory.Instance.GetProxy<ICommonServerService>(server.IP, server.Port, "admin", ASGlobals.GetAdminPassword(server.IP, server.Port)))
+                    {
+                        children = proxy.ChildServers() ?? new List<BaseServerProperties>();
+                    }
+
+                    server.OnLine = true;
+                }
+                catch (Exception e)
+                {
+                    logger.Warn("The server {0}:{1} did not answer: {2}", server.IP, server.Port, e.Message);
+                    server.OnLine = false;
+                    db.SaveChanges();
+                    continue;
+                }
+
+                foreach (var child in children.Where(c => !string.IsNullOrEmpty(c.ServerGuid)))
+                {
+                    if (db.BackupServer.Any(s => s.ServerGuid == child.ServerGuid && !s.Deleted))
+                    {
+                        continue;
+                    }
+
+                    db.BackupServer.Add(new BackupServers
+                    {
+                        ServerName = child.Host,
+                        IP = child.Host,
+                        Port = child.Port,
+                        ServerTypeId = child.ServerType,
+                        ServerGuid = child.ServerGuid,
+                        StoragePoolId = child.StoragePoolId,
+                        RegionId = child.RegionId,
+                        CreatedOn = DateTime.UtcNow,
+                    });
+                    logger.Info("New server {0}:{1} found through {2}:{3}", child.Host, child.Port, server.IP, server.Port);
+                }
+
+                db.SaveChanges();
+            }
+
+            legacyMapper.ClearServerCache();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Text;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
@@ -30,6 +31,24 @@ namespace Garmevan.StoragePlatform.Common.Tests
             Assert.StartsWith("HTTP/1.1 100 Continue\r\n\r\nHTTP/1.1 101 ", written);
             Assert.Contains("Connection: Upgrade\r\n\r\n", written);
             Assert.Equal(written.IndexOf("HTTP/1.1 101"), written.LastIndexOf("HTTP/1.1 "));
+        }
+
+        private static IEnumerable<string> Names()
+        {
+            yield return "a1";
+            yield return "a2";
+        }
+
+        [Fact]
+        public void SequenceFromAnIteratorIsWrittenAsTheArrayOfItsItemsInXml()
+        {
+            var request = SPHttpRequest.Read(new MemoryStream(Encoding.ASCII.GetBytes("GET /api/storage/accounts HTTP/1.1\r\nHost: x\r\nAccept: */*\r\n\r\n")));
+            var response = new SPHttpResponse(new MemoryStream(), request);
+
+            response.Serialize(Names(), request.Accept);
+
+            Assert.StartsWith("text/xml", response.ContentType);
+            Assert.Equal(new[] { "a1", "a2" }, (string[])new DataContractSerializer(typeof(string[])).ReadObject(response.OutputStream));
         }
 
         [Fact]

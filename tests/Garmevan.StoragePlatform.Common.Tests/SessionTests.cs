@@ -4,6 +4,7 @@ using System.Text;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Interface;
 using Garmevan.StoragePlatform.Common.Web;
+using Renvinex.Utilities.Exceptions;
 using Xunit;
 
 namespace Garmevan.StoragePlatform.Common.Tests
@@ -50,6 +51,21 @@ namespace Garmevan.StoragePlatform.Common.Tests
             Assert.Equal("alice", loaded.UserName);
             Assert.Equal("Al1ce-pass", loaded.Password);
             Assert.Equal("account=a1", loaded.QueryString);
+        }
+
+        [Fact]
+        public void CallerOnASessionWithoutPasswordGetsANewSessionOnlyWhenTheCheckIsSkipped()
+        {
+            var sessionManager = new RestartableSessionManager();
+            CallContext caller = Caller();
+            caller.Session = sessionManager.CreateSession(HttpSessionType.OnceOff, TimeSpan.FromMinutes(5), Caller());
+            caller.Password = string.Empty;
+
+            var refused = Assert.Throws<HttpException>(() => sessionManager.CreateSession(HttpSessionType.Session, TimeSpan.FromMinutes(30), caller));
+            Assert.Equal(401, refused.GetHttpCode());
+
+            SPHttpSession created = sessionManager.CreateSession(HttpSessionType.Session, TimeSpan.FromMinutes(30), caller, checkForPassword: false);
+            Assert.Equal("alice", created.UserName);
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
     public class AccountTests
     {
         /// <summary>Creates an account as the account server does: its settings with a FixedKey that wraps a new data key in the user key.</summary>
-        internal static (string Guid, byte[] DataKey) CreateAccount(string userKey, int generation = 1)
+        internal static (string Guid, byte[] DataKey) CreateAccount(string userKey, int generation = 1, Dictionary<string, string> extraSettings = null)
         {
             string root = ServerFixture.Root;
             string accountGuid = Guid.NewGuid().ToString();
@@ -28,6 +28,9 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
                 { "Generation", generation.ToString() },
                 { "FixedKey", SPUtils.GetFixedKey(accountGuid, Encoding.UTF8.GetBytes(userKey), dataKey) }
             };
+
+            foreach (var setting in extraSettings ?? new Dictionary<string, string>())
+                settings[setting.Key] = setting.Value;
 
             IAccountManager accountManager = SSFactory.Instance.CreateAccountManager();
             Assert.Equal(SPResponseCode.OK, accountManager.UpdateAccountSettings(settings, Encoding.UTF8.GetBytes(userKey), false));

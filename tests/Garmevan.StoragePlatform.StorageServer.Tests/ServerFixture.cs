@@ -58,7 +58,14 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
         {
             _ = Root;
             var taskManager = SSFactory.Instance.CreateTaskManager<ISSTaskManager>();
-            Guid taskId = taskManager.QueueTask(task, accountGuid, args);
+            return RunQueue(taskManager.QueueTask(task, accountGuid, args));
+        }
+
+        /// <summary>Runs the task queue as the service does until the queued task has finished.</summary>
+        public static Common.Enums.TaskStatus RunQueue(Guid taskId)
+        {
+            _ = Root;
+            var taskManager = SSFactory.Instance.CreateTaskManager<ISSTaskManager>();
             DateTime deadline = DateTime.UtcNow.AddMinutes(1);
             while (DateTime.UtcNow < deadline)
             {
@@ -70,7 +77,21 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
                 }
                 Thread.Sleep(100);
             }
-            throw new TimeoutException("Task " + task + " did not finish");
+            throw new TimeoutException("Task " + taskId + " did not finish");
+        }
+
+        /// <summary>Runs the task queue as the service does until the condition holds (for tasks that jobs queue themselves).</summary>
+        public static void RunQueueUntil(Func<bool> condition)
+        {
+            var taskManager = SSFactory.Instance.CreateTaskManager<ISSTaskManager>();
+            DateTime deadline = DateTime.UtcNow.AddMinutes(1);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException("The queued tasks did not bring the expected result");
+                taskManager.CheckTaskQueue<StorageServerTasks>(CancellationToken.None);
+                Thread.Sleep(100);
+            }
         }
 
         public static string Volume1 => Path.Combine(Root, "Volume1");

@@ -24,6 +24,33 @@ namespace Renvinex.Utilities.Tests
         }
 
         [Fact]
+        public void UncachedFileKeepsItsLogicalLengthAndReadsBack()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "h-uncached-" + Guid.NewGuid().ToString("N"));
+            byte[] data = new byte[5000];
+            new Random(7).NextBytes(data);
+            try
+            {
+                using (var stream = new UncachedFileStream(file, FileMode.Create, FileAccess.ReadWrite, FileShare.None, FileOptions.None))
+                {
+                    stream.Write(data, 0, data.Length);
+                }
+
+                Assert.Equal(data, File.ReadAllBytes(file));
+                using (var stream = new UncachedFileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.None))
+                {
+                    var read = new byte[data.Length];
+                    Assert.Equal(data.Length, stream.ReadGreedy(read, 0, read.Length));
+                    Assert.Equal(data, read);
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void FileCopyStoppedByItsProgressLeavesNoTarget()
         {
             string folder = Path.Combine(Path.GetTempPath(), "h-copy-" + Guid.NewGuid().ToString("N"));

@@ -68,6 +68,10 @@ namespace Renvinex.Utilities.Tests
             fs.SetFileAttributes(file, FileAttributes.ReadOnly);
             Assert.True((fs.GetEntry(file).Attributes & FileAttributes.ReadOnly) != 0);
 
+            // A link into a folder that is not there yet makes the folder
+            Assert.True(fs.CreateHardLink(file, Path.Combine(root, "export", "day", "a.link")));
+            Assert.Equal(3u, fs.GetHardLinkRefCount(file));
+
             // Renaming and deleting files that are open
             string renamed = Path.Combine(data, "b.dat");
             using (var stream = fs.OpenFile(file, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete, FileOptions.None, false, 4096))
@@ -87,6 +91,33 @@ namespace Renvinex.Utilities.Tests
             fs.DeleteDirectoryContents(data);
             Assert.True(fs.DirectoryExists(data));
             Assert.Empty(fs.GetEntries(data, ReturnDirectories.BeforeChildren, SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void FileHeldForWritingSharedForReadingRefusesASecondWriterUntilClosed()
+        {
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                return;
+            }
+
+            // As the task queue holds a task file while the task runs.
+            CommonFileSystem fs = Storage.FileSystem;
+            Directory.CreateDirectory(root);
+            string file = Path.Combine(root, "1.Backup");
+            File.WriteAllText(file, "Account=a");
+            using (fs.OpenFile(file, FileMode.Open, FileAccess.ReadWrite, FileShare.Read, FileOptions.None, false, 4096))
+            {
+                Assert.Throws<IOException>(() => fs.OpenFile(file, FileMode.Open, FileAccess.ReadWrite, FileShare.Read, FileOptions.None, false, 4096));
+                Assert.Throws<IOException>(() => fs.OpenFile(file, FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.None, false, 4096));
+                using (fs.OpenFile(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, FileOptions.None, false, 4096))
+                {
+                }
+            }
+
+            using (fs.OpenFile(file, FileMode.Open, FileAccess.ReadWrite, FileShare.Read, FileOptions.None, false, 4096))
+            {
+            }
         }
     }
 }

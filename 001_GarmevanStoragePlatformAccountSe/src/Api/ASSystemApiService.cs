@@ -1,15 +1,13 @@
 using Garmevan.StoragePlatform.AccountServer;
 using Garmevan.StoragePlatform.AccountServer.DataAccess;
+using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
 using Garmevan.StoragePlatform.AccountServer.DataContract;
 using Garmevan.StoragePlatform.AccountServer.DataTransferObjects;
 using Garmevan.StoragePlatform.AccountServer.Interfaces;
 using Garmevan.StoragePlatform.AccountServer.ReportServer;
 using Garmevan.StoragePlatform.Common;
-using Garmevan.StoragePlatform.Common.Account.Data.DataAccess.BackupClient;
-using Garmevan.StoragePlatform.Common.Api.Server;
 using Garmevan.StoragePlatform.Common.Api.System;
 using Garmevan.StoragePlatform.Common.BackupClient.Update;
-using Garmevan.StoragePlatform.Common.Commands;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Extensions;
 using Garmevan.StoragePlatform.Common.Interface;
@@ -18,12 +16,10 @@ using Garmevan.StoragePlatform.Common.Structs;
 using Garmevan.StoragePlatform.Common.Sys.Server;
 using Garmevan.StoragePlatform.Common.Web;
 using NLog;
-using Renvinex.Authorization.AccessControl.Interfaces;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Exceptions;
 using static Renvinex.Utilities.Reflection;
-using Renvinex.Utilities.Serialization;
 using Renvinex.Utilities.Settings;
 using Renvinex.Utilities.Strings;
 using System;
@@ -32,7 +28,6 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
-using Garmevan.StoragePlatform.Common.Api.StorageServer;
 using Renvinex.Utilities.Cryptography;
 
 namespace Garmevan.StoragePlatform.AccountServerProtocol.Api

@@ -10,7 +10,7 @@ namespace Garmevan.StoragePlatform.Common.Enums
     None = 0,
     OnceOff = 2,
     AfterEachBackup = 3,
-    // Members used by the servers' code.
-    Disabled
+    // Members used by the servers' code: no schedule is None under another name.
+    Disabled = None
   }
 }

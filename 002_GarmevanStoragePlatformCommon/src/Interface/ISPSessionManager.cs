@@ -24,7 +24,7 @@ namespace Garmevan.StoragePlatform.Common.Interface
 
     void TouchSession(SPHttpSession session, bool checkIfTouchIsNeeded = true);
 
-    SPHttpSession CreateSession(HttpSessionType sessionType, TimeSpan timeToLive, CallContext callContext, Dictionary<string, string> properties = null, bool saveSession = true);
+    SPHttpSession CreateSession(HttpSessionType sessionType, TimeSpan timeToLive, CallContext callContext, Dictionary<string, string> properties = null, bool saveSession = true, bool checkForPassword = true);
 
     /// <summary>
     /// Sessions can be deleted either by name or by instance.

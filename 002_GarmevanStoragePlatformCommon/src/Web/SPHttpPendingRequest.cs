@@ -3,6 +3,7 @@ using System.IO;
 using Garmevan.StoragePlatform.Common.Interface;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
+using Renvinex.Utilities.Streams;
 
 namespace Garmevan.StoragePlatform.Common.Web
 {
@@ -15,6 +16,7 @@ namespace Garmevan.StoragePlatform.Common.Web
     {
         private IOperationHolder<DependencyTelemetry> operationHolder;
         private SPHttpResult result;
+        private SPHttpPendingRequest redirected;
 
         public SPHttpPendingRequest(IOperationHolder<DependencyTelemetry> operationHolder, Stream networkStream, string hostName, int port, string path)
         {
@@ -36,10 +38,16 @@ namespace Garmevan.StoragePlatform.Common.Web
         public bool Completed { get; set; }
 
         /// <summary>
-        /// Reads the response (once): the status line and headers, with the body as its stream. The
-        /// telemetry records the status.
+        /// Sends the same request to a redirect's location, or gives null where the location cannot be reached
+        /// so; set by the proxy for requests without a body.
         /// </summary>
-        public SPHttpResult GetResponse(bool readHeadersOnly = false)
+        public Func<string, SPHttpPendingRequest> Redirect { get; set; }
+
+        /// <summary>
+        /// Reads the response (once): the status line and headers, with the body as its stream. The
+        /// telemetry records the status. With allowRedirects a 3xx response with a Location is followed.
+        /// </summary>
+        public SPHttpResult GetResponse(bool readHeadersOnly = false, bool allowRedirects = false)
         {
             if (result != null)
             {
@@ -55,11 +63,29 @@ namespace Garmevan.StoragePlatform.Common.Web
                 operationHolder.Telemetry.Success = status < 400;
             }
 
+            int code = (int)result.StatusCode;
+            if (allowRedirects && Redirect != null && code >= 300 && code < 400
+                && result.ResponseHeaders.TryGetValue("Location", out string location) && !string.IsNullOrEmpty(location))
+            {
+                // The body of the redirect is skipped so that the connection can carry the next request.
+                if (result.ContentLength > 0)
+                {
+                    result.ResponseStream.ReadBytes((int)result.ContentLength);
+                }
+
+                redirected = Redirect(location);
+                if (redirected != null)
+                {
+                    result = redirected.GetResponse(readHeadersOnly, true);
+                }
+            }
+
             return result;
         }
 
         public void Dispose()
         {
+            redirected?.Dispose();
             if (operationHolder != null)
             {
                 operationHolder.Dispose();

@@ -141,12 +141,40 @@ namespace Garmevan.StoragePlatform.Common.Web
             }
             else
             {
+                value = AsDataContractCollection(value);
                 var body = new MemoryStream();
                 new DataContractSerializer(value.GetType()).WriteObject(body, value);
                 body.Position = 0;
                 OutputStream = body;
                 ContentType = "text/xml; charset=utf-8";
             }
+        }
+
+        /// <summary>
+        /// A sequence whose type the data contract serializer cannot take as a collection (no Add method or no
+        /// default constructor, such as an iterator) becomes the list of its items; other values stay as they are.
+        /// </summary>
+        private static object AsDataContractCollection(object value)
+        {
+            Type type = value.GetType();
+            if (type.IsArray || value is string || Attribute.IsDefined(type, typeof(DataContractAttribute)))
+            {
+                return value;
+            }
+
+            Type sequence = Array.Find(type.GetInterfaces(), i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
+            if (sequence == null || (Array.Exists(type.GetMethods(), m => m.Name == "Add") && type.GetConstructor(Type.EmptyTypes) != null))
+            {
+                return value;
+            }
+
+            var list = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(sequence.GetGenericArguments()[0]));
+            foreach (object item in (System.Collections.IEnumerable)value)
+            {
+                list.Add(item);
+            }
+
+            return list;
         }
 
         /// <summary>Sets a text body of the given content type.</summary>

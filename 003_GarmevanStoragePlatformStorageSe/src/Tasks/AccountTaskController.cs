@@ -69,7 +69,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
             switch (task)
             {
                 case AccountTask.LinkToSis:
-                    var thumbprints = new List<Thumbprint>();
+                    var thumbprints = new List<byte[]>();
                     using (var stream = File.OpenRead(file))
                     {
                         for (int count = stream.ReadInt32(); count > 0; count--)

@@ -208,7 +208,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
         {
             IAccountManager accountManager = ssFactory.CreateAccountManager();
             string accountDir = accountManager.GetAccountDirectory(accountGuid);
-            string backupsDir = accountDir + "\\Backups";
+            string backupsDir = Formatting.CombinePath(accountDir, "Backups");
             string serverGuid = SSGlobals.Settings.ServerGuid;
 
             // erasures should come to home servers directly, so the erasure task will wind up here on the home server. If its account mover finished before we do, the account will even be out of exclusive lock

@@ -24,9 +24,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
             Initialise();
         }
 
-        internal GlobalSync(string accountGuid) : base(new Dictionary<string, string>())
+        internal GlobalSync(string accountGuid) : base(new Dictionary<string, string> { { "AccountGuid", accountGuid } })
         {
-            Initialise(accountGuid);
             Initialise();
         }
 
@@ -47,18 +46,21 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
             }
 
             base.Execute();
-            List<Thumbprint> thumbprints;
+            List<byte[]> thumbprints;
             using (var dataIndex = GetValidDataIndex(nameof(GlobalSync)))
             {
                 thumbprints = dataIndex.GetAllEntriesWhere(entry => entry != null && entry.TotalReferenceCount > 0 && !entry.IsSmallFile)
-                    .Select(entry => entry.Thumbprint).ToList();
+                    .Select(entry => entry.Thumbprint.GetHashForFileName()).ToList();
             }
             Link(thumbprints);
             isTaskDone = true;
         }
 
-        /// <summary>Links the data files of the given thumbprints between the account and global storage; returns how many were recovered from it.</summary>
-        internal int Link(ICollection<Thumbprint> thumbprints)
+        /// <summary>
+        /// Links the data files named by the given file-name hashes (as LinkToSis files hold them)
+        /// between the account and global storage; returns how many were recovered from it.
+        /// </summary>
+        internal int Link(ICollection<byte[]> thumbprints)
         {
             if (GlobalDataDir == null)
             {
@@ -72,7 +74,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
             {
                 if (Terminated) break;
                 dataPosition++;
-                string name = thumbprint.GetFileName();
+                string name = thumbprint.GetBucketFileName();
                 string local = Formatting.CombinePath(DataDir, name);
                 string global = Formatting.CombinePath(GlobalDataDir, name);
                 bool hasLocal = File.Exists(local), hasGlobal = File.Exists(global);
@@ -93,6 +95,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
                 }
             }
             StopProgress();
+            isTaskDone = !Terminated;
             if (recovered > 0)
             {
                 LogInfo(Resources.Successfully_recovered_x_from_Global_Storage, recovered.QuantStr(Resources.file));

@@ -7,6 +7,8 @@ using Garmevan.StoragePlatform.Common.Events;
 using Garmevan.StoragePlatform.Indexing;
 using Garmevan.StoragePlatform.StorageServer.Properties;
 using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
+using Renvinex.StoragePlatform.Indexing;
+using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Strings;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tasks
@@ -96,6 +98,12 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
             }
 
             List<BackupInfo> backups = BackupInfo.GetBackups(BackupDir).OrderBy(backup => backup.Date).ToList();
+            if (taskParams.GetValueOrDefault("OnlyUpdateReferences", false))
+            {
+                UpdateReferences(backups);
+                return;
+            }
+
             List<BackupInfo> toRemove = SelectBackupsToRemove(backups);
             if (toRemove.Count == 0)
             {
@@ -146,6 +154,60 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
                 GroupId = accountSettings?.GroupId
             });
             LogInfo("{0} rolled up, {1} removed", toRemove.Count.QuantStr("backup"), deleted.QuantStr(Resources.file));
+            QueueCalculateOnDiskFootprint();
+            isTaskDone = !Terminated;
+        }
+
+        /// <summary>
+        /// The roll-up a data erasure queues (OnlyUpdateReferences): no backup is removed, the
+        /// references of the data index are counted again from the files the backups still list
+        /// (erased items no longer do), with the files patches are made against, and the data that
+        /// nothing references any more is deleted.
+        /// </summary>
+        private void UpdateReferences(List<BackupInfo> backups)
+        {
+            int deleted;
+            using (DataIndex dataIndex = GetValidDataIndex(GetType().Name))
+            {
+                var counts = new Dictionary<Thumbprint, ReferenceCounts>(Thumbprint.Comparer);
+                void Count(Thumbprint thumbprint, bool asPatchBase)
+                {
+                    InstanceEntry entry = thumbprint.IsEmpty ? null : dataIndex.GetEntry(thumbprint);
+                    if (entry == null)
+                    {
+                        return;
+                    }
+
+                    if (!counts.TryGetValue(thumbprint, out ReferenceCounts count))
+                    {
+                        counts[thumbprint] = count = new ReferenceCounts(entry);
+                        Count(entry.PrePatchThumbprint, true);
+                    }
+
+                    if (asPatchBase)
+                    {
+                        count.PatchCount++;
+                    }
+                    else
+                    {
+                        count.ChangedCount++;
+                    }
+                }
+
+                foreach (BackupInfo backup in backups)
+                {
+                    foreach (LogicalFileEntry file in GetFileEntries(backup))
+                    {
+                        Count(file.Thumbprint, false);
+                    }
+                }
+
+                dataIndex.UpdateReferenceCounts(counts.Values);
+                deleted = DeleteOrphanFiles(dataIndex);
+                dataIndex.SaveToFile(this);
+            }
+
+            LogInfo("References updated, {0} removed", deleted.QuantStr(Resources.file));
             QueueCalculateOnDiskFootprint();
             isTaskDone = !Terminated;
         }

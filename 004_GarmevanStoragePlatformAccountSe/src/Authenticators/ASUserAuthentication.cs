@@ -36,7 +36,14 @@ namespace Garmevan.StoragePlatform.AccountServer.Authenticators
         {
             if (userName.SameText("admin"))
             {
-                return base.TryAuthentication(callContext, userName, password, ref errorMsg);
+                if (!base.TryAuthentication(callContext, userName, password, ref errorMsg))
+                {
+                    return false;
+                }
+
+                // The built-in admin has no AccessUser row: 0 is no row's id, and the console's calls need a UserId.
+                callContext.UserId = 0;
+                return true;
             }
 
             var user = db.AccessUser.FirstOrDefault(u => u.Name == userName && !u.Deleted);

@@ -1,6 +1,6 @@
 using System;
 
-namespace Garmevan.StoragePlatform.AccountServer.DataTransferObjects
+namespace Garmevan.StoragePlatform.AccountServer.DataTransferObjects.GetAll
 {
     /// <summary>A backup account with its statistics, as api/backup/Groups/{id}/accounts and /machines list it.</summary>
     public class dtoBackupAccountGetAll

@@ -55,5 +55,16 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
         void SetRestoreAnalysis(string accountGuid, DateTime? restoreDate, RestoreAnalysis restoreAnalysis);
 
         Dictionary<string, string> ParseClientProfile(string xml);
+            /// <summary>The account's backup analysis at the date (the last one for no date).</summary>
+        BackupAnalysisGen3 GetBackupAnalysis(string accountGuid, DateTime? backupDate);
+
+        /// <summary>Keeps the backup analysis that the account's client reports.</summary>
+        void SetBackupAnalysis(string accountGuid, BackupAnalysisGen3 backupAnalysis);
+
+        /// <summary>The servers the account's client may reach: its storage server and that server's mirrors.</summary>
+        IList<ServerInfoResponse> GetServerInfo(string accountGuid, bool isSecure);
+
+        /// <summary>When the account last used each of its features.</summary>
+        IList<FeatureUsageResponse> GetFeatureUsage(string accountGuid);
     }
 }

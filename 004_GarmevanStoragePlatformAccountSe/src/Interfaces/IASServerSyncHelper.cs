@@ -14,5 +14,12 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
         /// names, else every server of its type in its region and storage pool (where it names them).
         /// </summary>
         void SyncSettingsToServers();
+
+        /// <summary>
+        /// Backs up the server's files (settings, and the installation folder when asked) and its database, and sends
+        /// them to the storage servers that keep the account server's backup (BackupServer.AcceptDB). Errors are logged,
+        /// or thrown when throwErrors.
+        /// </summary>
+        void BackupServerFiles(bool includeInstallationFolder, bool throwErrors);
     }
 }

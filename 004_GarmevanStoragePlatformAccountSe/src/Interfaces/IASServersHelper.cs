@@ -24,5 +24,11 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 
         /// <summary>The servers of the type.</summary>
         List<ServerInfo> GetServerInfo(PresetServerType type);
+
+        /// <summary>The storage servers (not deleted), with their space and state.</summary>
+        List<StorageServerInfo> GetStorageServerInfo();
+
+        /// <summary>The storage servers (not deleted) of the storage pool.</summary>
+        List<StorageServerInfo> GetStorageServerInfo(int storagePoolId);
     }
 }

@@ -51,5 +51,56 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 
         /// <summary>Sets the brands a console user may see to the given ones (service.UpdateUserAccessBrands).</summary>
         void UpdateAccessUserBrands(string userName, string[] brandIds);
+            /// <summary>The console's login rights of the caller (service.SPLogin); the caller fills rights and views.</summary>
+        Garmevan.StoragePlatform.Common.Structs.AccessRights GetAccessRights(CallContext callContext);
+
+        /// <summary>The views (areas of the console) of the role: the areas of its rights.</summary>
+        string[] GetAccessRoleViews(int roleId);
+
+        /// <summary>The rights of the console user on the group.</summary>
+        DataContract.AccessUserBackupGroupRights GetAccessUserBackupGroupRights(int groupId, string userName);
+
+        /// <summary>The console users the caller may see.</summary>
+        DataContract.UserAccessInfo[] GetUserAccess(CallContext callContext);
+
+        /// <summary>The console users of the kind (classic: no tenant; tenant users) the caller may see.</summary>
+        DataContract.UserAccessInfo[] GetUserAccess(CallContext callContext, Garmevan.StoragePlatform.Common.Enums.UserTypes userTypes);
+
+        /// <summary>Adds a console user; throws when the name is taken or the password is not complex enough.</summary>
+        void AddUserAccess(CallContext callContext, string userName, string fullName, string description, string password, bool admin, bool tenantOwner,
+            string adminGroup, bool readOnly = false, string role = null, bool storageAdmin = false, string emailAddress = null, string phoneNumber = null);
+
+        /// <summary>Adds a console user with the settings of the info.</summary>
+        void AddUserAccess(CallContext callContext, string userName, DataContract.CreateUserAccessInfo info);
+
+        /// <summary>Changes the console user to the info (the password only when one is given).</summary>
+        System.Threading.Tasks.Task EditUserAccess(CallContext callContext, string userName, DataContract.UserAccessInfo info);
+
+        /// <summary>Renames the role or changes its description.</summary>
+        void EditRoleAccess(CallContext callContext, string roleName, DataContract.RoleAccessInfo roleInfo);
+
+        /// <summary>The roles with their rights (those the user holds; all when the name is empty).</summary>
+        DataContract.RoleAccessInfo2[] GetRoleAccess(string userName);
+
+        /// <summary>Adds an access group.</summary>
+        void AddGroupAccess(CallContext callContext, string groupName, string description);
+
+        /// <summary>Renames the access group, changes its description and (when given) its users.</summary>
+        void EditGroupAccess(CallContext callContext, string groupName, DataContract.GroupAccessInfo info);
+
+        /// <summary>Removes the access group.</summary>
+        void RemoveGroupAccess(CallContext callContext, string groupName);
+
+        /// <summary>The access groups with their users (those the user is in; all when the name is empty).</summary>
+        DataContract.GroupAccessInfo[] GetGroupAccess(string userName);
+
+        /// <summary>Puts the console user in the access groups.</summary>
+        void AddGroupsToUserAccess(CallContext callContext, string userName, string[] groups);
+
+        /// <summary>Puts the console users in the access group.</summary>
+        void AddUsersToGroupAccess(CallContext callContext, string groupName, string[] users);
+
+        /// <summary>Takes the console users out of the access groups.</summary>
+        void RemoveUsersFromGroupsAccess(string[] users, string[] groups);
     }
 }

@@ -8,5 +8,13 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 
         /// <summary>Lets the account's client back up, or stops it.</summary>
         void SetBackupEnabled(string accountGuid, bool enabled);
+            /// <summary>Keeps the backup analysis that the account's client reports.</summary>
+        void UpdateBackupAnalysis(Garmevan.StoragePlatform.Common.Events.BackupAnalysisEventArgs eventArgs);
+
+        /// <summary>Keeps the scan analysis that the account's client reports.</summary>
+        void SaveScanAnalysis(Garmevan.StoragePlatform.Common.Events.ScanAnalysisEventArgs eventArgs);
+
+        /// <summary>Keeps the restore that the account's client reports (RestoreTrace and its analysis).</summary>
+        void RestoreCompleted(Garmevan.StoragePlatform.Common.Events.RestoreEventArgs eventArgs);
     }
 }

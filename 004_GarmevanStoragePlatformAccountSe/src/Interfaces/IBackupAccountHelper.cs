@@ -17,5 +17,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 
         /// <summary>Locks the account's data key with a new account key, and sends it to the storage server.</summary>
         SPResponseCode ChangeKey(BackupAccount account, byte[] userKey, byte[] oldKey, byte[] newKey);
+            /// <summary>The message the account's client shows: the message of the account's group.</summary>
+        System.Text.StringBuilder BuildClientMessage(DataAccess.BackupAccountInfoX accountInfo);
     }
 }

@@ -92,5 +92,51 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
         /// service.AddAdminGroup); the create key is the key agents use to create accounts in it. The group password of
         /// the old console is not kept.</summary>
         void AddBackupGroup(string groupName, string createKey, string password, bool adminGroup = false);
+            /// <summary>Adds a backup group or collection with the settings of the group info below its parent group (service.AddGroupInfo); returns its id.</summary>
+        int AddGroupInfo(DataContract.GroupInfo groupInfo, string groupPassword);
+
+        /// <summary>The names of all groups (the built-in admin's view).</summary>
+        string[] GetGroupsForUserLegacy(int userId);
+
+        /// <summary>The settings of the groups.</summary>
+        DataContract.GroupInfo[] GetGroupInfo(int[] groupIds);
+
+        /// <summary>The settings of the groups the caller was granted.</summary>
+        DataContract.GroupInfo[] GetRootGroupsInfoForUser(CallContext callContext);
+
+        /// <summary>The settings of the groups directly below the group that the caller may see.</summary>
+        DataContract.GroupInfo[] GetGroupsInfoForUser(int groupId, CallContext callContext);
+
+        /// <summary>The settings of the group.</summary>
+        DataContract.GroupInfo GetSettings(int groupId);
+
+        /// <summary>Changes the group's settings to those of the group info (audited).</summary>
+        void SetGroupInfo(int groupId, DataContract.GroupInfo groupInfo);
+
+        /// <summary>The console users with a role on each group.</summary>
+        DataContract.GroupPermissions[] GetGroupPermissions(string[] groupNames);
+
+        /// <summary>Grants (or with remove, takes) the roles of the users on the groups.</summary>
+        void ModifyPermissions(int[] groupIds, DataContract.Permission2[] permissions);
+
+        /// <summary>The names, Guids and keys of the group's accounts.</summary>
+        Garmevan.StoragePlatform.Common.Structs.NameKeys[] GetAccountKeys(int groupId);
+
+        /// <summary>Moves the named accounts of the group to the new group, with their licences when asked; one message per account.</summary>
+        DataContract.MoveToGroupMessages[] MoveAccountsToGroup(int groupId, int newGroupId, string[] userNames, bool moveLicences);
+
+        /// <summary>The changes of the groups after the date.</summary>
+        DataContract.AuditTrail[] GetAuditTrail(System.DateTime afterDate);
+
+        /// <summary>The plugin licences of the collection.</summary>
+        DataContract.LegacyPluginInfo[] GetAdminGroupPluginInfo(int groupId);
+
+        /// <summary>The plugin licences of the group.</summary>
+        DataContract.LegacyPluginInfo[] GetPluginInformation(int groupId);
+
+        /// <summary>The storage pools the group may use: its own and those assigned to it.</summary>
+        System.Collections.Generic.List<Models.StoragePools> GetStoragePoolsForGroup(int groupId);
+            /// <summary>Records the group's certificate (a group field per certificate, by thumbprint), so its earlier keys stay known.</summary>
+        System.Threading.Tasks.Task RecordGroupKeys(Models.BackupGroupView backupGroup, X509Certificate2 cert);
     }
 }

@@ -17,5 +17,11 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 
         /// <summary>Moves the server to a new address.</summary>
         void OverrideServerIp(int serverId, string newIp, int newPort);
+
+        /// <summary>Writes the name and address of the server of the info's Id.</summary>
+        void UpdateStorageServer(AccountServer.DataContract.ServerInfo serverInfo);
+
+        /// <summary>Asks each storage server for the servers it knows, records those not known yet, and records which answered (OnLine).</summary>
+        void CheckForNewServers();
     }
 }

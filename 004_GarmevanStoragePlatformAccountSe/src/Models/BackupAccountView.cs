@@ -51,5 +51,74 @@ namespace Garmevan.StoragePlatform.AccountServer.Models
 
         /// <summary>Gets/sets The date that the record was created</summary>
         public System.DateTime CreatedOn { get; set; }
+
+        /// <summary>Gets/sets The account type (client edition)</summary>
+        public int TypeId { get; set; }
+
+        /// <summary>Gets/sets Storage limit of the account in MB</summary>
+        public int Limit { get; set; }
+
+        /// <summary>Gets/sets Account is enabled</summary>
+        public bool Active { get; set; }
+
+        /// <summary>Gets/sets Client version of the last backup</summary>
+        public string ClientVersion { get; set; }
+
+        /// <summary>Gets/sets Number of backups, as of the last backup</summary>
+        public Nullable<int> BackupCount { get; set; }
+
+        /// <summary>Gets/sets Size on disk, as of the last backup</summary>
+        public Nullable<long> OnDiskSize { get; set; }
+
+        /// <summary>Gets/sets Files on disk, as of the last backup</summary>
+        public Nullable<long> OnDiskCount { get; set; }
+
+        /// <summary>Gets/sets Size selected for backup, as of the last backup</summary>
+        public Nullable<long> SelectedSize { get; set; }
+
+        /// <summary>Gets/sets Files selected for backup, as of the last backup</summary>
+        public Nullable<long> SelectedCount { get; set; }
+
+        /// <summary>Gets/sets Size protected, as of the last backup</summary>
+        public Nullable<long> ProtectedSize { get; set; }
+
+        /// <summary>Gets/sets Size protected by the last backup</summary>
+        public Nullable<long> ProtectedSizeLB { get; set; }
+
+        /// <summary>Gets/sets Files protected by the last backup</summary>
+        public Nullable<long> ProtectedCountLB { get; set; }
+
+        /// <summary>Gets/sets Time of the last backup</summary>
+        public Nullable<System.DateTime> LastBackupDate { get; set; }
+
+        /// <summary>Gets/sets Status of the last backup (no table records it: null)</summary>
+        public Nullable<int> LastBackupStatus { get; set; }
+
+        /// <summary>Gets/sets Number of archives (no table records them: null)</summary>
+        public Nullable<int> ArchiveCount { get; set; }
+
+        /// <summary>Gets/sets Time of the last archive (no table records it: null)</summary>
+        public Nullable<System.DateTime> LastArchiveDate { get; set; }
+
+        /// <summary>Gets/sets Status of the last archive (no table records it: null)</summary>
+        public Nullable<int> LastArchiveStatus { get; set; }
+
+        /// <summary>Gets/sets The account's group mirrors its accounts</summary>
+        public bool MirroringEnabled { get; set; }
+
+        /// <summary>Gets/sets When the account's mirror last completed</summary>
+        public Nullable<System.DateTime> LastMirrorDate { get; set; }
+
+        /// <summary>Gets/sets Address of the account's mirror server</summary>
+        public string MirrorServer { get; set; }
+
+        /// <summary>Gets/sets Port of the account's mirror server</summary>
+        public Nullable<int> MirrorServerPort { get; set; }
+
+        /// <summary>Gets/sets The newest client version of the account's group</summary>
+        public string ClientMaxVersion { get; set; }
+
+        /// <summary>Gets/sets Short names of the account's plugins, comma separated</summary>
+        public string Plugins { get; set; }
     }
 }

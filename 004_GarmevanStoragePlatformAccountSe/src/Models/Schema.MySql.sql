@@ -22,6 +22,7 @@ CREATE TABLE IF NOT EXISTS `BackupAccount` (
   `Notes` LONGTEXT,
   `TypeId` INT NOT NULL DEFAULT 0,
   `Limit` INT NOT NULL DEFAULT 0,
+  `OverLimit` BIGINT NOT NULL DEFAULT 0,
   PRIMARY KEY (`Id`)
 ) DEFAULT CHARSET=utf8mb4;
 
@@ -317,6 +318,7 @@ CREATE TABLE IF NOT EXISTS `BackupGroupField` (
   `BackupGroupId` INT NOT NULL,
   `FieldName` LONGTEXT,
   `FieldValue` LONGTEXT,
+  `SystemUseOnly` TINYINT(1) NOT NULL DEFAULT 0,
   PRIMARY KEY (`Id`)
 ) DEFAULT CHARSET=utf8mb4;
 
@@ -669,6 +671,50 @@ CREATE TABLE IF NOT EXISTS `BackupServerSetting` (
   PRIMARY KEY (`Id`)
 ) DEFAULT CHARSET=utf8mb4;
 
+-- Deployments of agents as the deploying agents report them (ASAccountApiService.SaveDeploymentLogs).
+CREATE TABLE IF NOT EXISTS `AgentDeployment` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `BackupGroupId` INT NOT NULL,
+  `BackupAccount` LONGTEXT,
+  `DeploymentDate` DATETIME NOT NULL,
+  `State` INT NOT NULL,
+  `LogMessages` LONGTEXT,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+-- When an account last used a feature (the feature usage that the agents ask for).
+CREATE TABLE IF NOT EXISTS `BackupAccountFeature` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `AccountId` INT NOT NULL,
+  `PluginId` INT NOT NULL,
+  `LastUsedDate` DATETIME NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
+-- The access groups of the console (AccessManager): named sets of console users.
+CREATE TABLE IF NOT EXISTS `AccessGroup` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `Name` VARCHAR(128) NOT NULL,
+  `Description` LONGTEXT,
+  PRIMARY KEY (`Id`),
+  UNIQUE KEY `UX_AccessGroup_Name` (`Name`)
+) DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `AccessGroupUser` (
+  `AccessGroupId` INT NOT NULL,
+  `AccessUserId` INT NOT NULL,
+  PRIMARY KEY (`AccessGroupId`, `AccessUserId`)
+) DEFAULT CHARSET=utf8mb4;
+
+-- The scan queries that the agents run (QueryStore): for one account (AccountGuid) or, where it is NULL, for all.
+CREATE TABLE IF NOT EXISTS `ScanQuery` (
+  `Id` VARCHAR(64) NOT NULL,
+  `AccountGuid` VARCHAR(36),
+  `Query` LONGTEXT NOT NULL,
+  `Enabled` BIT NOT NULL DEFAULT 1,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+
 -- Views. BackupGroupTree pairs every group (RootId) with itself and each group beneath it; GetChildGroupsFunc and
 -- BackupGroupByAdminUser read it.
 CREATE TABLE IF NOT EXISTS `DataErasure` (
@@ -800,14 +846,31 @@ LEFT JOIN BackupGroupPath bp ON bp.Id = g.Id
 LEFT JOIN BackupServer s ON s.Id = g.BackupServerId
 LEFT JOIN StoragePool sp ON sp.Id = g.StoragePoolId;
 
+-- The statistics columns are those of the account's last backup (BackupTrace); archives and backup statuses are kept
+-- by no table, so their columns are NULL.
 CREATE OR REPLACE VIEW `BackupAccountInfo` AS
 SELECT a.Id, a.Guid, a.AccountName, a.BackupGroupId, g.Name AS BackupGroup, a.BackupServerId,
        s.ServerGuid AS StorageServerGuid, s.IP AS StorageServer, s.Port AS StorageServerPort,
        a.AutoUpdate, a.Generation, a.ClientLastIP, a.Disabled, a.Deleted, a.CreatedOn,
-       a.FixedKey, a.PasswordHash, g.AdvertURL, a.TypeId, a.`Limit`, g.Disabled AS GroupDisabled
+       a.FixedKey, a.PasswordHash, g.AdvertURL, a.TypeId, a.`Limit`, g.Disabled AS GroupDisabled,
+       (a.Disabled = 0) AS Active, lb.ClientVersion, CAST(lb.BackupCount AS INT) AS BackupCount,
+       lb.OnDiskSize, lb.OnDiskCountAll AS OnDiskCount, lb.SelectedSize, lb.SelectedCount,
+       lb.ProtectedSizeAll AS ProtectedSize, lb.ProtectedSizeLB, lb.ProtectedCountLB, lb.BackupTime AS LastBackupDate,
+       CAST(NULL AS INT) AS LastBackupStatus, CAST(NULL AS INT) AS ArchiveCount, CAST(NULL AS DATETIME) AS LastArchiveDate,
+       CAST(NULL AS INT) AS LastArchiveStatus, g.MirroringEnabled,
+       (SELECT MAX(m.MirrorCompleted) FROM AccountMirrors m WHERE m.BackupAccountId = a.Id) AS LastMirrorDate,
+       ms.IP AS MirrorServer, ms.Port AS MirrorServerPort, g.ClientMaxVersion,
+       (SELECT GROUP_CONCAT(f.ShortName ORDER BY f.ShortName SEPARATOR ',') FROM BackupAccountPlugin ap JOIN Plugin f ON f.Id = ap.PluginId
+        WHERE ap.BackupAccountId = a.Id) AS Plugins,
+       g.GroupGuid, g.ForceAdvert AS GroupForceAdvert, CAST(NULL AS INT) AS HardLimit, (a.TypeId = 1) AS Registered,
+       CONCAT(s.IP, ':', s.Port) AS StorageServerIpPort, CONCAT(ms.IP, ':', ms.Port) AS MirrorServerIpPort, a.BackupEnabled,
+       g.SmallFileThreshold, g.ProfiledSettings, a.ClientProtocolVersion, CAST(NULL AS CHAR) AS ClientInstrumentation
 FROM BackupAccount a
 JOIN BackupGroup g ON g.Id = a.BackupGroupId
-LEFT JOIN BackupServer s ON s.Id = a.BackupServerId;
+LEFT JOIN BackupServer s ON s.Id = a.BackupServerId
+LEFT JOIN BackupTrace lb ON lb.BackupTraceId = (SELECT MAX(t.BackupTraceId) FROM BackupTrace t WHERE t.AccountId = a.Id)
+LEFT JOIN AccountMirrors am ON am.Id = (SELECT MIN(m.Id) FROM AccountMirrors m WHERE m.BackupAccountId = a.Id)
+LEFT JOIN BackupServer ms ON ms.Id = am.ServerId;
 
 CREATE OR REPLACE VIEW `BackupAccountInfoM` AS
 SELECT i.*, (SELECT COUNT(*) FROM AccountMirrors m WHERE m.BackupAccountId = i.Id) AS MirrorCount
@@ -852,6 +915,44 @@ SELECT gp.BackupGroupId AS GroupId, f.Id AS PluginId, f.IsFeature, g.Name AS Gro
 FROM BackupGroupPlugin gp
 JOIN BackupGroup g ON g.Id = gp.BackupGroupId
 JOIN Plugin f ON f.Id = gp.PluginId;
+
+-- The stored procedures that the legacy services call (SubSonic SPs). A group limit of 0 is the automatic limit.
+DELIMITER $$
+CREATE OR REPLACE PROCEDURE `GetGroupPathById`(IN p_Id INT)
+BEGIN
+  SELECT GroupPath FROM BackupGroupPath WHERE Id = p_Id;
+END$$
+
+CREATE OR REPLACE PROCEDURE `SetCollectionChildrenToAutoLimit`(IN p_Id INT, IN p_User VARCHAR(255), IN p_Ip VARCHAR(64))
+BEGIN
+  INSERT INTO AuditBackupGroup (BackupGroupId, LogDateTime, Action, OldValue, NewValue, RPCUser, RPCIP)
+  SELECT g.Id, UTC_TIMESTAMP(), 'MaxSize', CAST(g.MaxSize AS CHAR), '0', p_User, p_Ip
+  FROM BackupGroup g JOIN BackupGroupTree t ON t.Id = g.Id
+  WHERE t.RootId = p_Id AND g.Id <> p_Id AND g.Deleted = 0 AND g.MaxSize <> 0;
+  UPDATE BackupGroup g JOIN BackupGroupTree t ON t.Id = g.Id
+  SET g.MaxSize = 0, g.ModifiedBy = p_User, g.ModifiedOn = UTC_TIMESTAMP()
+  WHERE t.RootId = p_Id AND g.Id <> p_Id AND g.Deleted = 0 AND g.MaxSize <> 0;
+END$$
+
+-- The accounts (below the group p_Id; all for p_Id <= 0) that hold more than their limit (OverLimit MB): id, Guid,
+-- group, state (3: over its limit), "group path/account", limit, excess, used and the limit that would hold them (MB).
+CREATE OR REPLACE PROCEDURE `GetOverLimitAccounts`(IN p_Id INT)
+BEGIN
+  SELECT a.Id, a.Guid, a.BackupGroupId, 3 AS State, CONCAT(p.GroupPath, '/', a.AccountName) AS Description, a.`Limit`,
+         a.OverLimit, a.`Limit` + a.OverLimit AS UsedMB, CAST(a.`Limit` + a.OverLimit AS INT) AS RecommendedLimit
+  FROM BackupAccount a LEFT JOIN BackupGroupPath p ON p.Id = a.BackupGroupId
+  WHERE a.Deleted = 0 AND a.OverLimit > 0
+    AND (p_Id <= 0 OR a.BackupGroupId IN (SELECT t.Id FROM BackupGroupTree t WHERE t.RootId = p_Id));
+END$$
+DELIMITER ;
+
+-- The root group (GroupType 0, ASGlobals.ROOT_GROUP_NAME) that every collection and group is below; a first start
+-- creates it.
+INSERT INTO `BackupGroup` (`Name`, `GroupType`, `ParentId`, `MaxUsers`, `MaxSize`, `OverSpill`, `Demo`, `Disabled`, `DefaultLimit`,
+  `ForceAdvert`, `RollupMonthly`, `RollupCount`, `MirroringEnabled`, `RestoreFromMirrorEnabled`, `HSMEnabled`, `BakReferEnabled`,
+  `CreatedOn`, `Deleted`, `GroupGuid`, `RetentionEnabled`)
+SELECT 'Root', 0, NULL, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, UTC_TIMESTAMP(), 0, UUID(), 0 FROM DUAL
+WHERE NOT EXISTS (SELECT 1 FROM `BackupGroup` WHERE `ParentId` IS NULL);
 
 -- The server types, by the ids of PresetServerType (BackupServer.ServerTypeId).
 INSERT IGNORE INTO `ServerType` (`Id`, `Name`) VALUES

@@ -23,5 +23,8 @@ namespace Garmevan.StoragePlatform.AccountServer.Params
 
         /// <summary>Port of the storage server of the account.</summary>
         public int ServerPort { get; set; }
+
+        /// <summary>The storage server of the account as "ip:port".</summary>
+        public string ServerIpPort => ServerIp + ":" + ServerPort.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 }

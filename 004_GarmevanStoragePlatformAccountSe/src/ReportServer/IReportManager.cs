@@ -49,5 +49,22 @@ namespace Garmevan.StoragePlatform.AccountServer.ReportServer
 
         /// <summary>Runs the report with the variables as its parameters and mails it to its MailTo address.</summary>
         void MailNotification(CallContext callContext, string reportName, bool throwOnError, Dictionary<string, string> variables);
+            /// <summary>The report requests of the console (their XML).</summary>
+        string[] GetReportRequests();
+
+        /// <summary>Keeps a new report request (its XML names the report); returns its uid.</summary>
+        string CreateReportRequest(string request);
+
+        /// <summary>Changes the report request of the uid that the XML holds.</summary>
+        void UpdateReportRequest(string request);
+
+        /// <summary>Removes the report request.</summary>
+        void DeleteReportRequest(string uid);
+
+        /// <summary>Removes the report requests.</summary>
+        void DeleteReportRequests(string[] uids);
+
+        /// <summary>Runs the report of the request now and mails it to the request's address (else the report's).</summary>
+        void DeliverEntepriseReport(string requestXml);
     }
 }

@@ -19,7 +19,7 @@ namespace Garmevan.StoragePlatform.AccountServer.ReportServer
     /// (table ReportTemplate) whose query gives its rows; the rows are written as an HTML table. The reports and
     /// templates are read once and kept until the last scan is reset.
     /// </summary>
-    public class ReportManager : IReportManager
+    public partial class ReportManager : IReportManager
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 

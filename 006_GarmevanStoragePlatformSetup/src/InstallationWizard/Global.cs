@@ -870,7 +870,7 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
                     var settings = SettingsManager.Load<ASSettings>();
                     var serial = settings.ActivationKey;
                     logger.Info("Running licence server check");
-                    var asx = new ASXmlRpcClient("https://licensing.example/ActivationService.ashx", "<username>", "<password>");
+                    var asx = new ASXmlRpcClient(settings.LicenceServerUrl, "<username>", "<password>");
                     var status = asx.CheckActivation(serial, slave, Globals.Version.ToString());
                 }
             }

@@ -202,7 +202,9 @@ namespace Garmevan.StoragePlatform.Setup.SharedCode
             localFault = false;
             try
             {
-                ASXmlRpcClient asXmlRpcClient = new ASXmlRpcClient("https://licence.example/ActivationService.ashx", "<SERVICE_USERNAME>", "<SERVICE_PASSWORD>");
+                // The licence server is the one the account server is set to use (its LicenceServerUrl setting).
+                Renvinex.Utilities.Settings.SettingsManager.SettingsFolder = Renvinex.Utilities.Strings.Formatting.CombinePath(ConfigurationWizard.Global.SettingsRoot, Global.GetInstallOption("AS_SERVICE_NAME"));
+                ASXmlRpcClient asXmlRpcClient = new ASXmlRpcClient(Renvinex.Utilities.Settings.SettingsManager.Load<ASSettings>().LicenceServerUrl, "<SERVICE_USERNAME>", "<SERVICE_PASSWORD>");
 
                 if (checkboxUseProxy.IsChecked.Value)
                 {

@@ -1,4 +1,5 @@
 using System;
+using Garmevan.StoragePlatform.AccountServer;
 using Garmevan.StoragePlatform.AccountServer.Interfaces;
 using Garmevan.StoragePlatform.Common.BackupClient;
 using Renvinex.Utilities.Exceptions;

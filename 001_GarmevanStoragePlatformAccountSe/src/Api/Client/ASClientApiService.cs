@@ -19,7 +19,6 @@ using Garmevan.StoragePlatform.Common.BackupClient;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
 using Garmevan.StoragePlatform.Common.Interface;
-using Garmevan.StoragePlatform.Common.Params;
 using Garmevan.StoragePlatform.Common.Sys.Server;
 using Garmevan.StoragePlatform.Common.Web;
 using Garmevan.StoragePlatform.AccountServer;

@@ -272,6 +272,18 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Data
         }
 
         /// <summary>
+        /// The accounts of the request among the given ones, each with the results of its servers. The servers send
+        /// their results as DataErasureEventArgs; this server records none of them, so the list of servers is empty.
+        /// </summary>
+        public IEnumerable<dtoErasureAccountResults> GetDataErasureResults(Guid erasureGuid, IEnumerable<string> accountGuids)
+        {
+            return this.DataAccess.GetAccountGuidsForErasure(erasureGuid)
+                .Intersect(accountGuids ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase)
+                .Select(guid => new dtoErasureAccountResults(guid, Enumerable.Empty<dtoErasureResult>()) { AccountName = this.DataAccess.GetBackupAccount(guid).AccountName })
+                .ToList();
+        }
+
+        /// <summary>
         /// Group admins may always create requests. Other users need "group.deleteuser" or
         /// "group.deleteusers" (ignoring case) in at least one group; a null rights list for a
         /// group is skipped.

@@ -3,7 +3,6 @@ using Garmevan.StoragePlatform.AccountServer.Interfaces;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Interface;
-using Garmevan.StoragePlatform.Common.Utils;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -58,6 +58,7 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
             public const string Notes = "Notes";
             public const string TypeId = "TypeId";
             public const string Limit = "Limit";
+            public const string OverLimit = "OverLimit";
         }
 
         /// <summary>The table.</summary>
@@ -109,6 +110,9 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
         /// <summary>The storage limit in MB.</summary>
         public int Limit { get => GetColumnValue<int>(Columns.Limit); set => SetColumnValue(Columns.Limit, value); }
 
+        /// <summary>MB the account holds above its limit (0: none).</summary>
+        public long OverLimit { get => GetColumnValue<long>(Columns.OverLimit); set => SetColumnValue(Columns.OverLimit, value); }
+
         /// <summary>Records an action on the account in its audit trail (AuditBackupAccount).</summary>
         public static void Audit(int accountId, object oldValue, object newValue, string rpcIp, string rpcUser, string action)
         {
@@ -141,6 +145,7 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
             table.AddColumn(Columns.Notes, DbType.String);
             table.AddColumn(Columns.TypeId, DbType.Int32);
             table.AddColumn(Columns.Limit, DbType.Int32);
+            table.AddColumn(Columns.OverLimit, DbType.Int64);
             return table;
         }
     }

@@ -7,17 +7,31 @@ using SubSonic;
 namespace Garmevan.StoragePlatform.AccountServer.DataAccess
 {
     /// <summary>A backup account with its group and storage server, as the legacy services read it (view BackupAccountInfo).</summary>
-    public class BackupAccountInfo : ActiveRecord<BackupAccountInfo>, IBackupAccountInfo
+    public class BackupAccountInfo : BackupAccountInfoBase<BackupAccountInfo>
     {
-        private static readonly TableSchema.Table schema = CreateSchema();
-
         /// <summary>An empty row.</summary>
         public BackupAccountInfo()
         {
         }
 
         /// <summary>The first row whose column holds the value; IsNew when there is none.</summary>
-        public BackupAccountInfo(string columnName, object value)
+        public BackupAccountInfo(string columnName, object value) : base(columnName, value)
+        {
+        }
+    }
+
+    /// <summary>The columns of the view BackupAccountInfo, for its records (BackupAccountInfo, BackupAccountInfoX).</summary>
+    public abstract class BackupAccountInfoBase<T> : ActiveRecord<T>, IBackupAccountInfo where T : BackupAccountInfoBase<T>, new()
+    {
+        private static readonly TableSchema.Table schema = CreateSchema();
+
+        /// <summary>An empty row.</summary>
+        protected BackupAccountInfoBase()
+        {
+        }
+
+        /// <summary>The first row whose column holds the value; IsNew when there is none.</summary>
+        protected BackupAccountInfoBase(string columnName, object value)
         {
             LoadByParam(columnName, value);
         }
@@ -41,6 +55,24 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
             public const string Limit = "Limit";
             public const string Disabled = "Disabled";
             public const string GroupDisabled = "GroupDisabled";
+            public const string MirroringEnabled = "MirroringEnabled";
+            public const string LastMirrorDate = "LastMirrorDate";
+            public const string MirrorServer = "MirrorServer";
+            public const string MirrorServerPort = "MirrorServerPort";
+            public const string ClientMaxVersion = "ClientMaxVersion";
+            public const string Generation = "Generation";
+            public const string GroupGuid = "GroupGuid";
+            public const string GroupForceAdvert = "GroupForceAdvert";
+            public const string HardLimit = "HardLimit";
+            public const string Registered = "Registered";
+            public const string StorageServerIpPort = "StorageServerIpPort";
+            public const string MirrorServerIpPort = "MirrorServerIpPort";
+            public const string LastBackupDate = "LastBackupDate";
+            public const string BackupEnabled = "BackupEnabled";
+            public const string SmallFileThreshold = "SmallFileThreshold";
+            public const string ProfiledSettings = "ProfiledSettings";
+            public const string ClientProtocolVersion = "ClientProtocolVersion";
+            public const string ClientInstrumentation = "ClientInstrumentation";
         }
 
         /// <summary>The view.</summary>
@@ -86,6 +118,80 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
         /// <summary>True when the group of the account is disabled.</summary>
         public bool GroupDisabled => GetColumnValue<bool>(Columns.GroupDisabled);
 
+        /// <summary>The account's group mirrors its accounts.</summary>
+        public bool MirroringEnabled => GetColumnValue<bool>(Columns.MirroringEnabled);
+
+        /// <summary>When the account's mirror last completed.</summary>
+        public System.DateTime? LastMirrorDate => GetColumnValue<System.DateTime?>(Columns.LastMirrorDate);
+
+        /// <summary>Address of the account's mirror server.</summary>
+        public string MirrorServer => GetColumnValue<string>(Columns.MirrorServer);
+
+        /// <summary>Port of the account's mirror server.</summary>
+        public int? MirrorServerPort => GetColumnValue<int?>(Columns.MirrorServerPort);
+
+        /// <summary>The newest client version of the account's group.</summary>
+        public string ClientMaxVersion => GetColumnValue<string>(Columns.ClientMaxVersion);
+
+        /// <summary>Client generation of the account.</summary>
+        public int Generation => GetColumnValue<int>(Columns.Generation);
+
+        /// <summary>GUID of the account's group.</summary>
+        public System.Guid GroupGuid
+        {
+            get
+            {
+                // The driver reads a CHAR(36) column as a Guid.
+                var value = GetColumnValue<object>(Columns.GroupGuid);
+                return value is System.Guid guid ? guid : System.Guid.TryParse(value?.ToString(), out guid) ? guid : System.Guid.Empty;
+            }
+        }
+
+        /// <summary>The group shows its advert in the client.</summary>
+        public bool GroupForceAdvert => GetColumnValue<bool>(Columns.GroupForceAdvert);
+
+        /// <summary>Hard storage limit in MB; null when it is the limit.</summary>
+        public int? HardLimit => GetColumnValue<int?>(Columns.HardLimit);
+
+        /// <summary>The account is registered (type 1), not an evaluation.</summary>
+        public bool Registered => GetColumnValue<bool>(Columns.Registered);
+
+        /// <summary>The storage server of the account as "ip:port"; null when it has none.</summary>
+        public string StorageServerIpPort => GetColumnValue<string>(Columns.StorageServerIpPort);
+
+        /// <summary>The mirror server of the account as "ip:port"; null when it has none.</summary>
+        public string MirrorServerIpPort => GetColumnValue<string>(Columns.MirrorServerIpPort);
+
+        /// <summary>Time of the account's last backup.</summary>
+        public System.DateTime? LastBackupDate => GetColumnValue<System.DateTime?>(Columns.LastBackupDate);
+
+        /// <summary>The account may back up.</summary>
+        public bool BackupEnabled => GetColumnValue<bool>(Columns.BackupEnabled);
+
+        /// <summary>Size below which files are kept as small files (the group's); null for the default.</summary>
+        public int? SmallFileThreshold => GetColumnValue<int?>(Columns.SmallFileThreshold);
+
+        /// <summary>The profiled settings (XML) of the account's group.</summary>
+        public string ProfiledSettings => GetColumnValue<string>(Columns.ProfiledSettings);
+
+        /// <summary>Protocol version of the account's client.</summary>
+        public int? ClientProtocolVersion => GetColumnValue<int?>(Columns.ClientProtocolVersion);
+
+        /// <summary>The client's own telemetry configuration (JSON); null for the platform's.</summary>
+        public string ClientInstrumentation => GetColumnValue<string>(Columns.ClientInstrumentation);
+
+        /// <summary>The profiled settings of the group, by name (ProfiledSettings/Setting/Value Name="..." elements).</summary>
+        public System.Collections.Generic.Dictionary<string, string> ParseProfile() => AccountProfile.Parse(ProfiledSettings);
+
+        /// <summary>The addresses of the slave account servers that the client may use.</summary>
+        public string[] GetSlaveAccountServers() => AccountProfile.SlaveAccountServers();
+
+        /// <summary>The client's telemetry configuration for the account.</summary>
+        public Newtonsoft.Json.Linq.JObject GetClientInstrumenation(string instrumentation, string groupName, string accountName)
+        {
+            return Garmevan.StoragePlatform.Common.InstrumentationHelper.Instance.GetClientInstrumenation(instrumentation, groupName, accountName);
+        }
+
         private static TableSchema.Table CreateSchema()
         {
             var table = new TableSchema.Table("BackupAccountInfo");
@@ -105,6 +211,11 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
             table.AddColumn(Columns.Limit, DbType.Int32);
             table.AddColumn(Columns.Disabled, DbType.Boolean);
             table.AddColumn(Columns.GroupDisabled, DbType.Boolean);
+            table.AddColumn(Columns.MirroringEnabled, DbType.Boolean);
+            table.AddColumn(Columns.LastMirrorDate, DbType.DateTime);
+            table.AddColumn(Columns.MirrorServer, DbType.String);
+            table.AddColumn(Columns.MirrorServerPort, DbType.Int32);
+            table.AddColumn(Columns.ClientMaxVersion, DbType.String);
             return table;
         }
     }

@@ -40,6 +40,12 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
         /// <inheritdoc />
         public override TableSchema.Table GetSchema() => schema;
 
+        /// <summary>The column Id.</summary>
+        public static TableSchema.TableColumn IdColumn => schema.GetColumn(Columns.Id);
+
+        /// <summary>The column Deleted.</summary>
+        public static TableSchema.TableColumn DeletedColumn => schema.GetColumn(Columns.Deleted);
+
         public int Id { get => GetColumnValue<int>(Columns.Id); set => SetColumnValue(Columns.Id, value); }
 
         public string Name { get => GetColumnValue<string>(Columns.Name); set => SetColumnValue(Columns.Name, value); }

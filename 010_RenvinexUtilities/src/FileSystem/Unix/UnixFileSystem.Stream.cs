@@ -43,7 +43,7 @@ namespace Renvinex.Utilities.FileSystem.Unix
 
             try
             {
-                return new SafeFileStream(path, mode, access, share, bufferSize, options);
+                return SharedFileStream.Open(path, mode, access, share, bufferSize, options);
             }
             catch (DirectoryNotFoundException)
             {
@@ -57,7 +57,7 @@ namespace Renvinex.Utilities.FileSystem.Unix
 
                     // A second DirectoryNotFoundException here goes to the caller without another
                     // retry.
-                    return new SafeFileStream(path, mode, access, share, bufferSize, options);
+                    return SharedFileStream.Open(path, mode, access, share, bufferSize, options);
                 }
 
                 throw;

@@ -243,8 +243,16 @@ namespace Renvinex.Utilities.FileSystem.Unix
         /// <param name="existingFilePath">File path of an existing file.</param>
         /// <param name="newFilePath">File path for the new link.</param>
         /// <returns><see langword="true" /> if the link has been created, otherwise <see langword="false" />.</returns>
-        public override bool CreateHardLink(string existingFilePath, string newFilePath) =>
-            Mono.Unix.Native.Syscall.link(existingFilePath, newFilePath) == 0;
+        public override bool CreateHardLink(string existingFilePath, string newFilePath)
+        {
+            // As on Windows, a missing folder of the link is created and the link tried once more.
+            if (Mono.Unix.Native.Syscall.link(existingFilePath, newFilePath) == 0)
+                return true;
+            if (Mono.Unix.Native.Stdlib.GetLastError() != Mono.Unix.Native.Errno.ENOENT || !FileExists(existingFilePath))
+                return false;
+            CreateDirectory(newFilePath.GetParentDir());
+            return Mono.Unix.Native.Syscall.link(existingFilePath, newFilePath) == 0;
+        }
 
         /// <summary>
         /// Gets the reference count of hard links for the specified file.

@@ -9,7 +9,8 @@ namespace Renvinex.Utilities.FileSystem.Windows
 {
     /// <summary>
     /// The Win32 and NT calls of <see cref="WindowsFileSystem"/> and the uncached file stream
-    /// (kernel32, ntdll, advapi32). Windows only.
+    /// (kernel32, ntdll, advapi32). Windows only, but for the file size and end of file that the uncached file
+    /// stream also asks elsewhere.
     /// </summary>
     public static class NativeMethods
     {
@@ -370,9 +371,9 @@ namespace Renvinex.Utilities.FileSystem.Windows
         [return: MarshalAs(UnmanagedType.Bool)]
         private static extern bool SetFilePointerEx(SafeFileHandle file, long distanceToMove, out long newFilePointer, uint moveMethod);
 
-        [DllImport(Kernel32, SetLastError = true)]
+        [DllImport(Kernel32, EntryPoint = "SetFileValidData", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool SetFileValidData(SafeFileHandle file, long validDataLength);
+        private static extern bool SetFileValidDataNative(SafeFileHandle file, long validDataLength);
 
         [DllImport(Kernel32, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
@@ -512,9 +513,29 @@ namespace Renvinex.Utilities.FileSystem.Windows
             }
         }
 
+        /// <summary>Sets the end of the file; off Windows through the portable call.</summary>
         public static bool SetFileInformationByHandle(SafeFileHandle handle, FILE_END_OF_FILE_INFO info)
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                try
+                {
+                    RandomAccess.SetLength(handle, info.EndOfFile);
+                    return true;
+                }
+                catch (IOException)
+                {
+                    return false;
+                }
+            }
+
             return SetFileInformationByHandle(handle, 6, ref info, (uint)Marshal.SizeOf<FILE_END_OF_FILE_INFO>());
+        }
+
+        /// <summary>Sets the valid data length (Windows only: other systems have none to set, and false is given).</summary>
+        public static bool SetFileValidData(SafeFileHandle file, long validDataLength)
+        {
+            return OperatingSystem.IsWindows() && SetFileValidDataNative(file, validDataLength);
         }
 
         public static bool SetFileInformationByHandle(SafeFileHandle handle, FILE_BASIC_INFO info)
@@ -562,6 +583,11 @@ namespace Renvinex.Utilities.FileSystem.Windows
 
         public static long GetFileSize(SafeFileHandle handle)
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                return RandomAccess.GetLength(handle);
+            }
+
             if (!GetFileSizeEx(handle, out long size))
             {
                 throw new Win32Exception();

@@ -658,7 +658,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Backup
             // index, so the stored index is a re-encrypted copy of the client's compressed index.
             using (var outStream = new SplitterStream(dataStream, indexStream))
             {
-                using (var clientIndexDataStream = outStream.Decompress().Buffer(false, 0x10000))
+                using (var clientIndexDataStream = outStream.Decompress(true).Buffer(false, 0x10000))
                 {
                     var logicalFileEntries = Index.GetEntriesFromClientStream(clientIndexDataStream, null, Guid.Empty, null, true).Select(metaEntry => metaEntry.Entry);
 

@@ -495,7 +495,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
             }
 
             var backupDetail = layout.BackupLayoutDetail;
-            if (backupDetail != null)
+            if (!layout.Detail.IsNullOrEmpty()) // layouts before the features detail version carry none
             {
                 foreach (var feature in backupDetail.GetFeatures())
                 {

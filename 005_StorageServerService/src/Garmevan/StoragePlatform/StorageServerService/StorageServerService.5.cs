@@ -380,7 +380,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                             }
                             else
                             {
-                                long fileSourceHash = BitConverter.ToInt64(file1Footprints, cmpPos);
+                                long fileSourceHash = BitConverter.ToInt64(buffers[0], 0);
                                 if (!file1LookupMap.TryGetValue(fileSourceHash, out foundMatch))
                                 {
                                     foundMatch = -1;

@@ -109,7 +109,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
 
                                 if (!string.IsNullOrEmpty(exportChainDirectory))
                                 {
-                                    string fullServerPath = Formatting.CombinePath(accountDir, serverFile);
+                                    string fullServerPath = Formatting.CombinePaths(accountDir, "Data", serverFile);
                                     // Only stored files that exist are linked; entries whose data
                                     // is gone are printed but not exported.
                                     if (File.Exists(fullServerPath))
@@ -354,7 +354,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
 
                                 if (!string.IsNullOrEmpty(exportChainDirectory))
                                 {
-                                    string attachmentPath = Formatting.CombinePath(accountDir, serverFile);
+                                    string attachmentPath = Formatting.CombinePaths(accountDir, "Data", serverFile);
                                     string attachmentOutputDir = Formatting.CombinePath(exportChainDirectory, backupDay);
                                     if (File.Exists(attachmentPath))
                                     {

@@ -1,0 +1,7 @@
+namespace Garmevan.StoragePlatform.AccountServer.DataAccess.Interfaces
+{
+    /// <summary>Data access of the reports (tables Reports, ReportTemplates, ReportSchedules). Registered with the account server's services; no caller uses a member of it.</summary>
+    public interface IReportDataAccess
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Garmevan.StoragePlatform.AccountServer.StoragePools
+{
+    /// <summary>Manages the storage pools.</summary>
+    public class StoragePoolManager : IStoragePoolManager
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Garmevan.StoragePlatform.AccountServer.Updates
+{
+    /// <summary>Updates the platform. Registered with the account server's services; no caller uses a member of it.</summary>
+    public interface IPlatformUpdater
+    {
+    }
+}

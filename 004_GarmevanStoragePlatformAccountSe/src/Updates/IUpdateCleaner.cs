@@ -1,0 +1,7 @@
+namespace Garmevan.StoragePlatform.AccountServer.Updates
+{
+    /// <summary>Cleans up the update files of the platform and the console. Registered with the account server's services; no caller uses a member of it.</summary>
+    public interface IUpdateCleaner
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Garmevan.StoragePlatform.AccountServer.Updates
+{
+    /// <summary>Cleans up the update files of the platform and the console.</summary>
+    public class UpdateCleaner : IUpdateCleaner
+    {
+    }
+}

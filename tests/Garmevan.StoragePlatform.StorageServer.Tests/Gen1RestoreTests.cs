@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using Garmevan.StoragePlatform.Common.Enums;
+using Garmevan.StoragePlatform.Indexing;
+using Renvinex.StoragePlatform.Indexing;
+using Renvinex.Utilities;
+using Renvinex.Utilities.Compression;
+using Renvinex.Utilities.Cryptography;
+using Renvinex.Utilities.Strings;
+using Xunit;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
+
+namespace Garmevan.StoragePlatform.StorageServer.Tests
+{
+    public class Gen1RestoreTests
+    {
+        /// <summary>
+        /// A Generation 1 snapshot as a client writes it for import: the folder of the backup date
+        /// with Index.dat and one data file per file, named by its path hash, all under the user key.
+        /// </summary>
+        private static void WriteSnapshot(string folder, string userKey, IDictionary<string, byte[]> files)
+        {
+            byte[] key = Encoding.UTF8.GetBytes(userKey);
+            var entries = new List<IndexMetaEntry> { Entry(@"C:", new DirectoryEntry()) };
+            foreach (var file in files)
+            {
+                var compressed = new MemoryStream();
+                using (var stream = compressed.Compress(true))
+                    stream.Write(file.Value, 0, file.Value.Length);
+                var entry = Entry(@"C:\" + file.Key, new FullFileEntry { Thumbprint = Gen3Client.ThumbprintOf(file.Value), LocalSize = compressed.Length - 4 });
+                entries.Add(entry);
+                string path = Path.Combine(folder, entry.Entry.PathHash.GetLegacyBucketFileName(true));
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                using (var data = File.Create(path).EncryptWithBlowfishCBC(key))
+                    data.Write(compressed.ToArray(), 0, (int)compressed.Length);
+            }
+
+            using (var index = File.Create(Path.Combine(folder, "Index.dat")).EncryptWithBlowfishCBC(key).Compress())
+                Index.SaveToClientStream(entries, Index.INDEX_VERSION_V3, index);
+        }
+
+        private static IndexMetaEntry Entry(string path, IndexEntry entry)
+        {
+            entry.PathHash = MD5.HashData(Encoding.UTF8.GetBytes(path));
+            entry.LastModified = Gen3BackupTests.Date;
+            return new IndexMetaEntry { PathData = path, Entry = entry };
+        }
+
+        [Fact]
+        public void RestoreLocalWritesTheBackedUpBytesOfAnImportedGen1Backup()
+        {
+            var (accountGuid, _) = AccountTests.CreateAccount("gen1 key", 1);
+            var files = Gen3BackupTests.Files(12);
+            string snapshots = Path.Combine(ServerFixture.Root, "Gen1Snapshots-" + accountGuid);
+            WriteSnapshot(Path.Combine(snapshots, Gen3BackupTests.Date.ToFileName()), "gen1 key", files);
+            Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.BackupSnapshotImport, accountGuid,
+                new Dictionary<string, string> { { "SnapshotDir", snapshots } }));
+
+            string target = Path.Combine(ServerFixture.Root, "Gen1Restore-" + accountGuid);
+            Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.Restore, accountGuid,
+                new Dictionary<string, string> { { "Key", "gen1 key" }, { "Path", "*" }, { "Target", target } }));
+
+            foreach (var file in files)
+                Assert.Equal(file.Value, File.ReadAllBytes(Directory.GetFiles(target, file.Key, SearchOption.AllDirectories)[0]));
+        }
+    }
+}

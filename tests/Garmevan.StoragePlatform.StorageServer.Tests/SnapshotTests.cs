@@ -1,0 +1,40 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Garmevan.StoragePlatform.Common.Enums;
+using Garmevan.StoragePlatform.Indexing;
+using Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage;
+using Renvinex.Utilities.Strings;
+using Xunit;
+
+namespace Garmevan.StoragePlatform.StorageServer.Tests
+{
+    public class SnapshotTests
+    {
+        [Fact]
+        public void AnExportedSnapshotImportsTheBackupBackAfterItWasRolledUp()
+        {
+            var client = Gen3Client.Create("snapshot key", new Dictionary<string, string> { { "RollupMonthly", "False" }, { "RollupWindowMax", "2" }, { "RollupWindowMin", "1" } });
+            var files = Gen3BackupTests.Files(9);
+            client.Backup(Gen3BackupTests.Date, files);
+            client.Backup(Gen3BackupTests.Date.AddDays(1), Gen3BackupTests.Files(10));
+            string snapshots = Path.Combine(ServerFixture.Root, "Snapshots-" + client.AccountGuid);
+
+            Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.BackupSnapshotRestore, client.AccountGuid,
+                new Dictionary<string, string> { { "BackupDate", Gen3BackupTests.Date.ToFileName() }, { "SnapshotDir", snapshots } }));
+            // A third backup takes the account past its roll-up window: the roll-up its finalisation queues keeps only the newest.
+            client.Backup(Gen3BackupTests.Date.AddDays(2), Gen3BackupTests.Files(11));
+            ServerFixture.RunQueueUntil(() => BackupInfo.GetBackups(Path.Combine(client.AccountDir, "Backups")).Count == 1);
+
+            Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.BackupSnapshotImport, client.AccountGuid,
+                new Dictionary<string, string> { { "SnapshotDir", snapshots } }));
+
+            Assert.Contains(Gen3BackupTests.Date, BackupInfo.GetBackups(Path.Combine(client.AccountDir, "Backups")).Select(b => b.Date));
+            using (var dataIndex = DataIndex.GetIndex(client.AccountDir, client.DataKey))
+            {
+                foreach (var content in files.Values)
+                    Assert.True(dataIndex.GetEntry(Gen3Client.ThumbprintOf(content))?.PresentOnDisk);
+            }
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using System.Net;
+using Garmevan.StoragePlatform.Common.StorageServerProtocol.Sys.Server;
+using Garmevan.StoragePlatform.StorageServer;
+using Xunit;
+
+namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
+{
+    /// <summary>The executable's start: -Configure, the listener it opens and the admin's password.</summary>
+    public class ServerStartTests
+    {
+        [Fact]
+        public void ConfiguredServerAnswersItsVersionsToTheAdminOnly()
+        {
+            RunningServer.UseClientSettings();
+            using (var server = new RunningServer())
+            {
+                var proxy = new StorageServerServiceProxy("127.0.0.1", server.Port, "admin", RunningServer.AdminPassword, true);
+                Assert.NotNull(proxy.GetServerVersion());
+                string versions = proxy.GetSupportedVersions();
+                Assert.Contains("ClientProtocolGen3=", versions);
+                Assert.Contains("BackupLayout=", versions);
+
+                using (var wrong = server.Client("admin", "not the password"))
+                {
+                    Assert.Equal(HttpStatusCode.Unauthorized, wrong.GetAsync("/sys/server/supportedversions").Result.StatusCode);
+                }
+
+                // -Configure again: the next start reads the new port and password.
+                server.Stop();
+                int newPort = RunningServer.FreePort();
+                var configure = server.Run("-Configure", "ADMINPASSWORD=second-secret", "SSPUBLICPORT=" + newPort);
+                Assert.Equal(0, configure.ExitCode);
+                Assert.DoesNotContain("<<Failed>>", configure.Output);
+                server.Port = newPort;
+                server.Start();
+                using (var old = server.Client())
+                using (var admin = server.Client("admin", "second-secret"))
+                {
+                    Assert.Equal(HttpStatusCode.Unauthorized, old.GetAsync("/sys/server/supportedversions").Result.StatusCode);
+                    Assert.Equal(HttpStatusCode.OK, admin.GetAsync("/sys/server/supportedversions").Result.StatusCode);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,201 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Garmevan.StoragePlatform.Indexing;
+using NLog;
+using NLog.Targets;
+using Renvinex.StoragePlatform.Indexing;
+using Renvinex.Utilities;
+using Renvinex.Utilities.Compression;
+using Renvinex.Utilities.Cryptography;
+using Renvinex.Utilities.Streams;
+using Xunit;
+using Xunit.Abstractions;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
+
+namespace StorageServer.Tests
+{
+    /// <summary>
+    /// The tools for data in the legacy (pre-Gen3) formats: snapshots, the briefcase index,
+    /// Blowfish data files and the conversion of a legacy account.
+    /// </summary>
+    public class LegacyToolsTests
+    {
+        private const string UserKey = "legacy key";
+        private readonly ITestOutputHelper output;
+
+        public LegacyToolsTests(ITestOutputHelper output)
+        {
+            this.output = output;
+        }
+
+        private (int ExitCode, string Output) Run(params string[] args)
+        {
+            var result = ToolFixture.Run(args);
+            output.WriteLine("> " + string.Join(" ", args) + " => " + result.ExitCode + Environment.NewLine + result.Output);
+            return result;
+        }
+
+        private static (string Guid, string Dir, byte[] DataKey) LegacyAccount()
+        {
+            var (guid, dataKey) = ToolFixture.CreateAccount(UserKey, 1);
+            return (guid, Garmevan.StoragePlatform.StorageServer.SSFactory.Instance.CreateAccountManager().GetAccountDirectory(guid), dataKey);
+        }
+
+        /// <summary>A file's data as a client stores it: compressed behind its format signature.</summary>
+        private static byte[] Stored(byte[] content)
+        {
+            var stored = new MemoryStream();
+            using (var compressed = stored.Compress(true))
+                compressed.Write(content, 0, content.Length);
+            return stored.ToArray();
+        }
+
+        private static byte[] PathHash(string name) => MD5.HashData(Encoding.UTF8.GetBytes(@"C:\" + name));
+
+        /// <summary>
+        /// A seed-load snapshot as a client writes it: per backup an index and each file's stored
+        /// data by its path hash, under the user key.
+        /// </summary>
+        private static string WriteSnapshot(IDictionary<string, byte[]> files)
+        {
+            string snapshot = ToolFixture.NewFolder("snapshot"), backup = Path.Combine(snapshot, "20240301101146");
+            byte[] userKey = Encoding.UTF8.GetBytes(UserKey);
+            Directory.CreateDirectory(backup);
+            WriteClientIndex(Storage.CreateFile(Path.Combine(backup, "Index.dat")).EncryptWithBlowfishCBC(userKey), files);
+            foreach (var file in files)
+            {
+                string blob = Path.Combine(backup, Storage.GetLegacyBucketFileName(PathHash(file.Key), true));
+                Directory.CreateDirectory(Path.GetDirectoryName(blob));
+                byte[] stored = Stored(file.Value);
+                using (var stream = Storage.CreateFile(blob).EncryptWithBlowfishCBC(userKey))
+                    stream.Write(stored, 0, stored.Length);
+            }
+            return snapshot;
+        }
+
+        /// <summary>A client's index stream of the files (name under C:\ -> content), compressed.</summary>
+        private static void WriteClientIndex(Stream stream, IDictionary<string, byte[]> files)
+        {
+            var entries = new List<IndexMetaEntry> { new IndexMetaEntry { PathData = "C:", Entry = new DirectoryEntry { PathHash = MD5.HashData(Encoding.UTF8.GetBytes("C:")) } } };
+            foreach (var file in files)
+            {
+                byte[] stored = Stored(file.Value);
+                var crc = new CrcStream(Stream.Null, false);
+                crc.Write(stored, 0, stored.Length);
+                entries.Add(new IndexMetaEntry
+                {
+                    PathData = @"C:\" + file.Key,
+                    Entry = new FullFileEntry
+                    {
+                        PathHash = PathHash(file.Key),
+                        Thumbprint = new Thumbprint(MD5.HashData(file.Value), file.Value.Length),
+                        LocalSize = stored.Length,
+                        LocalCrc = crc.Crc,
+                    }
+                });
+            }
+            using (var compressed = stream.Compress())
+            {
+                Index.SaveToClientStream(entries, Index.INDEX_VERSION_V3, compressed);
+            }
+        }
+
+        [Fact]
+        public void VerifySnapshotChecksEachFileOfASnapshotAgainstItsIndex()
+        {
+            var files = new Dictionary<string, byte[]> { { "a.txt", Encoding.UTF8.GetBytes("first file") }, { "b.bin", new byte[5000] } };
+            string snapshot = WriteSnapshot(files);
+            var log = new MemoryTarget { Layout = "${level}|${message}" };
+            NLog.Config.SimpleConfigurator.ConfigureForTargetLogging(log, LogLevel.Info);
+            try
+            {
+                Assert.Equal(0, Run("-VerifySnapshot", "-AccountDir=" + snapshot, "-Key=" + UserKey).ExitCode);
+                Assert.Contains("Info|Summary: 2 new + 0 patches + 1 folder + 0 links = 3 total", log.Logs);
+                Assert.Contains("Info|Result: All 1 snapshot(s) verified successfully", log.Logs);
+
+                // A changed file fails its CRC, and the run says so in its exit code.
+                string blobB = Path.Combine(snapshot, "20240301101146", Storage.GetLegacyBucketFileName(PathHash("b.bin"), true));
+                byte[] other = Stored(Encoding.UTF8.GetBytes("another content"));
+                using (var stream = Storage.CreateFile(blobB).EncryptWithBlowfishCBC(Encoding.UTF8.GetBytes(UserKey)))
+                    stream.Write(other, 0, other.Length);
+                log.Logs.Clear();
+                Assert.Equal(1, Run("-VerifySnapshot", "-AccountDir=" + snapshot, "-Key=" + UserKey).ExitCode);
+                Assert.Contains(log.Logs, line => line.StartsWith("Warn|1 file (") && line.EndsWith(") failed verification"));
+                Assert.Contains("Error|Result: 1 of 1 snapshot(s) failed verification!", log.Logs);
+            }
+            finally
+            {
+                LogManager.Configuration = null;
+            }
+        }
+
+        [Fact]
+        public void BriefCaseListsTheFilesOfTheBriefCaseIndex()
+        {
+            var (_, accountDir, dataKey) = LegacyAccount();
+            string index = Path.Combine(accountDir, "BriefCase", "Index.dat");
+            Directory.CreateDirectory(Path.GetDirectoryName(index));
+            // Stored as the briefcase upload stores it: the client's index stream under the data key.
+            WriteClientIndex(Storage.CreateFile(index).EncryptWithAesCBC(dataKey), new Dictionary<string, byte[]> { { "brief.doc", new byte[] { 1 } } });
+
+            var (exitCode, text) = Run("-BriefCase", "-AccountDir=" + accountDir, "-Key=" + UserKey);
+            Assert.Equal(0, exitCode);
+            Assert.Equal("BriefCase index entries:" + Environment.NewLine + "C:" + Environment.NewLine + @"C:\brief.doc" + Environment.NewLine, text);
+        }
+
+        [Fact]
+        public void SendBackupSnapshotNeedsAServerThatAnswers()
+        {
+            var (guid, accountDir, _) = LegacyAccount();
+
+            Assert.Equal("Server required, e.g. -Server=storageserver:8443" + Environment.NewLine, Run("-SendBackupSnapshot", "-AccountDir=" + accountDir, "-Key=" + UserKey).Output);
+            var (exitCode, text) = Run("-SendBackupSnapshot", "-AccountDir=" + accountDir, "-Key=" + UserKey, "-Server=127.0.0.1:1");
+            Assert.Equal(1, exitCode);
+            Assert.StartsWith("Could not connect to 127.0.0.1:1/sessions", text);
+        }
+
+        [Fact]
+        public void LegacyDataToolsReadTheDataOfAnImportedSnapshot()
+        {
+            var (guid, accountDir, _) = LegacyAccount();
+            byte[] large = new byte[50000];
+            new Random(5).NextBytes(large);
+            string snapshot = WriteSnapshot(new Dictionary<string, byte[]> { { "a.txt", Encoding.UTF8.GetBytes("first file") }, { "b.bin", large } });
+            var taskManager = Garmevan.StoragePlatform.StorageServer.SSFactory.Instance.CreateTaskManager<Garmevan.StoragePlatform.StorageServer.Interface.ISSTaskManager>();
+            Assert.Equal(Garmevan.StoragePlatform.Common.Enums.TaskStatus.Completed, ToolFixture.RunQueue(
+                taskManager.QueueTask(Garmevan.StoragePlatform.Common.Enums.StorageServerTasks.BackupSnapshotImport, guid, new Dictionary<string, string> { { "SnapshotDir", snapshot } })));
+            string account = "-AccountDir=" + accountDir, key = "-Key=" + UserKey;
+            string hash = "-Hash=" + Convert.ToHexString(MD5.HashData(large)), size = "-Size=" + large.Length;
+
+            var (exitCode, info) = Run("-GetFileInfo", account, key, "-ClientFile=b.bin");
+            Assert.Equal(0, exitCode);
+            Assert.Contains(@"client path = C:\b.bin", info);
+            Assert.Contains("filtered = False", info);
+
+            string chain = Run("-DumpChain", account, key, hash, size).Output;
+            Assert.Contains("On Disk        = True", chain);
+            Assert.Contains("1 links found", chain);
+
+            // The zeros after a legacy data file are trimmed.
+            string dataFile = Path.Combine(accountDir, "Data", new Thumbprint(MD5.HashData(large), large.Length).GetFileName());
+            long length = new FileInfo(dataFile).Length;
+            using (var stream = new FileStream(dataFile, FileMode.Append))
+                stream.Write(new byte[16]);
+            Assert.Contains($"Trimming {Path.GetRelativePath(Path.Combine(accountDir, "Data"), dataFile)} by 16 bytes (to {length})", Run("-FixPadding", account, key).Output);
+            Assert.Equal(length, new FileInfo(dataFile).Length);
+        }
+
+        [Fact]
+        public void ConvertDataConvertsALegacyAccountInThisProcess()
+        {
+            var (_, accountDir, _) = LegacyAccount();
+
+            Assert.Equal(0, Run("-ConvertData", "-AccountDir=" + accountDir, "-Key=" + UserKey).ExitCode);
+            Assert.Equal(3, new Garmevan.StoragePlatform.StorageServer.AccountSettings(Path.Combine(accountDir, "Settings.txt")).Generation);
+        }
+    }
+}
