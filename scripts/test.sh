@@ -16,4 +16,5 @@ fi
 bash scripts/mariadb.sh
 
 dotnet build StoragePlatform.sln -nologo -v:q -clp:NoSummary
-dotnet test StoragePlatform.sln --no-build -nologo -v:q
+# One test project at a time: the storage-server tests failed when their projects ran side by side.
+dotnet test StoragePlatform.sln --no-build -nologo -v:q -m:1

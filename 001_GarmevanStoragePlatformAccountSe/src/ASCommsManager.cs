@@ -186,6 +186,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol
 		protected override void ConfigureAdditionalServices(IServiceCollection services)
 		{
 			ASCommsManagerServicesExtensions.AddAccountServerServices(services);
+			services.AddOData();
 			// OData queries get a default page size from settings.
 			services.AddSingleton(typeof(IFilterProvider), new QueryFilterProvider(new EnableQueryAttribute() {PageSize = ASGlobals.Settings.ODataPageSize}));
 		}

@@ -432,7 +432,6 @@ namespace Garmevan.StoragePlatform.Common
                   {
                      dependency.Metrics["ConnectDuration"] = connectWatch.Elapsed.TotalMilliseconds;
                   }
-                  success.Close();
                }
 
                NetworkStream = connection.GetStream();

@@ -26,6 +26,7 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc.ApplicationParts;
+using Microsoft.AspNetCore.Mvc.WebApiCompatShim;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -65,12 +66,16 @@ namespace Garmevan.StoragePlatform.Common
         private IHost webHost;
         private InProcessServer webServer;
 
+        private readonly IServiceProvider rootServiceProvider;
+        private readonly AsyncLocal<IServiceProvider> requestServiceProvider = new AsyncLocal<IServiceProvider>();
+
         protected SPCommsManager(IServiceProvider serviceProvider)
         {
-            ServiceProvider = serviceProvider;
+            rootServiceProvider = serviceProvider;
         }
 
-        protected IServiceProvider ServiceProvider { get; }
+        /// <summary>The services of the request being served (a scope of its own), else those the manager was made with.</summary>
+        protected IServiceProvider ServiceProvider => requestServiceProvider.Value ?? rootServiceProvider;
 
         /// <summary>The plain (non-TLS) listeners.</summary>
         protected List<TcpListener> TcpListeners { get; set; } = new List<TcpListener>();
@@ -338,7 +343,19 @@ namespace Garmevan.StoragePlatform.Common
                     callContext.Response = response;
                     Globals.CallContext = callContext;
 
-                    HandleRequest(callContext, request, response);
+                    // Each request is served from a scope of its own, so the scoped services live for it alone.
+                    using (IServiceScope scope = rootServiceProvider?.GetService<IServiceScopeFactory>()?.CreateScope())
+                    {
+                        requestServiceProvider.Value = scope?.ServiceProvider;
+                        try
+                        {
+                            HandleRequest(callContext, request, response);
+                        }
+                        finally
+                        {
+                            requestServiceProvider.Value = null;
+                        }
+                    }
 
                     if (!response.KeepAlive || !request.KeepAlive)
                     {
@@ -432,7 +449,8 @@ namespace Garmevan.StoragePlatform.Common
                     return;
                 }
 
-                if (authenticated && webServer != null && HandleMvcRequest(callContext, httpRequest, httpResponse))
+                // Anonymous requests reach the controllers too: their [Authorize] attributes and filters decide.
+                if (webServer != null && HandleMvcRequest(callContext, httpRequest, httpResponse))
                 {
                     return;
                 }
@@ -572,6 +590,17 @@ namespace Garmevan.StoragePlatform.Common
                     if (callContext.Session != null)
                     {
                         callContext.Session.Authenticated = true;
+                    }
+                    else if (GetSessionManager() is ISPSessionManager sessionManager)
+                    {
+                        // A caller that signed in with its credentials gets a session (in memory) that its cookie
+                        // brings back, as the servers' code reads the session of every authenticated caller.
+                        callContext.Session = sessionManager.CreateSession(HttpSessionType.SPSession, TimeSpan.FromMinutes(Globals.BaseSettings.SessionContextTtl), callContext, saveSession: false);
+                        callContext.Session.Authenticated = true;
+                        if (callContext.Response != null)
+                        {
+                            callContext.Response.Cookie = "Session=" + WebUtility.UrlEncode(callContext.Session.Id.ToString());
+                        }
                     }
 
                     return true;
@@ -724,9 +753,28 @@ namespace Garmevan.StoragePlatform.Common
             }
 
             SPXmlRpcService service = CreateXmlRpcService();
-            // A caller that is not an admin (an account) may call only the backup client's methods.
-            service.BeforeMethodInvoke += (method, args) => Globals.CallContext.Admin || method.StartsWith("backupclient.", StringComparison.OrdinalIgnoreCase);
-            httpResponse.OutputStream = service.Invoke(httpRequest.InputStream);
+            // An account (a caller named by its account GUID) may call only the backup client's methods; the rule
+            // reads the context of the call it checks, as the service may be shared.
+            bool account = IsGuid(Globals.CallContext.UserName);
+            CookComputing.XmlRpc.XmlRpcBeforeMethodInvokeHandler accountRule = (method, args) =>
+                !IsGuid(Globals.CallContext.UserName) || method.StartsWith("backupclient.", StringComparison.OrdinalIgnoreCase);
+            if (account)
+            {
+                service.BeforeMethodInvoke += accountRule;
+            }
+
+            try
+            {
+                httpResponse.OutputStream = service.Invoke(httpRequest.InputStream);
+            }
+            finally
+            {
+                if (account)
+                {
+                    service.BeforeMethodInvoke -= accountRule;
+                }
+            }
+
             httpResponse.ContentType = "text/xml; charset=utf-8";
         }
 
@@ -766,22 +814,20 @@ namespace Garmevan.StoragePlatform.Common
                 return true;
             }
 
-            string route = (routeHandler as HttpRouteHandler)?.GetRoute(httpRequest.Path) ?? string.Empty;
-            httpRequest.BasePath = route;
-            httpRequest.RequestLevels = httpRequest.Path.Substring(Math.Min(route.Length, httpRequest.Path.Length))
-                .Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            // The handlers read their levels after the service path, the first two segments (/api/x, /sys/x), also
+            // where they are registered deeper (/sys/accounts/data).
+            string[] segments = httpRequest.Path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            int baseSegments = Math.Min(2, segments.Length);
+            httpRequest.BasePath = ("/" + string.Join("/", segments.Take(baseSegments))).ToLowerInvariant();
+            httpRequest.RequestLevels = segments.Skip(baseSegments).ToArray();
             if (httpRequest.RequestLevels.Length == 0)
             {
                 httpRequest.RequestLevels = new[] { string.Empty };
             }
 
-            if (!handler.HandleRequest(callContext, httpRequest, httpResponse) && !httpResponse.ContentAlreadyWritten && httpResponse.StatusCode == 200)
-            {
-                httpResponse.StatusCode = 404;
-                httpResponse.StatusDescription = "Operation Not Found: " + httpRequest.Path;
-            }
-
-            return true;
+            // A request that the handler leaves goes on to the commands, the controllers (the same path may be theirs,
+            // e.g. POST /api/Groups) and the files, which answer 404 where none serves it.
+            return handler.HandleRequest(callContext, httpRequest, httpResponse) || httpResponse.ContentAlreadyWritten || httpResponse.StatusCode != 200;
         }
 
         /// <summary>
@@ -1415,6 +1461,8 @@ namespace Garmevan.StoragePlatform.Common
                     web.ConfigureServices(services =>
                     {
                         services.AddSingleton<IServer>(webServer);
+                        // The server's own start and stop run the web host; it takes none of the process's signals.
+                        services.AddSingleton<IHostLifetime, HostLifetime>();
                         services.AddSingleton(this);
                         ConfigureAdditionalServices(services);
                         services.AddAuthentication(options =>
@@ -1423,7 +1471,24 @@ namespace Garmevan.StoragePlatform.Common
                             options.DefaultScheme = nameof(NoAuthenticationScheme);
                         });
 
-                        IMvcBuilder mvc = services.AddMvc(options => options.EnableEndpointRouting = false);
+                        IMvcBuilder mvc = services.AddMvc(options =>
+                        {
+                            options.EnableEndpointRouting = false;
+                            // A ResponseMessageResult's message is written as the response (the formatter of the Web API
+                            // conventions; AddWebApiConventions as a whole does not load on this ASP.NET Core).
+                            options.OutputFormatters.Insert(0, new HttpResponseMessageOutputFormatter());
+                            options.Conventions.Add(new WebApiActionConvention());
+                        });
+                        try
+                        {
+                            UseJsonNet(mvc);
+                        }
+                        catch (FileNotFoundException e)
+                        {
+                            // A program built without restoring since the package came in lacks it.
+                            Logger.Warn("MVC keeps System.Text.Json: {0} (restore the program)", e.Message);
+                        }
+
                         // The controllers of this assembly (ArtifactsController) serve on both servers.
                         mvc.ConfigureApplicationPartManager(manager =>
                         {
@@ -1462,11 +1527,30 @@ namespace Garmevan.StoragePlatform.Common
                             c.RoutePrefix = "api/swagger";
                             c.SwaggerEndpoint("/api/swagger/v1/swagger.json", "v1");
                         });
-                        app.UseMvc(routes => AddCustomRoutes(routes));
+                        app.UseMvc(routes =>
+                        {
+                            routes.MapRoute(WebApiActionConvention.RouteName, WebApiActionConvention.RouteTemplate);
+                            AddCustomRoutes(routes);
+                        });
                     });
                 })
                 .Build();
             webHost.Start();
+        }
+
+        /// <summary>MVC reads and writes JSON with Json.NET, as the controllers' [JsonProperty] names and Delta bodies need.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void UseJsonNet(IMvcBuilder mvc)
+        {
+            mvc.AddNewtonsoftJson();
+        }
+
+        /// <summary>The lifetime of the web host: it starts and stops with the server, not on the process's signals.</summary>
+        private sealed class HostLifetime : IHostLifetime
+        {
+            public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+            public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
         }
 
         /// <summary>

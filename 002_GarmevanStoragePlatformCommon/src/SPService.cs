@@ -171,6 +171,12 @@ namespace Garmevan.StoragePlatform.Common
                 e.Cancel = true;
                 StopServer();
             };
+            // A stop request of the system (kill, systemd) stops the server as Ctrl+C does.
+            using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+            {
+                context.Cancel = true;
+                StopServer();
+            });
 
             try
             {
@@ -305,6 +311,12 @@ namespace Garmevan.StoragePlatform.Common
         private bool ApplySettingsParameters(CommandLineContext context)
         {
             bool any = false;
+            // -UpdateSettings takes its Settings.Name=value switches for the accounts' settings files, not the server's.
+            if (context.Parameters.ContainsKey("UpdateSettings"))
+            {
+                return false;
+            }
+
             foreach (string key in context.Parameters.Keys.Cast<string>().ToList())
             {
                 if (key.StartsWith(SettingsPrefix, StringComparison.OrdinalIgnoreCase))

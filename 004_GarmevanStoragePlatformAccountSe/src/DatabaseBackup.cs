@@ -117,10 +117,11 @@ namespace Garmevan.StoragePlatform.AccountServer
             return rows;
         }
 
+        /// <summary>The tables of the database (the names converted: the driver reads no utf8mb3, information_schema's set).</summary>
         private static List<string> Tables(MySqlConnection connection)
         {
             var tables = new List<string>();
-            using (var command = new MySqlCommand("SELECT TABLE_NAME FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE() AND TABLE_TYPE = 'BASE TABLE' ORDER BY TABLE_NAME", connection))
+            using (var command = new MySqlCommand("SELECT CONVERT(TABLE_NAME USING utf8mb4) FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE() AND TABLE_TYPE = 'BASE TABLE' ORDER BY TABLE_NAME", connection))
             using (var reader = command.ExecuteReader())
             {
                 while (reader.Read())

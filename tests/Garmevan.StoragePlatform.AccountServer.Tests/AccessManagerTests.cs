@@ -46,5 +46,36 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
                 Assert.Throws<ArgumentException>(() => manager.RemoveRoleAccess(admin, role.Name));
             }
         }
+
+        [Fact]
+        public void AConsoleUserNeedsAFreeNameAndAComplexPasswordAndSeesOnlyItsAccessGroups()
+        {
+            FirstStart();
+            using (var db = new StoragePlatformEntities())
+            {
+                var suffix = Guid.NewGuid().ToString("N");
+                var admin = new CallContext { UserName = "admin", Admin = true };
+                var manager = new AccessManager(db);
+
+                Assert.Throws<ArgumentException>(() => manager.AddUserAccess(admin, "u" + suffix, "User", null, "simple", false, false, null));
+                manager.AddUserAccess(admin, "u" + suffix, "User", null, "Complex#1", false, false, null);
+                Assert.Throws<ArgumentException>(() => manager.AddUserAccess(admin, "u" + suffix, "Again", null, "Complex#1", false, false, null));
+                manager.AddUserAccess(admin, "v" + suffix, "Other", null, "Complex#2", false, false, null);
+
+                manager.AddGroupAccess(admin, "mine" + suffix, "the user's");
+                manager.AddGroupAccess(admin, "theirs" + suffix, "not the user's");
+                Assert.Throws<ArgumentException>(() => manager.AddGroupAccess(admin, "mine" + suffix, "again"));
+                manager.AddUsersToGroupAccess(admin, "mine" + suffix, new[] { "u" + suffix, "v" + suffix, "u" + suffix });
+                manager.AddGroupsToUserAccess(admin, "v" + suffix, new[] { "theirs" + suffix });
+
+                var groups = manager.GetGroupAccess("u" + suffix);
+                Assert.Equal(new[] { "mine" + suffix }, groups.Select(g => g.name));
+                Assert.Equal(new[] { "u" + suffix, "v" + suffix }, groups.Single().users);
+
+                manager.RemoveUsersFromGroupsAccess(new[] { "u" + suffix }, new[] { "mine" + suffix });
+                Assert.Empty(manager.GetGroupAccess("u" + suffix));
+                Assert.Equal(new[] { "mine" + suffix, "theirs" + suffix }, manager.GetGroupAccess("v" + suffix).Select(g => g.name));
+            }
+        }
     }
 }

@@ -9,6 +9,8 @@ using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.BackupClient;
 
+using Garmevan.StoragePlatform.AccountServerProtocol;
+
 using Microsoft.Extensions.DependencyInjection;
 
 using Renvinex.Utilities.Strings;
@@ -29,11 +31,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
         {
             FirstStart();
             var services = new ServiceCollection();
-            services.AddScoped<StoragePlatformEntities>();
-            services.AddSingleton<ILegacyMapper>(s => LegacyMapper.Instance);
-            services.AddSingleton<IASDataKeyManager, ASDataKeyManager>();
-            services.AddScoped<IClientRequestHelper, ClientRequestHelper>();
-            services.AddScoped<IBackupAccountHelper, BackupAccountHelper>();
+            services.AddAccountServerServices();
 
             using (var provider = services.BuildServiceProvider())
             using (var scope = provider.CreateScope())

@@ -6,6 +6,8 @@ using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
 using Garmevan.StoragePlatform.AccountServer.Interfaces;
 using Garmevan.StoragePlatform.AccountServer.Models;
 
+using Garmevan.StoragePlatform.AccountServerProtocol;
+
 using Microsoft.Extensions.DependencyInjection;
 
 using Xunit;
@@ -24,9 +26,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
         {
             FirstStart();
             var services = new ServiceCollection();
-            services.AddSingleton<IASDataKeyManager, ASDataKeyManager>();
-            services.AddScoped<IDataErasureDataAccess, DataErasureDataAccess>();
-            services.AddScoped<IDataErasureHelp, DataErasureHelper>();
+            services.AddAccountServerServices();
             using (var provider = services.BuildServiceProvider())
             using (var scope = provider.CreateScope())
             {

@@ -1,19 +1,37 @@
 using System;
 
+using Garmevan.StoragePlatform.AccountServer.Interfaces;
+using Garmevan.StoragePlatform.AccountServerProtocol;
+
+using Microsoft.Extensions.DependencyInjection;
+
 using MySql.Data.MySqlClient;
 
 namespace Garmevan.StoragePlatform.AccountServer.Tests
 {
-    /// <summary>The test database on MariaDB (App.config), created once per run as on a first start.</summary>
+    /// <summary>
+    /// The test database on MariaDB (App.config), created once per run as on a first start: by the database manager of
+    /// the program's container (AddAccountServerServices).
+    /// </summary>
     public abstract class DatabaseTestBase
     {
         private static readonly object Gate = new object();
         private static bool created;
 
-        /// <summary>Drops the test database once, then lets DBManager create it as on a first start.</summary>
-        protected static DBManager FirstStart()
+        /// <summary>Drops the test database once, then lets the container's database manager create it as on a first start.</summary>
+        protected static IDBManager FirstStart()
         {
-            var manager = new DBManager();
+            var services = new ServiceCollection();
+            services.AddAccountServerServices();
+            using (var container = services.BuildServiceProvider())
+            using (var scope = container.CreateScope())
+            {
+                return FirstStart(scope.ServiceProvider.GetRequiredService<IDBManager>());
+            }
+        }
+
+        private static IDBManager FirstStart(IDBManager manager)
+        {
             lock (Gate)
             {
                 if (!created)

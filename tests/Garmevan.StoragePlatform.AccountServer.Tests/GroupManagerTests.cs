@@ -1,4 +1,5 @@
 using System;
+using System.Data.Entity;
 using System.Linq;
 
 using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
@@ -81,6 +82,33 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
                 Assert.Equal(mapper.RootGroupId, added.ParentId);
                 Assert.Equal("create key", added.GroupKey);
                 Assert.True(manager.IsAdminGroup(added.Id));
+            }
+        }
+
+        [Fact]
+        public void MovingAccountsReportsEachNameAndRefusesACollection()
+        {
+            FirstStart();
+            using (var db = new StoragePlatformEntities())
+            {
+                var suffix = Guid.NewGuid().ToString("N");
+                var collection = db.BackupGroup.Add(new BackupGroups { Name = "c" + suffix, GroupType = (int)GroupType.Collection, GroupGuid = Guid.NewGuid(), CreatedOn = DateTime.UtcNow });
+                db.SaveChanges();
+                var from = db.BackupGroup.Add(new BackupGroups { Name = "from" + suffix, GroupType = (int)GroupType.Group, ParentId = collection.Id, GroupGuid = Guid.NewGuid(), CreatedOn = DateTime.UtcNow });
+                var to = db.BackupGroup.Add(new BackupGroups { Name = "to" + suffix, GroupType = (int)GroupType.Group, ParentId = collection.Id, GroupGuid = Guid.NewGuid(), CreatedOn = DateTime.UtcNow });
+                db.SaveChanges();
+                var moving = db.BackupAccount.Add(new BackupAccounts { Guid = Guid.NewGuid().ToString(), AccountName = "moving", BackupGroupId = from.Id, CreatedOn = DateTime.UtcNow });
+                db.BackupAccount.Add(new BackupAccounts { Guid = Guid.NewGuid().ToString(), AccountName = "taken", BackupGroupId = from.Id, CreatedOn = DateTime.UtcNow });
+                db.BackupAccount.Add(new BackupAccounts { Guid = Guid.NewGuid().ToString(), AccountName = "taken", BackupGroupId = to.Id, CreatedOn = DateTime.UtcNow });
+                db.SaveChanges();
+
+                var manager = new GroupManager(db, new LegacyMapper());
+                Assert.Throws<ArgumentException>(() => manager.MoveAccountsToGroup(from.Id, collection.Id, new[] { "moving" }, false));
+
+                var messages = manager.MoveAccountsToGroup(from.Id, to.Id, new[] { "moving", "taken", "missing" }, false);
+                Assert.Equal(new[] { true, false, false }, messages.Select(m => m.moved));
+                Assert.Equal(to.Id, db.BackupAccount.AsNoTracking().Single(a => a.Id == moving.Id).BackupGroupId);
+                Assert.Equal(2, db.BackupAccount.Count(a => a.BackupGroupId == to.Id));
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
@@ -7,6 +8,8 @@ using Garmevan.StoragePlatform.AccountServer.Interfaces;
 using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.AccountServer.ReportServer;
 using Garmevan.StoragePlatform.Common;
+
+using Garmevan.StoragePlatform.AccountServerProtocol;
 
 using Microsoft.Extensions.DependencyInjection;
 
@@ -25,9 +28,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
         {
             FirstStart();
             var services = new ServiceCollection();
-            services.AddScoped<StoragePlatformEntities>();
-            services.AddScoped<ISmtpHelper, SmtpHelper>();
-            services.AddScoped<IReportManager, ReportManager>();
+            services.AddAccountServerServices();
             using (var provider = services.BuildServiceProvider())
             using (var scope = provider.CreateScope())
             {
@@ -50,6 +51,37 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
                 Assert.Throws<InvalidOperationException>(() => manager.GenerateReport(new CallContext(), "GroupSizes", values, CancellationToken.None));
                 Assert.Contains("GroupSizes", manager.GetEnterpriseReports(true)["Admin"]);
                 Assert.False(manager.GetEnterpriseReports(false).ContainsKey("Admin"));
+            }
+        }
+
+        [Fact]
+        public void AReportRequestIsKeptUnderItsUidAndNamesAKnownReport()
+        {
+            FirstStart();
+            var services = new ServiceCollection();
+            services.AddAccountServerServices();
+            using (var provider = services.BuildServiceProvider())
+            using (var scope = provider.CreateScope())
+            {
+                var db = scope.ServiceProvider.GetRequiredService<StoragePlatformEntities>();
+                var name = "Scheduled" + Guid.NewGuid().ToString("N");
+                db.Report.Add(new Reports { Name = name, Category = "Scheduled", Admin = true });
+                db.SaveChanges();
+                var manager = scope.ServiceProvider.GetRequiredService<IReportManager>();
+                manager.ResetLastScan();
+
+                Assert.Throws<ArgumentException>(() => manager.CreateReportRequest("<request><report>NoSuchReport</report></request>"));
+                var uid = manager.CreateReportRequest("<request><report>" + name + "</report><mailTo>a@example.com</mailTo></request>");
+                var stored = manager.GetReportRequests().Single(r => r.Contains(uid));
+                Assert.Contains("a@example.com", stored);
+
+                manager.UpdateReportRequest("<request><uid>" + uid + "</uid><report>" + name + "</report><mailTo>b@example.com</mailTo></request>");
+                Assert.Contains("b@example.com", manager.GetReportRequests().Single(r => r.Contains(uid)));
+                Assert.Throws<ArgumentException>(() => manager.UpdateReportRequest("<request><uid>" + Guid.NewGuid() + "</uid><report>" + name + "</report></request>"));
+
+                manager.DeleteReportRequest(uid);
+                Assert.DoesNotContain(manager.GetReportRequests(), r => r.Contains(uid));
+                Assert.Throws<ArgumentException>(() => manager.DeleteReportRequest(uid));
             }
         }
     }

@@ -11,6 +11,8 @@ using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Interface;
 
+using Garmevan.StoragePlatform.AccountServerProtocol;
+
 using Microsoft.Extensions.DependencyInjection;
 
 using Renvinex.Utilities.Settings;
@@ -36,10 +38,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
             Directory.CreateDirectory(ASGlobals.Settings.CompletedTaskPath);
 
             var services = new ServiceCollection();
-            services.AddScoped<StoragePlatformEntities>();
-            services.AddSingleton<ILegacyMapper>(s => LegacyMapper.Instance);
-            services.AddSingleton<ISPServiceApiFactory>(s => SPServiceApiFactory.Instance);
-            services.AddScoped<IASTaskManager, ASTaskManager>();
+            services.AddAccountServerServices();
             using (var container = services.BuildServiceProvider())
             using (var db = new StoragePlatformEntities())
             {

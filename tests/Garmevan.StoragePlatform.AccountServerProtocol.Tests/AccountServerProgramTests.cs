@@ -124,18 +124,18 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
         }
 
         [Fact]
-        public void RemoveSettingsFoldersDeletesTheInstallerFilesBesideTheSettings()
+        public void RemoveSettingsFoldersAnswersThatItFindsServicesOnWindowsOnly()
         {
             TestSettings.Use();
             var root = Path.GetDirectoryName(SettingsManager.SettingsFolder);
             File.WriteAllText(Path.Combine(root, "configurelog.txt"), "log");
-            File.WriteAllText(Path.Combine(root, "MSI1234.log"), "log");
 
-            var (exitCode, _) = Run("-RemoveSettingsFolders=1");
+            var (exitCode, output) = Run("-RemoveSettingsFolders=1");
 
+            // The instances are found through the Windows service manager, before anything is deleted.
             Assert.Equal(0, exitCode);
-            Assert.False(File.Exists(Path.Combine(root, "configurelog.txt")));
-            Assert.False(File.Exists(Path.Combine(root, "MSI1234.log")));
+            Assert.Contains("Windows services", output);
+            Assert.True(File.Exists(Path.Combine(root, "configurelog.txt")));
         }
 
         [Fact]

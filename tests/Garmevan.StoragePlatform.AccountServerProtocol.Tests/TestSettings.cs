@@ -27,6 +27,9 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
             {
                 SettingsManager.SettingsFolder = Folder;
             }
+
+            // The program's settings are read from there, as on its start.
+            Assert.NotNull(AccountServer.ASGlobals.Settings);
         }
 
         /// <summary>A port on the loopback address that nothing listens on.</summary>
@@ -42,7 +45,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
 
     /// <summary>The program's settings and managers are static: its tests run one at a time.</summary>
     [CollectionDefinition(TestSettings.Collection, DisableParallelization = true)]
-    public class AccountServerProgramCollection
+    public class AccountServerProgramCollection : ICollectionFixture<AccountServerHost>
     {
     }
 }

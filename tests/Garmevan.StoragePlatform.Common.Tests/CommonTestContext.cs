@@ -34,7 +34,7 @@ namespace Garmevan.StoragePlatform.Common.Tests
 
         protected CommonSettings Settings { get; }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             try
             {

@@ -33,6 +33,18 @@ namespace Garmevan.StoragePlatform.Common.Tests
             Assert.Equal(written.IndexOf("HTTP/1.1 101"), written.LastIndexOf("HTTP/1.1 "));
         }
 
+        [Fact]
+        public void UploadWithoutALengthReadsToTheEndOfTheConnectionWhichThenCloses()
+        {
+            var put = SPHttpRequest.Read(new MemoryStream(Encoding.ASCII.GetBytes("PUT /sys/accounts/data/files HTTP/1.1\r\nHost: x\r\n\r\nsegments of files")));
+            Assert.Equal("segments of files", new StreamReader(put.InputStream).ReadToEnd());
+            Assert.False(put.KeepAlive);
+
+            var get = SPHttpRequest.Read(new MemoryStream(Encoding.ASCII.GetBytes("GET /sys/server/guid HTTP/1.1\r\nHost: x\r\n\r\nGET /next HTTP/1.1")));
+            Assert.Equal(string.Empty, new StreamReader(get.InputStream).ReadToEnd());
+            Assert.True(get.KeepAlive);
+        }
+
         private static IEnumerable<string> Names()
         {
             yield return "a1";

@@ -8,6 +8,7 @@ using Renvinex.StoragePlatform.Indexing;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Compression;
 using Renvinex.Utilities.Cryptography;
+using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;
 using Xunit;
 using Index = Garmevan.StoragePlatform.Indexing.Index;
@@ -20,7 +21,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
         /// A Generation 1 snapshot as a client writes it for import: the folder of the backup date
         /// with Index.dat and one data file per file, named by its path hash, all under the user key.
         /// </summary>
-        private static void WriteSnapshot(string folder, string userKey, IDictionary<string, byte[]> files)
+        internal static void WriteSnapshot(string folder, string userKey, IDictionary<string, byte[]> files)
         {
             byte[] key = Encoding.UTF8.GetBytes(userKey);
             var entries = new List<IndexMetaEntry> { Entry(@"C:", new DirectoryEntry()) };
@@ -29,7 +30,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
                 var compressed = new MemoryStream();
                 using (var stream = compressed.Compress(true))
                     stream.Write(file.Value, 0, file.Value.Length);
-                var entry = Entry(@"C:\" + file.Key, new FullFileEntry { Thumbprint = Gen3Client.ThumbprintOf(file.Value), LocalSize = compressed.Length - 4 });
+                var entry = Entry(@"C:\" + file.Key, new FullFileEntry { Thumbprint = Gen3Client.ThumbprintOf(file.Value), LocalSize = compressed.Length, LocalCrc = Crc(compressed.ToArray()) });
                 entries.Add(entry);
                 string path = Path.Combine(folder, entry.Entry.PathHash.GetLegacyBucketFileName(true));
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -39,6 +40,13 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
 
             using (var index = File.Create(Path.Combine(folder, "Index.dat")).EncryptWithBlowfishCBC(key).Compress())
                 Index.SaveToClientStream(entries, Index.INDEX_VERSION_V3, index);
+        }
+
+        private static uint Crc(byte[] data)
+        {
+            var crc = new CrcStream(Stream.Null, false);
+            crc.Write(data, 0, data.Length);
+            return crc.Crc;
         }
 
         private static IndexMetaEntry Entry(string path, IndexEntry entry)

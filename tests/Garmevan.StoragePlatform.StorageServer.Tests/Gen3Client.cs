@@ -47,9 +47,11 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
 
         /// <summary>
         /// Backs up the files (name under C:\ -> content) as a backup of the given date; returns
-        /// the id of its mount point index and the item id of each file in it.
+        /// the id of its mount point index and the item id of each file in it. Unchanged files (as
+        /// an incremental backup names the files an earlier backup holds) are listed in the index
+        /// and not sent.
         /// </summary>
-        public (Guid IndexId, Dictionary<string, int> ItemIds) Backup(DateTime date, IDictionary<string, byte[]> files)
+        public (Guid IndexId, Dictionary<string, int> ItemIds) Backup(DateTime date, IDictionary<string, byte[]> files, IDictionary<string, byte[]> unchanged = null)
         {
             string work = Path.Combine(ServerFixture.Root, "client-" + Guid.NewGuid().ToString("N"));
             string backups = Path.Combine(work, "Backups");
@@ -59,6 +61,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
             // The client's index of the files, exported as a gen3 mount point index.
             var entries = new List<IndexMetaEntry> { Entry(@"C:", new DirectoryEntry(), date) };
             entries.AddRange(files.Select(f => Entry(@"C:\" + f.Key, new FullFileEntry { Thumbprint = ThumbprintOf(f.Value) }, date)));
+            entries.AddRange((unchanged ?? new Dictionary<string, byte[]>()).Select(f => Entry(@"C:\" + f.Key, new UnchangedFileEntry { Thumbprint = ThumbprintOf(f.Value) }, date)));
             string gen2Path = Path.Combine(backups, date.ToFileName() + ".index");
             using (var stream = Storage.CreateFile(gen2Path).EncryptWithAesCBC(payloadKey).Buffer().Compress().Buffer())
             {
@@ -145,6 +148,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
                 }
             });
             Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueue(finaliseTask));
+            ServerFixture.RunQueueUntilIdle(AccountGuid);
             return (indexId, files.ToDictionary(f => f.Key, f => itemIds[ThumbprintOf(f.Value)]));
         }
 

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Garmevan.StoragePlatform.Common;
@@ -41,6 +43,21 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
                 agent.Done(true);
                 Assert.True(serving.Wait(10000));
             });
+        }
+
+        [Fact]
+        public void RestoreLocalOfAGen3BackupWritesItsFilesToTheTarget()
+        {
+            var client = Gen3Client.Create("gen3 local restore key");
+            var files = Gen3BackupTests.Files(16);
+            client.Backup(Gen3BackupTests.Date, files);
+            string target = Path.Combine(ServerFixture.Root, "Gen3Restore-" + client.AccountGuid);
+
+            Assert.Equal(Common.Enums.TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.Restore, client.AccountGuid,
+                new Dictionary<string, string> { { "Key", client.UserKey }, { "Path", "*" }, { "Target", target } }));
+
+            foreach (var file in files)
+                Assert.Equal(file.Value, File.ReadAllBytes(Directory.GetFiles(target, file.Key, SearchOption.AllDirectories).Single()));
         }
     }
 }

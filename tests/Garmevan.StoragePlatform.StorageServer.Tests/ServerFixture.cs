@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Renvinex.Utilities.Settings;
+
+// One storage server per test run (SSGlobals), whose task queue the tests run in turn.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Garmevan.StoragePlatform.StorageServer.Tests
 {
@@ -91,6 +95,30 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
                     throw new TimeoutException("The queued tasks did not bring the expected result");
                 taskManager.CheckTaskQueue<StorageServerTasks>(CancellationToken.None);
                 Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>
+        /// Runs the task queue until no task of the account is running or due, so that the tasks a
+        /// job queues for an account (a finalisation's roll-up) do not lock it for the next step.
+        /// </summary>
+        public static void RunQueueUntilIdle(string accountGuid)
+        {
+            RunQueueUntil(() => !SSFactory.Instance.GetActivityManager().GetAccountActivity(accountGuid).Any() &&
+                !Directory.GetFiles(SSGlobals.Settings.TaskQueuePath).Any(file => File.GetLastWriteTimeUtc(file) <= DateTime.UtcNow &&
+                    (Path.GetFileName(file).StartsWith(accountGuid) || ReadShared(file).Contains(accountGuid))));
+        }
+
+        private static string ReadShared(string path)
+        {
+            try
+            {
+                using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                    return reader.ReadToEnd();
+            }
+            catch (IOException)
+            {
+                return string.Empty;
             }
         }
 

@@ -22,9 +22,10 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
 
             Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.BackupSnapshotRestore, client.AccountGuid,
                 new Dictionary<string, string> { { "BackupDate", Gen3BackupTests.Date.ToFileName() }, { "SnapshotDir", snapshots } }));
-            // A third backup takes the account past its roll-up window: the roll-up its finalisation queues keeps only the newest.
+            // A third backup takes the account past its roll-up window: only the newest stays.
             client.Backup(Gen3BackupTests.Date.AddDays(2), Gen3BackupTests.Files(11));
-            ServerFixture.RunQueueUntil(() => BackupInfo.GetBackups(Path.Combine(client.AccountDir, "Backups")).Count == 1);
+            Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.RollUp, client.AccountGuid, new Dictionary<string, string>()));
+            Assert.Single(BackupInfo.GetBackups(Path.Combine(client.AccountDir, "Backups")));
 
             Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.BackupSnapshotImport, client.AccountGuid,
                 new Dictionary<string, string> { { "SnapshotDir", snapshots } }));

@@ -38,6 +38,12 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
 
                 var all = StorageAccounts(server);
                 Assert.Equal(new[] { first.AccountGuid, second.AccountGuid }.OrderBy(g => g), all.Select(a => (string)a["AccountGuid"] ?? (string)a["accountGuid"]).OrderBy(g => g));
+                using (var xml = server.Client())
+                {
+                    xml.DefaultRequestHeaders.Accept.Clear();
+                    var listed = System.Xml.Linq.XDocument.Parse(xml.GetAsync("/api/storage/accounts").Result.Content.ReadAsStringAsync().Result);
+                    Assert.Equal(2, listed.Root.Elements().Count());
+                }
                 var named = StorageAccounts(server, "?AccountName=account-" + first.AccountGuid.Substring(0, 8));
                 Assert.Equal(first.AccountGuid, (string)named.Single()["AccountGuid"] ?? (string)named.Single()["accountGuid"]);
 

@@ -64,7 +64,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
             }
         }
 
-        [Fact(Skip = "issue 7: waits for 002 (req/002.md): the HttpResponseMessage output formatter of api/agent/Artifacts/{id}")]
+        [Fact]
         public void ArtifactsAreUploadedByTheirHashAndDownloadedAsStored()
         {
             using (var server = new RunningServer())

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Garmevan.StoragePlatform.Common.Sys.Accounts;
+using Renvinex.Utilities.Strings;
 using Xunit;
 
 namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
@@ -42,8 +43,21 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                     }
                 }
 
-                // The backup over XML-RPC: the admin's service.GetBackupDates.
+                // A restore session's agent serves a whole file's data by its thumbprint.
+                string session = agent.Client().CreateSession(null, TimeSpan.FromMinutes(30), Common.Enums.HttpSessionType.Restore).Session;
+                using (var http = server.Client(agent.AccountGuid, agent.UserKey))
+                {
+                    http.DefaultRequestHeaders.Add("Session", session);
+                    byte[] large = files["large.bin"];
+                    string chunk = "/api/client/datachunk/" + Gen3Agent.ThumbprintOf(large).Value.ToHex();
+                    Assert.Equal(large, http.GetByteArrayAsync(chunk + "?start=0&stop=" + large.Length).Result);
+                }
+
+                // The backup over XML-RPC: the admin's service.GetBackupDates, the account's own backupclient.* view.
                 Assert.Equal(new[] { date }, new StorageServerXmlRpcClient(server.Port, "admin", RunningServer.AdminPassword).GetBackupDates(agent.AccountGuid));
+                var web = new StorageServerXmlRpcClient(server.Port, agent.AccountGuid, agent.UserKey);
+                Assert.Equal(new[] { date }, web.GetDates());
+                Assert.ThrowsAny<Exception>(() => web.GetBackupDates(agent.AccountGuid));
             }
         }
     }

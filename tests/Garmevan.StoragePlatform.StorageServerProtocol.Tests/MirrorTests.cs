@@ -23,11 +23,11 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
             public string StartMirror() => (string)Invoke("StartMirror");
         }
 
-        [Fact(Skip = "issue 7: waits for 002 SPCommsManager.HandleRestRequest request levels of /sys/accounts/data (req/002.md)")]
+        [Fact]
         public void StartedMirrorSendsTheAccountsBackupToTheMirrorServer()
         {
             using (var mirror = new RunningServer(("MirrorAllowAdminAccount", "True")))
-            using (var server = new RunningServer(("MirroringEnabled", "True"), ("MirrorIP", "127.0.0.1:" + mirror.Port), ("MirrorUser", "admin")))
+            using (var server = new RunningServer(("MirroringEnabled", "True"), ("MirrorIP", "127.0.0.1"), ("MirrorPort", mirror.Port.ToString()), ("MirrorUser", "admin")))
             {
                 var agent = Gen3Agent.Create(server, "mirrored key");
                 byte[] content = Enumerable.Range(0, 50000).Select(i => (byte)(i % 199)).ToArray();
@@ -57,6 +57,14 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                     Thread.Sleep(1000);
                 }
                 Assert.Contains(date, mirrored);
+
+                // The mirror serves the account's data to its agent.
+                using (var restored = new Api.client.SSClientApiServiceProxy("127.0.0.1", mirror.Port, agent.AccountGuid, agent.UserKey, true).GetFileByThumbprint(Gen3Agent.ThumbprintOf(content).Value, null))
+                {
+                    var bytes = new MemoryStream();
+                    restored.CopyTo(bytes);
+                    Assert.Equal(content, bytes.ToArray());
+                }
             }
         }
     }

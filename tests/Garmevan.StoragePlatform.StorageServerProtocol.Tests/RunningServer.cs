@@ -25,6 +25,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
         public const string AdminPassword = "admin-secret";
         private static readonly object trustLock = new object();
         private static X509Certificate2 trusted;
+        private static byte[] pfx;
         private Process process;
 
         public string Root { get; }
@@ -188,18 +189,18 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                         run.WaitForExit();
                         Assert.True(run.ExitCode == 0, output);
                     }
-                    trusted = X509CertificateLoader.LoadPkcs12FromFile(target, string.Empty);
+                    pfx = File.ReadAllBytes(target);
+                    trusted = X509CertificateLoader.LoadPkcs12(pfx, string.Empty);
                     using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
                     {
                         store.Open(OpenFlags.ReadWrite);
                         store.Add(new X509Certificate2(trusted.Export(X509ContentType.Cert)));
                     }
                     AppDomain.CurrentDomain.ProcessExit += (s, e) => Untrust();
-                    File.Copy(target, Path.Combine(Path.GetTempPath(), "ss-running-cert-" + Environment.ProcessId + ".pfx"), true);
                 }
                 else
                 {
-                    File.Copy(Path.Combine(Path.GetTempPath(), "ss-running-cert-" + Environment.ProcessId + ".pfx"), target, true);
+                    File.WriteAllBytes(target, pfx);
                 }
             }
         }
@@ -213,7 +214,6 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                     store.Open(OpenFlags.ReadWrite);
                     store.Remove(new X509Certificate2(trusted.Export(X509ContentType.Cert)));
                 }
-                File.Delete(Path.Combine(Path.GetTempPath(), "ss-running-cert-" + Environment.ProcessId + ".pfx"));
             }
             catch (Exception)
             {

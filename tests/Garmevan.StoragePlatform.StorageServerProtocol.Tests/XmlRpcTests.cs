@@ -28,6 +28,9 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
 
         [XmlRpcMethod("service.GetBackupDates")]
         public DateTime[] GetBackupDates(string accountGuid) => (DateTime[])Invoke("GetBackupDates", accountGuid);
+
+        [XmlRpcMethod("backupclient.getDates")]
+        public DateTime[] GetDates() => (DateTime[])Invoke("GetDates");
     }
 
     public class XmlRpcTests

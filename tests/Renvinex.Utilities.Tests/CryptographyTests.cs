@@ -90,6 +90,29 @@ namespace Renvinex.Utilities.Tests
         }
 
         [Fact]
+        public void BlowfishDecryptionKnowsItsPositionAfterAReadAndSeeksBackThere()
+        {
+            byte[] key = new byte[16].FillWithRandomData();
+            byte[] plain = new byte[28];
+            for (int i = 0; i < plain.Length; i++)
+            {
+                plain[i] = (byte)i;
+            }
+
+            using (var decrypt = new MemoryStream(plain.EncryptWithBlowfishCBC(key)).DecryptWithBlowfishCBC(key))
+            {
+                var first = new byte[4];
+                Assert.Equal(4, decrypt.Read(first, 0, 4));
+                Assert.Equal(4, decrypt.Position);
+                // The length is found by seeking to the end and back to the position.
+                Assert.Equal(plain.Length, decrypt.Length);
+                var rest = new MemoryStream();
+                decrypt.CopyTo(rest);
+                Assert.Equal(plain.AsSpan(4).ToArray(), rest.ToArray());
+            }
+        }
+
+        [Fact]
         public void ManagedAndOpenSslBlowfishAgree()
         {
             // The managed cipher against the known answer of the cipher's test vectors and OpenSSL.

@@ -163,6 +163,8 @@ namespace StorageServer.Tests
             Assert.True(new BackupClientSessionAuthentication(SSFactory.Instance).Authenticate(callContext));
             callContext.Session = SSFactory.Instance.CreateSessionManager().CreateSession(HttpSessionType.Fixed, TimeSpan.FromMinutes(30), callContext);
             serve();
+            // The client ends its session after the call, which releases what the session holds.
+            SSFactory.Instance.CreateSessionManager().DeleteSession(callContext.Session);
             return Encoding.UTF8.GetString(connection.Written.ToArray());
         }
 

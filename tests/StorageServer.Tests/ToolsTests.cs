@@ -122,6 +122,11 @@ namespace StorageServer.Tests
             string entries = Run("-DumpBackupIndex", key, "-File=" + index, "-V=true", "-M=true");
             Assert.Contains("Directory - C:", entries);
             Assert.Equal(new[] { "C:/large.bin", "C:/new.txt", "C:/small.txt" }, Regex.Matches(entries, @"File - (\S+)").Select(m => m.Groups[1].Value));
+            // The index's tree is rebuilt under Target, its files as empty placeholders with their dates.
+            string tree = ToolFixture.NewFolder("tree");
+            Run("-DumpBackupIndex", key, "-File=" + index, "-CreateFolders=true", "-CreateFiles=true", "-Target=" + tree);
+            Assert.Equal(new[] { "large.bin", "new.txt", "small.txt" }, Directory.GetFiles(Path.Combine(tree, "C_")).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(FirstDate.AddDays(1), File.GetLastWriteTimeUtc(Path.Combine(tree, "C_", "new.txt")));
 
             string layout = Run("-DumpLayout", key, "-File=" + Directory.GetFiles(backupDir, "*.layout").Single());
             Assert.Contains("Account           = " + client.AccountGuid, layout);
@@ -134,6 +139,7 @@ namespace StorageServer.Tests
 
             string chain = Run("-DumpChain", account, key, "-File=" + serverPath);
             Assert.Contains("On Disk        = True", chain);
+            Assert.Contains($"Local size     = {long.Parse(Regex.Match(chain, @"DataLength = (\d+)").Groups[1].Value):N0}", chain);
             Assert.Contains("1 links found", chain);
 
             string restored = Path.Combine(ToolFixture.NewFolder("restore"), "large.bin");
@@ -234,16 +240,16 @@ namespace StorageServer.Tests
             other.Backup(FirstDate, new Dictionary<string, byte[]> { { "small.txt", new byte[] { 4 } } });
             string volume = Path.GetDirectoryName(client.AccountDir), otherDir = other.AccountDir;
 
-            // Only the account whose name starts with the filter gets the new local setting.
+            // Only the account whose name starts with the filter gets the new group.
             string name = new Garmevan.StoragePlatform.StorageServer.AccountSettings(Path.Combine(client.AccountDir, "Settings.txt")).AccountName;
-            string updated = Run("-UpdateSettings", "-DataDir=" + volume, "LocalSettings.Note=moved", "-FILTER:Settings.AccountName=" + name);
-            Assert.Equal(client.AccountDir + " localsettings.note=moved" + Environment.NewLine, updated);
-            Assert.Contains("note=moved", File.ReadAllText(Path.Combine(client.AccountDir, "LocalSettings.txt")), StringComparison.OrdinalIgnoreCase);
-            Assert.DoesNotContain("note=", File.ReadAllText(Path.Combine(otherDir, "LocalSettings.txt")), StringComparison.OrdinalIgnoreCase);
+            string updated = Run("-UpdateSettings", "-DataDir=" + volume, "Settings.AccountGroup=moved", "-FILTER:Settings.AccountName=" + name);
+            Assert.Equal(client.AccountDir + " settings.accountgroup=moved" + Environment.NewLine, updated);
+            Assert.Equal("moved", new Garmevan.StoragePlatform.StorageServer.AccountSettings(Path.Combine(client.AccountDir, "Settings.txt")).AccountGroup);
+            Assert.Equal("group", new Garmevan.StoragePlatform.StorageServer.AccountSettings(Path.Combine(otherDir, "Settings.txt")).AccountGroup);
 
             string global = Path.Combine(volume, ".Global");
             string linked = Run("-LinkDataFilesToGlobal", "-AccountDir=" + client.AccountDir);
-            Assert.Contains("Checking files for group\\" + name, linked);
+            Assert.Contains("Checking files for moved\\" + name, linked);
             Assert.Contains("1 exported, 0 imported", linked);
             string dataFile = Path.Combine(client.AccountDir, "Data", Gen3Client.ThumbprintOf(large).GetFileName());
             Assert.Equal(2u, Storage.FileSystem.GetHardLinkRefCount(dataFile));
@@ -277,6 +283,39 @@ namespace StorageServer.Tests
             Assert.Equal(4 + 2, Regex.Matches(hashes, @"Processed [\d.]+ \w+ in").Count);
             Assert.Matches(@"Encrypted [\d.]+ \w+ in", hashes);
             Assert.Matches(@"Decrypted [\d.]+ \w+ in", hashes);
+        }
+
+        [Fact]
+        public void SendBackupSnapshotSendsAnExportedBackupToAnotherServer()
+        {
+            var client = Gen3Client.Create(UserKey);
+            byte[] content = RandomBytes(6, 100000);
+            client.Backup(FirstDate, new Dictionary<string, byte[]> { { "sent.bin", content } });
+            // The server's own snapshot export of the backup.
+            string snapshot = ToolFixture.NewFolder("snapshot");
+            var taskManager = Garmevan.StoragePlatform.StorageServer.SSFactory.Instance.CreateTaskManager<Garmevan.StoragePlatform.StorageServer.Interface.ISSTaskManager>();
+            Assert.Equal(Garmevan.StoragePlatform.Common.Enums.TaskStatus.Completed, ToolFixture.RunQueue(taskManager.QueueTask(
+                Garmevan.StoragePlatform.Common.Enums.StorageServerTasks.RestoreSnapNew, client.AccountGuid,
+                new Dictionary<string, string> { { "BackupDate", FirstDate.ToString("yyyyMMddHHmmss") }, { "SnapshotDir", snapshot } })));
+            string account = "-Account=" + client.AccountGuid, dir = "-AccountDir=" + snapshot, key = "-Key=" + UserKey;
+
+            Assert.Equal("Server required, e.g. -Server=storageserver:8443" + Environment.NewLine, Run("-SendBackupSnapshot", account, dir, key));
+
+            using (var server = new RunningServer())
+            {
+                // The account as the account server makes it on the other server: the same settings and key.
+                var settings = File.ReadAllLines(Path.Combine(client.AccountDir, "Settings.txt")).Where(line => line.Contains('=') && !line.StartsWith("#"))
+                    .ToDictionary(line => line.Substring(0, line.IndexOf('=')), line => line.Substring(line.IndexOf('=') + 1), StringComparer.OrdinalIgnoreCase);
+                var accounts = new Garmevan.StoragePlatform.Common.Sys.Accounts.SSAccountServiceProxy("127.0.0.1", server.Port, "admin", RunningServer.AdminPassword, true);
+                Assert.Equal(Garmevan.StoragePlatform.Common.BackupClient.SPResponseCode.OK, accounts.UpdateAccountSettings(settings, System.Text.Encoding.UTF8.GetBytes(UserKey)));
+
+                Run("-SendBackupSnapshot", account, dir, key, "-Server=127.0.0.1:" + server.Port);
+
+                DateTime deadline = DateTime.UtcNow.AddMinutes(1);
+                while (!accounts.GetBackupDates(client.AccountGuid).Contains(FirstDate) && DateTime.UtcNow < deadline)
+                    System.Threading.Thread.Sleep(500);
+                Assert.Contains(FirstDate, accounts.GetBackupDates(client.AccountGuid));
+            }
         }
     }
 }

@@ -174,6 +174,14 @@ namespace Garmevan.StoragePlatform.Common.Web
                 InputStream = new HttpChunkedRequestStream(NetworkStream, true);
                 ContentLength = -1;
             }
+            else if (!RequestHeaders.ContainsKey("Content-Length") && (HttpMethod == "PUT" || HttpMethod == "POST" || HttpMethod == "PATCH"))
+            {
+                // A body sent without a length (the servers' own proxies stream framed bodies so) is the rest of the
+                // connection: read until the handler stops, and the connection serves no further request.
+                InputStream = new ContentLengthStream(NetworkStream, long.MaxValue);
+                ContentLength = -1;
+                KeepAlive = false;
+            }
             else
             {
                 InputStream = new ContentLengthStream(NetworkStream, ContentLength);

@@ -60,7 +60,13 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
                 return;
             }
 
-            base.Execute();
+            // The rebuild that another task asks for (Base.RebuildDataIndex) runs inside that task,
+            // which already holds the account and its conversion stage, so it does not log in again.
+            if (!RebuildingDataIndex)
+            {
+                base.Execute();
+            }
+
             if (Terminated)
             {
                 return;
@@ -111,6 +117,24 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
                 dataIndex.AddReference(reference.Key, reference.Value.Key, file.LocalSize, file.LocalCrc, file.GetPrePatchThumbprint(), false, true, false);
             }
 
+            // Small files lie in the account's small file container under the hash of their name;
+            // the entries of the rebuilt index are pointed at them before they are checked on disk.
+            var smallFiles = new Dictionary<byte[], long>(HashComparer.Instance);
+            if (File.Exists(Path.Combine(DataDir, "SmallFiles.A5Files")))
+            {
+                using (var container = new SmallFileContainer(DataDir, FileAccess.Read))
+                {
+                    foreach (SmallFileSegment segment in container.ReadAllSmallFiles())
+                    {
+                        SmallFileSegmentVersion version = segment.GetVersion();
+                        if (version == SmallFileSegmentVersion.DataFile || version == SmallFileSegmentVersion.DataFileV2)
+                        {
+                            smallFiles[segment.DataBuffer.Range(2, segment.DataBuffer[1])] = segment.VolumeId;
+                        }
+                    }
+                }
+            }
+
             var missing = new List<InstanceEntry>();
             StartProgress(references.Count, true, Resources.file);
             foreach (InstanceEntry entry in dataIndex.GetAllEntries())
@@ -118,6 +142,12 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
                 if (Terminated)
                 {
                     return;
+                }
+
+                if (smallFiles.TryGetValue(entry.Thumbprint.GetHashForFileName(), out long volumeId))
+                {
+                    entry.IsSmallFile = true;
+                    entry.VolumeId = volumeId;
                 }
 
                 SyncWithFileOnDisk(dataIndex, entry, GlobalDataDir);

@@ -1,6 +1,9 @@
+using CookComputing.XmlRpc;
+
 namespace Garmevan.StoragePlatform.AccountServer.DataContract
 {
     /// <summary>Whether a backup account can be converted to a later data format (group.CanConvertAccount).</summary>
+    [XmlRpcMissingMapping(MappingAction.Ignore)]
     public class ConversionVerification
     {
         /// <summary>True when the conversion is allowed.</summary>

@@ -1,6 +1,9 @@
+using CookComputing.XmlRpc;
+
 namespace Garmevan.StoragePlatform.AccountServer.DataContract
 {
     /// <summary>A server of the platform as the console lists it (service.GetAllServers, api/system/servers).</summary>
+    [XmlRpcMissingMapping(MappingAction.Ignore)]
     public class ServerInfo
     {
         /// <summary>Key of the server in BackupServer (0: this account server when it is not listed there).</summary>

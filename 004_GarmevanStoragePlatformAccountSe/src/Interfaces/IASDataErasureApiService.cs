@@ -26,5 +26,8 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
         IEnumerable<dtoErasureAudit> GetDataErasureAudit(Guid erasureGuid);
 
         string GetDataErasureLogs(Guid erasureGuid);
+
+        /// <summary>The results of the erasure on the servers of each of the accounts (GUIDs) that it concerns.</summary>
+        IEnumerable<dtoErasureAccountResults> GetDataErasureResults(Guid erasureGuid, IEnumerable<string> accountGuids);
     }
 }

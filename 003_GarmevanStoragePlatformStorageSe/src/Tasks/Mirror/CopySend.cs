@@ -58,7 +58,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror {
 
         public override bool IsAllowedTasksInProgress(ref bool foundOne, ref bool didLog)
         {
-            ActivityType progressTask = activityManager.GetAccountActivity(AccountGuid).Intersect(ProhibitedConcurrentTasks).FirstOrDefault();
+            ActivityType progressTask = activityManager.GetAccountActivity(AccountGuid).Intersect(ProhibitedConcurrentTasks).DefaultIfEmpty(ActivityType.Unknown).First();
 
             if (progressTask != ActivityType.Unknown)
             {

@@ -304,6 +304,11 @@ namespace Renvinex.Utilities.Cryptography.Blowfish
         {
           pos -= BLOCK_SIZE;
         }
+        if (StreamMode == CryptoStreamMode.Read)
+        {
+          // bytes read ahead from the inner stream and not handed out yet are not passed
+          pos -= (blockTail - blockHead) + encryptedBlockLength;
+        }
         return pos;
       }
       [DebuggerStepThrough]
@@ -728,6 +733,7 @@ namespace Renvinex.Utilities.Cryptography.Blowfish
       }
       blockHead = 0;
       blockTail = 0;
+      encryptedBlockLength = 0;
 
       atEndOfStream = UsesIV ? newPosition > (base.Length - BLOCK_SIZE) : newPosition > base.Length;
       InvalidateIV();

@@ -17,6 +17,8 @@ namespace Renvinex.Extensions.DependencyInjection
             configure?.Invoke(options);
             services.AddSingleton(options);
             services.AddSingleton<AccessControlFilter>();
+            // The access control services read the caller from the current HTTP context.
+            services.AddHttpContextAccessor();
             services.Configure<MvcOptions>(mvc => mvc.Filters.AddService<AccessControlFilter>());
             return services;
         }
