@@ -418,6 +418,15 @@ namespace Garmevan.StoragePlatform.Common
                     return;
                 }
 
+                // Requests for another server (XML-RPC calls too) are passed on before any is served here.
+                if (IsAuthenticatedProxyRequest(callContext))
+                {
+                    ProxyRequest(callContext, httpRequest);
+                    httpResponse.ContentAlreadyWritten = true;
+                    httpResponse.KeepAlive = false;
+                    return;
+                }
+
                 if (httpRequest.PathLowerCase == "/rpc2")
                 {
                     if (!authenticated)
@@ -427,14 +436,6 @@ namespace Garmevan.StoragePlatform.Common
                     }
 
                     HandleXmlRpcRequest(httpRequest, httpResponse);
-                    return;
-                }
-
-                if (IsAuthenticatedProxyRequest(callContext))
-                {
-                    ProxyRequest(callContext, httpRequest);
-                    httpResponse.ContentAlreadyWritten = true;
-                    httpResponse.KeepAlive = false;
                     return;
                 }
 

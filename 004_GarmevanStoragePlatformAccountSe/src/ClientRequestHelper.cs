@@ -116,7 +116,8 @@ namespace Garmevan.StoragePlatform.AccountServer
             }
         }
 
-        /// <summary>The storage server of the group, else of the nearest group above it that has one.</summary>
+        /// <summary>The storage server of the group, else of the nearest group above it that has one; a group allocated
+        /// to a storage pool takes a storage server of the pool that accepts new accounts (an online one first).</summary>
         private int? GetStorageServerId(BackupGroups group)
         {
             while (group != null)
@@ -124,6 +125,14 @@ namespace Garmevan.StoragePlatform.AccountServer
                 if (group.BackupServerId != null)
                 {
                     return group.BackupServerId;
+                }
+
+                int? poolId = group.StoragePoolId;
+                if (poolId != null)
+                {
+                    var typeId = (int)Garmevan.StoragePlatform.Common.Enums.PresetServerType.StorageServer;
+                    return db.BackupServer.Where(s => s.StoragePoolId == poolId && s.ServerTypeId == typeId && !s.Deleted && !s.NoNewAccounts)
+                        .OrderByDescending(s => s.OnLine == true).ThenBy(s => s.Id).Select(s => (int?)s.Id).FirstOrDefault();
                 }
 
                 int? parentId = group.ParentId;

@@ -73,7 +73,8 @@ namespace Garmevan.StoragePlatform.AccountServer
         /// <inheritdoc />
         public GroupInfo[] GetGroupInfo(int[] groupIds)
         {
-            return ToGroupInfo(db.BackupGroup.Where(g => groupIds.Contains(g.Id) && !g.Deleted));
+            var ids = groupIds.ToList(); // a list: EF6 cannot translate the span Contains that an array binds to
+            return ToGroupInfo(db.BackupGroup.Where(g => ids.Contains(g.Id) && !g.Deleted));
         }
 
         /// <inheritdoc />

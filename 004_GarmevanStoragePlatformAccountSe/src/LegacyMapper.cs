@@ -249,7 +249,8 @@ namespace Garmevan.StoragePlatform.AccountServer
         /// <inheritdoc />
         public ServerIdentity GetServerIdentityByGuid(string serverGuid)
         {
-            return GetServerIdentity("guid:" + serverGuid, s => s.ServerGuid == serverGuid);
+            return GetServerIdentity("guid:" + serverGuid, s => s.ServerGuid == serverGuid)
+                ?? throw new Garmevan.StoragePlatform.Common.EntryNotFoundException(Renvinex.Utilities.Strings.Formatting.FormatWith(Properties.Resources.The_server_x_does_not_exist, "GUID " + serverGuid));
         }
 
         /// <inheritdoc />

@@ -41,12 +41,30 @@ namespace Garmevan.StoragePlatform.AccountServer
                 IP = serverName,
                 Port = serverPort,
                 ServerTypeId = (int)type,
+                ServerGuid = GetServerGuid(serverName, serverPort),
                 StoragePoolId = storagePoolId,
                 CreatedOn = DateTime.UtcNow
             });
             db.SaveChanges();
             legacyMapper.ClearServerCache();
             logger.Info("{0} {1}:{2} added by {3}", type, serverName, serverPort, callContext?.UserName);
+        }
+
+        /// <summary>The guid the server gives for itself; null when it does not answer (CheckForNewServers asks again).</summary>
+        private static string GetServerGuid(string ip, int port)
+        {
+            try
+            {
+                using (var proxy = SPProxyFactory.Instance.GetProxy<ICommonServerService>(ip, port, "admin", ASGlobals.GetAdminPassword(ip, port)))
+                {
+                    return proxy.GetServerGuid();
+                }
+            }
+            catch (Exception e)
+            {
+                logger.Warn("The server {0}:{1} did not give its guid: {2}", ip, port, e.Message);
+                return null;
+            }
         }
 
         /// <inheritdoc />
@@ -97,6 +115,10 @@ namespace Garmevan.StoragePlatform.AccountServer
                     using (var proxy = SPProxyFactory.Instance.GetProxy<ICommonServerService>(server.IP, server.Port, "admin", ASGlobals.GetAdminPassword(server.IP, server.Port)))
                     {
                         children = proxy.ChildServers() ?? new List<BaseServerProperties>();
+                        if (string.IsNullOrEmpty(server.ServerGuid))
+                        {
+                            server.ServerGuid = proxy.GetServerGuid();
+                        }
                     }
 
                     server.OnLine = true;

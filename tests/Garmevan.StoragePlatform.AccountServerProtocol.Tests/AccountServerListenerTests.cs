@@ -30,7 +30,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
     /// <summary>
     /// The account server behind its activation check: the server manager and the listeners come from the program's
     /// own container (AddAccountServerServices), as AccountServerService.InitServerManager and InitIncomingComms create
-    /// them once a key is set, on a free loopback port with a certificate of its own in the settings folder. One server
+    /// them once a key is set (the outgoing proxies registered first, as InitOutgoingComms does), on a free loopback port with a certificate of its own in the settings folder. One server
     /// for the run: the program registers its authenticators once per process.
     /// </summary>
     public sealed class AccountServerHost : DatabaseTestBase, IDisposable
@@ -52,6 +52,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
             settings.PublicPort = Port;
             settings.PublicIp = new System.Collections.Generic.List<string> { "127.0.0.1" };
             ServerKey = WriteServerCertificate();
+            ASProxyFactory.RegisterProxyFactory();
 
             var services = new ServiceCollection();
             services.AddAccountServerServices();

@@ -14,6 +14,7 @@ using CookComputing.XmlRpc;
 
 using Garmevan.StoragePlatform.AccountServer;
 using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
+using Garmevan.StoragePlatform.AccountServer.Enums;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
 
@@ -160,6 +161,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
         {
             this.server = server;
             this.storageServer = storageServer;
+
             savedValidation = ServicePointManager.ServerCertificateValidationCallback;
             ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) =>
                 cert?.GetCertHashString() == Globals.ServerCertificate?.Thumbprint || ServerCertificateHelper.OnServerCertificateValidation(sender, cert, chain, errors);
@@ -172,15 +174,37 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
 
         private ConsoleClient Console() => new ConsoleClient("https://127.0.0.1:" + server.Port + "/RPC2", "admin", TestSettings.AdminPassword, ConsoleClient.CurrentConsole);
 
-        private (HttpStatusCode Status, string Text) Send(HttpRequestMessage request)
+        /// <summary>A backup client of the current generation and protocol, as its User-Agent names it.</summary>
+        private const string BackupClientAgent = "BackupClient/20.0 (gen=3;protocol=70)";
+
+        /// <summary>Sends the request as it is, following no redirect.</summary>
+        private (HttpStatusCode Status, string Text, HttpResponseMessage Response) Send(HttpRequestMessage request)
         {
-            var response = server.Client.SendAsync(request).Result;
-            return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
+            using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, ServerCertificateCustomValidationCallback = (m, c, ch, e) => true }) { BaseAddress = server.Client.BaseAddress })
+            {
+                var response = client.SendAsync(request).Result;
+                return (response.StatusCode, response.Content.ReadAsStringAsync().Result, response);
+            }
+        }
+
+        private HttpRequestMessage Request(HttpMethod method, string path, string body = null, params (string Name, string Value)[] headers)
+        {
+            var request = server.AsAdmin(method, path);
+            if (body != null)
+            {
+                request.Content = new StringContent(body);
+                request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+            }
+            foreach (var (name, value) in headers)
+            {
+                request.Headers.TryAddWithoutValidation(name, value);
+            }
+            return request;
         }
 
         private JToken Send(HttpStatusCode expected, HttpMethod method, string path, object body = null)
         {
-            var (status, text) = Send(server.AsAdmin(method, path, body == null ? null : JToken.FromObject(body).ToString()));
+            var (status, text, _) = Send(Request(method, path, body == null ? null : JToken.FromObject(body).ToString()));
             Assert.True(expected == status, method + " " + path + ": " + status + " " + text);
             return text.Length == 0 ? null : JToken.Parse(text);
         }
@@ -201,6 +225,37 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
             return Registered();
         }
 
+        /// <summary>
+        /// A new group whose accounts go to the running storage server, and a backup account created in it through
+        /// /api/account as a backup client creates its own (password "pw", encryption key "key"); the group names the
+        /// server, or with byPool the server's storage pool.
+        /// </summary>
+        private (string Group, JToken Account) CreateAccountOnTheStorageServer(bool byPool = false)
+        {
+            var group = "link" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            // POST api/Groups writes the group, then ends in 500 at its given SQL "EXEC InheritGroupLicences", which
+            // MariaDB does not run (reported to 004); the group itself is kept.
+            var id = Registered();
+            var allocation = byPool ? (object)new { Name = group, GroupType = (int)GroupType.Group, StoragePoolId = (int)Get(Send(HttpStatusCode.OK, HttpMethod.Get, "api/storage/Servers/" + id), "StoragePoolId") }
+                : new { Name = group, GroupType = (int)GroupType.Group, BackupServerId = id };
+            Send(Request(HttpMethod.Post, "api/Groups", JToken.FromObject(allocation).ToString()));
+
+            var (status, text, response) = Send(Request(HttpMethod.Post, "api/account", JToken.FromObject(new { GroupName = group, GroupKey = TestSettings.AdminPassword, AccountName = "account", Password = "pw", EncryptionKey = "key" }).ToString(), ("User-Agent", BackupClientAgent), ("Accept", "application/json")));
+            Assert.True(status == HttpStatusCode.Created, status + " " + text);
+            Assert.Equal("/api/client/account", response.Headers.Location?.OriginalString);
+            return (group, JToken.Parse(text));
+        }
+
+        /// <summary>A request of the backup client of that account (its group\\account name and its encryption key).</summary>
+        private static HttpRequestMessage AsClient(HttpMethod method, string path, string group)
+        {
+            var request = new HttpRequestMessage(method, path);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(group + "\\account:key")));
+            request.Headers.TryAddWithoutValidation("User-Agent", BackupClientAgent);
+            request.Headers.TryAddWithoutValidation("Accept", "application/json");
+            return request;
+        }
+
         [Fact]
         public void TheStorageServerIsRegisteredInItsPoolAndListed()
         {
@@ -208,72 +263,241 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
 
             var listed = Send(HttpStatusCode.OK, HttpMethod.Get, "api/storage/Servers/" + id);
             Assert.Equal((int)PresetServerType.StorageServer, (int)Get(listed, "ServerTypeId"));
-            Assert.Contains(Console().GetStorageServers(), s => s.ip == "127.0.0.1" && s.port == storageServer.Port);
+            Assert.Contains(Console().GetStorageServers(), s => s.ip == "127.0.0.1" && s.port == storageServer.Port && s.storagePoolId == (int)Get(listed, "StoragePoolId"));
             Assert.Equal("Server is already monitored by the account server", Console().MonitorServer(new XmlRpcStruct { { "type", (int)PresetServerType.StorageServer }, { "host", "127.0.0.1" }, { "port", (int)storageServer.Port } }));
+            Assert.Contains(storageServer.IpPort, JArray.Parse(Send(Request(HttpMethod.Get, "api/system/storageservers", null, ("Accept", "application/json"))).Text).Values<string>());
         }
 
         [Fact]
         public void AnAdminRequestNamingTheStorageServerIsAnsweredByIt()
         {
             Registered();
-            var request = server.AsAdmin(HttpMethod.Get, "sys/server/version");
-            request.Headers.Add("Host-SS", storageServer.IpPort);
-            var (status, text) = Send(request);
-            Assert.True(status == HttpStatusCode.OK, status + " " + text);
+
+            // The account server's own /sys/accounts handler and the storage server's answer the same path differently.
+            var (status, local, _) = Send(Request(HttpMethod.Get, "sys/accounts/commstest"));
+            Assert.True(status == HttpStatusCode.OK, status + " " + local);
+            Assert.StartsWith("Testing calls on IASAccountService", local);
+            var (proxied, text, _) = Send(Request(HttpMethod.Get, "sys/accounts/commstest", null, ("Host-SS", storageServer.IpPort)));
+            Assert.True(proxied == HttpStatusCode.OK, proxied + " " + text);
+            Assert.StartsWith("Testing calls on ISSAccountService", text);
+
+            var unknown = Guid.NewGuid().ToString();
+            Assert.Equal((HttpStatusCode.NotFound, "The server GUID " + unknown + " does not exist"), Answer(Request(HttpMethod.Get, "sys/accounts/commstest", null, ("Host-SS", unknown))));
         }
-    
+
         [Fact]
-        public void Explore()
+        public void AProxyRequestIsRefusedWithoutRemoteManagementOrWithAWrongPassword()
         {
-            var log = new StringBuilder();
-            void Dump(string label, HttpRequestMessage r)
+            var (status, text, _) = Send(Request(HttpMethod.Get, "api/system/info", null, ("Host-Client", Guid.NewGuid() + "@127.0.0.1:" + storageServer.Port)));
+            Assert.Equal(HttpStatusCode.InternalServerError, status);
+            Assert.Equal("Remote management of clients via this server is not enabled", text);
+
+            var wrong = new HttpRequestMessage(HttpMethod.Get, "sys/accounts/commstest");
+            wrong.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:wrong")));
+            wrong.Headers.Add("Host-SS", storageServer.IpPort);
+            var refused = Send(wrong);
+            Assert.Equal(HttpStatusCode.Unauthorized, refused.Status);
+        }
+
+        [Fact]
+        public void AReadOnlyUserMayNotProxyAndAStorageAdministratorOnlyReadsServersOfItsCollectionsPools()
+        {
+            var (group, _) = CreateAccountOnTheStorageServer();
+            var id = Guid.NewGuid().ToString("N").Substring(0, 6);
+            Assert.Equal("OK", Console().AddUserAccess3("reader" + id, new AccountServer.DataContract.CreateUserAccessInfo { fullName = "reader", password = "Pa55word!x", readOnly = true }));
+            Assert.Equal("OK", Console().AddUserAccess3("storage" + id, new AccountServer.DataContract.CreateUserAccessInfo { fullName = "storage", password = "Pa55word!x", storageAdmin = true, adminGroup = group }));
+            HttpRequestMessage To(string user, HttpMethod method, string path)
             {
-                var resp = server.Client.SendAsync(r).Result;
-                log.AppendLine("== " + label + ": " + (int)resp.StatusCode + " " + resp.ReasonPhrase + " loc=" + resp.Headers.Location + " :: " + resp.Content.ReadAsStringAsync().Result.Replace("\n"," ").Substring(0, Math.Min(400, resp.Content.ReadAsStringAsync().Result.Length)));
+                var request = new HttpRequestMessage(method, path);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + id + ":Pa55word!x")));
+                request.Headers.Add("Host-SS", storageServer.IpPort);
+                return request;
             }
-            HttpRequestMessage Req(HttpMethod m, string path, string body = null, params (string, string)[] headers)
+
+            Assert.Equal((HttpStatusCode.Forbidden, "Unable to proxy requests for account reader" + id + " since user is a ReadOnly user"), Answer(To("reader", HttpMethod.Get, "sys/accounts/commstest")));
+            Assert.Equal((HttpStatusCode.Forbidden, "Unable to proxy this request for account storage" + id + " since user is a Storage Administrator with restricted access"), Answer(To("storage", HttpMethod.Post, "sys/server/checkin")));
+            // The group's storage server is not in a pool of the group: its existence is not told.
+            Assert.Equal((HttpStatusCode.NotFound, "The server " + storageServer.IpPort + " does not exist"), Answer(To("storage", HttpMethod.Get, "sys/server/version")));
+        }
+
+        private (HttpStatusCode, string) Answer(HttpRequestMessage request)
+        {
+            var (status, text, _) = Send(request);
+            return (status, text);
+        }
+
+        [Fact]
+        public void WithRemoteManagementARequestForAClientGoesToItsAccountsStorageServer()
+        {
+            var (_, account) = CreateAccountOnTheStorageServer();
+            var saved = ASGlobals.Settings.RemoteManagement;
+            ASGlobals.Settings.RemoteManagement = RemoteManagementMode.RequirePassword;
+            try
             {
-                var r = server.AsAdmin(m, path, body);
-                foreach (var (n, v) in headers) r.Headers.TryAddWithoutValidation(n, v);
-                return r;
+                var (status, text, _) = Send(Request(HttpMethod.Get, "sys/accounts/commstest", null, ("Host-Client", (string)account["AccountGuid"] + "@client:1")));
+                Assert.True(status == HttpStatusCode.OK, status + " " + text);
+                Assert.StartsWith("Testing calls on ISSAccountService", text);
+
+                var unknown = Guid.NewGuid().ToString();
+                Assert.Equal("No account found with a guid of " + unknown, Send(Request(HttpMethod.Get, "sys/accounts/commstest", null, ("Host-Client", unknown + "@client:1"))).Text);
+                Assert.Equal("Invalid Host-Client header; must be in form accountGuid@hostName:port", Send(Request(HttpMethod.Get, "sys/accounts/commstest", null, ("Host-Client", unknown + ":1@client"))).Text);
             }
-            ASProxyFactory.RegisterProxyFactory();
+            finally
+            {
+                ASGlobals.Settings.RemoteManagement = saved;
+            }
+        }
+
+        [Fact]
+        public void AnAccountCreatedThroughTheAccountApiLivesOnTheStorageServerAndItsClientIsSentThere()
+        {
+            var (group, account) = CreateAccountOnTheStorageServer();
+            Assert.Equal(storageServer.IpPort, (string)account["StorageServer"]);
+
+            var (status, text, _) = Send(AsClient(HttpMethod.Get, "api/client/account/servers", group));
+            Assert.True(status == HttpStatusCode.OK, status + " " + text);
+            Assert.Equal("https://" + storageServer.IpPort + "/", (string)JArray.Parse(text)[0]["BaseUrl"]);
+
+            // Any other resource gets a session on the storage server and a redirect to it: there the session carries the
+            // account (its data key), which a request without it lacks.
+            var file = "api/client/files/" + new string('0', 40);
+            var (redirect, _, response) = Send(AsClient(HttpMethod.Get, file + "?path=x", group));
+            Assert.Equal(HttpStatusCode.Redirect, redirect);
+            var location = response.Headers.Location.OriginalString;
+            Assert.Matches("^https://" + storageServer.IpPort.Replace(".", "\\.") + "/" + file + "\\?session=[^&]+&path=x$", location);
+            using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
+            {
+                Assert.Equal(HttpStatusCode.Unauthorized, client.GetAsync("https://" + storageServer.IpPort + "/" + file).Result.StatusCode);
+                var atTheStorageServer = client.GetAsync(location).Result;
+                Assert.True(atTheStorageServer.StatusCode != HttpStatusCode.Unauthorized, atTheStorageServer.StatusCode + " " + atTheStorageServer.Content.ReadAsStringAsync().Result);
+            }
+        }
+
+        [Fact]
+        public void TheAccountApiNamesAMissingFieldAndChecksTheClientsPasswordBeforeItsLicence()
+        {
+            Assert.Equal("Parameter GroupName is required", Send(Request(HttpMethod.Post, "api/account", "{}", ("User-Agent", BackupClientAgent), ("Accept", "application/json"))).Text);
+            Assert.Equal("Parameter account is required", Send(Request(HttpMethod.Get, "api/account?group=x", null, ("User-Agent", BackupClientAgent))).Text);
+
+            var (group, _) = CreateAccountOnTheStorageServer();
+            var wrong = Send(Request(HttpMethod.Get, "api/account?group=" + group + "&account=account&key=key&password=wrong", null, ("User-Agent", BackupClientAgent)));
+            Assert.Equal(HttpStatusCode.Forbidden, wrong.Status);
+            Assert.Equal("One or more of the specified parameters are incorrect", wrong.Text);
+            var unlicensed = Send(Request(HttpMethod.Get, "api/account?group=" + group + "&account=account&key=key&password=pw", null, ("User-Agent", BackupClientAgent)));
+            Assert.Equal(HttpStatusCode.Forbidden, unlicensed.Status);
+            Assert.Equal(" Insufficient licence in group " + group, unlicensed.Text);
+        }
+
+        [Fact]
+        public void ASearchSessionNeedsASearchCertificateUpToTheRootGroup()
+        {
+            var (_, account) = CreateAccountOnTheStorageServer();
+            var (status, text, _) = Send(Request(HttpMethod.Post, "api/system/session?type=search&account=" + (string)account["AccountGuid"], null, ("Accept", "application/json")));
+            Assert.Equal(HttpStatusCode.NotFound, status);
+            Assert.Contains("BackupGroup not configured for search", text);
+            Assert.Equal(HttpStatusCode.NotFound, Send(Request(HttpMethod.Post, "api/system/session?type=search&account=" + Guid.NewGuid(), null, ("Accept", "application/json"))).Status);
+        }
+
+        [Fact]
+        public void ADataErasureRequestIsCreatedAndReadAndAMalformedOneIsRefused()
+        {
+            var (status, text, response) = Send(Request(HttpMethod.Post, "api/data/erasures", "{\"reason\":\"link test\",\"notes\":\"notes\"}", ("User-Agent", BackupClientAgent)));
+            Assert.True(status == HttpStatusCode.Found, status + " " + text);
+            var location = response.Headers.Location.OriginalString;
+            Assert.Equal("link test", (string)Get(JToken.Parse(Send(Request(HttpMethod.Get, location.TrimStart('/'), null, ("User-Agent", BackupClientAgent))).Text), "reason"));
+
+            var malformed = Send(Request(HttpMethod.Post, "api/data/erasures", "{\"reason\":\"no notes\"}", ("User-Agent", BackupClientAgent)));
+            Assert.Equal((HttpStatusCode.BadRequest, "Malformed JSON body"), (malformed.Status, malformed.Response.ReasonPhrase));
+            var results = Send(Request(HttpMethod.Get, location.TrimStart('/') + "/results", null, ("User-Agent", BackupClientAgent)));
+            Assert.Equal((HttpStatusCode.BadRequest, "A session with authorised accounts is required to perform this request"), (results.Status, results.Response.ReasonPhrase));
+            Assert.Equal("Created", (string)JArray.Parse(Send(Request(HttpMethod.Get, location.TrimStart('/') + "/audit", null, ("User-Agent", BackupClientAgent))).Text).Single()["action"]);
+
+            // A session given the key of an account on the storage server (in a group allocated by pool) reads them.
+            var (_, account) = CreateAccountOnTheStorageServer(byPool: true);
+            var session = (string)JToken.Parse(Send(Request(HttpMethod.Post, "api/sessions?type=rolling", null, ("Accept", "application/json"))).Text)["Session"];
+            var keys = Send(Request(HttpMethod.Put, "api/sessions/keys", new JObject { [(string)account["AccountGuid"]] = "key" }.ToString(), ("Session", session)));
+            Assert.True(keys.Status == HttpStatusCode.OK, keys.Status + " " + keys.Text);
+            var read = Send(Request(HttpMethod.Get, location.TrimStart('/') + "/results", null, ("User-Agent", BackupClientAgent), ("Session", session)));
+            Assert.True(read.Status == HttpStatusCode.OK, read.Status + " " + read.Text);
+            Assert.IsType<JArray>(JToken.Parse(read.Text));
+        }
+
+        [Fact]
+        public void AnAdministratorOpensASessionAndAnUnknownTypeIsRefused()
+        {
+            var (status, text, _) = Send(Request(HttpMethod.Post, "api/sessions?type=rolling", null, ("Accept", "application/json")));
+            Assert.True(status == HttpStatusCode.Created, status + " " + text);
+            Assert.Equal("type=rolling", (string)JToken.Parse(text)["QueryString"]);
+
+            var refused = Send(Request(HttpMethod.Post, "api/sessions?type=nothing", null, ("Accept", "application/json")));
+            Assert.Equal((HttpStatusCode.Forbidden, "Session type not defined, valid options are: Fixed, Rolling or OnceOff"), (refused.Status, refused.Response.ReasonPhrase));
+        }
+
+        [Fact]
+        public void ALogSessionIsOpenedOnTheStorageServerOnceItIsSeenOnline()
+        {
+            // The program reads its logs folder from its environment (LogApiService), as the service's start sets it.
+            if (Environment.GetEnvironmentVariable("LogsFolder") == null)
+            {
+                var logs = Path.Combine(Path.GetTempPath(), "sp-link-logs-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(logs);
+                Environment.SetEnvironmentVariable("LogsFolder", logs);
+            }
             var id = Registered();
-            var name = "link" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            var pool = (int)Get(Send(HttpStatusCode.OK, HttpMethod.Get, "api/storage/Servers/" + id), "StoragePoolId");
-            Dump("group server", Req(HttpMethod.Post, "api/Groups", JToken.FromObject(new { Name = name, GroupType = (int)GroupType.Group, BackupServerId = id }).ToString()));
-            Dump("group pool", Req(HttpMethod.Post, "api/Groups", JToken.FromObject(new { Name = name + "p", GroupType = (int)GroupType.Group, StoragePoolId = pool }).ToString()));
-            Dump("group both", Req(HttpMethod.Post, "api/Groups", JToken.FromObject(new { Name = name + "q", GroupType = (int)GroupType.Group, StoragePoolId = pool, BackupServerId = id }).ToString()));
-            Dump("rpc group", Req(HttpMethod.Get, "api/storage/Servers"));
-            var ua = ("User-Agent", "BackupClient/20.0 (ProtocolVer=70; Generation=3)");
-            var acc = ("Accept", "application/json");
-            Dump("account empty", Req(HttpMethod.Post, "api/account", "{}", ua, acc));
-            Dump("account create p", Req(HttpMethod.Post, "api/account", JToken.FromObject(new { GroupName = name + "p", GroupKey = TestSettings.AdminPassword, AccountName = "acc", Password = "pw1", EncryptionKey = "key1" }).ToString(), ua, acc));
-            Dump("account create", Req(HttpMethod.Post, "api/account", JToken.FromObject(new { GroupName = name, GroupKey = TestSettings.AdminPassword, AccountName = "acc", Password = "pw1", EncryptionKey = "key1" }).ToString(), ua, acc));
-            Dump("account get", Req(HttpMethod.Get, "api/account?group=" + name + "&account=acc&key=key1&password=pw1", null, ua));
-            foreach (var path in new[] { "api/client/account", "api/client/account/servers", "api/client/files" })
+            Assert.Equal("OK", new ServerScan("https://127.0.0.1:" + server.Port + "/RPC2").CheckServers());
+            for (var i = 0; i < 80 && !(bool)Get(Send(HttpStatusCode.OK, HttpMethod.Get, "api/storage/Servers/" + id), "OnLine"); i++)
             {
-                var client = new HttpRequestMessage(HttpMethod.Get, path);
-                client.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(name + "\\acc:key1")));
-                client.Headers.TryAddWithoutValidation(ua.Item1, ua.Item2);
-                client.Headers.TryAddWithoutValidation(acc.Item1, acc.Item2);
-                Dump(path, client);
+                Thread.Sleep(250);
             }
-            var hc = Req(HttpMethod.Get, "sys/server/version");
-            Dump("sys/accounts commstest", Req(HttpMethod.Get, "sys/accounts/commstest"));
-            Dump("activity commstest", Req(HttpMethod.Get, "api/activity/commstest"));
-            Dump("activity", Req(HttpMethod.Get, "api/activity?server=" + storageServer.IpPort));
-            Dump("system storageservers", Req(HttpMethod.Get, "api/system/storageservers"));
-            var post = Req(HttpMethod.Post, "api/data/erasures", null, ua);
-            post.Content = new StringContent("{\"reason\":\"r\",\"notes\":\"n\"}");
-            post.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-            Dump("data erasure post", post);
-            var post2 = Req(HttpMethod.Post, "api/data/erasures", null, ua);
-            post2.Content = new StringContent("{\"reason\":\"r\"}");
-            post2.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-            Dump("data erasure post bad", post2);
-            Dump("data erasures", Req(HttpMethod.Get, "api/data/erasures", null, ua));
-            File.WriteAllText("/tmp/slt-explore.txt", log.ToString());
+
+            var (status, text, _) = Send(Request(HttpMethod.Get, "api/logs/session?server=" + storageServer.IpPort, null, ("Accept", "application/json")));
+            Assert.True(status == HttpStatusCode.Created, status + " " + text);
+            Assert.Equal((int)HttpSessionType.AccountServerPrimary, (int)JToken.Parse(text)["SessionType"]);
+
+            Assert.Equal("Server address not specified", Send(Request(HttpMethod.Get, "api/logs/session", null, ("Accept", "application/json"))).Text);
+            Assert.Equal("Invalid Server nothing", Send(Request(HttpMethod.Get, "api/logs/session?server=nothing", null, ("Accept", "application/json"))).Text);
+        }
+
+        [Fact]
+        public void TheTaskActivityIsServedAsJson()
+        {
+            var (status, text, _) = Send(Request(HttpMethod.Get, "api/activity?format=detailed", null, ("Accept", "application/json")));
+            Assert.True(status == HttpStatusCode.OK, status + " " + text);
+            Assert.IsType<JArray>(JToken.Parse(text));
+        }
+
+        /// <summary>The console's call that has the account server look its storage servers up.</summary>
+        private sealed class ServerScan : SPXmlRpcClient
+        {
+            public ServerScan(string url)
+                : base(url, "admin", TestSettings.AdminPassword)
+            {
+                Headers.Add("User-Agent", ConsoleClient.CurrentConsole);
+            }
+
+            [XmlRpcMethod("service.CheckServers")] public string CheckServers() => (string)Invoke(nameof(CheckServers));
+        }
+
+        [Fact]
+        public void TheDeploymentDefaultsAreServed()
+        {
+            var (status, text, _) = Send(Request(HttpMethod.Get, "api/deploy/defaults", null, ("Accept", "application/json")));
+            Assert.True(status == HttpStatusCode.OK, status + " " + text);
+            Assert.Contains("Edition", text);
+
+            var empty = Send(Request(HttpMethod.Post, "api/deploy", null, ("Accept", "application/json")));
+            Assert.Equal((HttpStatusCode.BadRequest, "dtoDeploymentTemplate not provided"), (empty.Status, empty.Response.ReasonPhrase));
+        }
+
+        [Fact]
+        public void AnAgentReadsItsSessionAndOneWithoutAnIdIsRefused()
+        {
+            var session = (string)JToken.Parse(Send(Request(HttpMethod.Post, "api/sessions?type=fixed", null, ("Accept", "application/json"))).Text)["Session"];
+            var (status, text, _) = Send(Request(HttpMethod.Get, "api/agents/session/" + session, null, ("Accept", "application/json")));
+            Assert.True(status == HttpStatusCode.OK, status + " " + text);
+            Assert.Contains(session, text);
+            var refused = Send(Request(HttpMethod.Get, "api/agents/session", null, ("Accept", "application/json")));
+            Assert.Equal("No session id specified", refused.Text);
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Garmevan.StoragePlatform.Common.Tests
         }
 
         [Fact]
-        public void UploadWithoutALengthReadsToTheEndOfTheConnectionWhichThenCloses()
+        public void RequestHeadersGiveTheBodyAndAcceptTheirDefaults()
         {
             var put = SPHttpRequest.Read(new MemoryStream(Encoding.ASCII.GetBytes("PUT /sys/accounts/data/files HTTP/1.1\r\nHost: x\r\n\r\nsegments of files")));
             Assert.Equal("segments of files", new StreamReader(put.InputStream).ReadToEnd());
@@ -43,6 +43,7 @@ namespace Garmevan.StoragePlatform.Common.Tests
             var get = SPHttpRequest.Read(new MemoryStream(Encoding.ASCII.GetBytes("GET /sys/server/guid HTTP/1.1\r\nHost: x\r\n\r\nGET /next HTTP/1.1")));
             Assert.Equal(string.Empty, new StreamReader(get.InputStream).ReadToEnd());
             Assert.True(get.KeepAlive);
+            Assert.Equal(string.Empty, get.Accept);
         }
 
         private static IEnumerable<string> Names()

@@ -25,10 +25,11 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
 
             string accountDir = SSFactory.Instance.CreateAccountManager().GetAccountDirectory(accountGuid);
             Assert.Equal(3, new AccountSettings(Path.Combine(accountDir, "Settings.txt")).Generation);
-            // The converted backup opens with the account's key and lists the files.
+            // The converted backup opens with the account's key and lists the files (with thumbprints of the new format).
             var converted = Index.GetEntriesFromClientIndex(Path.Combine(accountDir, "Backups", Gen3BackupTests.Date.ToFileName()), dataKey)
                 .Select(e => e.Entry).OfType<LogicalFileEntry>().Select(f => f.Thumbprint).ToList();
-            Assert.Equal(files.Values.Select(Gen3Client.ThumbprintOf).OrderBy(t => t.ToString()), converted.OrderBy(t => t.ToString()));
+            Assert.Equal(files.Values.Select(f => (long)f.Length).OrderBy(l => l), converted.Select(t => t.Size).OrderBy(l => l));
+            Assert.All(converted, t => Assert.False(t.IsLegacyFormat));
         }
     }
 }

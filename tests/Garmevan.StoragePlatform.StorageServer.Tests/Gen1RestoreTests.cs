@@ -30,7 +30,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
                 var compressed = new MemoryStream();
                 using (var stream = compressed.Compress(true))
                     stream.Write(file.Value, 0, file.Value.Length);
-                var entry = Entry(@"C:\" + file.Key, new FullFileEntry { Thumbprint = Gen3Client.ThumbprintOf(file.Value), LocalSize = compressed.Length, LocalCrc = Crc(compressed.ToArray()) });
+                var entry = Entry(@"C:\" + file.Key, new FullFileEntry { Thumbprint = new Thumbprint(MD5.HashData(file.Value), file.Value.Length), LocalSize = compressed.Length, LocalCrc = Crc(compressed.ToArray()) });
                 entries.Add(entry);
                 string path = Path.Combine(folder, entry.Entry.PathHash.GetLegacyBucketFileName(true));
                 Directory.CreateDirectory(Path.GetDirectoryName(path));

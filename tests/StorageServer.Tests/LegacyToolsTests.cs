@@ -194,7 +194,7 @@ namespace StorageServer.Tests
             Assert.True(new FileInfo(dataFile).Length <= length && new FileInfo(dataFile).Length % 8 == 0);
         }
 
-        [Fact(Skip = "issue 7: waits for 003, restore of an imported legacy (MD5) data file (req/003.md)")]
+        [Fact]
         public void ImportedLegacyDataRestoresAndConvertsToGen3()
         {
             byte[] large = Large();

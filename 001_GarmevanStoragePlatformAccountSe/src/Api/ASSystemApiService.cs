@@ -170,7 +170,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
             string            searchCert       = null;
             string            sourceGroupCert  = null;
             var               grpId            = account.BackupGroupId;
-            // Each pass reads one non-deleted group. A missing or invalid group ends the loop with
+            // Each pass reads one non-deleted group. A missing or invalid group, or the root, ends the loop with
             // no search certificate, which gives the 404 below.
             while (searchCert == null) {
                 using (var reader = new SubSonic.Select(
@@ -198,6 +198,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
                     }
                     else {
                         // With no search certificate here, the walk moves on to the parent group.
+                        if (reader.IsDBNull(0)) break;
                         grpId = reader.GetInt32(0); //not error
                     }
                 }

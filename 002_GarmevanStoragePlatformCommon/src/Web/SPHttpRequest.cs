@@ -154,7 +154,8 @@ namespace Garmevan.StoragePlatform.Common.Web
         private void ParseHeaders()
         {
             Host = RequestHeaders.TryGetValue("Host", out var host) ? host : null;
-            Accept = RequestHeaders.TryGetValue("Accept", out var accept) ? accept : null;
+            // Without the header the handlers read an empty Accept (the default form, data contract XML).
+            Accept = RequestHeaders.TryGetValue("Accept", out var accept) ? accept : string.Empty;
             ContentType = RequestHeaders.TryGetValue("Content-Type", out var contentType) ? contentType : null;
             UserAgent = RequestHeaders.TryGetValue("User-Agent", out var userAgent) ? userAgent : null;
             if (!string.IsNullOrEmpty(UserAgent))

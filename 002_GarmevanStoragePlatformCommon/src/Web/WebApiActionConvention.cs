@@ -15,8 +15,8 @@ namespace Garmevan.StoragePlatform.Common.Web
     /// The Web API way of finding the actions of an ApiController that have no route of their own, on the DefaultApi
     /// route (api/{controller}/{id?}): by the controller and the HTTP verb (an Http* attribute, else the verb the
     /// action's name starts with, else POST), and among actions of one verb the one whose parameters the route and
-    /// query give, the most of them; for a signed-in caller unless the action or controller says otherwise. (The Web API conventions of the compatibility package do not load on this
-    /// ASP.NET Core.)
+    /// query give, the most of them; for a signed-in caller unless the action or controller says otherwise. (The Web
+    /// API conventions of the compatibility package do not load on this ASP.NET Core.)
     /// </summary>
     public sealed class WebApiActionConvention : IControllerModelConvention
     {

@@ -62,7 +62,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
         /// <summary>The server at the address; null when there is none.</summary>
         IBackupServer GetServerByIpAndPort(string ip, int port);
 
-        /// <summary>The server with the GUID, from the cache; null when there is none.</summary>
+        /// <summary>The server with the GUID, from the cache; throws EntryNotFoundException when there is none.</summary>
         ServerIdentity GetServerIdentityByGuid(string serverGuid);
 
         /// <summary>The server at "ip:port", from the cache; null when there is none.</summary>

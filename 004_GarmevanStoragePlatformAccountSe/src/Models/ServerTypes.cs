@@ -7,8 +7,9 @@ namespace Garmevan.StoragePlatform.AccountServer.Models
     /// </summary>
     public class ServerTypes
     {
-        /// <summary>The type id of an account server that accounts are placed on (a slave account server).</summary>
-        public const int AccountServer = (int)Garmevan.StoragePlatform.Common.Enums.PresetServerType.SlaveAccountServer;
+        /// <summary>The type id of the server a group's accounts are placed on (a storage server: the group's create path
+        /// checks ServerTypeId 2 for the same field).</summary>
+        public const int AccountServer = (int)Garmevan.StoragePlatform.Common.Enums.PresetServerType.StorageServer;
 
         /// <summary>Gets/sets Primary key</summary>
         public int Id { get; set; }

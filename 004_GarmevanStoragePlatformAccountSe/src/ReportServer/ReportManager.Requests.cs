@@ -74,7 +74,8 @@ namespace Garmevan.StoragePlatform.AccountServer.ReportServer
         /// <inheritdoc />
         public void DeleteReportRequests(string[] uids)
         {
-            db.ReportSchedule.RemoveRange(db.ReportSchedule.Where(s => uids.Contains(s.Guid)));
+            var keys = uids.ToList(); // a list: EF6 cannot translate the span Contains that an array binds to
+            db.ReportSchedule.RemoveRange(db.ReportSchedule.Where(s => keys.Contains(s.Guid)));
             db.SaveChanges();
         }
 

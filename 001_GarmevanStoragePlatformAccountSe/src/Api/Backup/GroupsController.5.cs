@@ -483,7 +483,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
                                 "The Group cannot have both a Backup Server and a Storage Pool assigned for Account allocation"));
                         }
 
-                        // The server must be an undeleted account server.
+                        // The server must be an undeleted storage server.
                         var hasValidBackupServer = await _context.BackupServer.AnyAsync(s =>
                             s.Id == backupGroup.BackupServerId.Value && s.Deleted == false &&
                             s.ServerTypeId == (int)ServerTypes.AccountServer);

@@ -38,7 +38,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.OData
                 var groupIds = db.BackupGroupByAdminUser
                     .Where(g => g.AccessUser == callContext.UserName)
                     .Select(g => g.Id)
-                    .ToArray();
+                    .ToList();
 
                 return db.BackupAnalysis
                     .Join(

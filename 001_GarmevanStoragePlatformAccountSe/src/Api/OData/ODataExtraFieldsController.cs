@@ -39,7 +39,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.OData
                     var groupIds = db.BackupGroupByAdminUser
                         .Where(g => g.AccessUser == callContext.UserName)
                         .Select(g => g.Id)
-                        .ToArray();
+                        .ToList();
 
                     // Fields are scoped through their owning account's group, since a field row is
                     // keyed only by account id.

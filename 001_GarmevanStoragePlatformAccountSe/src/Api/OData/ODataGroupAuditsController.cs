@@ -35,7 +35,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.OData
                     var groupIds = db.BackupGroupByAdminUser
                         .Where(g => g.AccessUser == callContext.UserName)
                         .Select(g => g.Id)
-                        .ToArray();
+                        .ToList();
 
                     // Audit rows carry the group id directly, so no join is needed here.
                     return db.AuditBackupGroup.Where(a => groupIds.Contains(a.BackupGroupId));

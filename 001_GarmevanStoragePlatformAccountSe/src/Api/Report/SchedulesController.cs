@@ -67,7 +67,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Report
         {
             // Visible report ids are loaded into memory first so the schedule query filters on a
             // fixed list, e.g. visible reports 3 and 7 yield only schedules of 3 and 7.
-            int[] reportIds = Reports.Select(r => r.Id).ToArray();
+            List<int> reportIds = Reports.Select(r => r.Id).ToList();
             return CommonCalls.GetSchedules().Where(s => reportIds.Contains(s.ReportId));
         }
 

@@ -26,7 +26,15 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1
                 .Select(metaEntry => metaEntry.Entry)
                 .OfType<LogicalFileEntry>();
 
-        protected override void SyncWithFileOnDisk(DataIndex dataIndex, InstanceEntry entry, string globalDir) =>
+        protected override void SyncWithFileOnDisk(DataIndex dataIndex, InstanceEntry entry, string globalDir)
+        {
             dataIndex.SyncEntryAndFileGen1(entry, CancellationTokenSource.Token, globalDir);
+            // The sync leaves files of legacy (MD5) thumbprints alone; they have no header, so
+            // their presence is the file under their bucket name.
+            if (entry.Thumbprint.IsLegacyFormat && !entry.IsSmallFile)
+            {
+                entry.PresentOnDisk = File.Exists(DataDir.CombinePath(entry.Thumbprint.GetFileName()));
+            }
+        }
     }
 }

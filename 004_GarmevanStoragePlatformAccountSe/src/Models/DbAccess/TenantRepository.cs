@@ -35,7 +35,8 @@ namespace Garmevan.StoragePlatform.AccountServer.Models.DbAccess
         /// <inheritdoc />
         public Task<Tenants> SingleOrDefaultAsync(Uri baseUrl)
         {
-            var urls = new[] { baseUrl.OriginalString, baseUrl.AbsoluteUri, baseUrl.AbsoluteUri.TrimEnd('/') };
+            // A list, not an array: EF6 cannot translate the span Contains that an array binds to.
+            var urls = new System.Collections.Generic.List<string> { baseUrl.OriginalString, baseUrl.AbsoluteUri, baseUrl.AbsoluteUri.TrimEnd('/') };
             return Set.SingleOrDefaultAsync(t => urls.Contains(t.BaseUrl));
         }
 
