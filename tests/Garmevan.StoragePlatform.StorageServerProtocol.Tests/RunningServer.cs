@@ -11,8 +11,6 @@ using System.Threading;
 using Renvinex.Utilities.Settings;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
 {
     /// <summary>

@@ -5,6 +5,8 @@ using Garmevan.StoragePlatform.Common.StorageServerProtocol.Sys.Server;
 using Garmevan.StoragePlatform.StorageServer;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
 {
     /// <summary>The executable's start: -Configure, the listener it opens and the admin's password.</summary>

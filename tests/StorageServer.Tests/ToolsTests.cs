@@ -10,6 +10,7 @@ using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Strings;
 using Xunit;
 using Xunit.Abstractions;
+using Garmevan.StoragePlatform.StorageServerProtocol.Tests;
 
 namespace StorageServer.Tests
 {
