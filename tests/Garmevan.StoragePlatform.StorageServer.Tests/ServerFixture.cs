@@ -70,7 +70,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
         {
             _ = Root;
             var taskManager = SSFactory.Instance.CreateTaskManager<ISSTaskManager>();
-            DateTime deadline = DateTime.UtcNow.AddMinutes(1);
+            DateTime deadline = DateTime.UtcNow.AddMinutes(3); // a task refused as locked is retried a minute later
             while (DateTime.UtcNow < deadline)
             {
                 taskManager.CheckTaskQueue<StorageServerTasks>(CancellationToken.None);
@@ -88,7 +88,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
         public static void RunQueueUntil(Func<bool> condition)
         {
             var taskManager = SSFactory.Instance.CreateTaskManager<ISSTaskManager>();
-            DateTime deadline = DateTime.UtcNow.AddMinutes(1);
+            DateTime deadline = DateTime.UtcNow.AddMinutes(3); // a task refused as locked is retried a minute later
             while (!condition())
             {
                 if (DateTime.UtcNow > deadline)
