@@ -462,6 +462,10 @@ namespace Garmevan.StoragePlatform.Common
             {
                 SetError(httpResponse, 403, e.Message);
             }
+            catch (AccountLockedException e)
+            {
+                SetError(httpResponse, 423, e.Message);
+            }
             catch (Renvinex.Utilities.Exceptions.HttpException e)
             {
                 SetError(httpResponse, e.GetHttpCode(), e.Message);

@@ -17,7 +17,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
             var (accountGuid, dataKey) = AccountTests.CreateAccount("convert key", 1);
             string snapshots = Path.Combine(ServerFixture.Root, "ConvertSnapshots-" + accountGuid);
             var files = Gen3BackupTests.Files(13);
-            Gen1RestoreTests.WriteSnapshot(Path.Combine(snapshots, Gen3BackupTests.Date.ToFileName()), "convert key", files);
+            Gen1Snapshot.Write(Path.Combine(snapshots, Gen3BackupTests.Date.ToFileName()), "convert key", files);
             Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.BackupSnapshotImport, accountGuid,
                 new Dictionary<string, string> { { "SnapshotDir", snapshots } }));
 

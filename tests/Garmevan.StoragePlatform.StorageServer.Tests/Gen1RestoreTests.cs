@@ -17,52 +17,13 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
 {
     public class Gen1RestoreTests
     {
-        /// <summary>
-        /// A Generation 1 snapshot as a client writes it for import: the folder of the backup date
-        /// with Index.dat and one data file per file, named by its path hash, all under the user key.
-        /// </summary>
-        internal static void WriteSnapshot(string folder, string userKey, IDictionary<string, byte[]> files)
-        {
-            byte[] key = Encoding.UTF8.GetBytes(userKey);
-            var entries = new List<IndexMetaEntry> { Entry(@"C:", new DirectoryEntry()) };
-            foreach (var file in files)
-            {
-                var compressed = new MemoryStream();
-                using (var stream = compressed.Compress(true))
-                    stream.Write(file.Value, 0, file.Value.Length);
-                var entry = Entry(@"C:\" + file.Key, new FullFileEntry { Thumbprint = new Thumbprint(MD5.HashData(file.Value), file.Value.Length), LocalSize = compressed.Length, LocalCrc = Crc(compressed.ToArray()) });
-                entries.Add(entry);
-                string path = Path.Combine(folder, entry.Entry.PathHash.GetLegacyBucketFileName(true));
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                using (var data = File.Create(path).EncryptWithBlowfishCBC(key))
-                    data.Write(compressed.ToArray(), 0, (int)compressed.Length);
-            }
-
-            using (var index = File.Create(Path.Combine(folder, "Index.dat")).EncryptWithBlowfishCBC(key).Compress())
-                Index.SaveToClientStream(entries, Index.INDEX_VERSION_V3, index);
-        }
-
-        private static uint Crc(byte[] data)
-        {
-            var crc = new CrcStream(Stream.Null, false);
-            crc.Write(data, 0, data.Length);
-            return crc.Crc;
-        }
-
-        private static IndexMetaEntry Entry(string path, IndexEntry entry)
-        {
-            entry.PathHash = MD5.HashData(Encoding.UTF8.GetBytes(path));
-            entry.LastModified = Gen3BackupTests.Date;
-            return new IndexMetaEntry { PathData = path, Entry = entry };
-        }
-
         [Fact]
         public void RestoreLocalWritesTheBackedUpBytesOfAnImportedGen1Backup()
         {
             var (accountGuid, _) = AccountTests.CreateAccount("gen1 key", 1);
             var files = Gen3BackupTests.Files(12);
             string snapshots = Path.Combine(ServerFixture.Root, "Gen1Snapshots-" + accountGuid);
-            WriteSnapshot(Path.Combine(snapshots, Gen3BackupTests.Date.ToFileName()), "gen1 key", files);
+            Gen1Snapshot.Write(Path.Combine(snapshots, Gen3BackupTests.Date.ToFileName()), "gen1 key", files);
             Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.BackupSnapshotImport, accountGuid,
                 new Dictionary<string, string> { { "SnapshotDir", snapshots } }));
 

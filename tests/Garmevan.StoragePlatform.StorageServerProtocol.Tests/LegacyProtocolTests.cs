@@ -1,12 +1,23 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.BackupClient;
+using Garmevan.StoragePlatform.Indexing;
+using Garmevan.StoragePlatform.StorageServer.Tests;
+using Newtonsoft.Json.Linq;
+using Renvinex.StoragePlatform.Indexing;
+using Renvinex.Utilities;
+using Renvinex.Utilities.Compression;
+using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
 using Xunit;
+using Index = Garmevan.StoragePlatform.Indexing.Index;
 
 namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
 {
@@ -17,25 +28,31 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
     /// </summary>
     public class LegacyProtocolTests
     {
-        private static int Send(RunningServer server, Gen3Agent account, SSClientRequestCommand command, string userKey)
+        /// <summary>Sends the request (with the given property elements) and leaves the connection open for its answer.</summary>
+        private static SslStream Open(RunningServer server, Gen3Agent account, SSClientRequestCommand command, string userKey, string properties = "")
         {
             string request = "<request requestID='" + (int)command + "' name='Login'/>" +
                 "<user name='legacy' key='" + userKey + "' password='' groupname='group'/>" +
-                "<property name='assignedname' value='" + account.AccountGuid + "'/>" +
+                "<property name='assignedname' value='" + account.AccountGuid + "'/>" + properties +
                 "<app version='V6.3' producttype='SE' title='Legacy client' brand='A5BP' servicepack='0' build='0'/>";
-            using (var tcp = new TcpClient("127.0.0.1", server.Port))
-            using (var ssl = new SslStream(tcp.GetStream(), false, ServerCertificateHelper.OnServerCertificateValidation))
+            var ssl = new SslStream(new TcpClient("127.0.0.1", server.Port).GetStream(), false, ServerCertificateHelper.OnServerCertificateValidation);
+            ssl.AuthenticateAsClient("127.0.0.1");
+            ssl.ReadTimeout = 60000;
+            ssl.WriteByte((byte)Globals.MaxProtocolVersion);
+            byte[] args = Encoding.UTF8.GetBytes("key=" + userKey);
+            ssl.WriteInt32(args.Length);
+            ssl.Write(args, 0, args.Length);
+            byte[] body = Encoding.UTF8.GetBytes(request);
+            ssl.WriteInt32(body.Length);
+            ssl.Write(body, 0, body.Length);
+            ssl.Flush();
+            return ssl;
+        }
+
+        private static int Send(RunningServer server, Gen3Agent account, SSClientRequestCommand command, string userKey)
+        {
+            using (var ssl = Open(server, account, command, userKey))
             {
-                ssl.AuthenticateAsClient("127.0.0.1");
-                ssl.ReadTimeout = 60000;
-                ssl.WriteByte((byte)Globals.MaxProtocolVersion);
-                byte[] args = Encoding.UTF8.GetBytes("key=" + userKey);
-                ssl.WriteInt32(args.Length);
-                ssl.Write(args, 0, args.Length);
-                byte[] body = Encoding.UTF8.GetBytes(request);
-                ssl.WriteInt32(body.Length);
-                ssl.Write(body, 0, body.Length);
-                ssl.Flush();
                 return ssl.ReadByte();
             }
         }
@@ -52,6 +69,74 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                 // A Gen3 account is not served by the Gen1 requests.
                 var gen3 = Gen3Agent.Create(server, "gen3 key", 3);
                 Assert.Equal(8, Send(server, gen3, SSClientRequestCommand.Login, "gen3 key"));
+            }
+        }
+
+        [Fact]
+        public void RestoreSendsTheFilesOfAnImportedGen1Backup()
+        {
+            using (var server = new RunningServer())
+            using (var http = server.Client())
+            {
+                var account = Gen3Agent.Create(server, "legacy key", 1);
+                var random = new Random(7);
+                var files = new Dictionary<string, byte[]> { { "small.txt", Encoding.UTF8.GetBytes("legacy restore") }, { "large.bin", new byte[300000] } };
+                random.NextBytes(files["large.bin"]);
+                string snapshots = Path.Combine(server.Root, "snapshots");
+                Gen1Snapshot.Write(Path.Combine(snapshots, Gen1Snapshot.Date.ToFileName()), "legacy key", files);
+
+                // The backup, imported by the server's own task queue.
+                var created = JToken.Parse(http.PostAsync("/api/task/Queue", new StringContent(new JObject
+                {
+                    ["TaskType"] = "BackupSnapshotImport",
+                    ["Parameters"] = new JObject { ["AccountGuid"] = account.AccountGuid, ["SnapshotDir"] = snapshots, ["Key"] = "legacy key" }
+                }.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+                JToken task = null;
+                for (DateTime deadline = DateTime.UtcNow.AddMinutes(3); DateTime.UtcNow < deadline; Thread.Sleep(500))
+                {
+                    task = JToken.Parse(http.GetAsync("/api/task/Queue/" + (string)created["taskId"]).Result.Content.ReadAsStringAsync().Result);
+                    if ((int)task["status"] == (int)Common.Enums.TaskStatus.Completed || (int)task["status"] == (int)Common.Enums.TaskStatus.Failed)
+                        break;
+                }
+                Assert.Equal((int)Common.Enums.TaskStatus.Completed, (int)task["status"]);
+
+                var restored = new Dictionary<string, byte[]>();
+                using (var ssl = Open(server, account, SSClientRequestCommand.Restore, "legacy key", "<property name='dirs' value='C:'/>"))
+                {
+                    Assert.Equal((int)SPResponseCode.Authenticated, ssl.ReadByte());
+                    ssl.WriteInt64(Gen1Snapshot.Date.ToUnix());
+                    ssl.Flush();
+                    // While the server loads the backup it sends busy bytes, each answered by 0, until a 0.
+                    for (int busy; (busy = ssl.ReadByte()) != 0; ssl.Flush())
+                    {
+                        Assert.Equal(0x7F, busy);
+                        ssl.WriteByte(0);
+                    }
+                    ssl.ReadInt64();
+                    Assert.Equal(files.Count, ssl.ReadInt32());
+
+                    // The client index of the restored files, each file entry followed by 'f' and its stored (compressed) data.
+                    foreach (var metaEntry in Index.GetEntriesFromClientStream(ssl, null, Guid.Empty, needPathData: true))
+                    {
+                        if (!(metaEntry.Entry is LogicalFileEntry file))
+                            continue;
+                        Assert.Equal('f', ssl.ReadByte());
+                        using (var content = new MemoryStream(ssl.ReadBytes((int)file.LocalSize)).Decompress())
+                        using (var copy = new MemoryStream())
+                        {
+                            content.CopyTo(copy);
+                            restored[metaEntry.PathData] = copy.ToArray();
+                        }
+                    }
+                    // The client's closing string, its length in one byte.
+                    ssl.WriteByte(2);
+                    ssl.Write(Encoding.UTF8.GetBytes("OK"));
+                    ssl.Flush();
+                }
+
+                Assert.Equal(files.Count, restored.Count);
+                foreach (var file in files)
+                    Assert.Equal(file.Value, restored[@"C:\" + file.Key]);
             }
         }
     }

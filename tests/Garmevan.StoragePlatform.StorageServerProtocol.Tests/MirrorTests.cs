@@ -2,10 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
 using System.Threading;
 using CookComputing.XmlRpc;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Sys.Accounts;
+using Garmevan.StoragePlatform.StorageServer.Tests;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Renvinex.Utilities.Strings;
 using Xunit;
 
 namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
@@ -21,6 +27,44 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
 
             [XmlRpcMethod("service.StartMirror")]
             public string StartMirror() => (string)Invoke("StartMirror");
+        }
+
+        /// <summary>Posts the task to the server's api/task/Queue and waits for its end; returns its status.</summary>
+        private static int RunTask(RunningServer server, string type, Dictionary<string, string> parameters)
+        {
+            using (var client = server.Client())
+            {
+                string body = JsonConvert.SerializeObject(new { TaskType = type, Parameters = parameters });
+                var created = client.PostAsync("/api/task/Queue", new StringContent(body, Encoding.UTF8, "application/json")).Result;
+                string taskId = (string)JToken.Parse(created.Content.ReadAsStringAsync().Result)["taskId"];
+                DateTime deadline = DateTime.UtcNow.AddMinutes(2);
+                int status;
+                while ((status = (int)JToken.Parse(client.GetAsync("/api/task/Queue/" + taskId).Result.Content.ReadAsStringAsync().Result)["status"]) <= (int)Common.Enums.TaskStatus.Running &&
+                       DateTime.UtcNow < deadline)
+                    Thread.Sleep(500);
+                return status;
+            }
+        }
+
+        private static JArray Tasks(HttpClient client, bool includeCompleted) =>
+            JArray.Parse(client.GetAsync("/api/task/Queue?includeCompleted=" + includeCompleted).Result.Content.ReadAsStringAsync().Result);
+
+        /// <summary>Starts a mirror once the mirror server is idle, and waits until the server has completed that many mirror tasks.</summary>
+        private static void Mirror(RunningServer server, RunningServer mirror, int completedRuns)
+        {
+            DateTime deadline = DateTime.UtcNow.AddMinutes(3);
+            using (var mirrorClient = mirror.Client())
+            {
+                while (Tasks(mirrorClient, false).Count > 0 && DateTime.UtcNow < deadline)
+                    Thread.Sleep(500);
+            }
+            Assert.Equal("OK", new MirrorClient(server.Port).StartMirror());
+            using (var client = server.Client())
+            {
+                while (Tasks(client, true).Count(t => (int)t["taskType"] == (int)Common.Enums.StorageServerTasks.Mirror && (int)t["status"] == (int)Common.Enums.TaskStatus.Completed) < completedRuns &&
+                       DateTime.UtcNow < deadline)
+                    Thread.Sleep(500);
+            }
         }
 
         [Fact]
@@ -65,6 +109,38 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                     restored.CopyTo(bytes);
                     Assert.Equal(content, bytes.ToArray());
                 }
+            }
+        }
+
+        [Fact(Skip = "Issue 6: waits for req/010.md SegmentStream passthrough, req/003.md MoveSend end segment, req/002.md transaction response and writable request stream")]
+        public void LaterMirrorsSyncANewGeneration1BackupThatTheMirrorRestores()
+        {
+            // The mirror serves TLS alone on its port, so the server sends all it mirrors over TLS.
+            using (var mirror = new RunningServer(("MirrorAllowAdminAccount", "True")))
+            using (var server = new RunningServer(("MirroringEnabled", "True"), ("MirrorIP", "127.0.0.1"), ("MirrorPort", mirror.Port.ToString()), ("MirrorUser", "admin"), ("IntraPlatformSslOnly", "True")))
+            {
+                // The first mirror copies the whole account; the next ones sync the new Gen1 index, then its data files.
+                var account = Gen3Agent.Create(server, "gen1 mirrored key", 1);
+                var files = new Dictionary<string, byte[]> { { "first.bin", Enumerable.Range(0, 30000).Select(i => (byte)(i % 251)).ToArray() } };
+                var dates = new[] { new DateTime(2026, 12, 3, 8, 15, 0, DateTimeKind.Utc), new DateTime(2026, 12, 4, 8, 15, 0, DateTimeKind.Utc) };
+                for (int run = 1; run <= 2; run++)
+                {
+                    string snapshots = Path.Combine(server.Root, "snapshots" + run);
+                    Gen1Snapshot.Write(Path.Combine(snapshots, dates[run - 1].ToFileName()), account.UserKey, files);
+                    Assert.Equal((int)Common.Enums.TaskStatus.Completed, RunTask(server, "BackupSnapshotImport", new Dictionary<string, string>
+                        { { "AccountGuid", account.AccountGuid }, { "SnapshotDir", snapshots }, { "DataKey", account.DataKey.ToHex() } }));
+                    Mirror(server, mirror, run);
+                    files["second.txt"] = Encoding.UTF8.GetBytes("a file of the second backup");
+                }
+                Mirror(server, mirror, 3);
+
+                var target = new SSAccountServiceProxy("127.0.0.1", mirror.Port, "admin", RunningServer.AdminPassword, true);
+                Assert.Equal(dates, target.GetBackupDates(account.AccountGuid));
+                string restored = Path.Combine(mirror.Root, "restore");
+                Assert.Equal((int)Common.Enums.TaskStatus.Completed, RunTask(mirror, "Restore", new Dictionary<string, string>
+                    { { "AccountGuid", account.AccountGuid }, { "Key", account.UserKey }, { "Path", "*" }, { "Target", restored } }));
+                foreach (var file in files)
+                    Assert.Equal(file.Value, File.ReadAllBytes(Directory.GetFiles(restored, file.Key, SearchOption.AllDirectories)[0]));
             }
         }
     }

@@ -112,7 +112,7 @@ namespace Renvinex.Utilities.Tests
         }
 
         [Fact]
-        public void WrittenSegmentsReadBackAsOneStreamUpToTheEmptySegment()
+        public void WrittenSegmentsPassThroughRawUpToTheEmptySegment()
         {
             var wire = new MemoryStream();
             using (var writer = new SegmentStream(wire, SegmentHeaderFormat.ZeroInt32, true))
@@ -120,11 +120,14 @@ namespace Renvinex.Utilities.Tests
                 writer.Write(Encoding.UTF8.GetBytes("first "), 0, 6);
                 writer.Write(Encoding.UTF8.GetBytes("second"), 0, 6);
             }
+            byte[] series = wire.ToArray();
             wire.WriteByte(0xFF); // whatever follows the series is not read
             wire.Position = 0;
 
             var reader = new SegmentStream(wire, SegmentHeaderFormat.ZeroInt32, true) { PassthroughSegments = true, EndPassthroughOnEmptySegment = true };
-            Assert.Equal("first second", new StreamReader(reader).ReadToEnd());
+            var read = new MemoryStream();
+            reader.CopyTo(read);
+            Assert.Equal(series, read.ToArray());
             Assert.Equal(wire.Length - 1, wire.Position);
         }
 

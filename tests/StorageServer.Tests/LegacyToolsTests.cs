@@ -194,7 +194,7 @@ namespace StorageServer.Tests
             Assert.True(new FileInfo(dataFile).Length <= length && new FileInfo(dataFile).Length % 8 == 0);
         }
 
-        [Fact(Skip = "issue 7: passes alone since the 010 BlowfishStream fixes, but hangs when run after the other legacy tests (not yet known where); see the report")]
+        [Fact]
         public void ImportedLegacyDataRestoresAndConvertsToGen3()
         {
             byte[] large = Large();
@@ -206,15 +206,24 @@ namespace StorageServer.Tests
 
             Assert.Equal(0, Run("-ConvertData", account, key).ExitCode);
             Assert.Equal(3, new Garmevan.StoragePlatform.StorageServer.AccountSettings(Path.Combine(accountDir, "Settings.txt")).Generation);
+
+            // The converted account is read as Gen3 only: its legacy index is gone.
+            var (exitCode, info) = Run("-GetFileInfo", account, key, "-ClientFile=b.bin");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("client path = C:/b.bin", info);
+            Assert.Empty(Directory.GetFiles(Path.Combine(accountDir, "Backups")));
         }
 
         [Fact]
         public void ConvertDataConvertsALegacyAccountInThisProcess()
         {
-            var (_, accountDir, _) = LegacyAccount();
+            var (guid, accountDir, _) = LegacyAccount();
 
             Assert.Equal(0, Run("-ConvertData", "-AccountDir=" + accountDir, "-Key=" + UserKey).ExitCode);
             Assert.Equal(3, new Garmevan.StoragePlatform.StorageServer.AccountSettings(Path.Combine(accountDir, "Settings.txt")).Generation);
+            // It ran to its end: its task file is archived as completed.
+            Assert.Contains(Directory.GetFiles(Garmevan.StoragePlatform.StorageServer.SSGlobals.Settings.CompletedTaskPath, "*.ConvertData").Select(File.ReadAllText),
+                task => task.Contains("AccountGuid=" + guid) && task.Contains("Status=Completed"));
         }
     }
 }

@@ -79,7 +79,6 @@ namespace Garmevan.StoragePlatform.Common.Enums
       CleanupTask,
       Compress,
       ComputerPruning,
-      Conversion,
       ConvertGen3Account,
       CopyToServer,
       Custom_MergeAccount,
@@ -95,7 +94,6 @@ namespace Garmevan.StoragePlatform.Common.Enums
       ForceMirrorIndexUploadAndImport,
       ForceMirrorMasterBackup,
       GarbageCollection,
-      Gen2DataConversion,
       GenericSyntheticBackup,
       GlobalIndexing,
       HsmExport,
@@ -119,7 +117,6 @@ namespace Garmevan.StoragePlatform.Common.Enums
       MoveToVolume,
       None,
       Optimise,
-      PackSmallFiles,
       PairOut,
       PartialBackupPurge,
       Purge,
@@ -143,7 +140,11 @@ namespace Garmevan.StoragePlatform.Common.Enums
       Upgrading2,
       Verification,
       Verify,
-      VerifyOfflineData
+      VerifyOfflineData,
+      // Names the servers' code gives the conversion and small-file packing activities above.
+      Conversion = DataConversion,
+      Gen2DataConversion = DataConversion,
+      PackSmallFiles = ManageSmallFiles
 
     }
 }

@@ -17,18 +17,19 @@ namespace Garmevan.StoragePlatform.Common.Enums
     Complete,
     // Members used by the servers' code. An account that is not converting holds 0, the stage at
     // which BaseClientRequest lets legacy clients in; ConvertData starts from it and compares the
-    // stages after it by value, in the order a conversion runs through them.
+    // stages after it by value, in the order a conversion runs through them: its stage names are
+    // the stages above, one for one.
     NotInProgress = Pending,
     NotConverting = Pending,
     Completed = Complete,
-    ConversionSetup,
-    ConversionQuickIntegrity,
-    ConvertingFiles,
-    ConvertingIndexes,
-    ConvertingIndexesVerify,
-    ConvertingIndexesCleanup,
-    ConversionQuickIntegrityDone,
-    ExtendingPreAlloc,
+    ConversionSetup = PurgePartial,
+    ConversionQuickIntegrity = IntegrityCheck,
+    ConvertingFiles = ConvertFiles,
+    ConvertingIndexes = ConvertIndexes,
+    ConvertingIndexesVerify = VerifyIndexes,
+    ConvertingIndexesCleanup = CleanUp,
+    ConversionQuickIntegrityDone = Complete,
+    ExtendingPreAlloc = Complete + 1,
     HandlingOldSnapshots,
     NotSet,
     UpdatingLocalIndex

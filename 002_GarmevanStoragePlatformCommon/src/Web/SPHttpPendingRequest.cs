@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Garmevan.StoragePlatform.Common.Exceptions;
 using Garmevan.StoragePlatform.Common.Interface;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
@@ -10,7 +11,8 @@ namespace Garmevan.StoragePlatform.Common.Web
     /// <summary>
     /// A request that a proxy has sent to another server: the connection it was sent on, from which
     /// the response is read. Disposing it ends the request's dependency telemetry. As a transaction
-    /// of a streamed upload, its caller marks it completed when all was written.
+    /// of a streamed upload, its caller marks it completed when all was written; disposing a completed
+    /// one reads the remote server's answer and throws <see cref="RemoteServerException"/> for an error.
     /// </summary>
     public class SPHttpPendingRequest : ITransaction
     {
@@ -85,6 +87,17 @@ namespace Garmevan.StoragePlatform.Common.Web
 
         public void Dispose()
         {
+            if (Completed && result == null)
+            {
+                Completed = false;
+                var response = GetResponse();
+                int status = (int)response.StatusCode;
+                if (status >= 400)
+                {
+                    // The servers answer an account locked by another task with 423 (Locked).
+                    throw new RemoteServerException(status, response.StatusDescription, status == 423 ? nameof(AccountLockedException) : null, null, Path);
+                }
+            }
             redirected?.Dispose();
             if (operationHolder != null)
             {

@@ -304,7 +304,8 @@ namespace Garmevan.StoragePlatform.Common.Web
         }
 
         /// <summary>
-        /// A read-only stream over the next <c>length</c> bytes of the connection.
+        /// A stream over the next <c>length</c> bytes of the connection; writes (a handler's own
+        /// response) go through to the connection.
         /// </summary>
         private sealed class ContentLengthStream : Stream
         {
@@ -319,7 +320,7 @@ namespace Garmevan.StoragePlatform.Common.Web
 
             public override bool CanRead => true;
             public override bool CanSeek => false;
-            public override bool CanWrite => false;
+            public override bool CanWrite => inner.CanWrite;
             public override long Length => throw new NotSupportedException();
             public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
 
@@ -337,11 +338,12 @@ namespace Garmevan.StoragePlatform.Common.Web
 
             public override void Flush()
             {
+                inner.Flush();
             }
 
             public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
             public override void SetLength(long value) => throw new NotSupportedException();
-            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+            public override void Write(byte[] buffer, int offset, int count) => inner.Write(buffer, offset, count);
         }
     }
 }

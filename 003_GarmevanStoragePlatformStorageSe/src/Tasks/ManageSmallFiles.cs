@@ -56,7 +56,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
         protected override bool AllowWhileConversionIsPending(ConversionStage conversionStage)
         {
             // Packing is allowed only during these conversion stages.
-            return conversionStage == ConversionStage.ExtendingPreAlloc || conversionStage == ConversionStage.UpdatingLocalIndex || conversionStage == ConversionStage.HandlingOldSnapshots;
+            return conversionStage == ConversionStage.ExtendingPreAlloc || conversionStage == ConversionStage.UpdatingLocalIndex || conversionStage == ConversionStage.HandlingOldSnapshots || conversionStage == ConversionStage.ConvertingIndexesCleanup;
         }
 
         public override void Execute()

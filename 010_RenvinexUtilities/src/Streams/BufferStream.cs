@@ -10,6 +10,9 @@ namespace Renvinex.Utilities.Streams
     {
         private readonly BufferedStream buffered;
 
+        // Bytes read or written through this wrapper: the position of a stream whose inner stream cannot seek.
+        private long transferred;
+
         public BufferStream(Stream innerStream, bool leaveInnerStreamOpen = false, int bufferSize = 64 * 1024)
             : base(innerStream, leaveInnerStreamOpen)
         {
@@ -19,7 +22,7 @@ namespace Renvinex.Utilities.Streams
 
         public override long Position
         {
-            get => buffered.Position;
+            get => buffered.CanSeek ? buffered.Position : transferred;
             set => buffered.Position = value;
         }
 
@@ -28,19 +31,25 @@ namespace Renvinex.Utilities.Streams
         public override int Read(byte[] buffer, int offset, int count)
         {
             VerifyStreamIsOpen();
-            return buffered.Read(buffer, offset, count);
+            int read = buffered.Read(buffer, offset, count);
+            transferred += read;
+            return read;
         }
 
         public override int ReadByte()
         {
             VerifyStreamIsOpen();
-            return buffered.ReadByte();
+            int value = buffered.ReadByte();
+            if (value >= 0)
+                transferred++;
+            return value;
         }
 
         public override void Write(byte[] buffer, int offset, int count)
         {
             VerifyStreamIsOpen();
             buffered.Write(buffer, offset, count);
+            transferred += count;
         }
 
         public override long Seek(long offset, SeekOrigin origin)

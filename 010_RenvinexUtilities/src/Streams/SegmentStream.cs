@@ -11,7 +11,7 @@ namespace Renvinex.Utilities.Streams
     /// from its position. With a header format: a series of segments, each led by its length in
     /// that format; <see cref="MoveToNextSegment"/> steps from one to the next (the first opens on
     /// the first read unless the stream starts as closed), and with <see cref="PassthroughSegments"/>
-    /// reads run on through the segments as one stream. Written to, it frames each write as one
+    /// reads run on through the segments, headers included, as the raw series. Written to, it frames each write as one
     /// segment (after <see cref="WritePreamble"/>), and on closing ends the series with an empty
     /// segment. Built from bytes, it reads as one framed segment of them.
     /// </summary>
@@ -23,6 +23,9 @@ namespace Renvinex.Utilities.Streams
         private long position;
         private bool started;
         private bool ended;
+        // With PassthroughSegments: the header of the open segment, handed out before its content.
+        private byte[] passthroughHeader;
+        private int passthroughHeaderPosition;
         private Timer writeTimer;
         private readonly Stopwatch sinceLastWrite = Stopwatch.StartNew();
 
@@ -48,10 +51,10 @@ namespace Renvinex.Utilities.Streams
         {
         }
 
-        /// <summary>Reads run on from one segment into the next (see <see cref="EndPassthroughOnEmptySegment"/>).</summary>
+        /// <summary>Reads give the raw series, each segment's header and content, running on from one segment into the next (see <see cref="EndPassthroughOnEmptySegment"/>).</summary>
         public bool PassthroughSegments { get; set; }
 
-        /// <summary>With <see cref="PassthroughSegments"/>: an empty segment ends the stream.</summary>
+        /// <summary>With <see cref="PassthroughSegments"/>: an empty segment's header ends the stream.</summary>
         public bool EndPassthroughOnEmptySegment { get; set; }
 
         /// <summary>Written before each segment that this stream writes.</summary>
@@ -135,6 +138,14 @@ namespace Renvinex.Utilities.Streams
                 {
                     return 0;
                 }
+                if (passthroughHeader != null && passthroughHeaderPosition < passthroughHeader.Length)
+                {
+                    int copied = Math.Min(count, passthroughHeader.Length - passthroughHeaderPosition);
+                    Array.Copy(passthroughHeader, passthroughHeaderPosition, buffer, offset, copied);
+                    passthroughHeaderPosition += copied;
+                    ended = passthroughHeaderPosition == passthroughHeader.Length && length == 0 && EndPassthroughOnEmptySegment;
+                    return copied;
+                }
                 if (position < length)
                 {
                     int read = inner.Read(buffer, offset, (int)Math.Min(count, length - position));
@@ -149,12 +160,8 @@ namespace Renvinex.Utilities.Streams
                     position += read;
                     return read;
                 }
-                if (!segmented || !PassthroughSegments || count == 0 || !OpenSegment() || (length == 0 && EndPassthroughOnEmptySegment))
+                if (!segmented || !PassthroughSegments || count == 0 || !OpenSegment())
                 {
-                    if (segmented && PassthroughSegments && length == 0)
-                    {
-                        ended = true;
-                    }
                     return 0;
                 }
             }
@@ -225,7 +232,13 @@ namespace Renvinex.Utilities.Streams
                 ended = true;
                 return false;
             }
-            length = ReadHeaderRest(inner, headerFormat, (byte)first);
+            byte[] header = ReadHeaderRest(inner, headerFormat, (byte)first);
+            length = new MemoryStream(header).ReadSegmentLengthHeader(headerFormat);
+            if (PassthroughSegments)
+            {
+                passthroughHeader = header;
+                passthroughHeaderPosition = 0;
+            }
             ended = false;
             return true;
         }
@@ -240,7 +253,7 @@ namespace Renvinex.Utilities.Streams
             position = length;
         }
 
-        private static long ReadHeaderRest(Stream stream, SegmentHeaderFormat format, byte first)
+        private static byte[] ReadHeaderRest(Stream stream, SegmentHeaderFormat format, byte first)
         {
             int size = HeaderSize(format);
             var header = new byte[size];
@@ -249,7 +262,7 @@ namespace Renvinex.Utilities.Streams
             {
                 stream.ReadBuffer(header, 1, size - 1);
             }
-            return new MemoryStream(header).ReadSegmentLengthHeader(format);
+            return header;
         }
 
         private static int HeaderSize(SegmentHeaderFormat format)

@@ -988,6 +988,13 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen2
 			AccountSettings.Generation = 3;
 			SaveAccountSettings();
 
+			// The legacy indexes have been converted (and verified); a converted account holds only its Gen3 backups (AccountIsAlreadyGen3)
+			foreach ( var legacyIndex in BackupInfo.GetBackups( BackupDir ).Where( backup => !backup.IsGen3 ) )
+			{
+				Storage.DeleteFile( legacyIndex.FullPath );
+				Storage.DeleteFile( Path.ChangeExtension( legacyIndex.FullPath, ".filter" ), true );
+			}
+
 			hashMap = null;
 
 			// Determine how much space was saved

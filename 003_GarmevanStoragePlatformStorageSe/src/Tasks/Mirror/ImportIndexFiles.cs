@@ -148,7 +148,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
 									// enumeration has actually run.
 									foreach (var entry in toAddIndexContents.Select(mdxEntry =>
 										{
-											if (!backupSet.HasValue && mdxEntry.AllBackupSets != null)
+											if (!backupSet.HasValue && mdxEntry.AllBackupSets?.Length > 0)
 												backupSet = mdxEntry.AllBackupSets[0].Id;
 											return mdxEntry.Entry;
 										}).OfType<LogicalFileEntry>())

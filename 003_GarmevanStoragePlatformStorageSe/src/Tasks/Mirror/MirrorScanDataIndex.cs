@@ -16,16 +16,18 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
     /// Mirror side of the "missingdatafiles" request: scans the mirrored account's data index for
     /// referenced files that are not on disk and answers the way the mirror data sender reads it.
     /// A first Int16 segment holds "Files=" (the entries scanned, -1 when there is no data index
-    /// so that every file is sent, 0 when there is nothing to scan); a second holds Int32-prefixed
-    /// records: 4 bytes a scan position (negative: the total), a thumbprint per missing file, and
-    /// 8 bytes at the end. One answer holds what fits one segment; the sender asks again until it
-    /// has nothing more to send.
+    /// so that every file is sent, 0 when there is nothing to scan); a second holds records, each
+    /// led by its length (Int32 for Gen3, one byte for Gen1, as each sender reads it): 4 bytes a
+    /// scan position (negative: the total), a thumbprint per missing file, and 8 bytes at the end.
+    /// One answer holds what fits one segment; the sender asks again until it has nothing more
+    /// to send.
     /// </summary>
     public class MirrorScanDataIndex : Base
     {
         private const int MaxSegmentLength = short.MaxValue;
         private readonly int interval;
         private readonly Func<Stream> getResponseStream;
+        private int lengthSize = 4;
 
         public MirrorScanDataIndex(string accountGuid, int interval, Func<Stream> getResponseStream)
         {
@@ -43,6 +45,10 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
             if (!Initialise(AccountGuid))
             {
                 throw new Exception(Resources.Could_not_Initialise_account_on_mirror_server);
+            }
+            if (accountSettings.Generation < 3)
+            {
+                lengthSize = 1;
             }
 
             if (!activityManager.AccountLogin(activityType, this))
@@ -82,7 +88,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
                             }
 
                             // Room is kept for the end record.
-                            if (records.Length + 4 + entry.Thumbprint.Value.Length + 12 > MaxSegmentLength)
+                            if (records.Length + lengthSize * 2 + entry.Thumbprint.Value.Length + 8 > MaxSegmentLength)
                             {
                                 break;
                             }
@@ -112,9 +118,12 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
             }
         }
 
-        private static void WriteRecord(Stream stream, byte[] record)
+        private void WriteRecord(Stream stream, byte[] record)
         {
-            stream.WriteInt32(record.Length);
+            if (lengthSize == 1)
+                stream.WriteByte((byte)record.Length);
+            else
+                stream.WriteInt32(record.Length);
             stream.Write(record, 0, record.Length);
         }
     }

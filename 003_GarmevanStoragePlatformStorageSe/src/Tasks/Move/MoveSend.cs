@@ -175,6 +175,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Move
                 }
 
                 WriteSegment(stream, ("FileName=" + LastFileToken).ToUtf8());
+                // The empty segment ends the series: the receiver reads until it.
+                stream.WriteInt64(0);
                 transaction.Completed = true;
             }
 

@@ -33,14 +33,15 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
         public DataFileGen1 DataFile { get; internal set; }
 
         /// <summary>
-        /// True when <see cref="DataStream"/> is the stored patch, which the receiver applies to the
-        /// pre-patch content it holds; false when it is the file's whole content.
+        /// True when <see cref="DataStream"/> is the file's content with its patch chain applied and
+        /// decompressed, which the sender compresses again; false when it is the stored data as it
+        /// is, still compressed as the client sent it.
         /// </summary>
         public bool MustDecompressSource { get; internal set; }
 
-        /// <summary>The data to send: the stored patch, or the content with its chain applied.</summary>
+        /// <summary>The data to send: the content with its chain applied, or the stored data.</summary>
         public WrapperStream DataStream =>
-            dataStream ?? (dataStream = MustDecompressSource ? DataFile.GetDataStreamForReading() : DataFile.GetResultingDataStream());
+            dataStream ?? (dataStream = MustDecompressSource ? DataFile.GetResultingDataStream() : DataFile.GetDataStreamForReading());
 
         public void Dispose()
         {
@@ -52,7 +53,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
 
     /// <summary>
     /// The files of a Generation 1 restore. <see cref="BuildChains"/> finds each file's data in the
-    /// data index; patches are sent as they are stored unless every file must be decompressed.
+    /// data index; full files are sent as they are stored, patches (and every file, when all must
+    /// be decompressed) with their chain applied.
     /// </summary>
     public class RestoreEntries : List<RestoreEntry>
     {
@@ -73,8 +75,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
         /// <summary>True when every entry is a small file held in memory, so the data index is no longer needed; this list keeps no file in memory.</summary>
         public bool CachedAllSmallFiles => false;
 
-        /// <summary>The bytes to send: the stored patch sizes of patches and the whole sizes of other files.</summary>
-        public long TotalSize => this.Sum(entry => entry.DataFile == null ? 0 : entry.MustDecompressSource ? entry.DataFile.DataLength : entry.Thumbprint.Size);
+        /// <summary>The bytes to send: the whole sizes of decompressed files and the stored sizes (in the data index) of other files.</summary>
+        public long TotalSize => this.Sum(entry => entry.DataFile == null ? 0 : entry.MustDecompressSource ? entry.Thumbprint.Size : entry.DataFile.DataIndexEntry.LocalSize);
 
         /// <summary>
         /// Finds each entry's data file and its chain. With verifyChunks every data file is opened
@@ -100,7 +102,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
                         dataFile.Open();
                     }
                     entry.DataFile = dataFile;
-                    entry.MustDecompressSource = !MustDecompressAllFiles && instance.IsPatch;
+                    entry.MustDecompressSource = MustDecompressAllFiles || instance.IsPatch;
                 }
                 catch (Exception ex)
                 {

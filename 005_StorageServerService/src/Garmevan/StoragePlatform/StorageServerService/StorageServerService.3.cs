@@ -67,7 +67,7 @@ public partial class StorageServerService : SPService
             taskHandle.Write(new Dictionary<string, string>(taskMessage).ToNameValueLines().ToSingleLine().ToUtf8());
             var convertTask = new StorageServer.Tasks.Gen2.ConvertData(taskHandle);
             convertTask.Execute();
-            convertTask.TaskCompleted();
+            convertTask.Dispose(); // completes the task file and logs the task out of the account
         }
         catch (Exception ex)
         {
