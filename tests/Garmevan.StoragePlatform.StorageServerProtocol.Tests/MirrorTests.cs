@@ -49,20 +49,18 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
         private static JArray Tasks(HttpClient client, bool includeCompleted) =>
             JArray.Parse(client.GetAsync("/api/task/Queue?includeCompleted=" + includeCompleted).Result.Content.ReadAsStringAsync().Result);
 
-        /// <summary>Starts a mirror once the mirror server is idle, and waits until the server has completed that many mirror tasks.</summary>
+        /// <summary>Starts a mirror, waits until the server has completed that many mirror tasks and the mirror server has no task left.</summary>
         private static void Mirror(RunningServer server, RunningServer mirror, int completedRuns)
         {
             DateTime deadline = DateTime.UtcNow.AddMinutes(3);
-            using (var mirrorClient = mirror.Client())
-            {
-                while (Tasks(mirrorClient, false).Count > 0 && DateTime.UtcNow < deadline)
-                    Thread.Sleep(500);
-            }
             Assert.Equal("OK", new MirrorClient(server.Port).StartMirror());
             using (var client = server.Client())
+            using (var mirrorClient = mirror.Client())
             {
                 while (Tasks(client, true).Count(t => (int)t["taskType"] == (int)Common.Enums.StorageServerTasks.Mirror && (int)t["status"] == (int)Common.Enums.TaskStatus.Completed) < completedRuns &&
                        DateTime.UtcNow < deadline)
+                    Thread.Sleep(500);
+                while (Tasks(mirrorClient, false).Count > 0 && DateTime.UtcNow < deadline)
                     Thread.Sleep(500);
             }
         }
@@ -112,7 +110,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
             }
         }
 
-        [Fact(Skip = "Issue 6: waits for req/010.md SegmentStream passthrough, req/003.md MoveSend end segment, req/002.md transaction response and writable request stream")]
+        [Fact]
         public void LaterMirrorsSyncANewGeneration1BackupThatTheMirrorRestores()
         {
             // The mirror serves TLS alone on its port, so the server sends all it mirrors over TLS.

@@ -90,13 +90,7 @@ namespace Garmevan.StoragePlatform.Common.Web
             if (Completed && result == null)
             {
                 Completed = false;
-                var response = GetResponse();
-                int status = (int)response.StatusCode;
-                if (status >= 400)
-                {
-                    // The servers answer an account locked by another task with 423 (Locked).
-                    throw new RemoteServerException(status, response.StatusDescription, status == 423 ? nameof(AccountLockedException) : null, null, Path);
-                }
+                GetResponse().ThrowIfError(Path);
             }
             redirected?.Dispose();
             if (operationHolder != null)

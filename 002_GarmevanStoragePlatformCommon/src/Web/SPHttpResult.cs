@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Text;
+using Garmevan.StoragePlatform.Common.Exceptions;
 using Garmevan.StoragePlatform.Common.Properties;
 using Newtonsoft.Json;
 using NLog;
@@ -117,6 +118,19 @@ namespace Garmevan.StoragePlatform.Common.Web
         public HttpStatusCode StatusCode { get; set; }
         public string StatusDescription { get; set; }
 
+
+        /// <summary>
+        /// Throws <see cref="RemoteServerException"/> for an error status (400 and above); the servers
+        /// answer an account locked by another task with 423 (Locked).
+        /// </summary>
+        public void ThrowIfError ( object context )
+        {
+            int status = (int)StatusCode;
+            if ( status >= 400 )
+            {
+                throw new RemoteServerException( status, StatusDescription, status == 423 ? nameof( AccountLockedException ) : null, null, context );
+            }
+        }
 
         /// <summary>
         /// Only the object passed in the constructor is disposed; the response stream wrappers are

@@ -158,7 +158,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Accounts.Data
 
             // The response is awaited here so the returned network stream is positioned at the
             // response body; the caller owns and must dispose that stream.
-            request.GetResponse();
+            request.GetResponse().ThrowIfError(uri);
 
             return request.NetworkStream;
         }
