@@ -1,17 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 using Garmevan.StoragePlatform.Common.Enums;
-using Garmevan.StoragePlatform.Indexing;
-using Renvinex.StoragePlatform.Indexing;
 using Renvinex.Utilities;
-using Renvinex.Utilities.Compression;
-using Renvinex.Utilities.Cryptography;
-using Renvinex.Utilities.Streams;
 using Renvinex.Utilities.Strings;
 using Xunit;
-using Index = Garmevan.StoragePlatform.Indexing.Index;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tests
 {
