@@ -20,10 +20,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
         [Fact]
         public void APasswordChangesOnlyWithTheOldOne()
         {
-            FirstStart();
-            var services = new ServiceCollection();
-            services.AddAccountServerServices();
-            using (var provider = services.BuildServiceProvider())
+            using (var provider = Container())
             using (var scope = provider.CreateScope())
             {
                 int groupId;
@@ -50,10 +47,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
         [Fact]
         public void TheAccountListIsPagedAndFilteredAndChangesReportTheNamesNotFound()
         {
-            FirstStart();
-            var services = new ServiceCollection();
-            services.AddAccountServerServices();
-            using (var provider = services.BuildServiceProvider())
+            using (var provider = Container())
             using (var scope = provider.CreateScope())
             {
                 int groupId;

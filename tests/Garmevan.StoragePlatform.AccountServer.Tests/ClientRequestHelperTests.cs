@@ -29,11 +29,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
         [Fact]
         public void AnAccountIsCreatedOnceWithTheGroupKeyOnTheGroupsServer()
         {
-            FirstStart();
-            var services = new ServiceCollection();
-            services.AddAccountServerServices();
-
-            using (var provider = services.BuildServiceProvider())
+            using (var provider = Container())
             using (var scope = provider.CreateScope())
             {
                 var db = scope.ServiceProvider.GetRequiredService<StoragePlatformEntities>();

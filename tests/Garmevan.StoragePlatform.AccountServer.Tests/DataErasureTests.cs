@@ -24,10 +24,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
         [Fact]
         public void ARequestNamesItsAccountsAndGroupsAndNeedsTheirKeys()
         {
-            FirstStart();
-            var services = new ServiceCollection();
-            services.AddAccountServerServices();
-            using (var provider = services.BuildServiceProvider())
+            using (var provider = Container())
             using (var scope = provider.CreateScope())
             {
                 int groupId;

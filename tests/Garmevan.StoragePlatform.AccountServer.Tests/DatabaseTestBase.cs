@@ -30,6 +30,15 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
             }
         }
 
+        /// <summary>After the first start, the program's container (AddAccountServerServices).</summary>
+        protected static ServiceProvider Container()
+        {
+            FirstStart();
+            var services = new ServiceCollection();
+            services.AddAccountServerServices();
+            return services.BuildServiceProvider();
+        }
+
         private static IDBManager FirstStart(IDBManager manager)
         {
             lock (Gate)

@@ -26,10 +26,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
         [Fact]
         public void AReportRunsItsQueryWithTheRequestValuesForThoseAllowed()
         {
-            FirstStart();
-            var services = new ServiceCollection();
-            services.AddAccountServerServices();
-            using (var provider = services.BuildServiceProvider())
+            using (var provider = Container())
             using (var scope = provider.CreateScope())
             {
                 var db = scope.ServiceProvider.GetRequiredService<StoragePlatformEntities>();
@@ -57,10 +54,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Tests
         [Fact]
         public void AReportRequestIsKeptUnderItsUidAndNamesAKnownReport()
         {
-            FirstStart();
-            var services = new ServiceCollection();
-            services.AddAccountServerServices();
-            using (var provider = services.BuildServiceProvider())
+            using (var provider = Container())
             using (var scope = provider.CreateScope())
             {
                 var db = scope.ServiceProvider.GetRequiredService<StoragePlatformEntities>();
