@@ -1344,8 +1344,8 @@ namespace Garmevan.StoragePlatform.Indexing
 
                 var fileName = parentFolder.GetFileNameAnyPlatform();
                 // An index directly under a Backups folder is an older or single-mount index with
-                // no layout, so it is read without one.
-                if (fileName.Equals("Backups"))
+                // no layout, and so is the briefcase's index, so they are read without one.
+                if (fileName.Equals("Backups") || fileName.Equals("BriefCase"))
                 {
                     //The old version and gen3 with just 1 art
                     return GetEntriesFromClientIndex(new[] {path}, null, encryptionKey, needPathHash, needPathData, needExtraData, includeFilteredEntries, selector, onProgress, throwOnCorruption: throwOnCorruption);

@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.BackupClient;
+using Garmevan.StoragePlatform.Common.Sys.Accounts;
 using Garmevan.StoragePlatform.Indexing;
 using Garmevan.StoragePlatform.StorageServer.Tests;
 using Newtonsoft.Json.Linq;
@@ -137,6 +140,101 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                 Assert.Equal(files.Count, restored.Count);
                 foreach (var file in files)
                     Assert.Equal(file.Value, restored[@"C:\" + file.Key]);
+            }
+        }
+
+        [Fact]
+        public void BriefCaseKeepsListsMergesAndDeletesFiles()
+        {
+            using (var server = new RunningServer())
+            {
+                var account = Gen3Agent.Create(server, "legacy key", 1);
+                // The account's limit (MB), as the account server sets it; the briefcase counts against it.
+                var accounts = new SSAccountServiceProxy("127.0.0.1", server.Port, "admin", RunningServer.AdminPassword, true);
+                Assert.Equal(SPResponseCode.OK, accounts.UpdateAccountSettings(new Dictionary<string, string> { { "AccountGuid", account.AccountGuid }, { "Limit", "100" } }, Encoding.UTF8.GetBytes("legacy key")));
+                var files = new Dictionary<string, byte[]> { { @"C:\a.doc", Encoding.UTF8.GetBytes("first briefcase file") }, { @"C:\b.doc", Encoding.UTF8.GetBytes("second") } };
+                var entries = files.ToDictionary(f => f.Key, f => new IndexMetaEntry
+                {
+                    PathData = f.Key,
+                    Entry = new FullFileEntry { PathHash = MD5.HashData(Encoding.UTF8.GetBytes(f.Key)), LastModified = Gen1Snapshot.Date, Thumbprint = new Thumbprint(MD5.HashData(f.Value), f.Value.Length), LocalSize = f.Value.Length }
+                });
+
+                // Each request on a connection of its own: the command, the exchange, then the server closes the connection.
+                void Request(ClientBriefCaseCommand command, Action<SslStream> exchange)
+                {
+                    using (var ssl = Open(server, account, SSClientRequestCommand.BriefCase, "legacy key"))
+                    {
+                        Assert.Equal((int)SPResponseCode.Authenticated, ssl.ReadByte());
+                        ssl.WriteByte((byte)command);
+                        ssl.Flush();
+                        exchange(ssl);
+                        Assert.Equal(-1, ssl.ReadByte());
+                    }
+                }
+                // The files' client index, then their contents once the server has read it; answers the briefcase's total size.
+                long Upload(params string[] paths)
+                {
+                    long total = -1;
+                    Request(ClientBriefCaseCommand.SaveFiles, ssl =>
+                    {
+                        using (var index = ssl.Compress(true))
+                            Index.SaveToClientStream(paths.Select(p => entries[p]), Index.INDEX_VERSION_V3, index);
+                        ssl.Flush();
+                        Assert.Equal(0, ssl.ReadByte());
+                        foreach (string path in paths)
+                            ssl.Write(files[path]);
+                        ssl.Flush();
+                        Assert.Equal(0, ssl.ReadByte());
+                        ssl.ReadInt64();
+                        total = ssl.ReadInt64();
+                    });
+                    return total;
+                }
+                List<string> List()
+                {
+                    var paths = new List<string>();
+                    Request(ClientBriefCaseCommand.GetFileList, ssl =>
+                    {
+                        ssl.ReadInt64();
+                        ssl.ReadInt64();
+                        Assert.Equal(0, ssl.ReadByte());
+                        using (var index = ssl.Decompress(true))
+                            paths.AddRange(Index.GetEntriesFromClientStream(index, null, Guid.Empty, needPathData: true).Select(e => e.PathData));
+                    });
+                    return paths;
+                }
+                void SendHashes(SslStream ssl, string path)
+                {
+                    using (var hashes = ssl.Compress(true))
+                        new HashList { entries[path].Entry.PathHash }.SaveToClientStream(hashes);
+                    ssl.Flush();
+                }
+
+                Assert.Equal(files[@"C:\a.doc"].Length, Upload(@"C:\a.doc"));
+                Assert.Equal(new[] { @"C:\a.doc" }, List());
+
+                // A second upload is merged into the briefcase's index.
+                Assert.Equal(files[@"C:\a.doc"].Length + files[@"C:\b.doc"].Length, Upload(@"C:\b.doc"));
+                Assert.Equal(new[] { @"C:\a.doc", @"C:\b.doc" }, List());
+
+                long remaining = -1;
+                Request(ClientBriefCaseCommand.DeleteFiles, ssl =>
+                {
+                    SendHashes(ssl, @"C:\a.doc");
+                    Assert.Equal(0, ssl.ReadByte());
+                    ssl.ReadInt64();
+                    remaining = ssl.ReadInt64();
+                });
+                Assert.Equal(files[@"C:\b.doc"].Length, remaining);
+                Assert.Equal(new[] { @"C:\b.doc" }, List());
+
+                Request(ClientBriefCaseCommand.GetFiles, ssl =>
+                {
+                    SendHashes(ssl, @"C:\b.doc");
+                    Assert.Equal(files[@"C:\b.doc"], ssl.ReadBytes(files[@"C:\b.doc"].Length));
+                    ssl.WriteByte(0);
+                    ssl.Flush();
+                });
             }
         }
     }

@@ -9,10 +9,10 @@ namespace Garmevan.StoragePlatform.Common.BackupClient
         GetFileList = 5,
         GetFiles = 6,
         DeleteFiles = 8,
-        // Members used by the servers' code.
-        Delete,
-        DownloadFiles,
-        DownloadIndex,
-        Upload
+        // Names the servers' code gives the protocol codes above.
+        Delete = DeleteFiles,
+        DownloadFiles = GetFiles,
+        DownloadIndex = GetFileList,
+        Upload = SaveFiles
     }
 }

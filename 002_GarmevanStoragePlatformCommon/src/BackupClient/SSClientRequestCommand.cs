@@ -29,11 +29,13 @@ namespace Garmevan.StoragePlatform.Common.BackupClient
         /// explicit.
         /// </summary>
         GetNonsecureAddress = 12,
-        // Members used by the servers' code.
-        AsyncSpeedTest,
-        IdleCheck,
-        Login,
-        RestorePush,
-        TunnelBusy
+        // Names the servers' code gives the requests above: the speed test that sends to the
+        // client, the pushed restore and the non-secure address.
+        AsyncSpeedTest = SpeedTestReverse,
+        RestorePush = PushRestore,
+        TunnelBusy = GetNonsecureAddress,
+        // Requests of the servers' code that have no code above.
+        IdleCheck = 14,
+        Login = 15
     }
 }

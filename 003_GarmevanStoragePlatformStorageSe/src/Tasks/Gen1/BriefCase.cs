@@ -221,7 +221,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1
 						using (var inputStream = Storage.ReadUncachedFile(indexPath).DecryptWithAesCBC(dataKey))
 						{
 							// The index goes out decrypted but still compressed, as it was stored.
-							inputStream.CopyTo(Client.IOStream);
+							inputStream.CopyTo(Client.IOStream, long.MaxValue);
 						}
 
 						break;
