@@ -34,7 +34,7 @@ namespace Garmevan.StoragePlatform.Common.BackupClient
         AsyncSpeedTest = SpeedTestReverse,
         RestorePush = PushRestore,
         TunnelBusy = GetNonsecureAddress,
-        // Requests of the servers' code that have no code above.
+        // Requests the servers' code handles that have no protocol code above.
         IdleCheck = 14,
         Login = 15
     }
