@@ -20,9 +20,9 @@ namespace Garmevan.StoragePlatform.Common
             foreach (string s in commandLineArgs)
             {
                 // Strips any leading '-' or '/' and splits the name from the value on '='.
-                string[] info = s.TrimStart('-', '/').Split('=');
-                // "-name=value" gives name to value and "/flag" gives flag to null; text after a
-                // second '=' is dropped. StringDictionary keys ignore case, and a repeated name
+                string[] info = s.TrimStart('-', '/').Split('=', 2);
+                // "-name=value" gives name to value and "/flag" gives flag to null; a value keeps
+                // every '=' after the first. StringDictionary keys ignore case, and a repeated name
                 // throws ArgumentException.
                 Parameters.Add(info[0], (info.Length > 1) ? info[1] : null);
             }

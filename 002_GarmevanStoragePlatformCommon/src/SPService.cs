@@ -81,6 +81,7 @@ namespace Garmevan.StoragePlatform.Common
         /// <summary>
         /// -ServiceName= names the instance; -settings.X=value sets settings; -Configure applies the
         /// installer's NAME=VALUE pairs; -? or -help prints the usage; StopAll stops every instance;
+        /// -install installs the service;
         /// other switches go to <see cref="HandleCustomParameters"/>. With none handled the server runs.
         /// </summary>
         protected int Execute(string[] args)
@@ -127,6 +128,11 @@ namespace Garmevan.StoragePlatform.Common
                 {
                     StopAndUnInstallAllInstances(false);
                     return 0;
+                }
+
+                if (context.Parameters.ContainsKey("install"))
+                {
+                    return Install(context.Parameters["logfile"]);
                 }
 
                 if (HandleCustomParameters(context))
@@ -528,6 +534,33 @@ namespace Garmevan.StoragePlatform.Common
                     logger.Error(e, "Could not stop service {0}", locator.ServiceName);
                 }
             }
+        }
+
+        /// <summary>
+        /// Installs this program as the service named by -ServiceName through the Windows service
+        /// manager, and writes the outcome to the log file; elsewhere there is no such manager.
+        /// </summary>
+        private int Install(string logFile)
+        {
+            string message;
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                ExitCode = ServiceControl.CreateService(ServiceName, "\"" + Environment.ProcessPath + "\" -ServiceName=" + ServiceName) ? 0 : 1;
+                message = (ExitCode == 0 ? "Installed service " : "Could not install service ") + ServiceName;
+            }
+            else
+            {
+                ExitCode = 1;
+                message = "Installing the service " + ServiceName + " needs the Windows service manager";
+            }
+
+            Console.WriteLine(message);
+            if (!string.IsNullOrEmpty(logFile))
+            {
+                File.AppendAllText(logFile, message + Environment.NewLine);
+            }
+
+            return ExitCode;
         }
 
         /// <summary>

@@ -60,6 +60,7 @@ namespace Garmevan.StoragePlatform.AccountServer
             using (var scope = serviceProvider.CreateScope())
             {
                 scope.ServiceProvider.GetRequiredService<IDBManager>().EnsureDatabasesExist();
+                AddStorageServerToAdd(scope.ServiceProvider);
             }
 
             Directory.CreateDirectory(ASGlobals.Settings.TaskQueuePath);
@@ -69,6 +70,35 @@ namespace Garmevan.StoragePlatform.AccountServer
             SPTaskManager.NewTasksQueued = true;
 
             return base.Start();
+        }
+
+        /// <summary>
+        /// Takes the storage server of the setting StorageServerToAdd (guid@ip:port) into the servers with that guid, as
+        /// the console's MonitorServer does when the server is not known yet, then clears the setting.
+        /// </summary>
+        private static void AddStorageServerToAdd(IServiceProvider provider)
+        {
+            string toAdd = ASGlobals.Settings.StorageServerToAdd;
+            if (string.IsNullOrEmpty(toAdd))
+            {
+                return;
+            }
+
+            int at = toAdd.IndexOf('@');
+            int colon = toAdd.LastIndexOf(':');
+            string ip = toAdd.Substring(at + 1, colon - at - 1);
+            int port = int.Parse(toAdd.Substring(colon + 1));
+            try
+            {
+                provider.GetRequiredService<ILegacyMapper>().GetServerId(ip, port, PresetServerType.StorageServer);
+            }
+            catch (ApplicationException)
+            {
+                provider.GetRequiredService<IOnlineServerHelper>().AddServer(PresetServerType.StorageServer, ip, port, null, null, null, toAdd.Substring(0, at));
+            }
+
+            ASGlobals.Settings.StorageServerToAdd = null;
+            provider.GetRequiredService<ISPSettingsHelper>().SaveSettings();
         }
 
         /// <summary>Runs the task queue in a scope of its own when new tasks were queued.</summary>

@@ -191,6 +191,9 @@ namespace Garmevan.StoragePlatform.AccountServer
         /// <summary>GUID of the storage server that the database is backed up to.</summary>
         public string DbBackupServerGuid { get; set; }
 
+        /// <summary>Storage server to take into the servers on the next start: guid@ip:port (configuration wizard).</summary>
+        public string StorageServerToAdd { get; set; }
+
         /// <summary>Retention is enforced.</summary>
         public bool EnforceRetention { get; set; }
 

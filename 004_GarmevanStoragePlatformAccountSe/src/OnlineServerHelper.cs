@@ -28,7 +28,7 @@ namespace Garmevan.StoragePlatform.AccountServer
         }
 
         /// <inheritdoc />
-        public void AddServer(PresetServerType type, string serverName, int serverPort, string createKey, int? storagePoolId, CallContext callContext)
+        public void AddServer(PresetServerType type, string serverName, int serverPort, string createKey, int? storagePoolId, CallContext callContext, string serverGuid = null)
         {
             if (!string.IsNullOrEmpty(createKey))
             {
@@ -41,7 +41,7 @@ namespace Garmevan.StoragePlatform.AccountServer
                 IP = serverName,
                 Port = serverPort,
                 ServerTypeId = (int)type,
-                ServerGuid = GetServerGuid(serverName, serverPort),
+                ServerGuid = serverGuid ?? GetServerGuid(serverName, serverPort),
                 StoragePoolId = storagePoolId,
                 CreatedOn = DateTime.UtcNow
             });

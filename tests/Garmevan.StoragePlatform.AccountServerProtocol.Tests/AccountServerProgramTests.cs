@@ -1,12 +1,17 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 
 using Garmevan.StoragePlatform.AccountServer;
+using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.AccountServer.Tests;
 using Garmevan.StoragePlatform.Common;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.Common.Events;
+
+using Microsoft.Extensions.DependencyInjection;
 
 using Renvinex.Utilities.Settings;
 using Renvinex.Utilities.Streams;
@@ -74,6 +79,38 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
             Assert.Equal((int)StartupError.KeyNotSet, exitCode);
             Assert.Contains(StartupError.KeyNotSet.ToString(), output);
             Assert.Throws<SocketException>(() => new TcpClient().Connect("127.0.0.1", port));
+        }
+
+        [Fact]
+        public void TheWizardsStorageServerToAddIsTakenIntoTheServersOnTheNextStartOnce()
+        {
+            FirstStart();
+            TestSettings.Use();
+            var guid = Guid.NewGuid().ToString();
+            var ssPort = TestSettings.FreePort();
+
+            // The tokens of the setup wizard's line (ConfigureArguments.GetASArguments) for an account server and a
+            // storage server installed together, with the connection strings the wizard wrote to the configuration.
+            var (exitCode, output) = Run(
+                "CONNECTIONSTRING=" + ConfigurationManager.ConnectionStrings["BackupServer"].ConnectionString,
+                "CONNECTIONSTRINGREPORTS=" + ConfigurationManager.ConnectionStrings["ReportServer"].ConnectionString,
+                "-ServiceName=AS_Service", "-settings.BindLocal=true", "-settings.IsSlave=False", "-Configure",
+                "ADMINPASSWORD=" + TestSettings.AdminPassword, "KEY=", "ALLOWSTATS=1", "ASPUBLICIP=127.0.0.1",
+                "ASPUBLICPORT=" + TestSettings.FreePort(), "settings.StorageServerToAdd=" + guid + "@127.0.0.1:" + ssPort);
+            Assert.Equal(0, exitCode);
+            Assert.DoesNotContain("<<Failed>>", output);
+
+            // Each start stops at the missing activation key, after the manager's start.
+            Assert.Equal((int)StartupError.KeyNotSet, Run().ExitCode);
+            Assert.Equal((int)StartupError.KeyNotSet, Run().ExitCode);
+
+            Assert.Null(SettingsManager.Load(new ASSettings()).StorageServerToAdd);
+            using (var container = Container())
+            using (var scope = container.CreateScope())
+            {
+                var server = Assert.Single(scope.ServiceProvider.GetRequiredService<StoragePlatformEntities>().BackupServer.Where(s => s.ServerGuid == guid).ToList());
+                Assert.Equal(("127.0.0.1", (int)ssPort, (int)PresetServerType.StorageServer, false), (server.IP, server.Port, server.ServerTypeId, server.Deleted));
+            }
         }
 
         [Fact]

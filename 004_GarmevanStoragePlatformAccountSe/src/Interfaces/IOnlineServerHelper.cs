@@ -8,9 +8,9 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
     {
         /// <summary>
         /// Records a server that the account server monitors. A server handed in with a one-time password (createKey)
-        /// is not taken: that joining is not available here.
+        /// is not taken: that joining is not available here. Without a serverGuid the server is asked for its own.
         /// </summary>
-        void AddServer(PresetServerType type, string serverName, int serverPort, string createKey, int? storagePoolId, CallContext callContext);
+        void AddServer(PresetServerType type, string serverName, int serverPort, string createKey, int? storagePoolId, CallContext callContext, string serverGuid = null);
 
         /// <summary>Removes the server of the type at the address; throws ApplicationException when there is none.</summary>
         void RemoveServer(PresetServerType type, string serverName, int serverPort);
