@@ -60,7 +60,7 @@ namespace Garmevan.StoragePlatform.StorageServer
             }
 
             string[] volumes = SSGlobals.Settings.StorageVolumes ?? new string[0];
-            if (volumes.Length == 0)
+            if (volumes.Length == 0 || volumes.Any(string.IsNullOrEmpty))
             {
                 Logger.Error(Resources.Check_the_StorageVolumes_element_in_the_settings_xml_file_has_a_valid_path);
                 return StartupError.DataDriveError;

@@ -423,7 +423,7 @@ namespace Garmevan.StoragePlatform.Indexing
         public static IEnumerable<IndexMetaEntry> GetFoldersFromClientIndex(string path, byte[] encryptionKey)
         {
             return GetEntriesFromClientIndex(path, encryptionKey, true, true, false, false, 
-                metaEntry => metaEntry.Entry != null && metaEntry.Entry.EntryType == IndexEntryType.Directory);
+                metaEntry => metaEntry.EntryType == MetaEntryType.Entry && metaEntry.Entry != null && metaEntry.Entry.EntryType == IndexEntryType.Directory);
         }
 
         public static IEnumerable<IndexMetaEntry> GetFilesFromClientIndex(string path, byte[] encryptionKey, string parentFolder)

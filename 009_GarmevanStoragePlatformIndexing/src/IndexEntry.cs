@@ -163,6 +163,9 @@ namespace Garmevan.StoragePlatform.Indexing
         /// </summary>
         public virtual void LoadFromStreamV8(Stream stream, IndexMetaEntry metaEntry, byte[] scratchBuffer)
         {
+            // A v8+ index stores no set bits per entry: it is the index of the one backup set its
+            // header lists first, so every entry is in that set, as for Gen2.
+            BackupSetBitSet = 1; // 0x01, bit at position 0 = default set
             if (metaEntry.Version >= 9)
                 LastChangedJava = stream.ReadInt64(scratchBuffer, 0);
                 

@@ -56,7 +56,7 @@ namespace Garmevan.StoragePlatform.Indexing
             base.SaveToStreamV3(metaEntry, stream, scratchBuffer);
             // Writes the pre-patch thumbprint followed by the real size, the same order
             // LoadFromStreamV3 reads back.
-            PrePatchThumbprint.SaveToStream(stream);
+            PrePatchThumbprint.SaveToStream(stream, true);
             stream.WriteInt64(Size, scratchBuffer);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net.Http;
 using System.Text;
 using Garmevan.StoragePlatform.Common.Api.Logs;
 using Garmevan.StoragePlatform.Common.Interface;
@@ -10,9 +11,9 @@ using Xunit;
 namespace Garmevan.StoragePlatform.Common.Tests
 {
     /// <summary>
-    /// The logs API (/api/logs) as a server routes it: the log file of a day, from the source asked for.
+    /// The logs API (/api/logs) as a server routes it: the log file of a day, from the source asked for; a day without one is named in the answer.
     /// </summary>
-    public class LogApiTests : CommonTestContext
+    public class LogApiTests : ListeningServerContext
     {
         private class Comms : SPCommsManager
         {
@@ -59,6 +60,32 @@ namespace Garmevan.StoragePlatform.Common.Tests
             {
                 Environment.SetEnvironmentVariable("LogsFolder", null);
                 Globals.CallContext = null;
+            }
+        }
+
+        [Fact]
+        public void DayWithoutLogFileIsNamedInTheAnswer()
+        {
+            string logs = Path.Combine(Root, "Logs");
+            Directory.CreateDirectory(logs);
+            Environment.SetEnvironmentVariable("LogsFolder", logs);
+            try
+            {
+                StartServer(new ServiceCollection()
+                    .AddSingleton<IServerStatus>(ServerStatus.Instance)
+                    .AddScoped<ILogApiService, LogApiService>()
+                    .AddScoped<LogApiServiceHandler>());
+                new HttpRouteHandler(null).Register<LogApiServiceHandler>("/api/logs");
+
+                using (HttpClient admin = Client(Settings.AdminPass))
+                {
+                    string answer = admin.GetAsync(BaseUrl + "api/logs/info/2020-01-01").GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                    Assert.Contains("No log file found for date " + new DateTime(2020, 1, 1), answer);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LogsFolder", null);
             }
         }
     }

@@ -35,6 +35,18 @@ namespace Garmevan.StoragePlatform.Indexing.Tests
         }
 
         [Fact]
+        public void WrittenClientIndexWithPatchEntry_ReadsBackItsPrePatchThumbprint()
+        {
+            var patch = new PatchFileEntry { PathHash = new byte[16], Thumbprint = TestData.Thumbprint("new"), PrePatchThumbprint = TestData.Thumbprint("old"), LastModified = TestData.Date };
+            var written = new List<IndexMetaEntry> { new IndexMetaEntry { PathData = @"C:\a.txt", Entry = patch } };
+
+            var read = (PatchFileEntry)Index.GetEntriesFromClientStream(TestData.ClientIndex(written), null, Guid.Empty, needPathData: true).Single().Entry;
+
+            Assert.Equal(TestData.Thumbprint("old"), read.PrePatchThumbprint);
+            Assert.Equal(TestData.Thumbprint("new"), read.Thumbprint);
+        }
+
+        [Fact]
         public void ClientIndexWithUnknownSignature_IsRejected()
         {
             var stream = new System.IO.MemoryStream(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });

@@ -57,6 +57,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                 Assert.Equal(new[] { date }, new StorageServerXmlRpcClient(server.Port, "admin", RunningServer.AdminPassword).GetBackupDates(agent.AccountGuid));
                 var web = new StorageServerXmlRpcClient(server.Port, agent.AccountGuid, agent.UserKey);
                 Assert.Equal(new[] { date }, web.GetDates());
+                Assert.Equal(new[] { "C:" }, web.GetDirs(date));
                 Assert.ThrowsAny<Exception>(() => web.GetBackupDates(agent.AccountGuid));
             }
         }

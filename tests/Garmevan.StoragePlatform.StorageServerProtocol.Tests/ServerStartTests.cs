@@ -45,5 +45,20 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                 }
             }
         }
+
+        [Fact]
+        public void EmptyDataFolderStopsTheNextStartAtTheVolumeCheck()
+        {
+            using (var server = new RunningServer())
+            {
+                server.Stop();
+                Assert.Equal(0, server.Run("-Configure", "DATAFOLDER").ExitCode);
+
+                var start = server.Run();
+                Assert.NotEqual(0, start.ExitCode);
+                string errors = File.ReadAllText(Directory.GetFiles(server.LogsFolder, "StorageServerError-*.log")[0]);
+                Assert.Contains("Check the StorageVolumes element in the settings xml file has a valid path", errors);
+            }
+        }
     }
 }

@@ -31,6 +31,9 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
 
         [XmlRpcMethod("backupclient.getDates")]
         public DateTime[] GetDates() => (DateTime[])Invoke("GetDates");
+
+        [XmlRpcMethod("backupclient.getDirs")]
+        public string[] GetDirs(DateTime backupDate) => (string[])Invoke("GetDirs", backupDate);
     }
 
     public class XmlRpcTests

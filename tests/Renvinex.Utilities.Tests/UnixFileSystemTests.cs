@@ -94,6 +94,28 @@ namespace Renvinex.Utilities.Tests
         }
 
         [Fact]
+        public void ListingKeepsOnlyWhatThePredicateAccepts()
+        {
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                return;
+            }
+
+            // As the housekeeper lists old log files: a rejected folder is not descended into.
+            CommonFileSystem fs = Storage.FileSystem;
+            fs.CreateDirectory(Path.Combine(root, "kept"));
+            fs.CreateDirectory(Path.Combine(root, "skipped"));
+            foreach (string file in new[] { "a.log", "a.txt", Path.Combine("kept", "b.log"), Path.Combine("skipped", "c.log") })
+            {
+                File.WriteAllText(Path.Combine(root, file), "x");
+            }
+
+            var listed = fs.GetEntries(root, ReturnDirectories.Never, SearchOption.AllDirectories, e => e.IsDirectory ? e.Name != "skipped" : e.Name.EndsWith(".log"))
+                .Select(e => e.Name).OrderBy(n => n).ToArray();
+            Assert.Equal(new[] { "a.log", "b.log" }, listed);
+        }
+
+        [Fact]
         public void FileHeldForWritingSharedForReadingRefusesASecondWriterUntilClosed()
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))

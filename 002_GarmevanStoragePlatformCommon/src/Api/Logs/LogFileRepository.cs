@@ -69,7 +69,7 @@ namespace Garmevan.StoragePlatform.Common.Api.Logs
             var logfile = GetLogFileForDate(date);
             if (logfile == null)
             {
-                throw new InvalidOperationException(Resources.No_log_file_found_for_date + date);
+                throw new InvalidOperationException(string.Format(Resources.No_log_file_found_for_date, date));
             }
 
             contentType = "text/plain; charset=UTF-8";

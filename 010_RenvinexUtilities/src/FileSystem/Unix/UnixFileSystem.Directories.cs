@@ -22,6 +22,13 @@ namespace Renvinex.Utilities.FileSystem.Unix
 
                 foreach (string dir in subDirectories)
                 {
+                    // As on Windows, a directory rejected by the predicate is neither yielded nor
+                    // descended into.
+                    if (predicate != null && !predicate(GetEntry(dir)))
+                    {
+                        continue;
+                    }
+
                     if (returnDirectories == ReturnDirectories.BeforeChildren || returnDirectories == ReturnDirectories.Only)
                     {
                         // BeforeChildren and Only yield each directory before its contents;
@@ -55,7 +62,11 @@ namespace Renvinex.Utilities.FileSystem.Unix
                 {
                     // GetEntry returns null for a file deleted after it was listed, so callers may
                     // get null items.
-                    yield return GetEntry(f);
+                    FileInformation file = GetEntry(f);
+                    if (predicate == null || predicate(file))
+                    {
+                        yield return file;
+                    }
                 }
             }
         }
