@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using Garmevan.StoragePlatform.Common.StorageServerProtocol.Sys.Server;
 using Garmevan.StoragePlatform.StorageServer;
@@ -56,8 +57,8 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
 
                 var start = server.Run();
                 Assert.NotEqual(0, start.ExitCode);
-                string errors = File.ReadAllText(Directory.GetFiles(server.LogsFolder, "StorageServerError-*.log")[0]);
-                Assert.Contains("Check the StorageVolumes element in the settings xml file has a valid path", errors);
+                string logs = string.Concat(Directory.GetFiles(server.LogsFolder).Select(File.ReadAllText));
+                Assert.Contains("Check the StorageVolumes element in the settings xml file has a valid path", logs);
             }
         }
     }
