@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using Garmevan.StoragePlatform.Common.StorageServerProtocol.Sys.Server;
 using Garmevan.StoragePlatform.StorageServer;
@@ -43,6 +44,21 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                     Assert.Equal(HttpStatusCode.Unauthorized, old.GetAsync("/sys/server/supportedversions").Result.StatusCode);
                     Assert.Equal(HttpStatusCode.OK, admin.GetAsync("/sys/server/supportedversions").Result.StatusCode);
                 }
+            }
+        }
+
+        [Fact]
+        public void EmptyDataFolderStopsTheNextStartAtTheVolumeCheck()
+        {
+            using (var server = new RunningServer())
+            {
+                server.Stop();
+                Assert.Equal(0, server.Run("-Configure", "DATAFOLDER").ExitCode);
+
+                var start = server.Run();
+                Assert.NotEqual(0, start.ExitCode);
+                string logs = string.Concat(Directory.GetFiles(server.LogsFolder).Select(File.ReadAllText));
+                Assert.Contains("Check the StorageVolumes element in the settings xml file has a valid path", logs);
             }
         }
     }
