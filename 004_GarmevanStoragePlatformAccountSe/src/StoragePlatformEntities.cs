@@ -20,7 +20,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Models
         /// Creates a new instance of the <see cref="StoragePlatformEntities"/>class.
         /// </summary>
         public StoragePlatformEntities()
-            : base("name=StoragePlatformEntities")
+            : base(CreateObjectContext("name=StoragePlatformEntities"), true)
         {
             // Trace-level logging of context creation, used to follow how many contexts are made
             // and when; it writes only when NLog is set to trace for this class.
@@ -32,12 +32,22 @@ namespace Garmevan.StoragePlatform.AccountServer.Models
         /// </summary>
         /// <param name="connectionString">String</param>
         public StoragePlatformEntities(string connectionString)
-            : base(connectionString)
+            : base(CreateObjectContext(connectionString), true)
         {
             // Same lifetime trace as the default constructor, marked (2) so the log shows which
             // constructor made the context.
             logger.Trace("Class lifetime - creating StoragePlatformEntities (2)");
 
+        }
+
+        /// <summary>
+        /// The object context that adapts the given SQL's parameters on MariaDB/MySQL (<see cref="MySqlObjectContext"/>).
+        /// Its connection reads the provider from the configuration, which is loaded for this type first.
+        /// </summary>
+        private static ObjectContext CreateObjectContext(string nameOrConnectionString)
+        {
+            DbConfiguration.LoadConfiguration(typeof(StoragePlatformEntities));
+            return new MySqlObjectContext(nameOrConnectionString);
         }
 
         /// <summary>

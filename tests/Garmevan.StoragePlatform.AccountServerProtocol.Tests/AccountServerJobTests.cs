@@ -1,4 +1,5 @@
 using System;
+using System.Data.Entity;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -8,6 +9,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
 using Garmevan.StoragePlatform.AccountServer;
+using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
 using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.Common;
 
@@ -227,6 +229,97 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
             }
             string account = console.CreateAccount(group, "agent", "password", "account-key", 0, null);
             Send(HttpStatusCode.NotFound, HttpMethod.Post, "api/agent/accounts/" + account + "/Updates?install=true", new { os = "linux" });
+        }
+
+        // The given SQL Server statements and LIKE on a value, on the MariaDB stand-in.
+
+        private static int AddGroup(string name, GroupType type, int? parentId = null)
+        {
+            using (var db = new StoragePlatformEntities())
+            {
+                var group = db.BackupGroup.Add(new BackupGroups { Name = name, GroupType = (int)type, ParentId = parentId ?? db.BackupGroup.Where(g => g.ParentId == null).Min(g => g.Id), GroupGuid = Guid.NewGuid(), CreatedOn = DateTime.UtcNow });
+                db.SaveChanges();
+                return group.Id;
+            }
+        }
+
+        private static BackupGroups ReadGroup(int id)
+        {
+            using (var db = new StoragePlatformEntities())
+            {
+                return db.BackupGroup.AsNoTracking().Single(g => g.Id == id);
+            }
+        }
+
+        [Fact]
+        public void ANewGroupTakesItsParentsLicencesAndFeaturesAsTheSettingsSay()
+        {
+            int parent = AddGroup(Unique("inherit "), GroupType.Collection);
+            int licence;
+            using (var db = new StoragePlatformEntities())
+            {
+                var nr = new Random().Next(100000, 900000);
+                var plugin = db.Plugin.Add(new Features { Description = "test licence", ShortName = Unique("lic"), LicenceNr = nr, IsPlugin = true });
+                var feature = db.Plugin.Add(new Features { Description = "test feature", ShortName = Unique("feat"), LicenceNr = nr + 1, IsFeature = true });
+                // A collection's groups take their accounts' storage from its pool.
+                var pool = db.StoragePool.Add(new StoragePools { Name = Unique("pool ") });
+                db.SaveChanges();
+                db.BackupGroup.Single(g => g.Id == parent).StoragePoolId = pool.Id;
+                licence = plugin.Id;
+                db.BackupGroupPlugin.Add(new BackupGroupPlugins { BackupGroupId = parent, PluginId = plugin.Id, Allocated = 5 });
+                db.BackupGroupPlugin.Add(new BackupGroupPlugins { BackupGroupId = parent, PluginId = feature.Id, Allocated = 1 });
+                db.SaveChanges();
+            }
+
+            var settings = ASGlobals.Settings;
+            var (licences, features) = (settings.NewGroupInheritLicences, settings.NewGroupInheritFeatures);
+            try
+            {
+                settings.NewGroupInheritLicences = true;
+                settings.NewGroupInheritFeatures = false;
+                var id = (int)Get(Send(HttpStatusCode.Created, HttpMethod.Post, "api/Groups", new { Name = Unique("heir "), ParentId = parent, GroupType = GroupType.Group }), "Id");
+                var held = Assert.Single((JArray)Send(HttpStatusCode.OK, HttpMethod.Get, "api/backup/Groups/" + id + "/licences"));
+                Assert.Equal((licence.ToString(), 5), ((string)Get(held, "Id"), (int)Get(held, "Allocated")));
+            }
+            finally
+            {
+                (settings.NewGroupInheritLicences, settings.NewGroupInheritFeatures) = (licences, features);
+            }
+        }
+
+        [Fact]
+        public void APatchRenamesAGroup()
+        {
+            string name = Unique("rename ");
+            int id = AddGroup(name, GroupType.Group);
+            Send(HttpStatusCode.NoContent, HttpMethod.Patch, "api/Groups?groupId=" + id, new { Name = name + " renamed" });
+            Assert.Equal(name + " renamed", ReadGroup(id).Name);
+        }
+
+        [Fact]
+        public void APatchMovesAGroupIntoAnotherCollection()
+        {
+            int from = AddGroup(Unique("from "), GroupType.Collection);
+            int to = AddGroup(Unique("to "), GroupType.Collection);
+            int id = AddGroup(Unique("moving "), GroupType.Group, from);
+            Send(HttpStatusCode.NoContent, HttpMethod.Patch, "api/Groups?groupId=" + id, new { ParentId = to });
+            Assert.Equal(to, ReadGroup(id).ParentId);
+        }
+
+        [Fact]
+        public void AnODataFilterFindsTheNamesThatStartEndOrContainAValueWithItsWildcardsAsText()
+        {
+            // The value's _ and % are characters of the name, not LIKE's wildcards: the X of the second name is no _.
+            string prefix = Unique("like");
+            string mark = prefix.Substring(4);
+            string wanted = prefix + "_a%b";
+            AddGroup(wanted, GroupType.Group);
+            AddGroup(prefix + "Xa%b", GroupType.Group);
+
+            string[] Names(string filter) => ((JArray)Send(HttpStatusCode.OK, HttpMethod.Get, "api/odata/Groups?$select=Name&$filter=" + Uri.EscapeDataString(filter))["value"]).Select(g => (string)Get(g, "Name")).ToArray();
+            Assert.Equal(new[] { wanted }, Names("startswith(Name,'" + prefix + "_')"));
+            Assert.Equal(new[] { wanted }, Names("endswith(Name,'" + mark + "_a%b')"));
+            Assert.Equal(new[] { wanted }, Names("contains(Name,'" + mark.Substring(2) + "_a%')"));
         }
 
         [Fact]

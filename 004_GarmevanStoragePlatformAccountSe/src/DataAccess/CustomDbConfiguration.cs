@@ -21,6 +21,7 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
             SetProviderServices(DBManager.MySqlProviderName, new MySqlProviderServices());
             SetProviderFactory(DBManager.MySqlProviderName, MySqlClientFactory.Instance);
             AddInterceptor(new TableFunctionInterceptor());
+            AddInterceptor(new MySqlCommandInterceptor());
         }
     }
 }

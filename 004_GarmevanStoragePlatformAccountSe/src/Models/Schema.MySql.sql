@@ -944,6 +944,73 @@ BEGIN
   WHERE a.Deleted = 0 AND a.OverLimit > 0
     AND (p_Id <= 0 OR a.BackupGroupId IN (SELECT t.Id FROM BackupGroupTree t WHERE t.RootId = p_Id));
 END$$
+
+-- The procedures that the REST API's given SQL calls (GroupsController; its "EXEC name args" runs as CALL, see
+-- MySqlCommandInterceptor). Rename and move check and change the group as GroupManager.RenameGroup and MoveGroup do;
+-- the caller writes the audit rows. A refused change signals its message, which the caller answers with.
+CREATE OR REPLACE PROCEDURE `RenameBackupGroup`(IN p_GroupId INT, IN p_NewGroupName LONGTEXT)
+BEGIN
+  DECLARE v_Error TEXT DEFAULT NULL;
+  DECLARE v_Count INT;
+  DECLARE v_ParentId INT;
+  SELECT COUNT(*), MAX(ParentId) INTO v_Count, v_ParentId FROM BackupGroup WHERE Id = p_GroupId AND Deleted = 0;
+  IF p_NewGroupName IS NULL OR p_NewGroupName REGEXP '^[[:space:]]*$' THEN
+    SET v_Error = 'The group name may not be empty';
+  ELSEIF p_NewGroupName REGEXP '^[[:space:]]|[[:space:]]$' THEN
+    SET v_Error = 'The group name may not begin or end with spaces';
+  ELSEIF CHAR_LENGTH(p_NewGroupName) > 128 THEN
+    SET v_Error = 'The group name may not be longer than 128 characters';
+  ELSEIF p_NewGroupName REGEXP '[\\\\/:*?"<>|]' THEN
+    SET v_Error = CONCAT('The group name contains an invalid character, the following character is not allowed: ',
+                         REGEXP_SUBSTR(p_NewGroupName, '[\\\\/:*?"<>|]'));
+  ELSEIF v_Count = 0 THEN
+    SET v_Error = CONCAT('The group ', p_GroupId, ' does not exist');
+  ELSEIF EXISTS (SELECT 1 FROM BackupGroup WHERE Id <> p_GroupId AND ParentId <=> v_ParentId AND Name = p_NewGroupName AND Deleted = 0) THEN
+    SET v_Error = CONCAT('A group with the name ', p_NewGroupName, ' already exists');
+  END IF;
+  IF v_Error IS NOT NULL THEN
+    SET v_Error = LEFT(v_Error, 128);
+    SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = v_Error;
+  END IF;
+  UPDATE BackupGroup SET Name = p_NewGroupName, ModifiedOn = UTC_TIMESTAMP() WHERE Id = p_GroupId;
+END$$
+
+-- Into the root group or a collection, not into itself or a group below it, nor beside a group of its name.
+CREATE OR REPLACE PROCEDURE `MoveBackupGroup`(IN p_GroupId INT, IN p_TargetGroupId INT)
+BEGIN
+  DECLARE v_Error TEXT DEFAULT NULL;
+  DECLARE v_Count INT;
+  DECLARE v_Name LONGTEXT;
+  SELECT COUNT(*), MAX(Name) INTO v_Count, v_Name FROM BackupGroup WHERE Id = p_GroupId AND Deleted = 0;
+  IF v_Count = 0 THEN
+    SET v_Error = CONCAT('The group ', p_GroupId, ' does not exist');
+  ELSEIF p_TargetGroupId <> (SELECT MIN(Id) FROM BackupGroup WHERE ParentId IS NULL AND Deleted = 0)
+     AND NOT EXISTS (SELECT 1 FROM BackupGroup WHERE Id = p_TargetGroupId AND GroupType = 1 AND Deleted = 0) THEN
+    SET v_Error = CONCAT('The group ', p_TargetGroupId, ' is not a collection');
+  ELSEIF EXISTS (SELECT 1 FROM BackupGroupTree WHERE RootId = p_GroupId AND Id = p_TargetGroupId) THEN
+    SET v_Error = 'A group cannot be moved into itself or a group below it';
+  ELSEIF EXISTS (SELECT 1 FROM BackupGroup WHERE Id <> p_GroupId AND ParentId = p_TargetGroupId AND Name = v_Name AND Deleted = 0) THEN
+    SET v_Error = CONCAT('A group with the name ', v_Name, ' already exists');
+  END IF;
+  IF v_Error IS NOT NULL THEN
+    SET v_Error = LEFT(v_Error, 128);
+    SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = v_Error;
+  END IF;
+  UPDATE BackupGroup SET ParentId = p_TargetGroupId, ModifiedOn = UTC_TIMESTAMP() WHERE Id = p_GroupId;
+END$$
+
+-- A new group gets its parent's allocations: of the licences (Plugin.IsPlugin) when p_Licences is set
+-- (ASSettings.NewGroupInheritLicences), of the features (Plugin.IsFeature) when p_Features is
+-- (NewGroupInheritFeatures).
+CREATE OR REPLACE PROCEDURE `InheritGroupLicences`(IN p_GroupId INT, IN p_Licences TINYINT(1), IN p_Features TINYINT(1))
+BEGIN
+  INSERT INTO BackupGroupPlugin (BackupGroupId, PluginId, Allocated)
+  SELECT g.Id, gp.PluginId, gp.Allocated
+  FROM BackupGroup g
+  JOIN BackupGroupPlugin gp ON gp.BackupGroupId = g.ParentId
+  JOIN Plugin f ON f.Id = gp.PluginId
+  WHERE g.Id = p_GroupId AND ((p_Licences <> 0 AND f.IsPlugin <> 0) OR (p_Features <> 0 AND f.IsFeature <> 0));
+END$$
 DELIMITER ;
 
 -- The root group (GroupType 0, ASGlobals.ROOT_GROUP_NAME) that every collection and group is below; a first start
