@@ -1,5 +1,6 @@
 using System.Data.Entity;
 using System.Data.Entity.Core.EntityClient;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Core.Objects;
 using System.Linq;
 using System.Threading;
@@ -23,7 +24,12 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
         public MySqlObjectContext(string nameOrConnectionString)
             : base(new EntityConnection(nameOrConnectionString), true)
         {
-            // The options that DbContext gives the object contexts it makes itself.
+            // What DbContext gives the object contexts it makes itself: the model's container and these options.
+            var containers = MetadataWorkspace.GetItems<EntityContainer>(DataSpace.CSpace);
+            if (containers.Count == 1)
+            {
+                DefaultContainerName = containers[0].Name;
+            }
             ContextOptions.LazyLoadingEnabled = true;
             ContextOptions.UseConsistentNullReferenceBehavior = true;
             ContextOptions.UseCSharpNullComparisonBehavior = true;
