@@ -11,32 +11,39 @@ using NLog;
 namespace Garmevan.StoragePlatform.AccountServer
 {
     /// <summary>
-    /// The account server's timed work: picking up queued and rescheduled tasks, and the hourly clean-up of
-    /// completed tasks and logs.
+    /// The account server's timed work: picking up queued and rescheduled tasks, reading the storage servers' event
+    /// channels, and the hourly clean-up of completed tasks and logs.
     /// </summary>
     public class ASHouseKeeper : SPHouseKeeper, IASHouseKeeper
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
         private readonly IASTaskManager taskManager;
+        private readonly IEventMonitor eventMonitor;
 
         /// <summary>Creates the housekeeper.</summary>
-        public ASHouseKeeper(ISPTelemetryHelper telemetryHelper, IASTaskManager taskManager)
+        public ASHouseKeeper(ISPTelemetryHelper telemetryHelper, IASTaskManager taskManager, IEventMonitor eventMonitor)
             : base(telemetryHelper)
         {
             this.taskManager = taskManager;
+            this.eventMonitor = eventMonitor;
         }
 
         /// <inheritdoc />
         protected override ILogger Logger => logger;
 
-        /// <summary>Tasks that wait in the queue (scheduled later or retried) are looked at again.</summary>
+        /// <summary>
+        /// Tasks that wait in the queue (scheduled later or retried) are looked at again, and the event channels of the
+        /// storage servers that are not read (new, or closed since) are opened.
+        /// </summary>
         public override void OnShortTimer()
         {
             if (Directory.Exists(ASGlobals.Settings.TaskQueuePath) && Directory.EnumerateFiles(ASGlobals.Settings.TaskQueuePath).Any())
             {
                 SPTaskManager.NewTasksQueued = true;
             }
+
+            eventMonitor.OpenEventChannels();
         }
 
         /// <inheritdoc />

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
@@ -43,9 +44,7 @@ namespace Garmevan.StoragePlatform.AccountServer
         public void RestoreDbFromStorageServer()
         {
             var storageServer = (int)PresetServerType.StorageServer;
-            var server = db.BackupServer.FirstOrDefault(s => !s.Deleted && s.AcceptDB && s.ServerTypeId == storageServer)
-                         ?? throw new InvalidOperationException("No StorageServer keeps the AccountServer's backup (AcceptDB)");
-            RestoreFrom(server.IP, server.Port);
+            RestoreFromFirst(db.BackupServer.Where(s => !s.Deleted && s.ServerTypeId == storageServer).ToList().Select(s => new Uri("https://" + s.IP + ":" + s.Port)));
         }
 
         /// <inheritdoc />
@@ -53,6 +52,12 @@ namespace Garmevan.StoragePlatform.AccountServer
         {
             dbManager.EnsureDatabasesExist();
             dbManager.SetEntitiesConnectionString();
+            RestoreFromFirst(locations);
+        }
+
+        /// <summary>Restores from the first of the storage servers at <paramref name="locations"/> that gives the backup.</summary>
+        private void RestoreFromFirst(IEnumerable<Uri> locations)
+        {
             Exception last = null;
             foreach (var location in locations)
             {

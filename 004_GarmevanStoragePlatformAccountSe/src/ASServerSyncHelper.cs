@@ -63,7 +63,7 @@ namespace Garmevan.StoragePlatform.AccountServer
 
                 var files = new[] { databaseBackup, Path.Combine(backupFolder, "Backup.zip") }.Where(File.Exists).ToList();
                 var storageServer = (int)PresetServerType.StorageServer;
-                foreach (var server in db.BackupServer.Where(s => !s.Deleted && s.AcceptDB && s.ServerTypeId == storageServer).ToList())
+                foreach (var server in db.BackupServer.Where(s => !s.Deleted && s.OnLine != false && s.ServerTypeId == storageServer).ToList())
                 {
                     try
                     {

@@ -16,8 +16,10 @@ using Garmevan.StoragePlatform.AccountServer;
 using Garmevan.StoragePlatform.AccountServer.DataAccess.Enums;
 using Garmevan.StoragePlatform.AccountServer.Enums;
 using Garmevan.StoragePlatform.Common;
+using Garmevan.StoragePlatform.Common.DataTransferObjects.DataErasure;
 using Garmevan.StoragePlatform.Common.Enums;
 
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using Xunit;
@@ -420,6 +422,69 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
             var read = Send(Request(HttpMethod.Get, location.TrimStart('/') + "/results", null, ("User-Agent", BackupClientAgent), ("Session", session)));
             Assert.True(read.Status == HttpStatusCode.OK, read.Status + " " + read.Text);
             Assert.IsType<JArray>(JToken.Parse(read.Text));
+        }
+
+        [Fact]
+        public void AnErasureOnTheStorageServerAnswersItsResultForTheAccount()
+        {
+            var (_, account) = CreateAccountOnTheStorageServer();
+            var accountGuid = (string)account["AccountGuid"];
+            var session = (string)JToken.Parse(Send(Request(HttpMethod.Post, "api/sessions?type=rolling", null, ("Accept", "application/json"))).Text)["Session"];
+            Assert.Equal(HttpStatusCode.OK, Send(Request(HttpMethod.Put, "api/sessions/keys", new JObject { [accountGuid] = "key" }.ToString(), ("Session", session))).Status);
+            var location = Send(Request(HttpMethod.Post, "api/data/erasures", "{\"reason\":\"results\",\"notes\":\"notes\"}", ("User-Agent", BackupClientAgent))).Response.Headers.Location.OriginalString.TrimStart('/');
+
+            // One file of a backup the account does not have: the storage server's task reports that backup with an error.
+            var backupDate = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+            var files = new dtoFileErasure { AccountId = accountGuid, Backups = new[] { new dtoBackup { BackupDate = backupDate, Mounts = new[] { new dtoMount { MountId = Guid.NewGuid(), ItemRanges = "1" } } } } };
+            var added = Send(Request(HttpMethod.Post, location + "/files", JsonConvert.SerializeObject(files), ("User-Agent", BackupClientAgent), ("Session", session)));
+            Assert.True(added.Status == HttpStatusCode.OK, added.Status + " " + added.Text);
+            var approved = Send(Request(HttpMethod.Patch, location, "{\"status\":\"Approved\"}", ("User-Agent", BackupClientAgent), ("Session", session)));
+            Assert.True(approved.Status == HttpStatusCode.NoContent, approved.Status + " " + approved.Text);
+
+            JToken servers = null;
+            for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(3) && !(servers?.HasValues ?? false); Thread.Sleep(1000))
+            {
+                var read = Send(Request(HttpMethod.Get, location + "/results", null, ("User-Agent", BackupClientAgent), ("Session", session)));
+                Assert.True(read.Status == HttpStatusCode.OK, read.Status + " " + read.Text);
+                var result = Assert.Single(JArray.Parse(read.Text));
+                Assert.Equal(accountGuid, (string)result["accountId"]);
+                servers = result["servers"];
+            }
+
+            var server = Assert.Single(servers);
+            var serverGuid = (string)Get(Send(HttpStatusCode.OK, HttpMethod.Get, "api/storage/Servers/" + Registered()), "ServerGuid");
+            Assert.Equal(serverGuid, (string)server["serverId"]);
+            Assert.Equal(backupDate, (DateTime)Assert.Single(server["backups"])["backupDate"]);
+        }
+
+        [Fact]
+        public void TheDatabaseIsBackedUpToTheStorageServerAndAChangedRowComesBackFromIt()
+        {
+            Registered();
+            var name = "backed up pool " + Guid.NewGuid().ToString("N");
+            var id = (int)Get(Send(HttpStatusCode.Created, HttpMethod.Post, "api/storage/Pools", new { Name = name }), "Id");
+            var console = Console();
+            Assert.Equal("OK", console.BackupDatabase());
+
+            // The backup runs in the background: the restore answers once the storage server keeps it.
+            var clock = Stopwatch.StartNew();
+            while (true)
+            {
+                try
+                {
+                    Assert.Equal("OK", console.RestoreDatabase());
+                    break;
+                }
+                catch (XmlRpcFaultException) when (clock.Elapsed < TimeSpan.FromSeconds(60))
+                {
+                    Thread.Sleep(500);
+                }
+            }
+
+            Send(HttpStatusCode.NoContent, HttpMethod.Put, "api/storage/Pools/" + id, new { Id = id, Name = name + " changed" });
+            Assert.Equal(name + " changed", (string)Get(Send(HttpStatusCode.OK, HttpMethod.Get, "api/storage/Pools/" + id), "Name"));
+            Assert.Equal("OK", console.RestoreDatabase());
+            Assert.Equal(name, (string)Get(Send(HttpStatusCode.OK, HttpMethod.Get, "api/storage/Pools/" + id), "Name"));
         }
 
         [Fact]

@@ -143,7 +143,8 @@ namespace Garmevan.StoragePlatform.Common.Web
             {
                 value = AsDataContractCollection(value);
                 var body = new MemoryStream();
-                new DataContractSerializer(value.GetType()).WriteObject(body, value);
+                // An event goes as the BaseEventArgs its reader takes (StorageServerServiceProxy.GetEvent), naming its own type.
+                new DataContractSerializer(value is Events.BaseEventArgs ? typeof(Events.BaseEventArgs) : value.GetType()).WriteObject(body, value);
                 body.Position = 0;
                 OutputStream = body;
                 ContentType = "text/xml; charset=utf-8";

@@ -9,7 +9,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
         /// <summary>Restores from the zip stream that another account server sends.</summary>
         void RestoreDbFromAccountServer(Stream zipStreamWithDb);
 
-        /// <summary>Restores from the backup kept on a storage server.</summary>
+        /// <summary>Restores from the backup kept on the first registered storage server that holds it.</summary>
         void RestoreDbFromStorageServer();
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 
         /// <summary>
         /// Backs up the server's files (settings, and the installation folder when asked) and its database, and sends
-        /// them to the storage servers that keep the account server's backup (BackupServer.AcceptDB). Errors are logged,
+        /// them to the live storage servers (not deleted, not seen offline). Errors are logged,
         /// or thrown when throwErrors.
         /// </summary>
         void BackupServerFiles(bool includeInstallationFolder, bool throwErrors);

@@ -1,7 +1,17 @@
+using System;
+using System.Collections.Generic;
+
+using Garmevan.StoragePlatform.Common.Events;
+
 namespace Garmevan.StoragePlatform.AccountServer.Interfaces
 {
-    /// <summary>Watches the account server's event queue. Registered with the account server's services; no caller uses a member of it.</summary>
+    /// <summary>Reads the event channels of the storage servers and keeps the data erasure results they send.</summary>
     public interface IEventMonitor
     {
+        /// <summary>Starts reading the event channel of each registered storage server whose channel is not read yet.</summary>
+        void OpenEventChannels();
+
+        /// <summary>The data erasure results received for the request, as the storage servers sent them (encrypted).</summary>
+        IEnumerable<DataErasureEventArgs> GetDataErasureEvents(Guid erasureGuid);
     }
 }

@@ -5,26 +5,32 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Data
     using Garmevan.StoragePlatform.AccountServer.Interfaces;
     using Garmevan.StoragePlatform.Common;
     using Garmevan.StoragePlatform.Common.DataTransferObjects.DataErasure;
+    using Garmevan.StoragePlatform.Common.Events;
     using Garmevan.StoragePlatform.Common.Interface;
+    using Renvinex.Utilities.Compression;
     using Renvinex.Utilities.Exceptions;
     using Renvinex.Utilities.Strings;
     using System;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
 
     public class ASDataErasureApiService : IASDataErasureApiService
     {
         private readonly NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger(typeof(IASDataErasureApiService));
 
-        public ASDataErasureApiService(IDataErasureDataAccess dataAccess, IDataErasureHelp helper, IASDataKeyManager asDataKeyManager = null, IAccessManager accessManager = null)
+        public ASDataErasureApiService(IDataErasureDataAccess dataAccess, IDataErasureHelp helper, IASDataKeyManager asDataKeyManager = null, IAccessManager accessManager = null, IEventMonitor eventMonitor = null)
         {
             this.DataAccess = dataAccess;
             this.Helper = helper;
             this.ASDataKeyManager = asDataKeyManager;
             this.AccessManager = accessManager;
+            this.EventMonitor = eventMonitor;
         }
 
         private IASDataKeyManager ASDataKeyManager { get; }
+
+        private IEventMonitor EventMonitor { get; }
 
         private IAccessManager AccessManager { get; }
 
@@ -272,15 +278,48 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Data
         }
 
         /// <summary>
-        /// The accounts of the request among the given ones, each with the results of its servers. The servers send
-        /// their results as DataErasureEventArgs; this server records none of them, so the list of servers is empty.
+        /// The accounts of the request among the given ones, each with the results of its servers: the
+        /// DataErasureEventArgs the servers sent (EventMonitor keeps them), opened with the account's data key.
         /// </summary>
         public IEnumerable<dtoErasureAccountResults> GetDataErasureResults(Guid erasureGuid, IEnumerable<string> accountGuids)
         {
+            var received = this.EventMonitor.GetDataErasureEvents(erasureGuid).ToList();
             return this.DataAccess.GetAccountGuidsForErasure(erasureGuid)
                 .Intersect(accountGuids ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase)
-                .Select(guid => new dtoErasureAccountResults(guid, Enumerable.Empty<dtoErasureResult>()) { AccountName = this.DataAccess.GetBackupAccount(guid).AccountName })
+                .Select(guid => new dtoErasureAccountResults(guid, this.ReadErasureResults(guid, received)) { AccountName = this.DataAccess.GetBackupAccount(guid).AccountName })
                 .ToList();
+        }
+
+        /// <summary>
+        /// The received results that the account's data key opens (each is compressed and encrypted under the data key
+        /// of its account) and that are the account's.
+        /// </summary>
+        private IEnumerable<dtoErasureResult> ReadErasureResults(string accountGuid, IEnumerable<DataErasureEventArgs> received)
+        {
+            byte[] dataKey = this.GetDataKey(accountGuid);
+            var results = new List<dtoErasureResult>();
+            foreach (var erasureEvent in received.Where(e => e.Result != null))
+            {
+                try
+                {
+                    using (var stream = new MemoryStream(erasureEvent.Result).Decompress(false, dataKey))
+                    using (var reader = new StreamReader(stream))
+                    {
+                        var result = Newtonsoft.Json.JsonConvert.DeserializeObject<dtoErasureResult>(reader.ReadToEnd());
+                        if (accountGuid.SameText(result.AccountId))
+                        {
+                            results.Add(result);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // The result of another account of the request: this data key does not open it.
+                    this._logger.Debug($"Result {erasureEvent.FileName} is not one of Account {accountGuid}: {ex.Message}");
+                }
+            }
+
+            return results;
         }
 
         /// <summary>
