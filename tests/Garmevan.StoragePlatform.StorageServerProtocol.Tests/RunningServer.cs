@@ -77,9 +77,12 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
         }
 
         /// <summary>Runs the executable with these arguments and this server's folders; returns its exit code and output.</summary>
-        public (int ExitCode, string Output) Run(params string[] args)
+        public (int ExitCode, string Output) Run(params string[] args) => RunIn(Root, args);
+
+        /// <summary>Runs the executable in its own process with the settings and logs folders under root; returns its exit code and output.</summary>
+        public static (int ExitCode, string Output) RunIn(string root, params string[] args)
         {
-            using (var tool = Process.Start(StartInfo(args)))
+            using (var tool = Process.Start(StartInfo(root, args)))
             {
                 string output = tool.StandardOutput.ReadToEnd() + tool.StandardError.ReadToEnd();
                 Assert.True(tool.WaitForExit(120000), "StorageServer " + string.Join(" ", args) + " did not end");
@@ -89,7 +92,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
 
         public void Start()
         {
-            process = Process.Start(StartInfo(new string[0]));
+            process = Process.Start(StartInfo(Root, new string[0]));
             process.OutputDataReceived += (s, e) => { };
             process.ErrorDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
@@ -149,20 +152,20 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
             }
         }
 
-        private ProcessStartInfo StartInfo(string[] args)
+        private static ProcessStartInfo StartInfo(string root, string[] args)
         {
             var info = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
-                WorkingDirectory = Root,
+                WorkingDirectory = root,
             };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "StorageServer.dll"));
             foreach (string arg in args)
                 info.ArgumentList.Add(arg);
-            info.Environment["SettingsFolder"] = SettingsFolder;
-            info.Environment["LogsFolder"] = LogsFolder;
+            info.Environment["SettingsFolder"] = Path.Combine(root, "settings");
+            info.Environment["LogsFolder"] = Path.Combine(root, "logs");
             return info;
         }
 

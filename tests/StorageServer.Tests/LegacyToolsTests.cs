@@ -5,8 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Garmevan.StoragePlatform.Indexing;
-using NLog;
-using NLog.Targets;
 using Renvinex.StoragePlatform.Indexing;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Compression;
@@ -109,28 +107,28 @@ namespace StorageServer.Tests
         {
             var files = new Dictionary<string, byte[]> { { "a.txt", Encoding.UTF8.GetBytes("first file") }, { "b.bin", new byte[5000] } };
             string snapshot = WriteSnapshot(files);
-            var log = new MemoryTarget { Layout = "${level}|${message}" };
-            NLog.Config.SimpleConfigurator.ConfigureForTargetLogging(log, LogLevel.Info);
-            try
+            // The tool logs to the executable's own log; each run reads the log it wrote.
+            string[] RunAndReadLog(int exitCode)
             {
-                Assert.Equal(0, Run("-VerifySnapshot", "-AccountDir=" + snapshot, "-Key=" + UserKey).ExitCode);
-                Assert.Contains("Info|Summary: 2 new + 0 patches + 1 folder + 0 links = 3 total", log.Logs);
-                Assert.Contains("Info|Result: All 1 snapshot(s) verified successfully", log.Logs);
+                if (Directory.Exists(ToolFixture.LogsFolder))
+                    foreach (string file in Directory.GetFiles(ToolFixture.LogsFolder))
+                        File.Delete(file);
+                Assert.Equal(exitCode, Run("-VerifySnapshot", "-AccountDir=" + snapshot, "-Key=" + UserKey).ExitCode);
+                return Directory.GetFiles(ToolFixture.LogsFolder, "StorageServerLog-*.log").SelectMany(File.ReadAllLines).Select(line => line.TrimEnd()).ToArray();
+            }
 
-                // A changed file fails its CRC, and the run says so in its exit code.
-                string blobB = Path.Combine(snapshot, "20240301101146", Storage.GetLegacyBucketFileName(PathHash("b.bin"), true));
-                byte[] other = Stored(Encoding.UTF8.GetBytes("another content"));
-                using (var stream = Storage.CreateFile(blobB).EncryptWithBlowfishCBC(Encoding.UTF8.GetBytes(UserKey)))
-                    stream.Write(other, 0, other.Length);
-                log.Logs.Clear();
-                Assert.Equal(1, Run("-VerifySnapshot", "-AccountDir=" + snapshot, "-Key=" + UserKey).ExitCode);
-                Assert.Contains(log.Logs, line => line.StartsWith("Warn|1 file (") && line.EndsWith(") failed verification"));
-                Assert.Contains("Error|Result: 1 of 1 snapshot(s) failed verification!", log.Logs);
-            }
-            finally
-            {
-                LogManager.Configuration = null;
-            }
+            string[] log = RunAndReadLog(0);
+            Assert.Contains(log, line => line.Contains(" INFO ") && line.EndsWith(" Summary: 2 new + 0 patches + 1 folder + 0 links = 3 total"));
+            Assert.Contains(log, line => line.Contains(" INFO ") && line.EndsWith(" Result: All 1 snapshot(s) verified successfully"));
+
+            // A changed file fails its CRC, and the run says so in its exit code.
+            string blobB = Path.Combine(snapshot, "20240301101146", Storage.GetLegacyBucketFileName(PathHash("b.bin"), true));
+            byte[] other = Stored(Encoding.UTF8.GetBytes("another content"));
+            using (var stream = Storage.CreateFile(blobB).EncryptWithBlowfishCBC(Encoding.UTF8.GetBytes(UserKey)))
+                stream.Write(other, 0, other.Length);
+            log = RunAndReadLog(1);
+            Assert.Contains(log, line => line.Contains(" WARN ") && line.Contains(" 1 file (") && line.EndsWith(") failed verification"));
+            Assert.Contains(log, line => line.Contains(" ERROR ") && line.EndsWith(" Result: 1 of 1 snapshot(s) failed verification!"));
         }
 
         [Fact]
@@ -198,7 +196,8 @@ namespace StorageServer.Tests
         public void ImportedLegacyDataRestoresAndConvertsToGen3()
         {
             byte[] large = Large();
-            var (accountDir, account, key) = ImportedAccount(new Dictionary<string, byte[]> { { "b.bin", large } });
+            var files = new Dictionary<string, byte[]> { { "a.txt", Encoding.UTF8.GetBytes("first file") }, { "b.bin", large } };
+            var (accountDir, account, key) = ImportedAccount(files);
 
             string restored = Path.Combine(ToolFixture.NewFolder("restore"), "b.bin");
             Assert.Equal(0, Run("-RestoreTo", account, key, "-Hash=" + Convert.ToHexString(MD5.HashData(large)), "-Size=" + large.Length, "-Output=" + restored).ExitCode);
@@ -212,6 +211,12 @@ namespace StorageServer.Tests
             Assert.Equal(0, exitCode);
             Assert.Contains("client path = C:/b.bin", info);
             Assert.Empty(Directory.GetFiles(Path.Combine(accountDir, "Backups")));
+
+            // Every file of the converted account restores as it was, the small one too.
+            string export = ToolFixture.NewFolder("export");
+            Assert.Equal(0, Run("-GetFileInfo", account, key, "-ClientFile=C:", "-ExportChain=" + export, "-ExportDate=all").ExitCode);
+            foreach (var file in files)
+                Assert.Equal(file.Value, File.ReadAllBytes(Path.Combine(export, "20240301101146", "C_", file.Key)));
         }
 
         [Fact]

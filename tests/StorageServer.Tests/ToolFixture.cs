@@ -10,6 +10,7 @@ using Garmevan.StoragePlatform.Common.BackupClient;
 using Garmevan.StoragePlatform.Common.Enums;
 using Garmevan.StoragePlatform.StorageServer;
 using Garmevan.StoragePlatform.StorageServer.Interface;
+using Garmevan.StoragePlatform.StorageServerProtocol.Tests;
 using Renvinex.Utilities.Settings;
 using Xunit;
 
@@ -18,9 +19,9 @@ using Xunit;
 namespace StorageServer.Tests
 {
     /// <summary>
-    /// One storage server's settings and volumes in a temporary folder, loaded as the server loads
-    /// them; accounts are made by the server's account manager and the tools run through the
-    /// executable's own dispatcher with the arguments as Main hands them.
+    /// One storage server's settings and volumes in a temporary folder, configured by the executable's
+    /// -Configure switch and loaded as the server loads them; accounts are made by the server's account
+    /// manager and each tool runs in the executable's own process, as a user runs it.
     /// </summary>
     internal static class ToolFixture
     {
@@ -36,13 +37,12 @@ namespace StorageServer.Tests
                     if (root == null)
                     {
                         root = Path.Combine(Path.GetTempPath(), "ss-tools-" + Guid.NewGuid().ToString("N"));
-                        SettingsManager.SettingsFolder = Path.Combine(root, "Settings");
-                        Directory.CreateDirectory(SettingsManager.SettingsFolder);
+                        Directory.CreateDirectory(root);
+                        // Configured as the installer configures the server, with the server's GUID that setup gives it; this process then loads those settings as the server does.
+                        var configure = RunningServer.RunIn(root, "-Configure", "ADMINPASSWORD=admin-pass", "DATAFOLDER=" + Path.Combine(root, "Volume1"), "-settings.ServerGuid=" + Guid.NewGuid());
+                        Assert.True(configure.ExitCode == 0, configure.Output);
+                        SettingsManager.SettingsFolder = Path.Combine(root, "settings");
                         SSSettings settings = SSGlobals.Settings;
-                        settings.AllowProtectedSet = true;
-                        settings.AdminPass = "admin-pass";
-                        settings.ServerGuid = Guid.NewGuid().ToString();
-                        settings.StorageVolumes = new[] { Path.Combine(root, "Volume1") };
                         Directory.CreateDirectory(settings.StorageVolumes[0]);
                         Directory.CreateDirectory(settings.TaskQueuePath);
                         Directory.CreateDirectory(settings.CompletedTaskPath);
@@ -62,23 +62,14 @@ namespace StorageServer.Tests
             return folder;
         }
 
-        /// <summary>Runs StorageServer with the arguments as Main hands them; returns its exit code and what it printed.</summary>
+        /// <summary>Runs the StorageServer executable in its own process on this server's folders; returns its exit code and what it printed.</summary>
         public static (int ExitCode, string Output) Run(params string[] args)
         {
-            _ = Root;
-            TextWriter console = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                int exitCode = SPService.Execute(typeof(Garmevan.StoragePlatform.StorageServerService.StorageServerService), args);
-                return (exitCode, output.ToString());
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            return RunningServer.RunIn(Root, args);
         }
+
+        /// <summary>The folder of the log that the executable writes.</summary>
+        public static string LogsFolder => Path.Combine(Root, "logs");
 
         /// <summary>Creates an account as the account server does: its settings with a FixedKey that wraps a new data key in the user key.</summary>
         public static (string Guid, byte[] DataKey) CreateAccount(string userKey, int generation, IDictionary<string, string> extraSettings = null)

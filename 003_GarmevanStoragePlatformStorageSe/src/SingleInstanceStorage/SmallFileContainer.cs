@@ -464,7 +464,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
                     // Without a header the first segment sits at offset 0; with one, scanning
                     // starts after the 17-byte header.
                     containerStream.SeekExactly(endOfContentPointer == null ? 0 : GetMetaSize());
-                    currentSegmentStream = new SegmentStream(containerStream, SegmentHeaderFormat.Default, startAsClosed: true);
+                    currentSegmentStream = new SegmentStream(containerStream, SegmentHeaderFormat.Default, leaveInnerStreamOpen: true, startAsClosed: true);
 
                     SmallFileSegment prevSegment = null;
 

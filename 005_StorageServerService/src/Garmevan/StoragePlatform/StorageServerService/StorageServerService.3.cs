@@ -65,6 +65,7 @@ public partial class StorageServerService : SPService
         {
             SSGlobals.Settings.MirroringEnabled = false; // No mirroring. Console conversion is only for test dataset. Don't want to flood the replication server with already converted data.
             taskHandle.Write(new Dictionary<string, string>(taskMessage).ToNameValueLines().ToSingleLine().ToUtf8());
+            SSGlobals.DataKeyCache[accountSettings.AccountGuid] = dataKey; // the task takes the account's data key from the cache
             var convertTask = new StorageServer.Tasks.Gen2.ConvertData(taskHandle);
             convertTask.Execute();
             convertTask.Dispose(); // completes the task file and logs the task out of the account

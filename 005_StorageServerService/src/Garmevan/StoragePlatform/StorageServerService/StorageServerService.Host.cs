@@ -114,6 +114,9 @@ namespace Garmevan.StoragePlatform.StorageServerService
             // Several switches can be given in one run; each block below runs independently.
             var paramHandled = base.HandleCustomParameters(context);
 
+            // The tools read the server's settings (Globals.BaseSettings), which SSGlobals loads on its first use.
+            _ = Settings;
+
             string accountDir = context.Parameters["AccountDir"];
             string userKey = context.Parameters["Key"];
             byte[] dataKey = VerifyUserKey(userKey, accountDir);
