@@ -262,9 +262,11 @@ namespace StorageServer.Tests
             Assert.Equal(3u, Storage.FileSystem.GetHardLinkRefCount(mirrored));
             Assert.Equal(File.ReadAllBytes(Path.Combine(client.AccountDir, "Settings.txt")), File.ReadAllBytes(Path.Combine(mirror, "Settings.txt")));
 
+            // Only folders are counted, and a folder left empty by the removal of its empty subfolders goes too.
             Directory.CreateDirectory(Path.Combine(mirror, "Empty", "Empty"));
-            Assert.Matches(@"^\d of \d+ directories deleted", Run("-DelEmptyDir", "-AccountDir=" + mirror));
-            Assert.False(Directory.Exists(Path.Combine(mirror, "Empty", "Empty")));
+            int folders = Directory.GetDirectories(mirror, "*", SearchOption.AllDirectories).Length + 1;
+            Assert.Matches($@"^\d+ of {folders} directories deleted", Run("-DelEmptyDir", "-AccountDir=" + mirror));
+            Assert.False(Directory.Exists(Path.Combine(mirror, "Empty")));
             Assert.True(File.Exists(Path.Combine(mirror, "Settings.txt")));
         }
 

@@ -165,9 +165,12 @@ namespace Garmevan.StoragePlatform.StorageServerService
         int deletedCount = 0;
         int totalCount = 0;
         Stopwatch stopwatch = Stopwatch.StartNew();
-        var fileInformationList = Storage.FileSystem.GetEntries(folder, ReturnDirectories.Directories, SearchOption.AllDirectories);
+        var fileInformationList = Storage.FileSystem.GetEntries(folder, ReturnDirectories.AfterChildren, SearchOption.AllDirectories);
         foreach (var fileInformation in fileInformationList)
         {
+          // The listing names each folder after its contents, files among them; only folders count.
+          if (!fileInformation.IsDirectory)
+            continue;
           string fullPath = fileInformation.FullPath;
           ++totalCount;
           if (CommonFileSystem.DeleteDirectoryIfEmpty(fullPath))
