@@ -352,6 +352,15 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol
 
 			GetProxyTarget(callContext, httpRequest, out bool useSsl, out string hostIp, out int hostPort);
 
+			if (hostIp == "*")
+			{
+				var getResponse = GetStorageServerProxyFunc(httpRequest, httpRequest.QueryStringEncoded);
+				var servers = GetServersHelper().ChildServers().Where(s => s.ServerType == (int)PresetServerType.StorageServer).ToList();
+				callContext.Response.Serialize(GetResponsesFromStorageServers(servers, getResponse), "application/json");
+				callContext.Response.Send();
+				return;
+			}
+
 			var proxyHeader = GetProxyHeader(httpRequest, out string callerGuid);
 
 			ProxyRequest(callContext, httpRequest.InputStream, hostIp, hostPort, useSsl, proxyHeader);
@@ -479,8 +488,8 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol
 					httpRequest.RequestHeaders["Connection"] = "close";
 				}
 
-				// A lone "*" is not an address; it is passed on with port 0 so the base proxy can
-				// fan the request out to several servers.
+				// A lone "*" is not an address; it is passed on with port 0 so that ProxyRequest
+				// fans the request out to every storage server.
 				if (ipPort.Length == 1 && ipPort[0] == '*')
 				{
 					hostIp = ipPort;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 
 using Garmevan.StoragePlatform.AccountServer.Interfaces;
 using Garmevan.StoragePlatform.AccountServer.Models;
@@ -13,6 +14,8 @@ using Garmevan.StoragePlatform.Common.Interface;
 using Microsoft.Extensions.DependencyInjection;
 
 using NLog;
+
+using Renvinex.Utilities.Settings;
 
 namespace Garmevan.StoragePlatform.AccountServer
 {
@@ -55,6 +58,13 @@ namespace Garmevan.StoragePlatform.AccountServer
             {
                 return result;
             }
+
+            if (string.IsNullOrEmpty(ASGlobals.Settings.ServerSecret))
+            {
+                ASGlobals.Settings.ServerSecret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+                SettingsManager.Save(ASGlobals.Settings);
+            }
+            Globals.ServerSecret = ASGlobals.Settings.ServerSecret;
 
             // The databases and their schema are created when they are missing.
             using (var scope = serviceProvider.CreateScope())

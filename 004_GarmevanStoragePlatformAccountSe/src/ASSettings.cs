@@ -141,6 +141,10 @@ namespace Garmevan.StoragePlatform.AccountServer
         [DefaultValue(2000)]
         public int MaximumOtpDelay { get; set; } = 2000;
 
+        /// <summary>Secret that signs and checks the server's own tokens (the groups' signup tokens); made on the first start.</summary>
+        [Encrypted]
+        public string ServerSecret { get; set; }
+
         #endregion
 
         #region Groups, accounts and clients

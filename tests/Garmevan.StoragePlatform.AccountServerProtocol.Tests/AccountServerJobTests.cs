@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -10,6 +12,7 @@ using System.Text;
 using Garmevan.StoragePlatform.AccountServer;
 using Garmevan.StoragePlatform.AccountServer.Models;
 using Garmevan.StoragePlatform.Common;
+using Garmevan.StoragePlatform.Common.Enums;
 
 using Newtonsoft.Json.Linq;
 
@@ -23,7 +26,8 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
 {
     /// <summary>
     /// More jobs of the running server (AccountServerHost): password reset, user roles, the user store, report
-    /// schedules, a group's licences, pools, certificate and accounts, agent module updates and /api/webapps.
+    /// schedules, a group's licences, pools, certificate and accounts, agent module updates, /api/webapps, a collection's
+    /// signup token and the program's log.
     /// </summary>
     [Collection(TestSettings.Collection)]
     public class AccountServerJobTests : IDisposable
@@ -122,6 +126,73 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
 
             Assert.Equal(HttpStatusCode.Unauthorized, SignIn(name, "Old password 1!"));
             Assert.NotEqual(HttpStatusCode.Unauthorized, SignIn(name, "New password 2!"));
+        }
+
+        [Fact]
+        public void AResellersCollectionSignupTokenChecksTheAvailabilityOfANewTenantsName()
+        {
+            string name = Unique("reseller");
+            string collection = Unique("signup collection ");
+            Assert.Equal("OK", new ConsoleClient("https://127.0.0.1:" + server.Port + "/RPC2", "admin", TestSettings.AdminPassword, ConsoleClient.CurrentConsole).AddGroup(collection, "create-key", string.Empty));
+            int id;
+            using (var db = new StoragePlatformEntities())
+            {
+                var tenant = db.Tenants.Add(new Tenants { Name = name, BaseUrl = "https://" + name + ".example" });
+                db.SaveChanges();
+                db.AccessUser.Add(new AccessUsers { Name = name, PasswordHash = Conversion.ToBase64(Conversion.ToMD5Hash("Reseller password 1!")), TenantId = tenant.Id, ResellerId = tenant.Id, Admin = true, UserGuid = Guid.NewGuid(), CreatedOn = DateTime.UtcNow });
+                var group = db.BackupGroup.Single(g => g.Name == collection && !g.Deleted);
+                group.GroupType = (int)AccountServer.DataAccess.Enums.GroupType.Collection;
+                group.MaxUsers = -1;
+                db.SaveChanges();
+                id = group.Id;
+            }
+            var ask = new HttpRequestMessage(HttpMethod.Get, "api/backup/Groups/signup/" + id);
+            ask.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(name + ":Reseller password 1!")));
+            var issued = Answer(ask);
+            Assert.True(issued.Status == HttpStatusCode.OK, issued.Status + " " + issued.Text);
+
+            using (var mailbox = new SmtpSink())
+            {
+                ASGlobals.Settings.SMTPSettings = "Host=127.0.0.1,Port=" + mailbox.Port + ",LoginType=NONE";
+                ASGlobals.Settings.NotifyFromAddress = "accountserver@example.com";
+                var transaction = (string)Get(JToken.Parse(Answer(Json(HttpMethod.Post, "auth/Challenge", new JObject { ["email_address"] = name + "@example.com", ["delivery_type"] = 1, ["tx_purpose"] = 1 })).Text), "tx_id");
+                var passcode = System.Text.RegularExpressions.Regex.Match(mailbox.Next(TimeSpan.FromSeconds(20)) ?? string.Empty, @"passcode is (\w+)\.").Groups[1].Value;
+                Assert.Equal(HttpStatusCode.OK, Answer(Json(HttpMethod.Post, "auth/Validate", new JObject { ["token"] = passcode, ["tx_purpose"] = 1 }, transaction)).Status);
+
+                var available = new HttpRequestMessage(HttpMethod.Get, "api/access/Availability?name=" + Unique("tenant") + "&baseUrl=https://" + Unique("new") + ".example&token=" + issued.Text);
+                available.Headers.Authorization = new AuthenticationHeaderValue("Bearer", transaction);
+                var answer = Answer(available);
+                Assert.Equal((HttpStatusCode.OK, "true"), (answer.Status, answer.Text));
+            }
+        }
+
+        [Fact]
+        public void TheProgramWritesItsLogIntoLogsFolderWhereApiLogsReadsIt()
+        {
+            // The program run as the README runs it, with no admin password: it logs its start and stops.
+            var root = Path.Combine(Path.GetTempPath(), "sp-as-log-" + Guid.NewGuid().ToString("N"));
+            var logs = Path.Combine(root, "logs");
+            var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
+            info.ArgumentList.Add(Path.Combine(StorageServerProcess.RepoRoot, "008_GarmevanStoragePlatformAccountSe", "bin", "Debug", "net10.0", "AccountServer.dll"));
+            info.Environment["SettingsFolder"] = Path.Combine(root, "settings");
+            info.Environment["LogsFolder"] = logs;
+            using (var process = Process.Start(info))
+            {
+                process.StandardOutput.ReadToEnd();
+                Assert.Equal((int)StartupError.NoPasswordError, process.WaitAndExitCode());
+            }
+
+            // The running server reads the same folder, as the README's commands name it.
+            var saved = Environment.GetEnvironmentVariable("LogsFolder");
+            Environment.SetEnvironmentVariable("LogsFolder", logs);
+            try
+            {
+                Assert.Contains("Starting AccountServer", Send(HttpStatusCode.OK, HttpMethod.Get, "api/logs/info/" + DateTime.Now.ToString("yyyy-MM-dd")).ToString());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LogsFolder", saved);
+            }
         }
 
         [Fact]

@@ -82,7 +82,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
 
         public string IpPort => "127.0.0.1:" + Port;
 
-        private static string RepoRoot
+        internal static string RepoRoot
         {
             get
             {
@@ -283,6 +283,20 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
 
             var unknown = Guid.NewGuid().ToString();
             Assert.Equal((HttpStatusCode.NotFound, "The server GUID " + unknown + " does not exist"), Answer(Request(HttpMethod.Get, "sys/accounts/commstest", null, ("Host-SS", unknown))));
+        }
+
+        [Fact]
+        public void ARequestForEveryStorageServerGetsEachOnesAnswerAsJsonAndOneThatCannotGoToAllIsRefused()
+        {
+            Registered();
+
+            var (status, text, _) = Send(Request(HttpMethod.Get, "settings/PublicPort", null, ("Host-SS", "*")));
+            Assert.True(status == HttpStatusCode.OK, status + " " + text);
+            var answer = JObject.Parse(text)[storageServer.IpPort];
+            Assert.Equal(200, (int)answer["StatusCode"]);
+            Assert.Equal(storageServer.Port.ToString(), (string)answer["Response"]);
+
+            Assert.Equal((HttpStatusCode.Forbidden, "This request method cannot be proxied to multiple servers"), Answer(Request(HttpMethod.Delete, "settings", null, ("Host-SS", "*"))));
         }
 
         [Fact]
