@@ -428,12 +428,9 @@ namespace Garmevan.StoragePlatform.Indexing
 
         public static IEnumerable<IndexMetaEntry> GetFilesFromClientIndex(string path, byte[] encryptionKey, string parentFolder)
         {
-            // A bare drive like "C:" becomes "C:\" to match how root parents are reported; other
-            // paths lose trailing separators.
-            if (parentFolder.EndsWith(":"))
-                parentFolder += "\\";
-            else if (!parentFolder.EndsWith(":\\"))
-                parentFolder = parentFolder.TrimEnd(Storage.PathSeparators);
+            // Trailing separators are removed, a drive's too ("C:\" -> "C:"), so that the folder
+            // matches what GetDirectoryNameAnyPlatform returns for the files in it.
+            parentFolder = parentFolder.TrimEnd(Storage.PathSeparators);
 
             return GetEntriesFromClientIndex(path, encryptionKey, true, true, false, false,
                                              delegate (IndexMetaEntry metaEntry)

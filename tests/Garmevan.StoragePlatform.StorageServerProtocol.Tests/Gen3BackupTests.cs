@@ -58,6 +58,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                 var web = new StorageServerXmlRpcClient(server.Port, agent.AccountGuid, agent.UserKey);
                 Assert.Equal(new[] { date }, web.GetDates());
                 Assert.Equal(new[] { "C:" }, web.GetDirs(date));
+                Assert.Equal(files.Keys.OrderBy(k => k), web.GetFiles(date, "C:").Select(f => f.name).OrderBy(n => n));
                 Assert.ThrowsAny<Exception>(() => web.GetBackupDates(agent.AccountGuid));
             }
         }

@@ -34,6 +34,9 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
 
         [XmlRpcMethod("backupclient.getDirs")]
         public string[] GetDirs(DateTime backupDate) => (string[])Invoke("GetDirs", backupDate);
+
+        [XmlRpcMethod("backupclient.getFiles")]
+        public StorageServer.Structs.FileProperties[] GetFiles(DateTime backupDate, string path) => (StorageServer.Structs.FileProperties[])Invoke("GetFiles", backupDate, path);
     }
 
     public class XmlRpcTests
