@@ -115,8 +115,13 @@ namespace Garmevan.StoragePlatform.StorageServer
 
         public bool MirrorTaskBusy(string accountGuid) => busyAccounts.ContainsKey(accountGuid);
 
-        public Guid QueueImportIndexFiles(string accountGuid) =>
-            taskManager.QueueTask(StorageServerTasks.CopyReceive, accountGuid);
+        /// <summary>Queues the import of received index files; the account stays busy until that task completes.</summary>
+        public Guid QueueImportIndexFiles(string accountGuid)
+        {
+            Guid taskId = taskManager.QueueTask(StorageServerTasks.CopyReceive, accountGuid);
+            MirrorTaskStarted(accountGuid, taskId);
+            return taskId;
+        }
 
         public void MirrorTaskStarted(string accountGuid, Guid taskId) => busyAccounts[accountGuid] = taskId;
 

@@ -49,16 +49,22 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
         private static JArray Tasks(HttpClient client, bool includeCompleted) =>
             JArray.Parse(client.GetAsync("/api/task/Queue?includeCompleted=" + includeCompleted).Result.Content.ReadAsStringAsync().Result);
 
-        /// <summary>Starts a mirror, waits until the server has completed that many mirror tasks and the mirror server has no task left.</summary>
-        private static void Mirror(RunningServer server, RunningServer mirror, int completedRuns)
+        private static int CompletedMirrors(HttpClient client) =>
+            Tasks(client, true).Count(t => (int)t["taskType"] == (int)Common.Enums.StorageServerTasks.Mirror && (int)t["status"] == (int)Common.Enums.TaskStatus.Completed);
+
+        /// <summary>
+        /// Starts a mirror, waits until the server has completed one more mirror task than before (the scheduled mirror of
+        /// the server's first minute counts too) and the mirror server has no task left.
+        /// </summary>
+        private static void Mirror(RunningServer server, RunningServer mirror)
         {
             DateTime deadline = DateTime.UtcNow.AddMinutes(3);
-            Assert.Equal("OK", new MirrorClient(server.Port).StartMirror());
             using (var client = server.Client())
             using (var mirrorClient = mirror.Client())
             {
-                while (Tasks(client, true).Count(t => (int)t["taskType"] == (int)Common.Enums.StorageServerTasks.Mirror && (int)t["status"] == (int)Common.Enums.TaskStatus.Completed) < completedRuns &&
-                       DateTime.UtcNow < deadline)
+                int completedRuns = CompletedMirrors(client) + 1;
+                Assert.Equal("OK", new MirrorClient(server.Port).StartMirror());
+                while (CompletedMirrors(client) < completedRuns && DateTime.UtcNow < deadline)
                     Thread.Sleep(500);
                 while (Tasks(mirrorClient, false).Count > 0 && DateTime.UtcNow < deadline)
                     Thread.Sleep(500);
@@ -69,7 +75,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
         public void StartedMirrorSendsTheAccountsBackupToTheMirrorServer()
         {
             using (var mirror = new RunningServer(("MirrorAllowAdminAccount", "True")))
-            using (var server = new RunningServer(("MirroringEnabled", "True"), ("MirrorIP", "127.0.0.1"), ("MirrorPort", mirror.Port.ToString()), ("MirrorUser", "admin")))
+            using (var server = new RunningServer(("MirroringEnabled", "True"), ("MirrorIP", "127.0.0.1"), ("MirrorPort", mirror.Port.ToString()), ("MirrorUser", "admin"), ("IntraPlatformSslOnly", "True")))
             {
                 var agent = Gen3Agent.Create(server, "mirrored key");
                 byte[] content = Enumerable.Range(0, 50000).Select(i => (byte)(i % 199)).ToArray();
@@ -80,7 +86,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                 while (!source.GetBackupDates(agent.AccountGuid).Contains(date) && DateTime.UtcNow < deadline)
                     Thread.Sleep(500);
 
-                Assert.Equal("OK", new MirrorClient(server.Port).StartMirror());
+                Mirror(server, mirror);
 
                 var target = new SSAccountServiceProxy("127.0.0.1", mirror.Port, "admin", RunningServer.AdminPassword, true);
                 deadline = DateTime.UtcNow.AddMinutes(3);
@@ -107,6 +113,27 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                     restored.CopyTo(bytes);
                     Assert.Equal(content, bytes.ToArray());
                 }
+
+                // After a second backup, one more mirror run syncs its index and then its data files.
+                var files = new Dictionary<string, byte[]>
+                {
+                    { "mirrored.bin", content },
+                    { "second.txt", Encoding.UTF8.GetBytes("a file of the second backup") },
+                    { "second.bin", Enumerable.Range(0, 70000).Select(i => (byte)(i * 13 % 241)).ToArray() },
+                };
+                var secondDate = date.AddDays(1);
+                agent.Backup(secondDate, files);
+                deadline = DateTime.UtcNow.AddMinutes(2);
+                while (!source.GetBackupDates(agent.AccountGuid).Contains(secondDate) && DateTime.UtcNow < deadline)
+                    Thread.Sleep(500);
+                Mirror(server, mirror);
+
+                Assert.Equal(new[] { date, secondDate }, target.GetBackupDates(agent.AccountGuid));
+                string restoreFolder = Path.Combine(mirror.Root, "restore");
+                Assert.Equal((int)Common.Enums.TaskStatus.Completed, RunTask(mirror, "Restore", new Dictionary<string, string>
+                    { { "AccountGuid", agent.AccountGuid }, { "Key", agent.UserKey }, { "Path", "*" }, { "Target", restoreFolder } }));
+                foreach (var file in files)
+                    Assert.Equal(file.Value, File.ReadAllBytes(Directory.GetFiles(restoreFolder, file.Key, SearchOption.AllDirectories)[0]));
             }
         }
 
@@ -127,10 +154,10 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                     Gen1Snapshot.Write(Path.Combine(snapshots, dates[run - 1].ToFileName()), account.UserKey, files);
                     Assert.Equal((int)Common.Enums.TaskStatus.Completed, RunTask(server, "BackupSnapshotImport", new Dictionary<string, string>
                         { { "AccountGuid", account.AccountGuid }, { "SnapshotDir", snapshots }, { "DataKey", account.DataKey.ToHex() } }));
-                    Mirror(server, mirror, run);
+                    Mirror(server, mirror);
                     files["second.txt"] = Encoding.UTF8.GetBytes("a file of the second backup");
                 }
-                Mirror(server, mirror, 3);
+                Mirror(server, mirror);
 
                 var target = new SSAccountServiceProxy("127.0.0.1", mirror.Port, "admin", RunningServer.AdminPassword, true);
                 Assert.Equal(dates, target.GetBackupDates(account.AccountGuid));

@@ -51,7 +51,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
                 lengthSize = 1;
             }
 
-            if (!activityManager.AccountLogin(activityType, this))
+            if (ssFactory.CreateMirrorManager().MirrorTaskBusy(AccountGuid) || !activityManager.AccountLogin(activityType, this))
             {
                 throw new AccountLockedException((Resources.Account_x_is_locked_busy_with_y).FormatWith(AccountGuid, ActivityTypesToString(activityManager.GetAccountActivity(AccountGuid))), null);
             }
