@@ -65,6 +65,19 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
         }
 
         [Fact]
+        public void UploadedServerUpdateIsStoredAndListedUnderItsName()
+        {
+            using (var server = new RunningServer())
+            using (var client = server.Client())
+            {
+                byte[] update = RandomNumberGenerator.GetBytes(70000);
+                Assert.Equal(HttpStatusCode.Created, client.PutAsync("/api/system/update/storageserver-update.deb", new ByteArrayContent(update)).Result.StatusCode);
+                Assert.Equal(update, File.ReadAllBytes(Path.Combine(server.SettingsFolder, "SPUpdates", "storageserver-update.deb")));
+                Assert.Equal(new[] { "storageserver-update.deb" }, JArray.Parse(Text(client.GetAsync("/api/system/update").Result)).Select(f => (string)f));
+            }
+        }
+
+        [Fact]
         public void ArtifactsAreUploadedByTheirHashAndDownloadedAsStored()
         {
             using (var server = new RunningServer())

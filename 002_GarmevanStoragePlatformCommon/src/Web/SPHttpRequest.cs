@@ -315,13 +315,13 @@ namespace Garmevan.StoragePlatform.Common.Web
             public ContentLengthStream(Stream inner, long length)
             {
                 this.inner = inner;
-                remaining = Math.Max(0, length);
+                Length = remaining = Math.Max(0, length);
             }
 
             public override bool CanRead => true;
             public override bool CanSeek => false;
             public override bool CanWrite => inner.CanWrite;
-            public override long Length => throw new NotSupportedException();
+            public override long Length { get; }
             public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
 
             public override int Read(byte[] buffer, int offset, int count)
