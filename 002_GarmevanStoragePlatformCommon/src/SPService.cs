@@ -102,8 +102,8 @@ namespace Garmevan.StoragePlatform.Common
             if (!string.IsNullOrEmpty(serviceName))
             {
                 ServiceName = serviceName;
-                Environment.SetEnvironmentVariable("ServiceName", serviceName);
             }
+            Environment.SetEnvironmentVariable("ServiceName", ServiceName);
 
             try
             {

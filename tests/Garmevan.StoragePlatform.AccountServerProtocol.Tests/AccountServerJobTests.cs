@@ -198,6 +198,43 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
         }
 
         [Fact]
+        public void AnInstalledServiceKeepsItsSettingsInItsFolderUnderGarmevanPro()
+        {
+            // The program as the installer configures and the service manager starts it: -ServiceName, no SettingsFolder.
+            var name = Unique("AS_Test_");
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Garmevan Pro", name);
+            int Configure(string value)
+            {
+                var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
+                info.ArgumentList.Add(Path.Combine(StorageServerProcess.RepoRoot, "008_GarmevanStoragePlatformAccountSe", "bin", "Debug", "net10.0", "AccountServer.dll"));
+                info.ArgumentList.Add("-ServiceName=" + name);
+                info.ArgumentList.Add("-Configure");
+                info.ArgumentList.Add(value);
+                info.Environment.Remove("SettingsFolder");
+                info.Environment["LogsFolder"] = Path.Combine(folder, "logs");
+                using (var process = Process.Start(info))
+                {
+                    process.StandardOutput.ReadToEnd();
+                    return process.WaitAndExitCode();
+                }
+            }
+            try
+            {
+                Assert.Equal(0, Configure("ASPUBLICPORT=18555"));
+                Assert.Equal(0, Configure("ASPUBLICIP=127.0.0.1"));
+
+                // The second run read what the first wrote there.
+                var saved = new ASSettings();
+                Renvinex.Utilities.Settings.SettingsManager.Load(Path.Combine(folder, "Settings.xml"), saved, false);
+                Assert.Equal((18555, "127.0.0.1"), ((int)saved.PublicPort, saved.PublicIp.Single()));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void AUserGetsOneRoleInAGroupWhichIsTakenBack()
         {
             string name = Unique("roleuser");

@@ -28,8 +28,11 @@ namespace Garmevan.StoragePlatform.Setup.Tests
 
         private string SettingsFolder => Path.Combine(root, "settings");
 
-        /// <summary>Runs StorageServer with the line; its exit code, or null when it still ran after a minute.</summary>
-        private int? Run(string line)
+        /// <summary>
+        /// Runs StorageServer with the line; its exit code, or null when it still ran after a minute. An installed service
+        /// runs with no SettingsFolder variable.
+        /// </summary>
+        private int? Run(string line, bool installed = false)
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "StoragePlatform.sln")))
@@ -42,7 +45,14 @@ namespace Garmevan.StoragePlatform.Setup.Tests
                 RedirectStandardOutput = true,
                 WorkingDirectory = root,
             };
-            info.Environment["SettingsFolder"] = SettingsFolder;
+            if (installed)
+            {
+                info.Environment.Remove("SettingsFolder");
+            }
+            else
+            {
+                info.Environment["SettingsFolder"] = SettingsFolder;
+            }
             info.Environment["LogsFolder"] = Path.Combine(root, "logs");
             using (var process = Process.Start(info))
             {
@@ -85,6 +95,31 @@ namespace Garmevan.StoragePlatform.Setup.Tests
             var saved = new SSSettings();
             SettingsManager.Load(Path.Combine(SettingsFolder, "Settings.xml"), saved, false);
             Assert.Equal(password, saved.AdminPass);
+        }
+
+        [Fact]
+        public void AnInstalledServerKeepsItsSettingsWhereTheWizardReadsItsGuid()
+        {
+            string serviceName = "SS_Test_" + Guid.NewGuid().ToString("N");
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Garmevan Pro", serviceName);
+            InstallerGlobal.SetInstallOption("SS_SERVICE_NAME", serviceName);
+            try
+            {
+                Assert.Equal(0, Run("-ServiceName=" + serviceName + " -Configure DATAFOLDER=\"" + Path.Combine(root, "data") + "\"", true));
+                Assert.True(File.Exists(Path.Combine(folder, "Settings.xml")));
+
+                // The guid the wizard registers with the account server is the one the server reads at its next start.
+                string guid = Guid.NewGuid().ToString();
+                ConfigureArguments.SetStorageServerGuid(guid);
+                Assert.Equal(0, Run("-ServiceName=" + serviceName + " -Configure SSPUBLICPORT=18443", true));
+                var saved = new SSSettings();
+                SettingsManager.Load(Path.Combine(folder, "Settings.xml"), saved, false);
+                Assert.Equal((guid, (ushort)18443), (saved.ServerGuid, saved.PublicPort));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         public void Dispose()
