@@ -81,6 +81,10 @@ namespace StorageServer.Tests
             var entries = new List<IndexMetaEntry> { new IndexMetaEntry { PathData = "C:", Entry = new DirectoryEntry { PathHash = MD5.HashData(Encoding.UTF8.GetBytes("C:")) } } };
             foreach (var file in files)
             {
+                // A file in a folder follows the folder's own entry, as a client lists it.
+                string folder = file.Key.Contains('\\') ? file.Key[..file.Key.LastIndexOf('\\')] : null;
+                if (folder != null && !entries.Any(e => e.PathData == @"C:\" + folder))
+                    entries.Add(new IndexMetaEntry { PathData = @"C:\" + folder, Entry = new DirectoryEntry { PathHash = PathHash(folder) } });
                 byte[] stored = Stored(file.Value);
                 var crc = new CrcStream(Stream.Null, false);
                 crc.Write(stored, 0, stored.Length);
@@ -196,7 +200,7 @@ namespace StorageServer.Tests
         public void ImportedLegacyDataRestoresAndConvertsToGen3()
         {
             byte[] large = Large();
-            var files = new Dictionary<string, byte[]> { { "a.txt", Encoding.UTF8.GetBytes("first file") }, { "b.bin", large } };
+            var files = new Dictionary<string, byte[]> { { "a.txt", Encoding.UTF8.GetBytes("first file") }, { "b.bin", large }, { @"sub\c.txt", Encoding.UTF8.GetBytes("in a folder") }, { @"sub\d.bin", large[..3000] } };
             var (accountDir, account, key) = ImportedAccount(files);
 
             string restored = Path.Combine(ToolFixture.NewFolder("restore"), "b.bin");
@@ -212,11 +216,11 @@ namespace StorageServer.Tests
             Assert.Contains("client path = C:/b.bin", info);
             Assert.Empty(Directory.GetFiles(Path.Combine(accountDir, "Backups")));
 
-            // Every file of the converted account restores as it was, the small one too.
+            // Every file of the converted account restores as it was, the small one and those in the folder too.
             string export = ToolFixture.NewFolder("export");
             Assert.Equal(0, Run("-GetFileInfo", account, key, "-ClientFile=C:", "-ExportChain=" + export, "-ExportDate=all").ExitCode);
             foreach (var file in files)
-                Assert.Equal(file.Value, File.ReadAllBytes(Path.Combine(export, "20240301101146", "C_", file.Key)));
+                Assert.Equal(file.Value, File.ReadAllBytes(Path.Combine(export, "20240301101146", "C_", file.Key.Replace('\\', '/'))));
         }
 
         [Fact]

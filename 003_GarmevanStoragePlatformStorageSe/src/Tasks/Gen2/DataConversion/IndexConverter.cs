@@ -346,6 +346,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen2.DataConversion
 						{
 							throw new Exception($"File with path hash {Conversion.ToHex(lfEntry.PathHash)} {gen3Backup} is not preceded with a directory entry");
 						}
+						// The listings' paths are joined with this platform's separator, so the file's path is read in the same form.
+						path = path.LocalizeSeparators();
 
 						// Entries are expected in listing order, so files usually belong to the
 						// last directory seen. Only a path outside that directory forces a lookup
