@@ -378,6 +378,22 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
         }
 
         [Fact]
+        public void AGroupIsNotMovedIntoItselfOrBelowItAndTheNextWritesAreServed()
+        {
+            int above = AddGroup(Unique("above "), GroupType.Collection);
+            int below = AddGroup(Unique("below "), GroupType.Collection, above);
+            var root = ReadGroup(above).ParentId;
+            foreach (var target in new[] { above, below })
+            {
+                Assert.Contains("A group cannot be moved into itself or a group below it", Send(HttpStatusCode.BadRequest, HttpMethod.Patch, "api/Groups?groupId=" + above, new { ParentId = target }).ToString());
+                // The next write under the group: no transaction of the refused move is left on a pooled connection.
+                AddGroup(Unique("beside "), GroupType.Group, above);
+            }
+            Assert.Equal((root, above), (ReadGroup(above).ParentId, ReadGroup(below).ParentId));
+            Send(HttpStatusCode.NoContent, HttpMethod.Patch, "api/Groups?groupId=" + above, new { Name = Unique("above ") });
+        }
+
+        [Fact]
         public void AnODataFilterFindsTheNamesThatStartEndOrContainAValueWithItsWildcardsAsText()
         {
             // The value's _ and % are characters of the name, not LIKE's wildcards: the X of the second name is no _.

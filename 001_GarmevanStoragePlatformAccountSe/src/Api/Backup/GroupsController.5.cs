@@ -670,6 +670,9 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
                     }
                     catch (Exception ex)
                     {
+                        // Rolled back here: after the procedure's error the MySQL connection no longer knows it is in
+                        // the transaction, and disposing the transaction does not roll it back.
+                        transaction.Rollback();
                         return BadRequest(GetModelStateError("ParentId", ex.Message));
                     }
                 }
