@@ -236,6 +236,26 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
         }
 
         [Fact]
+        public void AConsoleUsersContactMessagesAreStoredARowEach()
+        {
+            string name = Unique("contact");
+            var user = (int)Get(Send(HttpStatusCode.Created, HttpMethod.Post, "api/access/Users", new { Name = name, Password = "Long enough 1!", Admin = true }), "Id");
+            var before = DateTime.UtcNow.AddMinutes(-1);
+            foreach (var text in new[] { "first", "second" })
+            {
+                var request = Json(HttpMethod.Post, "api/access/user/Messages", new JObject { ["Context"] = name, ["Message"] = text });
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(name + ":Long enough 1!")));
+                var (status, body, _) = Answer(request);
+                Assert.True(status == HttpStatusCode.Created, status + " " + body);
+            }
+            using (var db = new StoragePlatformEntities())
+            {
+                Assert.Equal(new[] { "first", "second" }, db.Database.SqlQuery<string>("SELECT Message FROM Web.Messages WHERE Context = @p0 AND AccessUserId = @p1 AND ContactRequest = 1 AND Processed = 0 AND LogDateTime BETWEEN @p2 AND @p3 ORDER BY Id",
+                    name, user, before, DateTime.UtcNow.AddMinutes(1)).ToArray());
+            }
+        }
+
+        [Fact]
         public void AReportScheduleIsCreatedReadAndDeletedAndOneForAnUnknownReportIsNotFound()
         {
             int report;

@@ -755,6 +755,24 @@ CREATE TABLE IF NOT EXISTS `DataErasureAudit` (
   PRIMARY KEY (`Id`)
 ) DEFAULT CHARSET=utf8mb4;
 
+-- The console users' contact messages, which MessagesController's given SQL writes to Web.Messages: SQL Server's Web
+-- schema is a database of that name here. Another account server database may have made them already: the server's
+-- note of that would be a warning, which the driver cannot read.
+SET sql_notes = 0;
+CREATE DATABASE IF NOT EXISTS `Web`;
+
+CREATE TABLE IF NOT EXISTS `Web`.`Messages` (
+  `Id` INT NOT NULL AUTO_INCREMENT,
+  `AccessUserId` INT NOT NULL,
+  `LogDateTime` DATETIME NOT NULL,
+  `Context` LONGTEXT,
+  `Message` LONGTEXT,
+  `ContactRequest` TINYINT(1) NOT NULL,
+  `Processed` TINYINT(1) NOT NULL,
+  PRIMARY KEY (`Id`)
+) DEFAULT CHARSET=utf8mb4;
+SET sql_notes = 1;
+
 CREATE OR REPLACE VIEW `BackupGroupTree` AS
 WITH RECURSIVE t (RootId, Id, GroupType) AS (
   SELECT g.Id, g.Id, g.GroupType FROM BackupGroup g
