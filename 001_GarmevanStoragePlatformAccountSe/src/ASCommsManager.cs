@@ -354,6 +354,12 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol
 
 			if (hostIp == "*")
 			{
+				// Only api/system requests go to all servers; the function reads their levels as that handler does.
+				if (!httpRequest.PathLowerCase.StartsWith("/api/system/"))
+				{
+					throw new HttpException(403, "This request cannot be proxied to multiple servers");
+				}
+				httpRequest.RequestLevels = httpRequest.RequestLevels.Skip(2).ToArray();
 				var getResponse = GetStorageServerProxyFunc(httpRequest, httpRequest.QueryStringEncoded);
 				var servers = GetServersHelper().ChildServers().Where(s => s.ServerType == (int)PresetServerType.StorageServer).ToList();
 				callContext.Response.Serialize(GetResponsesFromStorageServers(servers, getResponse), "application/json");

@@ -292,13 +292,17 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
         {
             Registered();
 
-            var (status, text, _) = Send(Request(HttpMethod.Get, "settings/PublicPort", null, ("Host-SS", "*")));
+            var (status, text, _) = Send(Request(HttpMethod.Get, "api/system/settings/PublicPort", null, ("Host-SS", "*")));
             Assert.True(status == HttpStatusCode.OK, status + " " + text);
             var answer = JObject.Parse(text)[storageServer.IpPort];
             Assert.Equal(200, (int)answer["StatusCode"]);
             Assert.Equal(storageServer.Port.ToString(), (string)answer["Response"]);
+            var all = JObject.Parse(Send(Request(HttpMethod.Get, "api/system/settings", null, ("Host-SS", "*"))).Text)[storageServer.IpPort];
+            Assert.Equal(200, (int)all["StatusCode"]);
+            Assert.Equal(storageServer.Port.ToString(), System.Xml.Linq.XElement.Parse(((string)all["Response"]).Trim('\uFEFF')).Element("PublicPort")?.Value);
 
-            Assert.Equal((HttpStatusCode.Forbidden, "This request method cannot be proxied to multiple servers"), Answer(Request(HttpMethod.Delete, "settings", null, ("Host-SS", "*"))));
+            Assert.Equal((HttpStatusCode.Forbidden, "This request method cannot be proxied to multiple servers"), Answer(Request(HttpMethod.Delete, "api/system/settings", null, ("Host-SS", "*"))));
+            Assert.Equal((HttpStatusCode.Forbidden, "This request cannot be proxied to multiple servers"), Answer(Request(HttpMethod.Get, "api/storage/accounts", null, ("Host-SS", "*"))));
         }
 
         [Fact]
