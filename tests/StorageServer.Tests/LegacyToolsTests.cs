@@ -184,8 +184,11 @@ namespace StorageServer.Tests
             long length = new FileInfo(dataFile).Length;
             using (var stream = new FileStream(dataFile, FileMode.Append))
                 stream.Write(new byte[16]);
-            var trimmed = System.Text.RegularExpressions.Regex.Match(Run("-FixPadding", account, key).Output,
+            string fixOutput = Run("-FixPadding", account, key).Output;
+            var trimmed = System.Text.RegularExpressions.Regex.Match(fixOutput,
                 $"Trimming {Path.GetRelativePath(Path.Combine(accountDir, "Data"), dataFile)} by (\\d+) bytes \\(to (\\d+)\\)");
+            // The files of the data folder that are no data file (the small-file container, the data index) are skipped quietly.
+            Assert.DoesNotContain("Error while processing", fixOutput);
             Assert.True(trimmed.Success);
             Assert.True(int.Parse(trimmed.Groups[1].Value) >= 16);
             Assert.Equal(long.Parse(trimmed.Groups[2].Value), new FileInfo(dataFile).Length);

@@ -266,7 +266,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
       var hash = fullPath.GetHashFromBucketFileName(true);
       try
       {
-        if (hash.Length == 24)
+        if (hash?.Length == 24)
         {
           var buffer = new byte[512];
           int bytesRead;
