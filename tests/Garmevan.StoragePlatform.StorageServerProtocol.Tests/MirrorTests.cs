@@ -159,6 +159,9 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                 }
                 Mirror(server, mirror);
 
+                // The mirror's 423 (while it imports the new index) leaves the connection ready for the retry's request.
+                Assert.DoesNotContain("Incorrect HTTP response", string.Concat(Directory.GetFiles(server.LogsFolder, "StorageServerLog-*.log").Select(File.ReadAllText)));
+
                 var target = new SSAccountServiceProxy("127.0.0.1", mirror.Port, "admin", RunningServer.AdminPassword, true);
                 Assert.Equal(dates, target.GetBackupDates(account.AccountGuid));
                 string restored = Path.Combine(mirror.Root, "restore");

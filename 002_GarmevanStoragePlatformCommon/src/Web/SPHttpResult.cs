@@ -128,6 +128,11 @@ namespace Garmevan.StoragePlatform.Common.Web
             int status = (int)StatusCode;
             if ( status >= 400 )
             {
+                // The body is read so that the connection can carry the next request.
+                if ( ContentLength > 0 )
+                {
+                    ResponseStream.ReadBytes( (int)ContentLength );
+                }
                 throw new RemoteServerException( status, StatusDescription, status == 423 ? nameof( AccountLockedException ) : null, null, context );
             }
         }
