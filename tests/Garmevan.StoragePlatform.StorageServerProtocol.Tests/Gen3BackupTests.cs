@@ -52,6 +52,9 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                     string chunk = "/api/client/datachunk/" + Gen3Agent.ThumbprintOf(large).Value.ToHex();
                     Assert.Equal(large, http.GetByteArrayAsync(chunk + "?start=0&stop=" + large.Length).Result);
                 }
+                // Its first close answers true, a second false.
+                Assert.True(agent.Client().CloseSession(session));
+                Assert.False(agent.Client().CloseSession(session));
 
                 // The backup over XML-RPC: the admin's service.GetBackupDates, the account's own backupclient.* view.
                 Assert.Equal(new[] { date }, new StorageServerXmlRpcClient(server.Port, "admin", RunningServer.AdminPassword).GetBackupDates(agent.AccountGuid));

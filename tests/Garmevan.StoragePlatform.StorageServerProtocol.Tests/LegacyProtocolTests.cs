@@ -151,13 +151,13 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                 var account = Gen3Agent.Create(server, "legacy key", 1);
                 // The account's limit (MB), as the account server sets it; the briefcase counts against it.
                 var accounts = new SSAccountServiceProxy("127.0.0.1", server.Port, "admin", RunningServer.AdminPassword, true);
-                Assert.Equal(SPResponseCode.OK, accounts.UpdateAccountSettings(new Dictionary<string, string> { { "AccountGuid", account.AccountGuid }, { "Limit", "100" } }, Encoding.UTF8.GetBytes("legacy key")));
+                Assert.Equal(SPResponseCode.OK, accounts.UpdateAccountSettings(new Dictionary<string, string> { { "AccountGuid", account.AccountGuid }, { "Limit", "1" } }, Encoding.UTF8.GetBytes("legacy key")));
                 var files = new Dictionary<string, byte[]> { { @"C:\a.doc", Encoding.UTF8.GetBytes("first briefcase file") }, { @"C:\b.doc", Encoding.UTF8.GetBytes("second") } };
-                var entries = files.ToDictionary(f => f.Key, f => new IndexMetaEntry
+                IndexMetaEntry Entry(string path) => new IndexMetaEntry
                 {
-                    PathData = f.Key,
-                    Entry = new FullFileEntry { PathHash = MD5.HashData(Encoding.UTF8.GetBytes(f.Key)), LastModified = Gen1Snapshot.Date, Thumbprint = new Thumbprint(MD5.HashData(f.Value), f.Value.Length), LocalSize = f.Value.Length }
-                });
+                    PathData = path,
+                    Entry = new FullFileEntry { PathHash = MD5.HashData(Encoding.UTF8.GetBytes(path)), LastModified = Gen1Snapshot.Date, Thumbprint = new Thumbprint(MD5.HashData(files[path]), files[path].Length), LocalSize = files[path].Length }
+                };
 
                 // Each request on a connection of its own: the command, the exchange, then the server closes the connection.
                 void Request(ClientBriefCaseCommand command, Action<SslStream> exchange)
@@ -171,22 +171,25 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                         Assert.Equal(-1, ssl.ReadByte());
                     }
                 }
-                // The files' client index, then their contents once the server has read it; answers the briefcase's total size.
-                long Upload(params string[] paths)
+                // The files' client index, then their contents once the server has read it; the given answer, after 0 the briefcase's total size.
+                long Upload(int answer, params string[] paths)
                 {
                     long total = -1;
                     Request(ClientBriefCaseCommand.SaveFiles, ssl =>
                     {
                         using (var index = ssl.Compress(true))
-                            Index.SaveToClientStream(paths.Select(p => entries[p]), Index.INDEX_VERSION_V3, index);
+                            Index.SaveToClientStream(paths.Select(Entry), Index.INDEX_VERSION_V3, index);
                         ssl.Flush();
                         Assert.Equal(0, ssl.ReadByte());
                         foreach (string path in paths)
                             ssl.Write(files[path]);
                         ssl.Flush();
-                        Assert.Equal(0, ssl.ReadByte());
-                        ssl.ReadInt64();
-                        total = ssl.ReadInt64();
+                        Assert.Equal(answer, ssl.ReadByte());
+                        if (answer == 0)
+                        {
+                            ssl.ReadInt64();
+                            total = ssl.ReadInt64();
+                        }
                     });
                     return total;
                 }
@@ -206,16 +209,21 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                 void SendHashes(SslStream ssl, string path)
                 {
                     using (var hashes = ssl.Compress(true))
-                        new HashList { entries[path].Entry.PathHash }.SaveToClientStream(hashes);
+                        new HashList { Entry(path).Entry.PathHash }.SaveToClientStream(hashes);
                     ssl.Flush();
                 }
 
-                Assert.Equal(files[@"C:\a.doc"].Length, Upload(@"C:\a.doc"));
+                Assert.Equal(files[@"C:\a.doc"].Length, Upload(0, @"C:\a.doc"));
                 Assert.Equal(new[] { @"C:\a.doc" }, List());
 
                 // A second upload is merged into the briefcase's index.
-                Assert.Equal(files[@"C:\a.doc"].Length + files[@"C:\b.doc"].Length, Upload(@"C:\b.doc"));
+                Assert.Equal(files[@"C:\a.doc"].Length + files[@"C:\b.doc"].Length, Upload(0, @"C:\b.doc"));
                 Assert.Equal(new[] { @"C:\a.doc", @"C:\b.doc" }, List());
+
+                // A changed file uploaded again keeps only its new entry: the total counts its new size once.
+                files[@"C:\a.doc"] = Encoding.UTF8.GetBytes("first briefcase file, changed");
+                Assert.Equal(files[@"C:\a.doc"].Length + files[@"C:\b.doc"].Length, Upload(0, @"C:\a.doc"));
+                Assert.Equal(new[] { @"C:\b.doc", @"C:\a.doc" }, List());
 
                 long remaining = -1;
                 Request(ClientBriefCaseCommand.DeleteFiles, ssl =>
@@ -235,6 +243,12 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                     ssl.WriteByte(0);
                     ssl.Flush();
                 });
+
+                // The account's HardLimit (1 MB) bounds the briefcase: an upload one byte past it answers 24, one byte under it 0.
+                files[@"C:\c.bin"] = new byte[1048576 - files[@"C:\b.doc"].Length + 1];
+                Upload(24, @"C:\c.bin");
+                files[@"C:\c.bin"] = new byte[1048576 - files[@"C:\b.doc"].Length - 1];
+                Assert.Equal(1048575, Upload(0, @"C:\c.bin"));
             }
         }
     }

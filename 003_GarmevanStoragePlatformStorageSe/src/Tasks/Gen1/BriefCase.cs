@@ -94,7 +94,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1
 						// failed or went over the limit are not moved into the briefcase.
 						tempDir.DeleteDirectoryContents();
 
-						var files = new Dictionary<byte[], LogicalFileEntry>();
+						var files = new Dictionary<byte[], LogicalFileEntry>(ByteArrayComparer.Instance);
 						var tempIndexPath = Formatting.CombinePath(tempDir, "Index.dat");
 
 						total = 0;
@@ -166,9 +166,9 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1
 							}
                         }
 
-						// HardLimit is in megabytes. For example, 100 gives a limit of 104,857,600
-						// bytes.
-						var limit = accountSettings.HardLimit * 1024L * 1024L;
+						// HardLimit is in bytes (the stored megabytes times 1 MiB). For example, 100
+						// gives a limit of 104,857,600 bytes.
+						var limit = accountSettings.HardLimit;
 						var newTotal = LocalSettings.DataSelected + briefSize;
 
 						if (newTotal > limit)

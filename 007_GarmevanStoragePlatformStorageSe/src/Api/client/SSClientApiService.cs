@@ -48,9 +48,11 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api.client
             if (!sessionManager.TryGetSession(sessionId, out SPHttpSession session))
                 return false;
 
-            // A restore agent serving this session ends with it.
+            // A restore agent serving this session ends with it; its dispose deletes the session
+            // itself, so the session found here is closed whatever DeleteSession answers.
             (session.Context as RestoreAgent)?.Done(true);
-            return sessionManager.DeleteSession(session);
+            sessionManager.DeleteSession(session);
+            return true;
         }
 
         public string GetTransportKey(Guid accountGuid, DateTime backupDate, byte[] dataKey)
