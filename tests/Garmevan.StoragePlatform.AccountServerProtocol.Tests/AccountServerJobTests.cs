@@ -435,18 +435,22 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
         }
 
         [Fact]
-        public void AGroupIsNotMovedIntoItselfOrBelowItAndTheNextWritesAreServed()
+        public void AGroupIsNotMovedIntoItselfOrBelowItNorRenamedToASiblingsNameAndTheNextWritesAreServed()
         {
             int above = AddGroup(Unique("above "), GroupType.Collection);
-            int below = AddGroup(Unique("below "), GroupType.Collection, above);
+            string below = Unique("below "), taken = Unique("taken ");
+            int belowId = AddGroup(below, GroupType.Collection, above);
+            AddGroup(taken, GroupType.Group, above);
             var root = ReadGroup(above).ParentId;
-            foreach (var target in new[] { above, below })
+            // The rename runs before the move, under the old parent, where a sibling holds the name.
+            foreach (var (id, change, refusal) in new (int, object, string)[] { (above, new { ParentId = above }, "A group cannot be moved into itself or a group below it"),
+                (above, new { ParentId = belowId }, "A group cannot be moved into itself or a group below it"), (belowId, new { Name = taken, ParentId = root }, "A group with the name " + taken + " already exists") })
             {
-                Assert.Contains("A group cannot be moved into itself or a group below it", Send(HttpStatusCode.BadRequest, HttpMethod.Patch, "api/Groups?groupId=" + above, new { ParentId = target }).ToString());
-                // The next write under the group: no transaction of the refused move is left on a pooled connection.
+                Assert.Contains(refusal, Send(HttpStatusCode.BadRequest, HttpMethod.Patch, "api/Groups?groupId=" + id, change).ToString());
+                // The next write under the group: no transaction of the refused change is left on a pooled connection.
                 AddGroup(Unique("beside "), GroupType.Group, above);
             }
-            Assert.Equal((root, above), (ReadGroup(above).ParentId, ReadGroup(below).ParentId));
+            Assert.Equal((root, above, below), (ReadGroup(above).ParentId, ReadGroup(belowId).ParentId, ReadGroup(belowId).Name));
             Send(HttpStatusCode.NoContent, HttpMethod.Patch, "api/Groups?groupId=" + above, new { Name = Unique("above ") });
         }
 

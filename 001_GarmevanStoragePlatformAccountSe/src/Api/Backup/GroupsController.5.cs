@@ -244,6 +244,8 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
                     }
                     catch (Exception ex)
                     {
+                        // Rolled back as the move's catch below does.
+                        transaction.Rollback();
                         return BadRequest(GetModelStateError("Name", ex.Message));
                     }
                 }
