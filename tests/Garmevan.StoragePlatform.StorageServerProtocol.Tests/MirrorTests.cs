@@ -71,6 +71,10 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
             }
         }
 
+        /// <summary>The server's newest queued mirror event (its data sync's, when it queued one): is the account up to date?</summary>
+        private static bool LastMirrorEventIsUpToDate(RunningServer server) =>
+            File.ReadAllText(Directory.GetFiles(Path.Combine(server.SettingsFolder, "EventQueue"), "*.MirrorEventArgs").Max()).Contains("<UpToDate>true</UpToDate>");
+
         [Fact]
         public void StartedMirrorSendsTheAccountsBackupToTheMirrorServer()
         {
@@ -127,6 +131,8 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                 while (!source.GetBackupDates(agent.AccountGuid).Contains(secondDate) && DateTime.UtcNow < deadline)
                     Thread.Sleep(500);
                 Mirror(server, mirror);
+                // The data sync that sent the new files asks once more, and the mirror's answer of no required files ends it up to date.
+                Assert.True(LastMirrorEventIsUpToDate(server));
 
                 Assert.Equal(new[] { date, secondDate }, target.GetBackupDates(agent.AccountGuid));
                 string restoreFolder = Path.Combine(mirror.Root, "restore");
@@ -159,8 +165,10 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                 }
                 Mirror(server, mirror);
 
-                // The mirror's 423 (while it imports the new index) leaves the connection ready for the retry's request.
+                // No answer of the mirror (a 423 while it imports the new index, a list of required files) is left unread on a connection.
                 Assert.DoesNotContain("Incorrect HTTP response", string.Concat(Directory.GetFiles(server.LogsFolder, "StorageServerLog-*.log").Select(File.ReadAllText)));
+                // The last run, with nothing new, ends up to date.
+                Assert.True(LastMirrorEventIsUpToDate(server));
 
                 var target = new SSAccountServiceProxy("127.0.0.1", mirror.Port, "admin", RunningServer.AdminPassword, true);
                 Assert.Equal(dates, target.GetBackupDates(account.AccountGuid));

@@ -15,8 +15,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
     /// <summary>
     /// Mirror side of the "missingdatafiles" request: scans the mirrored account's data index for
     /// referenced files that are not on disk and answers the way the mirror data sender reads it.
-    /// A first Int16 segment holds "Files=" (the entries scanned, -1 when there is no data index
-    /// so that every file is sent, 0 when there is nothing to scan); a second holds records, each
+    /// A first Int16 segment holds "Files=" (the files it requires, -1 when there is no data index
+    /// so that every file is sent, 0 when it is up to date); when files are required, a second holds records, each
     /// led by its length (Int32 for Gen3, one byte for Gen1, as each sender reads it): 4 bytes a
     /// scan position (negative: the total), a thumbprint per missing file, and 8 bytes at the end.
     /// One answer holds what fits one segment; the sender asks again until it has nothing more
@@ -25,6 +25,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
     public class MirrorScanDataIndex : Base
     {
         private const int MaxSegmentLength = short.MaxValue;
+        private const int BusyWaitMilliseconds = 10000;
         private readonly int interval;
         private readonly Func<Stream> getResponseStream;
         private int lengthSize = 4;
@@ -51,7 +52,16 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
                 lengthSize = 1;
             }
 
-            if (ssFactory.CreateMirrorManager().MirrorTaskBusy(AccountGuid) || !activityManager.AccountLogin(activityType, this))
+            // A data receive answers its sender before it finalises, and the sender asks again at once: the scan waits
+            // a while for the account before it answers that it is locked.
+            var waited = Stopwatch.StartNew();
+            bool loggedIn;
+            while (!(loggedIn = !ssFactory.CreateMirrorManager().MirrorTaskBusy(AccountGuid) && activityManager.AccountLogin(activityType, this))
+                   && waited.ElapsedMilliseconds < BusyWaitMilliseconds && !Terminated)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            if (!loggedIn)
             {
                 throw new AccountLockedException((Resources.Account_x_is_locked_busy_with_y).FormatWith(AccountGuid, ActivityTypesToString(activityManager.GetAccountActivity(AccountGuid))), null);
             }
@@ -103,8 +113,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
 
                 using (var response = new SegmentStream(getResponseStream(), SegmentHeaderFormat.Int16))
                 {
-                    response.Write("Files={0}".FormatWith(scanned).ToUtf8());
-                    if (scanned >= 0)
+                    response.Write("Files={0}".FormatWith(scanned < 0 ? scanned : requested).ToUtf8());
+                    if (requested > 0)
                     {
                         WriteRecord(records, new byte[8]);
                         response.Write(records.ToArray());

@@ -230,6 +230,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
             LogDebug("MirrorSyncData started for generation 1 account");
 
             missingFiles = 0;
+            dataPosition = 0; // A round that ends before its progress starts adds nothing to totalSizeSent.
             bool doAgain = false;
             var responseStreamSegment = new SegmentStream(responseStream, SegmentHeaderFormat.TwoByteLengthPlusType, true);
 
