@@ -47,12 +47,15 @@ namespace Garmevan.StoragePlatform.Common
                     }
                 }
 
-                // decrypt the filename to get the password to use
-
-                byte[] encryptedPassword = Conversion.HexToBytes(Path.GetFileNameWithoutExtension(filename));
-                // The file name, without extension, is the hex form of the Blowfish-encrypted
-                // password, so renaming the file makes it unreadable.
-                string pass = BlowfishECB.DecryptToString(encryptedPassword, Globals.CertPassKey);
+                // decrypt the filename to get the password to use (no key: no password, as the server loads its file)
+                string pass = string.Empty;
+                if (!string.IsNullOrEmpty(Globals.CertPassKey))
+                {
+                    byte[] encryptedPassword = Conversion.HexToBytes(Path.GetFileNameWithoutExtension(filename));
+                    // The file name, without extension, is the hex form of the Blowfish-encrypted
+                    // password, so renaming the file makes it unreadable.
+                    pass = BlowfishECB.DecryptToString(encryptedPassword, Globals.CertPassKey);
+                }
 
                 // parse the file
                 var cert = new X509Certificate2(p12File, pass, X509KeyStorageFlags.Exportable);
