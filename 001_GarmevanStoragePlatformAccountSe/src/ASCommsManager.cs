@@ -950,11 +950,13 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol
 				{
 					var request = (HttpWebRequest) WebRequest.Create(uri);
 					request.Credentials = new NetworkCredential("admin", ASGlobals.GetAdminPassword(server.Host.ToIpPort(server.Port)));
-					var response = request.GetResponse();
-					var responseStream = response.GetResponseStream();
-					if (responseStream != null)
+					using (var response = request.GetResponse())
+					using (var responseStream = response.GetResponseStream())
 					{
-						result.AppendLine(responseStream.ReadToEndAsString().Trim());
+						if (responseStream != null)
+						{
+							result.AppendLine(responseStream.ReadToEndAsString().Trim());
+						}
 					}
 				}
 				catch (Exception exception)
@@ -1155,16 +1157,18 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol
 			string reportResult;
 			try
 			{
-				var cancellationTokenSource = new CancellationTokenSource();
-				// Running past the limit does not throw here. A report that ran too long is logged
-				// after it returns, and its result is still sent.
-				cancellationTokenSource.CancelAfter(TimeSpan.FromMinutes(ASGlobals.Settings.MaxReportRunTimeMinute));
-				
-				reportResult = reportManager.GenerateReport(callContext, reportName, httpRequest.QueryParams, cancellationTokenSource.Token);
-
-				if (cancellationTokenSource.IsCancellationRequested)
+				using (var cancellationTokenSource = new CancellationTokenSource())
 				{
-					Logger.Warn($"Report '{reportName}' requested by user '{httpRequest.UserName}' took more than {ASGlobals.Settings.MaxReportRunTimeMinute} minutes to generate and was canceled.");
+					// Running past the limit does not throw here. A report that ran too long is logged
+					// after it returns, and its result is still sent.
+					cancellationTokenSource.CancelAfter(TimeSpan.FromMinutes(ASGlobals.Settings.MaxReportRunTimeMinute));
+					
+					reportResult = reportManager.GenerateReport(callContext, reportName, httpRequest.QueryParams, cancellationTokenSource.Token);
+
+					if (cancellationTokenSource.IsCancellationRequested)
+					{
+						Logger.Warn($"Report '{reportName}' requested by user '{httpRequest.UserName}' took more than {ASGlobals.Settings.MaxReportRunTimeMinute} minutes to generate and was canceled.");
+					}
 				}
 			}
 			catch (InvalidOperationException ex)
@@ -1186,7 +1190,9 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol
 		{
 			// The api name is the rest of the path after the base path and its slash. For example,
 			// "/api/web/x.csv" gives "x.csv". A name without an extension is served as JSON.
-			var apiName = WebUtility.UrlDecode(httpRequest.Path.Substring(httpRequest.BasePath.Length + 1));
+			var apiName = httpRequest.Path.Length > httpRequest.BasePath.Length + 1
+				? WebUtility.UrlDecode(httpRequest.Path.Substring(httpRequest.BasePath.Length + 1))
+				: string.Empty;
 			var cancellationTokenSource = new CancellationTokenSource();
 			try
 			{
@@ -1241,6 +1247,10 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol
 				_asLogger.Error(ex, callContext.UserName + "@" + callContext.RemoteAddress + ": Error generating Web API " + apiName + ": " + ex.Message + " ");
 				httpResponse.StatusCode = 500;
 				httpResponse.StatusDescription = ASGlobals.Settings.HttpExposeErrorDetails ? ex.Message : HttpStatusCode.InternalServerError.GetDescription();
+			}
+			finally
+			{
+				cancellationTokenSource.Dispose();
 			}
 		}
 
