@@ -170,6 +170,22 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
         }
 
         [Fact]
+        public void AServerSettingIsAddedAndMovedToAnotherServerType()
+        {
+            var name = "setting " + Guid.NewGuid().ToString("N");
+            Send(HttpStatusCode.Created, HttpMethod.Post, "api/system/serversettings", new { Name = name, ServerTypeId = 1, XML = "<Settings />" });
+            Func<JToken> setting = () =>
+            {
+                var list = AsAdmin(HttpMethod.Get, "api/system/serversettings");
+                list.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                return JArray.Parse(client.SendAsync(list).Result.Content.ReadAsStringAsync().Result).Single(s => (string)Get(s, "Name") == name);
+            };
+
+            Send(HttpStatusCode.NoContent, HttpMethod.Put, "api/system/serversettings", new { Id = (int)Get(setting(), "Id"), Name = name, ServerTypeId = 2, XML = "<Settings />" });
+            Assert.Equal(2, (int)Get(setting(), "ServerTypeId"));
+        }
+
+        [Fact]
         public void AStoragePoolIsCreatedInARegionReadChangedAndDeletedAndANameIsTakenOnce()
         {
             var name = "pool " + Guid.NewGuid().ToString("N");

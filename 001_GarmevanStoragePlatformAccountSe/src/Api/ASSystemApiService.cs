@@ -358,7 +358,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
             // Unknown ids are ignored without an error.
             if (setting.IsNew) return;
 
-            setting.ServerTypeId = setting.ServerTypeId;
+            setting.ServerTypeId = dto.ServerTypeId;
             // Region, pool and server ids are filled only where they are still empty; ids that are
             // already stored are kept.
             if (!setting.RegionId.HasValue)
