@@ -59,7 +59,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
                             httpResponse.StatusCode = 404;
                     else if (httpRequest.HttpMethod == "PUT")
                     {
-                        var csr = httpRequest.Deserialize<string>(httpRequest.Accept);
+                        var csr = httpRequest.Deserialize<string>();
                         // An empty body writes nothing, yet the response is still 201.
                         if (!csr.IsNullOrEmpty()) Serialization.SaveToFile(csr, filePath);
                         httpResponse.StatusCode = 201;
