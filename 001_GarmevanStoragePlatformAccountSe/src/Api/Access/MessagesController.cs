@@ -56,8 +56,8 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
 			// Values go in as parameters, never concatenated into the SQL, so message text cannot
 			// change the statement.
 			sqlParams.Add(new SqlParameter("UserId", requestUserId));
-			sqlParams.Add(new SqlParameter("Context", message.Context));
-			sqlParams.Add(new SqlParameter("Message", message.Message));
+			sqlParams.Add(new SqlParameter("Context", (object)message.Context ?? DBNull.Value));
+			sqlParams.Add(new SqlParameter("Message", (object)message.Message ?? DBNull.Value));
 			try	{
 				// The timestamp comes from the database in UTC; each row is stored as an
 				// unprocessed contact request.
