@@ -268,6 +268,8 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
             string key = Unique("key");
             Send(HttpStatusCode.Created, HttpMethod.Post, "api/access/user/Store/" + key, "first");
             Assert.Equal("first", (string)Get(Send(HttpStatusCode.OK, HttpMethod.Get, "api/access/user/Store/" + key), "Value"));
+            Send(HttpStatusCode.Created, HttpMethod.Post, "api/access/user/Store/" + key, "second");
+            Assert.Equal("second", (string)Get(Send(HttpStatusCode.OK, HttpMethod.Get, "api/access/user/Store/" + key), "Value"));
             Send(HttpStatusCode.OK, HttpMethod.Delete, "api/access/user/Store/" + key);
             Send(HttpStatusCode.NotFound, HttpMethod.Get, "api/access/user/Store/" + key);
         }

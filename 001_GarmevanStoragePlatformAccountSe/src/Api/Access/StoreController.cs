@@ -90,14 +90,24 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
                 throw new HttpResponseException(HttpStatusCode.Unauthorized);
             }
 
-            var setting = new AccessUserStore
-            {
-                AccessUserId = context.UserId.Value,
-                Name = key,
-                Value = value
-            };
+            AccessUserStore setting = await UserStores.Where(w => w.Name == key).SingleOrDefaultAsync();
 
-            this.context.AccessUserStore.Add(setting);
+            if (setting is null)
+            {
+                setting = new AccessUserStore
+                {
+                    AccessUserId = context.UserId.Value,
+                    Name = key,
+                    Value = value
+                };
+
+                this.context.AccessUserStore.Add(setting);
+            }
+            else
+            {
+                setting.Value = value;
+            }
+
             await this.context.SaveChangesAsync();
 
             Logger.Debug("'" + key + "' added to AccessUserStore for user '" + context.UserName + "'");
