@@ -184,6 +184,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
 			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.OidDiscoveryUrl), userName, remoteAddr, null, tenant.OidDiscoveryUrl, t));
 			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.ClientId), userName, remoteAddr, null, tenant.ClientId, t));
 			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.ExtraOptions), userName, remoteAddr, null, tenant.ExtraOptions, t));
+			await DbAccess.SaveChangesAsync(CancellationToken.None);
 			
 			return new CreatedAtActionResult(nameof(GetTenants), "Tenants", new { id = tenant.Id }, dto);
 		}
@@ -310,6 +311,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
 				{
 					// Destroy the session that was created in the user migration helper
 					oidcManager.DestroyBearerTokenSession(tokenSession.Id);
+					throw;
 				}
 			}
 
