@@ -157,6 +157,12 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
         return null;
       }
 
+      if (!response.IsSuccessStatusCode)
+      {
+        this.Logger.Warn("Could not retrieve addtional user info, status " + response.StatusCode);
+        return null;
+      }
+
       var content = await response.Content.ReadAsStringAsync();
       var additionalInfo = JsonConvert.DeserializeObject<dtoAccessUserGet.AdditionalUserInfo>(content);
 
@@ -456,7 +462,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
         return this.BadRequest(this.GetModelStateError("TenantId", AccountServer.Properties.Resources.User_is_already_assigned_to_a_tenant));
       }
 
-      if (callContext != null && callContext.GroupAdmin && (accessUserEdit.Admin == true || accessUserEdit.AdminBackupGroupId != null))
+      if (callContext != null && (callContext.GroupAdmin || callContext.StorageAdmin) && (accessUserEdit.Admin == true || accessUserEdit.AdminBackupGroupId != null))
       {
         if (!accessUserEdit.AdminBackupGroupId.HasValue)
         {
@@ -700,7 +706,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
         dbUser.AccessRoleId = accessUserEdit.AccessRoleId;
       }
 
-      if (dbUser.AdditionalUserInfoUrl != accessUserEdit.AdditionalUserInfoUrl)
+      if (accessUserEdit.AdditionalUserInfoUrl != null && dbUser.AdditionalUserInfoUrl != accessUserEdit.AdditionalUserInfoUrl)
       {
         if (callContext == null || !callContext.Admin || callContext.AdminBackupGroup != null)
         {
@@ -711,7 +717,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
         dbUser.AdditionalUserInfoUrl = accessUserEdit.AdditionalUserInfoUrl;
       }
 
-      dbUser.ModifiedOn = DateTime.Now;
+      dbUser.ModifiedOn = DateTime.UtcNow;
       dbUser.ModifiedBy = Thread.CurrentPrincipal.Identity.Name;
       using (var transaction = this.context.Database.BeginTransaction())
       {
@@ -848,7 +854,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
         await this.context.SaveChangesAsync();
 
         this.Logger.Info("Brand '" + childId + "' added to AccessUser '" + user.Name + "'");
-        return new CreatedAtActionResult("GetUser", "Users", new { id = link.Id }, link);
+        return new CreatedAtActionResult("GetUser", "Users", new { id = id }, link);
       }
 
       this.Logger.Error("Unsupported children path parameter '" + children + "' in UsersController.PostUserChildren");
