@@ -125,7 +125,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Account
             }
 
             byte[] dataKey;
-            ASDataKeyManager.TryGetDataKey(null, account, key.ToUtf8(), out dataKey);
+            ASDataKeyManager.TryGetDataKey(null, backupAccount.Guid, key.ToUtf8(), out dataKey);
 
             return GetClientResponse(backupAccount, dataKey);
         }
