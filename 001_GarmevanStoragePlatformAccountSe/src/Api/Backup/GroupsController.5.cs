@@ -202,7 +202,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
 
                         // Comparing against the pre-patch id means that resending the current
                         // parent resolves the parent but does not move the group.
-                        if (backupGroup.ParentId.Value != (int) changeMap["ParentId"])
+                        if (backupGroup.ParentId != (int?) changeMap["ParentId"])
                             movingGroup = true;
                     }
                 }
