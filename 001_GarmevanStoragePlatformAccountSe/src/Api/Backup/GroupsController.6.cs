@@ -277,7 +277,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
                                                 "The {0} Collection must have either a Storage Pool or Backup Server assigned for Account allocation".FormatWith(parentType)));
                                         }
                                     }
-                                    else if (backupGroup.BackupServerId == null && await _context.StoragePool.AnyAsync(p => p.Id == backupGroup.StoragePoolId.Value) == false)
+                                    else if ((backupGroup.BackupServerId == null || (backupGroup.StoragePoolId != null && !backupServerSpecified)) && await _context.StoragePool.AnyAsync(p => p.Id == backupGroup.StoragePoolId.Value) == false)
                                     {
                                         // The message differs for an explicit StoragePoolId and an
                                         // inherited one, so the caller knows whether to fix the
@@ -323,7 +323,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
                                                 backupGroup.BackupServerId = null;
                                             }
                                         }
-                                        else if (await _context.BackupServer.AnyAsync(s => s.Id == backupGroup.BackupServerId.Value && s.Deleted == false && s.ServerTypeId == 2) == false)
+                                        if (result == null && backupGroup.BackupServerId != null && await _context.BackupServer.AnyAsync(s => s.Id == backupGroup.BackupServerId.Value && s.Deleted == false && s.ServerTypeId == 2) == false)
                                         {
                                             if (backupServerSpecified)
                                             {
