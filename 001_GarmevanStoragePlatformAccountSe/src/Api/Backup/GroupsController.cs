@@ -174,6 +174,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
                 ExternalRef = group.ExternalRef,
                 GroupGuid = group.GroupGuid,
                 Cert = group.Cert != null,
+                SearchCert = group.SearchCert != null,
                 ClientMaxVersion = group.ClientMaxVersion,
                 RetentionEnabled = group.RetentionEnabled,
                 MirrorPriority = group.MirrorPriority,
@@ -360,7 +361,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
             {
                 return StatusCode(System.Net.HttpStatusCode.Unauthorized);
             }
-            BackupGroupFields backupGroup = await GetBackupGroupField(id, fieldName).SingleAsync();
+            BackupGroupFields backupGroup = await GetBackupGroupField(id, fieldName).SingleOrDefaultAsync();
             if (backupGroup != null)
             {
                 _context.BackupGroupField.Remove(backupGroup);
