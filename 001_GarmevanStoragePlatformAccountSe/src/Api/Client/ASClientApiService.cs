@@ -657,8 +657,8 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Client
 
 			var res = new Dictionary<string, string>();
 
-			foreach (var xSetting in xdoc.ChildNodes.Cast<XmlElement>().SelectMany(xProfiledSettings =>
-				xProfiledSettings.ChildNodes.Cast<XmlElement>()))
+			foreach (var xSetting in xdoc.ChildNodes.OfType<XmlElement>().SelectMany(xProfiledSettings =>
+				xProfiledSettings.ChildNodes.OfType<XmlElement>()))
 			{
 				foreach (var xVal in xSetting.ChildNodes.Cast<XmlElement>())
 				{
