@@ -337,7 +337,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Data
         private void ValidateAccountAuthorised(SPHttpSession session, string accountId)
         {
             if (string.IsNullOrWhiteSpace(accountId)
-                || session == null
+                || session?.AuthorisedAccounts == null
                 || !session.AuthorisedAccounts.Contains(accountId, StringComparer.OrdinalIgnoreCase))
             {
                 throw new HttpException(HttpStatusCode.Forbidden, "User does not have permission to delete from this Account");
