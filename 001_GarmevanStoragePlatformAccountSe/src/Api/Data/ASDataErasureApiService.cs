@@ -384,6 +384,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Data
                 // A group with no entry in accessRights counts as not allowed.
                 List<BackupGroupInfo> groupsNotAllowedToDeleteIt = groupsInErasure.Where(g =>
                             !accessRights.TryGetValue(g.Id, out var accessRight) ||
+                            accessRight == null ||
                             !accessRight.Exists(r =>
                                 r.Equals("group.deleteuser", StringComparison.OrdinalIgnoreCase) ||
                                 r.Equals("group.deleteusers", StringComparison.OrdinalIgnoreCase)
