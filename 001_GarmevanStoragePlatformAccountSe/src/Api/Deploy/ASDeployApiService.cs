@@ -75,7 +75,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Deploy
 
             if (deploymentSettings.NameServerIP.IsNullOrEmpty())
                 if (!deploymentSettings.AccountGroupName.IsNullOrEmpty() || !deploymentSettings.AccountCreateKey.IsNullOrEmpty())
-                    deploymentSettings.NameServerIP = callContext.Request.Host.IsNullOrEmpty()
+                    deploymentSettings.NameServerIP = callContext == null || callContext.Request.Host.IsNullOrEmpty()
                         ? Globals.Host
                         : callContext.Request.Host + ":443"; // Use originating (Console) hostname for ESE deploy
 
@@ -137,7 +137,21 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Deploy
             }
             else
                 deploymentSettings.AllowAccountCreation = !deploymentSettings.AccountCreateKey.IsNullOrEmpty();
-            Build(deploymentSettings, tempFolder, binFolder, updates, Formatting.CombinePath(resultFolder, resultFileName) + ".tmp");
+            try
+            {
+                Build(deploymentSettings, tempFolder, binFolder, updates, Formatting.CombinePath(resultFolder, resultFileName) + ".tmp");
+            }
+            finally
+            {
+                try
+                {
+                    Directory.Delete(tempFolder, true);
+                }
+                catch (Exception ex)
+                {
+                    _logger.Warn(ex, "Error removing temporary deployment folder: " + ex.Message);
+                }
+            }
 
             Renvinex.Utilities.Storage.MoveFile(Formatting.CombinePath(resultFolder, resultFileName) + ".tmp", Formatting.CombinePath(resultFolder, resultFileName));
             return resultFileName;
