@@ -362,6 +362,22 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
         }
 
         [Fact]
+        public void AClusterIsDeletedWithItsLastBackupSetAndTakenUpAgainByANewOne()
+        {
+            var installation = Guid.NewGuid();
+            var cluster = new { InstallationId = installation, Name = "cluster " + installation };
+            var first = (int)Send(HttpStatusCode.Created, HttpMethod.Post, "api/kubernetes/BackupSets", new { BackupGroupId = RootGroupId(), Cluster = cluster });
+            var second = (int)Send(HttpStatusCode.Created, HttpMethod.Post, "api/kubernetes/BackupSets", new { BackupGroupId = RootGroupId(), Cluster = cluster });
+
+            Send(HttpStatusCode.OK, HttpMethod.Delete, "api/kubernetes/BackupSets/" + first);
+            Send(HttpStatusCode.OK, HttpMethod.Delete, "api/kubernetes/BackupSets/" + second);
+            Assert.True((bool)Get(Get(Send(HttpStatusCode.OK, HttpMethod.Get, "api/kubernetes/BackupSets/" + second), "Cluster"), "Deleted"));
+
+            var third = (int)Send(HttpStatusCode.Created, HttpMethod.Post, "api/kubernetes/BackupSets", new { BackupGroupId = RootGroupId(), Cluster = cluster });
+            Assert.False((bool)Get(Get(Send(HttpStatusCode.OK, HttpMethod.Get, "api/kubernetes/BackupSets/" + third), "Cluster"), "Deleted"));
+        }
+
+        [Fact]
         public void ASignupPasscodeIsMailedAndVerifiedAndAnEmptyOrWrongRequestIsRefused()
         {
             var empty = new HttpRequestMessage(HttpMethod.Post, "auth/Challenge") { Content = new StringContent(string.Empty, Encoding.UTF8, "application/json") };

@@ -39,7 +39,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Kubernetes
 			entity.Save();
 
 			return Created(
-				"https://{0}/api/kubernetes/Clusters/{1}".FormatWith(Request.Headers.Host, entity.Id),
+				"https://{0}/api/kubernetes/BackupSets/{1}".FormatWith(Request.Headers.Host, entity.Id),
 				entity.Id);
 		}
 
@@ -48,7 +48,13 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Kubernetes
 			var clusters = new KubernetesClusterCollection().Where(KubernetesCluster.Columns.InstallationId, cluster.InstallationId).Load();
 			if (clusters.Any())
 			{
-				return clusters.Single();
+				var existing = clusters.Single();
+				if (existing.Deleted != false)
+				{
+					existing.Deleted = false;
+					existing.Save();
+				}
+				return existing;
 			}
 
 			var entity = new KubernetesCluster
@@ -113,6 +119,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Kubernetes
 			var otherClusterBackupSets = new KubernetesClusterBackupSetCollection()
 				.Where(KubernetesClusterBackupSet.Columns.Id, SubSonic.Comparison.NotEquals, backupSet.Id)
 				.Where(KubernetesClusterBackupSet.Columns.ClusterId, backupSet.ClusterId)
+				.Where(KubernetesClusterBackupSet.Columns.Deleted, false)
 				.Load();
 			if (otherClusterBackupSets.Any())
 			{
@@ -142,7 +149,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Kubernetes
 				return BadRequest("Group ID must match an existing group");
 			}
 
-			var backupSet = new KubernetesClusterBackupSetCollection().Where(KubernetesClusterBackupSet.Columns.BackupGroupId, backupGroup.Id).Load().SingleOrDefault();
+			var backupSet = new KubernetesClusterBackupSetCollection().Where(KubernetesClusterBackupSet.Columns.BackupGroupId, backupGroup.Id).Where(KubernetesClusterBackupSet.Columns.Deleted, false).Load().FirstOrDefault();
 			if (backupSet == null)
 			{
 				return BadRequest("Backup Set must match an existing backup set");
@@ -196,7 +203,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Kubernetes
 				return BadRequest("Group ID must match an existing group");
 			}
 
-			var backupSet = new KubernetesClusterBackupSetCollection().Where(KubernetesClusterBackupSet.Columns.BackupGroupId, backupGroup.Id).Load().SingleOrDefault();
+			var backupSet = new KubernetesClusterBackupSetCollection().Where(KubernetesClusterBackupSet.Columns.BackupGroupId, backupGroup.Id).Where(KubernetesClusterBackupSet.Columns.Deleted, false).Load().FirstOrDefault();
 			if (backupSet == null)
 			{
 				return BadRequest("Backup Set ID must match an existing backup set");
