@@ -13,7 +13,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.OData
     /// CallContext has GroupAdmin or Admin set.
     /// </summary>
     [Authorize(Roles = "admin,groupadmin,readonlyadmin,readonlygroupadmin")]
-    public class ODataAccountAuditsController : Microsoft.AspNet.OData.ODataController
+    public class ODataAccountAuditsController : Microsoft.AspNet.OData.ODataController, IDisposable
     {
         /// <summary>
         /// Made with the controller, not injected.
@@ -46,6 +46,11 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.OData
                 }
             }
             throw new System.Web.Http.HttpResponseException(System.Net.HttpStatusCode.Forbidden);
+        }
+
+        public void Dispose()
+        {
+            db.Dispose();
         }
     }
 }
