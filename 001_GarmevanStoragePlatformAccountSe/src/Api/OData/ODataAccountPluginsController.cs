@@ -13,7 +13,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.OData
     /// yield data.
     /// </summary>
     [Authorize(Roles = "admin,groupadmin,readonlyadmin,readonlygroupadmin")]
-    public class ODataAccountPluginsController : Microsoft.AspNet.OData.ODataController
+    public class ODataAccountPluginsController : Microsoft.AspNet.OData.ODataController, IDisposable
     {
         private StoragePlatformEntities db = new StoragePlatformEntities();
 
@@ -45,6 +45,11 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.OData
                 }
             }
             throw new System.Web.Http.HttpResponseException(System.Net.HttpStatusCode.Forbidden);
+        }
+
+        public void Dispose()
+        {
+            db.Dispose();
         }
     }
 }
