@@ -3,6 +3,7 @@ using Garmevan.StoragePlatform.Common;
 using Microsoft.AspNet.OData;
 using Microsoft.AspNet.OData.Routing;
 using Microsoft.AspNetCore.Authorization;
+using System;
 using System.Linq;
 using System.Net;
 using System.Web.Http;
@@ -14,7 +15,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.OData
     /// here with no matching flag gets Forbidden.
     /// </summary>
     [Authorize(Roles = "admin,groupadmin,agent,readonlyadmin,readonlygroupadmin")]
-    public class ODataAccountsController : ODataController
+    public class ODataAccountsController : ODataController, IDisposable
     {
         StoragePlatformEntities db = new StoragePlatformEntities();
 
@@ -61,6 +62,11 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.OData
 
             // Also reached when the context is not a CallContext or sets none of the three flags.
             throw new HttpResponseException(HttpStatusCode.Forbidden);
+        }
+
+        public void Dispose()
+        {
+            db.Dispose();
         }
     }
 }
