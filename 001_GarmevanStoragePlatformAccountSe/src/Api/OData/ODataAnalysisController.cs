@@ -24,6 +24,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.OData
         [ODataRoute("Analysis")]
         public IQueryable<AccountServer.Models.Analysis> Get()
         {
+            HttpContext.Response.RegisterForDispose(db);
             if (!HttpContext.Items.TryGetValue(SPCommsManager.SPRequestContextKey, out object serverContext)) throw new HttpResponseException(HttpStatusCode.Forbidden);
 
             // A non-CallContext value becomes null here; the GroupAdmin and Agent checks guard for
