@@ -322,6 +322,22 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
         }
 
         [Fact]
+        public void AGroupAdminReadsTheStorageServersOfItsGroup()
+        {
+            var name = "groupadmin" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            const string password = "Long enough 1!";
+            var pool = (int)Get(Send(HttpStatusCode.Created, HttpMethod.Post, "api/storage/Pools", new { Name = "pool " + Guid.NewGuid().ToString("N") }), "Id");
+            var collection = (int)Get(Send(HttpStatusCode.Created, HttpMethod.Post, "api/Groups", new { Name = "collection " + Guid.NewGuid().ToString("N"), GroupType = (int)GroupType.Collection, StoragePoolId = pool }), "Id");
+            Send(HttpStatusCode.Created, HttpMethod.Post, "api/access/Users", new { Name = name, Password = password, EmailAddress = name + "@example.com", Admin = true, AdminBackupGroupId = collection });
+
+            var asGroupAdmin = new HttpRequestMessage(HttpMethod.Get, "api/odata/StorageServers");
+            asGroupAdmin.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(name + ":" + password)));
+            var response = client.SendAsync(asGroupAdmin).Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.IsType<JArray>(JObject.Parse(response.Content.ReadAsStringAsync().Result)["value"]);
+        }
+
+        [Fact]
         public void TheAvailabilityOfASignupNameIsCheckedOnlyWithAllItsParametersAndAVerifiedPasscode()
         {
             Func<string, string, HttpResponseMessage> ask = (query, transaction) =>

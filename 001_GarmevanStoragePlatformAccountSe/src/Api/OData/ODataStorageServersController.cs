@@ -40,9 +40,10 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.OData
                 {
                     // Blocks on the async query with Result; AdminBackupGroup.Value throws if the
                     // group admin has no group set.
-                    var ids = db.BackupGroup
+                    var row = db.BackupGroup
                         .Where(g => g.Id == callContext.AdminBackupGroup.Value && !g.Deleted)
-                        .Select(g => new Tuple<Int32?, Int32?>(g.StoragePoolId, g.BackupServerId)).FirstOrDefaultAsync().Result;
+                        .Select(g => new { g.StoragePoolId, g.BackupServerId }).FirstOrDefaultAsync().Result;
+                    var ids = row == null ? null : new Tuple<Int32?, Int32?>(row.StoragePoolId, row.BackupServerId);
                     // A deleted or absent group yields null here and fails the request instead of
                     // returning an empty list.
                     if (ids == null)
@@ -57,9 +58,9 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.OData
                         return db.BackupServerInfo.Where(backupServer => backupServer.StoragePoolId == ids.Item1.Value);
                     }
 
-                    // With no pool, the group's own backup server is used; Item2.Value throws if
+                    // With no pool, the group's own backup server is used; no servers match if
                     // that id is also null.
-                    return db.BackupServerInfo.Where(backupServer => backupServer.Id == ids.Item2.Value);
+                    return db.BackupServerInfo.Where(backupServer => backupServer.Id == ids.Item2);
                 }
 
                 if (callContext.Admin)
