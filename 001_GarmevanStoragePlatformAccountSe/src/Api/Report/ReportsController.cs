@@ -202,8 +202,8 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Report
 
                 logger.Info($"New report schedule '{((dtoReportScheduleCreate)scheduleDto).Name}' has been added");
 
-                // Points Location at GetReport using the new schedule's id as route value.
-                return new CreatedAtActionResult("GetReport", "Reports", new { scheduleDto.Id }, scheduleDto);
+                // Points Location at GetOneSchedule for the new schedule under this report.
+                return new CreatedAtActionResult("GetOneSchedule", "Reports", new { id, children, childId = scheduleDto.Id }, scheduleDto);
             }
             else
             {
