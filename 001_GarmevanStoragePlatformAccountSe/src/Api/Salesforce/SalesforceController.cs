@@ -132,12 +132,12 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Salesforce
                 return BadRequest("Group ID must match an existing group");
             }
 
-            // SingleOrDefault assumes at most one environment per group; a second row for the
-            // group, deleted ones included, makes this throw instead of returning 400.
+            // SingleOrDefault assumes at most one live environment per group; a second non-deleted
+            // row for the group makes this throw instead of returning 400.
             var environment = new SalesforceEnvironmentCollection()
                                 .Where(SalesforceEnvironment.Columns.BackupGroupId, SubSonic.Comparison.Equals, group.Id)
                                 .Load()
-                                .SingleOrDefault();
+                                .SingleOrDefault(e => e.Deleted != true);
             if (environment == null) { 
                 return BadRequest("Environment does not exist");
             }
@@ -187,12 +187,12 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Salesforce
                 return BadRequest("Group ID must match an existing group");
             }
 
-            // As with backups, a group holding more than one environment row makes this lookup
-            // throw.
+            // As with backups, a group holding more than one non-deleted environment row makes
+            // this lookup throw.
             var environment = new SalesforceEnvironmentCollection()
                                 .Where(SalesforceEnvironment.Columns.BackupGroupId, SubSonic.Comparison.Equals, group.Id)
                                 .Load()
-                                .SingleOrDefault();
+                                .SingleOrDefault(e => e.Deleted != true);
             if (environment == null) {
                 return BadRequest("Environment does not exist");
             }
