@@ -143,8 +143,11 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Storage
                     return BadRequest(GetModelStateError("Name", "Region name may not be empty"));
                 }
                 
-                // Unlike Post, a rename is not checked against existing names, so two regions can
-                // end up sharing one.
+                // As in Post, a rename is checked against the names of the other regions.
+                if (await Regions.AnyAsync(b => b.Name == dtoRegion.Name && b.Id != id)) {
+                    return BadRequest(GetModelStateError("Name", "Region already exists with that name"));
+                }
+
                 dbRegion.Name = dtoRegion.Name;
             }
             
