@@ -414,8 +414,9 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
                 AccessUser user = new AccessUser(AccessUser.Columns.Name, callContext.UserName);
                 if (!user.IsNew)
                 {
-                    // Only the property is set here; nothing shown saves the user record.
+                    // The login time is set and the user record saved.
                     user.LastLoginTime = DateTime.UtcNow;
+                    user.Save();
                     userId = user.Id;
                     baseUrl = user.Tenant?.BaseUrl;
                 }
@@ -2496,9 +2497,11 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
             if (settings.ContainsKey("ReportServerUri"))
             {
                 // An invalid URI throws here, after any earlier retention changes have already
-                // been applied. Nothing in this method saves the settings.
+                // been applied in memory but before they are saved.
                 ASGlobals.Settings.ReportServerUri = new Uri((string)settings["ReportServerUri"]);
             }
+
+            SettingsManager.Save(ASGlobals.Settings);
 
             return "OK";
         }
