@@ -186,9 +186,9 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Sys.Server
                                 SessionManager.SaveSession(tunnelSession);
                             }
 
-                            // Audit remote tunnel request
+                            // Audit tunnel request
                             BackupAccount.Audit(backupAccountInfo.Id, null, null, null, Globals.CallContext.UserName,
-                                nameof(HttpSessionType.RemoteTunnel));
+                                type == HttpSessionType.Tunnel ? nameof(HttpSessionType.Tunnel) : nameof(HttpSessionType.RemoteTunnel));
                         }
 
                         return session;
