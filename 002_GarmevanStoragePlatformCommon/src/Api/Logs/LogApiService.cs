@@ -66,7 +66,7 @@ namespace Garmevan.StoragePlatform.Common.Api.Logs
         public IEnumerable<LogInfo> GetActiveLogEntries(long fromLine)
         {
             // Wait until new log events become available
-            while (Globals.MemLogger.LastLineNo < fromLine)
+            while (Globals.MemLogger.LastLineNo < fromLine && !_serverStatus.CancellationToken.IsCancellationRequested)
             {
                 _serverStatus.CancellationToken.WaitHandle.WaitOne(1000);
             }
@@ -82,13 +82,13 @@ namespace Garmevan.StoragePlatform.Common.Api.Logs
         public Stream GetActiveLogEntriesAsHTML(long fromLine)
         {
             // Wait until new log events become available
-            while (Globals.MemLogger.LastLineNo < fromLine)
+            while (Globals.MemLogger.LastLineNo < fromLine && !_serverStatus.CancellationToken.IsCancellationRequested)
             {
                 _serverStatus.CancellationToken.WaitHandle.WaitOne(1000);
             }
 
             var logEvents = Globals.MemLogger.GetMessages(fromLine - 1);
-            var themResultsInHTMLFormat = new StringBuilder("<http>\r\n" +
+            var themResultsInHTMLFormat = new StringBuilder("<html>\r\n" +
                                                             "<head><meta name=\"LastLineNo\" content=\"" + Globals.MemLogger.LastLineNo.ToString() + "\" /></head>\r\n" +
                                                             "<body style=\"font-family: tahoma,verdana,arial; font-size: 10pt;\">");
 
