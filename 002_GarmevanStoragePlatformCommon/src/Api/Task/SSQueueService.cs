@@ -19,10 +19,10 @@ namespace Garmevan.StoragePlatform.Common.api.Task
       // query parameter.
       var queryParams = new Dictionary<string, string>
       {
-        { "includeCompleted", "false" }
+        { "includeCompleted", includeCompleted ? "true" : "false" }
       };
 
-      // Get the current tasks, won't include completed tasks
+      // Get the current tasks, including completed tasks only when requested
       return HttpGetRequest<IEnumerable<dtoTaskGet<Enums.StorageServerTasks>>>(Api, queryParams);
     }
   }
