@@ -9,10 +9,10 @@ namespace Garmevan.StoragePlatform.Common.BackupAgent;
 public sealed class BomPredicate{
 
     /// <summary>
-    /// Shared by all predicates and keyed without regard to case; patterns that differ only in case
-    /// share one Regex, which is harmless because matching ignores case.
+    /// Shared by all predicates and keyed by the exact pattern text, since patterns that differ only
+    /// in case, such as escape letters, can mean different things.
     /// </summary>
-    private static readonly ConcurrentDictionary<string, Regex> regexMatcherCache = new ConcurrentDictionary<string, Regex>(StringComparer.OrdinalIgnoreCase);
+    private static readonly ConcurrentDictionary<string, Regex> regexMatcherCache = new ConcurrentDictionary<string, Regex>(StringComparer.Ordinal);
 
     private string regexPattern;
     private Regex  regexMatcher;
