@@ -322,10 +322,10 @@ namespace Garmevan.StoragePlatform.Common.BackupClient
                                 reader.Read();
                             }
 
-                            // Consumes the closing backup-analysis tag so the outer loop's Read
-                            // lands on the next sibling.
+                            // Consumes the closing backup-analysis tag, which already lands on the
+                            // next sibling, so the outer loop's Read is skipped.
                             reader.ReadEndElement();
-                            break;
+                            continue;
                     }
 
                     reader.Read();
