@@ -107,7 +107,7 @@ internal class ValidClientUpdateFinder {
         public IItem CheckJre(){
             // As with brands, a JRE chosen for an earlier candidate is reused while it stays
             // compatible.
-            if(finder.jreUpdateItem != null && finder.JreUpdateIsCompatibleWithClientUpdate()){
+            if(finder.jreUpdateItem != null && finder.JreUpdateIsCompatibleWithClientUpdate() && !finder.JreUpdateOlderThanLegacyClientUpdate()){
                 return this;
             }
 
