@@ -481,10 +481,13 @@ namespace Garmevan.StoragePlatform.Common
 
             if (contentStream != null)
             {
-               // The stream is rewound because the Content-Length check or Serialize may have
-               // moved its position. It is then cleared so the next request does not send it
+               // A seekable stream is rewound because the Content-Length check or Serialize may
+               // have moved its position. It is then cleared so the next request does not send it
                // again.
-               contentStream.Position = 0;
+               if (contentStream.CanSeek)
+               {
+                  contentStream.Position = 0;
+               }
                contentStream.CopyTo(NetworkStream);
                contentStream = null;
             }
@@ -498,6 +501,9 @@ namespace Garmevan.StoragePlatform.Common
             }
 
             operationHolder?.Dispose();
+
+            contentStream = null;
+            NetworkStream = null;
 
             string message = "Could not connect to {0}:{1}/{2} ({3}: {4})".FormatWith(HostName, Port, relativePath, ex.GetType(), ex.Message);
             // The failure is rewritten in place by setting the private message field, and then
