@@ -70,7 +70,7 @@ namespace Garmevan.StoragePlatform.Common
 
         protected async Task<HttpResponseMessage> HttpDeleteRequest(string api)
         {
-            using (HttpClient client = new HttpClient(_messageHandler))
+            using (HttpClient client = new HttpClient(_messageHandler, false))
             {
                 client.BaseAddress = new Uri(HostAddress);
 
@@ -88,7 +88,7 @@ namespace Garmevan.StoragePlatform.Common
 
         protected async Task<HttpResponseMessage> HttpGetRequest(string api, IDictionary<string, string> queryParameters = null)
         {
-            using (HttpClient client = new HttpClient(_messageHandler))
+            using (HttpClient client = new HttpClient(_messageHandler, false))
             {
                 client.BaseAddress = new Uri(HostAddress);
 
@@ -150,7 +150,7 @@ namespace Garmevan.StoragePlatform.Common
 
         protected async Task<HttpResponseMessage> HttpPutRequest(string api, HttpContent content)
         {
-            using (HttpClient client = new HttpClient(_messageHandler))
+            using (HttpClient client = new HttpClient(_messageHandler, false))
             {
                 client.BaseAddress = new Uri(HostAddress);
 
@@ -166,7 +166,7 @@ namespace Garmevan.StoragePlatform.Common
 
         protected async Task<HttpResponseMessage> HttpPutRequest(string api, FileStream fileStream)
         {
-            using (HttpClient client = new HttpClient(_messageHandler))
+            using (HttpClient client = new HttpClient(_messageHandler, false))
             {
                 client.BaseAddress = new Uri(HostAddress);
 
@@ -187,7 +187,7 @@ namespace Garmevan.StoragePlatform.Common
 
         protected async Task<HttpResponseMessage> HttpPostRequest(string api, Stream contentStream, string contentType = null, string accept = null)
         {
-            using (HttpClient client = new HttpClient(_messageHandler))
+            using (HttpClient client = new HttpClient(_messageHandler, false))
             {
                 client.BaseAddress = new Uri(HostAddress);
 
