@@ -250,6 +250,11 @@ namespace Garmevan.StoragePlatform.Common
             AdminBackupGroup = null;
 
             Admin = false;
+            GroupAdmin = false;
+            AdminBackupGroupPath = null;
+            ResellerId = null;
+            BusyWithAuth = false;
+            SSSession = null;
 
             MirrorUser = false;
             SecureConnection = false;
@@ -300,7 +305,7 @@ namespace Garmevan.StoragePlatform.Common
             // With only maxVersion given, the upper bound is checked.
             if (minVersion == null) return CheckMaxRequestVersion(maxVersion);
 
-            return CheckMinRequestVersion(minVersion);
+            return CheckMinRequestVersion(minVersion) && (maxVersion == null || CheckMaxRequestVersion(maxVersion));
         }
 
         /// <summary>
@@ -309,9 +314,9 @@ namespace Garmevan.StoragePlatform.Common
         private bool CheckMaxRequestVersion(Version maxVersion)
         {
             Version version = Request?.UserAgentInfo?.Version;
-            // A missing version makes the lifted comparison false, so a console without a version
+            // A missing version is treated as false, so a console without a version
             // fails the check.
-            return version <= maxVersion;
+            return version != null && version <= maxVersion;
         }
 
         /// <summary>
