@@ -53,7 +53,11 @@ namespace Garmevan.StoragePlatform.Common
                 _rsaCng.ImportParameters(key.Parameters);
             }
 
-            protected override void Dispose(bool disposing) { }
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing)
+                    _rsaCng.Dispose();
+            }
 
             /// <summary>
             /// Signing always throws; this provider only verifies.
@@ -69,8 +73,9 @@ namespace Garmevan.StoragePlatform.Common
             /// </summary>
             public override bool Verify(byte[] input, byte[] signature)
             {
-                var sha256 = SHA256.Create();
-                var hash = sha256.ComputeHash(input);
+                byte[] hash;
+                using (var sha256 = SHA256.Create())
+                    hash = sha256.ComputeHash(input);
 
                 return _rsaCng.VerifyHash(hash, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             }
