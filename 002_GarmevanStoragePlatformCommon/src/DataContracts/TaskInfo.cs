@@ -55,7 +55,7 @@ namespace Garmevan.StoragePlatform.Common.DataContracts
 		public bool HasAccountGuid(string accountGuid)
 		{
 			string guid;
-			return Parameters.TryGetValue("AccountGuid", out guid) && guid.Equals(accountGuid);
+			return Parameters != null && Parameters.TryGetValue("AccountGuid", out guid) && guid.Equals(accountGuid);
 		}
 		#endregion // Public methods
 
