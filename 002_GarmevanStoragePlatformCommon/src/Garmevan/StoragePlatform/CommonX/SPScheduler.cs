@@ -444,9 +444,9 @@ namespace Garmevan.StoragePlatform.CommonX
                         break;
 
                      case MonthlyType.LastDay:
-                        // Inside the start month, and before its last day, this month's last day
-                        // is used; otherwise it is the last day of next month.
-                        if (StartDate.Month == now.Month && now.Day != now.LastDayOfMonth().Day)
+                        // Before the current month's last day, this month's last day is used;
+                        // otherwise it is the last day of next month.
+                        if (now.Day != now.LastDayOfMonth().Day)
                            nextSchedule = now.LastDayOfMonth() + StartTime;
                         else
                            nextSchedule = nextSchedule.LastDayOfMonth() + StartTime;
