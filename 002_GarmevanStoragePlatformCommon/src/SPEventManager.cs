@@ -75,7 +75,7 @@ namespace Garmevan.StoragePlatform.Common
               {
                 //Attempt again using binary formatter
                 fileStream.Position = 0;
-                var binaryFormatter = new BinaryFormatter();
+                var binaryFormatter = new BinaryFormatter { Binder = new EventTypeBinder() };
                 eventArgs = (BaseEventArgs)binaryFormatter.Deserialize(fileStream);
               }
             }
@@ -109,6 +109,30 @@ namespace Garmevan.StoragePlatform.Common
         }
       }
       return null;
+    }
+
+    private sealed class EventTypeBinder : SerializationBinder
+    {
+      public override Type BindToType(string assemblyName, string typeName)
+      {
+        var type = Type.GetType(typeName + ", " + assemblyName);
+        if (type == null || !IsAllowed(type))
+          throw new SerializationException("Type not permitted in event file: " + typeName);
+        return type;
+      }
+
+      private static bool IsAllowed(Type type)
+      {
+        if (type.IsArray)
+          return IsAllowed(type.GetElementType());
+        if (type.Assembly == typeof(BaseEventArgs).Assembly || type.Assembly == typeof(Indexing.BackupLayoutDetail).Assembly || type.IsPrimitive || type.IsEnum)
+          return true;
+        if (type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(TimeSpan) || type == typeof(Guid))
+          return true;
+        return type.IsGenericType && type.Assembly == typeof(object).Assembly
+               && (type.Namespace == "System.Collections.Generic" || type.GetGenericTypeDefinition() == typeof(Nullable<>))
+               && type.GetGenericArguments().All(IsAllowed);
+      }
     }
 
     public void CleanEventQueue()
