@@ -11,6 +11,7 @@ namespace Garmevan.StoragePlatform.Common
   {
     private static readonly ILogger _logger = LogManager.GetCurrentClassLogger();
     private static bool _updating;
+    private static readonly object _updateLock = new object();
     private static DateTime _lastUpdateRequest = DateTime.MinValue;
 
     private Interface.ISPServerBackupHelper ServerBackupHelper { get; } 
@@ -29,12 +30,15 @@ namespace Garmevan.StoragePlatform.Common
 
     public bool BackupAndExecuteInstaller(string filePath)
     {
-      if (_updating || (DateTime.Now - _lastUpdateRequest).TotalMinutes < 5)
+      lock (_updateLock)
       {
-        _logger.Debug(Properties.Resources.Cannot_call_update_at_this_time__another_request_might_be_busy_);
-        return false;
+        if (_updating || (DateTime.Now - _lastUpdateRequest).TotalMinutes < 5)
+        {
+          _logger.Debug(Properties.Resources.Cannot_call_update_at_this_time__another_request_might_be_busy_);
+          return false;
+        }
+        _updating = true;
       }
-      _updating = true;
       try
       {
         ServerBackupHelper.BackupServerFiles(true, true);
