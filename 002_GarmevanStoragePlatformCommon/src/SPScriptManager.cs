@@ -11,7 +11,7 @@ namespace Garmevan.StoragePlatform.Common
 
     public virtual void RunBatFile(string batFile)
     {
-      var process = new Process
+      using var process = new Process
       {
         EnableRaisingEvents = false,
         StartInfo =
@@ -26,8 +26,9 @@ namespace Garmevan.StoragePlatform.Common
         }
       };
       process.Start();
+      var stdErrTask = process.StandardError.ReadToEndAsync();
       var stdOut = process.StandardOutput.ReadToEnd();
-      var stdErr = process.StandardError.ReadToEnd();
+      var stdErr = stdErrTask.Result;
       process.WaitForExit();
       if (process.ExitCode != 0)
       {
@@ -42,7 +43,7 @@ namespace Garmevan.StoragePlatform.Common
 
     public virtual void RunShellScript(string scriptFile)
     {
-      var process = new Process
+      using var process = new Process
       {
         EnableRaisingEvents = false,
         StartInfo =
@@ -56,8 +57,9 @@ namespace Garmevan.StoragePlatform.Common
         }
       };
       process.Start();
+      var stdErrTask = process.StandardError.ReadToEndAsync();
       var stdOut = process.StandardOutput.ReadToEnd();
-      var stdErr = process.StandardError.ReadToEnd();
+      var stdErr = stdErrTask.Result;
       process.WaitForExit();
       if (process.ExitCode != 0)
       {
