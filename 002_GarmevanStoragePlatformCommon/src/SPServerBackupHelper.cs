@@ -93,7 +93,7 @@ namespace Garmevan.StoragePlatform.Common
             {
               relativePath = directory;
               directory = directory.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
-              if (directory.Contains(".."))
+              if (directory.Contains("..") || Path.IsPathRooted(directory))
               {
                 throw new ArgumentException("The folder " + directory + " is invalid");
               }
@@ -113,7 +113,7 @@ namespace Garmevan.StoragePlatform.Common
             }
 
             var unsafeFileName = metaSegment["FileName"];
-            if (unsafeFileName != null && unsafeFileName.Contains(".."))
+            if (unsafeFileName != null && (unsafeFileName.Contains("..") || Array.Exists(unsafeFileName.Split(Path.DirectorySeparatorChar), p => Path.IsPathRooted(p))))
             {
               throw new ArgumentException("The file name " + unsafeFileName + " is invalid");
             }
