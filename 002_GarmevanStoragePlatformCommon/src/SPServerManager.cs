@@ -199,6 +199,7 @@ namespace Garmevan.StoragePlatform.Common
                 }
                 catch (Exception e)
                 {
+                    _serverStatus.ShortTimerBusy = false;
                     Logger.Debug(e, e.GetType().Name + " in short interval timer");
                     return false;
                 }
