@@ -541,8 +541,8 @@ namespace Garmevan.StoragePlatform.Common
             if (session.SessionType == HttpSessionType.OnceOff && remove)
             {
                 UserSessions.TryRemove(session.SessionName, out _);
-                Logger.Debug("{0} session {0} requested from {1}@{2} has expired", session.SessionName,
-                    session.UserName, session.RemoteAddress);
+                Logger.Debug("{0} session {1} requested from {2}@{3} has expired", session.SessionType.GetDescription(),
+                    session.SessionName, session.UserName, session.RemoteAddress);
 
                 return;
             }
