@@ -93,7 +93,7 @@ namespace Garmevan.StoragePlatform.Common
                         var extension = Path.GetExtension(file.Name)?.TrimStart('.');
                         // Files with no extension, or with a .txt extension, are not tasks and
                         // stay in the queue.
-                        if (extension == null || extension.SameText("txt")) continue;
+                        if (extension.IsNullOrEmpty() || extension.SameText("txt")) continue;
                         T task;
                         try
                         {
@@ -305,6 +305,7 @@ namespace Garmevan.StoragePlatform.Common
         public Guid QueueTask<T>(T taskType, Dictionary<string, string> args, DateTime? scheduledTime = null) where T : struct, IConvertible
         {
             scheduledTime = scheduledTime ?? DateTime.UtcNow;
+            GetOrSetTaskId(ref args);
             var fileName = ComposeTaskFileName(taskType, args, scheduledTime.Value);
 
             var taskId = CreateTaskFile(fileName, taskType, args, scheduledTime);
@@ -708,13 +709,13 @@ namespace Garmevan.StoragePlatform.Common
                                                            FileShare.Read);
                 }
 
-                // The rename happens before the rewrite, so the queue loop can no longer pick the
-                // file up from the queue folder.
-                Storage.FileSystem.RenameOpenFile(taskFile.GetHandleSafely(), taskFile.Name, Path.Combine(Globals.BaseSettings.CompletedTaskPath, fileName),
-                                                  true);
-
                 try
                 {
+                    // The rename happens before the rewrite, so the queue loop can no longer pick the
+                    // file up from the queue folder.
+                    Storage.FileSystem.RenameOpenFile(taskFile.GetHandleSafely(), taskFile.Name, Path.Combine(Globals.BaseSettings.CompletedTaskPath, fileName),
+                                                      true);
+
                     var taskParams = taskFile.ContentsAsString()
                         .ToNameValueList(StringComparer.OrdinalIgnoreCase);
                     taskParams["Status"] = TaskStatus.Terminated.ToString();

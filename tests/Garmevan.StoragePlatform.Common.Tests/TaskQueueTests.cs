@@ -56,6 +56,19 @@ namespace Garmevan.StoragePlatform.Common.Tests
         }
 
         [Fact]
+        public void FileWithoutExtensionStaysQueued()
+        {
+            var taskManager = new ArchiveTaskManager();
+            string notes = Path.Combine(Settings.TaskQueuePath, "notes");
+            File.WriteAllText(notes, "Folder=projects");
+
+            taskManager.CheckTaskQueue<TestTasks>(CancellationToken.None);
+
+            Assert.Empty(taskManager.Ran);
+            Assert.True(File.Exists(notes));
+        }
+
+        [Fact]
         public void TaskScheduledLaterStaysQueued()
         {
             var taskManager = new ArchiveTaskManager();
