@@ -170,7 +170,7 @@ namespace Garmevan.StoragePlatform.Common
             ThreadPool.GetAvailableThreads(out int threadPoolAv, out int threadPoolIOAv);
 
             var memoryMetrics = ComputerInfo.GetMemoryMetrics();
-            Process currentProcess = Process.GetCurrentProcess();
+            using Process currentProcess = Process.GetCurrentProcess();
 
             Resources resources = new Resources()
             {
