@@ -99,6 +99,7 @@ namespace Garmevan.StoragePlatform.Common
                 {
                     return false;
                 }
+                _lastUpdateRequest = DateTime.Now;
                 if (updatedViaTask)
                 {
                     return InstallHelper.BackupAndExecuteInstaller(filePath);
