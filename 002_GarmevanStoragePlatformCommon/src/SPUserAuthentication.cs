@@ -74,7 +74,7 @@ namespace Garmevan.StoragePlatform.Common
                     //data is in iso-8859-1, not UTF-8
                     string authorizationHeader = Iso8859dash1.GetString(callContext.Request.AuthorizationHeaderBytes);
                     string[] creds = authorizationHeader.Split(new[] { ':' }, 2);
-                    if (creds.Length > 1 && !callContext.Request.Password.Equals(creds[1])) //once we have already tried the password, don't do it again
+                    if (creds.Length > 1 && !(callContext.Request.Password ?? string.Empty).Equals(creds[1])) //once we have already tried the password, don't do it again
                     {
                         authenticated = TryAuthentication(callContext, callContext.UserName, creds[1], ref msg);
                         if (authenticated)
