@@ -233,10 +233,10 @@ namespace Garmevan.StoragePlatform.Common
                         return false;
                     }
 
-                    // The comparison is strict: a client exactly at MinimumVersion is rejected.
+                    // The comparison is inclusive: a client exactly at MinimumVersion is allowed.
                     // Version.Parse throws on a malformed minimum, which the catch below turns
                     // into a rejection of the whole converter.
-                    IEnumerable<ConverterInfo.ClientTypeInfo> allowedVersions = allowedClients.Where(ct => string.IsNullOrWhiteSpace(ct.MinimumVersion) || clientVersion > Version.Parse(ct.MinimumVersion));
+                    IEnumerable<ConverterInfo.ClientTypeInfo> allowedVersions = allowedClients.Where(ct => string.IsNullOrWhiteSpace(ct.MinimumVersion) || clientVersion >= Version.Parse(ct.MinimumVersion));
                     if (!allowedVersions.Any())
                     {
                         logger.Info("Client version {0} is not allowed, must be version for client type {1}", clientVersion, currentClient);
