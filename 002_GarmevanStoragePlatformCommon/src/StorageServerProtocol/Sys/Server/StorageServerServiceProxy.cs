@@ -90,6 +90,10 @@ namespace Garmevan.StoragePlatform.Common.StorageServerProtocol.Sys.Server
             {
                 headers["NoBackupReason"] = noBackupReason;
             }
+            else
+            {
+                headers.Remove("NoBackupReason");
+            }
 
             string requestStr = string.IsNullOrWhiteSpace(lastEvent) ? "event" : "event?lastevent=" + WebUtility.UrlEncode(lastEvent);
             using (SPHttpPendingRequest pendingRequest = InitiateRequest("GET", requestStr, null, headers, null, true))
@@ -100,7 +104,7 @@ namespace Garmevan.StoragePlatform.Common.StorageServerProtocol.Sys.Server
 
         public SPHttpSnapshotSession CreateSnapshotSession(string accountGuid, long totalSize, string snapshotDate)
         {
-            using (SPHttpPendingRequest pendingRequest = InitiateRequest("POST", "session", "?type=uploadsnapshot&account=" + accountGuid + "&fileSize=" + Conversion.ToInvariantString(totalSize) + "&snapshotDate=" + snapshotDate, null, null, false))
+            using (SPHttpPendingRequest pendingRequest = InitiateRequest("POST", "session", "?type=uploadsnapshot&account=" + accountGuid + "&fileSize=" + Conversion.ToInvariantString(totalSize) + "&snapshotDate=" + WebUtility.UrlEncode(snapshotDate), null, null, false))
             {
                 SPHttpResult result = pendingRequest.GetResponse();
                 if (result.StatusCode != HttpStatusCode.OK)
