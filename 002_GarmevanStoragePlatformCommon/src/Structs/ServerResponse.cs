@@ -50,7 +50,7 @@ namespace Garmevan.StoragePlatform.Common.Structs
         /// Only the raw string is kept by XML serialization; Response is recomputed from it on each
         /// read.
         /// </summary>
-        [XmlIgnore]
+        [XmlElement]
         public string ResponseAsString
         {
             get { return response; }
