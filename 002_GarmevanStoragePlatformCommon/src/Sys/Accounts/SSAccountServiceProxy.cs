@@ -146,9 +146,9 @@ namespace Garmevan.StoragePlatform.Common.Sys.Accounts
 
         public void DeleteAccount(string account)
         {
-            // The bare account string is the whole relative path, so an empty value would target
+            // The escaped account string is the whole relative path, so an empty value would target
             // "/sys/accounts/" itself.
-            using (SPHttpPendingRequest req = InitiateRequest(HttpMethod.DELETE, account))
+            using (SPHttpPendingRequest req = InitiateRequest(HttpMethod.DELETE, Uri.EscapeDataString(account)))
             {
                 req.GetResponse();
             }
