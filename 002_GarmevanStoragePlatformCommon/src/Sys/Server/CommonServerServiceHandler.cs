@@ -216,6 +216,11 @@ namespace Garmevan.StoragePlatform.Common.Sys.Server
 					}
 					break;
 				case "serverbackups":
+					if (!callContext.TopLevelAdmin)
+					{
+						httpResponse.StatusCode = 403;
+						return true;
+					}
 					if (httpRequest.RequestLevels.Length <= 1)
 					{
 						throw new ArgumentException("No file name specified", nameof(httpRequest));
@@ -345,7 +350,7 @@ namespace Garmevan.StoragePlatform.Common.Sys.Server
 				{
 					response.AppendLine("RetrieveServerBackup() FAILED: " + e.Message);
 				}
-				Storage.DeleteFile(Formatting.CombinePath(Globals.BaseSettings.ServerBackupPath, "commstest.txt"), true);
+				Storage.DeleteFile(Formatting.CombinePath(Globals.BaseSettings.ServerBackupPath, "commstest.zip"), true);
 				try
 				{
 					Stream segmentStream = null;
