@@ -105,11 +105,19 @@ namespace Garmevan.StoragePlatform.Common.Sys.Server
             // its network stream.
             SPHttpPendingRequest req = InitiateRequest(HttpMethod.GET, "serverbackups/" + WebUtility.UrlEncode(fileName), processing: SPHttpRequestMode.Unbounded);
 
-            SPHttpResult resp = req.GetResponse();
+            try
+            {
+                SPHttpResult resp = req.GetResponse();
 
-            // The stream is capped at the response Content-Length, so reads stop at the end of the
-            // backup even if the connection stays open.
-            return new SegmentStream(req.NetworkStream, resp.ContentLength, true);
+                // The stream is capped at the response Content-Length, so reads stop at the end of the
+                // backup even if the connection stays open.
+                return new SegmentStream(req.NetworkStream, resp.ContentLength, true);
+            }
+            catch
+            {
+                req.Dispose();
+                throw;
+            }
         }
 
         public bool SaveCertificate(string filename, byte[] p12File)
