@@ -70,20 +70,32 @@ namespace Garmevan.StoragePlatform.Common.Web
                 ContentType = contentType;
             }
 
+            string transferEncoding;
+            if ( ResponseHeaders.TryGetValue( "Transfer-Encoding", out transferEncoding ) && transferEncoding.SameText( "chunked" ) )
+            {
+                responseStream = new HttpChunkedRequestStream( responseStream, true );
+                ResponseStream = responseStream;
+            }
+
             string contentEncoding;
             if ( ResponseHeaders.TryGetValue( "Content-Encoding", out contentEncoding ) && !contentEncoding.IsNullOrWhiteSpace() )
             {
                 ContentEcoding = contentEncoding;
+
+                // A body of known length is bounded first, so a decompressor stops at its end and
+                // does not read on into the next response on the connection.
+                if ( ContentLength > 0 && !( responseStream is HttpChunkedRequestStream ) )
+                {
+                    responseStream = new SegmentStream( responseStream, ContentLength, true );
+                }
 
                 // Unknown encodings leave ResponseStream as the raw stream, so the body is
                 // returned still encoded.
                 switch (ContentEcoding.ToLowerInvariant())
                 {
                     case "lz4":
-                        // The decompression and chunked wrappers are built on the original
-                        // responseStream argument, not on ResponseStream; when both
-                        // Content-Encoding and chunked are present the chunked wrapper replaces
-                        // the decompressor.
+                        // The decompression wrappers are built on responseStream, which is
+                        // already the chunked wrapper when the body is chunked.
                         ResponseStream = responseStream.Decompress( true );
                         break;
                     case "deflate":
@@ -93,12 +105,6 @@ namespace Garmevan.StoragePlatform.Common.Web
                         ResponseStream = new GZipStream(responseStream, CompressionMode.Decompress, true);
                         break;
                 }
-            }
-
-            string transferEncoding;
-            if ( ResponseHeaders.TryGetValue( "Transfer-Encoding", out transferEncoding ) && transferEncoding.SameText( "chunked" ) )
-            {
-                ResponseStream = new HttpChunkedRequestStream( responseStream, true );
             }
 
             string lastModifiedStr;
@@ -137,6 +143,15 @@ namespace Garmevan.StoragePlatform.Common.Web
             }
         }
 
+        private static byte[] ReadAll ( Stream stream )
+        {
+            using ( var buffer = new MemoryStream() )
+            {
+                stream.CopyTo( buffer );
+                return buffer.ToArray();
+            }
+        }
+
         /// <summary>
         /// Only the object passed in the constructor is disposed; the response stream wrappers are
         /// not disposed here. Repeated calls do nothing.
@@ -158,7 +173,10 @@ namespace Garmevan.StoragePlatform.Common.Web
         {
             if ( this.ContentLength <= 0 ) return default( T );
 
-            using ( var mem = new MemoryStream( this.ResponseStream.ReadBytes( (int)this.ContentLength ) ) )
+            var body = this.ResponseStream is GZipStream || this.ResponseStream is System.IO.Compression.DeflateStream
+                ? ReadAll( this.ResponseStream )
+                : this.ResponseStream.ReadBytes( (int)this.ContentLength );
+            using ( var mem = new MemoryStream( body ) )
             {
                 try
                 {
