@@ -54,6 +54,22 @@ namespace Garmevan.StoragePlatform.Common.Tests
         }
 
         [Fact]
+        public void SessionLoadedBackIsSavedAgain()
+        {
+            var sessionManager = new RestartableSessionManager();
+            string sessionId = sessionManager.CreateSession(HttpSessionType.Fixed, TimeSpan.FromMinutes(30), Caller()).Id.ToString();
+            sessionManager.ForgetSessionsInMemory();
+            Assert.True(sessionManager.TryGetSession(sessionId, out SPHttpSession loaded));
+
+            loaded.UserName = "bob";
+            sessionManager.SaveSession(loaded);
+
+            sessionManager.ForgetSessionsInMemory();
+            Assert.True(sessionManager.TryGetSession(sessionId, out SPHttpSession saved));
+            Assert.Equal("bob", saved.UserName);
+        }
+
+        [Fact]
         public void CallerOnASessionWithoutPasswordGetsANewSessionOnlyWhenTheCheckIsSkipped()
         {
             var sessionManager = new RestartableSessionManager();

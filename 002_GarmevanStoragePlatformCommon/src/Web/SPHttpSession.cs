@@ -283,7 +283,7 @@ namespace Garmevan.StoragePlatform.Common.Web
                 return;
             }
 
-            lock ( _lock )
+            lock ( LazyInitializer.EnsureInitialized( ref _lock ) )
             {
                 // Save session to disk
                 var file = Formatting.CombinePath( Globals.BaseSettings.SessionsPath, SessionName );
