@@ -52,7 +52,7 @@ namespace Garmevan.StoragePlatform.Common.Web
                 }
                 else
                 {
-                    InfoString = sections[1];
+                    InfoString = userAgentString.Substring( sections[0].Length + 1 );
                 }
 
                 // Only a parenthesised block is parsed into key/value pairs; otherwise info is
