@@ -73,7 +73,7 @@ namespace Garmevan.StoragePlatform.Common.Web
 
             bool includeErrorDetail = context.Items.TryGetValue("HttpExposeErrorDetails", out object? exposeErrorDetails) && (bool)exposeErrorDetails!;
             HttpError httpError = new HttpError(exceptionToReturn, includeErrorDetail);
-            context.Response.WriteAsync(JsonConvert.SerializeObject(httpError));
+            context.Response.WriteAsync(JsonConvert.SerializeObject(httpError)).GetAwaiter().GetResult();
         }
 
         private static int GetStatusCodeForException(Exception exception)
