@@ -45,15 +45,15 @@ namespace Garmevan.StoragePlatform.StorageServer
       this.ssFactory = SSFactory.Instance;
     }
 
-    public AccountSettings(string fileName, ISSFactory ssFactory)
-      : this(fileName)
+    public AccountSettings(string fileName)
+      : this(fileName, SSFactory.Instance)
     {
-      this.ssFactory = ssFactory;
     }
 
-    public AccountSettings(string fileName)
+    public AccountSettings(string fileName, ISSFactory ssFactory)
       : this()
     {
+      this.ssFactory = ssFactory;
       this.FileName = fileName;
       try
       {
@@ -165,7 +165,7 @@ namespace Garmevan.StoragePlatform.StorageServer
         // each build a list.
         if (AccountSettings.encryptedProperties == null)
         {
-          AccountSettings.encryptedProperties = new List<string>(1);
+          List<string> properties = new List<string>(1);
           // Only writable properties are looked at, so a read-only property marked [Encrypted]
           // would never be included.
           IOrderedEnumerable<PropertyDescriptor> orderedEnumerable = TypeDescriptor.GetProperties(typeof (AccountSettings)).Cast<PropertyDescriptor>().Where<PropertyDescriptor>((Func<PropertyDescriptor, bool>) (descriptor => !descriptor.IsReadOnly)).OrderBy<PropertyDescriptor, string>((Func<PropertyDescriptor, string>) (descriptor => descriptor.Name));
@@ -178,8 +178,9 @@ namespace Garmevan.StoragePlatform.StorageServer
                 encryptedAttribute = attribute as EncryptedAttribute;
             }
             if (encryptedAttribute != null)
-              AccountSettings.encryptedProperties.Add(propertyDescriptor.Name);
+              properties.Add(propertyDescriptor.Name);
           }
+          AccountSettings.encryptedProperties = properties;
         }
         return (IEnumerable<string>) AccountSettings.encryptedProperties;
       }
