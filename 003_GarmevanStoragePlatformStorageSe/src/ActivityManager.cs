@@ -61,34 +61,37 @@ namespace Garmevan.StoragePlatform.StorageServer
                         if (activityItem.Task.Hidden)
                             continue;
 
+                        string displayMessage;
+                        // At position zero only the raw task message is shown, so no "(0/...)"
+                        // counter or speed appears before work starts.
+                        if (position > 0)
+                        {
+                            //  Also show speed if it is available
+                            var speed = activityItem.Task.ShowProgressSpeed ? activityItem.Task.GetTransferSpeed() : string.Empty;
+
+                            if (activityItem.Task.ShowPosition)
+                            {
+                                //  Position must be shown
+                                var positionStr = itemsNotSize ? position.ToString("N0") : position.ToSizeString(true);
+
+                                //  Position may be bigger than end
+                                var endStr = position <= total ? (itemsNotSize ? total.ToString("N0") : total.ToSizeString(true)) : "unknown";
+
+                                // Example: message "Backup", position 1,500, total 3,000,
+                                // items not size gives "Backup (1,500/3,000)" followed by the
+                                // speed text.
+                                displayMessage = "{0} ({1}/{2}){3}".FormatWith(message, positionStr, endStr, speed);
+                            }
+                            else displayMessage = message + speed;
+                        }
+                        else displayMessage = message;
+
                         //  Determine if we have new information that should raise the dirty flag
                         if (activityItem.Activity.Total != total ||
                             activityItem.Activity.Position != position ||
-                            activityItem.Activity.Message != message)
+                            activityItem.Activity.Message != displayMessage)
                         {
-                            // At position zero only the raw task message is shown, so no "(0/...)"
-                            // counter or speed appears before work starts.
-                            if (position > 0)
-                            {
-                                //  Also show speed if it is available
-                                var speed = activityItem.Task.ShowProgressSpeed ? activityItem.Task.GetTransferSpeed() : string.Empty;
-
-                                if (activityItem.Task.ShowPosition)
-                                {
-                                    //  Position must be shown
-                                    var positionStr = itemsNotSize ? position.ToString("N0") : position.ToSizeString(true);
-
-                                    //  Position may be bigger than end
-                                    var endStr = position <= total ? (itemsNotSize ? total.ToString("N0") : total.ToSizeString(true)) : "unknown";
-
-                                    // Example: message "Backup", position 1,500, total 3,000,
-                                    // items not size gives "Backup (1,500/3,000)" followed by the
-                                    // speed text.
-                                    activityItem.Activity.Message = "{0} ({1}/{2}){3}".FormatWith(message, positionStr, endStr, speed);
-                                }
-                                else activityItem.Activity.Message = message + speed;
-                            }
-                            else activityItem.Activity.Message = message;
+                            activityItem.Activity.Message = displayMessage;
 
                             // Storing the new values makes the comparison above fail on the next
                             // read unless the task reports something different.
@@ -374,8 +377,13 @@ namespace Garmevan.StoragePlatform.StorageServer
                 var sw = Stopwatch.StartNew();
                 // Polls every half second until every account's list is empty or the wait time
                 // runs out; it returns either way and reports no remaining tasks.
-                while (sw.Elapsed < timeToWait && activityList.Values.Any())
+                while (sw.Elapsed < timeToWait)
                 {
+                    using (new ReadOnlyLock(padlock))
+                    {
+                        if (!activityList.Values.Any())
+                            break;
+                    }
                     Thread.Sleep(500);
                 }
                 logger.Debug("Waited {0} for tasks to shut down", sw.Elapsed);
@@ -389,6 +397,7 @@ namespace Garmevan.StoragePlatform.StorageServer
         public bool StopTasks(ActivityType type, string accountGuid, bool removeFromQueue)
         {
             var wasTaskStopped = false;
+            var toStop = new List<ActivityListItem>();
             using (new ReadOnlyLock(padlock))
             {
                 foreach (var item in activityList.Values)
@@ -400,14 +409,16 @@ namespace Garmevan.StoragePlatform.StorageServer
                         // account.
                         if (accountGuid.IsNullOrEmpty() || accountGuid == activity.AccountGuid)
                         {
-                            // Terminate runs under the read lock, so a task that logs out inside
-                            // Terminate would need the write lock while it is held.
-                            item.Task.Terminate(removeFromQueue);
+                            // Terminate runs after the read lock is released, so a task that logs
+                            // out inside Terminate can take the write lock.
+                            toStop.Add(item);
                             wasTaskStopped = true;
                         }
                     }
                 }
             }
+            foreach (var item in toStop)
+                item.Task.Terminate(removeFromQueue);
             return wasTaskStopped;
         }
 
@@ -419,6 +430,7 @@ namespace Garmevan.StoragePlatform.StorageServer
                 throw new ApplicationException("Invalid taskId");
 
             bool wasTaskStopped = false;
+            var toStop = new List<ActivityListItem>();
             using (new ReadOnlyLock(padlock))
             {
                 foreach (var item in activityList.Values)
@@ -427,11 +439,13 @@ namespace Garmevan.StoragePlatform.StorageServer
                     if (activity.TaskId == taskGuid)
                     {
                         // Every entry with the matching id is stopped, not just the first.
-                        item.Task.Terminate(removeFromQueue);
+                        toStop.Add(item);
                         wasTaskStopped = true;
                     }
                 }
             }
+            foreach (var item in toStop)
+                item.Task.Terminate(removeFromQueue);
 
             return wasTaskStopped;
         }
@@ -439,6 +453,7 @@ namespace Garmevan.StoragePlatform.StorageServer
         public bool StopTasks<T>(string accountGuid, bool removeFromQueue) where T : Tasks.Base
         {
             var wasTaskStopped = false;
+            var toStop = new List<ActivityListItem>();
             using (new ReadOnlyLock(padlock))
             {
                 foreach (var item in activityList.Values)
@@ -448,12 +463,14 @@ namespace Garmevan.StoragePlatform.StorageServer
                     {
                         if (accountGuid.IsNullOrEmpty() || accountGuid == activity.AccountGuid)
                         {
-                            item.Task.Terminate(removeFromQueue);
+                            toStop.Add(item);
                             wasTaskStopped = true;
                         }
                     }
                 }
             }
+            foreach (var item in toStop)
+                item.Task.Terminate(removeFromQueue);
             return wasTaskStopped;
         }
 
@@ -465,6 +482,7 @@ namespace Garmevan.StoragePlatform.StorageServer
         /// <param name="removeFromQueue">Should it be removed from the queue.</param>
         internal void StopOtherTasks(ActivityType typeToKeep, string accountGuid, bool removeFromQueue)
         {
+            var toStop = new List<ActivityListItem>();
             using (new ReadOnlyLock(padlock))
             {
                 foreach (var item in activityList.Values)
@@ -476,11 +494,13 @@ namespace Garmevan.StoragePlatform.StorageServer
                     {
                         if (accountGuid.IsNullOrEmpty() || accountGuid == activity.AccountGuid)
                         {
-                            item.Task.Terminate(removeFromQueue);
+                            toStop.Add(item);
                         }
                     }
                 }
             }
+            foreach (var item in toStop)
+                item.Task.Terminate(removeFromQueue);
         }
 
         /// <summary>
@@ -599,8 +619,8 @@ namespace Garmevan.StoragePlatform.StorageServer
                 switch (userAgent)
                 {
                     // Only user agents starting with "SPConsole" get the non-legacy item format; a
-                    // null user agent throws here.
-                    case var s when s .StartsWith("SPConsole"):
+                    // null user agent keeps the legacy format.
+                    case var s when s != null && s.StartsWith("SPConsole"):
                         legacy = false;
                         break;
                 }
@@ -683,7 +703,7 @@ namespace Garmevan.StoragePlatform.StorageServer
             }
             private static readonly Random rng = new Random();
 
-            private object activityLock = new object();
+            private static readonly object activityLock = new object();
 
             private readonly CancellationTokenSource CancellationTokenSource = new CancellationTokenSource();
 
