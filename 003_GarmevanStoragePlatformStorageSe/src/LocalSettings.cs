@@ -396,7 +396,7 @@ namespace Garmevan.StoragePlatform.StorageServer
             {
                 if(value == null || value.Value == null)
                 {
-                    this.Remove("DataVerificationPausedThumbprint");
+                    this.SetValue("DataVerificationPausedThumbprint", null);
                     return;
                 }
 
