@@ -116,7 +116,7 @@ namespace Garmevan.StoragePlatform.StorageServer
 		{
 			{ StorageServerTasks.RollUp,            new List<Type> { typeof(Tasks.Gen1.RollUp), typeof(Tasks.Gen3.RollUp) } },
 			{ StorageServerTasks.Backup,            new List<Type> { typeof(Tasks.Gen1.Backup.Backup), typeof(Tasks.Gen3.Backup.Backup) } },
-			{ StorageServerTasks.Restore,           new List<Type> { typeof(Tasks.Gen1.Restore.Restore), typeof(Tasks.Gen1.Restore.RestoreLocal), typeof(Tasks.Gen1.Restore.RestorePusher), typeof(Tasks.Gen1.Restore.RestoreSnapshotExport), typeof(Tasks.Gen1.Restore.RestoreSnapshotExport) } },
+			{ StorageServerTasks.Restore,           new List<Type> { typeof(Tasks.Gen1.Restore.Restore), typeof(Tasks.Gen1.Restore.RestoreLocal), typeof(Tasks.Gen1.Restore.RestorePusher), typeof(Tasks.Gen1.Restore.RestoreSnapshotExport), typeof(Tasks.Gen3.Restore.RestoreLocal) } },
 			{ StorageServerTasks.Mirror,            new List<Type>
 																{ typeof(MirrorScanDataIndex), typeof(MirrorReceiveBriefCase),
 																	typeof(MirrorReceiveCatchup), typeof(Tasks.Mirror.Gen1.MirrorReceiveData),
@@ -379,13 +379,13 @@ namespace Garmevan.StoragePlatform.StorageServer
 									{
 										// When NumAccounts exists it is incremented, with a
 										// missing or unreadable value read as 1. Otherwise it is
-										// computed from the old list: "a,b" has one comma, so the
-										// count is 2.
+										// computed from the new list: "a,b,c" has two commas, so
+										// the count is 3.
 										@params["NumAccounts"] = (numAccounts.ToInt(1) + 1).ToInvariantString();
 									}
 									else
 									{
-										@params["NumAccounts"] = (accountGuids.Count(x => x == ',') + 1).ToInvariantString();
+										@params["NumAccounts"] = (@params["AccountGuid"].Count(x => x == ',') + 1).ToInvariantString();
 									}
 
 									taskFile.Position = 0;
@@ -413,7 +413,7 @@ namespace Garmevan.StoragePlatform.StorageServer
 					}
 					catch (IOException)
 					{
-						var activity = ActivityManager.ActivityItems.FirstOrDefault(a => a.Activity.ActivityType == ActivityType.MalwareScan); //If locked, see if the running task is a malware scan
+						var activity = ActivityManager.ActivityItems.FirstOrDefault(a => task == StorageServerTasks.MalwareScan && a.Activity.ActivityType == ActivityType.MalwareScan); //If locked, see if the running task is a malware scan
 						if (activity != null)
 						{
 							try
@@ -541,10 +541,11 @@ namespace Garmevan.StoragePlatform.StorageServer
 				{
 					if (taskType != null)
 					{
-						// TaskMap throws for a task type that has no entry, so only mapped types
-						// can terminate a running task.
+						// A task type that has no TaskMap entry matches no running task, so only
+						// mapped types can terminate a running task.
+						TaskMap.TryGetValue(taskType.Value, out var mappedTypes);
 						var taskToTerminate = ActivityManager.ActivityItems
-							.Where(item => item.Activity.AccountGuid == accountGuid && TaskMap[taskType.Value].Contains(item.Task.GetType()))
+							.Where(item => item.Activity.AccountGuid == accountGuid && mappedTypes != null && mappedTypes.Contains(item.Task.GetType()))
 							.Select(item => item.Task).FirstOrDefault();
 
 						if (taskToTerminate != null)
@@ -819,7 +820,7 @@ namespace Garmevan.StoragePlatform.StorageServer
 			}
 
 			// parameters are parsable and task can be executed
-			ActivityManager.QueuedActivity.Remove(taskFile.Name);
+			ActivityManager.QueuedActivity.Remove(file.Name);
 
 			if (!Renvinex.Utilities.Strings.Formatting.IsNullOrEmpty(accountGuid))
 			{
@@ -1138,7 +1139,7 @@ namespace Garmevan.StoragePlatform.StorageServer
 							exMessage += " (attempt " + attemptCount.ToString() + ")";
 						}
 
-						Logger.Error(ex, Resources.Could_not_start_task_x_on_account_y, task, taskParams[CURRENTACCOUNTGUID], exMessage);
+						Logger.Error(ex, Resources.Could_not_start_task_x_on_account_y, task, taskParams.GetValueOrDefault(CURRENTACCOUNTGUID), exMessage);
 					}
 
 					if (Logger.IsDebugEnabled && ex is AggregateException e)
