@@ -108,7 +108,7 @@ namespace Garmevan.StoragePlatform.StorageServer
 
             var storageStatus = new DataStorageStatus
             {
-                AccountsToUpgrade = Directory.GetDirectories(SSGlobals.Settings.StorageVolumes[0], "*_*").ToList(),
+                AccountsToUpgrade = SSGlobals.Settings.StorageVolumes.SelectMany(volume => Directory.GetDirectories(volume, "*_*")).ToList(),
                 TotalSpace = totalSpace,
                 FreeSpace = freeSpace,
                 StorageVolumeMinFreeSpace = SSGlobals.Settings.StorageVolumeMinFreeSpaceGB * 1073741824L
