@@ -44,9 +44,8 @@ namespace Garmevan.StoragePlatform.StorageServer
         {
             foreach (var key in keysToCompare)
             {
-                // A key missing from the target fails the comparison, but a key missing from the
-                // source throws when it is indexed below.
-                if (!target.ContainsKey(key))
+                // A key missing from the target or the source fails the comparison.
+                if (!target.ContainsKey(key) || !source.ContainsKey(key))
                 {
                     message = string.Format("Could not find a reference to {0} version", key);
                     return false;
