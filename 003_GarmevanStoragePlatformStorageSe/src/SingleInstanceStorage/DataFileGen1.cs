@@ -763,8 +763,8 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
         {
             if (!Storage.FileSystem.Exists(filePath))
             {
-                // The path is passed as the parameter name here.
-                throw new ArgumentException("File does not exist: {0}", filePath);
+                // The path is included in the message.
+                throw new ArgumentException(string.Format("File does not exist: {0}", filePath), "filePath");
             }
 
             using (var dataFileHandle = Storage.ReadFile(filePath, FileShare.ReadWrite))
@@ -1145,9 +1145,9 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
                     compressionFormat = Compression;
                     if (compressionFormat == CompressionFormat.Undefined)
                     {
-                        // An undefined format is only checked by reading a signature. The format
-                        // that was found is not returned, and the four bytes read are no longer in
-                        // the stream.
+                        // An undefined format is found by reading the signature. The format found
+                        // is returned, and the stream is moved back so it still starts with the
+                        // four signature bytes.
                         var signature = thisDataStream.ReadInt32();
                         var determinedCompressionFormat = signature.SignatureToFormat();
                         if (determinedCompressionFormat == CompressionFormat.Undefined)
@@ -1156,6 +1156,8 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
                                 string.Format("Unknown compression signature {0}",
                                                          signature.ToString("x8")));
                         }
+                        compressionFormat = determinedCompressionFormat;
+                        thisDataStream.Seek(-4, SeekOrigin.Current);
                     }
 
                     thisDataStream = AsyncStreamsEnabled
@@ -1485,8 +1487,8 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
                     dataStream = crcStream;
                 }
 
-                // When the counting stream closes, ByteCounterClosed adds the byte count to
-                // DataLength, stores the CRC, then writes the chunk index and the final header.
+                // When the counting stream closes, ByteCounterClosed sets DataLength to the byte count,
+                // stores the CRC, then writes the chunk index and the final header.
                 dataStream = new ByteCounterStream(dataStream, false)
                              {
                                  OnClose = ByteCounterClosed
@@ -2116,6 +2118,10 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
                         }
                         catch (Exception ex)
                         {
+                            if (this.fileStream == null)
+                            {
+                                throw;
+                            }
                             logger.Debug(ex, "Unable to pre-allocate output file");
                         }
                     }
@@ -2147,7 +2153,10 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
                 {
                     // Whatever was opened is released before rethrowing, so that a later call does
                     // not return early on a half-set-up fileStream.
-                    this.fileStream.Close();
+                    if (this.fileStream != null)
+                    {
+                        this.fileStream.Close();
+                    }
                     this.fileStream = null;
                     throw;
                 }
@@ -2255,7 +2264,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
             // signature 8, version 1, length 8, CRC 4, then encryption, flags and compression at 1
             // byte each. One length byte for the pre-patch hash always follows. The key field of
             // version 2 and later is not counted here.
-            if (Thumbprint.HashType == ThumbprintHash.SHA512 || Thumbprint.HashType == ThumbprintHash.XXH128)
+            if (Thumbprint.HashType == ThumbprintHash.SHA384 || Thumbprint.HashType == ThumbprintHash.SHA512 || Thumbprint.HashType == ThumbprintHash.XXH128)
             {
                 // Fixed header plus the pre-patch hash
                 length += 24;
@@ -2461,9 +2470,9 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
             if (counter == null)
                 return;
 
-            // The count is added, not assigned, so a DataLength given before writing is increased
-            // by the bytes written after it.
-            this.DataLength += counter.BytesWritten;
+            // The count is assigned, so a DataLength given before writing is replaced by the
+            // bytes actually written.
+            this.DataLength = counter.BytesWritten;
 
             // Small files in particular have a zero byte counter here (e.g. split offline restore archives)
             if (this.DataLength > 0)
@@ -2602,7 +2611,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 
                     // A small file is edited in memory, then written back into the container. This
                     // gives it a new volumeId.
-                    var oldStream = new MemoryStream(this.smallFileContent, writable: true);
+                    var oldStream = new MemoryStream(this.smallFileContent, 0, this.smallFileContentLength, writable: true);
                     Close();
 
                     // The header flag was read before Close, and the in-memory stream allows
