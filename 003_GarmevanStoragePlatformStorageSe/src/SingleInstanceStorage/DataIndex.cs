@@ -972,10 +972,10 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 			onDiskSize = indexVersion >= INDEX_VERSION_TOTALS_IN_HEADER ? stream.ReadInt64(bytes) : -1;
 			countAll = indexVersion >= INDEX_VERSION_TRACK_LOCAL_DEDUPE ? stream.ReadInt32(bytes) : -1;
 			protectedSizeAll = indexVersion >= INDEX_VERSION_TRACK_LOCAL_DEDUPE ? stream.ReadInt64(bytes) : -1;
-			// The duplicate totals are present in every version and are always read.
-			countDup = stream.ReadInt32(bytes);
-			protectedSizeDup = stream.ReadInt64(bytes);
-			onDiskSizeDup = stream.ReadInt64(bytes);
+			// The duplicate totals are present from the totals-in-header version on.
+			countDup = indexVersion >= INDEX_VERSION_TOTALS_IN_HEADER ? stream.ReadInt32(bytes) : -1;
+			protectedSizeDup = indexVersion >= INDEX_VERSION_TOTALS_IN_HEADER ? stream.ReadInt64(bytes) : -1;
+			onDiskSizeDup = indexVersion >= INDEX_VERSION_TOTALS_IN_HEADER ? stream.ReadInt64(bytes) : -1;
 			countMissing = indexVersion >= INDEX_VERSION_TOTALS_IN_HEADER ? stream.ReadInt32(bytes) : -1;
 			protectedSizeMissing = indexVersion >= INDEX_VERSION_TOTALS_IN_HEADER ? stream.ReadInt64(bytes) : -1;
 			onDiskSizeMissing = indexVersion >= INDEX_VERSION_TOTALS_IN_HEADER ? stream.ReadInt64(bytes) : -1;
@@ -1762,10 +1762,11 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 					var bucketSpan = lastBucket - firstBucket;
 					// Interpolation step on the 32-bit bucket of the first four bytes, rounded to
 					// nearest; e.g. imin 0, imax 100, buckets 0..1000 and target 250 gives m =
-					// (100*250 + 500) / 1000 = 25. bucketSpan cannot be zero here, because equal
-					// first and last buckets with the target between them would need first =
-					// target = last, and the middle-bucket branch below then narrows the range.
-					var m = imin + (int) ((spanSize * (thumbprintBucket - firstBucket) + (bucketSpan >> 1)) / bucketSpan);
+					// (100*250 + 500) / 1000 = 25. When bucketSpan is zero, first = target = last,
+					// so the midpoint is probed and the middle-bucket branch below narrows the range.
+					var m = bucketSpan == 0
+						? imin + (spanSize >> 1)
+						: imin + (int) ((spanSize * (thumbprintBucket - firstBucket) + (bucketSpan >> 1)) / bucketSpan);
 					if (m < imin)
 					{
 						// This can never happen in theory, but just in case...
@@ -1824,7 +1825,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 		/// </param>
 		public void RemoveAllReferences(IEnumerable<Thumbprint> thumbprintsToFilter)
 		{
-			var traverse = new List<Thumbprint>(thumbprintsToFilter);
+			var traverse = new List<Thumbprint>(thumbprintsToFilter ?? Enumerable.Empty<Thumbprint>());
 			var entries = this.GetAllEntries();
 			// Keeps only patches, to build a lookup from each pre-patch to the patches built on
 			// it.
@@ -1892,7 +1893,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 					this.runningOnDiskSizeDup += refCounts.ChangedCount * entry.LocalSize;
 					if (this.runningProtectedSizeAll >= 0)
 					{
-						this.runningCountAll++;
+						this.runningCountAll += refCounts.ChangedCount;
 						this.runningProtectedSizeAll += refCounts.ChangedCount * entry.Thumbprint.Size;
 					}
 					logger.Trace("Updated reference count for {0}", entry);
@@ -2282,10 +2283,13 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 			uint localCrc, Thumbprint prePatchThumbprint)
 		{
 			var entry = this.AddReference(thumbprint, logicalCount, localSize, localCrc, prePatchThumbprint, false, true, false);
-			// Physical counts go straight to the running totals, with no check for untracked
-			// totals.
-			this.runningCountAll += physicalCount;
-			this.runningProtectedSizeAll += physicalCount * thumbprint.Size;
+			// Physical counts go straight to the running totals; the "all" totals only while they
+			// are tracked.
+			if (this.runningProtectedSizeAll >= 0)
+			{
+				this.runningCountAll += physicalCount;
+				this.runningProtectedSizeAll += physicalCount * thumbprint.Size;
+			}
 			this.runningOnDiskSizeDup += physicalCount * localSize;
 			return entry;
 		}
@@ -2541,7 +2545,8 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 			// linear search below will be used.
 
 			// Winding back the index to get to a possible iterator matching the legacy hash 
-			var idx = ~index - 1;
+			var entriesIndex = FindIndex(this.entries, this.entriesCount, (byte[]) thumbprint);
+			var idx = entriesIndex < 0 ? ~entriesIndex - 1 : entriesIndex;
 			var isFoundInEntries = false;
 			if (0 <= idx)
 			{
