@@ -196,6 +196,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
             // The lock is static and shared by all instances, so writes to any target container
             // are serialized process-wide.
             lock (targetStreamLock)
+            lock (targetContainer.containerStream)
             {
                 // The target's append offset must be captured before the source stream moves; the
                 // returned value is the new segment's volume id in the target.
@@ -304,6 +305,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 
         public void CopyAll(SmallFileContainer targetContainer)
         {
+            lock (targetStreamLock)
             lock (containerStream)
             {
                 containerStream.SeekExactly(0);
@@ -716,7 +718,10 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
             lock (containerStream)
             {
                 // Flushing first finalizes the header before the handle is dropped.
-                Flush();
+                if (containerStream.CanWrite)
+                {
+                    Flush();
+                }
 
                 var currentPath = containerStream.Name;
                 var accessMode = FileAccess.Read;
@@ -751,16 +756,26 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
                 // This 8-byte constant is the pattern searched for.
                 ByteOrderConverter.ToBytes(4698736853888145930ul, sequenceToStartCode, 0);
                 var matchedSequenceBytes = 0;
+                byte[] pooledBuffer = null;
 
                 while (true)
                 {
+                    if (pooledBuffer != null)
+                    {
+                        Renvinex.Utilities.GCUtils.BufferManager.ReturnBuffer(pooledBuffer);
+                    }
                     var Buffer = bufferSize < 128 ? new byte[bufferSize] : Renvinex.Utilities.GCUtils.BufferManager.TakeBuffer(bufferSize);
+                    pooledBuffer = bufferSize < 128 ? null : Buffer;
                     // bufferSize is reused as the count actually read, so later iterations request
                     // at most that many bytes.
                     bufferSize = containerStream.ReadGreedy(Buffer, 0, Buffer.Length);
 
                     if (bufferSize <= 0)
                     {
+                        if (pooledBuffer != null)
+                        {
+                            Renvinex.Utilities.GCUtils.BufferManager.ReturnBuffer(pooledBuffer);
+                        }
                         return null;
                     }
                     for (var i = 0; i < bufferSize; i++)
@@ -784,6 +799,10 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 
                             if (TryGetSmallFileSegment(backwardBuffer, offset, contentLengthIndex, out var segment))
                             {
+                                if (pooledBuffer != null)
+                                {
+                                    Renvinex.Utilities.GCUtils.BufferManager.ReturnBuffer(pooledBuffer);
+                                }
                                 return segment;
                             }
 
