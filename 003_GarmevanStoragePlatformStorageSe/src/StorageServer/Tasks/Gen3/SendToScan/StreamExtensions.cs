@@ -22,6 +22,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.MalwareScan
                 {
                     yield return slice;
                 }
+                yield break;
             }
 
             int totalBytesRead = 0;
@@ -64,6 +65,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.MalwareScan
         public static IEnumerable<Tuple<int, byte[]>> CopyToByteArrays(this Stream stream, int maxBufferSize)
         {
             List<byte[]> readBuffers = new List<byte[]>();
+            List<int> readLengths = new List<int>();
             int bufferLength = 4096;
             int totalBytesRead = 0;
             int lastBytesRead = 0;
@@ -71,6 +73,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.MalwareScan
             do
             {
                 readBuffers.Clear();
+                readLengths.Clear();
 
                 int bytesReadSum = 0; ;
                 do
@@ -91,6 +94,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.MalwareScan
                         bytesReadSum += bytesRead;
                         totalBytesRead += bytesRead;
                         readBuffers.Add(readBuffer);
+                        readLengths.Add(bytesRead);
 
                         if (totalBytesRead >= maxBufferSize)
                         {
@@ -129,7 +133,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.MalwareScan
                     int combinedBufferIndex = 0;
                     foreach (byte[] readBuffer in readBuffers)
                     {
-                        var length = combinedBufferIndex + readBuffer.Length > bytesReadSum ? lastBytesRead : readBuffer.Length;
+                        var length = readLengths[readBuffers.IndexOf(readBuffer)];
                         Buffer.BlockCopy(readBuffer, 0, combinedReadBuffer, combinedBufferIndex, length);
                         combinedBufferIndex += length;
                         BufferManager.ReturnBuffer(readBuffer);
