@@ -68,7 +68,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
             {
                 // A comma-separated AccountGuid limits the attach to those folders. The names are
                 // matched exactly, so "a, b" with a space will not match folder "b".
-                accountsToAttach = accountsStr.Split(',');
+                accountsToAttach = accountsStr.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             }
 
             // If no AccountGuid parameter is given, every account folder on every volume is
