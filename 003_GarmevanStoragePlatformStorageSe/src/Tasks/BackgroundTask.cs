@@ -688,7 +688,11 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
                     int numListQueued = Math.Max(numLeft - numLeftRunnableTasks, 1);
                     // Each waiting task sleeps 1 to 2 seconds, scaled by the queue length in steps
                     // of 50. With 120 queued tasks that is 3 times the random 1–2 s.
-                    int totalSleep = ((numListQueued / 50) + 1) * BackgroundTask.rng.Next(1000, 2000);
+                    int totalSleep;
+                    lock (activityLock)
+                    {
+                        totalSleep = ((numListQueued / 50) + 1) * BackgroundTask.rng.Next(1000, 2000);
+                    }
                     // The wait uses the cancellation handle, so a termination wakes the task at
                     // once and does not wait out the full sleep.
                     this.CancellationTokenSource.Token.WaitHandle.WaitOne(totalSleep);  //This method might have been called between terminating and disposing the task, this will end the task from waiting.
@@ -761,7 +765,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
                     {
                         // If NumAccounts is absent, it is computed from the old list length plus
                         // the new GUID. For example, "a,b" gives 2 + 1 = 3.
-                        this.taskParams["NumAccounts"] = (accountsStr.Count(x => x == ',') + 1).ToInvariantString();
+                        this.taskParams["NumAccounts"] = (accountsStr.Count(x => x == ',') + 2).ToInvariantString();
                     }
                 }
             }
