@@ -2460,6 +2460,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 			{
 				accountDir = value;
 				backupDir = null;
+				remoteFilesDir = null;
 				briefDir = null;
 				dataDir = null;
 				globalDataDir = null;
