@@ -250,6 +250,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 
 							// Removed and saved only after queueing, so a restart before this
 							// point re-queues the checks instead of losing them.
+							accountGuidsToIC = null;
 							if (taskParams.ContainsKey("AccountGuidsToIC"))
 							{
 								taskParams.Remove("AccountGuidsToIC");
@@ -418,7 +419,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 					}
 					// Names containing a dot cannot be valid stored file names, so these files are
 					// removed without reading them.
-					if (file.Name.IndexOf('.') >= 0)
+					if (file.Name.IndexOf('.') >= 0 && !SSGlobals.Settings.StubGlobalFilesEnabled)
 					{
 						LogDebug(Properties.Resources.Found_a_file_with_an_invalid_name_in_Global_Storage_x, p);
 						invalidFilesHeadersCount++;
