@@ -202,13 +202,9 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Cloud
                     var abp = new Progress<long>();
                     lo = (sender, l) => {
                         // Azure reports bytes for the current file, so the position is the file's
-                        // starting offset plus that count. Throwing here stops a transfer that is
-                        // in progress when the task is cancelled.
+                        // starting offset plus that count. A transfer in progress is stopped on
+                        // cancellation through the token given to the provider.
                         dataPosition = progressPos + l;
-                        if (CancellationTokenSource.IsCancellationRequested)
-                        {
-                            throw new OperationCanceledException();
-                        }
                     };
                     abp.ProgressChanged += lo;
                     cloudLocation = new AzureBlob(spd.BaseLocation, spd.Credentials, abp, CancellationTokenSource.Token)
@@ -242,7 +238,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Cloud
             StartProgress(totalSize, false, null, true);
             int failCount = 0;
             Stopwatch stopwatch = new Stopwatch();
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             CloudFileProperties cloudFileProps = null;
             // Both of these are kept between files and set by the upload call through ref; the
             // stub branch clears them so the previous file's result is not reused.
@@ -334,7 +330,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Cloud
                     {
                         // Update our progress meter to our byte position
                         dataPosition = progressPos + uploadedSize;
-                        LogDebug("Sent {0} in {1}", uploadedSize.ToSizeString(true), Base.GetProgressTimeAndSpeed(stopwatch.Elapsed, dataPosition, false));
+                        LogDebug("Sent {0} in {1}", uploadedSize.ToSizeString(true), Base.GetProgressTimeAndSpeed(stopwatch.Elapsed, uploadedSize, false));
 
                         successCount++;
                         successBytes += uploadedSize;
