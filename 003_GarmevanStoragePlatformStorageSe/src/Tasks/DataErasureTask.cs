@@ -357,6 +357,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
         private void AddFileResults(BackupInfo info, MountTableEntry mountPoint, BackupLayout layout, List<FileErasure> files, dtoErasureResultMount mountResult, out int fileCount)
         {
             IEnumerator<IndexMetaEntry> indexEntriesEnumerator = null;
+            currentEntry = null;
 
             try
             {
@@ -453,14 +454,14 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
                     return entry;
                 }
 
-                currentEntry = null;
-
                 // The stored entry lies beyond the requested ID, so that ID is absent from the
                 // index.
                 if (currentFileEntryItemId > itemId)
                 {
                     return null;
                 }
+
+                currentEntry = null;
             }
             
             // The enumerator is ordered by item id, so stop as soon as a later item is reached
