@@ -87,6 +87,8 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                 random.NextBytes(files["large.bin"]);
                 string snapshots = Path.Combine(server.Root, "snapshots");
                 Gen1Snapshot.Write(Path.Combine(snapshots, Gen1Snapshot.Date.ToFileName()), "legacy key", files);
+                // A second backup of the same files in the same import.
+                Gen1Snapshot.Write(Path.Combine(snapshots, Gen1Snapshot.Date.AddDays(1).ToFileName()), "legacy key", files);
 
                 // The backup, imported by the server's own task queue.
                 var created = JToken.Parse(http.PostAsync("/api/task/Queue", new StringContent(new JObject
@@ -102,6 +104,9 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                         break;
                 }
                 Assert.Equal((int)Common.Enums.TaskStatus.Completed, (int)task["status"]);
+                // Each backup's statistics count its own files only.
+                var settings = File.ReadAllText(Path.Combine(server.DataFolder, account.AccountGuid, "LocalSettings.txt")).ToNameValueList(StringComparer.OrdinalIgnoreCase);
+                Assert.Equal(files.Values.Sum(f => (long)f.Length).ToString(), settings["ProtectedSizeLB"]);
 
                 var restored = new Dictionary<string, byte[]>();
                 using (var ssl = Open(server, account, SSClientRequestCommand.Restore, "legacy key", "<property name='dirs' value='C:'/>"))

@@ -613,7 +613,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Backup
                 if (smallFile)
                 {
                     backupEntry.IsSmallFile = true;
-                    this.smallFileCount++;
+                    Interlocked.Increment(ref this.smallFileCount);
                 }
                 else
                 {
@@ -640,6 +640,9 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Backup
         private List<BackupEntry> LoadIndexEntriesGen2(Byte[] userKey, String oldIndexPath, String newTmpPath)
         {
             this.LogTrace("Loading index entries for generation 2");
+
+            this.totalSize = this.protectedSizeLB = this.newSizeComp = this.newSizeUnc = this.patchCompSize = this.patchBaseSize = this.patchNewSize = this.patchSize = 0;
+            this.smallFileCount = this.logicalFileCount = this.physicalFileCount = this.directoryCount = this.patchFileCount = this.fullFileCount = 0;
 
             var entriesToAdd = new List<BackupEntry>();
 
