@@ -254,6 +254,19 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                 Upload(24, @"C:\c.bin");
                 files[@"C:\c.bin"] = new byte[1048576 - files[@"C:\b.doc"].Length - 1];
                 Assert.Equal(1048575, Upload(0, @"C:\c.bin"));
+
+                // An empty file left on its own when the others are deleted stays in the briefcase.
+                files[@"C:\e.txt"] = new byte[0];
+                Upload(0, @"C:\e.txt");
+                foreach (string path in new[] { @"C:\b.doc", @"C:\c.bin" })
+                    Request(ClientBriefCaseCommand.DeleteFiles, ssl =>
+                    {
+                        SendHashes(ssl, path);
+                        Assert.Equal(0, ssl.ReadByte());
+                        ssl.ReadInt64();
+                        ssl.ReadInt64();
+                    });
+                Assert.Equal(new[] { @"C:\e.txt" }, List());
             }
         }
     }

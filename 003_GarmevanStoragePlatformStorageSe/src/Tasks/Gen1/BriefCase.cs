@@ -134,6 +134,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1
 							}
 
 							briefSize += file.Size;
+							briefOnDisk += file.LocalSize;
 						}
 
 						if (File.Exists(indexPath))
@@ -151,6 +152,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1
 							// rather than just the new files. For example, 30 old bytes plus 20
 							// new bytes gives 50.
 							briefSize = 0;
+							briefOnDisk = 0;
 
 							using (var modifiedIndex = Storage.CreateFile(tempIndexPath).EncryptWithAesCBC(dataKey).Buffer()
                                .Compress().Buffer())
@@ -277,6 +279,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1
 							hashList.LoadFromClientStream(incomingHashList);
 						}
 
+						var keptEntries = 0;
 						var oldEntries = Index.GetEntriesFromClientIndex(indexPath, dataKey, true, true, true, false
 							, entry => hashList.Find(x => x.ContentsEquals(entry.Entry.PathHash)) == null);
 
@@ -286,6 +289,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1
 							Index.SaveToClientStream(oldEntries, 2, modifiedIndex, true, true, null,
 								(entry, stream) =>
 								{
+									keptEntries++;
 									briefSize += ((LogicalFileEntry)entry.Entry).Size;
 									briefOnDisk += ((LogicalFileEntry)entry.Entry).LocalSize;
 									return true;
@@ -293,9 +297,9 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1
 							);
 						}
 
-						// A total of zero means nothing is left to keep. The whole folder is
+						// When no entries remain, nothing is left to keep. The whole folder is
 						// cleared instead, which also removes the index and the ".New" file.
-						if (briefSize > 0)
+						if (keptEntries > 0)
 						{
 							Storage.DeleteFile(indexPath);
 							Storage.MoveFile(indexPath + ".New", indexPath);
