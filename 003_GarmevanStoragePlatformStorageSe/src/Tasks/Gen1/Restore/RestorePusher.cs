@@ -119,7 +119,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
 
 			Client.StartBusyLoop(CancellationTokenSource);
 			var totalCount = 0;
-			RestoreEntries restoreEntries;
+			RestoreEntries restoreEntries = null;
 			try
 			{
 				restoreEntries = new RestoreEntries(AccountDir, null, dataKey);
@@ -173,6 +173,13 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
 				// zero or one entry it can be skipped.
 				if (totalCount > 1)
 					restoreEntries.Sort((x, y) => x.Thumbprint.CompareTo(y.Thumbprint));
+			}
+			catch
+			{
+				restoreEntries?.DisposeEntries();
+				dataIndex?.Dispose();
+				dataIndex = null;
+				throw;
 			}
 			finally
 			{
