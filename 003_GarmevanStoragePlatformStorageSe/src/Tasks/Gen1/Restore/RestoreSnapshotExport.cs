@@ -250,10 +250,10 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
 
                                     // Progress is fed as deltas: the copy callback reports a
                                     // running total, and only the bytes added since the last call
-                                    // are added to the shared position. The seed is the current
-                                    // overall position, so the first delta is measured from that
-                                    // value and not from zero.
-                                    long oldPos = dataPosition;
+                                    // are added to the shared position. The seed is zero, as the
+                                    // callback counts from zero for each file, so the first delta
+                                    // is the bytes copied so far.
+                                    long oldPos = 0;
                                     inputStream.CopyTo(stream2,
                                                        (copied, total) =>
                                                        {
@@ -273,6 +273,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
                             catch (IOException)
                             {
                                 LogError(Resources.Could_not_export_file_to_export_folder_x, currentRestoreEntry.DataFile.Thumbprint);
+                                EncounteredErrors = true;
+                                return false;
                             }
                         }
 
