@@ -403,12 +403,12 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen2.DataConversion
 								}
 
 								fileIndex = newPath.Length + 1;
-								if (fileName.Length <= fileIndex)
+								if (path.Length <= fileIndex)
 								{
 									throw new Exception($"Unexpected file name in file entry with path hash {Conversion.ToHex(lfEntry.PathHash)} {gen3Backup} could not be verified");
 								}
 
-								fileName = fileName.Substring(fileIndex);
+								fileName = path.Substring(fileIndex);
 								if (parent.Files.ContainsKey(fileName))
 								{
 									logger.Trace("Found file entry with path hash {0}", Conversion.ToHex(lfEntry.PathHash));
