@@ -84,9 +84,9 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Archive {
                 toDelete = toDelete.Where(dir => {
                     try
                     {
-                        // A folder is kept only when its path parses as a date later than the
+                        // A folder is kept only when its name parses as a date later than the
                         // requested archive date; equal or earlier dates are purged.
-                        return dir.FullPath.ToDateTime() <= archiveDate;
+                        return dir.Name.ToDateTime() <= archiveDate;
                     }
                     catch (Exception)
                     {
