@@ -226,7 +226,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
             var latestBackupDate = DateTime.MinValue;
             var latestBackup = string.Empty;
 
-            backups.Reverse();
+            backups = backups.Reverse().ToArray();
             foreach (var dir in backups)
             {
                 try
