@@ -37,5 +37,28 @@ namespace Garmevan.StoragePlatform.StorageServer.Tests
                     Assert.True(dataIndex.GetEntry(Gen3Client.ThumbprintOf(content))?.PresentOnDisk);
             }
         }
+
+        [Fact]
+        public void TwoSnapshotsImportedInOneRunEachSaveTheirOwnProtectedSize()
+        {
+            var client = Gen3Client.Create("two snapshots key", new Dictionary<string, string> { { "RollupMonthly", "False" }, { "RollupWindowMax", "2" }, { "RollupWindowMin", "1" } });
+            string snapshots = Path.Combine(ServerFixture.Root, "Snapshots-" + client.AccountGuid);
+            for (int day = 0; day < 2; day++)
+            {
+                client.Backup(Gen3BackupTests.Date.AddDays(day), Gen3BackupTests.Files(20 + day));
+                Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.BackupSnapshotRestore, client.AccountGuid,
+                    new Dictionary<string, string> { { "BackupDate", Gen3BackupTests.Date.AddDays(day).ToFileName() }, { "SnapshotDir", Path.Combine(snapshots, "day" + day) } }));
+            }
+            client.Backup(Gen3BackupTests.Date.AddDays(2), Gen3BackupTests.Files(22));
+            Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.RollUp, client.AccountGuid, new Dictionary<string, string>()));
+
+            Assert.Equal(TaskStatus.Completed, ServerFixture.RunQueuedTask(StorageServerTasks.BackupSnapshotImport, client.AccountGuid,
+                new Dictionary<string, string> { { "SnapshotDir", snapshots } }));
+
+            Assert.Equal(3, BackupInfo.GetBackups(Path.Combine(client.AccountDir, "Backups")).Count());
+            // The last snapshot imported protects its own two files, not those of the one before it too.
+            var settings = LocalSettings.GetOrCreate(Path.Combine(client.AccountDir, "LocalSettings.txt"), client.AccountGuid);
+            Assert.Equal(Gen3BackupTests.Files(21).Values.Sum(content => (long)content.Length), settings.ProtectedSizeLB);
+        }
     }
 }

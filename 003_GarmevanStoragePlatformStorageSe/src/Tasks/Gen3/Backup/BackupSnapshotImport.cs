@@ -126,6 +126,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
          // The buffer is twice SmallFileThreshold because the decompressed output of a small file
          // can be larger than its compressed length. It is handed back at the end of Execute.
          smallFileBuffer = BufferManager.TakeBuffer((int) (SmallFileThreshold * 2));
+         try
+         {
 
          // The source folder is deleted only when it lies under the configured import folder.
          // Folders elsewhere are left alone unless DeleteSnapshot forces deletion.
@@ -193,7 +195,11 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
          QueueCalculateOnDiskFootprint();
 
          taskParams[Resources.Errors] = errors.ToString();
-         BufferManager.ReturnBuffer(ref smallFileBuffer);
+         }
+         finally
+         {
+            BufferManager.ReturnBuffer(ref smallFileBuffer);
+         }
       }
 
       private void CleanUp(bool mustDeleteFiles)
@@ -259,6 +265,10 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
             throw new InvalidDataException(msg);
          }
 
+         // Counters and sizes are kept per snapshot, for its running totals and statistics.
+         fullFileCount = patchFileCount = logicalFileCount = directoryCount = smallFileCount = 0;
+         newCompSize = newSizeUnc = patchBaseSize = patchCompSize = patchNewSize = patchSize = protectedSizeLB = 0;
+
          var indexFilePaths        = new List<string>();
          var payloadIndexFilePaths = new List<string>();
 
@@ -309,7 +319,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
 
          LogDebug("Saved layout file from {0} to {1}", layoutFile, layoutFileDestPath);
 
-         var outputSnapshotFile = string.Empty;
+         var outputSnapshotFile = Formatting.CombinePath(BackupDir, backupInfo.FileName);
          using(var dataIndex = GetValidDataIndex(nameof(BackupSnapshotImport)))
          {
             // Every data index change for this snapshot happens inside one critical section. The
