@@ -378,7 +378,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
 					}
 					catch (IOException ex)
 					{
-						LogDebug(ex, "Could not delete directory {0}", importSnapshotFromDir);
+						LogDebug(ex, "Could not delete directory {0}", dir);
 					}
 				}
 			}
@@ -517,7 +517,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
 					}
 					catch (IOException ex)
 					{
-						LogDebug(ex, "Could not delete directory {0}", importSnapshotFromDir);
+						LogDebug(ex, "Could not delete directory {0}", dir);
 					}
 				}
 			}
