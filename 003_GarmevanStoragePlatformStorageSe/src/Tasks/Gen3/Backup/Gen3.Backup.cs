@@ -377,8 +377,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
                                 sessionStopwatch.Restart();
                             }
 
-                            if (payloadEntry.Type == PayloadEntryType.Progress ||
-                                payloadEntry.Type == PayloadEntryType.SequenceBreak)
+                            if (payloadEntry.Type == PayloadEntryType.SequenceBreak)
                             {
                                 MarkPayloadPosition();
                             }
