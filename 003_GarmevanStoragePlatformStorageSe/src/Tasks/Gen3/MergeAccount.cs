@@ -206,7 +206,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3
         // An existing target backup directory aborts the whole merge with an exception. Backups
         // earlier in the loop have already been linked by then.
         if (Directory.Exists(targetBackupDir))
-          throw new InvalidDataException("Both the target and source account have backups with the same date and time: '" + targetAccountDir + "'.  Please remove the duplicate backup from either the source or the target.");
+          throw new InvalidDataException("Both the target and source account have backups with the same date and time: '" + targetBackupDir + "'.  Please remove the duplicate backup from either the source or the target.");
 
         Directory.CreateDirectory(targetBackupDir);
         foreach (FileInformation fileInfo in Storage.FileSystem.GetEntries(backupInfo.FullPath))
