@@ -976,8 +976,13 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Restore
             List<CachedDataFile> cachedFiles;
             bool emptied = false;
 
-            // This lookup takes no dictionary lock.
-            if (!this.dataFileCache.TryGetValue(thumbprint, out cachedFiles))
+            // This lookup holds the dictionary lock.
+            bool found;
+            lock (this.dataFileCache)
+            {
+                found = this.dataFileCache.TryGetValue(thumbprint, out cachedFiles);
+            }
+            if (!found)
             {
                 LogDebug("File {0} was not found in cache", thumbprint);
                 return;
