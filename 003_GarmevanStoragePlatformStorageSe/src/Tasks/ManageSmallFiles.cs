@@ -197,7 +197,12 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
                                         // during the entries prep at start of task, so we need to update allEntries and referencedSegments to account for it.
                                         allEntries = dataIndex.GetAllEntries();
                                         allEntries.RemoveAll(entry => !entry.PresentOnDisk);
+                                        var exportCountBeforeWait = this._exportCount;
+                                        var foundCountBeforeWait = this._foundCount;
+                                        this._exportCount = 0;
                                         referencedSegments = this.GetReferencedSegments(allEntries, exportLargeFiles, importSmallFiles);
+                                        this._exportCount = exportCountBeforeWait;
+                                        this._foundCount = foundCountBeforeWait;
                                     }
                                 }
                                 catch (TimeoutException e)
@@ -396,7 +401,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 
                         // newCount feeds both SmallFileCount and the empty-directory threshold
                         // below.
-                        newCount = this._importCount + movedCount;
+                        newCount = importedFilesToDelete.Count + movedCount;
                         
                         var newLength = newSmallFileContainer.GetSizeOnDisk();
                         this.LogInfo(Properties.Resources.Small_file_container_now_contains_x_files_in_y,
@@ -727,8 +732,9 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
             // && binds tighter than ||. The sum therefore covers small files that stay in the
             // container (all of them when export is off) plus non-empty files under the threshold
             // when import is on.
+            var overspill = this.taskParams.GetValueOrDefault("Overspill", SSGlobals.Settings.SmallFileOverspill);
             return SmallFileContainer.GetMetaSize() +
-                allEntries.Where(e => e.IsSmallFile && (!exportLargeFiles || e.LocalSize < this._threshold) || (importSmallFiles && 0 < e.LocalSize && e.LocalSize < this._threshold))
+                allEntries.Where(e => e.IsSmallFile && (!exportLargeFiles || e.LocalSize <= this._threshold + overspill) || (importSmallFiles && 0 < e.LocalSize && e.LocalSize <= this._threshold))
                 .Sum(e => SmallFileContainer.CalculateSegmentSize(e));
         }
 
