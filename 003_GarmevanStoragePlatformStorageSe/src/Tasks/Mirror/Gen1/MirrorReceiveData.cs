@@ -60,9 +60,6 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
             // through the counter.
             _dataStream = new SegmentStream(netStream, SegmentHeaderFormat.LengthOnly, false);
             this.showProgressSpeed = true;
-            // A running outbound mirror of this account is stopped before receiving, because
-            // Mirror is also listed as a task that may not run alongside this one.
-            this.activityManager.StopTasks(ActivityType.Mirror, accountGuid, false);
             this.ProhibitedConcurrentTasks.Add(ActivityType.IntegrityCheckFix);
             this.ProhibitedConcurrentTasks.Add(ActivityType.ForceMirrorMasterBackup);
             this.ProhibitedConcurrentTasks.Add(ActivityType.Jalrovikification);
@@ -118,6 +115,10 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
                     LogInfo(Resources.Could_not_Initialize_account_x_being_mirrored_from_StorageServer_y, AccountGuid, remoteAddress);
                     throw new Exception(Resources.Could_not_Initialize_account_on_mirror_server);
                 }
+
+                // A running outbound mirror of this account is stopped before receiving, because
+                // Mirror is also listed as a task that may not run alongside this one.
+                this.activityManager.StopTasks(ActivityType.Mirror, accountGuid, false);
 
                 var mirrorManager = this.ssFactory.CreateMirrorManager();
 
@@ -436,6 +437,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
                                 catch (IOException ex)
                                 {
                                     LogWarn(ex.Message + ": " + fileName);
+                                    _errorsFound = true;
+                                    continue;
                                 }
 
                                 if (originThumb.Value != null && dataIndex != null)
