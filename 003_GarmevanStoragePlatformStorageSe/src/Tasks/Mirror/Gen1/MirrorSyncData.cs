@@ -57,6 +57,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
         bool disposingThumbprintStream;
         bool upToDate;
         bool mustCalculateTotal;
+        readonly object filesSentLock = new object();
 
         /// <summary>
         /// Initializes a new instance of the <see cref="MirrorSyncData"/> class.
@@ -111,7 +112,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
             LogDebug("Requested = {0}, Inspected = {1}, Missing = {2}, DataSent = {3}, FilesSent = {4}, Up-to-date = {5}, Done = {6}",
                 filesRequestedCount, filesInspectedCount, missingFiles, dataSent, totalFilesSent, upToDate, isTaskDone);
 
-            if (SSGlobals.Settings.MirrorAlwaysQueueEvent || dataSent > 0 || totalFilesSent > 0 || localSettings == null || (DateTime.UtcNow - localSettings.LastMirrorDate).TotalDays > 0)
+            if (SSGlobals.Settings.MirrorAlwaysQueueEvent || dataSent > 0 || totalFilesSent > 0 || localSettings == null || (DateTime.UtcNow - localSettings.LastMirrorDate).TotalDays > 1)
             {
                 var mirrorEventArgs = new MirrorEventArgs
                 {
@@ -594,8 +595,11 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
                     {
                     }
 
-                    FilesSent++;
-                    totalFilesSent++;
+                    lock (filesSentLock)
+                    {
+                        FilesSent++;
+                        totalFilesSent++;
+                    }
 
                     UpdateMessageFromFileCountForCatchup();
                 });
@@ -972,10 +976,12 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
             stream.WriteInt64(chunkBytes.Length);
             stream.Write(chunkBytes);
 
+            byte[] buffer = null;
+
             try
             {
                 long dataLength;
-                var buffer = smallFileContainer.ReadSmallFile(indexEntry.VolumeId, out dataLength);
+                buffer = smallFileContainer.ReadSmallFile(indexEntry.VolumeId, out dataLength);
                 // Wrap only dataLength bytes because the pooled buffer can be longer than the
                 // block it holds.
                 var innerStream = new MemoryStream(buffer, 0, (int)dataLength, false, true);
@@ -1005,10 +1011,6 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
                 totalFilesSent++;
 
                 UpdateMessageFromFileCount();
-
-                // The buffer goes back to the pool only on success; if the block is rejected, it
-                // is not returned.
-                BufferManager.ReturnBuffer(buffer);
             }
             catch (Exception ex)
             {
@@ -1021,6 +1023,12 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
                 missingFiles++;
 
                 this.total -= indexEntry.LocalSize;
+            }
+            finally
+            {
+                // The pooled buffer goes back whether the block was sent or rejected.
+                if (buffer != null)
+                    BufferManager.ReturnBuffer(buffer);
             }
         }
 
@@ -1159,6 +1167,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
                 }
 
                 FilesSent++;
+                totalFilesSent++;
             }
 
             // A zero-length chunk ends the file sequence.
