@@ -234,6 +234,11 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
                             }
                         }
 
+                        if (this.Terminated)
+                        {
+                            return;
+                        }
+
                         // The transaction is only marked completed after every file has been
                         // written to the stream.
                         transaction.Completed = true;
@@ -262,6 +267,11 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen1
                         })
                         {
                             SendFiles(stream, briefFilesToSend);
+                        }
+
+                        if (this.Terminated)
+                        {
+                            return;
                         }
 
                         transaction.Completed = true;
