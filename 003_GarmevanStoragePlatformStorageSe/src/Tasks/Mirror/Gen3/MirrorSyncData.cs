@@ -17,6 +17,7 @@ using Renvinex.Utilities.Collections;
 using Renvinex.Utilities.Concurrency;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.FileSystem;
+using Renvinex.Utilities.GCUtils;
 using Renvinex.Utilities.Strings;
 using Renvinex.Utilities.Streams;
 
@@ -37,6 +38,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen3
 
         private int totalFilesSent;
         private long totalDataSent;
+        private readonly object sentCountLock = new object();
 
         /// <summary>Maps modern to legacy thumbprints, so that SS can send the requested (modern) file to the mirror.</summary>
         private Dictionary<Thumbprint, Thumbprint> legacyHashMap;
@@ -441,9 +443,12 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen3
                     var oldPos = 0L;
                     try { Storage.CopyFile(@file.FullPath, Formatting.CombinePath(accountCatchupDir, @file.FullPath.Substring(DataDir.Length + 1)), (bytesCopied, bytesTotal) => { AdvancePositionThreadSafe(bytesCopied - oldPos); oldPos = bytesCopied; return !Terminated; }); }
                     catch (FileNotFoundException) { }
-                    FilesSent++;
-                    totalFilesSent++;
-                    totalDataSent += @file.Size;
+                    lock (sentCountLock)
+                    {
+                        FilesSent++;
+                        totalFilesSent++;
+                        totalDataSent += @file.Size;
+                    }
                     UpdateMessageFromFileCountForCatchup();
                 });
             }
@@ -687,9 +692,10 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen3
             byte[] bytesToSend = GetFileMeta(indexEntry, out var resume).ToUtf8().CryptXor(xorValue);
             stream.WriteInt64(bytesToSend.Length);
             stream.Write(bytesToSend);
+            byte[] sfdbData = null;
             try
             {
-                var sfdbData = smallFileContainer.ReadSmallFile(indexEntry.VolumeId, out var length, null);
+                sfdbData = smallFileContainer.ReadSmallFile(indexEntry.VolumeId, out var length, null);
                 var ms = new MemoryStream(sfdbData, 0, (int)length, false, true);
                 var smfVersion = ms.ReadByte();
                 if (smfVersion != 1)
@@ -713,6 +719,10 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen3
                 stream.WriteInt64(0);
                 missingFiles++;
                 total -= indexEntry.LocalSize;
+            }
+            finally
+            {
+                if (sfdbData != null) BufferManager.ReturnBuffer(sfdbData);
             }
         }
 
@@ -806,8 +816,10 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen3
                     if (resumePos > 0) fs.Position = resumePos;
                     stream.WriteInt64(fs.Length - resumePos);
                     fs.CopyTo(stream, (c, t) => !Terminated);
+                    totalDataSent += fs.Length - resumePos;
                 }
                 FilesSent++;
+                totalFilesSent++;
             }
             stream.WriteInt64(0);
         }
