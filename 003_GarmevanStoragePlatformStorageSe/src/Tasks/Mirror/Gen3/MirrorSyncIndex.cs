@@ -228,6 +228,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen3
                             {
                                 LogDebug(Resources.Sending_x_to_MirrorServer, sortedFilesToSend.Count.QuantStr("layout and index file"));
                                 SendFiles(stream, sortedFilesToSend);
+                                if(Terminated) return;
                             }
                             catch(IOException ioe)
                             {
@@ -270,6 +271,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen3
                             Debug.Assert(GroupAccountName != null);
 
                             SendFiles(stream, briefDataToTransfer);
+                            if(Terminated) return;
                         }
 
                         syncTran.Completed = true;
