@@ -216,6 +216,7 @@ using Renvinex.Utilities;
 			{
 				LogWarn(Resources.MirrorServer_is_not_available_please_check_mirror_configuration);
 				TaskMessage = Resources.MirrorServer_is_not_available_please_check_mirror_configuration;
+				(mirrorSsService as IDisposable)?.Dispose();
 				return;
 			}
 
@@ -319,6 +320,10 @@ using Renvinex.Utilities;
 						: string.Format(Resources.MirrorServer_at_x_is_not_available_e, SSGlobals.Settings.MirrorIPAndPort, ex.Message);
 					LogException(LogLevel.Warn, this.TaskMessage, ex);
 					return;
+				}
+				finally
+				{
+					(mirrorSsService as IDisposable)?.Dispose();
 				}
 			}
 
@@ -617,9 +622,6 @@ using Renvinex.Utilities;
 				LogInfo(Resources.Mirror_window_has_closed_and_will_re_open_at_x, tomorrow.TimeOfDay);
 				this.isTaskDone = true;
 			}
-
-			// Skipped crossover accounts are subtracted from the file count.
-			this.filesSent -= hideUnnecessaryEventsCount;
 
 			LogInfo(Resources.Sent_x_in_y, this.filesSent.QuantStr(Resources.file), this.dataSent.ToSizeString(true), Base.GetProgressTimeAndSpeed(this.TaskStartTime.Value, DateTime.UtcNow, this.dataSent));
 			SkipDoneMessage = true;
