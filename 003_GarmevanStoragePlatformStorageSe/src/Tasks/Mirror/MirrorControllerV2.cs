@@ -256,7 +256,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
 
             LogTaskCompletionMessage(mirrorResult);
 
-	        isTaskDone = true;
+	        isTaskDone = mirrorResult.LastError == null;
         }
 
         private void LogTaskCompletionMessage(MirrorResult mirrorResult)
@@ -308,6 +308,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
 			    LogWarn(Resources.MirrorServer_is_not_available_please_check_mirror_configuration);
 			    TaskMessage = Resources.MirrorServer_is_not_available_please_check_mirror_configuration;
 
+			    smss?.Dispose();
 			    return default;
 		    }
 
@@ -351,6 +352,10 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
 			    LogException(LogLevel.Warn, TaskMessage, ex);
 
 			    return default;
+		    }
+		    finally
+		    {
+			    smss.Dispose();
 		    }
 
 		    return mirrorPendingUpgradeStatus;
@@ -419,6 +424,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
 
                 mirrorResult.LastTried = DateTime.UtcNow;
                 mirrorResult.LastError = ex.Message;
+                mirrorResult.AccountsFailed = accounts.Count(a => a.TaskStatus != TaskStatus.Done || a.TaskType == TaskType.Error);
+                mirrorResult.accountNamesThatFailedToMirror = accounts.Where(a => a.TaskStatus != TaskStatus.Done || a.TaskType == TaskType.Error).Select(a => a.AccountName).ToList();
             }
             catch (Exception ex)
             {
@@ -428,6 +435,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
 
                 mirrorResult.LastTried = DateTime.UtcNow;
                 mirrorResult.LastError = ex.Message;
+                mirrorResult.AccountsFailed = accounts.Count(a => a.TaskStatus != TaskStatus.Done || a.TaskType == TaskType.Error);
+                mirrorResult.accountNamesThatFailedToMirror = accounts.Where(a => a.TaskStatus != TaskStatus.Done || a.TaskType == TaskType.Error).Select(a => a.AccountName).ToList();
             }
 
             return mirrorResult;
