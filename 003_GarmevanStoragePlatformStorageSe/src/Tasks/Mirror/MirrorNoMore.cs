@@ -71,7 +71,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
 				}
 				// Termination is checked only after an account finishes, so one Delete always runs
 				// to completion.
-				if (Terminated) break;
+				if (Terminated) return;
 			}
 
 			isTaskDone = true;
