@@ -133,9 +133,9 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Move
                     throw new ApplicationException("The source server has not signaled the move as complete");
 
                 string fixIndexFilePath = Formatting.CombinePath(tempDir, "DataIndexRebuildRequired.txt");
-                // The rebuild marker matters only when an index file exists too. Without an index,
-                // there is nothing to repair or delete.
-                if (File.Exists(fixIndexFilePath) && File.Exists(Formatting.CombinePath(DataDir, "DataIndex.dat")))
+                // The rebuild marker is acted on whether or not an index file exists. Without an
+                // index, there is nothing to delete.
+                if (File.Exists(fixIndexFilePath))
                 {
                     string prevSmallFileFullPath = Formatting.CombinePath(DataDir, "SmallFiles.A5Files");
                     AppendSmallFileContainer(prevSmallFileFullPath);
@@ -164,7 +164,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Move
                             LogException(LogLevel.Warn, "Could not queue an Integrity Check with Fixes", ex);
                         }
                     }
-                    else
+                    else if (File.Exists(Formatting.CombinePath(DataDir, "DataIndex.dat")))
                     {
                         LogDebug("Deleting DataIndex");
                         DeleteFile(Formatting.CombinePath(DataDir, "DataIndex.dat"), true);
