@@ -170,7 +170,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Move {
             Directory.CreateDirectory(destAccountDir);
 
             //Remove trailing path separator
-            DataDir = DataDir.TrimEnd(Path.PathSeparator);
+            DataDir = DataDir.TrimEnd(Path.DirectorySeparatorChar);
 
             //Start check to send thread
             checkToSendThread = new Thread (CheckToCopy) {Name = "checkToSendThread"};
@@ -227,8 +227,9 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Move {
                         //Copy remainder of interrupted file
                         using (FileStream tempFile = Storage.CreateUncachedFile(destTempPath, resumeFromPosition))
                         using (FileStream origFile = Storage.ReadUncachedFile(sourceFilePath)) {
-                            // Copies the source from the start into a temp file positioned at the
-                            // rollback point.
+                            // Copies the source from the rollback point into a temp file positioned
+                            // at the same point.
+                            origFile.Position = resumeFromPosition;
                             origFile.CopyTo(tempFile, delegate(long bytesCopied, long bytesTotal) {
                                 if (Terminated) {
                                     throw new OperationCanceledException();
@@ -244,10 +245,10 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Move {
                             });
                             tempFile.Flush();
 
-                            // The expected end is the resume position plus the source length; a
-                            // shorter temp file means the copy was cut off.
-                            if (tempFile.Position < resumeFromPosition + origFile.Length) {
-                                throw new IncompleteFileException(sourceFilePath, resumeFromPosition + origFile.Length, tempFile.Position);
+                            // The expected end is the source length; a shorter temp file means the
+                            // copy was cut off.
+                            if (tempFile.Position < origFile.Length) {
+                                throw new IncompleteFileException(sourceFilePath, origFile.Length, tempFile.Position);
                             }
                         }
                     } else {
@@ -386,7 +387,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Move {
                             AddFileToSendQueue(fileTransferInfo, ref totalSize);
                         } else if (relativePath.IndexOf('.') < 0) { //Only check meta files
                             byte[] resultHash = fileTransferInfo.PrePatchHash;
-                            byte[] foundHash = GetPrePatchHashForExistingFile(sourcePath, generation);
+                            byte[] foundHash = GetPrePatchHashForExistingFile(destPath, generation);
                             if (!resultHash.ContentsEquals(foundHash)) {
                                 //Meta file hash missing something
                                 AddFileToSendQueue(fileTransferInfo, ref totalSize);
