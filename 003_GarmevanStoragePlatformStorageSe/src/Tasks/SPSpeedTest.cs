@@ -80,7 +80,11 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
          TimeSpan time = new TimeSpan(0, 0, 0, 15);
          if (taskParams.ContainsKey("TimeSpan"))
          {
-            TimeSpan.TryParse(taskParams["TimeSpan"], out time);
+            TimeSpan parsedTime;
+            if (TimeSpan.TryParse(taskParams["TimeSpan"], out parsedTime))
+            {
+               time = parsedTime;
+            }
          }
 
          message = "Connecting to " + server;
