@@ -139,9 +139,9 @@ public partial class StorageServerService : SPService
         byte[] newKey = GetKey(newerIndexPath, encryptionKeyString.ToUtf8(), out var newLayout);
         byte[] oldKey = GetKey(olderIndexPath, encryptionKeyString.ToUtf8(), out var oldLayout);
         Guid newIndexGuid = newLayout != null ? GetIndexGuid(entry2.Name) : Guid.Empty;
-        Guid oldIndexGuid = newLayout != null ? GetIndexGuid(entry.Name) : Guid.Empty;
-        Stream oldIndexStream = Index.GetStreamForClientFile(olderIndexPath, oldKey);
-        Stream newIndexStream = Index.GetStreamForClientFile(newerIndexPath, newKey);
+        Guid oldIndexGuid = oldLayout != null ? GetIndexGuid(entry.Name) : Guid.Empty;
+        using Stream oldIndexStream = Index.GetStreamForClientFile(olderIndexPath, oldKey);
+        using Stream newIndexStream = Index.GetStreamForClientFile(newerIndexPath, newKey);
         Stopwatch stopwatch = pagedOutput ? null : Stopwatch.StartNew();
         int differenceCount = 0;
         foreach (var difference in IndexDiff.GetDifference(newIndexStream, newLayout, newIndexGuid, oldIndexStream, oldLayout, oldIndexGuid, caseSensitive))
