@@ -124,6 +124,8 @@ namespace StorageServer.Tests
             string[] log = RunAndReadLog(0);
             Assert.Contains(log, line => line.Contains(" INFO ") && line.EndsWith(" Summary: 2 new + 0 patches + 1 folder + 0 links = 3 total"));
             Assert.Contains(log, line => line.Contains(" INFO ") && line.EndsWith(" Result: All 1 snapshot(s) verified successfully"));
+            // A key that does not open the index fails the run.
+            Assert.Equal(1, Run("-VerifySnapshot", "-AccountDir=" + snapshot, "-Key=wrong key").ExitCode);
 
             // A changed file fails its CRC, and the run says so in its exit code.
             string blobB = Path.Combine(snapshot, "20240301101146", Storage.GetLegacyBucketFileName(PathHash("b.bin"), true));

@@ -89,6 +89,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                 catch
                 {
                     log.Error("Could not decrypt index file. The encryption key might be invalid.");
+                    ExitCode = 1;
                     checkedCount++;
                     badCount++;
                     continue;
