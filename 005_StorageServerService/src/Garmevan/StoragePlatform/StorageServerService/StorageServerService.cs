@@ -34,6 +34,12 @@ namespace Garmevan.StoragePlatform.StorageServerService
             string exportChainDirectory = context.Parameters["ExportChain"];
             bool showOnlyFiltered = context.IsParameterTrue("Filtered") || context.IsParameterTrue("FilteredOnly");
 
+            if (string.IsNullOrEmpty(clientFile) && serverFileFromCommandLine == null)
+            {
+                Console.WriteLine("Please specify a value for File or ClientFile");
+                return;
+            }
+
             string backupDir = Formatting.CombinePath(accountDir, "Backups");
             List<BackupInfo> backups = BackupInfo.GetBackups(backupDir, null, false, false, false, true, false);
 
@@ -67,8 +73,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                             string path = null;
                             bool isClientFile;
                             // ClientFile takes precedence; otherwise the server name must start
-                            // with File, so an empty File matches every logical entry and a null
-                            // File throws.
+                            // with File, so an empty File matches every logical entry.
                             if (!string.IsNullOrEmpty(clientFile))
                             {
                                 path = metaEntry.PathData;
