@@ -49,7 +49,7 @@ namespace Garmevan.StoragePlatform.Setup
                 StopPerformanceTool(); // make sure VSPerfCmd.exe doesn't keep the files in use, which results in errors and a broken installation
                 InitAppInsights();
 
-                //Allow all because SP does not have a domain SSL cert yet.
+                //Accept only certificates that pass standard validation, and the licence server's as the servers do.
                 System.Net.ServicePointManager.ServerCertificateValidationCallback +=
                     OnServerCertificateValidation;
                 System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls |
@@ -238,12 +238,12 @@ namespace Garmevan.StoragePlatform.Setup
         }
 
         /// <summary>
-        /// SP does not have a domain controlled CA SSL certificate
+        /// Accepts the server certificate as the servers do (see ServerCertificateHelper)
         /// </summary>
         private static bool OnServerCertificateValidation(object sender, X509Certificate certificate, X509Chain chain,
             SslPolicyErrors sslPolicyErrors)
         {
-            return true;
+            return ServerCertificateHelper.OnServerCertificateValidation(sender, certificate, chain, sslPolicyErrors);
         }
     }
 }
