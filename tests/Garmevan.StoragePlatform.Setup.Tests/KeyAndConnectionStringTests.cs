@@ -32,6 +32,14 @@ namespace Garmevan.StoragePlatform.Setup.Tests
         }
 
         [Fact]
+        public void ADashPastTheEndOfTheMaskIsDropped()
+        {
+            var mask = new KeyTextMask(KeyMask, true);
+
+            Assert.Equal("0123abcd-0123-0123-0123-0123456789ab", mask.Parse("0123ABCD-0123-0123-0123-0123456789AB-"));
+        }
+
+        [Fact]
         public void DefaultConnectionStringLosesItsProviderForTheSqlClient()
         {
             var oleDb = InstallerGlobal.DefaultConnectionString("StoragePlatform", @"(local)\SQLEXPRESS");

@@ -85,7 +85,7 @@ namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard {
             for (int i = 0; i < text.Length; i++) {
                 if (Char.IsLetterOrDigit(text[i])) {
                     filtered += text[i];
-                } else if ((text[i] == '-') && (mask[i] == '-')) {
+                } else if ((text[i] == '-') && (i < mask.Length) && (mask[i] == '-')) {
                     filtered += "-";
                 }
             }
