@@ -114,10 +114,13 @@ namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard
                 ProcessStartInfo info = new ProcessStartInfo(serviceExe, " /ServiceName=" + serviceName + " -install /logfile=\"" + logFile + "\"");
                 info.CreateNoWindow = true;
                 info.UseShellExecute = false;
-                // Standard output is redirected but never read.
+                // Standard output is redirected and drained, but its content is not used.
                 info.RedirectStandardOutput = true;
-                Process process = Process.Start(info);
-                process.WaitForExit();
+                using (Process process = Process.Start(info))
+                {
+                    process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                }
             }
         }
 
