@@ -210,7 +210,7 @@ namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard
 
             if ((Global.GetInstallOption("INSTALLACCOUNTSERVER") == "1") || (Global.GetInstallOption("INSTALLSLAVEACCOUNTSERVER") == "1"))
             {
-                File.AppendAllText(LogPath, "Configure AccountServer process");
+                File.AppendAllText(LogPath, "Configure AccountServer process" + Environment.NewLine);
                 // The account server path joins INSTALLFOLDER directly, unlike InstallServices,
                 // which can fall back to the previous install location.
                 asProcess.StartInfo = new ProcessStartInfo(Global.GetInstallOption("INSTALLFOLDER") + Path.DirectorySeparatorChar + Global.AsExecutableName, ConfigureArguments.GetASArguments());
@@ -218,27 +218,29 @@ namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard
                 asProcess.StartInfo.CreateNoWindow = true;
                 asProcess.StartInfo.RedirectStandardOutput = true;
                 asProcess.Start();
-                // Output is read only after the process exits. Output large enough to fill the
-                // pipe buffer would block the child before exit.
+                // Output is read to the end before waiting for exit, so the child never blocks
+                // on a full pipe buffer.
+                string asOutput = asProcess.StandardOutput.ReadToEnd();
                 asProcess.WaitForExit();
-                File.AppendAllText(LogPath, asProcess.StandardOutput.ReadToEnd());
+                File.AppendAllText(LogPath, asOutput);
             }
             if (Global.GetInstallOption("INSTALLSTORAGESERVER") == "1")
             {
-                File.AppendAllText(LogPath, "Configure StorageServer process");
+                File.AppendAllText(LogPath, "Configure StorageServer process" + Environment.NewLine);
                 ssProcess.StartInfo = new ProcessStartInfo(Strings.Formatting.CombinePath(Global.GetPaths().StorageServerInstallFolder, Global.SsExecutableName), ConfigureArguments.GetSSArguments());
                 ssProcess.StartInfo.UseShellExecute = false;
                 ssProcess.StartInfo.CreateNoWindow = true;
                 ssProcess.StartInfo.RedirectStandardOutput = true;
                 ssProcess.Start();
+                string ssOutput = ssProcess.StandardOutput.ReadToEnd();
                 ssProcess.WaitForExit();
-                File.AppendAllText(LogPath, ssProcess.StandardOutput.ReadToEnd());
+                File.AppendAllText(LogPath, ssOutput);
             }
         }
 
         private void SetConnectionStrings()
         {
-            File.AppendAllText(LogPath, "Setting SQL Connection strings");
+            File.AppendAllText(LogPath, "Setting SQL Connection strings" + Environment.NewLine);
             // Opens the .config of the account server executable, not of this installer.
             System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(Strings.Formatting.CombinePath(Global.GetInstallOption("INSTALLFOLDER"), Global.AsExecutableName));
             ApplyConnectionString(config, "CONNECTIONSTRING", "BackupServer");
