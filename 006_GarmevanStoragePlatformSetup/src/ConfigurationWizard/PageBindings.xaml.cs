@@ -154,7 +154,9 @@ namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard
             // Only the first line of the stored option is used, so a multi-line value shows just
             // its first address.
             ASPublicIPCombo.SelectedValue = ParseIpAddress(Conversion.GetLines(Global.GetInstallOption("ASPUBLICIP"))[0]);
+            if (ASPublicIPCombo.SelectedValue == null) ASPublicIPCombo.SelectedIndex = 0;
             SSPublicIPCombo.SelectedValue = ParseIpAddress(Conversion.GetLines(Global.GetInstallOption("SSPUBLICIP"))[0]);
+            if (SSPublicIPCombo.SelectedValue == null) SSPublicIPCombo.SelectedIndex = 0;
             ASPublicPort.Text = Global.GetInstallOption("ASPUBLICPORT");
             SSPublicPort.Text = Global.GetInstallOption("SSPUBLICPORT");
 
