@@ -100,6 +100,7 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard {
         /// <summary>Called in the event of an upgrade.</summary>
         private void StopServices() {
             textUpgrade.Text = "Stopping services...";
+            System.Windows.Forms.Application.DoEvents();
             Global.StopServicesNamed(Global.AsExecutableName);
             Global.StopServicesNamed(Global.SsExecutableName);
             textUpgrade.Text = "";
@@ -171,8 +172,14 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard {
         /// <summary>
         /// Do the checks when a user clicks 'Upgrade'
         /// </summary>
-        private void DoUpgradeChecks() {
-            DoUpgradeChecksAsync();
+        private async void DoUpgradeChecks() {
+            try {
+                await DoUpgradeChecksAsync();
+            }
+            catch (Exception e) {
+                this.textResults.Text = e.Message;
+                Global.LogOrShowMessage(e.Message);
+            }
         }
 
         /// <summary>
