@@ -134,7 +134,11 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
                                 logger.Info("Unable to open registry key {0}", query);
                                 continue;
                             }
-                            var instances = key.GetValueNames();
+                            string[] instances;
+                            using (key)
+                            {
+                                instances = key.GetValueNames();
+                            }
                             logger.Info("Found {0} SQL Server instances on host {1}", instances.Length, localMachine);
                             foreach (var sqlInstance in instances)
                             {
@@ -359,7 +363,7 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
             string features = "AccountAndStorageServerFeature,WwwFeature";
             // Matching is by file name substring and ignores case. "as.msi" also matches any name
             // ending in that text, and only then is the reports feature added.
-            if (msi.ToLower().Contains("as.msi"))
+            if (msi != null && msi.ToLower().Contains("as.msi"))
             {
                 features += ",ReportsFeature";
             }
@@ -374,7 +378,7 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
         {
             // The StorageServer package goes to its own folder from the path manager. Every other
             // package uses the INSTALLFOLDER option.
-            if (msiPath.ToLower().Contains("ss.msi"))
+            if (msiPath != null && msiPath.ToLower().Contains("ss.msi"))
             {
                 var storageFolder = GetPaths().StorageServerInstallFolder;
                 return storageFolder;
@@ -677,10 +681,10 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
                     var destName = Path.GetFileName(SfxPathFileName);
                     fullDir = Path.Combine(fullDir, destName);
                     logger.Info("From: {0}. To: {1}", SfxPathFileName, fullDir);
-                    // File.Copy does not overwrite, so an existing copy with the same name throws.
-                    // That is caught below and only logged, and any services after it in the list
+                    // File.Copy overwrites an existing copy with the same name. Any other copy
+                    // error is caught below and only logged, and any services after it in the list
                     // are skipped.
-                    File.Copy(SfxPathFileName, fullDir);
+                    File.Copy(SfxPathFileName, fullDir, true);
                 }
             }
             catch (Exception ex)
@@ -950,8 +954,8 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
         {
             var pm = GetPaths();
             // This uses && so it stops early: if the AccountServer package is missing,
-            // StorageServer is not uninstalled. Errors from msiexec itself are written out and
-            // still count as success.
+            // StorageServer is not uninstalled. Errors launching msiexec are written out and
+            // count as failure.
             return UninstallMsi(pm.AccountServiceMsiPath) && UninstallMsi(pm.StorageServiceMsiPath);
         }
 
@@ -971,6 +975,7 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
             catch (Exception ex)
             {
                 Console.Error.WriteLine(ex);
+                return false;
             }
 
             return true;
