@@ -229,6 +229,7 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard {
                     Global.UpgradeCheckPage) {
                     NextButtonText = "Upgrade Now";
                 }
+                ForwardEnabled = true;
                 CancelEnabled = true;
                 WindowCursor = Cursors.Arrow;
             }
