@@ -92,10 +92,13 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
 				statusUpdate("Determining version to be installed...");
 				using (var msi = new Database(msiPath, Database.OpenMode.ReadOnly))
 				{
-					var view = msi.OpenView("SELECT Value FROM Property WHERE Property = 'ProductCode'");
-					view.Execute();
-					var record = view.Fetch();
-					var productCode = record.GetString(1);
+					string productCode;
+					using (var view = msi.OpenView("SELECT Value FROM Property WHERE Property = 'ProductCode'"))
+					{
+						view.Execute();
+						var record = view.Fetch();
+						productCode = record.GetString(1);
+					}
 					var product = new Product(productCode);
 
 					var versionString = GetProductVersion(msi);
@@ -111,10 +114,13 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
 					}
 					else
 					{
-						view = msi.OpenView("SELECT Value FROM Property WHERE Property = 'UpgradeCode'");
-						view.Execute();
-						record = view.Fetch();
-						var upgradeCode = record.GetString(1);
+						string upgradeCode;
+						using (var view = msi.OpenView("SELECT Value FROM Property WHERE Property = 'UpgradeCode'"))
+						{
+							view.Execute();
+							var record = view.Fetch();
+							upgradeCode = record.GetString(1);
+						}
 						logger.Info("Upgrade code found: {0}", upgradeCode);
 						var end = false;
 						var index = 0u;
