@@ -176,6 +176,7 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard {
                     App.TelemetryConfiguration.TelemetryChannel.Flush();
                     Application.Current.Shutdown(-7727);
                 }));
+                return;
             }
 
             if (AppStatus.NewerVersionFound) {
@@ -185,6 +186,7 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard {
                     App.TelemetryConfiguration.TelemetryChannel.Flush();
                     Application.Current.Shutdown(-1822);
                 }));
+                return;
             }
 
             try {
