@@ -456,12 +456,11 @@ namespace Garmevan.StoragePlatform.Setup.SharedCode
 			string str1 = Global.GetInstallOption("CONNECTIONSTRING");
 			string str2 = Global.GetInstallOption("CONNECTIONSTRINGREPORTS");
 
-			// A stored string without a Provider keyword is discarded and the default used
-			// instead, so silent installs need strings in OLE DB form.
-			if (str1 == null || str1.Length < 5 || !str1.ToLower().Contains("provider"))
+			// A missing or too short stored string is discarded and the default used instead.
+			if (str1 == null || str1.Length < 5)
 				str1 = GetDefaultString();
 
-			if (str2 == null || str2.Length < 5 || !str2.ToLower().Contains("provider"))
+			if (str2 == null || str2.Length < 5)
 				str2 = GetDefaultString2();
 
 			if (ValidateStrings(str1, str2))
