@@ -25,6 +25,9 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api.Simulation
 
             // With no restore points the engine is skipped and the time zone is not checked, so an
             // empty list always returns an empty response.
+            if (request?.RestorePoints == null)
+                return BadRequest("Restore points not specified");
+
             if (request.RestorePoints.Count > 0)
             {
                 // Clear up anything that's already calculated
@@ -36,7 +39,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api.Simulation
                     x.ToHsm = false;
                 });
                 
-                if (request.Criteria.IanaTimeZoneId == null)
+                if (request.Criteria?.IanaTimeZoneId == null)
                     return BadRequest("Retention criteria IANA TimeZone not specified");
 
                 var retentionEngine = new RetentionEngine(
