@@ -31,6 +31,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api
         public List<AccountStorage> Get(string type)
         {
             Dictionary<string, string> filter = new Dictionary<string, string>();
+            string forcedMirrorUser = null;
             if (Request != null)
             {
                 // Every query key becomes a filter on a settings name; Single() throws if a key is
@@ -44,6 +45,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api
                     !context.Admin)
                 {
                     filter["MirrorUser"] = context.UserName;
+                    forcedMirrorUser = context.UserName;
                 }
             }
 
@@ -52,7 +54,9 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api
             {
                 // ToList forces the lazy enumeration here, so every account folder is read before
                 // the response is built.
-                return GetAccountStorageInfo(filter).ToList();
+                return GetAccountStorageInfo(filter)
+                    .Where(a => forcedMirrorUser == null || Comparison.SameText(a.MirrorUser, forcedMirrorUser))
+                    .ToList();
             }
 
             throw new System.Web.Http.HttpResponseException(HttpStatusCode.BadRequest);
