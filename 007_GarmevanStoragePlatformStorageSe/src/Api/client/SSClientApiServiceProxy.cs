@@ -53,7 +53,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api.client
             // its date in file-name form.
             var requestUrl = $"backups/{backupDate.ToFileName()}/transportkey";
 
-            var request = this.InitiateRequest("GET", requestUrl);
+            using var request = this.InitiateRequest("GET", requestUrl);
             var response = request.GetResponse();
             // The body is deserialized as a single string, the transport key.
             return response.ResponseStream.Deserialize<string>();
