@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Garmevan.StoragePlatform.StorageServer;
 using Garmevan.StoragePlatform.StorageServer.Interface;
 using Garmevan.StoragePlatform.StorageServer.Structs;
@@ -208,6 +209,10 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api.storage
                                 httpRequest.QueryParams["MirrorUser"] = callContext.UserName;
 
                             var accountStorageInfo = storageService.GetAccountStorageInfo(httpRequest.QueryParams);
+                            // One other matching filter key lets an account with no MirrorUser pass,
+                            // so a non-admin caller gets only the accounts that name it.
+                            if (!callContext.Admin)
+                                accountStorageInfo = accountStorageInfo.Where(a => a.MirrorUser.SameText(callContext.UserName));
 
                             httpResponse.Serialize(accountStorageInfo, httpRequest.Accept);
                             break;
