@@ -30,6 +30,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
         private AutoResetEvent startThreadEvent = null;
         private AutoResetEvent stopCommsEvent = null;
         private Thread waitThread = null;
+        private Thread workerThread = null;
         private CancellationTokenSource cancellationToken;
 
         /// <summary>
@@ -97,6 +98,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
                     Name = "WaitThread",
                     Priority = ThreadPriority.AboveNormal
                 };
+                workerThread = waitThread;
                 waitThread.Start();
             }
             else
@@ -155,6 +157,18 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
                 {
                     startThreadEvent.Set();
                 }
+            }
+
+            // The events are released only once the worker has finished using them.
+            Thread worker = workerThread;
+            if (worker == null || worker.Join(Globals.BaseSettings.ReceiveTimeout))
+            {
+                startThreadEvent?.Dispose();
+                stopCommsEvent?.Dispose();
+                commsStoppedEvent?.Dispose();
+                startThreadEvent = null;
+                stopCommsEvent = null;
+                commsStoppedEvent = null;
             }
         }
 
