@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using Garmevan.StoragePlatform.Common.StorageServerProtocol.Sys.Server;
 using Garmevan.StoragePlatform.StorageServer;
 using Xunit;
@@ -44,6 +45,21 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                     Assert.Equal(HttpStatusCode.Unauthorized, old.GetAsync("/sys/server/supportedversions").Result.StatusCode);
                     Assert.Equal(HttpStatusCode.OK, admin.GetAsync("/sys/server/supportedversions").Result.StatusCode);
                 }
+            }
+        }
+
+        [Fact]
+        public void SnapshotSessionIsRefusedForADateAhead()
+        {
+            using (var server = new RunningServer())
+            using (var admin = server.Client())
+            {
+                HttpResponseMessage Session(string account, DateTime date) => admin.PostAsync("/sys/server/session?type=uploadsnapshot&account=" + Uri.EscapeDataString(account)
+                    + "&fileSize=1000&snapshotDate=" + date.ToString("yyyyMMddHHmmss"), null).Result;
+
+                var ahead = Session(Guid.NewGuid().ToString(), DateTime.UtcNow.AddDays(2));
+                Assert.Equal(HttpStatusCode.BadRequest, ahead.StatusCode);
+                Assert.Contains("minutes into the future", ahead.ReasonPhrase + ahead.Content.ReadAsStringAsync().Result);
             }
         }
 

@@ -172,7 +172,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Properties {
         /// </summary>
         internal static string Backup_is_dated_x_minutes_into_the_future_which_exceeds_the_maximum_of_y_minutes {
             get {
-                return ResourceManager.GetString("Backup_is_dated_x_minutes_into_the_future_which_exceeds_the_maximum_of_y_minuts" +
+                return ResourceManager.GetString("Backup_is_dated_x_minutes_into_the_future_which_exceeds_the_maximum_of_y_minut" +
                         "es", resourceCulture);
             }
         }
