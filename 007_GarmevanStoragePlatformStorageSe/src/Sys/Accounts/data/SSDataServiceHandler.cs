@@ -230,12 +230,14 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.accounts.data
                     break;
 
                 case "files":
-                    Stream fileInfoStream = _dataService.GetAccountDirContents(httpRequest.InputStream);
-                    // The listing is copied straight into the response with an open-ended length,
-                    // as in the missing data files route.
-                    httpResponse.ContentLength = Int64.MaxValue;
-                    httpResponse.ContentAlreadyWritten = true;
-                    fileInfoStream.CopyTo(httpResponse.WriteHeadersAndReturnContentStream());
+                    using (Stream fileInfoStream = _dataService.GetAccountDirContents(httpRequest.InputStream))
+                    {
+                        // The listing is copied straight into the response with an open-ended length,
+                        // as in the missing data files route.
+                        httpResponse.ContentLength = Int64.MaxValue;
+                        httpResponse.ContentAlreadyWritten = true;
+                        fileInfoStream.CopyTo(httpResponse.WriteHeadersAndReturnContentStream());
+                    }
                     break;
 
                 case "commstest":
