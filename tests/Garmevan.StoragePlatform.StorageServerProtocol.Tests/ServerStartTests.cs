@@ -49,7 +49,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
         }
 
         [Fact]
-        public void SnapshotSessionIsRefusedForADateAhead()
+        public void SnapshotSessionIsRefusedForADateAheadOrAnAccountWithoutItsGroup()
         {
             using (var server = new RunningServer())
             using (var admin = server.Client())
@@ -60,6 +60,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Tests
                 var ahead = Session(Guid.NewGuid().ToString(), DateTime.UtcNow.AddDays(2));
                 Assert.Equal(HttpStatusCode.BadRequest, ahead.StatusCode);
                 Assert.Contains("minutes into the future", ahead.ReasonPhrase + ahead.Content.ReadAsStringAsync().Result);
+                Assert.Equal(HttpStatusCode.BadRequest, Session("name", DateTime.UtcNow.AddDays(-1)).StatusCode);
             }
         }
 

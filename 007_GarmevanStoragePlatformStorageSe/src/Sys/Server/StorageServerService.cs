@@ -350,8 +350,12 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Server
             {
                 _logger.Info(Resources.Account_argument_is_Group_and_Name);
                 // A non-GUID argument must have the form group\name. With fewer than two segments
-                // the indexing throws instead of returning a 400.
+                // a 400 is returned.
                 string[] segments = account.Split(new[] { Resources.backslash }, StringSplitOptions.RemoveEmptyEntries);
+                if (segments.Length < 2)
+                {
+                    throw new HttpException(400, Resources.Account_invalid_or_missing);
+                }
                 accountGuid = am.GetAccountGuid(segments[0], segments[1]);
             }
             else
