@@ -274,8 +274,8 @@ namespace Garmevan.StoragePlatform.AccountServerService
             {
                 try
                 {
-                    using (var stream = Storage.FileSystem.OpenFile(fi.FullPath, FileMode.Open, FileAccess.ReadWrite,
-                                                                    FileShare.Read, FileOptions.SequentialScan, false, 65536))
+                    using (var stream = Storage.FileSystem.OpenFile(fi.FullPath, FileMode.Open, FileAccess.Read,
+                                                                    FileShare.ReadWrite, FileOptions.SequentialScan, false, 65536))
                     {
                         // The cast to int means a file of 2 GB or more gives a wrong length, and
                         // its failure lands in the outer catch.
