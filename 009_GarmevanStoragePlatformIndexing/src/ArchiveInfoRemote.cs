@@ -111,9 +111,9 @@ namespace Garmevan.StoragePlatform.Indexing
 
         public int GetHashCode(ArchiveInfoRemote obj)
         {
-            // The hash is the object's own reference hash, not one built from Date, so instances
-            // that are equal by date can hash differently.
-            return obj.GetHashCode();
+            // The hash is built from Date, matching Equals, so instances that are equal by date
+            // hash the same.
+            return obj.Date.GetHashCode();
         }
 
         #endregion        
