@@ -503,8 +503,8 @@ namespace Garmevan.StoragePlatform.Indexing
                     if (directory.IsDirectory)
                     {
                         // Folder entries go through the FileInformation constructor, whose invalid
-                        // names throw ArgumentException. That exception is not caught below, only
-                        // FormatException is.
+                        // names throw ArgumentException. That exception is caught below, as is
+                        // FormatException.
                         info = new BackupInfo(directory);
 
                         if (!includeArchives && info.IsArchive)
@@ -565,6 +565,8 @@ namespace Garmevan.StoragePlatform.Indexing
                 }
                 catch (FormatException)
                 { }
+                catch (ArgumentException)
+                { }
             }
 
             if (list.Count > 1)
@@ -612,6 +614,8 @@ namespace Garmevan.StoragePlatform.Indexing
                     if (hasGen2 && hasGen3) { return (true, true); }
                 }
                 catch (FormatException)
+                { }
+                catch (ArgumentException)
                 { }
             }
 

@@ -16,6 +16,7 @@ namespace Garmevan.StoragePlatform.Indexing.Tests
             Directory.CreateDirectory(gen3);
             File.WriteAllBytes(Path.Combine(gen3, "20240301101146.layout"), new byte[0]);
             Directory.CreateDirectory(Path.Combine(backups, "20240302101146")); // no layout: not a backup yet
+            Directory.CreateDirectory(Path.Combine(backups, "temp")); // not a backup folder
             File.WriteAllBytes(Path.Combine(backups, "20240101080000.index"), new byte[0]);
             File.WriteAllBytes(Path.Combine(backups, "20240102080000.index.ToAdd"), new byte[0]); // pending
 
