@@ -156,8 +156,8 @@ namespace Garmevan.StoragePlatform.Indexing
 
         public int GetHashCode(BackupInfoRemote obj)
         {
-            // This uses the reference hash, which is not consistent with the date-based Equals.
-            return obj.GetHashCode();
+            // This uses the date hash, which is consistent with the date-based Equals.
+            return obj.Date.GetHashCode();
         }
 
         #endregion        
