@@ -78,7 +78,7 @@ namespace Garmevan.StoragePlatform.Indexing
             set { SetMetaValue ("IsArchive", false, value); }
         }
 
-        private readonly ReaderWriterLockSlim rwLock = new ReaderWriterLockSlim();
+        private readonly ReaderWriterLockSlim rwLock = new ReaderWriterLockSlim (LockRecursionPolicy.SupportsRecursion);
 
         /// <summary>
         /// With caching on, the first metadata read is kept for the object's lifetime and writes
@@ -140,18 +140,19 @@ namespace Garmevan.StoragePlatform.Indexing
                 Directory.CreateDirectory (FullPath);
 
                 string metaPath = MetaPath;
-                var dictionary = GetMeta (metaPath);
-
-                // Values equal to their default are removed instead of stored, keeping the file
-                // minimal.
-                if (value.Equals (defaultValue))
-                    dictionary.Remove (key);
-                else
-                    dictionary[key] = value.ToString();
 
                 try
                 {
                     rwLock.EnterWriteLock();
+                    var dictionary = GetMeta (metaPath);
+
+                    // Values equal to their default are removed instead of stored, keeping the file
+                    // minimal.
+                    if (value.Equals (defaultValue))
+                        dictionary.Remove (key);
+                    else
+                        dictionary[key] = value.ToString();
+
                     dictionary.ToNameValueLines().ToSingleLine().SaveToFile (metaPath);
                 }
                 finally
@@ -234,8 +235,8 @@ namespace Garmevan.StoragePlatform.Indexing
         }
 
         /// <summary>
-        /// Equality by Date only, while GetHashCode uses the object hash, so date-equal distinct
-        /// objects can hash apart.
+        /// Equality by Date only, and GetHashCode uses the Date hash, so date-equal distinct
+        /// objects hash alike.
         /// </summary>
         public bool Equals(T x, T y)
         {
@@ -244,7 +245,7 @@ namespace Garmevan.StoragePlatform.Indexing
 
         public int GetHashCode(T obj)
         {
-            return obj.GetHashCode();
+            return obj.Date.GetHashCode();
         }
     }
 }
