@@ -151,6 +151,7 @@ namespace Garmevan.StoragePlatform.Indexing.Gen2.Conversion
 		public void Export(string indexFilePath, byte[] dataKey, Func<IndexMetaEntry, IndexMapEntryCache, IndexMap> extraDataConverter,
 			Action<IIndexTreeDirectory> exportAction, Action<long, long> onProgress)
 		{
+			IndexTree tree = null;
 			try
 			{
 				var indexEntries = Index.GetEntriesFromClientIndex(indexFilePath, dataKey, false, true, true, false,
@@ -162,16 +163,19 @@ namespace Garmevan.StoragePlatform.Indexing.Gen2.Conversion
 				logger.Debug($"Merging plug-in entries");
 				indexEntries = Index.GetEntriesFromClientIndex(indexFilePath, dataKey, false, true, true, false,
 					null, onProgress);
-				var tree = CreateRoot();
+				tree = CreateRoot();
 				tree.Export(indexEntries, extraDataConverter, exportAction, this);
-				// Pooled buffers of both trees are returned only after the merge pass, since the
-				// second tree reads the first tree's roots.
-				tree.ReturnPooledBuffers();
-				this.ReturnPooledBuffers();
 			}
 			catch (Exception e)
 			{
 				throw new ApplicationException("Error converting " + indexFilePath + ": " + e.Message, e);
+			}
+			finally
+			{
+				// Pooled buffers of both trees are returned only after the merge pass, since the
+				// second tree reads the first tree's roots.
+				tree?.ReturnPooledBuffers();
+				this.ReturnPooledBuffers();
 			}
 		}
 
@@ -235,7 +239,7 @@ namespace Garmevan.StoragePlatform.Indexing.Gen2.Conversion
 						continue;
 					currentDirType = dirType = DirectoryType.Unc;
 				}
-				else if ((entryPath[0] == 'P' || entryPath[0] == 'p') && entryPath[1] != ':' &&
+				else if ((entryPath[0] == 'P' || entryPath[0] == 'p') && entryPath.Length > 1 && entryPath[1] != ':' &&
 				         entryPath.StartsWith("Plugin:", StringComparison.OrdinalIgnoreCase))
 				{
 					if (mergePluginTree != null)
