@@ -238,9 +238,9 @@ namespace Garmevan.StoragePlatform.Indexing.Gen2.Conversion
                 IndexTreeDirectory lastUniqueItem = null;
                 var removeCount = FolderNodes.RemoveAll(directory =>
                 {
-                    // Ignores case even when the header is case sensitive, so "A" and "a" are
-                    // merged there as well, but only when the sort puts them next to each other.
-                    if (lastUniqueItem != null && directory.FileName.Equals(lastUniqueItem.FileName, StringComparison.OrdinalIgnoreCase))
+                    // Ignores case only when the header is case insensitive, and merges only
+                    // directories that the sort puts next to each other.
+                    if (lastUniqueItem != null && directory.FileName.Equals(lastUniqueItem.FileName, header.CaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase))
                     {
                         Logger.Trace("Duplicate directories; merging children into first directory: {0}", lastUniqueItem.FileName);
                         lastUniqueItem.MergeContents(directory);
