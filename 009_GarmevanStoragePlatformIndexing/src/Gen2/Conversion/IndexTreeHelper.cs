@@ -233,13 +233,15 @@ namespace Garmevan.StoragePlatform.Indexing.Gen2.Conversion
                     entryParts[0] = LEGACY_ROOT_NAME;
                     entryParts[1] = pluginId.GetDescription();
                 }
-
-                // Remove the Plugins/<n> part of the path
-                var newLength = length - 2;
-                var newPath = new string[newLength];
-                Array.Copy(entryParts, 2, newPath, 0, newLength);
-                entryParts = newPath;
-                directoryType = DirectoryType.Normal;
+                else
+                {
+                    // Remove the Plugins/<n> part of the path
+                    var newLength = length - 2;
+                    var newPath = new string[newLength];
+                    Array.Copy(entryParts, 2, newPath, 0, newLength);
+                    entryParts = newPath;
+                    directoryType = DirectoryType.Normal;
+                }
             }
 
             entryPath = string.Join(SeparatorAsString, entryParts);
