@@ -166,6 +166,8 @@ namespace Garmevan.StoragePlatform.Indexing.Gen3
             }
             // Check CRC
             var scratchBuffer = BufferManager.TakeBuffer(0x10000);
+            try
+            {
             // Reads everything from the current position up to the trailing CRC, so the header is
             // parsed from memory only after the checksum has matched.
             var data = stream.ReadBytes((int)(stream.Length - stream.Position - 4));
@@ -243,6 +245,11 @@ namespace Garmevan.StoragePlatform.Indexing.Gen3
                     this.MountTable = new MountTable(Version);
                 }
             }
+            }
+            finally
+            {
+                BufferManager.ReturnBuffer(scratchBuffer);
+            }
         }
 
         private bool HasMalwareScans() => this.MountTable != null && this.MountTable.Any((m) => m.MalwareScanResults != null && m.MalwareScanResults.Any());
@@ -252,6 +259,8 @@ namespace Garmevan.StoragePlatform.Indexing.Gen3
         public void SaveToStream(Stream stream)
         {
             var buffer = BufferManager.TakeBuffer(0x10000);
+            try
+            {
             using (var outputStream = new MemoryStream())
             {
                 // If the current layout version is less than LAYOUT_VERSION_DATA_ERASURE
@@ -330,8 +339,11 @@ namespace Garmevan.StoragePlatform.Indexing.Gen3
                 stream.Write(outputBuffer, 0, outputLength);
                 stream.WriteUInt32(crc, buffer);
             }
-            // Not in a finally block, so the buffer is not returned if any write throws.
-            BufferManager.ReturnBuffer(buffer);
+            }
+            finally
+            {
+                BufferManager.ReturnBuffer(buffer);
+            }
         }
     }
 }
