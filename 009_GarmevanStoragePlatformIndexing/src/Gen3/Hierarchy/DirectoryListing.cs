@@ -97,12 +97,14 @@ namespace Garmevan.StoragePlatform.Indexing.Gen3.Hierarchy
                 //Handle or renames or moves to our child elements
                 if (path != value)
                 {
-                    // Children's paths are rewritten by replacing the old prefix text; Replace
-                    // changes every match, not just the leading one.
+                    // Children's paths are rewritten by replacing only the leading old prefix text.
                     foreach (var nameDirListingPair in Directories)
                     {
                         var subDir = nameDirListingPair.Value;
-                        subDir.Path = subDir.Path.Replace(path, value);
+                        if (subDir.Path.StartsWith(path, StringComparison.Ordinal))
+                        {
+                            subDir.Path = value + subDir.Path.Substring(path.Length);
+                        }
                     }
 
                     // Set after the children, since their update needs the old path.
@@ -166,9 +168,9 @@ namespace Garmevan.StoragePlatform.Indexing.Gen3.Hierarchy
                     logger.Debug("Node was not loaded. Retry attempt timed out at {0} seconds", RETRY_TIMEOUT);
                     throw new TimeoutException("Unable to load the node");
                 }
-                // Polls every 250 ms; a cancelled token makes WaitOne return at once, so the loop
-                // spins until the timeout.
+                // Polls every 250 ms; a cancelled token ends the wait with an exception.
                 cancellationToken.WaitHandle.WaitOne(250);
+                cancellationToken.ThrowIfCancellationRequested();
             }
             return true;
         }
@@ -360,9 +362,9 @@ namespace Garmevan.StoragePlatform.Indexing.Gen3.Hierarchy
 
                 foreach (var nameDirEntryPair in Directories)
                 {
-                    // Each child gets this listing's security descriptor and reparse data, not its
-                    // own.
-                    yield return (new DirectorySelection(nameDirEntryPair.Key, new DirectoryMetaData(WindowsProperties.SecurityDescriptor, WindowsProperties.ReparsePointData), nameDirEntryPair.Value, cancellationToken));
+                    // Each child gets its own security descriptor and reparse data; a child with Unix
+                    // properties has none.
+                    yield return (new DirectorySelection(nameDirEntryPair.Key, new DirectoryMetaData(nameDirEntryPair.Value.WindowsProperties?.SecurityDescriptor, nameDirEntryPair.Value.WindowsProperties?.ReparsePointData), nameDirEntryPair.Value, cancellationToken));
                 }
 
                 if ((Files != null) && (Files.Count > 0))
