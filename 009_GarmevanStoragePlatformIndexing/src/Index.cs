@@ -171,6 +171,7 @@ namespace Garmevan.StoragePlatform.Indexing
             if (pathHash.Length != 16) throw new ArgumentOutOfRangeException(nameof(pathHash), Resources.Invalid_Path_Hash_length);
 
             SortDirectories();
+            SortInlineItems();
 
             IndexEntry entry = FindByPathHash(directories, pathHash);
             if (entry == null)
@@ -211,11 +212,12 @@ namespace Garmevan.StoragePlatform.Indexing
         }
 
         /// <summary>
-        /// Adding marks only the affected list unsorted; the path hash index is left as is, so
-        /// lookups by path may miss files added after it was built.
+        /// Adding marks the affected list unsorted and drops the path hash index, so it is rebuilt
+        /// on the next lookup by path.
         /// </summary>
         public void Add(IndexEntry entry)
         {
+            InvalidatePathHashIndex();
             switch (entry.EntryType)
             {
                 case IndexEntryType.FullFile:
@@ -247,6 +249,7 @@ namespace Garmevan.StoragePlatform.Indexing
 
         public void Add(IEnumerable<FullFileEntry> entries)
         {
+            InvalidatePathHashIndex();
             fullFiles.AddRange(entries);
             fullFilesSortKey = EntrySortKey.Unsorted;
         }
@@ -967,7 +970,7 @@ namespace Garmevan.StoragePlatform.Indexing
             bool includeErasedItems = false,
             Guid? erasureGuid = null)
         {
-            if (layout == null) throw new ArgumentNullException("layout");
+            if (layout == null) return GetIndexMetaEntriesV8Plus(innerStream, (RangeFilter)null, bytesReadStartOffset, selector, metaEntry, scratchBuffer, includeNodeEnds);
 
             bool layoutContainsErasureInfo = layout.Version >= INDEX_VERSION_ADDED_ENTRY_STATE;
 

@@ -43,6 +43,18 @@ namespace Garmevan.StoragePlatform.Indexing.Tests
         }
 
         [Fact]
+        public void ConvertedIndex_LoadsWithoutALayout()
+        {
+            var backup = ConvertedBackup.Create();
+            var mountPoint = Assert.Single(backup.Layout.MountTable);
+
+            var index = new Index();
+            index.LoadFromClientStream(backup.OpenIndex(mountPoint.IndexId.ToString()));
+
+            Assert.Equal(2, index.LogicalFileCount);
+        }
+
+        [Fact]
         public void DirectoryListingLoader_BrowsesWrittenIndexForRestoreSelection()
         {
             var backup = ConvertedBackup.Create();
