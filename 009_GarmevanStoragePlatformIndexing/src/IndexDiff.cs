@@ -230,8 +230,8 @@ namespace Garmevan.StoragePlatform.Indexing
 
         private static IEnumerable<FilePair> GetDifferenceGen1(IEnumerator<IndexMetaEntry> newEntriesEnumerator, IEnumerator<IndexMetaEntry> oldEntriesEnumerator)
         {
-            // If either index is empty, nothing is reported, not even the files in the other
-            // index.
+            // If the new index is empty, nothing is reported. If only the previous index is
+            // empty, every file in the new index is reported as added.
             if (!newEntriesEnumerator.MoveNext())
             {
                 yield break;
@@ -239,6 +239,15 @@ namespace Garmevan.StoragePlatform.Indexing
 
             if (!oldEntriesEnumerator.MoveNext())
             {
+                do
+                {
+                    LogicalFileEntry addedFile = newEntriesEnumerator.Current.Entry as LogicalFileEntry;
+                    if (addedFile != null)
+                    {
+                        yield return new FilePair(addedFile.Thumbprint, Thumbprint.Empty);
+                    }
+                }
+                while (newEntriesEnumerator.MoveNext());
                 yield break;
             }
 
@@ -623,10 +632,9 @@ namespace Garmevan.StoragePlatform.Indexing
             }
             else
             {
-                // Only the first entryName.Length characters are compared, so an old name that is
-                // a prefix of matchEntryName compares equal. A result greater than zero stops the
+                // The whole names are compared. A result greater than zero stops the
                 // search in the ref overload.
-                return string.Compare(entryName, 0, matchEntryName, 0, entryName.Length, comparisonType);
+                return string.Compare(entryName, matchEntryName, comparisonType);
             }
         }
 
