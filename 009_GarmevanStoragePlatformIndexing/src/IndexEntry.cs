@@ -256,8 +256,7 @@ namespace Garmevan.StoragePlatform.Indexing
 
                         ushort metaDataLen = stream.ReadUInt16(scratchBuffer, 0);
 
-                        if (metaDataLen > 0)
-                            metaEntry.MetaData = stream.ReadBytes(metaDataLen);
+                        metaEntry.MetaData = metaDataLen > 0 ? stream.ReadBytes(metaDataLen) : null;
                     }
                     else
                     {
