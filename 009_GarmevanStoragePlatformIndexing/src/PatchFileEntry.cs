@@ -27,6 +27,7 @@ namespace Garmevan.StoragePlatform.Indexing
                 return;
             }
             PrePatchThumbprint = patchFileEntry.PrePatchThumbprint;
+            PatchSize = patchFileEntry.PatchSize;
         }
 
         public override void LoadFromStreamV3(Stream stream, IndexMetaEntry metaEntry, byte[] scratchBuffer)
