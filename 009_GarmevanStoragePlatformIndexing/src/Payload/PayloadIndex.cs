@@ -90,6 +90,8 @@ namespace Garmevan.StoragePlatform.Indexing.Payload
 
                 stream = path.ReadUncachedFile();
 				
+                try
+                {
 				ReadHeaders();
 
                 // Captured after the header so that record N sits at headerOffset + N * 20.
@@ -98,6 +100,12 @@ namespace Garmevan.StoragePlatform.Indexing.Payload
                 // Containers are opened only in read mode, and they are looked up in the same
                 // directory as the index.
                 LoadPayloadContainers(path, key, allowPartialContainers);
+                }
+                catch
+                {
+                    Dispose();
+                    throw;
+                }
                 return;
             }
 
@@ -162,12 +170,17 @@ namespace Garmevan.StoragePlatform.Indexing.Payload
                     // Partial containers are refused only when the caller asks for that.
                     if (!allowPartialContainers && payloadReader.PayloadType == PayloadType.Partial)
                     {
+                        payloadReader.Dispose();
                         throw new Exception("Partial backups are not supported");
                     }
 
                     // Dictionary.Add throws if two containers share an ID, so duplicates stop
                     // loading instead of one silently shadowing the other.
                     payloadReaders.Add(payloadReader.ContainerId, payloadReader);
+                }
+                else
+                {
+                    payloadReader.Dispose();
                 }
             }
         }
@@ -291,8 +304,8 @@ namespace Garmevan.StoragePlatform.Indexing.Payload
 		    }
 		    catch (IOException)
 		    {
-		        // IO errors are reported the same way as a missing item.
-		        return null;
+		        // IO errors are passed on so they are not mistaken for a missing item.
+		        throw;
 		    }
 		}
 		
