@@ -53,6 +53,11 @@ namespace Renvinex.Utilities.Compression
                 return true;
             }
 
+            if (other == null)
+            {
+                return false;
+            }
+
             return UncompressedOffset == other.UncompressedOffset && CompressedOffset == other.CompressedOffset
                    && CompressedSize == other.CompressedSize;
         }
