@@ -54,6 +54,26 @@ namespace Renvinex.Utilities.Tests
         }
 
         [Fact]
+        public void Gen1SingleThreadedStreamRoundTripsAfterAFlush()
+        {
+            byte[] input = SampleData(300000);
+            var compressed = new MemoryStream();
+            using (var output = (ChunkedCompressionStreamGen1)compressed.Compress(true, CompressionFormat.Chunked | CompressionFormat.Lz4))
+            {
+                output.ThreadCount = 1;
+                output.Write(input, 0, 1000);
+                output.Flush();
+                output.Write(input, 1000, input.Length - 1000);
+            }
+
+            compressed.Position = 0;
+            using (var decompressed = compressed.Decompress())
+            {
+                Assert.Equal(input, ReadAll(decompressed));
+            }
+        }
+
+        [Fact]
         public void Gen1ErrorChunkIsReportedWhenRead()
         {
             var compressed = new MemoryStream();

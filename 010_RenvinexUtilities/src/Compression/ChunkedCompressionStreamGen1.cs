@@ -356,6 +356,7 @@ namespace Renvinex.Utilities.Compression
                     // The worker writes the header itself, so the header always comes before the
                     // first chunk.
                     this.backgroundWorker = LongRunningTaskScheduler.Factory.StartNew(this.ProcessChunks, threadCount, this.CancellationToken);
+                    this.backgroundWorker.ContinueWith(t => this.chunks.CompleteAdding(), TaskContinuationOptions.OnlyOnFaulted);
                 }
             }
         }
@@ -382,9 +383,10 @@ namespace Renvinex.Utilities.Compression
                 if (this.singleThreaded)
                 {
                     WriteChunk(CompressAndEncryptChunk(chunk));
-                    // CompressChunk may swap in a pooled buffer, so the chunk's current buffer is
-                    // reused for the next writes.
-                    this.tempBuffer = chunk.Data;
+                    // CompressChunk may swap in a pooled buffer sized to its output, so the chunk's
+                    // buffer is returned and a fresh one is taken for the next writes.
+                    GCUtils.BufferManager.ReturnBuffer(chunk.Data);
+                    this.tempBuffer = null;
                 }
                 else
                 {
@@ -433,6 +435,11 @@ namespace Renvinex.Utilities.Compression
         {
             if (this.NoHeaderOrFooter)
             {
+                if (this.PreferredFormat.HasFlag(CompressionFormat.Encrypted) && this.version < 3)
+                {
+                    this.version = 3;
+                }
+
                 this.headerWritten = true;
                 return;
             }
@@ -684,7 +691,10 @@ namespace Renvinex.Utilities.Compression
                     this.chunks.CompleteAdding();
                     // Completing the queue lets the worker drain the remaining chunks and then
                     // write the footer.
-                    this.backgroundWorker.Wait(this.WriteTimeout, this.CancellationToken);
+                    if (!this.backgroundWorker.Wait(this.WriteTimeout, this.CancellationToken))
+                    {
+                        throw new TimeoutException("Timed out waiting for pending chunks to be written");
+                    }
                 }
                 else
                 {
