@@ -876,7 +876,7 @@ namespace Renvinex.Utilities.Compression
 				else
 				{
 					int keyId = 0;
-					bool useEncryptedData = currentChunk.UncompressedOffset == uncompressedOutputPos;
+					bool useEncryptedData = currentChunk.UncompressedOffset + StartVirtualOffset == uncompressedOutputPos;
 
 					if (useEncryptedData)
 					{
