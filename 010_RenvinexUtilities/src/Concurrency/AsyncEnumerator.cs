@@ -63,6 +63,10 @@ namespace Renvinex.Utilities.Concurrency
                 {
                     // Without OnCatch, or when it returns true, a failure ends the enumeration.
                     cancel = OnCatch?.Invoke(e) ?? true;
+                    if (!cancel)
+                    {
+                        continue;
+                    }
                 }
                 if (cancel)
                 {
