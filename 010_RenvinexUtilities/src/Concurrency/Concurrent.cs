@@ -60,13 +60,23 @@ namespace Renvinex.Utilities.Concurrency
             var queue = new BlockingCollection<T>(maxQueueLength);
             LongRunningTaskScheduler.Factory.StartNew(() =>
             {
-                foreach (var item in source)
+                try
                 {
-                    queue.Add(item);
+                    foreach (var item in source)
+                    {
+                        queue.Add(item);
+                    }
                 }
-                // Ends the consuming enumerable once the queue drains; without it the consumer
-                // would wait forever.
-                queue.CompleteAdding();
+                catch (Exception e)
+                {
+                    logger.Error(e, e.Message);
+                }
+                finally
+                {
+                    // Ends the consuming enumerable once the queue drains; without it the consumer
+                    // would wait forever.
+                    queue.CompleteAdding();
+                }
             });
             // Items arrive in source order, each as soon as it is added.
             return queue.GetConsumingEnumerable();
@@ -111,8 +121,18 @@ namespace Renvinex.Utilities.Concurrency
             {
                 // Add blocks while the queue is full, so all parallel workers wait on the
                 // consumer.
-                Parallel.ForEach(source, options, queue.Add);
-                queue.CompleteAdding();
+                try
+                {
+                    Parallel.ForEach(source, options, queue.Add);
+                }
+                catch (Exception e)
+                {
+                    logger.Error(e, e.Message);
+                }
+                finally
+                {
+                    queue.CompleteAdding();
+                }
             });
             return queue.GetConsumingEnumerable();
         }
