@@ -43,12 +43,12 @@ namespace Renvinex.Utilities.Concurrency
         /// <summary>
         /// Gets a long-running task scheduler instance.
         /// </summary>
-        public static TaskScheduler Instance => instance ?? (instance = new LongRunningTaskScheduler());
+        public static TaskScheduler Instance => LazyInitializer.EnsureInitialized(ref instance, () => new LongRunningTaskScheduler());
 
         /// <summary>
         /// Gets the task factory of the long running task scheduler.
         /// </summary>
-        public static TaskFactory Factory => factory ?? (factory = new TaskFactory(CancellationToken.None, TaskCreationOptions.LongRunning, TaskContinuationOptions.None, Instance));
+        public static TaskFactory Factory => LazyInitializer.EnsureInitialized(ref factory, () => new TaskFactory(CancellationToken.None, TaskCreationOptions.LongRunning, TaskContinuationOptions.None, Instance));
 
         /// <summary>
         /// Shuts down all running instances of the long running task scheduler.
@@ -190,7 +190,7 @@ namespace Renvinex.Utilities.Concurrency
                     }
                 }
             }
-            while (context.TaskAvailable.IsSet);
+            while (context.TaskAvailable.IsSet && !cancellationTokenSource.IsCancellationRequested);
         }
 
         /// <summary>
