@@ -140,6 +140,12 @@ namespace Renvinex.Utilities.Cryptography
                 // generating a new IV.
                 this.cryptoStream = null;
             }
+
+            if (this.transform != null)
+            {
+                ((IDisposable)this.transform).Dispose();
+                this.transform = null;
+            }
         }
 
         public long CalcOutputSize(long dataSize)
@@ -181,9 +187,9 @@ namespace Renvinex.Utilities.Cryptography
             // Seek back to the original position.
             this.InnerStream.SeekExactly(position);
 
-            // Removes the 16-byte IV and the padding. Example: inner length 1040 with padding 5
-            // gives 1019.
-            this.length = length - BLOCK_SIZE_IN_BYTES - paddingLength;
+            // Removes the starting offset, the 16-byte IV and the padding. Example: inner length
+            // 1040 with startingPosition 0 and padding 5 gives 1019.
+            this.length = length - this.startingPosition - BLOCK_SIZE_IN_BYTES - paddingLength;
         }
 
         public override bool CanRead
@@ -315,9 +321,9 @@ namespace Renvinex.Utilities.Cryptography
                 long trueNewPos = (newPos / BLOCK_SIZE_IN_BYTES) * BLOCK_SIZE_IN_BYTES;
                 long newStreamPos = this.startingPosition + trueNewPos;
 
-                // Seek and close the transform.
-                this.position = this.InnerStream.Seek(newStreamPos, SeekOrigin.Begin) - this.startingPosition;
+                // Close the transform and seek.
                 this.CloseTransform();
+                this.position = this.InnerStream.Seek(newStreamPos, SeekOrigin.Begin) - this.startingPosition;
 
                 // Reinit the transform.
                 this.InitTransform(true);
