@@ -114,7 +114,7 @@ namespace Renvinex.Utilities.Cryptography.OpenSSL
         }
 
         /// <summary>
-        /// Determines the real length of this stream based on the inner stream, subtracting the initialisation vectors, and sets it as this stream's length.
+        /// Determines the real length of this stream based on the inner stream, subtracting the starting position and the initialisation vectors, and sets it as this stream's length.
         /// If the cipher mode is CBC, it will also require a read of 2 blocks from inner stream to calculate the padding of the last block.
         /// </summary>
         public void CalcAndSetLength()
@@ -141,7 +141,7 @@ namespace Renvinex.Utilities.Cryptography.OpenSSL
                     bufferSizeRequired = _blockSizeInBytes - transform.TransformFinalBlock(cipherText, _blockSizeInBytes, _blockSizeInBytes).Length;
                 }
 
-                _length = innerStreamLength - _blockSizeInBytes - bufferSizeRequired;
+                _length = innerStreamLength - _startingPosition - _blockSizeInBytes - bufferSizeRequired;
             }
             else
             {
@@ -154,7 +154,7 @@ namespace Renvinex.Utilities.Cryptography.OpenSSL
                     bufferSizeRequired = _blockSizeInBytes - transform.TransformFinalBlock(cipherText, 0, _blockSizeInBytes).Length;
                 }
 
-                _length = innerStreamLength - bufferSizeRequired;
+                _length = innerStreamLength - _startingPosition - bufferSizeRequired;
             }
 
             keyCopy.FillWithZeroes();
