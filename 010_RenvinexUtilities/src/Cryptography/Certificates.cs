@@ -25,7 +25,7 @@ namespace Renvinex.Utilities.Cryptography
 			// Fields must appear in exactly this order, E, CN, OU, O, L, S, C, each separated by
 			// ", ". A subject that lacks any of them or orders them differently fails the match
 			// and throws. The S field is stored as Province.
-			var r = new Regex (@"E=(?<Email>.+?), CN=(?<CommonName>.+), OU=(?<OrganisationalUnit>.+?), O=(?<Organisation>.+), L=(?<City>.+), S=(?<State>.+), C=(?<Country>.+?)",
+			var r = new Regex (@"E=(?<Email>.+?), CN=(?<CommonName>.+), OU=(?<OrganisationalUnit>.+?), O=(?<Organisation>.+), L=(?<City>.+), S=(?<State>.+), C=(?<Country>.+?)$",
 				RegexOptions.Multiline|RegexOptions.Compiled|RegexOptions.CultureInvariant|RegexOptions.IgnoreCase);
 			var m = r.Match(subject);
 
@@ -85,12 +85,12 @@ namespace Renvinex.Utilities.Cryptography
 			// can find it even when it is not installed in a system store.
 			var chain = new X509Chain();
 			chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+			chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
 			chain.ChainPolicy.ExtraStore.Add(issuer);
-			chain.Build(cert);
+			var built = chain.Build(cert);
 
-			// True whenever at least one element above cert was found. The return value of Build
-			// and the chain status are not consulted.
-			if (chain.ChainElements.Count > 1) {
+			// True when the chain builds and the element directly above cert is the issuer.
+			if (built && chain.ChainElements.Count > 1 && chain.ChainElements[1].Certificate.Thumbprint == issuer.Thumbprint) {
 				return true;
 			}
 
@@ -157,7 +157,7 @@ namespace Renvinex.Utilities.Cryptography
 				return;
 			}
 
-			var now = DateTime.UtcNow;
+			var now = DateTime.Now;
 			if (now < cert.NotBefore) {
 				throw new CryptographicException("Certificate is not yet valid, NotBefore = " + cert.NotBefore);
 			}
