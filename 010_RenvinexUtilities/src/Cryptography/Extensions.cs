@@ -145,7 +145,7 @@ namespace Renvinex.Utilities.Cryptography
         }
         
         /// <summary>
-        /// Creates a SecureString from the array, calling Protect on the array afterwards
+        /// Creates a SecureString from the array, encrypting the array in place with the in-memory protection key afterwards
         /// </summary>
         /// <param name="bytes"></param>
         /// <returns></returns>
@@ -158,7 +158,7 @@ namespace Renvinex.Utilities.Cryptography
         /// Creates a SecureString from the array
         /// </summary>
         /// <param name="bytes">the array to convert</param>
-        /// <param name="protectBytesAfterwards">whether to call Protect on the array afterwards</param>
+        /// <param name="protectBytesAfterwards">whether to encrypt the array in place with the in-memory protection key afterwards</param>
         /// <returns></returns>
         public static SecureString ToSecureString(this byte[] bytes, bool protectBytesAfterwards)
         {
@@ -184,9 +184,10 @@ namespace Renvinex.Utilities.Cryptography
 
             if (protectBytesAfterwards)
             {
-                // The return value of Protect is discarded, and Protect does not change the array
-                // passed in.
-                bytes.Protect();
+                // The array is encrypted block by block with the in-memory key, so the result has
+                // the same length and is written back over the caller's plaintext.
+                byte[] protectedBytes = bytes.EncryptWithAes(protectedMemoryKey, CipherMode.ECB, PaddingMode.None);
+                Buffer.BlockCopy(protectedBytes, 0, bytes, 0, bytes.Length);
             }
 
             return secureString;
