@@ -113,6 +113,25 @@ namespace Renvinex.Utilities.Tests
         }
 
         [Fact]
+        public void KeyTableRefusesAnEntryPastTheLastOneItCanSave()
+        {
+            byte[] key = new byte[32].FillWithRandomData();
+            byte[] tableKey = new byte[32].FillWithRandomData();
+            var table = new KeyTable(key);
+            table.AddEncryptedKey(tableKey);
+            for (int i = 1; i < byte.MaxValue; i++)
+            {
+                table.AddEncryptedKey(new byte[32].FillWithRandomData());
+            }
+
+            Assert.Throws<InvalidOperationException>(() => table.AddEncryptedKey(new byte[32].FillWithRandomData()));
+            var saved = new MemoryStream();
+            table.SaveToStream(saved);
+            saved.Position = 0;
+            Assert.Equal(key, new KeyTable(saved, tableKey).Key);
+        }
+
+        [Fact]
         public void ManagedAndOpenSslBlowfishAgree()
         {
             // The managed cipher against the known answer of the cipher's test vectors and OpenSSL.

@@ -51,7 +51,7 @@ namespace Renvinex.Utilities.Cryptography
         {
             get
             {
-                return key == null || tableData == null || tableData[0] == 0;
+                return tableData == null || tableData[0] == 0;
             }
         }
 
@@ -157,6 +157,11 @@ namespace Renvinex.Utilities.Cryptography
                 }
             }
 
+            if (tableData[0] == byte.MaxValue)
+            {
+                throw new InvalidOperationException("The key table cannot hold any more entries");
+            }
+
             // Append the new entry
             int position = tableData.Length;
 
@@ -226,7 +231,7 @@ namespace Renvinex.Utilities.Cryptography
 
         private void ExtractKeyFromTableData()
         {
-            byte count = tableData[0];
+            byte count = tableData == null ? (byte)0 : tableData[0];
 
             if (count == 0)
             {
