@@ -177,10 +177,10 @@ namespace Renvinex.Utilities.FileSystem
                 catch (FileNotFoundException)
                 {
                 }
-                catch (IOException)
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
                 {
-                    // A general IOException is assumed to come from a read-only attribute, so the
-                    // attribute is cleared and the delete is tried once more.
+                    // A general IOException or access-denied error is assumed to come from a read-only
+                    // attribute, so the attribute is cleared and the delete is tried once more.
                     try
                     {
                         File.SetAttributes(path, FileAttributes.Normal);
