@@ -50,6 +50,7 @@ namespace Renvinex.Utilities.Tests
             Assert.True(fs.CreateHardLink(file, link));
             Assert.Equal(2u, fs.GetHardLinkRefCount(file));
             Assert.Equal(fs.GetUniqueVolumeId(file), fs.GetUniqueVolumeId(link));
+            Assert.NotEqual(fs.GetUniqueVolumeId(file), fs.GetUniqueVolumeId(Path.Combine(sub, ".hidden")));
 
             // Listing
             var files = fs.GetEntries(data, ReturnDirectories.Never, SearchOption.AllDirectories).Select(e => e.Name).OrderBy(n => n).ToArray();
@@ -91,6 +92,31 @@ namespace Renvinex.Utilities.Tests
             fs.DeleteDirectoryContents(data);
             Assert.True(fs.DirectoryExists(data));
             Assert.Empty(fs.GetEntries(data, ReturnDirectories.BeforeChildren, SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void RenamingAnOpenFileKeepsAnExistingTargetUnlessAskedToReplaceIt()
+        {
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                return;
+            }
+
+            // As a failed console task file is moved to the completed folder without replacing.
+            CommonFileSystem fs = Storage.FileSystem;
+            Directory.CreateDirectory(root);
+            string file = Path.Combine(root, "1.Backup");
+            string completed = Path.Combine(root, "1.Backup.done");
+            File.WriteAllText(file, "new");
+            File.WriteAllText(completed, "old");
+            using (var stream = fs.OpenFile(file, FileMode.Open, FileAccess.ReadWrite, FileShare.Read, FileOptions.None, false, 4096))
+            {
+                Assert.Throws<IOException>(() => fs.RenameOpenFile(stream.SafeFileHandle, file, completed, false));
+                Assert.Equal("old", File.ReadAllText(completed));
+                fs.RenameOpenFile(stream.SafeFileHandle, file, completed, true);
+            }
+
+            Assert.Equal("new", File.ReadAllText(completed));
         }
 
         [Fact]

@@ -92,8 +92,13 @@ namespace Renvinex.Utilities.FileSystem.Unix
         /// <param name="replaceIfExists">Whether an existing file should be replaced when renaming.</param>
         public override void RenameOpenFile(SafeFileHandle fileHandle, string oldPath, string newPath, bool replaceIfExists = false)
         {
-            // rename replaces an existing target regardless of replaceIfExists, and the open
-            // handle stays valid after the path changes.
+            // rename replaces an existing target, so an existing target is refused first unless
+            // replaceIfExists is set; the open handle stays valid after the path changes.
+            if (!replaceIfExists && Exists(newPath))
+            {
+                throw new IOException($"The file '{newPath}' already exists.");
+            }
+
             CheckSyscall(Mono.Unix.Native.Stdlib.rename(oldPath, newPath));
         }
 
