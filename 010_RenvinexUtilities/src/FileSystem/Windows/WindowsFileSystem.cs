@@ -798,7 +798,7 @@ namespace Renvinex.Utilities.FileSystem.Windows
                     {
                         if (NativeMethods.MoveFileEx(safeSourcePath, safeTargetPath, flags))
                         {
-                            Storage.FileSystem.DeleteDirectory(oldPath);
+                            Storage.FileSystem.DeleteFile(oldPath);
                             return;
                         }
                         else
@@ -834,7 +834,8 @@ namespace Renvinex.Utilities.FileSystem.Windows
         public override void SetLastWriteTimeUtc(SafeFileHandle fileHandle, DateTime lastWriteTimeUtc)
         {
             NativeMethods.FILE_BASIC_INFO file_date_time_info = new NativeMethods.FILE_BASIC_INFO() { LastWriteTime = lastWriteTimeUtc.ToFileTimeUtc() };
-            NativeMethods.SetFileInformationByHandle(fileHandle, file_date_time_info);
+            if (!NativeMethods.SetFileInformationByHandle(fileHandle, file_date_time_info))
+                throw new Win32Exception();
         }
 
         public override void RenameOpenFile(SafeFileHandle fileHandle, string oldPath, string newPath, bool replaceIfExists = false)
@@ -1183,7 +1184,7 @@ namespace Renvinex.Utilities.FileSystem.Windows
         {
             // A repeated call with the same non-zero maximum is skipped. Only a positive maximum
             // is remembered, so a call with null or 0 always reaches the API.
-            if (max.HasValue && max.Value == _currentSystemFileCacheSize)
+            if (max.HasValue && max.Value > 0 && max.Value == _currentSystemFileCacheSize)
             {
                 return;
             }
@@ -1340,13 +1341,14 @@ namespace Renvinex.Utilities.FileSystem.Windows
             int errCode = Marshal.GetLastWin32Error();
 
             // Error 18 (no more files), or no error at all, ends the enumeration normally. Any
-            // other error throws, and in that case the find handle is not closed here.
+            // other error throws after the find handle is closed.
             if (errCode == 0 || errCode == 18) // ERROR_NO_MORE_FILES
             {
                 NativeMethods.FindVolumeClose(handle);
                 return volumes;
             }
 
+            NativeMethods.FindVolumeClose(handle);
             throw new Exception("Unable to retrieve list of volumes.", new Win32Exception(errCode));
         }
 
@@ -1551,18 +1553,28 @@ namespace Renvinex.Utilities.FileSystem.Windows
             // OpenOrCreate creates an empty file if none exists.
             SafeFileHandle fileHandle = NativeMethods.CreateFile(filename, GENERIC_WRITE, FileShare.ReadWrite, IntPtr.Zero, FileMode.OpenOrCreate, FILE_FLAG_OPEN_REPARSE_POINT, IntPtr.Zero);
 
-            NativeMethods.REPARSE_GUID_DATA_BUFFER reparseDataBuffer = new NativeMethods.REPARSE_GUID_DATA_BUFFER(reparseTag, reparseGuid, reparseData);
-            NativeMethods.SetReparsePoint(fileHandle, reparseDataBuffer);
-
-            fileHandle.Close();
+            try
+            {
+                NativeMethods.REPARSE_GUID_DATA_BUFFER reparseDataBuffer = new NativeMethods.REPARSE_GUID_DATA_BUFFER(reparseTag, reparseGuid, reparseData);
+                NativeMethods.SetReparsePoint(fileHandle, reparseDataBuffer);
+            }
+            finally
+            {
+                fileHandle.Close();
+            }
         }
 
         public void CreateReparsePoint(string filename, byte[] rawReparseData)
         {
             SafeFileHandle fileHandle = NativeMethods.CreateFile(filename, GENERIC_WRITE, FileShare.ReadWrite, IntPtr.Zero, FileMode.OpenOrCreate, FILE_FLAG_OPEN_REPARSE_POINT, IntPtr.Zero);
-            NativeMethods.SetReparsePoint(fileHandle, rawReparseData.Length, rawReparseData);
-
-            fileHandle.Close();
+            try
+            {
+                NativeMethods.SetReparsePoint(fileHandle, rawReparseData.Length, rawReparseData);
+            }
+            finally
+            {
+                fileHandle.Close();
+            }
         }
 
         public static byte[] GetReparsePoint(string filename, out uint reparseTag, out Guid reparseGuid)
