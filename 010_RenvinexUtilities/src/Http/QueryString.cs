@@ -13,6 +13,10 @@ namespace Renvinex.Utilities.Http
     {
         private static Uri UpdateQueryString(string url, Action<NameValueCollection> func)
         {
+            var fragmentPosition = url.IndexOf('#');
+            var fragment = fragmentPosition >= 0 ? url.Substring(fragmentPosition) : string.Empty;
+            url = fragmentPosition >= 0 ? url.Substring(0, fragmentPosition) : url;
+
             var separatorPosition = url.IndexOf('?');
             var uriWithoutQuery = separatorPosition >= 0 ? url.Substring(0, separatorPosition) : url;
             var query = separatorPosition >= 0 ? url.Substring(separatorPosition) : null;
@@ -24,7 +28,7 @@ namespace Renvinex.Utilities.Http
 
             // The collection's ToString re-encodes every pair, and "?" is left off once all
             // parameters are gone.
-            return new Uri(uriWithoutQuery + (queryString.Count > 0 ? "?" : string.Empty) + queryString);
+            return new Uri(uriWithoutQuery + (queryString.Count > 0 ? "?" : string.Empty) + queryString + fragment);
         }
 
         public static Uri UpdateQueryString(this string url, Dictionary<string, string> parameters)
