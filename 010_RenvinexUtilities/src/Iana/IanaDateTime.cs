@@ -180,22 +180,20 @@ namespace Renvinex.Utilities.Iana
 
         public IanaDateTime EndOfDay()
         {
-            // AtMidnight().Date is the same local midnight as StartOfDay, not the last moment of
-            // the day.
-            return _endOfDay ?? (_endOfDay = new IanaDateTime(DateTime.SpecifyKind(GetLocalDate().AtMidnight().ToDateTimeUnspecified().Date, DateTimeKind.Local), IanaTimeZoneId));
+            // The next local midnight less one millisecond, the last moment of the day.
+            return _endOfDay ?? (_endOfDay = new IanaDateTime(DateTime.SpecifyKind(GetLocalDate().PlusDays(1).AtMidnight().ToDateTimeUnspecified(), DateTimeKind.Local), IanaTimeZoneId).AddMilliSeconds(-1));
         }
 
         public IanaDateTime MidDay()
         {
-            // ClockHourOfHalfDay runs 1 to 12, so 15:40 local gives 03:00 on that day and 00:10
-            // gives 12:00.
-            return _midDay ?? (_midDay = new IanaDateTime(GetLocalDateTime().Year, GetLocalDateTime().Month, GetLocalDateTime().Day, GetLocalDateTime().ClockHourOfHalfDay, 0, 0, DateTimeKind.Local, IanaTimeZoneId));
+            // Noon local on the same day.
+            return _midDay ?? (_midDay = new IanaDateTime(GetLocalDateTime().Year, GetLocalDateTime().Month, GetLocalDateTime().Day, 12, 0, 0, DateTimeKind.Local, IanaTimeZoneId));
         }
 
         /// <summary>
         /// Walks from the day before the month start, so Next lands on the first matching weekday
-        /// of the month and each extra step adds a week. Last calls Previous on that same start
-        /// point and so gives the matching weekday in the prior month. Sequence values without
+        /// of the month and each extra step adds a week. Last calls Previous on the day after the
+        /// month end and so gives the last matching weekday of the month. Sequence values without
         /// their own case act as First.
         /// </summary>
         public IanaDateTime FromSequence(Sequence sequence, DayOfWeek dayOfWeek)
@@ -227,7 +225,7 @@ namespace Renvinex.Utilities.Iana
                     break;
 
                 case Sequence.Last:
-                    localDateTime = localDateTime.Previous(isoDayOfWeek);
+                    localDateTime = GetMonthEnd().PlusDays(1).Previous(isoDayOfWeek);
                     break;
 
                 default:
@@ -249,44 +247,24 @@ namespace Renvinex.Utilities.Iana
 
         public IanaDateTime AddYears(int years)
         {
-            DateTime dateTime;
+            // Year arithmetic runs on the local wall-clock value in the zone, so 2024-01-01 plus one
+            // year gives 2025-01-01 and 2024-02-29 gives 2025-02-28. The day, hour, minute, second
+            // and millisecond adders below step by fixed-length durations.
+            var localDateTime = GetLocalDateTime().PlusYears(years);
 
-            // Years become a fixed Duration, ignoring calendar and leap days, so adding 1 year
-            // moves 365 days from 2024-01-01 and lands on 2024-12-31. The same fixed-length
-            // stepping holds for the day, hour, minute, second and millisecond adders below.
-            if (years <= 0)
-            {
-                var instant = GetInstantInTime();
-
-                instant = instant.Minus(Period.FromYears(-years).ToDuration());
-
-                dateTime = instant.ToDateTimeUtc();
-            }
-            else
-            {
-                var instant = GetInstantInTime();
-
-                instant = instant.Plus(Period.FromYears(years).ToDuration());
-
-                dateTime = instant.ToDateTimeUtc();
-            }
-
-            return new IanaDateTime(dateTime, IanaTimeZoneId);
+            return new IanaDateTime(DateTime.SpecifyKind(localDateTime.ToDateTimeUnspecified(), DateTimeKind.Local), IanaTimeZoneId);
         }
 
         /// <summary>
-        /// Results always fall on the end of the target month at midnight local, whatever the day
-        /// and time of this value: 2024-01-15 plus one month gives 2024-02-29.
+        /// Results keep the local day and time of this value, clamped to the end of the target
+        /// month: 2024-01-31 plus one month gives 2024-02-29.
         /// </summary>
         public IanaDateTime AddMonths(int months)
         {
-            // Marked Utc only so DateTime.AddMonths sees a clock value; the result feeds a
-            // UTC-kind instance whose month end is then read back in the zone.
-            var monthStart = DateTime.SpecifyKind(GetMonthStart().ToDateTimeUnspecified(), DateTimeKind.Utc);
+            // Month arithmetic runs on the local wall-clock value in the zone.
+            var monthStart1 = GetLocalDateTime().PlusMonths(months);
 
-            var monthStart1 = monthStart.AddMonths(months);
-
-            return new IanaDateTime(monthStart1, IanaTimeZoneId).EndOfMonth();
+            return new IanaDateTime(DateTime.SpecifyKind(monthStart1.ToDateTimeUnspecified(), DateTimeKind.Local), IanaTimeZoneId);
         }
 
         public IanaDateTime AddDays(int days)
@@ -514,14 +492,13 @@ namespace Renvinex.Utilities.Iana
 
         public override bool Equals(object obj)
         {
-            // Same pattern as CompareTo(object): anything other than an IanaDateTime does not
-            // return false.
-            return GetInstantInTime().Equals((obj as IanaDateTime).GetInstantInTime());
+            // Anything other than an IanaDateTime returns false.
+            return obj is IanaDateTime other && GetInstantInTime().Equals(other.GetInstantInTime());
         }
 
         public bool Equals(IanaDateTime other)
         {
-            return GetInstantInTime().Equals(other.GetInstantInTime());
+            return !ReferenceEquals(other, null) && GetInstantInTime().Equals(other.GetInstantInTime());
         }
 
         public string ToString(string format, IFormatProvider formatProvider)
@@ -537,8 +514,8 @@ namespace Renvinex.Utilities.Iana
         }
 
         /// <summary>
-        /// The list built on the first call is cached for every later call, so its filter comes
-        /// from the first caller's country code. Offsets are standard offsets at that moment,
+        /// The full list built on the first call is cached for every later call, and each call
+        /// filters it by its own country code. Offsets are standard offsets at that moment,
         /// ignoring daylight time, and entries are sorted by offset then id.
         /// </summary>
         public static IReadOnlyDictionary<string, string> GetTimeZones(string countryCode)
@@ -549,7 +526,7 @@ namespace Renvinex.Utilities.Iana
                 var tzdb = DateTimeZoneProviders.Tzdb;
 
                 var timeZoneList = TzdbDateTimeZoneSource.Default
-                    .ZoneLocations.Where(location => countryCode.IsNullOrWhiteSpace() || location.CountryCode.Equals(countryCode, StringComparison.OrdinalIgnoreCase))
+                    .ZoneLocations
                     .Select(location => new { location, zoneId = location.ZoneId })
                     .Select(a => new { a, tz = tzdb[a.zoneId] })
                     .Select(a => new { a, offset = a.tz.GetZoneInterval(now).StandardOffset })
@@ -560,9 +537,9 @@ namespace Renvinex.Utilities.Iana
                 _timeZones = timeZoneList.ToDictionary(x => x.Id, x => x.DisplayValue);
             }
 
-            // The cached keys are zone ids, so a country code given here matches an id only when
-            // one equals it, ignoring case.
-            return countryCode.IsNullOrWhiteSpace() ? _timeZones : _timeZones.Where(item => countryCode.Equals(item.Key, StringComparison.OrdinalIgnoreCase)).ToDictionary(item => item.Key, item => item.Value);
+            // The cached keys are zone ids; a country code keeps the ids located in that country,
+            // ignoring case.
+            return countryCode.IsNullOrWhiteSpace() ? _timeZones : _timeZones.Where(item => TzdbDateTimeZoneSource.Default.ZoneLocations.Any(location => location.ZoneId == item.Key && countryCode.Equals(location.CountryCode, StringComparison.OrdinalIgnoreCase))).ToDictionary(item => item.Key, item => item.Value);
         }
     }
 }
