@@ -16,7 +16,7 @@ namespace Renvinex.Utilities.Logging
         public static TailTarget Instance;
         public static bool showstackTrace = false;
 
-        private long offset;
+        private static long offset;
 
         public TailTarget()
         {
@@ -157,6 +157,9 @@ namespace Renvinex.Utilities.Logging
 
         public bool Contains(long fromLine, string text, bool isRegEx)
         {
+            rwLock.AcquireReaderLock(1000);
+            try
+            {
             if (fromLine > 0)
             {
                 fromLine -= offset;
@@ -199,6 +202,11 @@ namespace Renvinex.Utilities.Logging
                 }
             }
             return false;
+            }
+            finally
+            {
+                rwLock.ReleaseReaderLock();
+            }
         }
     }
 }
