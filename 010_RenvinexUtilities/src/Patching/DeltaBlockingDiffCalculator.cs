@@ -379,6 +379,12 @@ namespace Renvinex.Utilities.Patching
             {
                 if (this.currentRunIsNewData && (this.currentRunLength > 0))
                 {
+                    if (this.currentRunLength >= this.newBufferHead)
+                    {
+                        // All data before the head belongs to the current run; write it out so the buffer can be compacted.
+                        this.FlushNewData();
+                    }
+
                     if (this.currentRunLength < this.newBufferHead)
                     {
                         // There's some pre-head data in the buffer to be flushed... Copy it back to start of buffer.
