@@ -47,6 +47,18 @@ namespace Garmevan.StoragePlatform.Indexing.Tests
         }
 
         [Fact]
+        public void WrittenClientIndexWithSizeOnlyThumbprint_ReadsBackItsSize()
+        {
+            var sizeOnly = Thumbprint.LoadFromStream(System.IO.Stream.Null, ThumbprintHash.Empty, 12345L);
+            var written = new List<IndexMetaEntry> { TestData.File(@"C:\unhashed.txt", sizeOnly) };
+
+            var read = (LogicalFileEntry)Index.GetEntriesFromClientStream(TestData.ClientIndex(written), null, Guid.Empty, needPathData: true).Single().Entry;
+
+            Assert.Equal(12345L, read.Thumbprint.Size);
+            Assert.Equal("None", read.Thumbprint.ToString());
+        }
+
+        [Fact]
         public void ClientIndexWithUnknownSignature_IsRejected()
         {
             var stream = new System.IO.MemoryStream(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });

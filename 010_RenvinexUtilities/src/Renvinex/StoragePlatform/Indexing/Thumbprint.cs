@@ -207,7 +207,7 @@ namespace Renvinex.StoragePlatform.Indexing {
     /// <para>If the thumbprint is empty, will return a null path.</para>
     /// </summary>
     public string GetFileNameOrDefault() {
-      return Value == null ? null : GetFileName();
+      return IsEmpty ? null : GetFileName();
     }
 
     /// <summary>
@@ -319,7 +319,7 @@ namespace Renvinex.StoragePlatform.Indexing {
         stream.WriteByte((byte)HashType);
       }
 
-      stream.Write(HashType == ThumbprintHash.Empty ? emptyThumbprintBuffer : Value);
+      stream.Write(Value ?? emptyThumbprintBuffer);
     }
 
     /// <summary>
@@ -547,7 +547,7 @@ namespace Renvinex.StoragePlatform.Indexing {
     /// </summary>
     /// <param name="otherHash">The other hash (part of thumbprint), which can be retrieved using <see cref="Hash"/> if the other is a thumbprint.</param>
     public bool HashEquals(byte[] otherHash) {
-      return Value.ContentsEquals(0, otherHash, 0, Value.Length - 8);
+      return Hash.ContentsEquals(otherHash);
     }
 
     /// <summary>
