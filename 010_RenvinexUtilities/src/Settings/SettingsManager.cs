@@ -164,6 +164,8 @@ namespace Renvinex.Utilities.Settings
                     // at its default value.
                     SettingsSerializer.Deserialize(instance, Stream.Null, true, true);
                     logger.Info(Resources.All_properties_have_been_reset);
+                    if (cache)
+                        lastWriteTimeUtc = File.GetLastWriteTimeUtc(path);
                 }
             }
         }
