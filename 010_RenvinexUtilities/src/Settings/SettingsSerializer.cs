@@ -453,11 +453,14 @@ namespace Renvinex.Utilities.Settings
                         }
                         else
                         {
+                            bool emptyItem = reader.IsEmptyElement;
                             reader.ReadStartElement();
                             object itemInstance = Activator.CreateInstance( itemType );
-                            DeserializePropertiesOrValue( reader, converter, encryptionKey, ref itemInstance, itemType, false );
+                            if ( !emptyItem )
+                                DeserializePropertiesOrValue( reader, converter, encryptionKey, ref itemInstance, itemType, false );
                             collection.Add( itemInstance );
-                            reader.ReadEndElement();
+                            if ( !emptyItem )
+                                reader.ReadEndElement();
                         }
                         continue;
                     }
@@ -522,6 +525,8 @@ namespace Renvinex.Utilities.Settings
                                 {
                                     // Deserialize complex value
                                     var complexValue = descriptor.GetValue( instance );
+                                    if ( complexValue == null && !descriptor.PropertyType.IsAbstract && descriptor.PropertyType.GetConstructor( Type.EmptyTypes ) != null )
+                                        complexValue = Activator.CreateInstance( descriptor.PropertyType );
                                     DeserializePropertiesOrValue( reader, converter, encryptionKeyForProperty, ref complexValue, descriptor.PropertyType, false );
                                     try
                                     {
@@ -569,6 +574,7 @@ namespace Renvinex.Utilities.Settings
 
                         /// Convert value
                         object value = null;
+                        bool converted = true;
                         if ( text != null )
                         {
                             if ( descriptor != null && attributes.ValueEquals( "default", text ) )
@@ -583,7 +589,15 @@ namespace Renvinex.Utilities.Settings
                             }
                             else if ( descriptor != null && descriptor.PropertyType == typeof( Version ) )
                             {
-                                value = new Version( text );
+                                try
+                                {
+                                    value = new Version( text );
+                                }
+                                catch ( Exception )
+                                {
+                                    converted = false;
+                                    logger.Warn( Resources.Unable_to_convert_value_x_to_a_valid_property_value, text );
+                                }
                             }
                             else
                             {
@@ -594,6 +608,7 @@ namespace Renvinex.Utilities.Settings
                                 }
                                 catch ( Exception )
                                 {
+                                    converted = false;
                                     logger.Warn( Resources.Unable_to_convert_value_x_to_a_valid_property_value, text );
                                 }
                             }
@@ -602,7 +617,8 @@ namespace Renvinex.Utilities.Settings
                         {
                             try
                             {
-                                descriptor.SetValue( instance, value );
+                                if ( converted )
+                                    descriptor.SetValue( instance, value );
                             }
                             catch ( Exception )
                             {
