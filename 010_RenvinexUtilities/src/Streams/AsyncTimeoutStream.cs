@@ -60,7 +60,7 @@ namespace Renvinex.Utilities.Streams
             if (timedOut)
             {
                 logger.Debug("Async stream was not read from for {0}", timeSinceLastIO.Elapsed);
-                throw new TimeoutException(Resources.Read_operation_was_not_called_within + TimeSpan.FromMilliseconds(ReadTimeout));
+                throw new TimeoutException(Resources.Read_operation_was_not_called_within + Timeout);
             }
 
             // Restarted before the inner call, so the idle time counts from when an operation
@@ -77,7 +77,7 @@ namespace Renvinex.Utilities.Streams
             if (timedOut)
             {
                 logger.Debug("Async stream was not written to for {0}", timeSinceLastIO.Elapsed);
-                throw new TimeoutException(Resources.Write_operation_was_not_called_within + TimeSpan.FromMilliseconds(ReadTimeout));
+                throw new TimeoutException(Resources.Write_operation_was_not_called_within + Timeout);
             }
 
             timeSinceLastIO.Restart();
