@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
 using Renvinex.Utilities.Exceptions;
 using Renvinex.Utilities.Patching;
 using Renvinex.Utilities.Streams;
@@ -48,6 +49,26 @@ namespace Renvinex.Utilities.Tests
             {
                 File.Delete(file);
             }
+        }
+
+        private class TimedMemoryStream : MemoryStream
+        {
+            public override bool CanTimeout => true;
+            public override int WriteTimeout { get => 50; set { } }
+        }
+
+        [Fact]
+        public void AsyncWriterLeftIdlePastItsTimeoutTakesFurtherWrites()
+        {
+            var inner = new TimedMemoryStream();
+            var stream = new AsyncWriteStream(inner);
+            stream.Write(Encoding.ASCII.GetBytes("abc"), 0, 3);
+            // The sender pauses longer than the network write timeout between two files.
+            Thread.Sleep(500);
+            stream.Write(Encoding.ASCII.GetBytes("def"), 0, 3);
+            stream.Close();
+            Assert.Equal("abcdef", Encoding.ASCII.GetString(inner.ToArray()));
+            Assert.Equal(6, stream.Position);
         }
 
         [Fact]

@@ -79,12 +79,12 @@ namespace Renvinex.Utilities.Streams
                 ThrowAmbientException();
                 VerifyStreamIsOpen();
 
-                if (asyncTask == null)
+                if (asyncTask == null || dataQueue.IsAddingCompleted)
                 {
                     // allow the data to go out of scope so it can be disposed
                     dataQueue = new BlockingCollection<DataBuffer>(dataQueue.BoundedCapacity);
                     // The writer task is started on the first Write, and again after it has ended
-                    // and the next Write clears asyncTask to null.
+                    // and completed the queue.
                     asyncTask = Task.Factory.StartNew(WriteToInnerStream, cancellationToken, TaskCreationOptions.LongRunning, LongRunningTaskScheduler.Instance);
                 }
 
@@ -126,7 +126,8 @@ namespace Renvinex.Utilities.Streams
         {
             try
             {
-                long innerWritePosition = 0;
+                // A restarted writer carries on from the bytes the previous one wrote.
+                long innerWritePosition = position;
                 DataBuffer data;
                 // The loop ends when no buffer arrives within Timeout or the queue is completed; a
                 // caller idle for longer than Timeout therefore stops the writer, and the next
