@@ -72,6 +72,28 @@ namespace Renvinex.Utilities.Tests
         }
 
         [Fact]
+        public void MemoryCopiedIntoAResumedFileLandsAfterTheKeptData()
+        {
+            // The snapshot upload resumes a file at its current length and copies the rest into it.
+            string file = Path.Combine(Path.GetTempPath(), "h-resume-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(file, "0123456789ABCDEFGHIJ");
+            var input = new MemoryStream(Encoding.ASCII.GetBytes("klmnopqrst"), 0, 10, false, true);
+            try
+            {
+                using (FileStream output = Storage.CreateFile(file, 20))
+                {
+                    input.CopyTo(output, 10, (copied, total) => true);
+                }
+                Assert.Equal("0123456789ABCDEFGHIJklmnopqrst", File.ReadAllText(file));
+                Assert.Equal(10, input.Position);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void FileCopyStoppedByItsProgressLeavesNoTarget()
         {
             string folder = Path.Combine(Path.GetTempPath(), "h-copy-" + Guid.NewGuid().ToString("N"));

@@ -168,7 +168,7 @@ namespace Renvinex.Utilities.Streams
                         {
                             try
                             {
-                                output.SetLength(bytesTotal);
+                                output.SetLength(output.Position + bytesTotal);
                             }
                             catch (NotSupportedException)
                             {
@@ -187,6 +187,7 @@ namespace Renvinex.Utilities.Streams
                             {
                                 output.Write(inputBuffer, inputOffset, nextBlockSize);
                                 inputOffset += nextBlockSize;
+                                inputMemoryStream.Position = inputOffset;
                                 bytesCopied += nextBlockSize;
                                 if (!onProgress(bytesCopied, bytesTotal))
                                 {
@@ -197,6 +198,7 @@ namespace Renvinex.Utilities.Streams
                         else
                         {
                             output.Write(inputBuffer, inputOffset, (int)bytesTotal);
+                            inputMemoryStream.Position += bytesTotal;
                             bytesCopied = bytesTotal;
                         }
                     }
@@ -338,6 +340,7 @@ namespace Renvinex.Utilities.Streams
 
             long bytesCopied = 0;
             long bytesTotal = inputLength;
+            var cancellation = new CancellationTokenSource();
             try
             {
                 if (input.CanSeek && bytesTotal < 0)
@@ -369,21 +372,29 @@ namespace Renvinex.Utilities.Streams
                     bufferQueue.Enqueue(new byte[bufferSize]);
                 }
 
-                _ = Task.Factory.StartNew(() =>
+                Task readTask = Task.Factory.StartNew(() =>
                 {
                     try
                     {
                         byte[] buffer;
                         while (!bufferQueue.TryDequeue(out buffer))
                         {
+                            if (cancellation.IsCancellationRequested)
+                            {
+                                return;
+                            }
                             Thread.Sleep(5);
                         }
 
-                        for (long lengthToRead = bytesTotal < 0 ? long.MaxValue : bytesTotal; input.Read(buffer, 0, (int)Math.Min(buffer.Length, lengthToRead)) is int bytesRead && bytesRead > 0; lengthToRead -= bytesRead)
+                        for (long lengthToRead = bytesTotal < 0 ? long.MaxValue : bytesTotal; !cancellation.IsCancellationRequested && input.Read(buffer, 0, (int)Math.Min(buffer.Length, lengthToRead)) is int bytesRead && bytesRead > 0; lengthToRead -= bytesRead)
                         {
                             dataQueue.Add(Tuple.Create(buffer, bytesRead));
                             while (!bufferQueue.TryDequeue(out buffer))
                             {
+                                if (cancellation.IsCancellationRequested)
+                                {
+                                    return;
+                                }
                                 Thread.Sleep(5);
                             }
                         }
@@ -394,9 +405,8 @@ namespace Renvinex.Utilities.Streams
                     }
                 });
 
-                while (!dataQueue.IsCompleted)
+                while (dataQueue.TryTake(out Tuple<byte[], int> nextBuffer, Timeout.Infinite))
                 {
-                    Tuple<byte[], int> nextBuffer = dataQueue.Take();
                     output.Write(nextBuffer.Item1, 0, nextBuffer.Item2);
                     bufferQueue.Enqueue(nextBuffer.Item1);
                     bytesCopied += nextBuffer.Item2;
@@ -406,9 +416,12 @@ namespace Renvinex.Utilities.Streams
                         return output;
                     }
                 }
+                readTask.GetAwaiter().GetResult();
             }
             finally
             {
+                // Stops the reader waiting for free buffers when the copy ends early or a write fails
+                cancellation.Cancel();
                 _ = onProgress?.Invoke(bytesCopied, bytesTotal);
             }
             return output;
