@@ -94,6 +94,39 @@ namespace Renvinex.Utilities.Tests
         }
 
         [Fact]
+        public void UncachedFileResumedBeforeItsEndHoldsOnlyTheWrittenData()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "h-uncached-" + Guid.NewGuid().ToString("N"));
+            byte[] data = new byte[7096];
+            new Random(7).NextBytes(data);
+            try
+            {
+                // Pre-allocated ahead of the writes, as the data file writer does; the rest is trimmed on close.
+                using (var stream = new UncachedFileStream(file, FileMode.Create, FileAccess.ReadWrite, FileShare.None, FileOptions.None))
+                {
+                    stream.SetLength(65536);
+                    stream.Write(data, 0, 5000);
+                }
+                Assert.Equal(5000, new FileInfo(file).Length);
+
+                // A resumed transfer cuts the file to the resume point and writes on past the old end.
+                using (var stream = new UncachedFileStream(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, FileOptions.None))
+                {
+                    stream.SetLength(4096);
+                    stream.Seek(4096, SeekOrigin.Begin);
+                    stream.Write(data, 4096, 3000);
+                    stream.Position = 0;
+                    Assert.Equal(7096, stream.Length);
+                }
+                Assert.Equal(data, File.ReadAllBytes(file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void FileCopyStoppedByItsProgressLeavesNoTarget()
         {
             string folder = Path.Combine(Path.GetTempPath(), "h-copy-" + Guid.NewGuid().ToString("N"));

@@ -256,7 +256,7 @@ namespace Renvinex.Utilities.Streams
         {
             get
             {
-                long end = physicalEof;
+                long end = logicalEof;
                 if (writePos > 0)
                 {
                     // Pending writes may extend past the data on disk, so the length reports the
@@ -372,6 +372,8 @@ namespace Renvinex.Utilities.Streams
         {
             FlushWrite(true);
             base.Flush();
+            // Only a cut moves the logical end; a longer length is pre-allocation, trimmed on close.
+            if (value < logicalEof) logicalEof = value;
             SetLengthNative(value);
         }
 
@@ -413,6 +415,7 @@ namespace Renvinex.Utilities.Streams
                 {
                     // Stops Dispose from repeating a flush that has already failed.
                     dontFlushOnClose = true;
+                    base.Close();
                     throw;
                 }
             }
@@ -598,7 +601,8 @@ namespace Renvinex.Utilities.Streams
 
             // Logical EOF is used for setting the EOF after disposing, so don't make it
             // go beyond what's been written.
-            if (basePosition > logicalEof) logicalEof += Math.Min(writePos, padding);
+            var dataEnd = basePosition - padding + Math.Min(writePos, padding);
+            if (dataEnd > logicalEof) logicalEof = dataEnd;
 
             // Need to track the physical EOF in order to be able to decide when to pre-allocate.
             if (basePosition > physicalEof) physicalEof = basePosition;
