@@ -136,6 +136,7 @@ namespace Renvinex.Utilities.Strings
 			var bareFormat = template.ToLower().Contains("format=bare");
 
 			long[] columnNumberTotals = null;
+			var startLength = output.Length;
 			using (dataReader)
 			{
 				while (dataReader.Read())
@@ -155,6 +156,9 @@ namespace Renvinex.Utilities.Strings
 					}
 
 					ReplaceTags(template, tags, tag => GetValueForTag(tag, environment, dataReader), output, maxSize);
+					if (output.Length - startLength > maxSize)
+						throw new AppException("The template result is too big; the maximum result size is currently set to " +
+							Formatting.ToSizeStringTrimmed(maxSize, true));
 
 					if (columnNumberTotals == null)
 						continue;
@@ -215,8 +219,8 @@ namespace Renvinex.Utilities.Strings
 			}
 
 			// Example: a 100-char template with two 10-char tags whose values are 30 and 5 chars
-			// gives 100 - 20 + 35 = 115. The limit applies per call, not to the accumulated
-			// output.
+			// gives 100 - 20 + 35 = 115. The limit applies per call; Eval checks the rows'
+			// accumulated output.
 			var maxTotalLength = template.Length - totalTagLength + totalReplacedTagsLength;
 			if (maxTotalLength > maxSize)
 				throw new AppException("The template result is too big; the maximum result size is currently set to " +
@@ -302,10 +306,10 @@ namespace Renvinex.Utilities.Strings
 						switch (format.ToLowerInvariant())
 						{
 							case "csv":
-								// The text is encoded before splitting, so items are not encoded
-								// again. Text with no comma falls through to plain encoding, and
-								// so does any parse failure.
-								var encodedText = WebUtility.HtmlEncode(text);
+								// The text is split first and each item is encoded. Text with no
+								// comma falls through to plain encoding, and so does any parse
+								// failure.
+								var encodedText = text;
 								if (Formatting.IsNullOrEmpty(encodedText) || encodedText.IndexOf(',') < 0)
 									break;
 								try
@@ -314,7 +318,7 @@ namespace Renvinex.Utilities.Strings
 									var items = encodedText.CSVtoList<string>();
 									foreach (var item in items)
 									{
-										html.Append(item);
+										html.Append(WebUtility.HtmlEncode(item));
 										html.Append("<br>");
 									}
 									return html.ToString();
