@@ -154,7 +154,7 @@ namespace Renvinex.Utilities.Cryptography.OpenSSL
                     bufferSizeRequired = _blockSizeInBytes - transform.TransformFinalBlock(cipherText, 0, _blockSizeInBytes).Length;
                 }
 
-                _length = innerStreamLength - _startingPosition - bufferSizeRequired;
+                _length = innerStreamLength - _startingPosition - _blockSizeInBytes - bufferSizeRequired;
             }
 
             keyCopy.FillWithZeroes();
