@@ -922,7 +922,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
         [XmlRpcMethod("service.RemoveServer", Description = "Remove a Server from the AccountServer")]
         public string RemoveServer(BaseServerProperties serverSettings)
         {
-            OnlineServerHelper.RemoveServer((PresetServerType)(int)serverSettings.ServerType, serverSettings.Host, serverSettings.Port);
+            OnlineServerHelper.RemoveServer((PresetServerType)serverSettings.ServerType, serverSettings.Host, serverSettings.Port);
 
             return "OK";
         }
@@ -1589,14 +1589,14 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
         {
             // An empty group name means no group filter; a non-empty name must refer to an
             // existing group.
-            int? groupId = string.IsNullOrEmpty(groupName) ? null : (int?)LegacyMapper.GetValidGroupId(groupName);
+            int? groupId = string.IsNullOrEmpty(groupName) ? null : LegacyMapper.GetValidGroupId(groupName);
             return AccountManager.GetUserDataList(groupId, userName, 1, ASGlobals.Settings.XmlRpcPageSize);
         }
 
         [XmlRpcMethod("group.GetUserDataListPaged", Description = "View all Backup Account information for users in Backup Group(s)")]
         public AccountInfo[] GetUserDataList(string groupName, string userName, int pageIndex, int pageSize)
         {
-            int? groupId = string.IsNullOrEmpty(groupName) ? null : (int?)LegacyMapper.GetValidGroupId(groupName);
+            int? groupId = string.IsNullOrEmpty(groupName) ? null : LegacyMapper.GetValidGroupId(groupName);
             return AccountManager.GetUserDataList(groupId, userName, pageIndex, pageSize);
         }
 

@@ -250,7 +250,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Account
             resp.DisplayAdvert = accountInfo.GroupForceAdvert;
             resp.Disabled = !accountInfo.Active;
             resp.Limit = accountInfo.Limit * 1048576L;
-            resp.HardLimit = accountInfo.HardLimit == null ? accountInfo.Limit * 1048576L : (long)accountInfo.HardLimit.Value * 1048576L;
+            resp.HardLimit = accountInfo.HardLimit == null ? accountInfo.Limit * 1048576L : accountInfo.HardLimit.Value * 1048576L;
             resp.Registered = accountInfo.Registered;
             resp.StorageServer = accountInfo.StorageServerIpPort;
             resp.MirrorServers = (accountInfo.MirrorServer.IsNullOrEmpty() ? null : new string[] { accountInfo.MirrorServerIpPort });

@@ -488,7 +488,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
                         // The server must be an undeleted storage server.
                         var hasValidBackupServer = await _context.BackupServer.AnyAsync(s =>
                             s.Id == backupGroup.BackupServerId.Value && s.Deleted == false &&
-                            s.ServerTypeId == (int)ServerTypes.AccountServer);
+                            s.ServerTypeId == ServerTypes.AccountServer);
 
                         if (!hasValidBackupServer)
                         {
@@ -499,7 +499,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
                         // Joins the server's storage pool with the pools allowed for this group.
                         // If nothing matches, the server sits on a pool the group cannot use.
                         var storagePoolForBackupServer = await _context.BackupServer
-                            .Where(bs => (int?)bs.Id == backupGroup.BackupServerId)
+                            .Where(bs => bs.Id == backupGroup.BackupServerId)
                             .Join(_context.GetStoragePoolsForGroupFunc(bGroup.Id),
                                 bs => bs.StoragePoolId,
                                 collection => collection.Id,

@@ -19,7 +19,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
         /// Get all available time zones
         /// </summary>
         /// <response code="200">Successful request</response>
-        [ProducesResponseType(typeof(dtoTimeZonesGet), (int)StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(dtoTimeZonesGet), StatusCodes.Status200OK)]
         [Authorize(Roles = "admin,groupadmin,storageadmin")]
         [HttpGet]
         [Route("api/timezone")]

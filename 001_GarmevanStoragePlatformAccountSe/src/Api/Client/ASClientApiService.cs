@@ -94,7 +94,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Client
 			var request = (HttpWebRequest) WebRequest.Create(url);
 			request.Credentials = new NetworkCredential(accountGuid, key);
 			var response = request.GetResponse();
-			var backupResponse = (SPHttpResponse) callContext.Response;
+			var backupResponse = callContext.Response;
 			backupResponse.ContentType = response.ContentType;
 			backupResponse.ContentLength = response.ContentLength;
 			backupResponse.DownloadFileName = "Files.zip";

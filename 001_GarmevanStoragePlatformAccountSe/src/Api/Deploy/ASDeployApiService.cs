@@ -325,7 +325,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Deploy
                 settings["accountguid"] = result.Item1.Guid;
                 GroupManager.AddPlugins(result.Item1.BackupGroupId, PluginManager.GetPluginId((int)edition), 1);
                 IBackupAccount backupAccount = result.Item1;
-                ((ISPConcurrentHelper)ASConcurrentHelper).Queue(
+                ASConcurrentHelper.Queue(
                     (provider =>
                      {
                          provider.GetRequiredService<IClientRequestHelper>().

@@ -200,7 +200,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Report
 
                 dtoReportScheduleGet scheduleDto = await CommonCalls.Post(schedule);
 
-                logger.Info($"New report schedule '{((dtoReportScheduleCreate)scheduleDto).Name}' has been added");
+                logger.Info($"New report schedule '{scheduleDto.Name}' has been added");
 
                 // Points Location at GetOneSchedule for the new schedule under this report.
                 return new CreatedAtActionResult("GetOneSchedule", "Reports", new { id, children, childId = scheduleDto.Id }, scheduleDto);

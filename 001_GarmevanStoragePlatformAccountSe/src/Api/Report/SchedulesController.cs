@@ -102,7 +102,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Report
 
             dtoReportScheduleGet scheduleDto = await CommonCalls.Post(schedule);
 
-            logger.Info($"New report schedule '{((dtoReportScheduleCreate)scheduleDto).Name}' has been added");
+            logger.Info($"New report schedule '{scheduleDto.Name}' has been added");
 
             return new CreatedAtActionResult("GetSchedule", "Schedules", new { scheduleDto.Id }, scheduleDto);
         }

@@ -208,7 +208,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Storage
                 }
 
                 //Check pool is empty
-                if (context.BackupServer.Any(s =>s.Deleted==false && s.StoragePoolId==(int?)id))
+                if (context.BackupServer.Any(s =>s.Deleted==false && s.StoragePoolId==id))
                 {
                     return BadRequest("Storage pool '{0}' is not empty".FormatWith(pool.Name));
                 }
@@ -235,7 +235,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Storage
                 }
 
                 //check for no group is having this pool for new accounts
-                var groupCount = context.BackupGroup.Count(g => g.Deleted == false && g.StoragePoolId == (int?)id);
+                var groupCount = context.BackupGroup.Count(g => g.Deleted == false && g.StoragePoolId == id);
                 if (groupCount > 0)
                 {
                     return BadRequest("Storage pool '{0}' is still assigned as location for new accounts to {1}".FormatWith(pool.Name,groupCount.QuantStr(Properties.Resources.group)));

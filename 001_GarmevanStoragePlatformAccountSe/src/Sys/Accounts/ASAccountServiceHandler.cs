@@ -48,7 +48,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Sys.Accounts
 
             using (var caProxy =
                 SPProxyFactory.Instance.GetProxy<ICommonServerService>("localhost",
-                    (int)Globals.BaseSettings.PublicPort,
+                    Globals.BaseSettings.PublicPort,
                     "admin", Globals.BaseSettings.AdminPass, secure: true))
             {
             }

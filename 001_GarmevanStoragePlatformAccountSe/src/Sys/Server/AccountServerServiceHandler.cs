@@ -44,7 +44,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Sys.Server
             sb.AppendLine("");
             sb.AppendLine("Testing calls on IAccountServerService");
 
-            using (var asProxy = SPProxyFactory.Instance.GetProxy<IAccountServerService>("localhost", (int)Globals.BaseSettings.PublicPort, "admin", Globals.BaseSettings.AdminPass, secure: true))
+            using (var asProxy = SPProxyFactory.Instance.GetProxy<IAccountServerService>("localhost", Globals.BaseSettings.PublicPort, "admin", Globals.BaseSettings.AdminPass, secure: true))
             {
                 var testStream = new System.IO.MemoryStream(new byte[1024]);
                 try

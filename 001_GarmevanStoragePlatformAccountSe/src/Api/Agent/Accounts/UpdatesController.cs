@@ -50,7 +50,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Agent.Accounts
         /// <param name="install">When true, the caller wants to install modules rather than update them</param>
         /// <returns>package metadata for bill of material and file identified by a GUID</returns>
         [HttpPost("api/agent/accounts/{accountGuid}/[controller]/")]
-        [ProducesResponseType(typeof(dtoAgentModule), (int)StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(dtoAgentModule), StatusCodes.Status200OK)]
         public async Task<IActionResult> Post(string accountGuid, [FromBody] JObject remoteEnvironment, bool? install)
         {
             if (remoteEnvironment == null)
