@@ -567,13 +567,13 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol
 						throw new UnauthorizedAccessException("No account found with a guid of " + accountGuid);
 					}
 
-					var ss = reader.GetString(0);
+					var storageServer = reader.GetString(0);
 					var port = reader.GetInt32(1);
 
 					// Host-SS is rewritten to the account's storage server, so the Host-SS branch
 					// of GetProxyTarget routes client proxies as well.
-					callContext.Request.RequestHeaders["Host-SS"] = Formatting.ToIpPort(ss, port);
-					_asLogger.Debug("Proxying to client {0} on SS {1}:{2}", accountGuidAndHost, ss, port);
+					callContext.Request.RequestHeaders["Host-SS"] = Formatting.ToIpPort(storageServer, port);
+					_asLogger.Debug("Proxying to client {0} on SS {1}:{2}", accountGuidAndHost, storageServer, port);
 				}
 
 				return true;

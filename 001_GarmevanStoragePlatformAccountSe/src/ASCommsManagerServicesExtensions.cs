@@ -575,13 +575,13 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol
         /// </summary>
         private static void AddHttpControllersAsServices(this IServiceCollection services)
         {
-            var services1 = typeof(ASCommsManager).Assembly.GetExportedTypes().Where(t => !t.IsAbstract && !t.IsGenericTypeDefinition).Where(t => typeof(System.Web.Http.ApiController).IsAssignableFrom(t));
-            foreach (var s in services1)
+            var controllerTypes = typeof(ASCommsManager).Assembly.GetExportedTypes().Where(t => !t.IsAbstract && !t.IsGenericTypeDefinition).Where(t => typeof(System.Web.Http.ApiController).IsAssignableFrom(t));
+            foreach (var controllerType in controllerTypes)
             {
 
                 // Transient gives one controller per resolve, and Web API expects controllers not
                 // to be reused across requests.
-                services.AddTransient(s);
+                services.AddTransient(controllerType);
             }
         }
 

@@ -2514,10 +2514,10 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
             if (Globals.CallContext.IsRequestFromSPConsole(null, ASGlobals.MinimumConsoleVersionForTenantSupport))
             {
                 var url = UpdateChecker.CheckForConsoleUpdate(Globals.CallContext.Request.UserAgentInfo.BrandId);
-                var upgradeMgs = url == null ? null : Resources.Your_Console_is_outdated__Please_upgrade_your_Console_to_the_latest_version_ + Environment.NewLine + Environment.NewLine +
+                var upgradeMessage = url == null ? null : Resources.Your_Console_is_outdated__Please_upgrade_your_Console_to_the_latest_version_ + Environment.NewLine + Environment.NewLine +
                     Resources.Click_OK_to_start_downloading_the_update__Once_the_download_has_completed__you_can_install_the_update_ + Environment.NewLine + Environment.NewLine +
                     Resources.For_assistance__see_FAQ_1078_on_our_Support_Portal_;
-                throw new ConsoleUpgradeRequiredException(upgradeMgs);
+                throw new ConsoleUpgradeRequiredException(upgradeMessage);
             }
 
             var reports = ReportManager.GetEnterpriseReports(Globals.CallContext.Admin);

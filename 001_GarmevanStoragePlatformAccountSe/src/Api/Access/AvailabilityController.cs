@@ -103,19 +103,19 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
                 var collection = await this.DbAccess.BackupGroup.GetCollectionPathAsync(payloadProperties.ParentCollectionId);
                 if (collection.IsNullOrEmpty())
                 {
-                    var errorMessage2 = Resources.The_parent_collection_is_no_longer_valid_for_signup;
-                    this.Logger.Warn(errorMessage2);
-                    this.SignupHelper.Telemetry.AvailabilityFailed(errorMessage2, name, baseUrl, payloadProperties.ParentTenantId, payloadProperties.ParentCollectionId);
-                    return this.BadRequest(errorMessage2);
+                    var collectionErrorMessage = Resources.The_parent_collection_is_no_longer_valid_for_signup;
+                    this.Logger.Warn(collectionErrorMessage);
+                    this.SignupHelper.Telemetry.AvailabilityFailed(collectionErrorMessage, name, baseUrl, payloadProperties.ParentTenantId, payloadProperties.ParentCollectionId);
+                    return this.BadRequest(collectionErrorMessage);
                 }
 
                 var tenant = await this.DbAccess.Tenants.GetTenantNameAsync(payloadProperties.ParentTenantId);
                 if (tenant.IsNullOrEmpty())
                 {
-                    var errorMessage3 = Resources.The_parent_tenant_is_no_longer_valid_for_signup;
-                    this.Logger.Warn(errorMessage3);
-                    this.SignupHelper.Telemetry.AvailabilityFailed(errorMessage3, name, baseUrl, payloadProperties.ParentTenantId, payloadProperties.ParentCollectionId);
-                    return this.BadRequest(errorMessage3);
+                    var tenantErrorMessage = Resources.The_parent_tenant_is_no_longer_valid_for_signup;
+                    this.Logger.Warn(tenantErrorMessage);
+                    this.SignupHelper.Telemetry.AvailabilityFailed(tenantErrorMessage, name, baseUrl, payloadProperties.ParentTenantId, payloadProperties.ParentCollectionId);
+                    return this.BadRequest(tenantErrorMessage);
                 }
 
                 // A name that is taken is a normal answer of false with 200, not an error; only

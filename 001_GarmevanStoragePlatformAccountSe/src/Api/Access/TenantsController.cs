@@ -90,8 +90,8 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
 			}
 
 			// The caller's own row is excluded so it is not listed as its own child.
-			var c = children.Where(x => x.Id != tenantId);
-			var dtos = new[] { new dtoTenantGet(tenant, c.Select(x => new dtoTenantGet(x, null, false)), true) };
+			var childTenants = children.Where(x => x.Id != tenantId);
+			var dtos = new[] { new dtoTenantGet(tenant, childTenants.Select(x => new dtoTenantGet(x, null, false)), true) };
 
 			return Ok(dtos);
 		}
@@ -174,16 +174,16 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
 			var remoteAddr = callContext.RemoteAddress;
 			// Every creation row shares this timestamp and has a null old value, because the
 			// tenant had no previous state.
-			var t = DateTime.UtcNow;
-			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, "Created", userName, remoteAddr, null, null, t));
-			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.ParentId), userName, remoteAddr, null, tenant.ParentId, t));
-			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.Name), userName, remoteAddr, null, tenant.Name, t));
-			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.BaseUrl), userName, remoteAddr, null, tenant.BaseUrl, t));
-			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.ExternalRef), userName, remoteAddr, null, tenant.ExternalRef, t));
-			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.ImsEnabled), userName, remoteAddr, null, tenant.ImsEnabled, t));
-			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.OidDiscoveryUrl), userName, remoteAddr, null, tenant.OidDiscoveryUrl, t));
-			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.ClientId), userName, remoteAddr, null, tenant.ClientId, t));
-			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.ExtraOptions), userName, remoteAddr, null, tenant.ExtraOptions, t));
+			var timestamp = DateTime.UtcNow;
+			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, "Created", userName, remoteAddr, null, null, timestamp));
+			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.ParentId), userName, remoteAddr, null, tenant.ParentId, timestamp));
+			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.Name), userName, remoteAddr, null, tenant.Name, timestamp));
+			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.BaseUrl), userName, remoteAddr, null, tenant.BaseUrl, timestamp));
+			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.ExternalRef), userName, remoteAddr, null, tenant.ExternalRef, timestamp));
+			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.ImsEnabled), userName, remoteAddr, null, tenant.ImsEnabled, timestamp));
+			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.OidDiscoveryUrl), userName, remoteAddr, null, tenant.OidDiscoveryUrl, timestamp));
+			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.ClientId), userName, remoteAddr, null, tenant.ClientId, timestamp));
+			DbAccess.AuditTenants.Add(new AuditTenants(tenant.Id, nameof(Tenants.ExtraOptions), userName, remoteAddr, null, tenant.ExtraOptions, timestamp));
 			await DbAccess.SaveChangesAsync(CancellationToken.None);
 			
 			return new CreatedAtActionResult(nameof(GetTenants), "Tenants", new { id = tenant.Id }, dto);
@@ -434,31 +434,31 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
 			tenant.ClientSecret = imsInfo.ClientSecret;
 			// One timestamp is shared by every audit row from this call, so the rows group as a
 			// single change.
-			var t = DateTime.UtcNow;
+			var timestamp = DateTime.UtcNow;
 
 			// The audit row is added before the assignment so it captures the old value. Swapping
 			// the two lines would record the new value as both old and new.
 			if (tenant.ClientId != imsInfo.ClientId)
 			{
-				dbAccess.AuditTenants.Add(new AuditTenants(tenantId, nameof(Tenants.ClientId), userName, remoteAddress, tenant.ClientId, imsInfo.ClientId, t));
+				dbAccess.AuditTenants.Add(new AuditTenants(tenantId, nameof(Tenants.ClientId), userName, remoteAddress, tenant.ClientId, imsInfo.ClientId, timestamp));
 				tenant.ClientId = imsInfo.ClientId;
 			}
 
 			if (tenant.OidDiscoveryUrl != imsInfo.OidDiscoveryUrl)
 			{
-				dbAccess.AuditTenants.Add(new AuditTenants(tenantId, nameof(Tenants.OidDiscoveryUrl), userName, remoteAddress, tenant.OidDiscoveryUrl, imsInfo.OidDiscoveryUrl, t));
+				dbAccess.AuditTenants.Add(new AuditTenants(tenantId, nameof(Tenants.OidDiscoveryUrl), userName, remoteAddress, tenant.OidDiscoveryUrl, imsInfo.OidDiscoveryUrl, timestamp));
 				tenant.OidDiscoveryUrl = imsInfo.OidDiscoveryUrl;
 			}
 
 			if (tenant.ExtraOptions != imsInfo.ExtraOptions)
 			{
-				dbAccess.AuditTenants.Add(new AuditTenants(tenantId, nameof(Tenants.ExtraOptions), userName, remoteAddress, tenant.ExtraOptions, imsInfo.ExtraOptions, t));
+				dbAccess.AuditTenants.Add(new AuditTenants(tenantId, nameof(Tenants.ExtraOptions), userName, remoteAddress, tenant.ExtraOptions, imsInfo.ExtraOptions, timestamp));
 				tenant.ExtraOptions = imsInfo.ExtraOptions;
 			}
 
 			if (tenant.ImsEnabled != enabled)
 			{
-				dbAccess.AuditTenants.Add(new AuditTenants(tenantId, nameof(Tenants.ImsEnabled), userName, remoteAddress, tenant.ImsEnabled, enabled, t));
+				dbAccess.AuditTenants.Add(new AuditTenants(tenantId, nameof(Tenants.ImsEnabled), userName, remoteAddress, tenant.ImsEnabled, enabled, timestamp));
 				tenant.ImsEnabled = enabled;
 			}
 		}

@@ -146,15 +146,15 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Data
                         }
                         else
                         {
-                            var dsecurityData = this.DataErasureService.DataAccess.GetDataErasure(requestGuid);
-                            if (dsecurityData.IsNew)
+                            var dataErasure = this.DataErasureService.DataAccess.GetDataErasure(requestGuid);
+                            if (dataErasure.IsNew)
                             {
                                 httpResponse.StatusCode = HttpStatusCode.NotFound;
                                 break;
                             }
                             else
                             {
-                                httpResponse.Serialize(new dtoDataErasure(dsecurityData), "application/json");
+                                httpResponse.Serialize(new dtoDataErasure(dataErasure), "application/json");
                             }
                         }
 
