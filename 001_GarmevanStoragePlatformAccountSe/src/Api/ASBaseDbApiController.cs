@@ -116,8 +116,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
             var callContext = GetCallContext();
             if (callContext != null && callContext.GroupAdmin && callContext.AdminBackupGroup.HasValue && callContext.AdminBackupGroup.Value == id) // ensure this is the users admin collection
             {
-                var backupGroup = await DbAccess.BackupGroup.GetGroupAsync(id);
-                return backupGroup;
+                return await DbAccess.BackupGroup.GetGroupAsync(id);
             }
             return null;
         }
@@ -208,13 +207,11 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
             var callContext = GetCallContext();
             if (callContext != null && callContext.GroupAdmin && callContext.AdminBackupGroup.HasValue)
             {
-                var backupGroup = await DbAccess.BackupGroup.GetGroupAsync(callContext.AdminBackupGroup.Value);
-                return backupGroup;
+                return await DbAccess.BackupGroup.GetGroupAsync(callContext.AdminBackupGroup.Value);
             }
             if (callContext != null && callContext.Admin)
             {
-                var backupGroup = await DbAccess.BackupGroup.GetRootCollectionAsync();
-                return backupGroup;
+                return await DbAccess.BackupGroup.GetRootCollectionAsync();
             }
             return null;
         }

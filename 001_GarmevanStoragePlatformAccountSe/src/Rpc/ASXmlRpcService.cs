@@ -1108,9 +1108,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
         [XmlRpcMethod("service.AddGroupInfo", Description = "Add a backup group with settings")]
         public int AddGroupInfo(GroupInfo groupInfo, string groupPassword)
         {
-            int groupId = GroupManager.AddGroupInfo(groupInfo, groupPassword);
-
-            return groupId;
+            return GroupManager.AddGroupInfo(groupInfo, groupPassword);
         }
 
         /// <summary>
@@ -2172,9 +2170,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
         {
             var callContext = Globals.CallContext;
 
-            var info = AccessManager.GetUserAccess(callContext);
-
-            return info;
+            return AccessManager.GetUserAccess(callContext);
         }
 
         [XmlRpcMethod("service.GetClassicUserAccess", Description = "Retrieves Classic users with access to the Storage Platform")]

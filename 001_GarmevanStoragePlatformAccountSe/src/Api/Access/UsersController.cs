@@ -164,9 +164,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
       }
 
       var content = await response.Content.ReadAsStringAsync();
-      var additionalInfo = JsonConvert.DeserializeObject<dtoAccessUserGet.AdditionalUserInfo>(content);
-
-      return additionalInfo;
+      return JsonConvert.DeserializeObject<dtoAccessUserGet.AdditionalUserInfo>(content);
     }
 
     [HttpPost]

@@ -140,8 +140,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
 
 			// Update Retention Policy
 
-			var result = await EnableRetention(backupGroup, update);
-			return result;
+			return await EnableRetention(backupGroup, update);
 		}
 
 		[Authorize(Roles = "admin,groupadmin,storageadmin")]
@@ -158,8 +157,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
 
 			// Update Retention Policy
 
-			var result = await DisableRetention(backupGroup);
-			return result;
+			return await DisableRetention(backupGroup);
 		}
 
 		private async Task<IActionResult> DisableRetention(BackupGroups backupGroup)
