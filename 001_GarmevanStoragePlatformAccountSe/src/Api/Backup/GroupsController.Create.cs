@@ -60,7 +60,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
                         // The first lookup goes through BackupGroups, and GroupType 2 can never be
                         // a parent. If it finds nothing, a Group Admin may still name its own
                         // admin group, which is read straight from _context with a Deleted check.
-                        parentGroup = await BackupGroups.SingleOrDefaultAsync(g => g.Id == parentId && g.GroupType != 2);
+                        parentGroup = await BackupGroups.SingleOrDefaultAsync(g => g.Id == parentId && g.GroupType != (int)GroupType.Group);
 
                         if (parentGroup == null)
                         {
@@ -72,7 +72,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
                             if (callContext.GroupAdmin && callContext.AdminBackupGroup != null && callContext.AdminBackupGroup.Value == parentId)
                             {
                                 parentGroup = await _context.BackupGroup
-                                    .SingleOrDefaultAsync(g => g.Id == parentId && g.GroupType != 2 && g.Deleted == false);
+                                    .SingleOrDefaultAsync(g => g.Id == parentId && g.GroupType != (int)GroupType.Group && g.Deleted == false);
                             }
 
                             if (parentGroup == null)
@@ -92,7 +92,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
                             if (callContext.AdminBackupGroup != null)
                             {
                                 parentGroup = await _context.BackupGroup
-                                    .SingleOrDefaultAsync(g => g.Id == callContext.AdminBackupGroup.Value && g.GroupType != 2 && g.Deleted == false);
+                                    .SingleOrDefaultAsync(g => g.Id == callContext.AdminBackupGroup.Value && g.GroupType != (int)GroupType.Group && g.Deleted == false);
                             }
 
                             if (parentGroup == null)
@@ -106,7 +106,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
                             // GroupType 0 and not deleted. SingleOrDefaultAsync throws if more
                             // than one row matches.
                             parentGroup = await _context.BackupGroup
-                                .SingleOrDefaultAsync(g => g.GroupType == 0 /* BackupGroup.GroupAccount.Root */ && g.Deleted == false);
+                                .SingleOrDefaultAsync(g => g.GroupType == (int)GroupType.Root /* BackupGroup.GroupAccount.Root */ && g.Deleted == false);
 
                             if (parentGroup == null)
                             {
@@ -323,7 +323,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Backup
                                                 backupGroup.BackupServerId = null;
                                             }
                                         }
-                                        if (result == null && backupGroup.BackupServerId != null && await _context.BackupServer.AnyAsync(s => s.Id == backupGroup.BackupServerId.Value && s.Deleted == false && s.ServerTypeId == 2) == false)
+                                        if (result == null && backupGroup.BackupServerId != null && await _context.BackupServer.AnyAsync(s => s.Id == backupGroup.BackupServerId.Value && s.Deleted == false && s.ServerTypeId == (int)PresetServerType.StorageServer) == false)
                                         {
                                             if (backupServerSpecified)
                                             {
