@@ -239,8 +239,8 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
       }
       else if (accessUserCreate.AdminBackupGroupId.HasValue)
       {
-        var bg = await this.context.BackupGroup.AnyAsync(g => g.GroupType == 1 && g.Id == accessUserCreate.AdminBackupGroupId.Value);
-        if (!bg)
+        var collectionExists = await this.context.BackupGroup.AnyAsync(g => g.GroupType == 1 && g.Id == accessUserCreate.AdminBackupGroupId.Value);
+        if (!collectionExists)
         {
           return this.BadRequest(this.GetModelStateError("AdminBackupGroupId", Properties.Resources.AdminBackupGroupId_is_not_valid));
         }
@@ -476,9 +476,9 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Access
       }
       else if (accessUserEdit.AdminBackupGroupId != null)
       {
-        var bg = await this.context.BackupGroup.AnyAsync(
+        var groupExists = await this.context.BackupGroup.AnyAsync(
                    g => g.Id == accessUserEdit.AdminBackupGroupId.Value);
-        if (!bg)
+        if (!groupExists)
         {
           return this.BadRequest(this.GetModelStateError("AdminBackupGroupId", Properties.Resources.AdminBackupGroupId_is_not_valid));
         }
