@@ -121,25 +121,25 @@ namespace Garmevan.StoragePlatform.AccountServerService
             return "if exists(select * from master..sysdatabases where name = @name) select 1 else select 0";
         }
 
-        private static string GetDbName(string p)
+        private static string GetDbName(string connectionString)
         {
             try
             {
                 // Parts containing "provider" are removed because SqlConnectionStringBuilder
                 // rejects that keyword. The match is a substring, so any part mentioning it is
                 // dropped.
-                var parts = p.Split(';');
-                p = "";
+                var parts = connectionString.Split(';');
+                connectionString = "";
 
                 foreach (var part in parts)
                 {
                     if (!part.ToLower().Contains("provider"))
                     {
-                        p = p + part + ";";
+                        connectionString = connectionString + part + ";";
                     }
                 }
 
-                SqlConnectionStringBuilder scsb = new SqlConnectionStringBuilder(p);
+                SqlConnectionStringBuilder scsb = new SqlConnectionStringBuilder(connectionString);
                 if (!string.IsNullOrEmpty(scsb.InitialCatalog))
                 {
                     return scsb.InitialCatalog;
@@ -155,22 +155,22 @@ namespace Garmevan.StoragePlatform.AccountServerService
             }
         }
 
-        private static string GetMasterString(string p)
+        private static string GetMasterString(string connectionString)
         {
             try
             {
-                var parts = p.Split(';');
-                p = "";
+                var parts = connectionString.Split(';');
+                connectionString = "";
 
                 foreach (var part in parts)
                 {
                     if (!part.ToLower().Contains("provider"))
                     {
-                        p = p + part + ";";
+                        connectionString = connectionString + part + ";";
                     }
                 }
 
-                SqlConnectionStringBuilder scsb = new SqlConnectionStringBuilder(p);
+                SqlConnectionStringBuilder scsb = new SqlConnectionStringBuilder(connectionString);
                 // Only the server and credentials are carried over, and the catalog is master.
                 // Options such as encryption or timeouts are not copied.
                 SqlConnectionStringBuilder scsbMaster = new SqlConnectionStringBuilder();
