@@ -86,7 +86,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
 
             int verifiedCount;
             byte[] dataKey = null;
-            bool keyFlag = false;
+            bool legacyFormat = false;
             try
             {
                 verifiedCount = 0;
@@ -97,7 +97,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
                     string storageServerGuid = reader.GetString(2);
 
                     var accountDataKey = Strings.Conversion.ToUtf8(keys[guid]);
-                    if (!SPUtils.TryGetDataKey(fixedKey, guid, accountDataKey, out dataKey, out keyFlag))
+                    if (!SPUtils.TryGetDataKey(fixedKey, guid, accountDataKey, out dataKey, out legacyFormat))
                     {
                         _logger.Warn("Backup Account key for '" + reader.GetString(3) + @"\" + reader.GetString(4) + "' did not verify");
                         continue;
