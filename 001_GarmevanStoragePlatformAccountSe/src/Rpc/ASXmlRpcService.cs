@@ -478,15 +478,15 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
 
             ASSettings settings = ASGlobals.Settings;
 
-            foreach (string s in Variables)
+            foreach (string variableName in Variables)
             {
-                switch (s)
+                switch (variableName)
                 {
                     case "ServerGuid":
-                        result.Add(s, settings.ServerGuid);
+                        result.Add(variableName, settings.ServerGuid);
                         break;
                     case "MasterAdminName":
-                        result.Add(s, "admin");
+                        result.Add(variableName, "admin");
                         break;
                     case "MasterPassword":
                     case "FSMasterPassword":
@@ -501,27 +501,27 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
                         // this name at all, not an empty value.
                         if (!callContext.StorageAdmin && (callContext.Session == null || !callContext.Session.HasBearerToken))
                         {
-                            result.Add(s, settings.AdminPass);
+                            result.Add(variableName, settings.AdminPass);
                         }
 
                         break;
                     case "DbBackupServer":
-                        result.Add(s, settings.DbBackupServerGuid ?? string.Empty);
+                        result.Add(variableName, settings.DbBackupServerGuid ?? string.Empty);
                         break;
                     case "GroupMessage":
-                        result.Add(s, settings.GroupMessage ?? string.Empty);
+                        result.Add(variableName, settings.GroupMessage ?? string.Empty);
                         break;
                     case "AdvertURL":
-                        result.Add(s, settings.AdvertURL ?? string.Empty);
+                        result.Add(variableName, settings.AdvertURL ?? string.Empty);
                         break;
                     case "AutoUpdateBackupClient":
-                        result.Add(s, settings.AutoUpdateBackupClient.ToString());
+                        result.Add(variableName, settings.AutoUpdateBackupClient.ToString());
                         break;
                     case "GetLatestClientUpdatesFromLS":
-                        result.Add(s, settings.GetLatestClientUpdatesFromUS.ToString());
+                        result.Add(variableName, settings.GetLatestClientUpdatesFromUS.ToString());
                         break;
                     case "UpdateSearchPath":
-                        result.Add(s, settings.UpdateSearchPath ?? string.Empty);
+                        result.Add(variableName, settings.UpdateSearchPath ?? string.Empty);
                         break;
                     case "Bindings":
                         // When the configured public address means all addresses, the actual
@@ -531,13 +531,13 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
                         {
                             bindings = CommonSettings.IPList.ToCSV();
                         }
-                        result.Add(s, bindings);
+                        result.Add(variableName, bindings);
                         break;
                     case "IPList":
-                        result.Add(s, CommonSettings.IPList.ToCSV());
+                        result.Add(variableName, CommonSettings.IPList.ToCSV());
                         break;
                     case "DataRoot":
-                        result.Add(s, settings.DataRoot);
+                        result.Add(variableName, settings.DataRoot);
                         break;
                     case "Activation":
                         string key = "users={0},registered={1},expire={2},maxallocation={3},reportserver={4},activationurl={5}".FormatWith(
@@ -548,39 +548,39 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
                             ASGlobals.RSExpiryDate,
                             ASGlobals.WebAccessUrl
                             );
-                        result.Add(s, key);
+                        result.Add(variableName, key);
                         break;
                     case "ActivationKey":
-                        result.Add(s, settings.ActivationKey);
+                        result.Add(variableName, settings.ActivationKey);
                         break;
                     case "NotifyFromAddress":
-                        result.Add(s, settings.NotifyFromAddress ?? string.Empty);
+                        result.Add(variableName, settings.NotifyFromAddress ?? string.Empty);
                         break;
                     case "NotifyToAddress":
-                        result.Add(s, settings.NotifyToAddress ?? string.Empty);
+                        result.Add(variableName, settings.NotifyToAddress ?? string.Empty);
                         break;
                     case "cert":
-                        result.Add(s, Globals.CertificateDetails);
+                        result.Add(variableName, Globals.CertificateDetails);
                         break;
                     case "Version":
-                        result.Add(s, Globals.Version.ToString());
+                        result.Add(variableName, Globals.Version.ToString());
                         break;
                     case "Platform":
-                        result.Add(s, Globals.PlatformDescription);
+                        result.Add(variableName, Globals.PlatformDescription);
                         break;
                     case "Processor":
-                        result.Add(s, ComputerInfo.GetProcessorDescription());
+                        result.Add(variableName, ComputerInfo.GetProcessorDescription());
                         break;
                     case "Memory":
                         // Total physical memory is reported in whole megabytes. For example,
                         // 17179869184 bytes becomes 16384; the cast to int truncates.
-                        result.Add(s, (int)(ComputerInfo.TotalPhysicalMemory / 1048576));
+                        result.Add(variableName, (int)(ComputerInfo.TotalPhysicalMemory / 1048576));
                         break;
                     case "UseCRL":
-                        result.Add(s, settings.UseCRL.ToString());
+                        result.Add(variableName, settings.UseCRL.ToString());
                         break;
                     case "UpdateCRLFromLS":
-                        result.Add(s, settings.UpdateCRLFromLS.ToString());
+                        result.Add(variableName, settings.UpdateCRLFromLS.ToString());
                         break;
                     case "SMTPsettings":
                         // SMTP settings are only ever returned to a full admin; for a storage
@@ -592,41 +592,41 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
 
                         // When nothing is stored, a template with every field blank and login type
                         // NONE is returned, so the console always receives the same set of keys.
-                        result.Add(s, settings.SMTPSettings.IsNullOrEmpty() ? "Host=,Port=,LoginType=NONE,User=,Password=,TestToAddress=" : settings.SMTPSettings);
+                        result.Add(variableName, settings.SMTPSettings.IsNullOrEmpty() ? "Host=,Port=,LoginType=NONE,User=,Password=,TestToAddress=" : settings.SMTPSettings);
                         break;
                     case "SMTPNotifications":
                         StringBuilder notifications = new StringBuilder();
                         List<string> nots = ReportManager.GetNotifications();
 
-                        foreach (string n in nots)
+                        foreach (string notification in nots)
                         {
                             if (notifications.Length > 0)
                             {
                                 notifications.Append(',');
                             }
 
-                            notifications.Append(n);
+                            notifications.Append(notification);
                         }
 
-                        result.Add(s, notifications.ToString());
+                        result.Add(variableName, notifications.ToString());
                         break;
                     case "Servers":
-                        result.Add(s, ServersHelper.GetServers().ToArray());
+                        result.Add(variableName, ServersHelper.GetServers().ToArray());
                         break;
                     case "Regions":
-                        result.Add(s, ASManager.GetRegions().ToArray());
+                        result.Add(variableName, ASManager.GetRegions().ToArray());
                         break;
                     case "PlatformUpdateEnabled":
-                        result.Add(s, settings.PlatformUpdateEnabled.ToString());
+                        result.Add(variableName, settings.PlatformUpdateEnabled.ToString());
                         break;
                     case "PlatformUpdateAction":
-                        result.Add(s, settings.PlatformUpdateAction.ToString());
+                        result.Add(variableName, settings.PlatformUpdateAction.ToString());
                         break;
                     case "PlatformUpdateReleaseType":
-                        result.Add(s, settings.PlatformUpdateReleaseType.ToString());
+                        result.Add(variableName, settings.PlatformUpdateReleaseType.ToString());
                         break;
                     case "DownloadConsoleInstaller":
-                        result.Add(s, settings.DownloadConsoleInstaller.ToString());
+                        result.Add(variableName, settings.DownloadConsoleInstaller.ToString());
                         break;
                     case "PlatformUpdateEmailAddress":
                         // A slave server gives no entry for this name. Any lookup failure on a
@@ -638,7 +638,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
 
                         try
                         {
-                            result.Add(s, ReportManager.GetReportMailToAddress(ReportConstants.SmtpUpdateAvailableReport));
+                            result.Add(variableName, ReportManager.GetReportMailToAddress(ReportConstants.SmtpUpdateAvailableReport));
                         }
                         catch (Exception e)
                         {
@@ -649,10 +649,10 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
                     default:
                         // Any other name starting with "smtp" in any letter case is taken as a
                         // notification and answered with its details joined by commas.
-                        if (s.ToLowerInvariant().StartsWith("smtp"))
+                        if (variableName.ToLowerInvariant().StartsWith("smtp"))
                         {
                             StringBuilder nameValues = new StringBuilder();
-                            List<string> smtps = ReportManager.GetNotificationDetails(s);
+                            List<string> smtps = ReportManager.GetNotificationDetails(variableName);
 
                             foreach (string smtp in smtps)
                             {
@@ -664,14 +664,14 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
                                 nameValues.Append(smtp);
                             }
 
-                            result.Add(s, nameValues.ToString());
+                            result.Add(variableName, nameValues.ToString());
                             break;
                         }
 
-                        _logger.Debug("Request for unknown or deprecated setting: " + s);
+                        _logger.Debug("Request for unknown or deprecated setting: " + variableName);
                         // Unknown names still get an empty string, so every requested name that
                         // reaches this branch appears in the result.
-                        result.Add(s, string.Empty);
+                        result.Add(variableName, string.Empty);
                         break;
                 }
             }
@@ -2519,12 +2519,12 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Rpc
             var reports = ReportManager.GetEnterpriseReports(Globals.CallContext.Admin);
             var result = new XmlRpcStruct();
             var categories = new List<string>(reports.Count);
-            foreach (string s in reports.Keys)
+            foreach (string category in reports.Keys)
             {
-                result.Add(s, reports[s].ToArray());
+                result.Add(category, reports[category].ToArray());
                 // Each category is listed as "name:name". For example, "Usage" becomes
                 // "Usage:Usage".
-                categories.Add(s + ":" + s);
+                categories.Add(category + ":" + category);
             }
 
             result.Add("categories", categories.ToArray());
