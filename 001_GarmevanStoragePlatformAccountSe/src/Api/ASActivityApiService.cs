@@ -50,14 +50,14 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
             var activity = ActivityManager.GetSSActivitySummary();
 			
             // Make sure all activities on ActivityTypes above 2 are in the summary
-            foreach (ActivityType t in Enum.GetValues(typeof (ActivityType)))
+            foreach (ActivityType activityType in Enum.GetValues(typeof (ActivityType)))
             {
-                if ((int) t <= 2)
+                if ((int) activityType <= 2)
                     continue;
 
                 // This Add changes the list returned by GetSSActivitySummary in place.
-                if (activity.Find(a => a.Activity == (int) t) == null)
-                    activity.Add(new AccountActivity {Activity = (int) t, ActivityCount = 0});
+                if (activity.Find(a => a.Activity == (int) activityType) == null)
+                    activity.Add(new AccountActivity {Activity = (int) activityType, ActivityCount = 0});
             }
 
             // Sorting after padding puts the added zero rows in code order with the rest.
