@@ -52,7 +52,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
             // Make sure all activities on ActivityTypes above 2 are in the summary
             foreach (ActivityType activityType in Enum.GetValues(typeof (ActivityType)))
             {
-                if ((int) activityType <= 2)
+                if ((int) activityType <= (int) ActivityType.LoggedIn)
                     continue;
 
                 // This Add changes the list returned by GetSSActivitySummary in place.
