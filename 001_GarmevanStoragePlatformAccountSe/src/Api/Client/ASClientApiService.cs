@@ -237,8 +237,8 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Client
 				throw new HttpException(404, "BackupAccount not found", (int)SupportError.AccountNotFound);
 
 			//Aurora client or AutoUpdateEnabled = false or (AutoUpdateEnabled = null and account server default = false )
-			if (acc.AutoUpdate == 2 ||
-				(acc.AutoUpdate == 0 && !ASGlobals.Settings.AutoUpdateBackupClient))
+			if (acc.AutoUpdate == (int)AutoUpdateMode.No ||
+				(acc.AutoUpdate == (int)AutoUpdateMode.Default && !ASGlobals.Settings.AutoUpdateBackupClient))
 			{
 				_logger.Info("Account {0} in Group {1} is not enabled for automatic updates.", acc.AccountName,
 					acc.BackupGroup);
