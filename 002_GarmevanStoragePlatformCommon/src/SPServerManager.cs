@@ -575,7 +575,7 @@ namespace Garmevan.StoragePlatform.Common
             {
                 try
                 {
-                    folder.VerifyFolderAccessibility((LogLevel) null);
+                    folder.VerifyFolderAccessibility(null);
 
                     Logger.Info(elementName + " = " + folder);
                 }

@@ -45,7 +45,7 @@ namespace Garmevan.StoragePlatform.Common
                 throw new NotSupportedException("No service API is registered for " + typeof(T).Name);
             }
 
-            return (T)Activator.CreateInstance(serviceType, serverAddress, (int?)null, user, pass, secure);
+            return (T)Activator.CreateInstance(serviceType, serverAddress, null, user, pass, secure);
         }
     }
 }

@@ -38,7 +38,7 @@ namespace Garmevan.StoragePlatform.Common
                 StartDate = Globals.StartDate,
                 Version = Globals.Version.ToString(),
                 ServerGuid = Globals.BaseSettings.ServerGuid,
-                Address = Globals.BaseSettings.PublicIp[0].ToIpPort((int)Globals.BaseSettings.PublicPort),
+                Address = Globals.BaseSettings.PublicIp[0].ToIpPort(Globals.BaseSettings.PublicPort),
                 Errors = string.Empty
             };
 

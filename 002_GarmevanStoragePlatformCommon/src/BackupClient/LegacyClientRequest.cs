@@ -235,7 +235,7 @@ namespace Garmevan.StoragePlatform.Common.BackupClient
                             // result gives a null Version.
                             var versionText = attributes["version"].Trim().Replace("V", string.Empty);
                             var buildText = attributes.GetValueOrDefault("build", "0").Trim().Replace("-", string.Empty);
-                            Version = Renvinex.Utilities.Strings.Conversion.ToVersion(versionText + "." + buildText, (Version)null);
+                            Version = Renvinex.Utilities.Strings.Conversion.ToVersion(versionText + "." + buildText, null);
                             infoString = "Version=V{0}.{1} ProductType={2} Title={3}".FormatWith(
                                 versionText.Trim(), buildText, attributes["producttype"].Trim(), Title);
                             if (Plugins == null)
@@ -264,7 +264,7 @@ namespace Garmevan.StoragePlatform.Common.BackupClient
                                 var osDash = osVersion.IndexOf('-');
                                 if (osDash >= 0)
                                     osVersion = osVersion.Substring(0, osDash);
-                                JVM.OSVersion = Renvinex.Utilities.Strings.Conversion.ToVersion(osVersion, (Version)null);
+                                JVM.OSVersion = Renvinex.Utilities.Strings.Conversion.ToVersion(osVersion, null);
                             }
 
                             JVM.OSArchitecture = attributes.GetValueOrDefault("osarch");
@@ -278,7 +278,7 @@ namespace Garmevan.StoragePlatform.Common.BackupClient
                             var jvmDash = jvmVersion.IndexOf('-');
                             if (jvmDash >= 0)
                                 jvmVersion = jvmVersion.Substring(0, jvmDash);
-                            JVM.Version = Renvinex.Utilities.Strings.Conversion.ToVersion(jvmVersion, (Version)null);
+                            JVM.Version = Renvinex.Utilities.Strings.Conversion.ToVersion(jvmVersion, null);
                             break;
 
                         case "plugin":
@@ -289,7 +289,7 @@ namespace Garmevan.StoragePlatform.Common.BackupClient
                                 Nr = int.Parse(attributes["uid_32"]),
                                 Name = attributes["name"],
                                 Description = attributes["description"],
-                                Version = Renvinex.Utilities.Strings.Conversion.ToVersion(attributes["version"], (Version)null)
+                                Version = Renvinex.Utilities.Strings.Conversion.ToVersion(attributes["version"], null)
                             };
                             Plugins.Add(plugin);
                             break;

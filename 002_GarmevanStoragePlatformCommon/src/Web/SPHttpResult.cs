@@ -111,7 +111,7 @@ namespace Garmevan.StoragePlatform.Common.Web
             if ( ResponseHeaders.TryGetValue( "Last-Modified", out lastModifiedStr ) )
             {
                 // The "r" format expects an RFC 1123 date such as "Sun, 06 Nov 1994 08:49:37 GMT".
-                LastModified = lastModifiedStr == null ? (DateTime?)null : lastModifiedStr.ToDateTime( "r" );
+                LastModified = lastModifiedStr == null ? null : lastModifiedStr.ToDateTime( "r" );
             }
         }
 

@@ -80,12 +80,12 @@ namespace Garmevan.StoragePlatform.Common.Web
         {
             // A missing or unparsable gen counts as generation 1, but a null info still yields 1
             // here.
-            get { int gen; return info != null && int.TryParse( info.GetValueOrDefault( "gen" ), out gen ) ? gen : (int?)1; }
+            get { int gen; return info != null && int.TryParse( info.GetValueOrDefault( "gen" ), out gen ) ? gen : 1; }
         }
 
         public int? ProtocolVer
         {
-            get { int protocol; return info != null && int.TryParse( info.GetValueOrDefault( "protocol" ), out protocol ) ? protocol : (int?)null; }
+            get { int protocol; return info != null && int.TryParse( info.GetValueOrDefault( "protocol" ), out protocol ) ? protocol : null; }
         }
 
         public string BrandId
@@ -114,7 +114,7 @@ namespace Garmevan.StoragePlatform.Common.Web
                 var brandIdPart = info.GetValueOrDefault( "brandid", "" );
                 var brandParts = brandIdPart.Split( '=' );
                 Version ver;
-                return brandParts.Length > 1 && Version.TryParse( brandParts[1], out ver ) ? ver.Major : (int?)null;
+                return brandParts.Length > 1 && Version.TryParse( brandParts[1], out ver ) ? ver.Major : null;
             }
         }
 
@@ -195,19 +195,19 @@ namespace Garmevan.StoragePlatform.Common.Web
 
         public int? MemMB
         {
-            get { int intMem; return info != null && int.TryParse( info.GetValueOrDefault( "mem-mb" ), out intMem ) ? intMem : (int?)null; }
+            get { int intMem; return info != null && int.TryParse( info.GetValueOrDefault( "mem-mb" ), out intMem ) ? intMem : null; }
         }
 
         public int? CPU
         {
-            get { int intCpu; return info != null && int.TryParse( info.GetValueOrDefault( "cpu" ), out intCpu ) ? intCpu : (int?)null; }
+            get { int intCpu; return info != null && int.TryParse( info.GetValueOrDefault( "cpu" ), out intCpu ) ? intCpu : null; }
         }
 
         public string CpuInfo { get; set; }
 
         public bool? BackupOperator
         {
-            get { return info == null ? (bool?)null : info.GetValueOrDefault( "bo" ).SameText( "true" ); }
+            get { return info == null ? null : info.GetValueOrDefault( "bo" ).SameText( "true" ); }
         }
 
         public Version JavaPackageVersion
