@@ -41,8 +41,8 @@ namespace Garmevan.StoragePlatform.Common
         return default(T);
       }
       string hostName = serverAddress.Remove(index);
-      int num = Conversion.ToInt(serverAddress.Substring(index + 1), 0);
-      return GetProxyInternal<T>(hostName, num, user, pass, secure);
+      int port = Conversion.ToInt(serverAddress.Substring(index + 1), 0);
+      return GetProxyInternal<T>(hostName, port, user, pass, secure);
     }
 
     private static T GetProxyInternal<T>(string hostName, int port, string user, string pass, bool secure = true) where T : class
@@ -54,10 +54,10 @@ namespace Garmevan.StoragePlatform.Common
       Func<string, int, string, string, bool, object> func;
       if (ProxyFactory.TryGetValue(typeof(T).Name, out func))
       {
-        var obj = func(hostName, port, user, pass, secure);
-        if (obj != null)
+        var proxy = func(hostName, port, user, pass, secure);
+        if (proxy != null)
         {
-          return (T)obj;
+          return (T)proxy;
         }
       }
       throw new ApplicationException("Could not get a REST proxy for " + typeof(T).Name);
@@ -75,14 +75,14 @@ namespace Garmevan.StoragePlatform.Common
         return default(T);
       }
       string hostName = serverAddress.Remove(index);
-      int num = Conversion.ToInt(serverAddress.Substring(index + 1), 0);
+      int port = Conversion.ToInt(serverAddress.Substring(index + 1), 0);
       Func<string, int, string, bool, object> func;
       if (SessionProxyFactory.TryGetValue(typeof(T).Name, out func))
       {
-        var obj = func(hostName, num, session, secure);
-        if (obj != null)
+        var proxy = func(hostName, port, session, secure);
+        if (proxy != null)
         {
-          return (T)obj;
+          return (T)proxy;
         }
       }
       throw new ApplicationException("Could not get a REST proxy for " + typeof(T).Name);
