@@ -89,8 +89,8 @@ namespace Garmevan.StoragePlatform.Common.api.system
     {
       // A null or empty query requests plain "settings"; otherwise the query is appended after '?'
       // as given, so the caller must encode it.
-      var str = Formatting.IsNullOrEmpty(queryString) ? "settings" : "settings?" + queryString;
-      using (var request = InitiateRequest("GET", str))
+      var relativePath = Formatting.IsNullOrEmpty(queryString) ? "settings" : "settings?" + queryString;
+      using (var request = InitiateRequest("GET", relativePath))
       {
         var response = request.GetResponse();
         return GetServerResponse(response);
