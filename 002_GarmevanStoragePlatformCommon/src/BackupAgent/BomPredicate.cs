@@ -46,12 +46,12 @@ public sealed class BomPredicate{
         }
 
         if(versionMin != null){
-            string str = versionMinExclusive ? versionMin + " < Version" : versionMin + " <= Version";
+            string description = versionMinExclusive ? versionMin + " < Version" : versionMin + " <= Version";
             if(versionMax != null){
-                str += versionMaxExclusive ? " < " + versionMax : " <= " + versionMax;
+                description += versionMaxExclusive ? " < " + versionMax : " <= " + versionMax;
             }
 
-            return str;
+            return description;
         }
 
         if(versionMax != null){
@@ -128,19 +128,19 @@ public sealed class BomPredicate{
         int indexOfDash = versionString.IndexOf("-", StringComparison.Ordinal);
         // A dash at index 0 is not stripped, so "-1" is parsed as it stands.
         string purged = indexOfDash > 0 ? versionString.Remove(indexOfDash) : versionString;
-        string[] array = purged.Split(new[] { '.' });
+        string[] versionParts = purged.Split(new[] { '.' });
 
-        switch(array.Length){
+        switch(versionParts.Length){
             case 1:
                 // A lone number gets a zero minor part, so "18" becomes 18.0 and compares equal to
                 // a bound of 18.0.
-                return new Version(int.Parse(array[0]), 0);
+                return new Version(int.Parse(versionParts[0]), 0);
             case 2:
-                return new Version(int.Parse(array[0]), int.Parse(array[1]));
+                return new Version(int.Parse(versionParts[0]), int.Parse(versionParts[1]));
             case 3:
-                return new Version(int.Parse(array[0]), int.Parse(array[1]), int.Parse(array[2]));
+                return new Version(int.Parse(versionParts[0]), int.Parse(versionParts[1]), int.Parse(versionParts[2]));
             case 4:
-                return new Version(int.Parse(array[0]), int.Parse(array[1]), int.Parse(array[2]), int.Parse(array[3]));
+                return new Version(int.Parse(versionParts[0]), int.Parse(versionParts[1]), int.Parse(versionParts[2]), int.Parse(versionParts[3]));
             default:
                 // More than four parts reach the Version string parser, which throws for them.
                 return new Version(purged);
