@@ -39,16 +39,16 @@ public class BomCertificateStore{
 
         if(!trustedPublicKeys.TryGetValue(certificate, out var publicKey)){
 
-            var certificate2 = new X509Certificate2(certificate);
+            var x509Certificate = new X509Certificate2(certificate);
 
-            string strippedThumbprint = certificate2.Thumbprint?.ToLowerInvariant();
+            string strippedThumbprint = x509Certificate.Thumbprint?.ToLowerInvariant();
             if(strippedThumbprint == null || !trustedCertThumbprints.Exists(trusted => strippedThumbprint.Equals(trusted, StringComparison.Ordinal))){
                 throw new SecurityException("The certificate is not trusted");
             }
 
             // The cast throws for a certificate whose key is not RSA, so such a certificate never
             // reaches the cache.
-            publicKey = (RSACryptoServiceProvider)certificate2.PublicKey.Key;
+            publicKey = (RSACryptoServiceProvider)x509Certificate.PublicKey.Key;
             trustedPublicKeys.TryAdd(certificate, publicKey);
         }
         var hash = content.ToSHA256Hash();
