@@ -369,15 +369,15 @@ namespace Garmevan.StoragePlatform.Common
                var request = Globals.ExistingCallContext?.Request;
                if (request != null)
                {
-                  if (request.RequestHeaders.TryGetValue("Correlation-Context", out var value))
+                  if (request.RequestHeaders.TryGetValue("Correlation-Context", out var correlationContext))
                   {
                      builder.Append("Correlation-Context: ");
-                     builder.AppendLine(value);
+                     builder.AppendLine(correlationContext);
                   }
-                  if (request.RequestHeaders.TryGetValue("Request-Context", out var value2))
+                  if (request.RequestHeaders.TryGetValue("Request-Context", out var requestContext))
                   {
                      builder.Append("Request-Context: ");
-                     builder.AppendLine(value2);
+                     builder.AppendLine(requestContext);
                   }
                }
             }
