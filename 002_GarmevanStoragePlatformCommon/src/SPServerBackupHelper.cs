@@ -28,7 +28,7 @@ namespace Garmevan.StoragePlatform.Common
     public void BackupServerFiles(bool includeInstallationFolder = false, bool throwErrors = false)
     {
       _logger.Debug("Backing up server files");
-      var sw1 = Stopwatch.StartNew();
+      var stopwatch = Stopwatch.StartNew();
       string currentDirectory = Globals.BaseSettings.ServerBackupPath;
       Directory.CreateDirectory(currentDirectory);
       var backupPath = currentDirectory.CombinePath("Backup.zip");
@@ -60,8 +60,8 @@ namespace Garmevan.StoragePlatform.Common
 
       if (_logger.IsDebugEnabled)
       {
-        sw1.Stop();
-        _logger.Debug("Completed backup of server files in {0}", Dates.TimePeriod(sw1.Elapsed)); 
+        stopwatch.Stop();
+        _logger.Debug("Completed backup of server files in {0}", Dates.TimePeriod(stopwatch.Elapsed)); 
       }
     }
 
