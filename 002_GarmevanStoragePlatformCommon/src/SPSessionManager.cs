@@ -563,7 +563,7 @@ namespace Garmevan.StoragePlatform.Common
 
         private void CleanupExpiredBackupSession(SPHttpSession session)
         {
-            var obj = new Dictionary<string, string>
+            var taskParameters = new Dictionary<string, string>
             {
                 ["AccountGuid"] = session.UserName,
                 ["InitiatedBy"] = nameof(PurgeSessions),
@@ -574,7 +574,7 @@ namespace Garmevan.StoragePlatform.Common
             {
                 // Without a context date the purge task is queued for the account with no backup
                 // date.
-                obj["BackupDate"] = session.ContextDate.Value.ToFileName();
+                taskParameters["BackupDate"] = session.ContextDate.Value.ToFileName();
             }
 
             try
@@ -582,7 +582,7 @@ namespace Garmevan.StoragePlatform.Common
                 // A conflict means a matching purge task is already queued or running, so it is
                 // only logged.
                 TaskManager.QueueTask($"{session.UserName}.{StorageServerTasks.BackupPurgePartial}",
-                    obj.ToNameValueLines().ToSingleLine<string>(), true);
+                    taskParameters.ToNameValueLines().ToSingleLine<string>(), true);
             }
             catch (TaskConflictException conflictException)
             {
