@@ -136,16 +136,16 @@ namespace Garmevan.StoragePlatform.Common
             {
                 Directory.CreateDirectory(Globals.BaseSettings.SPUpdateSearchPath);
 
-                var r = new List<string>();
+                var fileNames = new List<string>();
                 var searchPathFiles = Directory.GetFiles(Globals.BaseSettings.SPUpdateSearchPath, "*");
                 foreach (var searchPathFile in searchPathFiles)
                 {
-                    r.Add(Path.GetFileName(searchPathFile));
+                    fileNames.Add(Path.GetFileName(searchPathFile));
                 }
 
-                if (r.Count > 0)
+                if (fileNames.Count > 0)
                 {
-                    return r;
+                    return fileNames;
                 }
 
                 return new List<string>() { "No available updates found" };
