@@ -109,10 +109,10 @@ namespace Garmevan.StoragePlatform.Common
             newCert.PrivateKey = cert.PrivateKey;
 
             // serialize the new cert and save it
-            byte[] p12File2 = newCert.Export(X509ContentType.Pfx, pass);
+            byte[] p12File = newCert.Export(X509ContentType.Pfx, pass);
             // Overwrites the file in place with the same password, so the file name and its
             // encrypted password stay valid.
-            File.WriteAllBytes(Globals.BaseSettings.ServerCertFile, p12File2);
+            File.WriteAllBytes(Globals.BaseSettings.ServerCertFile, p12File);
 
             // new cert should be well formed already, but verify and assign the private key just in case
             newCert = new X509Certificate2(Globals.BaseSettings.ServerCertFile, pass, X509KeyStorageFlags.Exportable);
