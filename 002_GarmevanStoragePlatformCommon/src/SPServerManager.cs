@@ -410,27 +410,27 @@ namespace Garmevan.StoragePlatform.Common
                             string[] updates = rKey.GetSubKeyNames();
                             foreach (string update in updates)
                             {
-                                using (var update1 = rKey.OpenSubKey(update, false))
+                                using (var updateKey = rKey.OpenSubKey(update, false))
                                 {
-                                    if (update1 == null)
+                                    if (updateKey == null)
                                     {
                                         continue;
                                     }
 
-                                    string[] updates1 = update1.GetSubKeyNames();
-                                    foreach (string update2 in updates1)
+                                    string[] packages = updateKey.GetSubKeyNames();
+                                    foreach (string package in packages)
                                     {
-                                        using (var rKey2 = update1.OpenSubKey(update2, false))
+                                        using (var packageKey = updateKey.OpenSubKey(package, false))
                                         {
-                                            if (rKey2 == null)
+                                            if (packageKey == null)
                                             {
                                                 continue;
                                             }
 
-                                            string description = (string) rKey2.GetValue("PackageName", String.Empty);
+                                            string description = (string) packageKey.GetValue("PackageName", String.Empty);
                                             if (description.IsNullOrEmpty())
                                             {
-                                                description = (string) rKey2.GetValue("Description", String.Empty);
+                                                description = (string) packageKey.GetValue("Description", String.Empty);
                                             }
 
                                             if (!anyDotNetUpdates)
@@ -438,7 +438,7 @@ namespace Garmevan.StoragePlatform.Common
                                                 Logger.Info("Installed .Net Updates:");
                                                 anyDotNetUpdates = true;
                                             }
-                                            Logger.Info("    {0} {1}", update2, description);
+                                            Logger.Info("    {0} {1}", package, description);
                                         }
                                     }
                                 }
