@@ -125,7 +125,7 @@ namespace Garmevan.StoragePlatform.Common.Tls
         private static ReadOnlySpan<byte> GetAlpnFromClientHello(ReadOnlySpan<byte> clientHello)
         {
             // 2 bytes for version, and SessionIdLength below
-            ReadOnlySpan<byte> remainingBytes = SkipBytes(clientHello, 2 + RandomSize);
+            ReadOnlySpan<byte> remainingBytes = SkipBytes(clientHello, ProtocolVersionSize + RandomSize);
 
             // Ignore client-selected protocol version as well as "Random" fields above.
             remainingBytes = SkipOpaqueType1(remainingBytes); // skip SessionId
