@@ -198,7 +198,7 @@ namespace Garmevan.StoragePlatform.Common.Api.Agent
             }
             var path = Formatting.CombinePath(Globals.BaseSettings.AgentTempPath, Guid.NewGuid().ToString());
             Logger.Debug("Saving Artifact files to {0}", path);
-            var succesful = new List<string>();
+            var successful = new List<string>();
             var failed = new List<string>();
             int duplicated = 0;
             try
@@ -238,7 +238,7 @@ namespace Garmevan.StoragePlatform.Common.Api.Agent
                             // Only names that already succeeded are skipped as duplicates. A name
                             // that failed earlier in the same zip is tried again, and a later
                             // success removes it from the failed list.
-                            if (succesful.Contains(fileName))
+                            if (successful.Contains(fileName))
                             {
                                 Logger.Trace("Skipping duplicate Artifact name {0}", entry.FileName);
                                 duplicated++;
@@ -312,7 +312,7 @@ namespace Garmevan.StoragePlatform.Common.Api.Agent
                                     // still open.
                                     if (success)
                                     {
-                                        succesful.Add(fileName);
+                                        successful.Add(fileName);
                                         if (failed.Contains(fileName))
                                         {
                                             failed.Remove(fileName);
@@ -339,7 +339,7 @@ namespace Garmevan.StoragePlatform.Common.Api.Agent
                         }
                     }
                 }
-                int successCount = succesful.Count;
+                int successCount = successful.Count;
                 int failureCount = failed.Count;
                 // If nothing was saved, the request fails even when nothing failed either, for
                 // example a zip with no validly named entries.
@@ -365,7 +365,7 @@ namespace Garmevan.StoragePlatform.Common.Api.Agent
                 }
                 return Created(
                     Url.Link("Agent", new { }),
-                    succesful.ToArray());
+                    successful.ToArray());
             }
             catch (Renvinex.Utilities.Compression.Zip.BadReadException brex)
             {
