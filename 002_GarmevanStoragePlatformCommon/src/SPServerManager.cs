@@ -337,7 +337,7 @@ namespace Garmevan.StoragePlatform.Common
             long memSize = ComputerInfo.TotalPhysicalMemory;
 
             Logger.Info(Resources.Processor + ComputerInfo.GetProcessorDescription());
-            Logger.Info(Resources.Memory + Math.Round(memSize / (decimal) 1073741824) + " GB");
+            Logger.Info(Resources.Memory + Math.Round(memSize / (decimal) Globals.OneGibibyte) + " GB");
             Logger.Info(Resources.Platform + OSInfo.GetPlatformDescription());
             Logger.Info(Resources.Concurrency_is + (Concurrent.ConcurrencyDisabled ? Resources.disabled : Resources.enabled));
             Logger.Debug("Use unbuffered reads = {0}; Use unbuffered writes = {1}; Write through cache = {2}",
@@ -347,7 +347,7 @@ namespace Garmevan.StoragePlatform.Common
             {
                 try
                 {
-                    int value = (int) (memSize/1048576*50/100);
+                    int value = (int) (memSize/Globals.OneMibibyte*50/100);
                     Logger.Debug("Setting max threadpool threads to {0}", value);
                     CommonSettings.SetMaxThreadPoolThreads(value);
                 }

@@ -174,9 +174,9 @@ namespace Garmevan.StoragePlatform.Common
 
             Resources resources = new Resources()
             {
-                MemoryMB = (int)(memoryMetrics.Total / (1024 * 1024)),
-                MemUsedSystemMB = (int)(memoryMetrics.Used / (1024 * 1024)),
-                MemUsedProcessMB = (int)(currentProcess.WorkingSet64 / (1024 * 1024)),
+                MemoryMB = (int)(memoryMetrics.Total / Globals.OneMibibyte),
+                MemUsedSystemMB = (int)(memoryMetrics.Used / Globals.OneMibibyte),
+                MemUsedProcessMB = (int)(currentProcess.WorkingSet64 / Globals.OneMibibyte),
                 ThreadsProcess = currentProcess.Threads.Count,
                 ThreadsThreadPoolMin = threadPoolMin,
                 ThreadsThreadPoolIOMin = threadPoolIOMin,
@@ -187,8 +187,8 @@ namespace Garmevan.StoragePlatform.Common
             };
 
             GetDiskSpace(out long tDisk, out long fDisk);
-            resources.DiskUsedGB = (int)((tDisk - fDisk) / 1073741824);
-            resources.DiskSizeGB = (int)(tDisk / 1073741824);
+            resources.DiskUsedGB = (int)((tDisk - fDisk) / Globals.OneGibibyte);
+            resources.DiskSizeGB = (int)(tDisk / Globals.OneGibibyte);
 
             resources.Accounts = GetAccounts();
 
@@ -205,8 +205,8 @@ namespace Garmevan.StoragePlatform.Common
                 return;
             }
 
-            TelemetryClient.TrackMetric("Disk Used GB", (total - free) / (1073741824 * 1d), null);
-            TelemetryClient.TrackMetric("Disk Free GB", free / (1073741824 * 1d), null);
+            TelemetryClient.TrackMetric("Disk Used GB", (total - free) / (Globals.OneGibibyte * 1d), null);
+            TelemetryClient.TrackMetric("Disk Free GB", free / (Globals.OneGibibyte * 1d), null);
         }
     }
 }

@@ -40,10 +40,10 @@ namespace Garmevan.StoragePlatform.Common.Cloud.Storage
         public int MaximumRetries { get; set; } = 3;
 
         /// <summary>Size in bytes up to which a file is uploaded in one request.</summary>
-        public long InitialTransferSize { get; set; } = 4 * 1048576;
+        public long InitialTransferSize { get; set; } = 4 * Globals.OneMibibyte;
 
         /// <summary>Largest block in bytes of a file uploaded in blocks.</summary>
-        public long MaximumTransferSize { get; set; } = 4 * 1048576;
+        public long MaximumTransferSize { get; set; } = 4 * Globals.OneMibibyte;
 
         private BlobContainerClient Container
         {

@@ -73,7 +73,7 @@ namespace Garmevan.StoragePlatform.Common.Sys.Server
 						commonServerService.StoreFilesFromSegments(ref segments);
 						return true;
 					case "certificate":
-						if (!httpRequest.QueryParams.ContainsKey("filename") || httpRequest.ContentLength <= 0 || httpRequest.ContentLength > 1048576)
+						if (!httpRequest.QueryParams.ContainsKey("filename") || httpRequest.ContentLength <= 0 || httpRequest.ContentLength > Globals.OneMibibyte)
 						{
 							httpResponse.StatusCode = 400;
 							return true;
