@@ -486,14 +486,14 @@ namespace Garmevan.StoragePlatform.Common
 
         public void Restart()
         {
-            string until_StopScript = Formatting.CombinePath(Globals.BaseSettings.ScriptPath, "Restart");
+            string restartScript = Formatting.CombinePath(Globals.BaseSettings.ScriptPath, "Restart");
 
-            string params_StopScript = "-Restart";
+            string arguments = "-Restart";
 
             string serviceName = Environment.GetEnvironmentVariable("ServiceName");
             if (!Formatting.IsNullOrEmpty(serviceName))
             {
-                params_StopScript += " -ServiceName=" + serviceName;
+                arguments += " -ServiceName=" + serviceName;
                 Logger.Warn(Resources.Restarting_service_x, serviceName);
             }
             else
@@ -501,8 +501,8 @@ namespace Garmevan.StoragePlatform.Common
                 Logger.Warn(Resources.Restarting_service);
             }
 
-            string until_DotNet = Environment.ProcessPath;
-            Process.Start(until_DotNet, params_StopScript);
+            string processPath = Environment.ProcessPath;
+            Process.Start(processPath, arguments);
         }
 
         public virtual void Stop()
