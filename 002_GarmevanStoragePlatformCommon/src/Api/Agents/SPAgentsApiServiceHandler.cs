@@ -141,10 +141,10 @@ namespace Garmevan.StoragePlatform.Common.Api.Agents
           var allowedModes = new[] { "IDP", "IDT", "FSR" };
           // Only the listed modes survive, in request order with duplicates removed, and they are
           // rejoined with ';'.
-          var exludedmodes = excludemodes.Split(';').Intersect(allowedModes).ToCSV().Replace(",", ";");
-          if (!string.IsNullOrEmpty(exludedmodes))
+          var filteredModes = excludemodes.Split(';').Intersect(allowedModes).ToCSV().Replace(",", ";");
+          if (!string.IsNullOrEmpty(filteredModes))
           {
-            agentname = agentname + "_" + exludedmodes;
+            agentname = agentname + "_" + filteredModes;
           }
         }
         catch (Exception)
@@ -170,8 +170,8 @@ namespace Garmevan.StoragePlatform.Common.Api.Agents
     /// </summary>
     private static string GetAgentType(string agentType, SPHttpRequest httpRequest)
     {
-      var ag = httpRequest.QueryParams.GetValueOrDefault("Agent", "InstantData");
-      if ("weblaunch".Equals(agentType) && "instantdatabmr".Equals(ag, StringComparison.InvariantCultureIgnoreCase))
+      var agent = httpRequest.QueryParams.GetValueOrDefault("Agent", "InstantData");
+      if ("weblaunch".Equals(agentType) && "instantdatabmr".Equals(agent, StringComparison.InvariantCultureIgnoreCase))
       {
         agentType = "instantdatabmr";
       }
