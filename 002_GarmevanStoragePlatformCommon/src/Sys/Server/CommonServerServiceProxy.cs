@@ -254,11 +254,11 @@ namespace Garmevan.StoragePlatform.Common.Sys.Server
 
             using (SPHttpPendingRequest req = InitiateRequest(HttpMethod.GET, uri, filtering: Globals.BaseSettings.FilterVerboseDependencies))
             {
-                string d = req.GetResponse().Deserialize<string>();
+                string timestamp = req.GetResponse().Deserialize<string>();
 
                 // The reply must be a round-trip "o" formatted timestamp; any other format makes
                 // ParseExact throw.
-                return DateTime.ParseExact(d, "o", CultureInfo.InvariantCulture);
+                return DateTime.ParseExact(timestamp, "o", CultureInfo.InvariantCulture);
             }
         }
 
