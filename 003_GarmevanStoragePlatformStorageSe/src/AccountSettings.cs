@@ -100,7 +100,7 @@ namespace Garmevan.StoragePlatform.StorageServer
           return;
         try
         {
-          foreach (System.Collections.Generic.KeyValuePair<string, string> keyValuePair in this["Meta"].DecryptWithAesGCM(this.AccountGuid).ToNameValueList((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase))
+          foreach (System.Collections.Generic.KeyValuePair<string, string> keyValuePair in this["Meta"].DecryptWithAesGCM(this.AccountGuid).ToNameValueList(StringComparer.OrdinalIgnoreCase))
             this[keyValuePair.Key] = keyValuePair.Value;
         }
         catch (Exception ex)
@@ -168,10 +168,10 @@ namespace Garmevan.StoragePlatform.StorageServer
           List<string> properties = new List<string>(1);
           // Only writable properties are looked at, so a read-only property marked [Encrypted]
           // would never be included.
-          IOrderedEnumerable<PropertyDescriptor> orderedEnumerable = TypeDescriptor.GetProperties(typeof (AccountSettings)).Cast<PropertyDescriptor>().Where<PropertyDescriptor>((Func<PropertyDescriptor, bool>) (descriptor => !descriptor.IsReadOnly)).OrderBy<PropertyDescriptor, string>((Func<PropertyDescriptor, string>) (descriptor => descriptor.Name));
+          IOrderedEnumerable<PropertyDescriptor> orderedEnumerable = TypeDescriptor.GetProperties(typeof (AccountSettings)).Cast<PropertyDescriptor>().Where<PropertyDescriptor>(descriptor => !descriptor.IsReadOnly).OrderBy<PropertyDescriptor, string>(descriptor => descriptor.Name);
           foreach (PropertyDescriptor propertyDescriptor in orderedEnumerable)
           {
-            EncryptedAttribute encryptedAttribute = (EncryptedAttribute) null;
+            EncryptedAttribute encryptedAttribute = null;
             foreach (Attribute attribute in propertyDescriptor.Attributes)
             {
               if (encryptedAttribute == null)
@@ -182,7 +182,7 @@ namespace Garmevan.StoragePlatform.StorageServer
           }
           AccountSettings.encryptedProperties = properties;
         }
-        return (IEnumerable<string>) AccountSettings.encryptedProperties;
+        return AccountSettings.encryptedProperties;
       }
     }
 
@@ -193,7 +193,7 @@ namespace Garmevan.StoragePlatform.StorageServer
         // "Meta" is always private, along with every writable [Private] property. The set compares
         // case-sensitively, unlike the dictionary itself.
         if (AccountSettings.privateProperties == null)
-          AccountSettings.privateProperties = new HashSet<string>(TypeDescriptor.GetProperties(typeof (AccountSettings)).Cast<PropertyDescriptor>().Where<PropertyDescriptor>((Func<PropertyDescriptor, bool>) (descriptor => !descriptor.IsReadOnly && descriptor.Attributes.OfType<PrivateAttribute>().Any<PrivateAttribute>())).Select<PropertyDescriptor, string>((Func<PropertyDescriptor, string>) (descriptor => descriptor.Name)), (IEqualityComparer<string>) StringComparer.Ordinal)
+          AccountSettings.privateProperties = new HashSet<string>(TypeDescriptor.GetProperties(typeof (AccountSettings)).Cast<PropertyDescriptor>().Where<PropertyDescriptor>(descriptor => !descriptor.IsReadOnly && descriptor.Attributes.OfType<PrivateAttribute>().Any<PrivateAttribute>()).Select<PropertyDescriptor, string>(descriptor => descriptor.Name), StringComparer.Ordinal)
           {
             "Meta"
           };
@@ -205,7 +205,7 @@ namespace Garmevan.StoragePlatform.StorageServer
     /// These are the settings that may be shown outside the server, that is, everything except
     /// FixedKey, FileName and "Meta".
     /// </summary>
-    public IEnumerable<KeyValuePair<string, string>> GetNonPrivateProperties() => this.Where<KeyValuePair<string, string>>((Func<KeyValuePair<string, string>, bool>) (pair => !AccountSettings.PrivateProperties.Contains(pair.Key)));
+    public IEnumerable<KeyValuePair<string, string>> GetNonPrivateProperties() => this.Where<KeyValuePair<string, string>>(pair => !AccountSettings.PrivateProperties.Contains(pair.Key));
 
     private string ReadSettings(string fileName)
     {
@@ -217,7 +217,7 @@ namespace Garmevan.StoragePlatform.StorageServer
     {
       // Every encrypted property is written, blank if missing, with the account guid as the
       // AES-GCM key. The constructor decrypts with the same key.
-      return Conversion.ToNameValueLines((IDictionary) AccountSettings.EncryptedProperties.ToDictionary<string, string, string>((Func<string, string>) (encryptedProperty => encryptedProperty), (Func<string, string>) (encryptedProperty => settings.GetValueOrDefault<string, string>(encryptedProperty, string.Empty)))).ToSingleLine<string>().EncryptWithAesGCM(key);
+      return Conversion.ToNameValueLines((IDictionary) AccountSettings.EncryptedProperties.ToDictionary<string, string, string>(encryptedProperty => encryptedProperty, encryptedProperty => settings.GetValueOrDefault<string, string>(encryptedProperty, string.Empty))).ToSingleLine<string>().EncryptWithAesGCM(key);
     }
 
     private void RequestSettingsFromAS() => this.TryQueueEventToRequestSettingsFromAS(this.AccountGuid);
@@ -234,12 +234,12 @@ namespace Garmevan.StoragePlatform.StorageServer
     private string GetAccountGuidFromSettingsPath(string path)
     {
       if (path.IsNullOrWhiteSpace())
-        return (string) null;
+        return null;
       string parentDir = Formatting.GetParentDir(path);
       if (parentDir.IsNullOrWhiteSpace())
-        return (string) null;
+        return null;
       string fileNameAnyPlatform = Formatting.GetFileNameAnyPlatform(parentDir);
-      return fileNameAnyPlatform.IsNullOrWhiteSpace() || !fileNameAnyPlatform.IsGuid() ? (string) null : fileNameAnyPlatform;
+      return fileNameAnyPlatform.IsNullOrWhiteSpace() || !fileNameAnyPlatform.IsGuid() ? null : fileNameAnyPlatform;
     }
 
     private string GetValue(string key)
@@ -417,7 +417,7 @@ namespace Garmevan.StoragePlatform.StorageServer
       {
         string str;
         // Values are split on commas only, and the parts are not trimmed.
-        return !this.TryGetValue("SlaveAccountServers", out str) ? (string[]) null : str.Split(',');
+        return !this.TryGetValue("SlaveAccountServers", out str) ? null : str.Split(',');
       }
     }
 

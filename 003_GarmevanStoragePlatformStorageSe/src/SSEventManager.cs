@@ -264,7 +264,7 @@ namespace Garmevan.StoragePlatform.StorageServer
 
                 // Key retrieval is declared on the common service interface, so the storage server
                 // proxy is cast to that interface.
-                var keys = ((ICommonServerService)ibcMirror).GetKeys(callContext);
+                var keys = ibcMirror.GetKeys(callContext);
 
                 // An empty result leaves the keys already held unchanged.
                 if (keys.Count > 0)

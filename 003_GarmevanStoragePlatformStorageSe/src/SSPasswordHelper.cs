@@ -29,7 +29,7 @@ namespace Garmevan.StoragePlatform.StorageServer
                 Logger.Warn(Resources.The_admin_password_for_MirrorServer_at_x_will_also_be_changed, SSGlobals.Settings.MirrorIPAndPort);
                 try
                 {
-                    using (var mirror = SPProxyFactory.Instance.GetProxy<ICommonServerService>(SSGlobals.Settings.MirrorIP, (int)SSGlobals.Settings.MirrorPort,
+                    using (var mirror = SPProxyFactory.Instance.GetProxy<ICommonServerService>(SSGlobals.Settings.MirrorIP, SSGlobals.Settings.MirrorPort,
                                "admin", SSGlobals.Settings.AdminPass, SSGlobals.Settings.IntraPlatformSslOnly))
                     {
                         mirror.ChangeAdminPassword(newPassword);

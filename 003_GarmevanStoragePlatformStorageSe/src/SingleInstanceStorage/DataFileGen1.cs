@@ -1522,7 +1522,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
             GetDataStreamForWriting();
 
             // Write the compression signature ahead of the compressed data
-            dataStream.WriteInt32((int) Compression.ToSignature());
+            dataStream.WriteInt32(Compression.ToSignature());
 
             var encKey = CustomEncryptionKey ?? Thumbprint.Hash;
             var comStream = new ChunkedCompressionStreamGen1(dataStream, false)

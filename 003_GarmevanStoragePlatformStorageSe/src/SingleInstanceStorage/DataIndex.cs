@@ -1670,7 +1670,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 			// Interpolation guess: the first thumbprint byte scaled to the array length picks the
 			// first probe, e.g. byte 0x80 in 1000 entries probes index 500, before falling back to
 			// plain binary search.
-			var k = (int) (((long) (byte) thumbprint[0] * container.Length) >> 8);
+			var k = (int) (((long) thumbprint[0] * container.Length) >> 8);
 			var midValue = container[k].Thumbprint;
 			int result;
 

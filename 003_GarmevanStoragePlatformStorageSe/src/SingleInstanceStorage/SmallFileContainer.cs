@@ -399,7 +399,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
                 {
                     // The length is rounded up to a whole chunk; e.g. with 64 MB chunks a 70 MB
                     // requirement becomes 128 MB.
-                    fileStream.SetLength((long)Math.Ceiling((double)newTotalLength / (double)preAllocationChunkSize) * preAllocationChunkSize);
+                    fileStream.SetLength((long)Math.Ceiling((double)newTotalLength / preAllocationChunkSize) * preAllocationChunkSize);
                 }
             }
         }

@@ -1022,7 +1022,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
             var referencedSegments = new List<InstanceEntry>(count);
             referencedSegments.AddRange(allEntries.Where(entry => entry.IsSmallFile));
             // The ascending VolumeId order is what GetInstanceEntry's forward-only scan requires.
-            referencedSegments.Sort((e1, e2) => ((long)e1.VolumeId).CompareTo(e2.VolumeId));
+            referencedSegments.Sort((e1, e2) => e1.VolumeId.CompareTo(e2.VolumeId));
 
             return referencedSegments;
         }

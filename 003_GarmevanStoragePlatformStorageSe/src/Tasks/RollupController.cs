@@ -125,7 +125,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
                      int accountGeneration = AccountSettings.Generation;
                      // Generations below 3 use the Gen1 rollup; generation 3 and up choose by
                      // whether retention is enabled.
-                     using (var task = accountGeneration < 3 ? (BackgroundTask)new Gen1.RollUp(accountGuid) : this.DetermineGen3RollupType(accountGuid))
+                     using (var task = accountGeneration < 3 ? new Gen1.RollUp(accountGuid) : this.DetermineGen3RollupType(accountGuid))
                      {
                         task.SkipDoneMessage = true;
                         // The task is only used to check whether a rollup is needed here, so its
@@ -272,7 +272,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
                      }
 
                      int accountGeneration = AccountSettings.Generation;
-                     using (var task = accountGeneration < 3 ? (BackgroundTask)new Gen1.RollUp(accountGuid) : this.DetermineGen3RollupType(accountGuid))
+                     using (var task = accountGeneration < 3 ? new Gen1.RollUp(accountGuid) : this.DetermineGen3RollupType(accountGuid))
                      {
                         try
                         {

@@ -39,7 +39,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1
 			if (CheckDataKey(request.UserKey, userKeyLegacy, userKeyLegacy2))
 			{
 				SPResponseCode sPResponseCode = SPResponseCode.Authenticated;
-				string value = ((IBaseClientRequest)Request).Properties.GetValueOrDefault("lastbackuptoken");
+				string value = Request.Properties.GetValueOrDefault("lastbackuptoken");
 				string syncToken = localSettings.SyncToken;
 				if (!value.IsNullOrEmpty() && !syncToken.IsNullOrEmpty() && !value.Equals(syncToken))
 				{
@@ -78,7 +78,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1
 				string text = base.GroupAccountName;
 				if (text == accountGuid)
 				{
-					text = ((IBaseClientRequest)request).GroupName + Globals.GroupAccountSeparator + ((IBaseClientRequest)request).AccountName;
+					text = request.GroupName + Globals.GroupAccountSeparator + request.AccountName;
 				}
 				return text;
 			}

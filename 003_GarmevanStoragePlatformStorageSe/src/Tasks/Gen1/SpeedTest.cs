@@ -74,7 +74,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1
 			Stopwatch timer = Stopwatch.StartNew();
 			using (output)
 			{
-				while (timer.ElapsedMilliseconds < (long)(numSeconds * 1000))
+				while (timer.ElapsedMilliseconds < (numSeconds * 1000))
 				{
 					output.Write(buffer, 0, 65536);
 					this.dataPosition += 65536L;
@@ -94,7 +94,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1
 					int read;
 					while ((read = from.Read(buffer)) > 0)
 					{
-						this.dataPosition += (long)read;
+						this.dataPosition += read;
 					}
 				}
 			}

@@ -267,7 +267,7 @@ using Renvinex.Utilities;
 								 File.ReadAllBytes(Globals.SettingsFolder.CombinePath(certFileName));
 
 							LogInfo("Sending SSL certificate to MirrorServer");
-							var ok = ((ICommonServerService)mirrorSsService).SaveCertificate(certFileName, certBytes);
+							var ok = mirrorSsService.SaveCertificate(certFileName, certBytes);
 							if (!ok)
 							{
 								throw new ApplicationException(
@@ -367,7 +367,7 @@ using Renvinex.Utilities;
 
 							using (var mirrorService =
 								SPProxyFactory.Instance.GetProxy<ICommonServerService>(SSGlobals.Settings.MirrorIP,
-																						(int)SSGlobals.Settings.MirrorPort,
+																						SSGlobals.Settings.MirrorPort,
 																						"admin", SSGlobals.Settings.AdminPass,
 																						SSGlobals.Settings.IntraPlatformSslOnly))
 							{
@@ -475,7 +475,7 @@ using Renvinex.Utilities;
 											continue;
 									}
 
-									var serverGuids = (string)this.accountSettings.GetValueOrDefault("ServerGuids") ?? (string)this.accountSettings.GetValueOrDefault("HomeServerGuid") ?? string.Empty;
+									var serverGuids = this.accountSettings.GetValueOrDefault("ServerGuids") ?? this.accountSettings.GetValueOrDefault("HomeServerGuid") ?? string.Empty;
 									// Accounts whose server GUIDs contain the mirror server's
 									// recovery part are skipped unless the MirrorCrossoverAccounts
 									// app setting allows them. This avoids sending an account back

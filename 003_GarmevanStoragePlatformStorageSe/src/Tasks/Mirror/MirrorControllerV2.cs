@@ -655,7 +655,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
                             SetMessageAndLog("Sending {0} to MirrorServer at {1}", filesToSend.Count.QuantStr("server backup"), SSGlobals.Settings.MirrorIPAndPort);
 
                             using (var scss = SPProxyFactory.Instance.GetProxy<ICommonServerService>(SSGlobals.Settings.MirrorIP,
-                                                                                                     (int)SSGlobals.Settings.MirrorPort,
+                                                                                                     SSGlobals.Settings.MirrorPort,
                                                                                                      "admin",
                                                                                                      SSGlobals.Settings.AdminPass,
                                                                                                      SSGlobals.Settings.IntraPlatformSslOnly))
@@ -1351,7 +1351,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror
 
 			    try
 			    {
-				    ((Base)send).Execute();
+				    send.Execute();
 			        if (send.Terminated)
 			        {
 			            Terminated = true;

@@ -153,7 +153,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Move {
             
             //Create the IEnumerable to stream back the list of data files 
             Func<string, byte[]> GetPrePatchHash = generation < 3 ?
-                DataFileGen1.GetPrePatchHashForExistingFile : (Func<string, byte[]>)DataFileGen3.GetPrePatchHashForExistingFile;
+                DataFileGen1.GetPrePatchHashForExistingFile : DataFileGen3.GetPrePatchHashForExistingFile;
             // Entries are streamed lazily, so scanning overlaps with copying on the check thread.
             IEnumerable<FileInformation> entries = (Storage.FileSystem.GetEntries(root));
 

@@ -104,7 +104,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Backup
                 AccountId = accountSettings?.AccountId,
                 GroupId = accountSettings?.GroupId,
                 Purged = true,
-                Duration = TaskStartTime != null ? DateTime.UtcNow - TaskStartTime.GetValueOrDefault() : (TimeSpan?)null,
+                Duration = TaskStartTime != null ? DateTime.UtcNow - TaskStartTime.GetValueOrDefault() : null,
                 FilesSent = removed,
                 InitiatedBy = initiatedBy
             });

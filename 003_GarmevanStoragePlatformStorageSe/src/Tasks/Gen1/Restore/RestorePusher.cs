@@ -431,7 +431,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
 
 							// Protocols below 57 always get compression format 2; newer ones use
 							// the configured format.
-							var compressionFormat = (CompressionFormat)(byte)(Request.ProtocolVersion < 57 ? 2 : (byte)SSGlobals.Settings.RestoreCompressionFormat);
+							var compressionFormat = (CompressionFormat)(byte)(Request.ProtocolVersion < 57 ? 2 : SSGlobals.Settings.RestoreCompressionFormat);
 
 							// If not using DecompressingStream on client, don't need to compress the patch unless we're given a source
 							if (isPatch && useCompression)

@@ -158,7 +158,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Archive {
                 AccountId = accountSettings?.AccountId,
                 GroupId = accountSettings?.GroupId,
                 Purged = true,
-                Duration = TaskStartTime == null ? (TimeSpan?)null : DateTime.UtcNow - TaskStartTime.Value,
+                Duration = TaskStartTime == null ? null : DateTime.UtcNow - TaskStartTime.Value,
                 FilesSent = removedFiles,
                 InitiatedBy = initiator
             });

@@ -122,7 +122,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
 
             if (newTotalSize > accountSettings.HardLimit)
             {
-                LogInfo("Account over limit: {0} on a {1} account", newTotalSize.ToSizeString(), ((long)accountSettings.HardLimit).ToSizeString());
+                LogInfo("Account over limit: {0} on a {1} account", newTotalSize.ToSizeString(), accountSettings.HardLimit.ToSizeString());
             }
 
             //get the total size of the index files

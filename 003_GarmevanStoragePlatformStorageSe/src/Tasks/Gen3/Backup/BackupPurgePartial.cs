@@ -168,7 +168,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
 
             var eventQueue = ssFactory.CreateEventManager();
 
-            var args = new PartialBackupArgs { AccountGuid = AccountGuid, AccountId = accountSettings?.AccountId, GroupId = accountSettings?.GroupId, Purged = true, Duration = TaskStartTime != null ? DateTime.UtcNow - TaskStartTime.GetValueOrDefault() : (TimeSpan?)null, FilesSent = filesSent, InitiatedBy = initiatedBy };
+            var args = new PartialBackupArgs { AccountGuid = AccountGuid, AccountId = accountSettings?.AccountId, GroupId = accountSettings?.GroupId, Purged = true, Duration = TaskStartTime != null ? DateTime.UtcNow - TaskStartTime.GetValueOrDefault() : null, FilesSent = filesSent, InitiatedBy = initiatedBy };
             eventQueue.QueueEvent(args);
 
             DeleteBackupSession();

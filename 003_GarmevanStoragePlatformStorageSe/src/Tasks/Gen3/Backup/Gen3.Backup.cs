@@ -54,7 +54,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
         private long lastPayloadMark;
         private long payloadPosition;
         private Stopwatch sessionStopwatch;
-        private readonly int sessionTouchInterval = ((CommonSettings)SSGlobals.Settings).SessionContextTtl * 60000;
+        private readonly int sessionTouchInterval = SSGlobals.Settings.SessionContextTtl * 60000;
         private byte[] smallFileBuffer;
         private int smallFileCount;
         private long smallFileSize;

@@ -80,7 +80,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
           // size estimate and the totals are taken.
           List<KeyValuePair<int, Thumbprint>> thumbPrints =
             GetUnfilteredEntries()
-              .Select(lfe => new KeyValuePair<int, Thumbprint>(((BaseFileEntry)lfe).ItemId, idi.GetValidEntry(lfe.Thumbprint).Thumbprint))
+              .Select(lfe => new KeyValuePair<int, Thumbprint>(lfe.ItemId, idi.GetValidEntry(lfe.Thumbprint).Thumbprint))
               .ToList();
 
           long estimatedSize = FootprintWriter.CalculateOutputSize(thumbPrints.Select(entry => entry.Value));

@@ -155,7 +155,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Restore
                 RestoreType = (int)RestoreType.Alternate,
                 RestoreCompleted = true,
                 SizeSending = dataPosition,
-                Duration = TaskStartTime is DateTime start ? DateTime.UtcNow - start : (TimeSpan?)null
+                Duration = TaskStartTime is DateTime start ? DateTime.UtcNow - start : null
             }, new TimeSpan());
         }
     }

@@ -62,7 +62,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Restore
                 FilesSending = FilesSent,
                 RestoreCompleted = isTaskDone,
                 SizeSending = TotalSize,
-                Duration = TaskStartTime is DateTime start ? DateTime.UtcNow - start : (TimeSpan?)null
+                Duration = TaskStartTime is DateTime start ? DateTime.UtcNow - start : null
             });
         }
     }

@@ -622,7 +622,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen3
                     total = totalFileSize; //This file may have grown or shrunk, so we just track the total, since DataIndex estimated size might be based on file headers.
                     if (entry.IsSmallFile)
                     {
-                        if (timer.ElapsedMilliseconds < ((Common.CommonSettings)SSGlobals.Settings).IntraPlatformSendTimeout / 2) smallFilesToCopy.Add(entry);
+                        if (timer.ElapsedMilliseconds < SSGlobals.Settings.IntraPlatformSendTimeout / 2) smallFilesToCopy.Add(entry);
                         else SendSmallFile(stream, entry, smallFileContainer);
                         continue;
                     }

@@ -400,7 +400,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Mirror.Gen3
                     long expected = fs.Length - newPos;
 
                     StreamExtensions.WriteInt64(stream, expected);
-                    ((FileStream)fs).CopyTo(stream, (c, t) => !Terminated);
+                    fs.CopyTo(stream, (c, t) => !Terminated);
                 }
 
                 FilesSent++;
