@@ -82,10 +82,10 @@ namespace Garmevan.StoragePlatform.StorageServer
         if (this.FixedKey.IsNullOrEmpty())
         {
           string path = Path.GetDirectoryName(fileName) ?? fileName;
-          string fileName1 = path.CombinePath("LocalSettings.txt");
-          if (File.Exists(fileName1))
+          string localSettingsFileName = path.CombinePath("LocalSettings.txt");
+          if (File.Exists(localSettingsFileName))
           {
-            string fixedKey = LocalSettings.GetOrCreate(fileName1, accountGuid).FixedKey;
+            string fixedKey = LocalSettings.GetOrCreate(localSettingsFileName, accountGuid).FixedKey;
             if (!fixedKey.IsNullOrEmpty())
             {
               this.FixedKey = fixedKey;
@@ -108,8 +108,8 @@ namespace Garmevan.StoragePlatform.StorageServer
           // If "Meta" is missing or fails to decrypt, every [Encrypted] property is blanked rather
           // than left at whatever plain value the file held. A blank Active reads back as true and
           // a blank LastSettingsSync makes IsOutdated true.
-          foreach (string str in AccountSettings.EncryptedProperties)
-            this[str] = string.Empty;
+          foreach (string propertyName in AccountSettings.EncryptedProperties)
+            this[propertyName] = string.Empty;
           // The request is queued before the ContainsKey check, so new settings are asked for even
           // when "Meta" is absent. The warning is logged only when a "Meta" value existed but did
           // not validate.
@@ -168,8 +168,8 @@ namespace Garmevan.StoragePlatform.StorageServer
           List<string> properties = new List<string>(1);
           // Only writable properties are looked at, so a read-only property marked [Encrypted]
           // would never be included.
-          IOrderedEnumerable<PropertyDescriptor> orderedEnumerable = TypeDescriptor.GetProperties(typeof (AccountSettings)).Cast<PropertyDescriptor>().Where<PropertyDescriptor>(descriptor => !descriptor.IsReadOnly).OrderBy<PropertyDescriptor, string>(descriptor => descriptor.Name);
-          foreach (PropertyDescriptor propertyDescriptor in orderedEnumerable)
+          IOrderedEnumerable<PropertyDescriptor> descriptors = TypeDescriptor.GetProperties(typeof (AccountSettings)).Cast<PropertyDescriptor>().Where<PropertyDescriptor>(descriptor => !descriptor.IsReadOnly).OrderBy<PropertyDescriptor, string>(descriptor => descriptor.Name);
+          foreach (PropertyDescriptor propertyDescriptor in descriptors)
           {
             EncryptedAttribute encryptedAttribute = null;
             foreach (Attribute attribute in propertyDescriptor.Attributes)
@@ -244,9 +244,9 @@ namespace Garmevan.StoragePlatform.StorageServer
 
     private string GetValue(string key)
     {
-      string str;
-      this.TryGetValue(key, out str);
-      return str;
+      string value;
+      this.TryGetValue(key, out value);
+      return value;
     }
 
     /// <summary>
@@ -406,8 +406,8 @@ namespace Garmevan.StoragePlatform.StorageServer
     {
       get
       {
-        string str;
-        return !this.TryGetValue("BackupOperator", out str) ? new bool?() : new bool?(str.ToBool());
+        string setting;
+        return !this.TryGetValue("BackupOperator", out setting) ? new bool?() : new bool?(setting.ToBool());
       }
     }
 
@@ -415,9 +415,9 @@ namespace Garmevan.StoragePlatform.StorageServer
     {
       get
       {
-        string str;
+        string setting;
         // Values are split on commas only, and the parts are not trimmed.
-        return !this.TryGetValue("SlaveAccountServers", out str) ? null : str.Split(',');
+        return !this.TryGetValue("SlaveAccountServers", out setting) ? null : setting.Split(',');
       }
     }
 
