@@ -614,18 +614,18 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 				dataRateMarkers.Add(last);
 			}
 
-			ActivityMarker first2 = dataRateMarkers[0];
+			ActivityMarker first = dataRateMarkers[0];
 
 			// remove items below rate period
-			double actualPeriodSecs = (last.TimeStamp - first2.TimeStamp).TotalMilliseconds;
+			double actualPeriodMs = (last.TimeStamp - first.TimeStamp).TotalMilliseconds;
 			// Once the oldest marker is more than activityRatePeriod + 5 seconds older than the
 			// newest, drop one marker per call so that the window slides.
-			if (actualPeriodSecs > (activityRatePeriod + 5) * 1000)
+			if (actualPeriodMs > (activityRatePeriod + 5) * 1000)
 			{
 				dataRateMarkers.RemoveAt(0);
 			}
 
-			if (actualPeriodSecs < 20)
+			if (actualPeriodMs < 20)
 			{
 				if (showProgressRate && bytesSinceLastMarker == 0)
 				{
@@ -641,7 +641,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 
 			// The rate is the position change per second across the window. For example,
 			// 50,000,000 bytes over a window of 10,000 ms gives 5,000,000 bytes/sec.
-			double dataRateSecs = 1000.0 * (last.Position - first2.Position) / actualPeriodSecs;
+			double dataRateSecs = 1000.0 * (last.Position - first.Position) / actualPeriodMs;
 
 			string eta = string.Empty;
 			if (bytesProcessed < total && dataRateSecs > 0 && dataRateMarkers.Count > 5)
@@ -724,8 +724,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 				itemRateMarkers.Add(last);
 			}
 
-			ActivityMarker first2 = itemRateMarkers[0];
-			double interval = (last.TimeStamp - first2.TimeStamp).TotalMilliseconds;
+			ActivityMarker first = itemRateMarkers[0];
+			double interval = (last.TimeStamp - first.TimeStamp).TotalMilliseconds;
 
 			// remove items below rate period
 			if (interval > (activityRatePeriod + 5) * 1000)
@@ -734,7 +734,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 			}
 
 			// Example: 1,200 items between markers 60,000 ms apart gives 20 items/sec.
-			return 1000.0 * (last.Position - first2.Position) / interval;
+			return 1000.0 * (last.Position - first.Position) / interval;
 		}
 
 		public BaseEventArgs EventArgs { get; set; }
@@ -2631,16 +2631,16 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 			int orphanRefs = 0;
 			long orphanRefSize = 0;
 
-			List<InstanceEntry> entries1 = dataIndex.GetAllEntries();
-			var patches = entries1.Where(entry => entry.IsPatch).ToList();
+			List<InstanceEntry> allEntries = dataIndex.GetAllEntries();
+			var patches = allEntries.Where(entry => entry.IsPatch).ToList();
 			SingleInstanceStorage.DataIndex.SortEntriesByPrePatch(patches);
 
-			StartProgress(entries1.Count, true);
+			StartProgress(allEntries.Count, true);
 			message = "Comparing references";
-			LogInfo("Client indexes contain {0} references, while Data index contains {1} references", backupReferences.Count, entries1.Count);
+			LogInfo("Client indexes contain {0} references, while Data index contains {1} references", backupReferences.Count, allEntries.Count);
 
 			var chainReferences = new HashSet<Thumbprint>(Thumbprint.Comparer);
-			foreach (InstanceEntry entry in entries1)
+			foreach (InstanceEntry entry in allEntries)
 			{
 				dataPosition++;
 
@@ -2727,7 +2727,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 			StopProgress();
 
 			chainReferences.Clear();
-			entries1.Clear();
+			allEntries.Clear();
 			patches.Clear();
 
 			if (orphanRefs > 0)
