@@ -75,12 +75,12 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1
 		{
 			get
 			{
-				string text = base.GroupAccountName;
-				if (text == accountGuid)
+				string groupAccountName = base.GroupAccountName;
+				if (groupAccountName == accountGuid)
 				{
-					text = request.GroupName + Globals.GroupAccountSeparator + request.AccountName;
+					groupAccountName = request.GroupName + Globals.GroupAccountSeparator + request.AccountName;
 				}
-				return text;
+				return groupAccountName;
 			}
 		}
 
