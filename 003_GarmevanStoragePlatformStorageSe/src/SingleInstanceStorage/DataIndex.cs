@@ -2820,13 +2820,13 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 								logger.Trace("IsPatch mismatch: index = {0}, file = {1}", entry.IsPatch, dataFile.IsPatch);
 							if (prePatchUpdateRequired)
 							{
-								var s = oldPrePatchHashForFileName != null
+								var indexPrePatchName = oldPrePatchHashForFileName != null
 									? Storage.GetBucketFileName(oldPrePatchHashForFileName)
 									: "<null>";
-								var o = dataFile.PrePatchHashForFileName != null
+								var filePrePatchName = dataFile.PrePatchHashForFileName != null
 									? Storage.GetBucketFileName(dataFile.PrePatchHashForFileName)
 									: "<null>";
-								logger.Trace("Pre-Patch mismatch: index = {0}, file = {1}", s, o);
+								logger.Trace("Pre-Patch mismatch: index = {0}, file = {1}", indexPrePatchName, filePrePatchName);
 							}
 						}
 						// ReSharper restore object To StringInterpolation
@@ -2955,13 +2955,13 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 								logger.Trace("IsPatch mismatch: index = {0}, file = {1}", entry.IsPatch, dataFile.IsPatch);
 							if (prePatchUpdateRequired)
 							{
-								var s = oldPrePatchHashForFileName != null
+								var indexPrePatchName = oldPrePatchHashForFileName != null
 									? Storage.GetBucketFileName(oldPrePatchHashForFileName)
 									: "<null>";
-								var o = dataFile.PrePatchHashForFileName != null
+								var filePrePatchName = dataFile.PrePatchHashForFileName != null
 									? Storage.GetBucketFileName(dataFile.PrePatchHashForFileName)
 									: "<null>";
-								logger.Trace("Pre-Patch mismatch: index = {0}, file = {1}", s, o);
+								logger.Trace("Pre-Patch mismatch: index = {0}, file = {1}", indexPrePatchName, filePrePatchName);
 							}
 						}
 						// ReSharper restore object To StringInterpolation
