@@ -296,7 +296,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
                 RestoreType = (int)RestoreType.Alternate,
                 RestoreCompleted = isTaskDone,
                 SizeSending = dataPosition,
-                Duration = (TaskStartTime is DateTime startTime1) ? (DateTime.UtcNow - startTime1) : null
+                Duration = (TaskStartTime is DateTime startTime) ? (DateTime.UtcNow - startTime) : null
             };
             esm.QueueEvent(restoreEvent, new TimeSpan());
 

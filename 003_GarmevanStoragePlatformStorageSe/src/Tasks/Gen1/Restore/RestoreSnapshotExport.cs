@@ -220,7 +220,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
                             }
 
                             // Setup data stream
-                            WrapperStream stream2 = Storage.CreateUncachedFile(filename, 0L)
+                            WrapperStream outputStream = Storage.CreateUncachedFile(filename, 0L)
                                                        .EncryptWithBlowfishCBC(userKey)
                                                        .AsyncWrite(false, currentRestoreEntry.Thumbprint.Size);
 
@@ -238,14 +238,14 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
                                     // writer, so data is compressed before it is encrypted.
                                     if (currentRestoreEntry.MustDecompressSource)
                                     {
-                                        Stream decompressor = stream2.Compress(false, format);
+                                        Stream decompressor = outputStream.Compress(false, format);
                                         if (decompressor is ChunkedCompressionStreamGen1 decompressorChunked)
                                         {
                                             decompressorChunked.ThreadCount = SSGlobals.Settings.RestoreCompressionThreads;
                                             decompressorChunked.Version = compressionVersion;
                                         }
 
-                                        stream2 = decompressor.AsyncWrite(false, currentRestoreEntry.Thumbprint.Size);
+                                        outputStream = decompressor.AsyncWrite(false, currentRestoreEntry.Thumbprint.Size);
                                     }
 
                                     // Progress is fed as deltas: the copy callback reports a
@@ -254,7 +254,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
                                     // callback counts from zero for each file, so the first delta
                                     // is the bytes copied so far.
                                     long oldPos = 0;
-                                    inputStream.CopyTo(stream2,
+                                    inputStream.CopyTo(outputStream,
                                                        (copied, total) =>
                                                        {
                                                            AdvancePositionThreadSafe(copied - oldPos);
@@ -266,7 +266,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
                                 }
                                 finally
                                 {
-                                    stream2.Dispose();
+                                    outputStream.Dispose();
                                     inputStream?.Dispose();
                                 }
                             }

@@ -444,10 +444,10 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
                     }
 
                     //move the backup from the Temp folder to the Backups folder, making it live
-                    var recvDir2 = Formatting.CombinePath(AccountDir, "Backups");
-                    Directory.CreateDirectory(recvDir2);
+                    var backupsDir = Formatting.CombinePath(AccountDir, "Backups");
+                    Directory.CreateDirectory(backupsDir);
 
-                    var backupFile = Formatting.CombinePath(recvDir2, backupInfo.FileName);
+                    var backupFile = Formatting.CombinePath(backupsDir, backupInfo.FileName);
                     // The move makes the backup live. References are committed only after it
                     // succeeds, so a failed move leaves pending references uncommitted.
                     MoveDirectoryWithRetries(recvDir, backupFile);

@@ -319,8 +319,8 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Restore
                     LogInfo("{0}, {1} sent in {2}", fileSAndSize, dataPosition.ToSizeString(), progress);
                     // For telemetry we need to log a Restore event start and end, but the start event wouldn't have happened until the restore actually started.
                     // As such we go to achieve the same result, the end event contains the infomration we need.
-                    ISSEventManager manager2 = ssFactory.CreateEventManager();
-                    manager2.QueueEvent(new RestoreEventArgs
+                    ISSEventManager manager = ssFactory.CreateEventManager();
+                    manager.QueueEvent(new RestoreEventArgs
                     {
                         AccountGuid = accountGuid,
                         AccountId = accountSettings?.AccountId,
