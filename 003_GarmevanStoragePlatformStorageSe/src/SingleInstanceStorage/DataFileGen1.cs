@@ -1608,7 +1608,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
                 }
                 catch (Exception)
                 {
-                    // Make sure we don't get a data key wipe after failing to open it (offline mode was failing with a null data key error, TRST-2880)
+                    // Make sure we don't get a data key wipe after failing to open it (offline mode was failing with a null data key error)
                     byte[] dataKey = null;
                     if (this.DataKey != null)
                     {

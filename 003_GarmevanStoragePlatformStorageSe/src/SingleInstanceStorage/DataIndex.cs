@@ -2782,7 +2782,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 					
 					// Since the object is created associated to a gen3 data index, the IsPatch flag at this point is set
 					// based on the Thumbprint Size to be either 40 or 64. When reading a file, there may be situations
-					// where this flag is not correct (SSMO-1020). Hence we need to read the file headers. In the call
+					// where this flag is not correct. Hence we need to read the file headers. In the call
 					// to dataFile.Open(), the flag will be updated. The rest of the code expects this to be updated and
 					// thus can't be moved before dataFile.Open() call.
 					try
@@ -2919,7 +2919,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 
 					// Since the object is created associated to a gen3 data index, the IsPatch flag at this point is set
 					// based on the Thumbprint Size to be either 40 or 64. When reading a file, there may be situations
-					// where this flag is not correct (SSMO-1020). Hence we need to read the file headers. In the call
+					// where this flag is not correct. Hence we need to read the file headers. In the call
 					// to dataFile.Open(), the flag will be updated. The rest of the code expects this to be updated and
 					// thus can't be moved before dataFile.Open() call.
 					try
