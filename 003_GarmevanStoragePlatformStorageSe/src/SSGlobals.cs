@@ -155,8 +155,7 @@ namespace Garmevan.StoragePlatform.StorageServer
 
             // The admin mirror user signs in with the local admin password; a secure connection is
             // used when one is requested or when the settings demand SSL only.
-            T proxy = SPProxyFactory.Instance.GetProxy<T>(Settings.MirrorIPAndPort, Settings.MirrorUser, Comparison.SameText(Settings.MirrorUser, "admin") ? BaseSettings.AdminPass : Settings.MirrorPassword, secure || Settings.IntraPlatformSslOnly);
-            return proxy;
+            return SPProxyFactory.Instance.GetProxy<T>(Settings.MirrorIPAndPort, Settings.MirrorUser, Comparison.SameText(Settings.MirrorUser, "admin") ? BaseSettings.AdminPass : Settings.MirrorPassword, secure || Settings.IntraPlatformSslOnly);
         }
 
         /// <summary>

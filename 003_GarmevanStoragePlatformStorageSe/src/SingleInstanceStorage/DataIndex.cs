@@ -186,8 +186,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
 		/// <returns></returns>
 		public static DataIndex GetIndex(string accountDir, byte[] dataKey, IProgress onProgress = null)
 		{
-			var dataIndex = GetIndexInDataFolder(accountDir.CombinePath("Data"), dataKey, onProgress);
-			return dataIndex;
+			return GetIndexInDataFolder(accountDir.CombinePath("Data"), dataKey, onProgress);
 		}
 
 		/// <summary>

@@ -194,8 +194,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
       };
 
       // Reading this stream gives MD5 hashes of each blockSize chunk, not the file's data.
-      BlockHashStream blockHashStream = new BlockHashStream(hash, blockSize, counterStream);
-      return blockHashStream;
+      return new BlockHashStream(hash, blockSize, counterStream);
     }
   }
 }
