@@ -2267,7 +2267,7 @@ namespace Garmevan.StoragePlatform.StorageServer.SingleInstanceStorage
             if (Thumbprint.HashType == ThumbprintHash.SHA384 || Thumbprint.HashType == ThumbprintHash.SHA512 || Thumbprint.HashType == ThumbprintHash.XXH128)
             {
                 // Fixed header plus the pre-patch hash
-                length += 24;
+                length += FIXED_HEADER_SIZE;
                 // This also sets PrePatchHashForFileName, which WriteUnencryptedHeader writes
                 // later, so sizing and writing see the same hash.
                 this.PrePatchHashForFileName =  this.PrePatchThumbprint.GetHashForFileNameOrDefault();

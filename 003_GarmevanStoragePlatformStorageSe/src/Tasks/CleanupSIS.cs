@@ -41,7 +41,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 		/// Evaluates to 168. Files no larger than this are treated as invalid, and the read buffer
 		/// is one byte larger (169), so header offsets 8 to 66 always fall inside it.
 		/// </summary>
-		private readonly int largestFixedHeaderSize = Math.Max(24, 168);
+		private readonly int largestFixedHeaderSize = Math.Max(DataFileGen1.FIXED_HEADER_SIZE, 168);
 		private CloudFileProperties cloudFileProperties;
 		private bool gatherStatsOnly;
 		private bool touchCloudFiles;
