@@ -2514,11 +2514,11 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks
 				}
 
 				string backupPrepFilePath = Formatting.CombinePath(pendingBackupsPath, "PreIndexFiles.txt");
-				string recieveFilePath = Formatting.CombinePath(pendingBackupsPath, "ReceivedFiles.dat");
+				string receiveFilePath = Formatting.CombinePath(pendingBackupsPath, "ReceivedFiles.dat");
 				string finalIndexPath = Formatting.CombinePath(pendingBackupsPath, "Index.dat");
 				string finalIndexActivePath = Path.ChangeExtension(finalIndexPath, ".Finalising");
 				if (Storage.FileSystem.Exists(backupPrepFilePath)
-					|| Storage.FileSystem.Exists(recieveFilePath)
+					|| Storage.FileSystem.Exists(receiveFilePath)
 					|| Storage.FileSystem.Exists(finalIndexPath)
 					|| Storage.FileSystem.Exists(finalIndexActivePath))
 				{
