@@ -28,18 +28,18 @@ namespace Garmevan.StoragePlatform.StorageServer
                 throw new ApplicationException("Could not get drive information for {0}".FormatWith(SettingsManager.SettingsFolder));
             }
 
-            // The name says free, but this is the percentage used: with 100 GB total and 20 GB
+            // This is the percentage used: with 100 GB total and 20 GB
             // available it is 100 - 20 = 80. A zero TotalSize would make the float division
             // non-finite before the cast.
-            var freePercent = (int)(100f - 100f * primary.AvailableFreeSpace / primary.TotalSize);
+            var usedPercent = (int)(100f - 100f * primary.AvailableFreeSpace / primary.TotalSize);
             var primaryRoot = Path.GetPathRoot(SettingsManager.SettingsFolder);
 
             // The warning is throttled: a warning is logged only if at least 30 minutes have
             // passed since the last one, and the same cutoff is shared by the system and data
             // volumes.
-            if (freePercent > SSGlobals.Settings.DiskPercentFullWarning && date - LastDiskSpaceWarning >= TimeSpan.FromMinutes(30))
+            if (usedPercent > SSGlobals.Settings.DiskPercentFullWarning && date - LastDiskSpaceWarning >= TimeSpan.FromMinutes(30))
             {
-                Logger.Warn(Resources.Disk_space_on_system_volume_x_is_y_full, primaryRoot, freePercent, (primary.TotalSize - primary.AvailableFreeSpace).ToSizeString(true, RoundingType.None), primary.TotalSize.ToSizeString(true, RoundingType.None), primary.AvailableFreeSpace.ToSizeString(true, RoundingType.None));
+                Logger.Warn(Resources.Disk_space_on_system_volume_x_is_y_full, primaryRoot, usedPercent, (primary.TotalSize - primary.AvailableFreeSpace).ToSizeString(true, RoundingType.None), primary.TotalSize.ToSizeString(true, RoundingType.None), primary.AvailableFreeSpace.ToSizeString(true, RoundingType.None));
                 warn = true;
             }
 
@@ -70,10 +70,10 @@ namespace Garmevan.StoragePlatform.StorageServer
                     continue;
                 }
 
-                freePercent = (int)(100f - 100f * volumeDrive.AvailableFreeSpace / volumeDrive.TotalSize);
-                if (freePercent > SSGlobals.Settings.DiskPercentFullWarning && date - LastDiskSpaceWarning >= TimeSpan.FromMinutes(30))
+                usedPercent = (int)(100f - 100f * volumeDrive.AvailableFreeSpace / volumeDrive.TotalSize);
+                if (usedPercent > SSGlobals.Settings.DiskPercentFullWarning && date - LastDiskSpaceWarning >= TimeSpan.FromMinutes(30))
                 {
-                    Logger.Warn(Resources.Disk_space_on_data_volume_x_is_y_full, volumeRoot, freePercent, (volumeDrive.TotalSize - volumeDrive.AvailableFreeSpace).ToSizeString(true, RoundingType.None), volumeDrive.TotalSize.ToSizeString(true, RoundingType.None), volumeDrive.AvailableFreeSpace.ToSizeString(true, RoundingType.None));
+                    Logger.Warn(Resources.Disk_space_on_data_volume_x_is_y_full, volumeRoot, usedPercent, (volumeDrive.TotalSize - volumeDrive.AvailableFreeSpace).ToSizeString(true, RoundingType.None), volumeDrive.TotalSize.ToSizeString(true, RoundingType.None), volumeDrive.AvailableFreeSpace.ToSizeString(true, RoundingType.None));
                     warn = true;
                 }
             }
