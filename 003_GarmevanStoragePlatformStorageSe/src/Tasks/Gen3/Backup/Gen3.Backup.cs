@@ -85,7 +85,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
         private readonly CancellationToken cancellationToken;
         private readonly bool thumbprintsFromIndex;
         private string indexFilePath;
-        private IEnumerator<IndexMetaEntry> entriesEnumberator;
+        private IEnumerator<IndexMetaEntry> entriesEnumerator;
         private int currentItemId = -1;
         private ISPSessionManager sessionManager;
         private readonly string indexPrefix;
@@ -275,7 +275,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
                 if (FileSystem.FileExists(indexFilePath))
                 {
                     LogInfo("Using the existing client index file for the backup import");
-                    entriesEnumberator = Index.GetEntriesFromClientIndex(indexFilePath, layout)
+                    entriesEnumerator = Index.GetEntriesFromClientIndex(indexFilePath, layout)
                         .GetEnumerator();
                 }
                 else
@@ -288,7 +288,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
                             "The client index file is required because the payload does not contain thumbprints, but could not be found");
                     }
                     LogInfo("Using the pending client index file for the backup import");
-                    entriesEnumberator = Index.GetEntriesFromClientIndex(indexFilePath, layout)
+                    entriesEnumerator = Index.GetEntriesFromClientIndex(indexFilePath, layout)
                         .GetEnumerator();
                 }
             }
@@ -552,7 +552,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
 
                     if (thumbprintsFromIndex)
                     {
-                        entriesEnumberator?.Dispose();
+                        entriesEnumerator?.Dispose();
                     }
                 }
 
@@ -1471,10 +1471,10 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen3.Backup
         {
             if (thumbprintsFromIndex)
             {
-                while (entriesEnumberator.MoveNext())
+                while (entriesEnumerator.MoveNext())
                 {
-                    if (entriesEnumberator.Current.EntryType == MetaEntryType.LogicalFile &&
-                        entriesEnumberator.Current.Entry is LogicalFileEntry entry &&
+                    if (entriesEnumerator.Current.EntryType == MetaEntryType.LogicalFile &&
+                        entriesEnumerator.Current.Entry is LogicalFileEntry entry &&
                         entry.ItemId == currentItemId)
                     {
                         LogDebug("Logical File Entry with ItemId={0} has Thumbprint {1}",
