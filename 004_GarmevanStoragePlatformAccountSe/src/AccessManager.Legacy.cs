@@ -127,7 +127,7 @@ namespace Garmevan.StoragePlatform.AccountServer
                 TenantOwner = tenantOwner,
                 TenantId = callContext?.TenantId,
                 AdminBackupGroupId = GroupIdOf(adminGroup) ?? callContext?.AdminBackupGroup,
-                AccessRoleId = string.IsNullOrEmpty(role) ? (int?)null : FindRole(role).Id,
+                AccessRoleId = string.IsNullOrEmpty(role) ? null : FindRole(role).Id,
                 EmailAddress = emailAddress,
                 PhoneNumber = phoneNumber,
                 UserGuid = Guid.NewGuid(),

@@ -152,7 +152,7 @@ namespace Garmevan.StoragePlatform.AccountServer
         /// </summary>
         public static bool IsDatabaseNewerThanSP(string connectionString)
         {
-            using (DbConnection connection = IsMySql ? (DbConnection)new MySqlConnection(connectionString) : new SqlConnection(connectionString))
+            using (DbConnection connection = IsMySql ? new MySqlConnection(connectionString) : new SqlConnection(connectionString))
             {
                 connection.Open();
                 using (var exists = connection.CreateCommand())
@@ -226,7 +226,7 @@ namespace Garmevan.StoragePlatform.AccountServer
         private static DbConnection OpenConnection()
         {
             var connectionString = RequireConnectionString(BackupServerKey);
-            DbConnection connection = IsMySql ? (DbConnection)new MySqlConnection(connectionString) : new SqlConnection(connectionString);
+            DbConnection connection = IsMySql ? new MySqlConnection(connectionString) : new SqlConnection(connectionString);
             connection.Open();
             return connection;
         }

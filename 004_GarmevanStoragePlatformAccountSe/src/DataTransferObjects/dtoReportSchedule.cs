@@ -31,7 +31,7 @@ namespace Garmevan.StoragePlatform.AccountServer.DataTransferObjects
         public static DateTime? GetNextRun(this SPScheduler schedule)
         {
             DateTime next = schedule.GetNextSchedule();
-            return next == DateTime.MinValue ? (DateTime?)null : next;
+            return next == DateTime.MinValue ? null : next;
         }
     }
 }

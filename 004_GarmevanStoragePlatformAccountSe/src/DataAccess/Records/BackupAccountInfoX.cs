@@ -48,7 +48,7 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
                 DisplayAdvert = GroupForceAdvert,
                 Disabled = !Active,
                 Limit = Limit * 1048576L,
-                HardLimit = HardLimit == null ? Limit * 1048576L : (long)HardLimit.Value * 1048576L,
+                HardLimit = HardLimit == null ? Limit * 1048576L : HardLimit.Value * 1048576L,
                 Registered = Registered,
                 StorageServer = StorageServerIpPort,
                 MirrorServers = MirrorServer.IsNullOrEmpty() ? null : new[] { MirrorServerIpPort },

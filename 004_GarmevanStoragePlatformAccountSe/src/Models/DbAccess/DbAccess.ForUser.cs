@@ -100,7 +100,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Models.DbAccess
         {
             return from c in GetGroupCompaniesForUser(callContext)
                    join g in Set on c.CompanyGroupId equals g.Id
-                   join p in Set on c.CompanyParentGroupId equals (int?)p.Id into parents
+                   join p in Set on c.CompanyParentGroupId equals p.Id into parents
                    from p in parents.DefaultIfEmpty()
                    select new dtoBackupGroupCompany
                    {
@@ -108,7 +108,7 @@ namespace Garmevan.StoragePlatform.AccountServer.Models.DbAccess
                        CompanyGroupId = c.CompanyGroupId,
                        CompanyGroupGuid = g.GroupGuid,
                        CompanyParentGroupId = c.CompanyParentGroupId,
-                       CompanyParentGroupGuid = p == null ? (Guid?)null : p.GroupGuid,
+                       CompanyParentGroupGuid = p == null ? null : p.GroupGuid,
                        Hierarchical = c.Hierarchical,
                        Reseller = c.Reseller
                    };
@@ -142,17 +142,17 @@ namespace Garmevan.StoragePlatform.AccountServer.Models.DbAccess
 
             // A period that is not enabled is stored without a count.
             policy.AllBackupsDayEnabled = settings.AllBackupsDayEnabled;
-            policy.AllBackupsDayCount = settings.AllBackupsDayEnabled ? settings.AllBackupsDayCount : (int?)null;
+            policy.AllBackupsDayCount = settings.AllBackupsDayEnabled ? settings.AllBackupsDayCount : null;
             policy.DailyBackupEnabled = settings.DailyBackupEnabled;
-            policy.DailyBackupCount = settings.DailyBackupEnabled ? settings.DailyBackupCount : (int?)null;
+            policy.DailyBackupCount = settings.DailyBackupEnabled ? settings.DailyBackupCount : null;
             policy.MonthlyBackupEnabled = settings.MonthlyBackupEnabled;
-            policy.MonthlyBackupCount = settings.MonthlyBackupEnabled ? settings.MonthlyBackupCount : (int?)null;
+            policy.MonthlyBackupCount = settings.MonthlyBackupEnabled ? settings.MonthlyBackupCount : null;
             policy.MonthlyBackupMode = (int?)settings.MonthlyBackupMode;
             policy.MonthlyBackupRank = (int?)settings.MonthlyBackupRank;
             policy.MonthlyBackupDayOfMonth = settings.MonthlyBackupDayOfMonth;
             policy.MonthlyBackupRankDayOfWeek = (int?)settings.MonthlyBackupRankDayOfWeek;
             policy.YearlyBackupEnabled = settings.YearlyBackupEnabled;
-            policy.YearlyBackupCount = settings.YearlyBackupEnabled ? settings.YearlyBackupCount : (int?)null;
+            policy.YearlyBackupCount = settings.YearlyBackupEnabled ? settings.YearlyBackupCount : null;
             policy.YearlyBackupMonth = (int?)settings.YearlyBackupMonth;
             policy.TimeZone = settings.TimeZone;
 
