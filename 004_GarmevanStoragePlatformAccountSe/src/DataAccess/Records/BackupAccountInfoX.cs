@@ -59,7 +59,7 @@ namespace Garmevan.StoragePlatform.AccountServer.DataAccess
                 SettingKey = dataKey == null ? null : new System.Guid(Guid).CalcTransportKey(Dates.UnixToDateTime(0d), dataKey).ToBase64(Base64FormattingOptions.None),
                 SlaveAccountServers = GetSlaveAccountServers(),
                 ApplicationInsights = Globals.BaseSettings.ClientInstrumentationEnabled ? GetClientInstrumenation(ClientInstrumentation, BackupGroup, AccountName) : null,
-                SupportsDataErasures = ClientProtocolVersion >= 70,
+                SupportsDataErasures = ClientProtocolVersion >= SPConstants.ClientProtocolDataErasureSupportVersion,
                 PublicAccessURL = ASGlobals.PublicAccessURL,
                 Features = groupFeatures.CSVtoList<int>()?.ToArray(),
             };
