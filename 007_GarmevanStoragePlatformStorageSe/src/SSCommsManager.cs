@@ -551,7 +551,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
                                 }
                                 else
                                 {
-                                    task = req.Generation == 3 ? new Backup(client, req) : (BaseClientRequest)new Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Backup.Backup(client, req);
+                                    task = req.Generation == 3 ? new Backup(client, req) : new Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Backup.Backup(client, req);
                                     ExecuteClientTask(task);
                                 }
                                 break;
@@ -602,7 +602,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
                                     {
                                         ip = callContext.LocalAddress.RemovePortNumber();
                                     }
-                                    byte[] result = (ip.ToIpPort((int)nonSecurePort)).ToUtf8();
+                                    byte[] result = (ip.ToIpPort(nonSecurePort)).ToUtf8();
                                     client.IOStream.WriteInt32(result.Length);
                                     client.IOStream.Write(result);
                                 }
@@ -714,7 +714,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
         {
             return ClientTunnelConnections.Select(t => new dtoTunnelConnection
             {
-                Server = Globals.Host.ToIpPort((int)SSGlobals.Settings.PublicPort),
+                Server = Globals.Host.ToIpPort(SSGlobals.Settings.PublicPort),
                 AccountGuid = t.Key,
                 Brand = t.Value.Request?.UserAgentInfo?.BrandId,
                 AccountName = t.Value.AccountName,

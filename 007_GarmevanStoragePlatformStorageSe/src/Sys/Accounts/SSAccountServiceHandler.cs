@@ -176,7 +176,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Accounts {
             var response = new StringBuilder();
 
             response.AppendLine("Testing calls on ISSAccountService");
-            using (var accountServiceProxy = SPProxyFactory.Instance.GetProxy<ISSAccountService>("localhost", (int)Globals.BaseSettings.PublicPort, "admin", Globals.BaseSettings.AdminPass, true)) {
+            using (var accountServiceProxy = SPProxyFactory.Instance.GetProxy<ISSAccountService>("localhost", Globals.BaseSettings.PublicPort, "admin", Globals.BaseSettings.AdminPass, true)) {
                 try {
                     response.AppendLine("ChangeAccountKey(string,byte[],byte[]) PASSED: " + accountServiceProxy.ChangeAccountKey(Constants.TestGuid, "oldkey".ToUtf8(), "oldkey2".ToUtf8(), "newkey".ToUtf8()));
                 } catch (Exception ex) {

@@ -303,7 +303,7 @@ public partial class StorageServerService : SPService
         using (input)
         using (output)
         {
-            input.CopyTo(output, (Renvinex.Utilities.Streams.Extensions.StreamCopyProgressDelegate)null);
+            input.CopyTo(output, null);
         }
 
         sw.Stop();

@@ -680,7 +680,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                 outputStream.Write(fileStreamEndMessage);
 
                 Stream file = info != null
-                    ? (Stream)Storage.ReadUncachedFile(info.FullPath)
+                    ? Storage.ReadUncachedFile(info.FullPath)
                     : new FireHoseStream(TimeSpan.FromSeconds(maxTime));
                 // These are the last 4 bytes of the stream-begin message.
                 ByteOrderConverter.ToBytes(1095650865, fileStreamBeginMessage, fileStreamBeginMessage.Length - 4);

@@ -61,7 +61,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                 }
                 using (Stream stream = Index.GetStreamForClientFile(backupPath, dataKey, null))
                 {
-                    IEnumerable<IndexMetaEntry> entryEnumerator = Index.GetEntriesFromClientStream(stream, (BackupLayout)null, Guid.Empty, null, true, true, false, null, false, false, null);
+                    IEnumerable<IndexMetaEntry> entryEnumerator = Index.GetEntriesFromClientStream(stream, null, Guid.Empty, null, true, true, false, null, false, false, null);
                     foreach (IndexMetaEntry metaEntry in entryEnumerator)
                     {
                         LogicalFileEntry fileEntry = metaEntry.Entry as LogicalFileEntry;

@@ -268,7 +268,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.accounts.data
             result.AppendLine("Testing calls on ISSDataService");
             // SSL use follows the intra-platform setting, so the test goes through the same
             // transport peers use.
-            using (var dataService = SPProxyFactory.Instance.GetProxy<ISSDataService>("localhost", (int)Globals.BaseSettings.PublicPort, "admin", Globals.BaseSettings.AdminPass, SSGlobals.Settings.IntraPlatformSslOnly))
+            using (var dataService = SPProxyFactory.Instance.GetProxy<ISSDataService>("localhost", Globals.BaseSettings.PublicPort, "admin", Globals.BaseSettings.AdminPass, SSGlobals.Settings.IntraPlatformSslOnly))
             {
                 try
                 {
