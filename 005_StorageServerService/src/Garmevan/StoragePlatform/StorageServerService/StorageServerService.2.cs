@@ -260,19 +260,19 @@ namespace Garmevan.StoragePlatform.StorageServerService
                         {
                             try
                             {
-                                string fileName2 = Formatting.CombinePath(targetFolder, pathData.Replace(':', '_'));
-                                if (!IsWithinFolder(targetFolder, fileName2))
+                                string fileName = Formatting.CombinePath(targetFolder, pathData.Replace(':', '_'));
+                                if (!IsWithinFolder(targetFolder, fileName))
                                 {
                                     throw new IOException("The path is outside the target folder");
                                 }
-                                using (FileStream outStream = Storage.CreateFile(fileName2, 0L))
+                                using (FileStream outStream = Storage.CreateFile(fileName, 0L))
                                 {
                                     if (entry.Entry is EmbeddedFileEntry embeddedFile)
                                     {
                                         outStream.Write(embeddedFile.Data);
                                     }
                                 }
-                                File.SetLastWriteTimeUtc(fileName2, entry.Entry.LastModified);
+                                File.SetLastWriteTimeUtc(fileName, entry.Entry.LastModified);
                             }
                             catch (Exception e)
                             {

@@ -96,18 +96,18 @@ public partial class StorageServerService : SPService
         }
 
         string olderIndexPath = context.Parameters["OldFile"];
-        FileInformation entry = FileSystem.GetEntry(olderIndexPath);
+        FileInformation olderIndexEntry = FileSystem.GetEntry(olderIndexPath);
 
-        if (entry == null)
+        if (olderIndexEntry == null)
         {
             Console.WriteLine(@"Path to older Backup Index file required, e.g. -OldFile=D:\\backupDate1\guid1.index");
             return;
         }
 
         string newerIndexPath = context.Parameters["NewFile"];
-        FileInformation entry2 = FileSystem.GetEntry(newerIndexPath);
+        FileInformation newerIndexEntry = FileSystem.GetEntry(newerIndexPath);
 
-        if (entry2 == null)
+        if (newerIndexEntry == null)
         {
             Console.WriteLine(@"Path to older Backup Index file required, e.g. -NewFile=D:\\backupDate2\guid2.index");
             return;
@@ -138,8 +138,8 @@ public partial class StorageServerService : SPService
         Console.WriteLine("Differences:");
         byte[] newKey = GetKey(newerIndexPath, encryptionKeyString.ToUtf8(), out var newLayout);
         byte[] oldKey = GetKey(olderIndexPath, encryptionKeyString.ToUtf8(), out var oldLayout);
-        Guid newIndexGuid = newLayout != null ? GetIndexGuid(entry2.Name) : Guid.Empty;
-        Guid oldIndexGuid = oldLayout != null ? GetIndexGuid(entry.Name) : Guid.Empty;
+        Guid newIndexGuid = newLayout != null ? GetIndexGuid(newerIndexEntry.Name) : Guid.Empty;
+        Guid oldIndexGuid = oldLayout != null ? GetIndexGuid(olderIndexEntry.Name) : Guid.Empty;
         using Stream oldIndexStream = Index.GetStreamForClientFile(olderIndexPath, oldKey);
         using Stream newIndexStream = Index.GetStreamForClientFile(newerIndexPath, newKey);
         Stopwatch stopwatch = pagedOutput ? null : Stopwatch.StartNew();
@@ -412,10 +412,10 @@ public partial class StorageServerService : SPService
             return;
         }
 
-        using (var compressedFile = CreateUncachedFile(outputPath))
+        using (var outputFile = CreateUncachedFile(outputPath))
         using (var cacheStream = ReadUncachedFile(inputPath).Decompress().Buffer())
         {
-            cacheStream.CopyTo(compressedFile);
+            cacheStream.CopyTo(outputFile);
         }
     }
 

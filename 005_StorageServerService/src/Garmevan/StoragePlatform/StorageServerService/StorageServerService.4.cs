@@ -272,21 +272,21 @@ namespace Garmevan.StoragePlatform.StorageServerService
                             }
                         }
                     }
-                    // doneIt controls disposal in the finally block; it is cleared only after a
+                    // disposeDataFile controls disposal in the finally block; it is cleared only after a
                     // successful CRC check on the Gen1 path.
-                    bool doneIt = true;
+                    bool disposeDataFile = true;
                     bool onDisk = File.Exists(dataPathAndFileName);
-                    InstanceEntry entry2 = dataIndex.GetEntry(thumbprint);
+                    InstanceEntry dataIndexEntry = dataIndex.GetEntry(thumbprint);
                     if (thumbprint.IsCompoundHash)
                     {
-                        DataFileGen3 datafile = entry2 != null ? new DataFileGen3(dataIndex, entry2) : new DataFileGen3(dataRoot, dataKey, thumbprint, false);
+                        DataFileGen3 datafile = dataIndexEntry != null ? new DataFileGen3(dataIndex, dataIndexEntry) : new DataFileGen3(dataRoot, dataKey, thumbprint, false);
 
                         try
                         {
                             Console.WriteLine(prefix + "{0}:", bucketFileName);
                             Console.WriteLine(prefix + "  No {0} in chain", linkNum);
                             Console.WriteLine(prefix + "  On Disk        = {0}", onDisk);
-                            Console.WriteLine(prefix + "  DataIndexEntry        = {0}", entry2);
+                            Console.WriteLine(prefix + "  DataIndexEntry        = {0}", dataIndexEntry);
                             Console.WriteLine(prefix + "  Hash           = {0} ({1})", Conversion.ToHex(thumbprint.Hash), thumbprint.HashType);
                             Console.WriteLine(prefix + "  Resulting size = {0:N0}", thumbprint.Size);
                             Console.WriteLine(prefix + "  Local size     = {0:N0}", datafile.DataLength);
@@ -303,7 +303,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                                         Storage.CopyFile(dataPathAndFileName, Formatting.CombinePath(exportPath, bucketFileName), false);
                                     }
                                 }
-                                else if (entry2 != null && entry2.VolumeId > 0)
+                                else if (dataIndexEntry != null && dataIndexEntry.VolumeId > 0)
                                 {
                                     var path = Formatting.CombinePath(exportPath, bucketFileName);
                                     using (var destinationFile = Storage.CreateUncachedFile(path))
@@ -350,7 +350,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                         }
                         finally
                         {
-                            if (doneIt)
+                            if (disposeDataFile)
                             {
                                 datafile.Dispose();
                             }
@@ -358,14 +358,14 @@ namespace Garmevan.StoragePlatform.StorageServerService
                     }
 
                     {
-                        DataFileGen1 datafile = entry2 != null ? new DataFileGen1(dataIndex, entry2) : new DataFileGen1(dataRoot, dataKey, thumbprint, false);
+                        DataFileGen1 datafile = dataIndexEntry != null ? new DataFileGen1(dataIndex, dataIndexEntry) : new DataFileGen1(dataRoot, dataKey, thumbprint, false);
 
                         try
                         {
                             Console.WriteLine(prefix + "{0}:", bucketFileName);
                             Console.WriteLine(prefix + "  No {0} in chain", linkNum);
                             Console.WriteLine(prefix + "  On Disk        = {0}", onDisk);
-                            Console.WriteLine(prefix + "  DataIndexEntry        = {0}", entry2);
+                            Console.WriteLine(prefix + "  DataIndexEntry        = {0}", dataIndexEntry);
                             Console.WriteLine(prefix + "  Encryption     = {0}", datafile.Encryption);
                             Console.WriteLine(prefix + "  HeaderFlags     = {0}", datafile.HeaderFlags);
                             Console.WriteLine(prefix + "  Compression    = {0}", datafile.Compression);
@@ -391,7 +391,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                                             Console.WriteLine(prefix + "CRC = {0:X8} ({0}), Bytes read = {1:N0}", crcTester.Crc, crcTester.Position);
                                         }
                                     }
-                                    doneIt = false;
+                                    disposeDataFile = false;
                                 }
                                 catch (Exception e)
                                 {
@@ -407,7 +407,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                                     // followed by a copy.
                                     Storage.FileSystem.CreateHardLink(dataPathAndFileName, Formatting.CombinePath(exportPath, bucketFileName));
                                 }
-                                else if (entry2 != null && entry2.VolumeId > 0)
+                                else if (dataIndexEntry != null && dataIndexEntry.VolumeId > 0)
                                 {
                                     var path = Formatting.CombinePath(exportPath, bucketFileName);
                                     using (var destinationFile = Storage.CreateUncachedFile(path))
@@ -444,7 +444,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                         }
                         finally
                         {
-                            if (doneIt)
+                            if (disposeDataFile)
                             {
                                 datafile.Dispose();
                             }
@@ -505,15 +505,15 @@ namespace Garmevan.StoragePlatform.StorageServerService
                             return;
                         }
                     }
-                    InstanceEntry entry2 = dataIndex.GetEntry(thumbprint);
+                    InstanceEntry dataIndexEntry = dataIndex.GetEntry(thumbprint);
 
                     // Compound-hash files are opened only through their index entry. Gen1 files
                     // can also be opened straight from the data folder when the index has no
                     // entry.
-                    if (entry2 != null && entry2.Thumbprint.IsCompoundHash)
+                    if (dataIndexEntry != null && dataIndexEntry.Thumbprint.IsCompoundHash)
                     {
                         {
-                            using (DataFileGen3 datafile = new DataFileGen3(dataIndex, entry2))
+                            using (DataFileGen3 datafile = new DataFileGen3(dataIndex, dataIndexEntry))
                             {
                                 datafile.AsyncStreamsEnabled = Conversion.ToBool(context.Parameters["Async"], true);
                                 datafile.DisableSeeking = Conversion.ToBool(context.Parameters["DisableSeeking"], false);
@@ -528,7 +528,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                     }
                     else
                     {
-                        using (DataFileGen1 datafile = entry2 != null ? new DataFileGen1(dataIndex, entry2) : new DataFileGen1(Formatting.CombinePath(accountDir, "Data"), dataKey, thumbprint, false))
+                        using (DataFileGen1 datafile = dataIndexEntry != null ? new DataFileGen1(dataIndex, dataIndexEntry) : new DataFileGen1(Formatting.CombinePath(accountDir, "Data"), dataKey, thumbprint, false))
                         {
                             datafile.AsyncStreamsEnabled = Conversion.ToBool(context.Parameters["Async"], true);
                             // The Gen1 path defaults DisableSeeking to true, while the Gen3 path

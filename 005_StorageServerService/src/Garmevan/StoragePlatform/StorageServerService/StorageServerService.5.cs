@@ -341,8 +341,8 @@ namespace Garmevan.StoragePlatform.StorageServerService
                 int sameOffset = 0;
                 int shiftedForward = 0;
                 int shiftedBackward = 0;
-                int maxBw = 0;
-                int maxWd = 0;
+                int maxBackward = 0;
+                int maxForward = 0;
 
                 long f2Length = f2.Length;
                 var patchFile = Storage.CreateUncachedFile(target);
@@ -411,12 +411,12 @@ namespace Garmevan.StoragePlatform.StorageServerService
                             if (blockOfs < 0)
                             {
                                 ++shiftedBackward;
-                                maxBw = Math.Max(maxBw, file2Blocks - foundMatch);
+                                maxBackward = Math.Max(maxBackward, file2Blocks - foundMatch);
                             }
                             else
                             {
                                 ++shiftedForward;
-                                maxWd = Math.Max(maxWd, blockOfs);
+                                maxForward = Math.Max(maxForward, blockOfs);
                             }
 
                             action = CompressionFormat.ReferenceAtOffset;
@@ -464,8 +464,8 @@ namespace Garmevan.StoragePlatform.StorageServerService
                                 if (file2Blocks < file1Blocks)
                                 {
                                     int pos = file2Blocks * 16;
-                                    long buffersHash = BitConverter.ToInt64(file1Footprints, pos);
-                                    file1LookupMap[buffersHash] = file2Blocks;
+                                    long footprintHash = BitConverter.ToInt64(file1Footprints, pos);
+                                    file1LookupMap[footprintHash] = file2Blocks;
                                 }
 
                                 outputFile.Write(buf, 0, bufferSize);
@@ -521,7 +521,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                 Console.WriteLine("File 1: {0}", length1.ToSizeString());
                 Console.WriteLine("File 2: {0}", f2Length.ToSizeString());
                 Console.WriteLine("Patch : {0} ({1:N2}% of file 2)", deltaBytes.ToSizeString(), deltaBytes.AsPercentageOf(f2Length));
-                Console.WriteLine("Stats : {0} blocks at same offset, {1} backward ({2} blocks max), {3} forward ({4} blocks max)", sameOffset, shiftedBackward, maxBw, shiftedForward, maxWd);
+                Console.WriteLine("Stats : {0} blocks at same offset, {1} backward ({2} blocks max), {3} forward ({4} blocks max)", sameOffset, shiftedBackward, maxBackward, shiftedForward, maxForward);
             }
         }
 

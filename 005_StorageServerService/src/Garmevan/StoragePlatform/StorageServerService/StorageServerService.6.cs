@@ -542,9 +542,9 @@ namespace Garmevan.StoragePlatform.StorageServerService
             var stopwatch = Stopwatch.StartNew();
             // Random input is decrypted as if it were ciphertext. Only throughput matters here,
             // not the output.
-            using (var encryptStream = reader.DecryptWithBlowfishCBC(Renvinex.Utilities.Cryptography.Extensions.FillWithRandomData(new byte[56])))
+            using (var decryptStream = reader.DecryptWithBlowfishCBC(Renvinex.Utilities.Cryptography.Extensions.FillWithRandomData(new byte[56])))
             {
-                encryptStream.CopyTo(Stream.Null, long.MaxValue, (c, t) => stopwatch.ElapsedMilliseconds < 10000);
+                decryptStream.CopyTo(Stream.Null, long.MaxValue, (c, t) => stopwatch.ElapsedMilliseconds < 10000);
             }
             var stopwatchTime = stopwatch.Elapsed;
             // The count is ciphertext consumed from the source, not plaintext produced.

@@ -394,15 +394,15 @@ namespace Garmevan.StoragePlatform.StorageServerService
             // The session lasts one hour and is closed in the finally block, whether the send
             // succeeds or fails.
             string session = proxy.CreateSession(null, new TimeSpan(1, 0, 0), HttpSessionType.Console).Session;
-            var dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var taskMessage = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             Guid newGuid = Guid.NewGuid();
             string taskId = newGuid.ToString();
-            dictionary["AccountGuid"] = account;
-            dictionary["SnapshotDir"] = accountDir;
-            dictionary["Server"] = server;
-            dictionary["Session"] = session;
-            dictionary["TaskID"] = taskId;
-            dictionary["InitiatedBy"] = "ConsoleSendBackupSnapshot";
+            taskMessage["AccountGuid"] = account;
+            taskMessage["SnapshotDir"] = accountDir;
+            taskMessage["Server"] = server;
+            taskMessage["Session"] = session;
+            taskMessage["TaskID"] = taskId;
+            taskMessage["InitiatedBy"] = "ConsoleSendBackupSnapshot";
             string path = Strings.Formatting.CombinePath(Globals.BaseSettings.TaskQueuePath, taskId + ".BackupSnapshotSend");
             // CreateNew makes the call fail rather than overwrite if a task file with this GUID
             // already exists.
@@ -412,7 +412,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
             {
               // Mirroring is turned off for this process before the task runs.
               SSGlobals.Settings.MirroringEnabled = false;
-              taskFile.Write(((IDictionary) dictionary).ToNameValueLines().ToSingleLine<string>().ToUtf8());
+              taskFile.Write(((IDictionary) taskMessage).ToNameValueLines().ToSingleLine<string>().ToUtf8());
               var sendBackupSnapshot = new BackupSnapshotSend(taskFile);
               sendBackupSnapshot.Execute();
               sendBackupSnapshot.TaskCompleted();
@@ -422,11 +422,11 @@ namespace Garmevan.StoragePlatform.StorageServerService
               logger.Error(ex, "Sending the Backup Snapshot failed: " + ex.Message);
               // The attempt count and error message are written back into the task file before it
               // is moved, so the failure record stays with the task.
-              int attempt = dictionary.GetValueOrDefault("Attempt", 0) + 1;
-              dictionary["Attempt"] = attempt.ToInvariantString();
-              dictionary["Message"] = ex.Message;
+              int attempt = taskMessage.GetValueOrDefault("Attempt", 0) + 1;
+              taskMessage["Attempt"] = attempt.ToInvariantString();
+              taskMessage["Message"] = ex.Message;
               taskFile.Position = 0L;
-              taskFile.Write(((IDictionary) dictionary).ToNameValueLines().ToSingleLine<string>().ToUtf8());
+              taskFile.Write(((IDictionary) taskMessage).ToNameValueLines().ToSingleLine<string>().ToUtf8());
               // Truncates at the end of the rewrite, so no bytes from the earlier, possibly
               // longer, content remain.
               taskFile.SetLength(taskFile.Position);
