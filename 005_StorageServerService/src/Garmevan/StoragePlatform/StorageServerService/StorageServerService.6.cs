@@ -320,7 +320,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
         {
             // Stays null when no key or account directory is given, when Settings.txt is absent,
             // or when the key check fails. Callers get null rather than an exception.
-            byte[] userKeyBytes = null;
+            byte[] dataKey = null;
 
             if (!userKey.IsNullOrEmpty() && accountDir != null)
             {
@@ -334,14 +334,14 @@ namespace Garmevan.StoragePlatform.StorageServerService
                     bool imported;
                     // The key is checked against the account's stored FixedKey. On success the
                     // derived data key, not the typed key, is returned.
-                    if (!SPUtils.TryGetDataKey(accountSettings.FixedKey, accountName, userKey.ToUtf8(), out userKeyBytes, out imported))
+                    if (!SPUtils.TryGetDataKey(accountSettings.FixedKey, accountName, userKey.ToUtf8(), out dataKey, out imported))
                     {
                         Console.WriteLine(Properties.Resources.Invalid_encryption_key);
                     }
                 }
             }
 
-            return userKeyBytes;
+            return dataKey;
         }
 
         /// <summary>

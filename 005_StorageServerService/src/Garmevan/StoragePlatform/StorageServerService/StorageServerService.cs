@@ -54,10 +54,10 @@ namespace Garmevan.StoragePlatform.StorageServerService
                 // stays empty and no entry counts as filtered.
                 string filterPath = Path.ChangeExtension(backupPath, ".filter");
 
-                HashList lFilteredFileHashes = new HashList();
+                HashList filteredFileHashes = new HashList();
                 if (File.Exists(filterPath))
                 {
-                    lFilteredFileHashes.LoadFromFile(filterPath);
+                    filteredFileHashes.LoadFromFile(filterPath);
                 }
                 using (Stream stream = Index.GetStreamForClientFile(backupPath, dataKey, null))
                 {
@@ -90,7 +90,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                             {
                                 // The binary search needs the hash list in sorted order as loaded
                                 // from the filter file.
-                                filtered = lFilteredFileHashes.FindInSortedList(e => fileEntry.PathHash.CompareTo(e)) >= 0;
+                                filtered = filteredFileHashes.FindInSortedList(e => fileEntry.PathHash.CompareTo(e)) >= 0;
 
                                 if (showOnlyFiltered)
                                 {
