@@ -483,14 +483,14 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
 
                 if (req.Settings != null)
                 {
-                    int to = req.Settings.GetValueOrDefault("connection.timeout", -1); //milliseconds
-                    if (to >= 1000)
+                    int timeout = req.Settings.GetValueOrDefault("connection.timeout", -1); //milliseconds
+                    if (timeout >= 1000)
                     {
                         if (dataStream.CanTimeout)
                         {
-                            SPUtils.LogMessage(_logger, LogLevel.Debug, Globals.BaseSettings.RpcColor, req.GroupName, req.AccountGuid, req.AccountName, "Setting socket time-out to {0:N0} ms", to);
-                            dataStream.ReadTimeout = to;
-                            dataStream.WriteTimeout = to;
+                            SPUtils.LogMessage(_logger, LogLevel.Debug, Globals.BaseSettings.RpcColor, req.GroupName, req.AccountGuid, req.AccountName, "Setting socket time-out to {0:N0} ms", timeout);
+                            dataStream.ReadTimeout = timeout;
+                            dataStream.WriteTimeout = timeout;
                         }
                     }
                 }

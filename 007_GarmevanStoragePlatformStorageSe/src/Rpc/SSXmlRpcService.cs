@@ -104,24 +104,24 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Rpc
         {
             _logger.Info(Resources.User_x_requesting_login, Globals.CallContext.UserName);
 
-            var ret = new AccessRights();
+            var accessRights = new AccessRights();
 
-            ret.admin = Globals.CallContext.UserName.Equals("admin", StringComparison.OrdinalIgnoreCase);
-            ret.mirror = true;
-            ret.slave = false;
-            ret.Version = Globals.Version.ToString();
+            accessRights.admin = Globals.CallContext.UserName.Equals("admin", StringComparison.OrdinalIgnoreCase);
+            accessRights.mirror = true;
+            accessRights.slave = false;
+            accessRights.Version = Globals.Version.ToString();
 
-            ret.views = new string[] { "com.garmevan.console.storageview.StorageView", "com.garmevan.console.debugview.DebugView", "com.garmevan.console.progressview.ProgressView" };
+            accessRights.views = new string[] { "com.garmevan.console.storageview.StorageView", "com.garmevan.console.debugview.DebugView", "com.garmevan.console.progressview.ProgressView" };
 
-            return ret;
+            return accessRights;
         }
 
         [XmlRpcMethod("service.GetUsersRealtime", Description = "Returns real-time status information for logged-in accounts")]
         public Activity[] GetAccountActivity(string appVersion)
         {
-            var cc = Globals.CallContext;
+            var callContext = Globals.CallContext;
 
-            return ActivityManager.GetSSActivity(cc.Request.UserAgent, cc.LocalAddress);
+            return ActivityManager.GetSSActivity(callContext.Request.UserAgent, callContext.LocalAddress);
         }
 
         [XmlRpcMethod("service.GetVariableValues", Description = "Get Global Variable Values")]

@@ -147,8 +147,8 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Accounts
                 return SPResponseCode.AccountNotFound;
             }
 
-            string settingsfile = accountDirectory.CombinePath("Settings.txt");
-            var settings = AccountSettings.GetOrCreate(settingsfile, accountGuid);
+            string settingsFile = accountDirectory.CombinePath("Settings.txt");
+            var settings = AccountSettings.GetOrCreate(settingsFile, accountGuid);
 
             // The current data key may be opened by either old key; the second old key is tried
             // only when the first fails and it is not null.
@@ -173,7 +173,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Accounts
             // never needs to be re-encrypted.
             settings.FixedKey = SPUtils.GetFixedKey(accountGuid, newKey, dataKey);
             // The key change takes effect only once the settings file is saved.
-            settings.SaveToFile(settingsfile);
+            settings.SaveToFile(settingsFile);
 
             _logger.Info(Resources.Encryption_key_for_account_x_has_been_changed, settings.AccountGroup, settings.AccountName ?? accountGuid);
 

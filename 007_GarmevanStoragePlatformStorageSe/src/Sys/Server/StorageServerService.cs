@@ -341,7 +341,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Server
                 throw new HttpException(400, Resources.Account_invalid_or_missing);
             }
 
-            var am = AccountManager;
+            var accountManager = AccountManager;
             string accountGuid;
             Guid guid;
 
@@ -356,7 +356,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Server
                 {
                     throw new HttpException(400, Resources.Account_invalid_or_missing);
                 }
-                accountGuid = am.GetAccountGuid(segments[0], segments[1]);
+                accountGuid = accountManager.GetAccountGuid(segments[0], segments[1]);
             }
             else
             {
@@ -371,7 +371,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Server
             }
 
             // Forward slashes are converted to backslashes before the existence check.
-            string storageFolder = am.GetAccountDirectory(accountGuid).Replace(Resources.slash, Resources.backslash);
+            string storageFolder = accountManager.GetAccountDirectory(accountGuid).Replace(Resources.slash, Resources.backslash);
 
             if (!Directory.Exists(storageFolder))
             {

@@ -257,13 +257,13 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Server
                                             httpResponse.StatusCode = (int)HttpStatusCode.Unauthorized;
                                             return true;
                                         }
-                                        if (httpRequest.QueryParams.TryGetValue("account", out string accountGuid2) == false || string.IsNullOrWhiteSpace(accountGuid2))
+                                        if (httpRequest.QueryParams.TryGetValue("account", out string agentAccountGuid) == false || string.IsNullOrWhiteSpace(agentAccountGuid))
                                             throw new HttpException((int)HttpStatusCode.BadRequest, Properties.Resources.Provide_Account);
 
                                         // The data key must already be cached for the account;
                                         // when it is missing the caller gets 503 and is expected
                                         // to retry later instead of failing outright.
-                                        if (SSGlobals.DataKeyCache.TryGetValue(accountGuid2, out byte[] dataKey) == false)
+                                        if (SSGlobals.DataKeyCache.TryGetValue(agentAccountGuid, out byte[] dataKey) == false)
                                         {
                                             httpResponse.StatusDescription = "The data key is not currently available, try again later";
                                             httpResponse.StatusCode = (int)HttpStatusCode.ServiceUnavailable;
@@ -271,21 +271,21 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Server
                                             return true;
                                         }
 
-                                        var as_s = storageServerService.CreateSPSession(userClass);
-                                        as_s.UserName = accountGuid2;
+                                        var agentSession = storageServerService.CreateSPSession(userClass);
+                                        agentSession.UserName = agentAccountGuid;
                                         // The session password is the hex form of the SHA-256 hash
                                         // of the data key, so the key itself is not stored in the
                                         // session.
-                                        as_s.Password = dataKey.ToSHA256Hash().ToHex();
+                                        agentSession.Password = dataKey.ToSHA256Hash().ToHex();
                                         // The no-timeout variant is limited to the backups path,
                                         // while the ordinary agent service session covers the
                                         // whole client API path.
-                                        as_s.Resource = userClass == HttpSessionType.AgentServiceSessionNoTimeout ? "/api/client/backups/" : "/api/client/";
+                                        agentSession.Resource = userClass == HttpSessionType.AgentServiceSessionNoTimeout ? "/api/client/backups/" : "/api/client/";
                                         // The session is saved before its description is returned,
                                         // so the caller receives a session that already exists on
                                         // the server.
-                                        as_s.SaveSession();
-                                        httpResponse.Serialize(as_s.GetDto(), httpRequest.Accept);
+                                        agentSession.SaveSession();
+                                        httpResponse.Serialize(agentSession.GetDto(), httpRequest.Accept);
                                         httpResponse.StatusCode = (int)HttpStatusCode.Created;
                                         return true;
 

@@ -114,8 +114,8 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.accounts.data
                         break;
 
                     case "datafilesgen3":
-                        Stream dataFilesStream3 = httpRequest.InputStream;
-                        _dataService.SaveDataFiles(ref dataFilesStream3, 3);
+                        Stream gen3DataFilesStream = httpRequest.InputStream;
+                        _dataService.SaveDataFiles(ref gen3DataFilesStream, 3);
                         break;
 
                     case "snapshots":
