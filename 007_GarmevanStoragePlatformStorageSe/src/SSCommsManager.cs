@@ -303,8 +303,8 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
                 {
                     int waitTime = 0;
                     string key = (string)callContext.Context;
-                    CallContext tCallContext;
-                    while (!ClientTunnelConnections.TryRemove(key, out tCallContext))
+                    CallContext tunnelCallContext;
+                    while (!ClientTunnelConnections.TryRemove(key, out tunnelCallContext))
                     {
                         if (waitTime == 0)
                             Logger.Debug("Waiting for tunnel connection from client at {0}", callContext.RemoteAddress);
@@ -321,19 +321,19 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
 
                     try
                     {
-                        tCallContext.IOStream.WriteByte(1); //will fail if client went away
+                        tunnelCallContext.IOStream.WriteByte(1); //will fail if client went away
                         //Log details about the remote connection that was just tunnelled back
                         string remoteIDName = session.UserName;
-                        if (tCallContext.Context is AccountSettings settings)
+                        if (tunnelCallContext.Context is AccountSettings settings)
                         {
                             remoteIDName = settings.AccountGroup + Globals.GroupAccountSeparator + settings.AccountName;
                         }
-                        Logger.Info($"{remoteIDName}: Remote connection from {session.Context} at {callContext.RemoteAddress} to Backup Client at {tCallContext.RemoteAddress}");
-                        TunnelRequest(httpRequest.InputStream, session, tCallContext, headerData);
+                        Logger.Info($"{remoteIDName}: Remote connection from {session.Context} at {callContext.RemoteAddress} to Backup Client at {tunnelCallContext.RemoteAddress}");
+                        TunnelRequest(httpRequest.InputStream, session, tunnelCallContext, headerData);
                     }
                     catch (Exception ex)
                     {
-                        Logger.Debug("Client at " + tCallContext.RemoteAddress + " closed the tunnel connection: " + ex.Message);
+                        Logger.Debug("Client at " + tunnelCallContext.RemoteAddress + " closed the tunnel connection: " + ex.Message);
                         continue; //Loop around and wait for a new connection
                     }
 

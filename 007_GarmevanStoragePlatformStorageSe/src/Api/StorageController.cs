@@ -99,11 +99,11 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api
                         if (Conversion.ExtractNameAndValue(line, out name, out value))
                         {
                             if (filter != null
-                                && filter.TryGetValue(name, out string _value))
+                                && filter.TryGetValue(name, out string filterValue))
                             {
                                 // Values compare by SameText, so filter values need not match the
                                 // stored letter case.
-                                if (!Comparison.SameText(value, _value))
+                                if (!Comparison.SameText(value, filterValue))
                                 {
                                     filterMatch = false;
                                     // Stopping at the first mismatch leaves the entry half filled,
@@ -170,9 +170,9 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Api
                             }
 
                             if (filter != null
-                                && filter.TryGetValue(name, out string _value))
+                                && filter.TryGetValue(name, out string filterValue))
                             {
-                                if (!Comparison.SameText(value, _value))
+                                if (!Comparison.SameText(value, filterValue))
                                 {
                                     filterMatch = false;
                                     break;
