@@ -395,8 +395,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
             // succeeds or fails.
             string session = proxy.CreateSession(null, new TimeSpan(1, 0, 0), HttpSessionType.Console).Session;
             var taskMessage = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            Guid newGuid = Guid.NewGuid();
-            string taskId = newGuid.ToString();
+            string taskId = Guid.NewGuid().ToString();
             taskMessage["AccountGuid"] = account;
             taskMessage["SnapshotDir"] = accountDir;
             taskMessage["Server"] = server;

@@ -457,8 +457,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
                 Directory.CreateDirectory(outputDir);
             }
 
-            UncachedFileStream outputStream = new UncachedFileStream(targetFile, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, FileOptions.SequentialScan, 65536, 65536);
-            return outputStream;
+            return new UncachedFileStream(targetFile, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, FileOptions.SequentialScan, 65536, 65536);
         }
 
         private static bool IsInsideDirectory(string baseDir, string path)
