@@ -147,10 +147,10 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
                     //start up one listener for each adapter address as we previously had so old clients don't
                     //complain about certificate invalid issues when we bind to 0.0.0.0 and they connect to the
                     //old RSAC hostname for this server (and we've since introduced adapter specific hostnames and certs)
-                    foreach (TcpListener t in SslListeners)
+                    foreach (TcpListener sslListener in SslListeners)
                     {
                         //extract just the IP address
-                        IPAddress adapter = IPAddress.Parse(t.LocalEndpoint.ToString().RemovePortNumber());
+                        IPAddress adapter = IPAddress.Parse(sslListener.LocalEndpoint.ToString().RemovePortNumber());
                         TcpListener listener = new TcpListener(adapter, nonSecurePort);
                         if (StartListener(listener))
                         {
@@ -239,11 +239,11 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
             {
                 case "task":
                     {
-                        string newValue = "https://{0}/api/task/Queue".FormatWith(httpRequest.Host);
+                        string newApiLocation = "https://{0}/api/task/Queue".FormatWith(httpRequest.Host);
                         string docUrl = "https://{0}/api/swagger/index#/Queue".FormatWith(httpRequest.Host);
                         httpResponse.StatusCode = 404;
-                        httpResponse.Location = newValue;
-                        string message = "The Task API has been moved to:\r\n{0} \r\nFor documentation, please refer to {1} \r\n".FormatWith(newValue, docUrl);
+                        httpResponse.Location = newApiLocation;
+                        string message = "The Task API has been moved to:\r\n{0} \r\nFor documentation, please refer to {1} \r\n".FormatWith(newApiLocation, docUrl);
                         httpResponse.Serialize(message, httpRequest.Accept);
                         return true;
                     }
@@ -378,9 +378,9 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
             if (httpRequest.Telemetry != null)
                 httpRequest.Telemetry.Properties["Host-MS"] = hostMS;
 
-            string[] csv = hostMS.CSVtoArray<string>();
+            string[] serverGuids = hostMS.CSVtoArray<string>();
             string thisServerGuid = Globals.BaseSettings.ServerGuid;
-            if (!csv.Any(guid => guid.SameText(thisServerGuid)))
+            if (!serverGuids.Any(guid => guid.SameText(thisServerGuid)))
             {
                 // "Not a valid proxy request (Host-MS header did not match this server)"
                 return false;
@@ -416,20 +416,20 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
 
             _logger.Debug("Retrieving account settings from client at {0}:{1}", hostIp, hostPort);
 
-            XmlRpcStruct tempResult;
+            XmlRpcStruct clientSettings;
             SPHttpRequest req = callContext.Request;
             using (ClientXmlRpcClient client = new ClientXmlRpcClient(hostIp, hostPort, req.UserName, req.Password))
             {
-                tempResult = client.GetAccountSettings();
+                clientSettings = client.GetAccountSettings();
             }
 
-            if (!tempResult.TryGetValue("accountGuid", out object tempGuid))
+            if (!clientSettings.TryGetValue("accountGuid", out object clientAccountGuid))
             {
                 callContext.Response.KeepAlive = false;
                 throw new UnauthorizedAccessException("No account GUID returned from client at " + hostIp.ToIpPort(hostPort));
             }
 
-            if (!tempGuid.ToString().SameText(accountGuid))
+            if (!clientAccountGuid.ToString().SameText(accountGuid))
             {
                 callContext.Response.KeepAlive = false;
                 throw new UnauthorizedAccessException("Non-matching account GUID returned from client at " + hostIp.ToIpPort(hostPort));
@@ -650,10 +650,10 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
         /// <returns></returns>
         internal bool IsMoveCopyInProgress(string accountDir)
         {
-            string lsPath = accountDir.CombinePath("LocalSettings.txt");
-            if (Storage.FileSystem.FileExists(lsPath))
+            string localSettingsPath = accountDir.CombinePath("LocalSettings.txt");
+            if (Storage.FileSystem.FileExists(localSettingsPath))
             {
-                using (StreamReader sr = new StreamReader(lsPath.ReadFile(FileShare.ReadWrite)))
+                using (StreamReader sr = new StreamReader(localSettingsPath.ReadFile(FileShare.ReadWrite)))
                 {
                     return sr.ReadToEnd().ToLowerInvariant().Contains("movecopyinprogress=true");
                 }
@@ -776,16 +776,16 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
 
         protected override void HealthCheck()
         {
-            foreach (string sv in SSGlobals.Settings.StorageVolumes)
+            foreach (string storageVolume in SSGlobals.Settings.StorageVolumes)
             {
-                SPDriveInfo driveInfo = sv.GetDriveInfo();
+                SPDriveInfo driveInfo = storageVolume.GetDriveInfo();
                 if (driveInfo.AvailableFreeSpace < 1073741824) // 1 gigabyte
                     throw new Exception("Storage volume is full");
 
                 try
                 {
                     const int size = 64 * 1024; //64k
-                    string testFile = Path.Combine(sv, Guid.NewGuid().ToString());
+                    string testFile = Path.Combine(storageVolume, Guid.NewGuid().ToString());
                     byte[] data = new byte[size];
                     using (FileStream fs = Storage.FileSystem.OpenFile(testFile, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, FileOptions.DeleteOnClose, false, size))
                     {
@@ -794,7 +794,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
                 }
                 catch (Exception ex)
                 {
-                    throw new Exception("Health check on " + sv + " failed: " + ex.Message);
+                    throw new Exception("Health check on " + storageVolume + " failed: " + ex.Message);
                 }
             }
 
