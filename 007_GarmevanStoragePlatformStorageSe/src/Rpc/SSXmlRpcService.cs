@@ -712,7 +712,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Rpc
             if (String.IsNullOrEmpty(taskParams))
                 taskParams = convertDataTask.Parameters.ToNameValueLines().ToSingleLine();
 
-            var newTaskId = taskManager.QueueTask(taskFile, taskParams, updateIfExists: true);
+            taskManager.QueueTask(taskFile, taskParams, updateIfExists: true);
 
             return true;
         }
