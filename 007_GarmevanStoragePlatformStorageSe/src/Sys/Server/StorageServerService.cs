@@ -221,7 +221,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Server
             var callContext = Globals.CallContext;
             var request = callContext.Request;
 
-            var tuple = GetUploadFolder(accountGuid, totalSize, snapshotDate);
+            var uploadFolder = GetUploadFolder(accountGuid, totalSize, snapshotDate);
 
             // The session lifetime comes from the "SnapshotTtl" setting in minutes, with a default
             // of 1440 minutes, which is 24 hours.
@@ -234,7 +234,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol.Sys.Server
             session.TotalSize = totalSize;
             // If the upload folder already exists it is used directly. Otherwise uploads go into a
             // folder named after the session plus the pending suffix under the chosen path.
-            session.FolderLocation = tuple.isCompleted ? tuple.folder : Formatting.CombinePath(tuple.folder, session.SessionName + Resources.pending);
+            session.FolderLocation = uploadFolder.isCompleted ? uploadFolder.folder : Formatting.CombinePath(uploadFolder.folder, session.SessionName + Resources.pending);
             session.SessionKey = null;
             session.QueryString = null;
             // The upload URL is built from the request's Host header and always uses https.
