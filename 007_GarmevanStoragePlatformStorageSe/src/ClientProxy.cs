@@ -31,7 +31,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
         private AutoResetEvent stopCommsEvent = null;
         private Thread waitThread = null;
         private Thread workerThread = null;
-        private CancellationTokenSource cancellationToken;
+        private CancellationTokenSource cancellationTokenSource;
 
         /// <summary>
         /// ClientProxy constructor
@@ -58,7 +58,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
             logger.Trace("Busy section starting");
             // Kept so the worker thread can cancel the caller's operation when the client drops
             // the connection.
-            cancellationToken = token;
+            cancellationTokenSource = token;
 
             if (startThreadEvent == null)
             {
@@ -192,9 +192,9 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
                         {
                             waitThread = null;
                             logger.Trace("Busy section ended: client closed connection");
-                            if (cancellationToken != null)
+                            if (cancellationTokenSource != null)
                             {
-                                cancellationToken.Cancel();
+                                cancellationTokenSource.Cancel();
                             }
 
                             break;
@@ -221,7 +221,7 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
                     {
                         // After the client disconnects the token is cancelled, so the thread ends
                         // instead of waiting for a new section.
-                        if (cancellationToken != null && cancellationToken.IsCancellationRequested)
+                        if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
                         {
                             break;
                         }
@@ -238,9 +238,9 @@ namespace Garmevan.StoragePlatform.StorageServerProtocol
             }
             catch (IOException)
             {
-                if (cancellationToken != null)
+                if (cancellationTokenSource != null)
                 {
-                    cancellationToken.Cancel();
+                    cancellationTokenSource.Cancel();
                 }
                 // We can't do anything anyway, so why log it?
             }
