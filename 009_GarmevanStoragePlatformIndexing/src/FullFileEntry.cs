@@ -14,7 +14,7 @@ namespace Garmevan.StoragePlatform.Indexing
         /// </summary>
         public int Compare (FullFileEntry x, FullFileEntry y)
         {
-            return x.CompareTo ((LogicalFileEntry) y);
+            return x.CompareTo (y);
         }
     }
 }

@@ -543,7 +543,7 @@ namespace Garmevan.StoragePlatform.Indexing
         /// </summary>
         public static IEnumerable<IndexMetaEntry> GetEntriesFromClientStream(Stream stream)
         {
-            return GetEntriesFromClientStream(stream, (BackupLayout)null, Guid.Empty);
+            return GetEntriesFromClientStream(stream, null, Guid.Empty);
         }
 
         public static IEnumerable<IndexMetaEntry> GetEntriesFromClientStream(Stream stream, BackupLayout layout, string indexId, List<byte[]> errorList = null, bool needPathHash = true, bool needPathData = false, bool needExtraData = false, Func<IndexMetaEntry, bool> selector = null, bool includeNodeEnds = false)
@@ -970,7 +970,7 @@ namespace Garmevan.StoragePlatform.Indexing
             bool includeErasedItems = false,
             Guid? erasureGuid = null)
         {
-            if (layout == null) return GetIndexMetaEntriesV8Plus(innerStream, (RangeFilter)null, bytesReadStartOffset, selector, metaEntry, scratchBuffer, includeNodeEnds);
+            if (layout == null) return GetIndexMetaEntriesV8Plus(innerStream, null, bytesReadStartOffset, selector, metaEntry, scratchBuffer, includeNodeEnds);
 
             bool layoutContainsErasureInfo = layout.Version >= INDEX_VERSION_ADDED_ENTRY_STATE;
 

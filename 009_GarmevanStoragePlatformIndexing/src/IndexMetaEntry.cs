@@ -113,7 +113,7 @@ namespace Garmevan.StoragePlatform.Indexing
 
                 // Reads the first 8 bytes in machine byte order, so the data must be at least 8
                 // bytes long.
-                return mapEntry == null ? (long?)null : BitConverter.ToInt64(mapEntry.Data, 0);
+                return mapEntry == null ? null : BitConverter.ToInt64(mapEntry.Data, 0);
             }
         }
 
@@ -225,7 +225,7 @@ namespace Garmevan.StoragePlatform.Indexing
             {
                 var mapEntry = ExtraMap?.SingleOrDefault(e => e.Key.Name == "LINUX_ATTR_INFO");
 
-                return mapEntry == null ? (int?)null : BitConverter.ToInt32(mapEntry.Data, 0);
+                return mapEntry == null ? null : BitConverter.ToInt32(mapEntry.Data, 0);
             }
         }
 

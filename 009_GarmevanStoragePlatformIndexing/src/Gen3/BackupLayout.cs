@@ -209,7 +209,7 @@ namespace Garmevan.StoragePlatform.Indexing.Gen3
                 // keys are given.
                 if (!skipEncryptedParts && keyTableSize > 0)
                 {
-                    using (var s = new MemoryStream(ms.ReadBytes((int)keyTableSize)))
+                    using (var s = new MemoryStream(ms.ReadBytes(keyTableSize)))
                     {
                         // Normally we'll have one key set to try, but in the event that we had to change our encryption key, the use of the predecessor key might be required.
                         var keysToTry = new List<byte[]>(keys.Length * 2);
@@ -238,7 +238,7 @@ namespace Garmevan.StoragePlatform.Indexing.Gen3
                 {
                     // The mount table is decrypted with the key found in the key table, so the key
                     // table must load first.
-                    this.MountTable = new MountTable(ms.ReadBytes((int)mountTableSize), KeyTable.Key, scratchBuffer, Version);
+                    this.MountTable = new MountTable(ms.ReadBytes(mountTableSize), KeyTable.Key, scratchBuffer, Version);
                 }
                 else
                 {

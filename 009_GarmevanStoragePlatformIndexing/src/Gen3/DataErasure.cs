@@ -60,7 +60,7 @@ namespace Garmevan.StoragePlatform.Indexing.Gen3
             }
 
             // Write the end marker for validation purposes
-            stream.WriteUInt8((byte)3);
+            stream.WriteUInt8(3);
         }
 
         public void LoadFromStream(Stream stream, byte[] scratchBuffer)

@@ -296,11 +296,11 @@ namespace Garmevan.StoragePlatform.Indexing.Payload
 			switch (payloadType)
 			{
 				case PayloadType.Full:
-					stream.WriteUInt8((byte)0);
+					stream.WriteUInt8(0);
 					break;
 
 				case PayloadType.Partial:
-					stream.WriteUInt8((byte)1);
+					stream.WriteUInt8(1);
 					break;
 
 				default:

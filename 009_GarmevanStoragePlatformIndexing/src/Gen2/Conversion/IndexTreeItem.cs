@@ -66,7 +66,7 @@ namespace Garmevan.StoragePlatform.Indexing.Gen2.Conversion
             if (Thumbprint.IsEmpty)
             {
                 stream.WriteInt64(Thumbprint.SizeOrDefault, scratchBuffer); // Write Thumbprint Size
-                stream.WriteUInt8((byte)0, scratchBuffer);                  // There's no Thumbprint
+                stream.WriteUInt8(0, scratchBuffer);                  // There's no Thumbprint
             }
             else
             {
