@@ -204,7 +204,7 @@ namespace Garmevan.StoragePlatform.Setup
                                 if (proc.ExitCode != 0)
                                     Global.LogOrShowMessage(
                                         Formatting.FormatWith("Could not shutdown VSPerfCmd.exe: {0}",
-                                            (object) proc.ExitCode), null, MessageBoxButton.OK,
+                                            proc.ExitCode), null, MessageBoxButton.OK,
                                         MessageBoxImage.Information, MessageBoxResult.OK, null);
                             }
                         }
