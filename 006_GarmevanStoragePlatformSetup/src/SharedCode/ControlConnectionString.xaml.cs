@@ -69,23 +69,23 @@ namespace Garmevan.StoragePlatform.Setup.SharedCode
 		/// Validates the connection strings given, making sure both databases exist
 		/// and creating them if necessary.
 		/// </summary>
-		static bool ValidateStrings(string str1, string str2)
+		static bool ValidateStrings(string connectionString, string reportsConnectionString)
 		{
 			try
 			{
 				// Each string gets its own master connection because the two databases may sit on
 				// different servers; the reports database is not checked if the first one fails.
-				using (SqlConnection master = new SqlConnection(GetMasterString(str1)))
+				using (SqlConnection master = new SqlConnection(GetMasterString(connectionString)))
 				{
 					master.Open();
-					if (!EnsureDatabaseExists(master, str1))
+					if (!EnsureDatabaseExists(master, connectionString))
 						return false;
 				}
 
-				using (SqlConnection master = new SqlConnection(GetMasterString(str2)))
+				using (SqlConnection master = new SqlConnection(GetMasterString(reportsConnectionString)))
 				{
 					master.Open();
-					if (!EnsureDatabaseExists(master, str2))
+					if (!EnsureDatabaseExists(master, reportsConnectionString))
 						return false;
 				}
 
@@ -110,28 +110,28 @@ namespace Garmevan.StoragePlatform.Setup.SharedCode
 		/// Creates a new connection string to the master database based on an existing one.
 		/// The name of the actual database is removed.
 		/// </summary>
-		static string GetMasterString(string p)
+		static string GetMasterString(string connectionString)
 		{
 			try
 			{
 				// Remove "Provider" string
-				string[] pieces = p.Split(';');
+				string[] pieces = connectionString.Split(';');
 				// SqlConnectionStringBuilder rejects the OLE DB "Provider" keyword, so every
 				// segment that contains that word is dropped first. For example,
 				// "Provider=SQLOLEDB.1;Data Source=x;Initial Catalog=y" becomes "Data
 				// Source=x;Initial Catalog=y;".
-				p = pieces.Where(line => !line.ToLower().Contains("provider")).Aggregate("", (current, line) => current + line + ";");
+				connectionString = pieces.Where(line => !line.ToLower().Contains("provider")).Aggregate("", (current, line) => current + line + ";");
 
-				SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(p);
+				SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(connectionString);
 				// Only the server and credentials are copied to a fresh builder, so every other
 				// keyword in the original string is left out of the master connection.
-				SqlConnectionStringBuilder b2 = new SqlConnectionStringBuilder();
-				b2.InitialCatalog = "master";
-				b2.DataSource = builder.DataSource;
-                b2.UserID = builder.UserID;
-                b2.Password = builder.Password;
-                b2.IntegratedSecurity = builder.IntegratedSecurity;
-                return b2.ToString();
+				SqlConnectionStringBuilder masterBuilder = new SqlConnectionStringBuilder();
+				masterBuilder.InitialCatalog = "master";
+				masterBuilder.DataSource = builder.DataSource;
+                masterBuilder.UserID = builder.UserID;
+                masterBuilder.Password = builder.Password;
+                masterBuilder.IntegratedSecurity = builder.IntegratedSecurity;
+                return masterBuilder.ToString();
 			}
 			catch (Exception)
 			{
@@ -168,21 +168,21 @@ namespace Garmevan.StoragePlatform.Setup.SharedCode
 		/// Makes sure the database name mentioned in the connection string exists,
 		/// creating it if necessary
 		/// </summary>
-		static bool EnsureDatabaseExists(SqlConnection conn, string str)
+		static bool EnsureDatabaseExists(SqlConnection conn, string connectionString)
 		{
-			SqlCommand cmd = new SqlCommand(GetExistsCommandText(GetDbName(str)), conn);
+			SqlCommand cmd = new SqlCommand(GetExistsCommandText(GetDbName(connectionString)), conn);
 			try
 			{
 				// A missing database is created and then queried again, so the method returns true
 				// only if the database really exists after the create attempt.
 				if (!Convert.ToBoolean(cmd.ExecuteScalar()))
 				{
-					SqlCommand cmd2 = new SqlCommand(GetCreateCommandText(GetDbName(str)), conn);
+					SqlCommand createCmd = new SqlCommand(GetCreateCommandText(GetDbName(connectionString)), conn);
 					try
 					{
 						// A failed create is only reported at this point; the second existence
 						// check below is what turns it into a false result.
-						cmd2.ExecuteNonQuery();
+						createCmd.ExecuteNonQuery();
 					}
 					catch (Exception ex)
 					{
@@ -196,14 +196,14 @@ namespace Garmevan.StoragePlatform.Setup.SharedCode
 				}
 				return Convert.ToBoolean(cmd.ExecuteScalar());
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Global.LogOrShowMessage("Exception caught: " + ex2.Message, 
+				Global.LogOrShowMessage("Exception caught: " + ex.Message, 
 					"Exception", 
 					MessageBoxButton.OK, 
 					MessageBoxImage.Error,
 					MessageBoxResult.OK, 
-					ex2);
+					ex);
 			}
 
 			return false;
@@ -214,34 +214,34 @@ namespace Garmevan.StoragePlatform.Setup.SharedCode
 		/// <summary>
 		/// Returns a SQL statement that will check if a given database name exists.
 		/// </summary>
-		static string GetExistsCommandText(string p)
+		static string GetExistsCommandText(string dbName)
 		{
 			// Single quotes are doubled so that the name stays inside the SQL string literal.
-			return "if exists(select * from master..sysdatabases where name = '" + p.Replace("'", "''") + "') select 1 else select 0";
+			return "if exists(select * from master..sysdatabases where name = '" + dbName.Replace("'", "''") + "') select 1 else select 0";
 		}
 
 		/// <summary>
 		/// Returns a SQL statement that will create a database
 		/// </summary>
-		static string GetCreateCommandText(string p)
+		static string GetCreateCommandText(string dbName)
 		{
 			// The existence check is repeated in the statement, so running it when the database
 			// already exists does nothing. Closing brackets are doubled so that the name stays
 			// inside the bracketed identifier.
-			return "if not exists(select * from master..sysdatabases where name = '" + p.Replace("'", "''") + "') create database [" + p.Replace("]", "]]") + "]";
+			return "if not exists(select * from master..sysdatabases where name = '" + dbName.Replace("'", "''") + "') create database [" + dbName.Replace("]", "]]") + "]";
 		}
 
 		/// <summary>
 		/// Returns the Initial Catalog expression in a connection string
 		/// </summary>
-		static string GetDbName(string p)
+		static string GetDbName(string connectionString)
 		{
 			try
 			{
-				string[] pieces = p.Split(';');
-				p = pieces.Where(line => !line.ToLower().Contains("provider")).Aggregate("", (current, line) => current + line + ";");
+				string[] pieces = connectionString.Split(';');
+				connectionString = pieces.Where(line => !line.ToLower().Contains("provider")).Aggregate("", (current, line) => current + line + ";");
 
-				SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(p);
+				SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(connectionString);
 				if (!String.IsNullOrEmpty(builder.InitialCatalog))
 					return builder.InitialCatalog;
 				// A missing or empty Initial Catalog is treated as a parse failure and reported
@@ -453,28 +453,28 @@ namespace Garmevan.StoragePlatform.Setup.SharedCode
 		{
 			Global.logger.Info("Validating SQL connection strings");
 
-			string str1 = Global.GetInstallOption("CONNECTIONSTRING");
-			string str2 = Global.GetInstallOption("CONNECTIONSTRINGREPORTS");
+			string connectionString = Global.GetInstallOption("CONNECTIONSTRING");
+			string reportsConnectionString = Global.GetInstallOption("CONNECTIONSTRINGREPORTS");
 
 			// A missing or too short stored string is discarded and the default used instead.
-			if (str1 == null || str1.Length < 5)
-				str1 = GetDefaultString();
+			if (connectionString == null || connectionString.Length < 5)
+				connectionString = GetDefaultString();
 
-			if (str2 == null || str2.Length < 5)
-				str2 = GetDefaultString2();
+			if (reportsConnectionString == null || reportsConnectionString.Length < 5)
+				reportsConnectionString = GetDefaultString2();
 
-			if (ValidateStrings(str1, str2))
+			if (ValidateStrings(connectionString, reportsConnectionString))
 			{
-				Global.SetInstallOption("CONNECTIONSTRING", str1);
-				Global.SetInstallOption("CONNECTIONSTRINGREPORTS", str2);
+				Global.SetInstallOption("CONNECTIONSTRING", connectionString);
+				Global.SetInstallOption("CONNECTIONSTRINGREPORTS", reportsConnectionString);
 
 				// The check looks at the rebuilt master string, so only a Data Source containing
 				// "(local)" or "localhost" qualifies. Other spellings of the local machine do not.
-				string s = GetMasterString(str1);
+				string masterString = GetMasterString(connectionString);
 				// only run for a local SQL server
-				if (s.Contains("(local)") || s.Contains("localhost"))
+				if (masterString.Contains("(local)") || masterString.Contains("localhost"))
 				{
-					EnsureLocalSystemAccess(s);
+					EnsureLocalSystemAccess(masterString);
 				}
 				return;
 			}
