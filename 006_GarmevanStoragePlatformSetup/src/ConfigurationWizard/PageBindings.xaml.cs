@@ -177,11 +177,11 @@ namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard
                 Global.SetInstallOption("SSPUBLICPORT", "8443");
         }
 
-        private object ParseIpAddress(string p)
+        private object ParseIpAddress(string address)
         {
             var match = "^([01]?\\d\\d?|2[0-4]\\d|25[0-5])\\.([01]?\\d\\d?|2[0-4]\\d|25[0-5])\\.([01]?\\d\\d?|2[0-4]\\d|25[0-5])\\.([01]?\\d\\d?|2[0-4]\\d|25[0-5])$";
             var regex = new System.Text.RegularExpressions.Regex(match);
-            return regex.Match(p).Success && p.Trim() != "0.0.0.0" ? p.Trim() : Properties.Resources.AllIPs;
+            return regex.Match(address).Success && address.Trim() != "0.0.0.0" ? address.Trim() : Properties.Resources.AllIPs;
         }
 
         private void SSIPCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -196,9 +196,9 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
 
         public static string GetInstallOption(string key)
         {
-            string s;
-            InstallOptions.TryGetValue(key, out s);
-            return s;
+            string value;
+            InstallOptions.TryGetValue(key, out value);
+            return value;
         }
 
         public static void ClearInstallOption(string key)
@@ -271,15 +271,15 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
         {
             try
             {
-                var arr = p.Split(';');
+                var parts = p.Split(';');
                 // Every ';'-separated part that contains "provider", ignoring case, is dropped,
                 // and the rest is joined with a ';' after each part. For example,
                 // "Provider=SQLOLEDB.1;Data Source=x" becomes "Data Source=x;". Any parse failure
                 // is thrown again with a fixed message.
-                p = arr.Where(line => !line.ToLower().Contains("provider")).Aggregate("", (current, line) => current + line + ";");
+                p = parts.Where(line => !line.ToLower().Contains("provider")).Aggregate("", (current, line) => current + line + ";");
 
-                var b = new SqlConnectionStringBuilder(p);
-                return b.ToString();
+                var builder = new SqlConnectionStringBuilder(p);
+                return builder.ToString();
             }
             catch (Exception)
             {

@@ -24,14 +24,14 @@ namespace Garmevan.StoragePlatform.Setup.SharedCode
 		{
 			// Subscribers are told the result before the password is stored, whether or not it is
 			// valid.
-			bool r = ValidatePassword();
+			bool isValid = ValidatePassword();
 			if (PasswordEntered != null)
-				PasswordEntered(r);
+				PasswordEntered(isValid);
 
-			if (r)
+			if (isValid)
 				Global.SetInstallOption("ADMINPASSWORD", Password.Password);
 
-			return r;
+			return isValid;
 		}
 
 		private bool ValidatePassword()
