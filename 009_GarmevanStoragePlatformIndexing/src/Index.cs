@@ -497,16 +497,16 @@ namespace Garmevan.StoragePlatform.Indexing
                         case INDEX_VERSION_V3:
                         case INDEX_VERSION_V4:
                         {
-                            byte num2 = inputStream.ReadUInt8();
-                            allBackupSets = new BackupSetInfo[num2];
+                            byte backupSetCount = inputStream.ReadUInt8();
+                            allBackupSets = new BackupSetInfo[backupSetCount];
 
                             byte[] buffer = new byte[16];
-                            for (int index = 0; index < num2; ++index)
+                            for (int index = 0; index < backupSetCount; ++index)
                             {
                                 var indexBackupSet = inputStream.ReadUInt8();
                                 inputStream.ReadBuffer(buffer);
-                                string str = inputStream.ReadString(inputStream.ReadUInt8());
-                                allBackupSets[index] = new BackupSetInfo(new Guid(buffer), indexBackupSet, str);
+                                string description = inputStream.ReadString(inputStream.ReadUInt8());
+                                allBackupSets[index] = new BackupSetInfo(new Guid(buffer), indexBackupSet, description);
                             }
                             break;
                         }
@@ -668,16 +668,16 @@ namespace Garmevan.StoragePlatform.Indexing
                     case INDEX_VERSION_V3:
                     case INDEX_VERSION_V4:
                     {
-                        byte num = stream.ReadUInt8();
-                        allBackupSets = new BackupSetInfo[num];
+                        byte backupSetCount = stream.ReadUInt8();
+                        allBackupSets = new BackupSetInfo[backupSetCount];
 
                         byte[] buffer = new byte[16];
-                        for (int index = 0; index < num; ++index)
+                        for (int index = 0; index < backupSetCount; ++index)
                         {
                             var indexBackupSet = stream.ReadUInt8();
                             stream.ReadBuffer(buffer);
-                            string str = stream.ReadString(stream.ReadUInt8());
-                            allBackupSets[index] = new BackupSetInfo(new Guid(buffer), indexBackupSet, str);
+                            string description = stream.ReadString(stream.ReadUInt8());
+                            allBackupSets[index] = new BackupSetInfo(new Guid(buffer), indexBackupSet, description);
                         }
                         break;
                     }
