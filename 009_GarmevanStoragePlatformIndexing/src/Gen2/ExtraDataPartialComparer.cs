@@ -25,17 +25,17 @@ namespace Garmevan.StoragePlatform.Indexing.Gen2
 				const int basis = (int)2166136261;
 				const int prime = 16777619;
 
-				int num = basis;
+				int hash = basis;
 				for (int i = 0; i < obj.DataLength; i++)
-					num = (num ^ obj.Data[i])*prime;
+					hash = (hash ^ obj.Data[i])*prime;
 
-				num += num << 13;
-				num ^= num >> 7;
-				num += num << 3;
-				num ^= num >> 17;
-				num += num << 5;
+				hash += hash << 13;
+				hash ^= hash >> 7;
+				hash += hash << 3;
+				hash ^= hash >> 17;
+				hash += hash << 5;
 
-				return num;
+				return hash;
 			}
 		}
 

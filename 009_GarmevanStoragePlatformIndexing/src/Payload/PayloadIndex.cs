@@ -194,10 +194,10 @@ namespace Garmevan.StoragePlatform.Indexing.Payload
 
         private void ReadHeaders()
         {
-            var m = stream.ReadInt64();
-            if (m != PAYLOAD_INDEX_SIGNATURE)
+            var signature = stream.ReadInt64();
+            if (signature != PAYLOAD_INDEX_SIGNATURE)
             {
-                throw new InvalidDataException($"Unsupported file type: {m:x}");
+                throw new InvalidDataException($"Unsupported file type: {signature:x}");
             }
 
             version = stream.ReadInt32();
