@@ -109,7 +109,7 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
         public static string DatabaseDataSource = null;
         public static string DatabaseDataSourceReports = null;
         public static bool CustomDb = false;
-        private static List<string> cachedLocalSqlIntances;
+        private static List<string> cachedLocalSqlInstances;
 
 
         public static IEnumerable<string> LocalSqlIntances
@@ -118,9 +118,9 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
             {
                 // The result is cached after the first read, including an empty list after an
                 // error. DropLocalSqlIntanceCache forces a fresh registry scan.
-                if (cachedLocalSqlIntances == null)
+                if (cachedLocalSqlInstances == null)
                 {
-                    cachedLocalSqlIntances = new List<string>();
+                    cachedLocalSqlInstances = new List<string>();
                     try
                     {
                         var localMachine = "(local)";
@@ -149,7 +149,7 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
                                 var hostInstance = (sqlInstance.ToUpper() == "MSSQLSERVER"
                                     ? localMachine
                                     : (localMachine + "\\" + sqlInstance));
-                                cachedLocalSqlIntances.Add(hostInstance);
+                                cachedLocalSqlInstances.Add(hostInstance);
                             }
                         }
                     }
@@ -158,7 +158,7 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
                         logger.Error(ex, "Exception while determining SQL Server instances: {0}", ex.Message);
                     }
                 }
-                return cachedLocalSqlIntances;
+                return cachedLocalSqlInstances;
             }
         }
 
@@ -1100,7 +1100,7 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
 
         public static void DropLocalSqlIntanceCache()
         {
-            cachedLocalSqlIntances = null;
+            cachedLocalSqlInstances = null;
         }
 
         public static bool ContainsPair(this System.Collections.Specialized.NameValueCollection bindings, string name, string value)
