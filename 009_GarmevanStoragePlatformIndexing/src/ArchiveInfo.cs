@@ -68,8 +68,7 @@ namespace Garmevan.StoragePlatform.Indexing
                 // The layout file is named after the backup date, so a folder with date 2016-03-01
                 // 10:11:46 looks for 20160301101146.layout inside FullPath.
                 var layoutName = Conversion.ToFileName(Date) + ".layout";        //yyyymmddHHmmss.Layout
-                var layoutPath = Formatting.CombinePath(FullPath, layoutName);
-                return layoutPath;
+                return Formatting.CombinePath(FullPath, layoutName);
             }
         }
 

@@ -215,8 +215,7 @@ namespace Garmevan.StoragePlatform.Indexing
             get
             {
                 var layoutName = Conversion.ToFileName(Date) + ".layout";        //yyyymmddHHmmss.Layout
-                var layoutPath = Formatting.CombinePath(FullPath, layoutName);
-                return layoutPath;
+                return Formatting.CombinePath(FullPath, layoutName);
             }
         }
 

@@ -299,8 +299,7 @@ namespace Garmevan.StoragePlatform.Indexing.Payload
 		            throw new InvalidDataException("Invalid checksum found for entry " + itemId);
 		        }
 
-		        var e = new PayloadReferenceEntry(containerId, offset, chunkStreamLength);
-				return e;
+				return new PayloadReferenceEntry(containerId, offset, chunkStreamLength);
 		    }
 		    catch (IOException)
 		    {
