@@ -380,8 +380,7 @@ namespace Garmevan.StoragePlatform.Setup.InstallationWizard
             // package uses the INSTALLFOLDER option.
             if (msiPath != null && msiPath.ToLower().Contains("ss.msi"))
             {
-                var storageFolder = GetPaths().StorageServerInstallFolder;
-                return storageFolder;
+                return GetPaths().StorageServerInstallFolder;
             }
             return GetInstallOption("INSTALLFOLDER");
         }
