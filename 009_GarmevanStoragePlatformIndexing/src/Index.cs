@@ -707,7 +707,7 @@ namespace Garmevan.StoragePlatform.Indexing
 
                 // Versions below 8 use the legacy reader; the two formats share nothing past the
                 // version switch.
-                IEnumerable<IndexMetaEntry> enumerable = version < 8
+                IEnumerable<IndexMetaEntry> enumerable = version < INDEX_VERSION_ESE
                     ? GetIndexMetaEntriesUpToV3(stream, errorList, selector, metaEntry, scratchBuffer, version)
                     : GetIndexMetaEntriesV8Plus(stream, layout, indexId, bytesRead, selector, metaEntry,
                         scratchBuffer, includeNodeEnds, includeErasedItems, erasureGuid);

@@ -166,7 +166,7 @@ namespace Garmevan.StoragePlatform.Indexing
             // A v8+ index stores no set bits per entry: it is the index of the one backup set its
             // header lists first, so every entry is in that set, as for Gen2.
             BackupSetBitSet = 1; // 0x01, bit at position 0 = default set
-            if (metaEntry.Version >= 9)
+            if (metaEntry.Version >= Index.INDEX_VERSION_CHANGETIME)
                 LastChangedJava = stream.ReadInt64(scratchBuffer, 0);
                 
             LastModifiedJava = stream.ReadInt64(scratchBuffer, 0);
@@ -294,7 +294,7 @@ namespace Garmevan.StoragePlatform.Indexing
 
             // Version 1 stores the extra data length in one byte. Later gen2 versions use two
             // bytes.
-            var extraDataLen = metaEntry.Version == 1
+            var extraDataLen = metaEntry.Version == Index.INDEX_VERSION_V1
                                    ? stream.ReadUInt8(scratchBuffer)
                                    : stream.ReadUInt16(scratchBuffer, 0);
 

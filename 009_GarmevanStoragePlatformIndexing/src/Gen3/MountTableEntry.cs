@@ -96,14 +96,14 @@ namespace Garmevan.StoragePlatform.Indexing.Gen3
 
             // Reading must stop at the same version points as writing, or the next entry in the
             // stream would start at the wrong byte.
-            if (layoutVersion < 11)
+            if (layoutVersion < BackupLayout.LAYOUT_VERSION_DATA_ERASURE)
             {
                 return;
             }
 
             ReadErasures(stream, scratchBuffer);
 
-            if (layoutVersion < 12)
+            if (layoutVersion < BackupLayout.LAYOUT_VERSION_MALWARE_SCAN)
             {
                 return;
             }
@@ -171,7 +171,7 @@ namespace Garmevan.StoragePlatform.Indexing.Gen3
                 layoutVersion = updatedVersion.Value;
             }
 
-            if (layoutVersion < 11)
+            if (layoutVersion < BackupLayout.LAYOUT_VERSION_DATA_ERASURE)
             {
                 return;
             }
@@ -186,7 +186,7 @@ namespace Garmevan.StoragePlatform.Indexing.Gen3
             }
 
             // Write out malware scan results if this is a layout with v12 or newer.
-            if (layoutVersion < 12)
+            if (layoutVersion < BackupLayout.LAYOUT_VERSION_MALWARE_SCAN)
             {
                 return;
             }
