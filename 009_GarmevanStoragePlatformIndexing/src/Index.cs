@@ -1556,12 +1556,12 @@ namespace Garmevan.StoragePlatform.Indexing
                                 if (metaEntry.AllBackupSets != null)
                                 {
                                     stream.WriteByte((byte) metaEntry.AllBackupSets.Length);
-                                    foreach (var bi in metaEntry.AllBackupSets)
+                                    foreach (var backupSet in metaEntry.AllBackupSets)
                                     {
-                                        stream.WriteByte(bi.Index);
-                                        stream.Write(bi.Id.ToByteArray());
+                                        stream.WriteByte(backupSet.Index);
+                                        stream.Write(backupSet.Id.ToByteArray());
 
-                                        var backupSetDescription = bi.Description.ToUtf8();
+                                        var backupSetDescription = backupSet.Description.ToUtf8();
                                         // The description length is written as one byte, so
                                         // descriptions over 255 UTF-8 bytes would not be stored in
                                         // full.
@@ -1760,10 +1760,10 @@ namespace Garmevan.StoragePlatform.Indexing
             {
 
                 // The index path is the nodes file name with its last extension removed.
-                var st = GetEntriesFromClientIndex(Path.ChangeExtension(path, null), encryptionKey, true, true);
+                var entries = GetEntriesFromClientIndex(Path.ChangeExtension(path, null), encryptionKey, true, true);
 
                 long offset = 0L;
-                foreach (var entry in st)
+                foreach (var entry in entries)
                 {
                     if (entry.EntryType != MetaEntryType.ListingStart) continue;
                     var dir = entry.Entry as DirectoryEntry;
