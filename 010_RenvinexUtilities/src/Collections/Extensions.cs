@@ -314,7 +314,7 @@ namespace Renvinex.Utilities.Collections
             return dictionary != null && dictionary.TryGetValue(key, out string text) &&
                    int.TryParse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int value)
                 ? value
-                : (int?)null;
+                : null;
         }
 
         private static T Converted<TKey, T>(IDictionary<TKey, string> dictionary, TKey key, T defaultValue)

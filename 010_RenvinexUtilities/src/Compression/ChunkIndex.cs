@@ -65,7 +65,7 @@ namespace Renvinex.Utilities.Compression
 
         public long SaveToStreamGen1(Stream stream)
         {
-            stream.WriteByte((byte)MAX_CHUNK_INDEX_VERSION_GEN1);
+            stream.WriteByte(MAX_CHUNK_INDEX_VERSION_GEN1);
             stream.WriteInt32(this.Count);
             long offset = 5;
             byte[] writeBuf = new byte[STREAM_ENTRY_SIZE];
@@ -119,7 +119,7 @@ namespace Renvinex.Utilities.Compression
             // Use stream version GEN3 method for actually writing the data.
             const long sizeOfStreamVersionByte_Plus_StreamIndexCount = 1 + 4;
             long offset = sizeOfStreamVersionByte_Plus_StreamIndexCount;
-            stream.WriteByte((byte)MAX_CHUNK_INDEX_VERSION_GEN3);
+            stream.WriteByte(MAX_CHUNK_INDEX_VERSION_GEN3);
             stream.WriteInt32(this.Count);
 
             byte[] writeBuf = new byte[MAX_CHUNK_INFO_SIZE_GEN3];

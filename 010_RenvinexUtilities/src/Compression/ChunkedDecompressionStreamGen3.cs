@@ -386,7 +386,7 @@ namespace Renvinex.Utilities.Compression
 
 				if (targetChunkIndex != null)
 				{
-					targetChunkIndex.WriteByte((byte)supportedVersion);
+					targetChunkIndex.WriteByte(supportedVersion);
 					targetChunkIndex.WriteInt32(-1);
 				}
 
@@ -436,10 +436,10 @@ namespace Renvinex.Utilities.Compression
 					}
 					else if (chunkInfo.Signature == endOfChunksSignature)
 					{
-						target.Write(buffer, 0, (int)chunkInfo.InfoSize);
+						target.Write(buffer, 0, chunkInfo.InfoSize);
 						if (targetChunkIndex != null)
 						{
-							targetChunkIndex.Write(buffer, 0, (int)chunkInfo.InfoSize);
+							targetChunkIndex.Write(buffer, 0, chunkInfo.InfoSize);
 						}
 						break;
 					}
@@ -463,13 +463,13 @@ namespace Renvinex.Utilities.Compression
 						}
 
 						// Compute the hash for IV
-						ByteOrderConverter.ToBytes(chunkInfo.UncompressedOffset, buffer, (int)chunkInfo.InfoSize);
+						ByteOrderConverter.ToBytes(chunkInfo.UncompressedOffset, buffer, chunkInfo.InfoSize);
 
-						EvpMd5.ComputeHashStatic(buffer, 0, (int)chunkInfo.InfoSize + 8, hashBuffer, 0);
+						EvpMd5.ComputeHashStatic(buffer, 0, chunkInfo.InfoSize + 8, hashBuffer, 0);
 
 						if (!hasDefaultKeyID)
 						{
-							Buffer.BlockCopy(keyIdBuffer, 0, buffer, (int)chunkInfo.InfoSize, 2);
+							Buffer.BlockCopy(keyIdBuffer, 0, buffer, chunkInfo.InfoSize, 2);
 
 							infoSize += 2;
 						}
@@ -496,7 +496,7 @@ namespace Renvinex.Utilities.Compression
 
 						if (targetChunkIndex != null)
 						{
-							targetChunkIndex.Write(buffer, 0, (int)chunkInfo.InfoSize);
+							targetChunkIndex.Write(buffer, 0, chunkInfo.InfoSize);
 						}
 					}
 
@@ -551,10 +551,10 @@ namespace Renvinex.Utilities.Compression
 				}
 				else if (chunkInfo.Signature == endOfChunksSignature)
 				{
-					target.Write(buffer, 0, (int)chunkInfo.InfoSize);
+					target.Write(buffer, 0, chunkInfo.InfoSize);
 					if (targetChunkIndex != null)
 					{
-						targetChunkIndex.Write(buffer, 0, (int)chunkInfo.InfoSize);
+						targetChunkIndex.Write(buffer, 0, chunkInfo.InfoSize);
 					}
 					break;
 				}
@@ -564,11 +564,11 @@ namespace Renvinex.Utilities.Compression
 					byte infoSize = chunkInfo.InfoSize;
 					bool hasDefaultKeyID = chunkInfo.Signature == parentDataChunkSignature;
 					int keyId = hasDefaultKeyID ? 0 : source.ReadInt16(keyIdBuffer);
-					ByteOrderConverter.ToBytes(chunkInfo.UncompressedOffset, buffer, (int)chunkInfo.InfoSize);
+					ByteOrderConverter.ToBytes(chunkInfo.UncompressedOffset, buffer, chunkInfo.InfoSize);
 
 					if (!hasDefaultKeyID)
 					{
-						Buffer.BlockCopy(keyIdBuffer, 0, buffer, (int)chunkInfo.InfoSize, 2);
+						Buffer.BlockCopy(keyIdBuffer, 0, buffer, chunkInfo.InfoSize, 2);
 
 						infoSize += 2;
 					}
@@ -581,7 +581,7 @@ namespace Renvinex.Utilities.Compression
 
 					if (targetChunkIndex != null)
 					{
-						targetChunkIndex.Write(buffer, 0, (int)chunkInfo.InfoSize);
+						targetChunkIndex.Write(buffer, 0, chunkInfo.InfoSize);
 					}
 				}
 

@@ -81,7 +81,7 @@ namespace Renvinex.Utilities.Patching
             }
             return header[0] == 0
                 ? new BinaryPatchStream(oldStream, false, peek, false)
-                : (BasePatchStream)new DeltaBlockingPatchStream(oldStream, false, peek, false);
+                : new DeltaBlockingPatchStream(oldStream, false, peek, false);
         }
 
         /// <summary>

@@ -54,7 +54,7 @@ namespace Renvinex.Utilities.Settings
             {
                 writer.WriteStartElement( "Configuration" );
                 writer.WriteAttributeString( "lastModified", DateTime.UtcNow.ToString( "R" ) );
-                SerializePropertiesOrValue( instance, ( string )null, null, instance as ISettingConverter, writer, serializeAll );
+                SerializePropertiesOrValue( instance, null, null, instance as ISettingConverter, writer, serializeAll );
                 writer.WriteEndElement();
                 writer.Flush();
             }
@@ -67,7 +67,7 @@ namespace Renvinex.Utilities.Settings
         /// <param name="writer">The XML writer to write serialized data to.</param>
         private static void SerializePropertiesOrValue( object instance, XmlWriter writer )
         {
-            SerializePropertiesOrValue( instance, ( string )null, null, instance as ISettingConverter, writer, false );
+            SerializePropertiesOrValue( instance, null, null, instance as ISettingConverter, writer, false );
         }
 
         /// <summary>

@@ -1321,13 +1321,13 @@ namespace Renvinex.Utilities.Streams
             if (readNotWrite)
             {
                 return stream is AsyncReadStream asyncReadStream
-                    ? leaveInnerStreamOpen ? stream.DoNotClose() : (WrapperStream)asyncReadStream
-                    : (WrapperStream)new AsyncReadStream(stream, leaveInnerStreamOpen, cancellationToken, 64 * 1024, (int)(Extensions.asyncThreshold / (64 * 1024)));
+                    ? leaveInnerStreamOpen ? stream.DoNotClose() : asyncReadStream
+                    : new AsyncReadStream(stream, leaveInnerStreamOpen, cancellationToken, 64 * 1024, (int)(Extensions.asyncThreshold / (64 * 1024)));
             }
 
             return stream is AsyncWriteStream asyncWriteStream
-                ? leaveInnerStreamOpen ? stream.DoNotClose() : (WrapperStream)asyncWriteStream
-                : (WrapperStream)new AsyncWriteStream(stream, leaveInnerStreamOpen, cancellationToken, 64 * 1024, (int)(Extensions.asyncThreshold / (64 * 1024)));
+                ? leaveInnerStreamOpen ? stream.DoNotClose() : asyncWriteStream
+                : new AsyncWriteStream(stream, leaveInnerStreamOpen, cancellationToken, 64 * 1024, (int)(Extensions.asyncThreshold / (64 * 1024)));
         }
 
         /// <summary>

@@ -435,7 +435,7 @@ namespace Renvinex.Utilities.FileSystem.Windows
         public static FileAttributes? NtQueryAttributesFile(string path)
         {
             uint attributes = GetFileAttributes(path);
-            return attributes == uint.MaxValue ? (FileAttributes?)null : (FileAttributes)attributes;
+            return attributes == uint.MaxValue ? null : (FileAttributes)attributes;
         }
 
         public static string GetFullPathName(string path)

@@ -1161,7 +1161,7 @@ namespace Renvinex.Utilities.FileSystem.Windows
         {
             // The low word is masked so that sign extension cannot corrupt the high word. For
             // example, hi 1 and lo 0xFFFFFFFF give 0x1FFFFFFFF.
-            return (long)(lo & 0xffffffffL) | ((long)hi << 32);
+            return (lo & 0xffffffffL) | ((long)hi << 32);
         }
 
         private static FileInformation GetFileInformationFromFindData(string parentFolder, NativeMethods.WIN32_FIND_DATA findData)
@@ -1174,7 +1174,7 @@ namespace Renvinex.Utilities.FileSystem.Windows
                     Name = findData.cFileName,
                     ParentFolder = parentFolder,
                     Attributes = (FileAttributes)findData.dwFileAttributes,
-                    Size = Combine((uint)findData.nFileSizeHigh, (uint)findData.nFileSizeLow),
+                    Size = Combine(findData.nFileSizeHigh, findData.nFileSizeLow),
                     CreationTimeUtc = DateTime.FromFileTimeUtc(creationTime),
                     LastWriteTimeUtc = DateTime.FromFileTimeUtc(lastWriteTime)
                 };
