@@ -149,11 +149,11 @@ namespace Renvinex.Utilities.Settings
                             logger.Trace("Created settings file {0} with LastWriteTimeUtc {1}", path, lastWriteTimeUtc);
                         }
                     }
-                    catch (Exception ex2)
+                    catch (Exception saveException)
                     {
                         // A failure to save the restored copy is only logged. The instance has
                         // already been loaded, so the caller still gets the settings.
-                        logger.Warn(ex2, "Unable to create settings file {0}; {1}", path, ex2.Message);
+                        logger.Warn(saveException, "Unable to create settings file {0}; {1}", path, saveException.Message);
                     }
                 }
                 else
