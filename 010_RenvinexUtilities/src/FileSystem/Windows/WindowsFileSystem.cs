@@ -111,9 +111,9 @@ namespace Renvinex.Utilities.FileSystem.Windows
                         // to the long form at that depth.
                         if (option == SearchOption.AllDirectories)
                         {
-                            string tmp = Path.Combine(directory, findData.cFileName);
+                            string subdirectory = Path.Combine(directory, findData.cFileName);
 
-                            foreach (FileInformation childInfo in GetEntries(tmp, returnDirectories, option, predicate))
+                            foreach (FileInformation childInfo in GetEntries(subdirectory, returnDirectories, option, predicate))
                             {
                                 yield return childInfo;
                             }
@@ -1277,9 +1277,9 @@ namespace Renvinex.Utilities.FileSystem.Windows
             {
                 return null;
             }
-            catch (IOException exp2)
+            catch (IOException ex)
             {
-                Logger.Debug(exp2);
+                Logger.Debug(ex);
                 return null;
             }
         }
