@@ -262,9 +262,9 @@ namespace Renvinex.Utilities.Iana
         public IanaDateTime AddMonths(int months)
         {
             // Month arithmetic runs on the local wall-clock value in the zone.
-            var monthStart1 = GetLocalDateTime().PlusMonths(months);
+            var localDateTime = GetLocalDateTime().PlusMonths(months);
 
-            return new IanaDateTime(DateTime.SpecifyKind(monthStart1.ToDateTimeUnspecified(), DateTimeKind.Local), IanaTimeZoneId);
+            return new IanaDateTime(DateTime.SpecifyKind(localDateTime.ToDateTimeUnspecified(), DateTimeKind.Local), IanaTimeZoneId);
         }
 
         public IanaDateTime AddDays(int days)
