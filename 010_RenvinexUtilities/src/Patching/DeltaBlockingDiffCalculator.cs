@@ -450,30 +450,30 @@ namespace Renvinex.Utilities.Patching
             // There might be some tail data left in the buffers that wasn't large enough for the normal
             // block compare process. We need to evaluate it and run with it as we are at the end of both data sets...
             int oldDataAvailable = this.oldBufferTail - this.oldBufferHead;
-            int newDataAvaiable = this.newBufferTail - this.newBufferHead;
+            int newDataAvailable = this.newBufferTail - this.newBufferHead;
 
-            if (oldDataAvailable >= this.deltaBlockSize && newDataAvaiable >= this.deltaBlockSize)
+            if (oldDataAvailable >= this.deltaBlockSize && newDataAvailable >= this.deltaBlockSize)
             {
                 throw new InvalidDataException("The final blocks must be partial or empty");
             }
 
             if (oldDataAvailable > 0)
             {
-                if (newDataAvaiable > 0)
+                if (newDataAvailable > 0)
                 {
-                    if (oldDataAvailable < newDataAvaiable || !this.oldBuffer.ContentsEquals(this.oldBufferHead, this.newBuffer, this.newBufferHead, newDataAvaiable))
+                    if (oldDataAvailable < newDataAvailable || !this.oldBuffer.ContentsEquals(this.oldBufferHead, this.newBuffer, this.newBufferHead, newDataAvailable))
                     {
-                        this.IncrementNewRun(newDataAvaiable);
+                        this.IncrementNewRun(newDataAvailable);
                     }
                     else
                     {
-                        this.IncrementOldRun(newDataAvaiable); // The old data is longer than the remaining (identical) new data.
+                        this.IncrementOldRun(newDataAvailable); // The old data is longer than the remaining (identical) new data.
                     }
                 }
             }
-            else if (newDataAvaiable > 0)
+            else if (newDataAvailable > 0)
             {
-                this.IncrementNewRun(newDataAvaiable);
+                this.IncrementNewRun(newDataAvailable);
             }
 
             this.FlushOldDataMarker();
