@@ -180,9 +180,9 @@ namespace Renvinex.Utilities.Streams
 
             if (writePos > 0) FlushWrite(false);
 
-            var byt = readBuffer[readBufferStartIndex + readPos];
+            var value = readBuffer[readBufferStartIndex + readPos];
             readPos++;
-            return byt;
+            return value;
         }
 
         public override void Write(byte[] array, int offset, int count)
