@@ -330,11 +330,11 @@ namespace Renvinex.StoragePlatform.Indexing {
     /// <exception cref="System.ArgumentOutOfRangeException">value</exception>
     public Thumbprint(byte[] value) {
       if (value != null) {
-        int l = value.Length;
+        int length = value.Length;
 
         // Typed thumbnail = THUMB_SIZE_* | Legacy thumbnail = THUMB_SIZE_MD5 | Empty thumbnail = 8 (size field)
-        if (l != THUMB_SIZE_COMPOUND && l != THUMB_SIZE_SHA256 && l != THUMB_SIZE_MD5 && l != 0 + 8) {
-          throw new ArgumentOutOfRangeException(nameof(value), Resources.Incorrect_thumbprint_length_x.FormatWith(l));
+        if (length != THUMB_SIZE_COMPOUND && length != THUMB_SIZE_SHA256 && length != THUMB_SIZE_MD5 && length != 0 + 8) {
+          throw new ArgumentOutOfRangeException(nameof(value), Resources.Incorrect_thumbprint_length_x.FormatWith(length));
         }
       }
 
