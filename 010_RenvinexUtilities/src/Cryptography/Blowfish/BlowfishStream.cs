@@ -105,10 +105,10 @@ namespace Renvinex.Utilities.Cryptography.Blowfish
                   {
                     posOfFinalBlock -= BLOCK_SIZE;
                   }
-                  long p = InnerStream.Seek(posOfFinalBlock, SeekOrigin.Begin);
-                  if (p != posOfFinalBlock)
+                  long reachedPosition = InnerStream.Seek(posOfFinalBlock, SeekOrigin.Begin);
+                  if (reachedPosition != posOfFinalBlock)
                   {
-                    throw new IOException("Unable to seek to desired offset within file to determine blowfish padding ({0} desired, {1} reached)".FormatWith(posOfFinalBlock, p));
+                    throw new IOException("Unable to seek to desired offset within file to determine blowfish padding ({0} desired, {1} reached)".FormatWith(posOfFinalBlock, reachedPosition));
                   }
                   InvalidateIV();
                   ValidateIV(CryptoStreamMode.Read);
