@@ -271,7 +271,7 @@ namespace Renvinex.Utilities.Cryptography.Blowfish
       if ((paddingBytes == 0) || (paddingBytes > BLOCK_SIZE))
       {
         string message = Properties.Resources.Invalid_number_of_padding_bytes + paddingBytes.ToString();
-        var fs = ((object)InnerStream) as FileStream;
+        var fs = InnerStream as FileStream;
         if (fs != null && !string.IsNullOrEmpty(fs.Name))
         {
           message += "; file = " + fs.Name;
