@@ -79,8 +79,7 @@ namespace Renvinex.Utilities.Compression
                 return 1;
             }
 
-            var signComparison = x.UncompressedOffset.CompareTo(y.UncompressedOffset);
-            return signComparison;
+            return x.UncompressedOffset.CompareTo(y.UncompressedOffset);
         }
 
         public byte[] InfoBuffer { get; internal set; }
