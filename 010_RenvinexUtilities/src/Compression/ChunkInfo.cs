@@ -32,11 +32,11 @@ namespace Renvinex.Utilities.Compression
             {
                 switch (Signature)
                 {
-                    case 1095061041:
+                    case ChunkedBaseStreamGen3.RawEncryptedChunkSignature:
                         return 18 + CompressedSize;
-                    case 1095054385:
+                    case ChunkedBaseStreamGen3.Lz4EncryptedChunkSignature:
                         return 18 + CompressedSize;
-                    case 1095061553:
+                    case ChunkedBaseStreamGen3.ParentDataChunkSignature:
                         return 16 + CompressedSize;
                     case 1095061554:
                         return 16 + CompressedSize;

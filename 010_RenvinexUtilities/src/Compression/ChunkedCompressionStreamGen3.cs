@@ -70,7 +70,7 @@ namespace Renvinex.Utilities.Compression
                 // Old-data references are split into runs of at most 2^30 bytes so each length
                 // fits in an int.
                 int clampedLength = (int)Math.Min(1073741824L, length);
-                int chunkInfolength = StoreChunkInfo(TempBuffer, 0, 1095061553, clampedLength, 0);
+                int chunkInfolength = StoreChunkInfo(TempBuffer, 0, ParentDataChunkSignature, clampedLength, 0);
                 int encryptedLength = EncryptChunkDataNoKeyId(
                                 uncompressedOutputOffset,
                                 TempBuffer, 0, chunkInfolength,
@@ -104,7 +104,7 @@ namespace Renvinex.Utilities.Compression
         {
             Stream outputStream = VerifyStreamIsOpen();
             // A heartbeat carries no data and is flushed at once so readers see progress.
-            int chunkInfolength = StoreChunkInfo(TempBuffer, 0, 1095652684, 0, 0);
+            int chunkInfolength = StoreChunkInfo(TempBuffer, 0, EmptyChunkSignature, 0, 0);
             outputStream.Write(TempBuffer, 0, chunkInfolength);
             outputStream.Flush();
         }
@@ -114,7 +114,7 @@ namespace Renvinex.Utilities.Compression
             // After an error chunk, the footer is omitted so the stream never looks complete.
             isErrorChunkWritten = true;
             Stream outputStream = VerifyStreamIsOpen();
-            int chunkInfolength = StoreChunkInfo(TempBuffer, 0, 1095648561, 0, 0);
+            int chunkInfolength = StoreChunkInfo(TempBuffer, 0, ErrorChunkSignature, 0, 0);
             outputStream.Write(TempBuffer, 0, chunkInfolength);
             outputStream.Flush();
         }

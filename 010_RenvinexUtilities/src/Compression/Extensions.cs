@@ -15,29 +15,29 @@ namespace Renvinex.Utilities.Compression
             {
                 case 1095650865:
                     return CompressionFormat.None;
-                case 1095061041:
+                case ChunkedBaseStreamGen3.RawEncryptedChunkSignature:
                     return CompressionFormat.Encrypted;
                 case 9483987:
                     return CompressionFormat.Zlib;
                 case 1095064113:
                     return CompressionFormat.Zlib | CompressionFormat.Encrypted;
-                case 1095648049:
+                case ChunkedBaseStreamGen3.StreamSignature:
                     return CompressionFormat.Chunked;
                 case 1095644977:
                     return CompressionFormat.Lzma;
                 case 1095644209:
                     return CompressionFormat.Lz4;
-                case 1095054385:
+                case ChunkedBaseStreamGen3.Lz4EncryptedChunkSignature:
                     return CompressionFormat.Lz4 | CompressionFormat.Encrypted;
                 case 1095651377:
                     return CompressionFormat.Parent;
-                case 1095061553:
+                case ChunkedBaseStreamGen3.ParentDataChunkSignature:
                     return CompressionFormat.Parent | CompressionFormat.Encrypted;
                 case 1095651378:
                     return CompressionFormat.ParentAtOffset;
                 case 1095061554:
                     return CompressionFormat.Parent | CompressionFormat.Encrypted | CompressionFormat.High;
-                case 1095648561:
+                case ChunkedBaseStreamGen3.ErrorChunkSignature:
                     return CompressionFormat.Error;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(signature),
@@ -49,14 +49,14 @@ namespace Renvinex.Utilities.Compression
         {
             if (format.HasFlag(CompressionFormat.Chunked))
             {
-                return 1095648049;
+                return ChunkedBaseStreamGen3.StreamSignature;
             }
             switch (format)
             {
                 case CompressionFormat.None:
                     return 1095650865;
                 case CompressionFormat.Encrypted:
-                    return 1095061041;
+                    return ChunkedBaseStreamGen3.RawEncryptedChunkSignature;
                 case CompressionFormat.Zlib:
                     return 9483987;
                 case CompressionFormat.Zlib | CompressionFormat.Encrypted:
@@ -68,17 +68,17 @@ namespace Renvinex.Utilities.Compression
                     return 1095644209;
                 case CompressionFormat.Lz4 | CompressionFormat.Encrypted:
                 case CompressionFormat.Lz4 | CompressionFormat.Encrypted | CompressionFormat.High:
-                    return 1095054385;
+                    return ChunkedBaseStreamGen3.Lz4EncryptedChunkSignature;
                 case CompressionFormat.Parent:
                     return 1095651377;
                 case CompressionFormat.Parent | CompressionFormat.Encrypted:
-                    return 1095061553;
+                    return ChunkedBaseStreamGen3.ParentDataChunkSignature;
                 case CompressionFormat.ParentAtOffset:
                     return 1095651378;
                 case CompressionFormat.Parent | CompressionFormat.Encrypted | CompressionFormat.High:
                     return 1095061554;
                 case CompressionFormat.Error:
-                    return 1095648561;
+                    return ChunkedBaseStreamGen3.ErrorChunkSignature;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(format), $"Invalid compression format: {format}");
             }
