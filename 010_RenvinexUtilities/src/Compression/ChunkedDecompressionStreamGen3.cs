@@ -418,7 +418,7 @@ namespace Renvinex.Utilities.Compression
 			try
 			{
 				byte[] hashBuffer = new byte[16];
-				byte[] keyIdBuffer = new byte[2];
+				byte[] keyIdBuffer = new byte[KeyIdSize];
 
 				ChunkInfo chunkInfo = new ChunkInfo
 				{
@@ -469,20 +469,20 @@ namespace Renvinex.Utilities.Compression
 
 						if (!hasDefaultKeyID)
 						{
-							Buffer.BlockCopy(keyIdBuffer, 0, buffer, chunkInfo.InfoSize, 2);
+							Buffer.BlockCopy(keyIdBuffer, 0, buffer, chunkInfo.InfoSize, KeyIdSize);
 
-							infoSize += 2;
+							infoSize += KeyIdSize;
 						}
 
-						GCUtils.BufferManager.TakeBuffer(ref buffer, infoSize + 16 + chunkInfo.CompressedSize, true);
-						source.ReadBuffer(buffer, infoSize, 16 + chunkInfo.CompressedSize);
+						GCUtils.BufferManager.TakeBuffer(ref buffer, infoSize + TagSize + chunkInfo.CompressedSize, true);
+						source.ReadBuffer(buffer, infoSize, TagSize + chunkInfo.CompressedSize);
 
 						GCUtils.BufferManager.TakeBuffer(ref encContentBuffer, chunkInfo.CompressedSize, false);
 						try
 						{
 							EvpAesGcm.Decrypt(keyList[keyId], hashBuffer, 0,
 								buffer, infoSize,
-								buffer, infoSize + 16,
+								buffer, infoSize + TagSize,
 								chunkInfo.CompressedSize,
 								encContentBuffer, 0);
 						}
@@ -492,7 +492,7 @@ namespace Renvinex.Utilities.Compression
 						}
 
 						// Copy chunk data
-						target.Write(buffer, 0, infoSize + 16 + chunkInfo.CompressedSize);
+						target.Write(buffer, 0, infoSize + TagSize + chunkInfo.CompressedSize);
 
 						if (targetChunkIndex != null)
 						{
@@ -533,7 +533,7 @@ namespace Renvinex.Utilities.Compression
 
 		private static void CopyChunks(Stream source, Stream target, Stream targetChunkIndex, Action<ChunkInfo> onChunkCopied, long uncompressedOffset, long compressedOffset, ref byte[] buffer)
 		{
-			byte[] keyIdBuffer = new byte[2];
+			byte[] keyIdBuffer = new byte[KeyIdSize];
 
 			ChunkInfo chunkInfo = new ChunkInfo
 			{
@@ -568,16 +568,16 @@ namespace Renvinex.Utilities.Compression
 
 					if (!hasDefaultKeyID)
 					{
-						Buffer.BlockCopy(keyIdBuffer, 0, buffer, chunkInfo.InfoSize, 2);
+						Buffer.BlockCopy(keyIdBuffer, 0, buffer, chunkInfo.InfoSize, KeyIdSize);
 
-						infoSize += 2;
+						infoSize += KeyIdSize;
 					}
 
-					GCUtils.BufferManager.TakeBuffer(ref buffer, infoSize + 16 + chunkInfo.CompressedSize, true);
-					source.ReadBuffer(buffer, infoSize, 16 + chunkInfo.CompressedSize);
+					GCUtils.BufferManager.TakeBuffer(ref buffer, infoSize + TagSize + chunkInfo.CompressedSize, true);
+					source.ReadBuffer(buffer, infoSize, TagSize + chunkInfo.CompressedSize);
 
 					// Copy chunk data
-					target.Write(buffer, 0, infoSize + 16 + chunkInfo.CompressedSize);
+					target.Write(buffer, 0, infoSize + TagSize + chunkInfo.CompressedSize);
 
 					if (targetChunkIndex != null)
 					{
@@ -1099,14 +1099,14 @@ namespace Renvinex.Utilities.Compression
 				case rawEncryptedChunkSignature:
 				{
 					keyId = ByteOrderConverter.ToInt16(encryptedChunkData, 0);
-					keyIdSize = 2;
+					keyIdSize = KeyIdSize;
 					break;
 				}
 
 				case lz4EncryptedChunkSignature:
 				{
 					keyId = ByteOrderConverter.ToInt16(encryptedChunkData, 0);
-					keyIdSize = 2;
+					keyIdSize = KeyIdSize;
 					break;
 				}
 
@@ -1139,7 +1139,7 @@ namespace Renvinex.Utilities.Compression
 			{
 				EvpAesGcm.Decrypt(keyList[keyId], HashForIV, 0,
 					encryptedChunkData, keyIdSize,
-					encryptedChunkData, keyIdSize + 16,
+					encryptedChunkData, keyIdSize + TagSize,
 					currentChunk.CompressedSize,
 					compressedChunkData, 0);
 			}
