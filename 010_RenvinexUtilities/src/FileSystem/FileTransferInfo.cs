@@ -64,7 +64,7 @@ namespace Renvinex.Utilities.FileSystem
 
             if (hasPrePatchHash)
             {
-                bytes[17] = (byte)prePatchHashLength;
+                bytes[FileTransferInfo.HASH_LENGTH] = (byte)prePatchHashLength;
                 // This check always passes, since the hash block is only written when the length
                 // is above zero.
                 if (prePatchHashLength > 0)
@@ -150,7 +150,7 @@ namespace Renvinex.Utilities.FileSystem
                     return 0;
                 }
 
-                return this.Value[17];
+                return this.Value[FileTransferInfo.HASH_LENGTH];
             }
         }
 
