@@ -70,17 +70,17 @@ namespace Renvinex.Utilities.Compression
                 // Old-data references are split into runs of at most 2^30 bytes so each length
                 // fits in an int.
                 int clampedLength = (int)Math.Min(1073741824L, length);
-                int chunkInfolength = StoreChunkInfo(TempBuffer, 0, ParentDataChunkSignature, clampedLength, 0);
+                int chunkInfoLength = StoreChunkInfo(TempBuffer, 0, ParentDataChunkSignature, clampedLength, 0);
                 int encryptedLength = EncryptChunkDataNoKeyId(
                                 uncompressedOutputOffset,
-                                TempBuffer, 0, chunkInfolength,
+                                TempBuffer, 0, chunkInfoLength,
                                 targetKeyList, 0, null, 0, 0,
-                                TempBuffer, chunkInfolength);
+                                TempBuffer, chunkInfoLength);
 
                 Stream outputStream = VerifyStreamIsOpen();
-                outputStream.Write(TempBuffer, 0, chunkInfolength + encryptedLength);
+                outputStream.Write(TempBuffer, 0, chunkInfoLength + encryptedLength);
                 // The index stream receives only the chunk info, not the encrypted payload.
-                chunkIndexStream?.Write(TempBuffer, 0, chunkInfolength);
+                chunkIndexStream?.Write(TempBuffer, 0, chunkInfoLength);
 
                 uncompressedOutputOffset += clampedLength;
                 length -= clampedLength;
@@ -104,8 +104,8 @@ namespace Renvinex.Utilities.Compression
         {
             Stream outputStream = VerifyStreamIsOpen();
             // A heartbeat carries no data and is flushed at once so readers see progress.
-            int chunkInfolength = StoreChunkInfo(TempBuffer, 0, EmptyChunkSignature, 0, 0);
-            outputStream.Write(TempBuffer, 0, chunkInfolength);
+            int chunkInfoLength = StoreChunkInfo(TempBuffer, 0, EmptyChunkSignature, 0, 0);
+            outputStream.Write(TempBuffer, 0, chunkInfoLength);
             outputStream.Flush();
         }
 
@@ -114,8 +114,8 @@ namespace Renvinex.Utilities.Compression
             // After an error chunk, the footer is omitted so the stream never looks complete.
             isErrorChunkWritten = true;
             Stream outputStream = VerifyStreamIsOpen();
-            int chunkInfolength = StoreChunkInfo(TempBuffer, 0, ErrorChunkSignature, 0, 0);
-            outputStream.Write(TempBuffer, 0, chunkInfolength);
+            int chunkInfoLength = StoreChunkInfo(TempBuffer, 0, ErrorChunkSignature, 0, 0);
+            outputStream.Write(TempBuffer, 0, chunkInfoLength);
             outputStream.Flush();
         }
 
