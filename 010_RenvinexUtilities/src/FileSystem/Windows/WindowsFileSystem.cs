@@ -662,13 +662,13 @@ namespace Renvinex.Utilities.FileSystem.Windows
             // Recognises "\\" UNC paths. "\\.\" device paths and "\\?\" paths already bypass
             // MAX_PATH parsing and are returned as they stand.
             bool isUnc = path.Length > 2 && path[0] == '\\' && path[1] == '\\';
-            bool isNuxDeviceUnc = isUnc && path.Length > 4 && path[2] == '.' && path[3] == '\\';
+            bool isDevicePath = isUnc && path.Length > 4 && path[2] == '.' && path[3] == '\\';
             bool isUncLong = isUnc && path.Length > 4 && path[2] == '?' && path[3] == '\\';
 
             // "\\server\share\x" becomes "\\?\UNC\server\share\x". "C:/a/b" becomes "\\?\C:\a\b".
             // Forward slashes must be turned into backslashes because the "\\?\" prefix disables
             // the API's own normalisation.
-            return isNuxDeviceUnc || isUncLong ?
+            return isDevicePath || isUncLong ?
                        path :
                        isUnc ?
                            "\\\\?\\UNC\\" + path.Substring(2).Replace('/', '\\') :
