@@ -249,8 +249,8 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Account
             resp.AllowOfflineAS = ASGlobals.Settings.AllowOfflineAS;
             resp.DisplayAdvert = accountInfo.GroupForceAdvert;
             resp.Disabled = !accountInfo.Active;
-            resp.Limit = accountInfo.Limit * 1048576L;
-            resp.HardLimit = accountInfo.HardLimit == null ? accountInfo.Limit * 1048576L : accountInfo.HardLimit.Value * 1048576L;
+            resp.Limit = accountInfo.Limit * Globals.OneMibibyte;
+            resp.HardLimit = accountInfo.HardLimit == null ? accountInfo.Limit * Globals.OneMibibyte : accountInfo.HardLimit.Value * Globals.OneMibibyte;
             resp.Registered = accountInfo.Registered;
             resp.StorageServer = accountInfo.StorageServerIpPort;
             resp.MirrorServers = (accountInfo.MirrorServer.IsNullOrEmpty() ? null : new string[] { accountInfo.MirrorServerIpPort });
@@ -261,7 +261,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Account
             resp.SettingKey = key;
             resp.SlaveAccountServers = accountInfo.GetSlaveAccountServers();
             resp.ApplicationInsights = Globals.BaseSettings.ClientInstrumentationEnabled ? accountInfo.GetClientInstrumenation(accountInfo.ClientInstrumentation, accountInfo.BackupGroup, accountInfo.AccountName) : null;
-            resp.SupportsDataErasures = accountInfo.ClientProtocolVersion >= 70;
+            resp.SupportsDataErasures = accountInfo.ClientProtocolVersion >= SPConstants.ClientProtocolDataErasureSupportVersion;
             resp.PublicAccessURL = ASGlobals.PublicAccessURL;
 
             resp.Features = groupFeatures.CSVtoList<int>()?.ToArray();

@@ -195,7 +195,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Data
 
             return !account.IsNew
                 && !account.Deleted
-                && account.ClientProtocolVersion >= 70;
+                && account.ClientProtocolVersion >= SPConstants.ClientProtocolDataErasureSupportVersion;
         }
 
         public void UpdateDataErasureFiles(Guid erasureGuid, dtoFileErasure fileErasure, string username, string ip)
