@@ -175,7 +175,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
             var root = Path.Combine(Path.GetTempPath(), "sp-as-log-" + Guid.NewGuid().ToString("N"));
             var logs = Path.Combine(root, "logs");
             var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
-            info.ArgumentList.Add(Path.Combine(StorageServerProcess.RepoRoot, "008_GarmevanStoragePlatformAccountSe", "bin", "Debug", "net10.0", "AccountServer.dll"));
+            info.ArgumentList.Add(Path.Combine(StorageServerProcess.RepoRoot, "AccountServer", "bin", "Debug", "net10.0", "AccountServer.dll"));
             info.Environment["SettingsFolder"] = Path.Combine(root, "settings");
             info.Environment["LogsFolder"] = logs;
             using (var process = Process.Start(info))
@@ -206,7 +206,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
             int Configure(string value)
             {
                 var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
-                info.ArgumentList.Add(Path.Combine(StorageServerProcess.RepoRoot, "008_GarmevanStoragePlatformAccountSe", "bin", "Debug", "net10.0", "AccountServer.dll"));
+                info.ArgumentList.Add(Path.Combine(StorageServerProcess.RepoRoot, "AccountServer", "bin", "Debug", "net10.0", "AccountServer.dll"));
                 info.ArgumentList.Add("-ServiceName=" + name);
                 info.ArgumentList.Add("-Configure");
                 info.ArgumentList.Add(value);

@@ -29,7 +29,7 @@ using HttpMethod = System.Net.Http.HttpMethod;
 namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
 {
     /// <summary>
-    /// The built StorageServer executable (005's output) run as a separate process, as the README runs it: configured by
+    /// The built StorageServer executable (the StorageServer project's output) run as a separate process, as the README runs it: configured by
     /// its -Configure switch in a temporary settings folder with the account server's admin password, given the
     /// certificate of scripts/storageserver-cert.sh (trusted for this user while it runs, as the servers' proxies check
     /// the chain), listening on a free loopback port.
@@ -100,7 +100,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
         private Process Run(params string[] args)
         {
             var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = root };
-            info.ArgumentList.Add(Path.Combine(RepoRoot, "005_StorageServerService", "bin", "Debug", "net10.0", "StorageServer.dll"));
+            info.ArgumentList.Add(Path.Combine(RepoRoot, "StorageServer", "bin", "Debug", "net10.0", "StorageServer.dll"));
             foreach (var arg in args)
             {
                 info.ArgumentList.Add(arg);
@@ -236,7 +236,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
         {
             var group = "link" + Guid.NewGuid().ToString("N").Substring(0, 8);
             // POST api/Groups writes the group, then ends in 500 at its given SQL "EXEC InheritGroupLicences", which
-            // MariaDB does not run (reported to 004); the group itself is kept.
+            // MariaDB does not run (reported to Garmevan.StoragePlatform.AccountServer); the group itself is kept.
             var id = Registered();
             var allocation = byPool ? (object)new { Name = group, GroupType = (int)GroupType.Group, StoragePoolId = (int)Get(Send(HttpStatusCode.OK, HttpMethod.Get, "api/storage/Servers/" + id), "StoragePoolId") }
                 : new { Name = group, GroupType = (int)GroupType.Group, BackupServerId = id };

@@ -11,7 +11,7 @@ using InstallerGlobal = Garmevan.StoragePlatform.Setup.InstallationWizard.Global
 namespace Garmevan.StoragePlatform.Setup.Tests
 {
     /// <summary>
-    /// The built StorageServer executable (005's output) started with the argument line of the wizard, as one string
+    /// The built StorageServer executable (the StorageServer project's output) started with the argument line of the wizard, as one string
     /// that the process start splits as Windows does, in a temporary settings folder.
     /// </summary>
     public class WizardServerLineTests : IDisposable
@@ -39,7 +39,7 @@ namespace Garmevan.StoragePlatform.Setup.Tests
             {
                 dir = dir.Parent;
             }
-            var info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(dir.FullName, "005_StorageServerService", "bin", "Debug", "net10.0", "StorageServer.dll") + "\" " + line)
+            var info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(dir.FullName, "StorageServer", "bin", "Debug", "net10.0", "StorageServer.dll") + "\" " + line)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

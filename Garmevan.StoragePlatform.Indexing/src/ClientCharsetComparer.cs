@@ -6,7 +6,7 @@ namespace Garmevan.StoragePlatform.Indexing
     /// <summary>
     /// Orders names the way the backup client sorts them: without regard to case, character by
     /// character on the upper-case form, then by length. (The client's own charset table, an
-    /// internal binary resource of 010, is not part of this checkout and nothing reads it.)
+    /// internal binary resource of Renvinex.Utilities, is not part of this checkout and nothing reads it.)
     /// </summary>
     public class ClientCharsetComparer : IComparer<string>
     {

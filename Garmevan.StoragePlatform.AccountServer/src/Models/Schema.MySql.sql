@@ -1,5 +1,5 @@
 -- The account server's database on MariaDB/MySQL (DBManager.IsMySql): the tables and views that the EF6 model
--- (Model.csdl/.ssdl/.msl) maps, written from the entity classes of 004 and their callers. DBManager.EnsureDatabasesExist
+-- (Model.csdl/.ssdl/.msl) maps, written from the entity classes of Garmevan.StoragePlatform.AccountServer and their callers. DBManager.EnsureDatabasesExist
 -- runs it when the database is missing. Table and view names are the entity set names of StoragePlatformEntities.
 
 CREATE TABLE IF NOT EXISTS `BackupAccount` (
