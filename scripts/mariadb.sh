@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Installs Debian's mariadb-server when it is missing and starts it on 127.0.0.1 (shared/notes/mariadb-ef6.md):
-# the account server's database (004, DBManager) runs on it here. Idempotent: a server that already answers is not
+# the account server's database (Garmevan.StoragePlatform.AccountServer, DBManager) runs on it here. Idempotent: a server that already answers is not
 # restarted. Run as root. Settings (environment): SP_MARIADB_PORT (3306), SP_MARIADB_USER (storageplatform),
 # SP_MARIADB_PASSWORD (storageplatform): the account that DBManager and the tests connect with.
 set -euo pipefail

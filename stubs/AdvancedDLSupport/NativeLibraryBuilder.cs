@@ -1,6 +1,6 @@
 // Stand-in for the AdvancedDLSupport library (no registry serves it): NativeLibraryBuilder.ActivateInterface
 // loads a native library and returns an object whose interface methods call the library's exports of
-// the same names (cdecl), through a type built at run time. Only the members part 010 calls.
+// the same names (cdecl), through a type built at run time. Only the members Renvinex.Utilities calls.
 using System;
 using System.Collections.Concurrent;
 using System.Reflection;

@@ -1,5 +1,5 @@
 // Stand-in for the XML-RPC library (not served by any registry), written from its caller in this
-// repository (001 ConsoleUpgradeRequiredException): an exception that the XML-RPC server logs at its
+// repository (AccountServerProtocol ConsoleUpgradeRequiredException): an exception that the XML-RPC server logs at its
 // own level rather than as an error before returning it to the caller as a fault.
 using System;
 using NLog;

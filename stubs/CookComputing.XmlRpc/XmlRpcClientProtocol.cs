@@ -1,5 +1,5 @@
 // Stand-in for the XML-RPC library (not served by any registry), written from its callers in this
-// repository (002 SPXmlRpcClient, 007 ClientXmlRpcClient, 006 activation client): the client proxy
+// repository (Common SPXmlRpcClient, StorageServerProtocol ClientXmlRpcClient, Setup activation client): the client proxy
 // base that posts a methodCall to Url and reads the methodResponse.
 using System;
 using System.IO;

@@ -1,5 +1,5 @@
 // Stand-in for the XML-RPC library (not served by any registry), written from its callers in this
-// repository (002 SPXmlRpcService and its subclasses in 001 and 007, handed out by the comms
+// repository (Common SPXmlRpcService and its subclasses in AccountServerProtocol and StorageServerProtocol, handed out by the comms
 // manager's CreateXmlRpcService): the server base that reads a methodCall, dispatches methodName to
 // the method marked with that XmlRpcMethod name and writes the methodResponse or fault.
 using System;

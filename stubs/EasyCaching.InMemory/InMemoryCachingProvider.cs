@@ -1,5 +1,5 @@
 // Stand-in for the EasyCaching in-memory provider package (not served by any registry), written from
-// its callers in 007 and 003 (Get, Set with expiry, Remove) on the served EasyCaching.Core base class:
+// its callers in StorageServerProtocol and Garmevan.StoragePlatform.StorageServer (Get, Set with expiry, Remove) on the served EasyCaching.Core base class:
 // a cache of objects in this process's memory whose entries expire.
 using System;
 using System.Collections.Concurrent;

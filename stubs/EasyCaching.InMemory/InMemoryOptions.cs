@@ -1,5 +1,5 @@
 // Stand-in for the EasyCaching in-memory provider package (not served by any registry), written from
-// its caller in 007 (SSCommsManagerServicesExtensions): the options of a named in-memory cache.
+// its caller in StorageServerProtocol (SSCommsManagerServicesExtensions): the options of a named in-memory cache.
 using EasyCaching.Core.Configurations;
 
 namespace EasyCaching.InMemory

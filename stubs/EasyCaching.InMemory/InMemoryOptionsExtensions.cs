@@ -1,5 +1,5 @@
 // Stand-in for the EasyCaching in-memory provider package (not served by any registry), written from
-// its caller in 007 (SSCommsManagerServicesExtensions): registers a named in-memory provider with the
+// its caller in StorageServerProtocol (SSCommsManagerServicesExtensions): registers a named in-memory provider with the
 // served EasyCaching.Core, whose default factory hands it out by name.
 using System;
 using EasyCaching.Core;

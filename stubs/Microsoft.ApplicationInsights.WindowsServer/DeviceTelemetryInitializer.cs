@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.ApplicationInsights.WindowsServer.DeviceTelemetryInitializer, which the served 2.23.0 package
-// has only for .NET Framework: 006 App.xaml.cs adds it to the telemetry configuration. Own code written from that
+// has only for .NET Framework: Setup App.xaml.cs adds it to the telemetry configuration. Own code written from that
 // caller: it fills the device fields of each item's telemetry context with this machine's values, where they are
 // still empty.
 using System;

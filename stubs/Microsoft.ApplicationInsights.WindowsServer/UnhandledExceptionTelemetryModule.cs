@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.ApplicationInsights.WindowsServer.UnhandledExceptionTelemetryModule, which the served 2.23.0
-// package has only for .NET Framework: 006 App.xaml.cs initializes it with the telemetry configuration. Own code
+// package has only for .NET Framework: Setup App.xaml.cs initializes it with the telemetry configuration. Own code
 // written from that caller: it sends each exception that nothing handles to a telemetry client of that configuration
 // and flushes it, as the process ends after such an exception.
 using System;

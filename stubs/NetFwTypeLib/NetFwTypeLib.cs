@@ -1,6 +1,6 @@
 // Stand-in for the Windows firewall COM type library (NetFwTypeLib), not served by any registry, for
-// the firewall helper behind 002's IWindowsFirewall (CreateRule, RemoveRule, FindRulesWithAppPath) that
-// 006 InstallationWizard/Global.cs uses. On Windows the policy object talks to the system's firewall
+// the firewall helper behind Common's IWindowsFirewall (CreateRule, RemoveRule, FindRulesWithAppPath) that
+// Setup InstallationWizard/Global.cs uses. On Windows the policy object talks to the system's firewall
 // through late-bound COM ("HNetCfg.FwPolicy2", "HNetCfg.FWRule"); elsewhere there is no Windows
 // firewall and creating the policy throws PlatformNotSupportedException.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the MSI database library (not served by any registry), written from its caller in 006
+// Stand-in for the MSI database library (not served by any registry), written from its caller in Setup
 // (UpgradeManager): an MSI database opened read-only, its views and their records, over msi.dll.
 using System;
 

@@ -1,4 +1,4 @@
-// Stand-in for the MSI database library (not served by any registry), written from its caller in 006
+// Stand-in for the MSI database library (not served by any registry), written from its caller in Setup
 // (UpgradeManager): the Windows Installer functions of msi.dll that it needs. Windows Installer exists
 // only on Windows; elsewhere every call throws PlatformNotSupportedException.
 using System;

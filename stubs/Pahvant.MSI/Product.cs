@@ -1,4 +1,4 @@
-// Stand-in for the MSI database library (not served by any registry), written from its caller in 006
+// Stand-in for the MSI database library (not served by any registry), written from its caller in Setup
 // (UpgradeManager): installed products and related products, as Windows Installer reports them.
 using System.Text;
 

@@ -1,5 +1,5 @@
 // Stand-in for the SubSonic data-access library (not served by any registry), written from its callers
-// in 001: the base of the record collection classes, new XCollection().Where(column, [comparison,]
+// in AccountServerProtocol: the base of the record collection classes, new XCollection().Where(column, [comparison,]
 // value).Load().
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,5 @@
 // Stand-in for the SubSonic data-access library (not served by any registry), written from its callers
-// in 001: the base of the record classes (one row of one table): load by key or by a column, IsNew,
+// in AccountServerProtocol: the base of the record classes (one row of one table): load by key or by a column, IsNew,
 // Save (insert or update) and Delete by key.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for the SubSonic data-access library (not served by any registry), written from its callers
-// in 001: opens ADO.NET connections to the account server's database and runs commands on them.
+// in AccountServerProtocol: opens ADO.NET connections to the account server's database and runs commands on them.
 using System;
 using System.Collections.Generic;
 using System.Configuration;

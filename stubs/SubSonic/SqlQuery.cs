@@ -1,5 +1,5 @@
 // Stand-in for the SubSonic data-access library (not served by any registry), written from its callers
-// in 001: the query builder new Select(columns).From(table).InnerJoin(..).Where(col).IsEqualTo(v)
+// in AccountServerProtocol: the query builder new Select(columns).From(table).InnerJoin(..).Where(col).IsEqualTo(v)
 // .And(col).In(values) and its ExecuteReader, ExecuteScalar and ExecuteSingle. Values always travel
 // as parameters.
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the SubSonic data-access library (not served by any registry), written from its callers
-// in 001 (SPs.GetGroupPathById(..).ExecuteScalar<string>(), SPs.SetCollectionChildrenToAutoLimit(..)
+// in AccountServerProtocol (SPs.GetGroupPathById(..).ExecuteScalar<string>(), SPs.SetCollectionChildrenToAutoLimit(..)
 // .Execute(), SPs.GetOverLimitAccounts(..).GetReader()): a call of a stored procedure of the database.
 using System;
 using System.Collections.Generic;

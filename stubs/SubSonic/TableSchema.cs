@@ -1,5 +1,5 @@
 // Stand-in for the SubSonic data-access library (not served by any registry), written from its callers
-// in 001: the description of a table (X.Schema) and of its columns (X.IdColumn), which the record
+// in AccountServerProtocol: the description of a table (X.Schema) and of its columns (X.IdColumn), which the record
 // classes declare.
 using System;
 using System.Collections.Generic;

@@ -20,7 +20,7 @@ using Xunit;
 namespace Garmevan.StoragePlatform.AccountServer.Tests
 {
     /// <summary>
-    /// Account creation for a client request, through the registrations of AddAccountServerServices (001): the group
+    /// Account creation for a client request, through the registrations of AddAccountServerServices (AccountServerProtocol): the group
     /// key admits it, the account lands on the group's storage server, takes a licence of its plugin, and its account
     /// key unlocks the stored key.
     /// </summary>

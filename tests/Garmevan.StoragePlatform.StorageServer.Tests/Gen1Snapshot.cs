@@ -15,7 +15,7 @@ using Index = Garmevan.StoragePlatform.Indexing.Index;
 
 namespace Garmevan.StoragePlatform.StorageServer.Tests
 {
-    /// <summary>Writes Generation 1 snapshots for the tests that import one (also linked by the 007 tests).</summary>
+    /// <summary>Writes Generation 1 snapshots for the tests that import one (also linked by the StorageServerProtocol tests).</summary>
     internal static class Gen1Snapshot
     {
         internal static readonly DateTime Date = new DateTime(2024, 3, 1, 10, 11, 46, DateTimeKind.Utc);
