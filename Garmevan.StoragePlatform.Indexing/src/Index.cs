@@ -972,7 +972,7 @@ namespace Garmevan.StoragePlatform.Indexing
         {
             if (layout == null) return GetIndexMetaEntriesV8Plus(innerStream, null, bytesReadStartOffset, selector, metaEntry, scratchBuffer, includeNodeEnds);
 
-            bool layoutContainsErasureInfo = layout.Version >= INDEX_VERSION_ADDED_ENTRY_STATE;
+            bool layoutContainsErasureInfo = layout.Version >= BackupLayout.LAYOUT_VERSION_DATA_ERASURE;
 
             MountTableEntry mountTableEntry = null;
             if (layoutContainsErasureInfo)
