@@ -72,10 +72,10 @@ namespace Garmevan.StoragePlatform.AccountServerService
         private static void DropDatabase(string dbKey)
         {
             var cyletecConnString = ConfigurationManager.ConnectionStrings[dbKey].ConnectionString;
-            var dbName = GetDbName(cyletecConnString);
             // Dropping is done only for SQL Server; with MySQL this does nothing.
             if (!Garmevan.StoragePlatform.AccountServer.DBManager.IsMySql)
             {
+                var dbName = GetDbName(cyletecConnString);
                 using (var conn = new SqlConnection(GetMasterString(cyletecConnString)))
                 {
                     conn.Open();

@@ -176,16 +176,17 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
         }
 
         [Fact]
-        public void RemoveDbAndResetDbAnswerThatTheyCannotNameTheMariaDbDatabase()
+        public void RemoveDbAndResetDbDoNothingInTheMariaDbMode()
         {
             TestSettings.Use();
 
-            // The drop is written for SQL Server: the connection strings of the MySQL mode do not parse as one.
+            // The drop is written for SQL Server; in the MySQL mode it does nothing, although its connection strings
+            // do not parse as SQL Server ones.
             foreach (var option in new[] { "-RemoveDb=1", "-ResetDb=1" })
             {
                 var (exitCode, output) = Run(option);
                 Assert.Equal(0, exitCode);
-                Assert.Contains("Could not derive the database name", output);
+                Assert.Equal(string.Empty, output.Trim());
             }
         }
     }
