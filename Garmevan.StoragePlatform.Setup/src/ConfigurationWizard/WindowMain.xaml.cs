@@ -206,13 +206,14 @@ namespace Garmevan.StoragePlatform.Setup.ConfigurationWizard
 
                 InstallationWizard.Global.SetInstallOption("SSPUBLICIP", settings.PublicIp.ToSingleLine().Trim());
                 InstallationWizard.Global.SetInstallOption("SSPUBLICPORT", settings.PublicPort.ToString());
-                // An empty StorageVolumes list throws here, after the IP and port above are
-                // already set, so DATAFOLDER keeps whatever value it had before.
-                InstallationWizard.Global.SetInstallOption("DATAFOLDER", settings.StorageVolumes[0]);
 
                 // A stored port of 0 falls back to 8443, as with the AS port.
                 if (InstallationWizard.Global.GetInstallOption("SSPUBLICPORT") == "0")
                     InstallationWizard.Global.SetInstallOption("SSPUBLICPORT", "8443");
+
+                // An empty StorageVolumes list throws here, after the IP and port above are
+                // already set, so DATAFOLDER keeps whatever value it had before.
+                InstallationWizard.Global.SetInstallOption("DATAFOLDER", settings.StorageVolumes[0]);
             }
 
             catch (Exception)
