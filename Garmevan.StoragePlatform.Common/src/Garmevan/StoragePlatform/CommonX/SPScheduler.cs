@@ -492,9 +492,9 @@ namespace Garmevan.StoragePlatform.CommonX
                break;
 
             case EndType.EndByDate:
-               // EndDate holds midnight, so any run later than 00:00 on the end date itself is
-               // refused.
-               if (nextSchedule > EndDate)
+               // EndDate holds midnight, so the run's date is compared to let any run on the end
+               // date itself through.
+               if (nextSchedule.Date > EndDate)
                   nextSchedule = DateTime.MinValue;
                break;
          }
