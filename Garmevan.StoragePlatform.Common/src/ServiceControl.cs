@@ -34,14 +34,14 @@ namespace Garmevan.StoragePlatform.Common
         public static Tuple<bool, string> SetServiceToRestartOnFailure(string serviceName)
         {
             // Restart after 60000 ms on the first and second failures, with the failure count
-            // reset after 1 day.
-            var arguments = $"failure \"{Escape(serviceName)}\" reset=1 actions=restart/60000/restart/60000/";
+            // reset after 1 second without failures (sc.exe takes reset= in seconds).
+            var arguments = $"failure \"{Escape(serviceName)}\" reset= 1 actions= restart/60000/restart/60000/";
             return Execute(arguments);
         }
 
         public static Tuple<bool, string> SetServiceToDelayedStart(string serviceName)
         {
-            var arguments = $"config \"{Escape(serviceName)}\" start=delayed-auto";
+            var arguments = $"config \"{Escape(serviceName)}\" start= delayed-auto";
             return Execute(arguments);
         }
 
