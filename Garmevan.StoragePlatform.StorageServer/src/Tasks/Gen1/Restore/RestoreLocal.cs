@@ -213,6 +213,7 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
                         var relativePath = logicalPath.Substring(prefixLength).TrimStart(Path.DirectorySeparatorChar).Replace(':', '_');
                         var absolutePath = currentPath = target + Path.DirectorySeparatorChar + relativePath;
                         LogTrace("Restoring {0} to {1}", logicalPath, absolutePath);
+                        bool incomplete = false;
                         try
                         {
                             // A stored path containing ".." could resolve outside the target
@@ -244,8 +245,10 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
                             using (var dest = Storage.FileSystem.OpenFile(absolutePath, FileMode.Create, FileAccess.Write, FileShare.None, FileOptions.SequentialScan))
                             {
                                 // Presizing the destination to the expected size reserves the
-                                // space at once. A short copy would leave the tail filled with
-                                // zeros.
+                                // space at once. A copy that fails, is stopped or runs short is
+                                // deleted below, so no full-size file with a zero tail is left
+                                // for a later run to skip as existing.
+                                incomplete = true;
                                 dest.SetLength(entry.Thumbprint.Size);
                                 long oldPos = 0;
                                 dataStream.CopyTo(dest, entry.Thumbprint.Size, (bytesCopied, bytesTotal) =>
@@ -257,12 +260,17 @@ namespace Garmevan.StoragePlatform.StorageServer.Tasks.Gen1.Restore
                                     oldPos = bytesCopied;
                                     return !Terminated;
                                 });
+                                if (oldPos != entry.Thumbprint.Size)
+                                    throw new EndOfStreamException(string.Format("Restored {0} of {1} bytes", oldPos, entry.Thumbprint.Size));
                             }
+                            incomplete = false;
                             int filesdone = Interlocked.Increment(ref filessent);
                             message = String.Format(Resources.x_y_remaining, initialMessage, (restoreEntries.Count - filesdone));
                         }
                         catch (Exception ex)
                         {
+                            if (incomplete)
+                                Storage.DeleteFile(absolutePath, true);
                             // A failure on one file is logged and counted as not sent, so the loop
                             // moves on to the next file.
                             LogException(LogLevel.Debug, ex.Message, ex);
