@@ -72,6 +72,13 @@ namespace Renvinex.Utilities.Tests
             Assert.NotEqual(input, cipherText.AsSpan(cipherText.Length - input.Length).ToArray());
             Assert.Equal(input, Decrypt(kind, key, cipherText));
 
+            // Nothing written still makes a stream that decrypts, to nothing.
+            var empty = new MemoryStream();
+            using (Encryptor(kind, key, empty))
+            {
+            }
+            Assert.Empty(Decrypt(kind, key, empty.ToArray()));
+
             byte[] wrongKey = new byte[keyLength].FillWithRandomData();
             byte[] wrong = null;
             try

@@ -348,7 +348,11 @@ namespace Renvinex.Utilities.Cryptography
         public override void Close()
         {
             // The transform is closed first so the last block and padding are written while the
-            // inner stream is still open.
+            // inner stream is still open; with nothing written, the IV and a padding block still are.
+            if (this.cryptoStream == null && this.streamMode == CryptoStreamMode.Write)
+            {
+                this.InitTransform(false);
+            }
             this.CloseTransform();
             base.Close();
         }

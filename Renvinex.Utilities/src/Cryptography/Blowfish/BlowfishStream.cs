@@ -158,6 +158,7 @@ namespace Renvinex.Utilities.Cryptography.Blowfish
     {
       if ((StreamMode == CryptoStreamMode.Write) && !didFlush)
       {
+        ValidateIV(); // write the IV even if nothing was written
         if (UsesPadding)
         {
           int freeSpaceInBuffer = encryptionBuffer.Length - bytesInEncryptionBuffer;

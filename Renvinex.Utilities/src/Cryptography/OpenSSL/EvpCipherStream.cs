@@ -437,6 +437,12 @@ namespace Renvinex.Utilities.Cryptography.OpenSSL
         /// <inheritdoc />
         public override void Close()
         {
+            if (_transform == null && _streamMode == CryptoStreamMode.Write)
+            {
+                // nothing was written: the IV and a padding block still make the stream decryptable
+                InitTransform(false);
+            }
+
             if (_transform != null)
             {
                 if (_streamMode == CryptoStreamMode.Write)
