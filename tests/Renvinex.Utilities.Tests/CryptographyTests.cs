@@ -117,6 +117,16 @@ namespace Renvinex.Utilities.Tests
                 decrypt.CopyTo(rest);
                 Assert.Equal(plain.AsSpan(4).ToArray(), rest.ToArray());
             }
+
+            // A seek from the current position after a read lands on the byte asked for.
+            using (var decrypt = new MemoryStream(plain.EncryptWithBlowfishCBC(key)).DecryptWithBlowfishCBC(key))
+            {
+                Assert.Equal(4, decrypt.Read(new byte[4], 0, 4));
+                Assert.Equal(8, decrypt.Seek(4, SeekOrigin.Current));
+                var rest = new MemoryStream();
+                decrypt.CopyTo(rest);
+                Assert.Equal(plain.AsSpan(8).ToArray(), rest.ToArray());
+            }
         }
 
         [Fact]

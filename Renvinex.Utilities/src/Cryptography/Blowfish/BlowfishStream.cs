@@ -684,7 +684,7 @@ namespace Renvinex.Utilities.Cryptography.Blowfish
         throw new NotSupportedException((InnerStream.GetType().Name + " does not support seeking."));
       }
 
-      long currentPosition = base.Position;
+      long currentPosition = innerStartPos + Position;
       long newPosition;
       switch (origin)
       {
