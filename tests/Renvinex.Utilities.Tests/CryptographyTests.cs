@@ -127,6 +127,17 @@ namespace Renvinex.Utilities.Tests
                 decrypt.CopyTo(rest);
                 Assert.Equal(plain.AsSpan(8).ToArray(), rest.ToArray());
             }
+
+            // A read inside the last, padded block: the padding is not counted as read.
+            using (var decrypt = new MemoryStream(plain.AsSpan(0, 5).ToArray().EncryptWithBlowfishCBC(key)).DecryptWithBlowfishCBC(key))
+            {
+                Assert.Equal(2, decrypt.Read(new byte[2], 0, 2));
+                Assert.Equal(2, decrypt.Position);
+                Assert.Equal(5, decrypt.Length);
+                var rest = new MemoryStream();
+                decrypt.CopyTo(rest);
+                Assert.Equal(plain.AsSpan(2, 3).ToArray(), rest.ToArray());
+            }
         }
 
         [Fact]

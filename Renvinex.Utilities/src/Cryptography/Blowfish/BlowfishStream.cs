@@ -307,8 +307,12 @@ namespace Renvinex.Utilities.Cryptography.Blowfish
         }
         if (StreamMode == CryptoStreamMode.Read)
         {
-          // bytes read ahead from the inner stream and not handed out yet are not passed
+          // bytes read ahead from the inner stream and not handed out yet are not passed, nor is the padding once the final block is decrypted
           pos -= (blockTail - blockHead) + encryptedBlockLength;
+          if (atEndOfStream && UsesPadding)
+          {
+            pos -= lastBlockDecrypted[BLOCK_SIZE - 1];
+          }
         }
         return pos;
       }
