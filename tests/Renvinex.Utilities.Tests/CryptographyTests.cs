@@ -1,9 +1,11 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Renvinex.Utilities.Cryptography;
 using Renvinex.Utilities.Cryptography.Blowfish;
 using Renvinex.Utilities.Cryptography.OpenSSL;
+using Renvinex.Utilities.Strings;
 using Xunit;
 
 namespace Renvinex.Utilities.Tests
@@ -176,6 +178,27 @@ namespace Renvinex.Utilities.Tests
             {
                 byte[] openSsl = transform.TransformFinalBlock(data, 0, data.Length);
                 Assert.Equal(openSsl, managed);
+            }
+        }
+
+        [Fact]
+        public void ACertificatesPublicKeyEncryptsWhatItsPrivateKeyDecrypts()
+        {
+            using (var rsa = RSA.Create(2048))
+            {
+                var request = new CertificateRequest("CN=search", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                using (var withKey = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1)))
+                using (var publicOnly = new X509Certificate2(withKey.Export(X509ContentType.Cert)))
+                {
+                    byte[] cipherText = publicOnly.EncryptWithPublicKey("session-token");
+                    Assert.Equal("session-token", withKey.DecryptWithPrivateKey(cipherText).FromUtf8());
+                    Assert.Equal("session-token", withKey.DecryptWithPrivateKey(withKey.EncryptWithPrivateKey("session-token")).FromUtf8());
+                    using (var exported = new RSACryptoServiceProvider())
+                    {
+                        exported.ImportCspBlob(withKey.GetPrivateKey());
+                        Assert.Equal("session-token", exported.Decrypt(cipherText, true).FromUtf8());
+                    }
+                }
             }
         }
 

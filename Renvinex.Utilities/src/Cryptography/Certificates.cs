@@ -448,10 +448,10 @@ namespace Renvinex.Utilities.Cryptography
         /// <returns></returns>
         public static byte[] EncryptWithPublicKey(this X509Certificate2 cert, byte[] plainText)
         {
-            var key = (RSACryptoServiceProvider)cert.PublicKey.Key;
+            var key = cert.GetRSAPublicKey();
             // OAEP with SHA-1 limits input to the key size in bytes minus 42, for example 214
             // bytes for a 2048-bit key. Longer input throws.
-            return key.Encrypt(plainText, true);
+            return key.Encrypt(plainText, RSAEncryptionPadding.OaepSHA1);
         }
 
         /// <summary>
@@ -508,8 +508,8 @@ namespace Renvinex.Utilities.Cryptography
                 throw new ArgumentException("The provided certificate does not contain a private key", nameof(cert));
             }
 
-            var key = (RSACryptoServiceProvider)cert.PrivateKey;
-            return key.Encrypt(plainText, true);
+            var key = cert.GetRSAPrivateKey();
+            return key.Encrypt(plainText, RSAEncryptionPadding.OaepSHA1);
         }
 
         public static byte[] EncryptWithPrivateKey(this X509Certificate2 cert, string plainText)
@@ -523,9 +523,9 @@ namespace Renvinex.Utilities.Cryptography
                 throw new ArgumentException("The provided certificate does not contain a private key", nameof(cert));
             }
 
-            var key = (RSACryptoServiceProvider)cert.PrivateKey;
+            var key = cert.GetRSAPrivateKey();
             // Expects OAEP padding, matching EncryptWithPublicKey.
-            return key.Decrypt(plainText, true);
+            return key.Decrypt(plainText, RSAEncryptionPadding.OaepSHA1);
         }
 
         /// <summary>
@@ -540,8 +540,9 @@ namespace Renvinex.Utilities.Cryptography
                 throw new ArgumentException("The provided certificate does not contain a private key", nameof(cert));
             }
 
-            var key = (RSACryptoServiceProvider)cert.PrivateKey;
+            var key = new RSACryptoServiceProvider();
             // Export needs a key marked exportable. The blob includes the private parameters.
+            key.ImportParameters(cert.GetRSAPrivateKey().ExportParameters(true));
             return key.ExportCspBlob(true);
         }
 
