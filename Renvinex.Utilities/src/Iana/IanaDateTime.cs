@@ -111,12 +111,12 @@ namespace Renvinex.Utilities.Iana
 
         public IanaDateTime PreviousDay()
         {
-            return _previousDay ?? (_previousDay = AddDays(-1));
+            return _previousDay ?? (_previousDay = new IanaDateTime(DateTime.SpecifyKind(GetLocalDateTime().PlusDays(-1).ToDateTimeUnspecified(), DateTimeKind.Local), IanaTimeZoneId));
         }
 
         public IanaDateTime NextDay()
         {
-            return _nextDay ?? (_nextDay = AddDays(1));
+            return _nextDay ?? (_nextDay = new IanaDateTime(DateTime.SpecifyKind(GetLocalDateTime().PlusDays(1).ToDateTimeUnspecified(), DateTimeKind.Local), IanaTimeZoneId));
         }
 
         public IanaDateTime PreviousMonth()
