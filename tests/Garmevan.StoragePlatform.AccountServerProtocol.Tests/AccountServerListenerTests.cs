@@ -458,6 +458,22 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
             var unknown = client.SendAsync(AsAdmin(HttpMethod.Post, "api/sessions?type=forever")).Result;
             Assert.Equal(HttpStatusCode.Forbidden, unknown.StatusCode);
             Assert.Equal("Session type not defined, valid options are: Fixed, Rolling or OnceOff", unknown.ReasonPhrase);
+
+            // Another user's delete leaves the session to its owner, whose own delete ends it.
+            var name = "user" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            Send(HttpStatusCode.Created, HttpMethod.Post, "api/access/Users", new { Name = name, Password = "Long enough 1!", EmailAddress = name + "@example.com" });
+            var byOther = new HttpRequestMessage(HttpMethod.Delete, "api/sessions/" + (string)Get(session, "Session"));
+            byOther.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(name + ":Long enough 1!")));
+            client.SendAsync(byOther).Wait();
+            HttpStatusCode Touch()
+            {
+                var touch = new HttpRequestMessage(HttpMethod.Patch, "api/sessions");
+                touch.Headers.Add("Session", (string)Get(session, "Session"));
+                return client.SendAsync(touch).Result.StatusCode;
+            }
+            Assert.Equal(HttpStatusCode.OK, Touch());
+            client.SendAsync(AsAdmin(HttpMethod.Delete, "api/sessions/" + (string)Get(session, "Session"))).Wait();
+            Assert.NotEqual(HttpStatusCode.OK, Touch());
         }
 
         [Fact]

@@ -50,9 +50,12 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
             return SessionManager.GetSessions(callContext.UserName).Select(s => s.GetDto(true));
         }
 
-        public void DeleteSession(string sessionId)
+        public void DeleteSession(CallContext callContext, string sessionId)
         {
-            SessionManager.DeleteSession(SPHttpSession.GetSessionNameFromId(sessionId));
+            if (SessionManager.TryGetSession(sessionId, out var session) && Strings.Comparison.SameText(session.UserName, callContext.UserName))
+            {
+                SessionManager.DeleteSession(SPHttpSession.GetSessionNameFromId(sessionId));
+            }
         }
 
         public DateTime TouchSession(string sessionId)

@@ -143,7 +143,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
                         httpResponse.StatusDescription = "You may not delete you own session";
                         break;
                     }
-                    sessionsApiService.DeleteSession(sessionId);
+                    sessionsApiService.DeleteSession(callContext, sessionId);
                     break;
                 default:
                     httpResponse.StatusCode = 404;

@@ -18,7 +18,7 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api
 
         IEnumerable<HttpSession> GetSessions(CallContext callContext);
 
-        void DeleteSession(string sessionId);
+        void DeleteSession(CallContext callContext, string sessionId);
 
         /// <summary>
         /// Returns a DateTime for the touched session.
