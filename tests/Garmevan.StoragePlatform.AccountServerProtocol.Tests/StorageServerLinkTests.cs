@@ -456,6 +456,16 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
             var files = new dtoFileErasure { AccountId = accountGuid, Backups = new[] { new dtoBackup { BackupDate = backupDate, Mounts = new[] { new dtoMount { MountId = Guid.NewGuid(), ItemRanges = "1" } } } } };
             var added = Send(Request(HttpMethod.Post, location + "/files", JsonConvert.SerializeObject(files), ("User-Agent", BackupClientAgent), ("Session", session)));
             Assert.True(added.Status == HttpStatusCode.OK, added.Status + " " + added.Text);
+            // The request's files of every account: the administrator reads them, a console user without a role does not.
+            var listed = Send(Request(HttpMethod.Get, location + "/files", null, ("User-Agent", BackupClientAgent)));
+            Assert.True(listed.Status == HttpStatusCode.OK, listed.Status + " " + listed.Text);
+            Assert.Equal(accountGuid, (string)Assert.Single(JObject.Parse(listed.Text)["erasures"])["accountId"]);
+            var name = "user" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            Send(HttpStatusCode.Created, HttpMethod.Post, "api/access/Users", new { Name = name, Password = "Long enough 1!", EmailAddress = name + "@example.com" });
+            var byUser = new HttpRequestMessage(HttpMethod.Get, location + "/files");
+            byUser.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(name + ":Long enough 1!")));
+            byUser.Headers.TryAddWithoutValidation("User-Agent", BackupClientAgent);
+            Assert.Equal(HttpStatusCode.Forbidden, Send(byUser).Status);
             var approved = Send(Request(HttpMethod.Patch, location, "{\"status\":\"Approved\"}", ("User-Agent", BackupClientAgent), ("Session", session)));
             Assert.True(approved.Status == HttpStatusCode.NoContent, approved.Status + " " + approved.Text);
 

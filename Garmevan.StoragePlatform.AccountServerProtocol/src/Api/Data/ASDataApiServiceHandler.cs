@@ -96,6 +96,10 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Api.Data
                                     {
                                         this.ValidateAccountAuthorised(session, accountId.Value);
                                     }
+                                    else
+                                    {
+                                        this.CheckIfUserHasPermissionToDeleteData(requestGuid, callContext);
+                                    }
 
                                     var dataErasureFiles = this.DataErasureService.GetDataErasureFiles(requestGuid, accountId).ToList();
                                     httpResponse.Serialize(new dtoFileErasures(requestGuid, dataErasureFiles), "application/json");
