@@ -255,8 +255,9 @@ namespace StorageServer.Tests
             string dataFile = Path.Combine(client.AccountDir, "Data", Gen3Client.ThumbprintOf(large).GetFileName());
             Assert.Equal(2u, Storage.FileSystem.GetHardLinkRefCount(dataFile));
 
+            // An input folder given with a trailing separator mirrors under the same names.
             string mirror = ToolFixture.NewFolder("mirror");
-            Assert.Contains("Linked ", Run("-MakeLinks", "-Input=" + client.AccountDir, "-Output=" + mirror));
+            Assert.Contains("Linked ", Run("-MakeLinks", "-Input=" + client.AccountDir + Path.DirectorySeparatorChar, "-Output=" + mirror));
             string mirrored = Path.Combine(mirror, "Data", Gen3Client.ThumbprintOf(large).GetFileName());
             Assert.Equal(File.ReadAllBytes(dataFile), File.ReadAllBytes(mirrored));
             Assert.Equal(3u, Storage.FileSystem.GetHardLinkRefCount(mirrored));

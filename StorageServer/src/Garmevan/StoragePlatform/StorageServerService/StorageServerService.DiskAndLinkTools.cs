@@ -214,9 +214,9 @@ namespace Garmevan.StoragePlatform.StorageServerService
         foreach (var entry in inputEntries)
         {
           string inputPath = entry.FullPath;
-          // The + 1 skips the separator after input. Without it, CombinePath would receive a path
-          // that starts with a separator.
-          string relativePath = inputPath.Substring(input.Length + 1);
+          // The separator after input is trimmed, whether or not input ends with one. Without it,
+          // CombinePath would receive a path that starts with a separator.
+          string relativePath = inputPath.Substring(input.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
           string mergedPath = Strings.Formatting.CombinePath(outputPath, relativePath);
           if (entry.IsDirectory)
           {
