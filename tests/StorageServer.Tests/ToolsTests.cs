@@ -2,8 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Compression;
 using Renvinex.Utilities.Cryptography;
@@ -275,6 +279,23 @@ namespace StorageServer.Tests
         public void BenchmarksMeasureWithoutLeavingFiles()
         {
             Assert.Matches(@"Sent [\d.]+ \w+ in [\d.]+s", Run("-BenchBackup", "-Server=Null", "-Time=1", "-Account=" + Guid.NewGuid()));
+            // An account given by name logs in with the password given for it.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var login = Task.Run(() =>
+            {
+                using (var connection = listener.AcceptTcpClient())
+                {
+                    var received = new MemoryStream();
+                    var buffer = new byte[4096];
+                    for (int read; !Encoding.UTF8.GetString(received.ToArray()).Contains("</app>") && (read = connection.GetStream().Read(buffer)) > 0;)
+                        received.Write(buffer, 0, read);
+                    return Encoding.UTF8.GetString(received.ToArray());
+                }
+            });
+            ToolFixture.Run("-BenchBackup", "-Server=127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, "-Account=bench", "-Password=bench secret", "-Key=k", "-Time=1");
+            listener.Stop();
+            Assert.Contains("password=\"bench secret\"", login.Result);
             Assert.Contains("Benchmarking compression for 1 seconds", Run("-BenchCompression", "-Format=Lz4", "-Time=1"));
             string disk = ToolFixture.NewFolder("disk");
             string diskBench = Run("-BenchDisk=" + disk, "-Time=1");

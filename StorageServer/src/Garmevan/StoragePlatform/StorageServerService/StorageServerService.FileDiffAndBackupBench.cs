@@ -540,9 +540,9 @@ namespace Garmevan.StoragePlatform.StorageServerService
 
             string backupKey = context.Parameters["Key"];
             string accountGuid = context.Parameters["Account"];
+            string accountPassword = context.Parameters["Password"];
             if (!accountGuid.IsGuid())
             {
-                string accountPassword = context.Parameters["Password"];
                 if (accountPassword.IsNullOrEmpty())
                 {
                     Console.WriteLine("A valid account password is required when the GUID is not specified");
@@ -640,7 +640,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
 
             string loginReq = @"<?xml version='1.0' encoding='utf-8' standalone='yes'?>
 <request requestID='0' name='Backup request'>
-    <user name='BenchBackup' key=""%key%"" password=""password"" groupname='Benchmark'/>
+    <user name='BenchBackup' key=""%key%"" password=""%password%"" groupname='Benchmark'/>
     <property name='assignedname' value='%AccountGuid%'/>
 </request>
 <app version='V6.3' producttype='SE' title='Garmevan Pro SE V6.3' brand='A5BP' servicepack='0' build='0'>
@@ -648,7 +648,7 @@ namespace Garmevan.StoragePlatform.StorageServerService
     <settings>
         <setting name='connection.timeout' value='600000' />
     </settings>
-</app>".Replace("%key%", backupKey).Replace("%AccountGuid%", accountGuid);
+</app>".Replace("%key%", backupKey).Replace("%password%", accountPassword ?? "password").Replace("%AccountGuid%", accountGuid);
 
             byte[] loginData = loginReq.ToUtf8();
             // The login request is sent twice, each copy prefixed by its 4-byte length.
