@@ -258,6 +258,12 @@ namespace StorageServer.Tests
             Assert.Contains("1 exported, 0 imported", linked);
             string dataFile = Path.Combine(client.AccountDir, "Data", Gen3Client.ThumbprintOf(large).GetFileName());
             Assert.Equal(2u, Storage.FileSystem.GetHardLinkRefCount(dataFile));
+            // A Global copy that is another file on the same volume replaces the local file by a link to it.
+            string globalFile = Path.Combine(global, Path.GetRelativePath(Path.Combine(client.AccountDir, "Data"), dataFile));
+            File.Delete(globalFile);
+            File.Copy(dataFile, globalFile);
+            Assert.Contains("0 exported, 1 imported", Run("-LinkDataFilesToGlobal", "-AccountDir=" + client.AccountDir));
+            Assert.Equal(2u, Storage.FileSystem.GetHardLinkRefCount(globalFile));
 
             // An input folder given with a trailing separator mirrors under the same names.
             string mirror = ToolFixture.NewFolder("mirror");

@@ -535,12 +535,12 @@ namespace Garmevan.StoragePlatform.StorageServerService
                     else
                     {
                       ulong globalVolumeId = Storage.FileSystem.GetUniqueVolumeId(globalPath);
-                      // A volume id of 0 skips the file, because the global and local volumes
-                      // cannot be compared.
+                      // GetUniqueVolumeId gives the file's id on its volume (the inode or NTFS
+                      // file index); 0, when it cannot be read, skips the file.
                       if (globalVolumeId != 0UL)
                       {
                         ulong localVolumeId = Storage.FileSystem.GetUniqueVolumeId(localPath);
-                        // The local file is replaced only when it is not on the same volume as the
+                        // The local file is replaced only when it is not already a link to the
                         // Global copy.
                         if (localVolumeId != globalVolumeId)
                         {
