@@ -7,7 +7,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
+using System.Threading;
 using Renvinex.Utilities;
 using Renvinex.Utilities.Compression;
 using Renvinex.Utilities.Cryptography;
@@ -288,20 +288,22 @@ namespace StorageServer.Tests
             // An account given by name logs in with the password given for it.
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var login = Task.Run(() =>
+            // Stopping the listener when the run ends keeps a run that never connects from leaving the accept waiting.
+            var bench = new Thread(() =>
             {
-                using (var connection = listener.AcceptTcpClient())
-                {
-                    var received = new MemoryStream();
-                    var buffer = new byte[4096];
-                    for (int read; !Encoding.UTF8.GetString(received.ToArray()).Contains("</app>") && (read = connection.GetStream().Read(buffer)) > 0;)
-                        received.Write(buffer, 0, read);
-                    return Encoding.UTF8.GetString(received.ToArray());
-                }
+                ToolFixture.Run("-BenchBackup", "-Server=127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, "-Account=bench", "-Password=bench secret", "-Key=k", "-Time=1");
+                listener.Stop();
             });
-            ToolFixture.Run("-BenchBackup", "-Server=127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, "-Account=bench", "-Password=bench secret", "-Key=k", "-Time=1");
-            listener.Stop();
-            Assert.Contains("password=\"bench secret\"", login.Result);
+            bench.Start();
+            var received = new MemoryStream();
+            using (var connection = listener.AcceptTcpClient())
+            {
+                var buffer = new byte[4096];
+                for (int read; !Encoding.UTF8.GetString(received.ToArray()).Contains("</app>") && (read = connection.GetStream().Read(buffer)) > 0;)
+                    received.Write(buffer, 0, read);
+            }
+            bench.Join();
+            Assert.Contains("password=\"bench secret\"", Encoding.UTF8.GetString(received.ToArray()));
             Assert.Contains("Benchmarking compression for 1 seconds", Run("-BenchCompression", "-Format=Lz4", "-Time=1"));
             string disk = ToolFixture.NewFolder("disk");
             string diskBench = Run("-BenchDisk=" + disk, "-Time=1");
