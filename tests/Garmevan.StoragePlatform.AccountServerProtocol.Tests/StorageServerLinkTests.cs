@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Security;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -411,11 +412,29 @@ namespace Garmevan.StoragePlatform.AccountServerProtocol.Tests
         [Fact]
         public void ASearchSessionNeedsASearchCertificateUpToTheRootGroup()
         {
-            var (_, account) = CreateAccountOnTheStorageServer();
+            var (group, account) = CreateAccountOnTheStorageServer();
             var (status, text, _) = Send(Request(HttpMethod.Post, "api/system/session?type=search&account=" + (string)account["AccountGuid"], null, ("Accept", "application/json")));
             Assert.Equal(HttpStatusCode.NotFound, status);
             Assert.Contains("BackupGroup not configured for search", text);
             Assert.Equal(HttpStatusCode.NotFound, Send(Request(HttpMethod.Post, "api/system/session?type=search&account=" + Guid.NewGuid(), null, ("Accept", "application/json"))).Status);
+
+            // With a group certificate and a search certificate issued by it, the session comes back encrypted for the search certificate's key.
+            var cert = "api/backup/Groups/" + (int)Get(((JArray)Send(HttpStatusCode.OK, HttpMethod.Get, "api/backup/Groups")).Single(g => (string)Get(g, "Name") == group), "Id") + "/cert";
+            using (var groupKey = RSA.Create(2048))
+            using (var searchKey = RSA.Create(2048))
+            {
+                var request = new CertificateRequest("CN=" + group, groupKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+                using (var groupCert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30)))
+                using (var searchCert = new CertificateRequest("CN=search", searchKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).Create(groupCert, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(29), new byte[] { 1 }))
+                {
+                    Assert.Equal(HttpStatusCode.NoContent, Send(Request(HttpMethod.Put, cert, JsonConvert.SerializeObject(groupCert.ExportCertificatePem()))).Status);
+                    Assert.Equal(HttpStatusCode.NoContent, Send(Request(HttpMethod.Put, cert + "?CertType=Search", JsonConvert.SerializeObject(searchCert.ExportCertificatePem()))).Status);
+                    var (created, session, _) = Send(Request(HttpMethod.Post, "api/system/session?type=search&account=" + (string)account["AccountGuid"], null, ("Accept", "application/json")));
+                    Assert.True(created == HttpStatusCode.Created, created + " " + session);
+                    Assert.NotEmpty(searchKey.Decrypt(Convert.FromBase64String((string)JObject.Parse(session)["Session"]), RSAEncryptionPadding.OaepSHA1));
+                }
+            }
         }
 
         [Fact]
